@@ -1,0 +1,637 @@
+#pragma warning disable CA1416, CA1422
+
+using System;
+using App.Battery.Protocol;
+using App.Interop;
+using App.Taskbar;
+using Core;
+using H.NotifyIcon;
+using Localization;
+using Localization2;
+using Microsoft.UI.Composition.SystemBackdrops;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Windows.Graphics;
+
+namespace App.Controls
+{
+    /// <summary>
+    /// 主窗口 / Main window
+    /// 管理主窗口的显示、UI交互和各项功能模块
+    /// Manages the main window's display, UI interactions, and feature modules
+    /// </summary>
+    public sealed partial class MainWindow2 : Window, IDisposable
+    {
+        /// <summary>
+        /// 获取视图模型 / Gets the view model
+        /// </summary>
+        public global::EasyBluetooth.ViewModels.MainWindowViewModel ViewModel => mainViewModel;
+        // 视图模型实例 / View model instance
+        private readonly global::EasyBluetooth.ViewModels.MainWindowViewModel mainViewModel;
+
+        private AppWindow? appWindow;
+
+        #region 多窗口计数与生命周期控制 / Multi-Window Counting & Lifecycle Control
+        private static int instanceCounter = 0;
+        private bool isShutdown = false;
+        private bool disposed = false;
+        #endregion
+
+        private readonly DispatcherQueue dispatcherQueue;  // UI 线程调度器 / UI thread dispatcher
+        private bool isReady = false;
+        private Windows.Foundation.Point savedPosition;
+        private PointInt32 lastWindowPosition;
+
+        #region 任务栏图标 / Taskbar Icon
+        private TaskbarIcon trayIcon;
+        private MenuFlyoutItem activationMenuItem;
+        private TrayController deviceStatusMonitor;
+        private MenuFlyoutItem firstInfoItem;
+        private MenuFlyoutItem secondInfoItem;
+        private System.Drawing.Icon? currentIcon;  // 图标 / Icon
+        #endregion
+
+        private bool isBatteryIconShown = false;
+        private nint windowHandle = nint.Zero;   // 当前窗口句柄(缓存) / Current HWND window handle (cached)
+
+        #region 动画与视觉效果 / Animation & Visual Effects
+        // 设备详情独立窗口 / Standalone device details window
+        private global::EasyBluetooth.Views.DeviceDetailsWindow? deviceDetailsWindow;
+        // Announcement details window
+        private global::EasyBluetooth.Views.AnnouncementDetailsWindow? announcementDetailsWindow;
+
+        private Microsoft.UI.Xaml.DispatcherTimer? hideTimer;
+
+        private Microsoft.UI.Xaml.Media.Animation.Storyboard? fadeStoryboard;
+
+        private const string ClipboardOutlinePath = "M9 4V3C9 2.44772 9.44772 2 10 2H14C14.5523 2 15 2.44772 15 3V4H18C18.5523 4 19 4.44772 19 5V21C19 21.5523 18.5523 22 18 22H6C5.44772 22 5 21.5523 5 21V5C5 4.44772 5.44772 4 6 4H9Z";
+        private const string ClipboardAlertPath = "M11 6H7V20H17V6H13V4H11V6ZM9 4V3C9 2.44772 9.44772 2 10 2H14C14.5523 2 15 2.44772 15 3V4H18C18.5523 4 19 4.44772 19 5V21C19 21.5523 18.5523 22 18 22H6C5.44772 22 5 21.5523 5 21V5C5 4.44772 5.44772 4 6 4H9Z";
+
+        private bool isGuideVisible = false;
+        #endregion
+
+        #region 窗口动态尺寸计算 / Dynamic window size calculation
+
+        private const double CollapsedWidth = 380.0;
+
+        private const int TitleBarPadding = 9;
+
+        private const int ItemSpacing = 5;
+
+        private WindowStateManager overlayHost = null!;
+
+        private global::EasyBluetooth.Models.DeviceModel? selectedDevice;
+
+        private global::EasyBluetooth.Views.DragDropStackPanel? dragDropPanel;
+
+        private Microsoft.UI.Xaml.DispatcherTimer? dragTimer;
+
+        private static int openDetailsCount = 0;
+
+        private static int openAnnouncementCount = 0;
+        #endregion
+
+        private Windows.Foundation.TypedEventHandler<object, Microsoft.UI.Xaml.WindowActivatedEventArgs>? activatedHandler;
+
+        // WndProc 子类化回调引用(防止被 GC 回收) / WndProc subclass callback reference (prevents GC)
+        private SubclassNative.SubclassProc subclassProc = null!;
+
+        private HotkeyManager messageFilter = null!;
+
+        private DeviceNotifier backdropController = null!;
+
+        private HudPresenter windowEventSink = null!;
+
+        // 动态窗口尺寸常量 / Dynamic window size constants
+        private const int MinWindowWidth = 520;     // 最小布局宽度(96 DPI) / Min layout width (96 DPI)
+        private const int MinWindowHeight = 700;
+        private const int BaseInsetOffset = 0;
+
+        // 尺寸重算防抖计时器 / Resize debounce timer
+        private DispatcherTimer? pollTimer;
+        private DispatcherQueueInitializer titleBarHelper = null!;
+        private DesktopAcrylicController? acrylicController;
+        private SystemBackdropConfiguration? backdropConfiguration;
+
+        #region 界面元素 / UI elements
+        private Grid rootGrid;
+        private Image logoImage;
+        private Grid contentGrid;
+        private Border overlayBorder;
+        private Grid headerGrid;
+        private Grid bodyGrid;
+        private Grid footerGrid;
+        private Grid overlayGrid;
+        private Microsoft.UI.Xaml.Media.TranslateTransform guideTranslate;
+        private Border leftBorder;
+        private Border rightBorder;
+        private ListView deviceList;
+        private TextBlock statusText;
+        private Button inviteButton;
+        private Button closeButton;
+        private Microsoft.UI.Xaml.Media.ScaleTransform guideScale;
+        private TextBlock percentText;
+        private Grid contentHost;
+        private Border guideContainer;
+        private Border pluginGuideBorder;
+        private global::EasyBluetooth.Views.PluginGuideCard pluginGuideCard;
+        private ItemsControl navItems;
+        private TextBlock subtitleText;
+        private Button guideActionButton;
+        private Microsoft.UI.Xaml.Media.Animation.Storyboard collapseStoryboard;
+        private StackPanel headerPanel;
+        private StackPanel bodyPanel;
+        private StackPanel footerPanel;
+        private Microsoft.UI.Xaml.Shapes.Rectangle dividerRectangle;
+        private Button minimizeButton;
+        private Button maximizeButton;
+        private Button refreshButton;
+        private Button settingsButton;
+        private Button aboutButton;
+        private Button helpButton;
+        private Button guideInviteButton;
+        private MenuFlyoutItem showMenuItem;
+        private MenuFlyoutItem connectMenuItem;
+        private MenuFlyoutItem disconnectMenuItem;
+        private PathIcon inviteIcon;
+        private PathIcon closeIcon;
+        private Border detailsBorder;
+        private PathIcon expandIcon;
+        private PathIcon collapseIcon;
+        private Microsoft.UI.Xaml.Media.RotateTransform expandRotate;
+        private Microsoft.UI.Xaml.Media.RotateTransform collapseRotate;
+        private TextBlock versionText;
+        private Grid sidebarGrid;
+        private TextBlock deviceNameText;
+        private TextBlock addressText;
+        private TextBlock statusLabelText;
+        private Microsoft.UI.Xaml.Media.RectangleGeometry clipGeometry;
+        private Microsoft.UI.Xaml.Media.RectangleGeometry shadowClipGeometry;
+        private Microsoft.UI.Xaml.Shapes.Path iconPath;
+        #endregion
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(
+            // 图标句柄 / Icon handle
+            IntPtr hIcon
+        );
+
+        /// <summary>
+        /// 获取当前前景窗口句柄 / Get current foreground window handle
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
+        /// <summary>
+        /// 获取指定窗口的线程ID和进程ID / Get thread ID and process ID for specified window
+        /// </summary>
+        /// <param name="hWnd">窗口句柄 / Window handle</param>
+        /// <param name="lpdwProcessId">接收进程ID / Receives process ID</param>
+        /// <returns>线程ID，失败返回0 / Thread ID, returns 0 on failure</returns>
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+
+        /// <summary>
+        /// 将指定窗口设置为前台窗口 / Set specified window as foreground window
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// 显示/隐藏窗口 / Show/hide window
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+        /// <summary>
+        /// 检查窗口是否最小化 / Check if window is minimized
+        /// </summary>
+        /// <param name="hWnd">窗口句柄 / Window handle</param>
+        /// <returns>true表示已最小化，false表示未最小化 / True if minimized, false otherwise</returns>
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool IsIconic(IntPtr hWnd);
+
+        #region 侧边栏引导卡片 / Sidebar Guide Card
+        internal global::EasyBluetooth.Views.PluginGuideCard GuideCard => pluginGuideCard;
+
+        /// <summary>
+        /// An invitation needs a live, visible, loaded window with a XAML root, and no announcement
+        /// window open, because the guide has nowhere to show its UI otherwise.
+        /// </summary>
+        internal bool GuideCanInvite =>
+            !disposed &&
+            !isHiddenToTray &&
+            rootGrid.IsLoaded &&
+            rootGrid.XamlRoot is not null &&
+            announcementDetailsWindow is null;
+
+        private void InitializeGuide()
+        {
+            // The card is attached to the root grid before the texts are set and before the window
+            // is registered with the guide controller.
+            pluginGuideCard.Attach(rootGrid);
+
+            showMenuItem.Text = Localizer.Translate(StringTable.MU());
+            connectMenuItem.Text = Localizer.Translate(StringTable.Mu());
+            disconnectMenuItem.Text = Localizer.Translate(StringTable.MV());
+            subtitleText.Text = Localizer.Translate(StringTable.Mv());
+            guideActionButton.Content = Localizer.Translate(StringTable.MW());
+            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(guideInviteButton, PluginGuideController.Localize(StringTable.Mw()));
+            // The window is registered last, so the controller only sees a window whose localized
+            // texts are already in place.
+            global::EasyBluetooth.App.Current.PluginGuide.AttachWindow(this);
+        }
+
+        internal void SetGuideVisibility(bool af, bool ag)
+        {
+            pluginGuideBorder.Visibility = af ? Visibility.Visible : Visibility.Collapsed;
+            detailsBorder.Visibility = ag ? Visibility.Visible : Visibility.Collapsed;
+            // The guide card moves to row 0 when the details border is shown, and to row 2
+            // otherwise.
+            Grid.SetRow(pluginGuideCard, ag ? 0 : 2);
+        }
+
+        private void OnGuideActionClick(object af, RoutedEventArgs ag)
+        {
+            // The invitation source depends on which button raised the click: the guide action
+            // button or any other sender.
+            global::EasyBluetooth.App.Current.PluginGuide.StartInvitation(
+                af == (object)guideActionButton
+                    ? StringTable.Mx()
+                    : StringTable.MX());
+        }
+        #endregion
+
+        private void ShowMainWindow2()
+        {
+            global::EasyBluetooth.App.Current.ShowPluginGuide();
+
+            // The guide is shown before the window placement is applied.
+            this.ApplyWindowPlacement();
+        }
+
+        /// <summary>获取进程私有内存(MB) / Get process private memory (MB)</summary>
+        private static long GetPrivateMemoryMb()
+        {
+            using (System.Diagnostics.Process af = System.Diagnostics.Process.GetCurrentProcess())
+            {
+                // The value is truncated to whole megabytes by integer division, so anything under
+                // 1 MB reports as 0.
+                return af.PrivateMemorySize64 / 1024L / 1024L;
+            }
+        }
+
+        /// <summary>获取当前窗口 DPI 缩放比例（基准 96 DPI）/ Get current window DPI scale (baseline 96 DPI)</summary>
+        private double GetScaleFactor()
+        {
+            // Before the HWND is cached, the code assumes 96 DPI, so the scale is 1.0.
+            if (windowHandle == nint.Zero)
+            {
+                return 1.0;
+            }
+
+            uint af = DpiHelper.A(windowHandle);
+            // The scale is relative to 96 DPI. For example, 144 DPI gives 1.5.
+            return af / 96.0;
+        }
+
+        private void AttachGuideSizeHandler()
+        {
+            // 布局实际宽度变化时重新计算尺寸 / Recalculate size on layout width change
+            if (contentHost != null)
+            {
+                contentHost.SizeChanged += OnContentSizeChanged;
+            }
+
+            // A resize pass is scheduled even if contentHost is null, so the window still gets a
+            // first width calculation.
+            this.ScheduleWindowResize(StringTable.MY());
+        }
+
+        private void OnContentSizeChanged(object af, SizeChangedEventArgs ag)
+        {
+            this.ScheduleWindowResize(StringTable.My());
+        }
+
+        /// <summary>
+        /// 防抖调度窗口尺寸重算 / Debounced scheduling of window size recalculation
+        /// </summary>
+        /// <param name="stage">日志标识 / Log stage</param>
+        private void ScheduleWindowResize(string stage)
+        {
+            if (pollTimer == null)
+            {
+                // 创建新的计时器实例 / Create new timer instance
+                pollTimer = new DispatcherTimer
+                {
+                    Interval = TimeSpan.FromMilliseconds(120)
+                };
+                // 绑定Tick事件处理器 / Bind Tick event handler
+                pollTimer.Tick += OnResizeDebounceTick;
+            }
+
+            // Only the most recent stage survives the debounce. Earlier callers within the 120 ms
+            // window lose their label in the log.
+            pendingStatusMessage = stage;
+            // Stop then Start restarts the 120 ms interval, so a burst of SizeChanged events leads
+            // to one recalculation after the last one.
+            pollTimer.Stop();
+            pollTimer.Start();
+        }
+
+        private void OnResizeDebounceTick(object sender, object af)
+        {
+            // The timer is stopped before resizing so the work runs once per burst. The resize
+            // itself may schedule the timer again through GetMinimumWindowSize.
+            pollTimer?.Stop();
+            this.ResizeWindowToContent(pendingStatusMessage);
+        }
+
+        private void ResizeWindowToContent(string af)
+        {
+            try
+            {
+                // 优先使用实测布局宽度，首次布局前回落到样式最小宽度 / Prefer measured width, fall back to style MinWidth before layout
+                double ag = GetElementWidth(headerPanel);
+                double ah = GetElementWidth(bodyPanel);
+                double ai = GetElementWidth(footerPanel);
+                double aj = GetTitleBarRightInset();
+                // Total width is header + body + footer + 56 DIP of fixed padding + the title bar
+                // caption inset + 8, rounded up. Example: 120 + 200 + 100 + 56 + 138 + 8 = 622.
+                double ak = Math.Ceiling(ag + ah + ai + 56 + aj + 8);
+                // The result never drops below MinWindowWidth, which is 520 DIP. It stays in DIP
+                // until GetMinimumWindowSize scales it.
+                int al = (int)Math.Max(MinWindowWidth, ak);
+                // If the width is unchanged, the method returns early, so the window is not
+                // touched and nothing is logged.
+                if (al == defaultWidth)
+                {
+                    return;
+                }
+
+                defaultWidth = al;
+                global::EasyBluetooth.Services.Logger.A(
+                    $"{StringTable.MZ()}{defaultWidth}{StringTable.Mz()}{ag.ToString(StringTable.mA())}{StringTable.ma()}{ah.ToString(StringTable.mA())}{StringTable.mB()}{ai.ToString(StringTable.mA())}{StringTable.mb()}{aj.ToString(StringTable.mA())}{StringTable.mC()}{af}",
+                    StringTable.mc(), StringTable.mD(), 238);
+                // 布局稳定 → 调整窗口尺寸
+                // Layout stable → adjust window size
+                this.EnsureWindowMinimumSize(af);
+            }
+            catch (Exception ex)
+            {
+                global::EasyBluetooth.Services.Logger.a(StringTable.md() + ex.Message, StringTable.mc(), StringTable.mD(), 244);
+            }
+        }
+
+        private void EnsureWindowMinimumSize(string af)
+        {
+            if (appWindow == null)
+            {
+                return;
+            }
+
+            try
+            {
+                // 最大化/最小化窗口不参与尺寸计算 / Maximized/minimized windows are not resized
+                if (appWindow.Presenter is OverlappedPresenter presenter &&
+                    (presenter.State == OverlappedPresenterState.Maximized || presenter.State == OverlappedPresenterState.Minimized))
+                {
+                    return;
+                }
+
+                var (ah, ai) = GetMinimumWindowSize();
+
+                var size = appWindow.Size;
+                // The window only ever grows to reach the minimum. A window that is already larger
+                // keeps its size.
+                int ak = Math.Max(size.Width, ah);
+                int al = Math.Max(size.Height, ai);
+
+                // If the window already meets the minimum, it is not resized and no log entry is
+                // written.
+                if (ak == size.Width && al == size.Height)
+                {
+                    return;
+                }
+
+                appWindow.Resize(new SizeInt32(ak, al));
+                global::EasyBluetooth.Services.Logger.A(
+                    $"{StringTable.mE()}{size.Width}{StringTable.StringAt609()}{size.Height}{StringTable.Kd()}{ak}{StringTable.StringAt609()}{al}{StringTable.mC()}{af}",
+                    StringTable.me(), StringTable.mD(), 274);
+            }
+            catch (Exception ex)
+            {
+                global::EasyBluetooth.Services.Logger.a(StringTable.mF() + ex.Message, StringTable.me(), StringTable.mD(), 278);
+            }
+        }
+
+        /// <summary>
+        /// 获取元素实际宽度(含外边距) / Get element's actual width (including margin)
+        /// </summary>
+        /// <param name="af">待测量元素 / Element for width measurement</param>
+        /// <returns>实际宽度(DIP) / Actual width (DIP)</returns>
+        private static double GetElementWidth(FrameworkElement af)
+        {
+            if (af == null)
+            {
+                return 0;
+            }
+
+            // A measured width includes the margins. The fallbacks below do not add the margins
+            // again.
+            double ag = af.ActualWidth + af.Margin.Left + af.Margin.Right;
+            if (ag > 0)
+            {
+                return ag;
+            }
+
+            // 首次布局 Actual==0 时回落到期望宽度或样式宽度 / Fall back to desired or style width when Actual==0 on first layout
+            af.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
+            if (af.DesiredSize.Width > 0)
+            {
+                return af.DesiredSize.Width;
+            }
+
+            // If measuring also gives 0, MinWidth is used. By the usual XAML default, an unset
+            // MinWidth is 0.
+            return af.MinWidth;
+        }
+
+        /// <summary>标题栏右侧保留宽度(DIP) / Title bar right inset (DIP)</summary>
+        private double GetTitleBarRightInset()
+        {
+            try
+            {
+                if (appWindow?.TitleBar == null)
+                {
+                    return 0;
+                }
+
+                double af = GetScaleFactor();
+                // A zero or negative scale would make the division fail or flip its sign, so 1 is
+                // used instead.
+                if (af <= 0)
+                {
+                    af = 1;
+                }
+
+                // RightInset is in physical pixels. Dividing by the scale turns it into DIP to
+                // match the panel widths, for example 207 px at 1.5 gives 138 DIP.
+                return appWindow.TitleBar.RightInset / af;
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>当前 DPI 下的最小窗口尺寸(物理像素) / Minimum window size at current DPI (physical pixels)</summary>
+        private (int, int) GetMinimumWindowSize()
+        {
+            uint af = windowHandle == nint.Zero ? 96u : DpiHelper.A(windowHandle);
+            double ag = af / 96.0;
+            // A DPI change since the last call requests a fresh width pass, because defaultWidth
+            // is in DIP and the measured panel widths can change with scaling. The size returned
+            // now still uses the old defaultWidth.
+            if (af != defaultDpi)
+            {
+                defaultDpi = af;
+                this.ScheduleWindowResize(StringTable.mf());
+            }
+
+            // The width is the content-derived defaultWidth scaled by DPI, then raised to
+            // MinWindowHeight; the height uses BaseInsetOffset, which is 0, so the minimum height
+            // is always 0. Example: defaultWidth 600 at 144 DPI gives max(900, 700) = 900 by 0.
+            int ah = Math.Max((int)Math.Round(defaultWidth * ag), MinWindowHeight);
+            int ai = (int)Math.Round(BaseInsetOffset * ag);
+            global::EasyBluetooth.Services.Logger.A(
+                $"{StringTable.mG()}{DpiHelper.A(windowHandle)}{StringTable.mg()}{ag.ToString(StringTable.mH())}{StringTable.mh()}{ah}{StringTable.StringAt609()}{ai}",
+                StringTable.mI(), StringTable.mD(), 348);
+            return (ah, ai);
+        }
+
+        private (int, int) GetGuideSize()
+        {
+            double af = GetScaleFactor();
+            // The guide size is a fixed 700×700 DIP converted to physical pixels. At 1.5 scale
+            // this is 1050×1050.
+            int ag = (int)Math.Round(700 * af);
+            int ah = (int)Math.Round(700 * af);
+            global::EasyBluetooth.Services.Logger.A(
+                $"{StringTable.mG()}{DpiHelper.A(windowHandle)}{StringTable.mg()}{af.ToString(StringTable.mH())}{StringTable.mi()}{ag}{StringTable.StringAt609()}{ah}",
+                StringTable.mJ(), StringTable.mD(), 367);
+            return (ag, ah);
+        }
+
+        private unsafe nint HandleWindowMessage(nint af, int ag, nint ah, nint ai, ref bool aj)
+        {
+            // The backdrop controller sees every message first, including ones that are later
+            // consumed as hotkeys.
+            backdropController?.HandleWindowMessage(ag, ah, ai);
+            // A hotkey message is marked handled and answered with zero, so WM_GETMINMAXINFO
+            // handling below never runs for it.
+            if (messageFilter?.HandleHotkeyMessage(ag, ah) ?? false)
+            {
+                aj = true;
+                return IntPtr.Zero;
+            }
+
+            // WM_GETMINMAXINFO：写入最小跟踪尺寸 / Write minimum tracking size
+            if (ag == 36)
+            {
+                var (ak, al) = GetMinimumWindowSize();
+                DpiHelper.MinMaxInfo* am = (DpiHelper.MinMaxInfo*)ai;
+                am->b.A = ak;
+                am->b.a = al;
+                aj = true;
+            }
+
+            return IntPtr.Zero;
+        }
+
+        private void InstallWindowProc()
+        {
+            // Without a cached HWND there is nothing to subclass, so the minimum-size enforcement
+            // in HandleWindowMessage stays inactive.
+            if (windowHandle == IntPtr.Zero)
+            {
+                return;
+            }
+
+            try
+            {
+                // The delegate is kept in a field because native code holds only a function
+                // pointer to it; if it were collected, the next window message would call into
+                // freed code.
+                subclassProc = new SubclassNative.SubclassProc(this.WindowProc);
+
+                // 安装窗口子类过程 / Install window subclass procedure
+                nint af = SubclassNative.SetWindowSubclass(windowHandle, subclassProc, IntPtr.Zero, IntPtr.Zero);
+
+                if (af != 0)
+                {
+                    global::EasyBluetooth.Services.Logger.A(StringTable.mj(), StringTable.mK(), StringTable.mD(), 428);
+                }
+                else
+                {
+                    global::EasyBluetooth.Services.Logger.a(StringTable.mk(), StringTable.mK(), StringTable.mD(), 432);
+                }
+            }
+            catch (Exception ex)
+            {
+                global::EasyBluetooth.Services.Logger.a(StringTable.mL() + ex.Message, StringTable.mK(), StringTable.mD(), 437);
+            }
+        }
+
+        /// <summary>
+        /// 应用窗口尺寸 / Apply window size
+        /// 不低于当前 DPI 下的最小尺寸 / Never below the minimum size at the current DPI
+        /// </summary>
+        internal void ResizeWindow(int af, int ag, bool ah)
+        {
+            if (appWindow == null)
+            {
+                return;
+            }
+
+            // The overlay host call before resizing pairs with the call in the finally block, so
+            // the second one runs even if the resize throws.
+            overlayHost?.a();
+
+            try
+            {
+                // The content width is recalculated first so that the minimum below reflects the
+                // current panels, not a stale defaultWidth.
+                this.ResizeWindowToContent(ah ? StringTable.mM() : StringTable.ml());
+
+                var (ai, aj) = this.GetMinimumWindowSize();
+                // The requested size is raised to at least the DPI minimum. It is logged only when
+                // it was raised.
+                int ak = Math.Max(af, ai);
+                int al = Math.Max(ag, aj);
+
+                if (ak != af || al != ag)
+                {
+                    global::EasyBluetooth.Services.Logger.A(
+                        $"{StringTable.mm()}{af}{StringTable.StringAt609()}{ag}{StringTable.mN()}{ai}{StringTable.StringAt609()}{aj}{StringTable.mn()}{ak}{StringTable.StringAt609()}{al}",
+                        StringTable.mO(), StringTable.mD(), 459);
+                }
+
+                appWindow.Resize(new SizeInt32(ak, al));
+                global::EasyBluetooth.Services.Logger.A(
+                    $"{StringTable.mo()}{ak}{StringTable.StringAt609()}{al}{StringTable.StringAt610()}{(ah ? StringTable.StringAt612() : StringTable.StringAt611())}",
+                    StringTable.mO(), StringTable.mD(), 463);
+            }
+            catch (Exception ex)
+            {
+                global::EasyBluetooth.Services.Logger.a(StringTable.mP() + ex.Message, StringTable.mO(), StringTable.mD(), 467);
+            }
+            finally
+            {
+                overlayHost?.B();
+            }
+        }
+    }
+}
