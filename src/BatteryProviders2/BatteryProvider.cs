@@ -13,6 +13,7 @@ using HidSharp;
 using Microsoft.Win32.SafeHandles;
 using Protocol;
 using UsbCapture;
+using EasyBluetooth.Properties;
 
 namespace BatteryProviders2;
 

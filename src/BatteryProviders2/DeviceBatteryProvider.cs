@@ -7,6 +7,7 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using Protocol;
 using UsbCapture;
+using EasyBluetooth.Properties;
 
 namespace BatteryProviders2;
 

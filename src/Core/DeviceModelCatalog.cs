@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using EasyBluetooth;
 using EasyBluetooth.Models;
 using Localization;
+using EasyBluetooth.Properties;
 
 namespace Core;
 

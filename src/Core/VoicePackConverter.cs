@@ -4,6 +4,7 @@ using App.Controls;
 using App.Taskbar;
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
+using EasyBluetooth.Properties;
 
 namespace Core;
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using App.Battery.Protocol;
 using Core;
 using EasyBluetooth.Services;
+using EasyBluetooth.Properties;
 
 namespace DeviceProfiles;
 

@@ -19,6 +19,7 @@ using App.Taskbar;
 using BatteryMonitoring;
 using DeviceProfiles;
 using Localization2;
+using EasyBluetooth.Properties;
 
 namespace EasyBluetooth
 {

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UsbCapture;
+using EasyBluetooth.Properties;
 
 namespace HidBatteryProviders;
 

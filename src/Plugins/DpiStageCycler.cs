@@ -6,6 +6,7 @@ using Core;
 using DeviceProfiles;
 using MouseMode.Contracts;
 using MouseMode.Ui;
+using EasyBluetooth.Properties;
 
 namespace Plugins;
 

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeviceProfiles;
 using MouseMode.Ui;
+using EasyBluetooth.Properties;
 
 namespace Plugins;
 

@@ -10,6 +10,7 @@ using Microsoft.Win32.SafeHandles;
 using UsbCapture;
 using System.Diagnostics;
 using System.Linq;
+using EasyBluetooth.Properties;
 
 namespace App.Battery;
 

@@ -5,6 +5,7 @@ using EasyBluetooth.Models;
 using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
 using HidSharp;
+using EasyBluetooth.Properties;
 
 namespace App.Aula.HidTransport;
 public sealed class BitDoBatteryProvider : IBatteryProvider

@@ -20,7 +20,7 @@ public sealed class CoolerMasterPlugin : PluginBase
         Description = StringTable.DescCoolerMasterBattery,
         DescriptionEn = StringTable.CoolerMasterDescriptionEn,
         SupportedDevices = new[] { StringTable.CK721 },
-        Author = StringTable.PluginAuthor,
+        Author = StringTable.PluginAuthor(),
     };
 
     PluginManifest PluginBase.Metadata => Descriptor;
