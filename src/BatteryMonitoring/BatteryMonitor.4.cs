@@ -70,7 +70,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 // read.
                 if (!Owner.idlePolicy.IsPaused && Owner.idlePolicy.PauseVersion == PauseVersionAtStart)
                 {
-                    Owner.StartProviderRead(DeviceId4, ProviderId);
+                    Owner.QueueDeviceRead(DeviceId4, ProviderId);
                 }
             }
             catch (OperationCanceledException)
@@ -247,7 +247,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             {
                 // Checked again on the UI thread, since ownership or generation may have changed
                 // between enqueue and execution; a stale migration is dropped.
-                if (!Owner.IsOwnedBySource(DeviceId7, Source4) || Version != Owner.bluetoothOwnership.GetGeneration(DeviceId7))
+                if (!Owner.IsOwnedBySource(DeviceId7, Source4) || Version != Owner.bluetoothOwnership.GetMaxRevision(DeviceId7))
                 {
                     return;
                 }
@@ -423,7 +423,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             }
             else
             {
-                Context.Owner.UpsertDevice(Context.Address, Context.DeviceId8, Context.Rssi, Context.Name3, Context.Source5, Context.IsCached, Context.IsSuppressed, Context.IsCharging2, IsRealSample, IsPreferred, Timestamp);
+                Context.Owner.ApplyStickyUpdate(Context.Address, Context.DeviceId8, Context.Rssi, Context.Name3, Context.Source5, Context.IsCached, Context.IsCharging2, Context.IsSuppressed, !IsPreferred, IsPreferred, Timestamp);
             }
         }
     }
@@ -440,7 +440,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 BatteryUpdateContext context = Update.Context;
                 // Drops the update if the device changed owner, or its ownership generation no
                 // longer equals the one captured when the update was built.
-                if (!context.Owner.IsOwnedBySource(context.DeviceId8, context.Source5) || context.PauseVersion != context.Owner.bluetoothOwnership.GetGeneration(context.DeviceId8))
+                if (!context.Owner.IsOwnedBySource(context.DeviceId8, context.Source5) || context.PauseVersion != context.Owner.bluetoothOwnership.GetMaxRevision(context.DeviceId8))
                 {
                     return;
                 }
@@ -482,18 +482,18 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
     {
         try
         {
-            DateTimeOffset deadline = DateTimeOffset.UtcNow.Add(GetScanInterval());
+            DateTimeOffset deadline = DateTimeOffset.UtcNow.Add(GetDeviceRefreshInterval());
             while (!shutdownSource.IsCancellationRequested)
             {
-                if (await WaitForWakeAsync(deadline, deviceSemaphore, shutdownSource.Token))
+                if (await WaitUntilAsync(deadline, deviceSemaphore, shutdownSource.Token))
                 {
-                    deadline = DateTimeOffset.UtcNow.Add(GetScanInterval());
+                    deadline = DateTimeOffset.UtcNow.Add(GetDeviceRefreshInterval());
                     continue;
                 }
-                await RunScanAsync(shutdownSource.Token, StringTable.GetCachedString12358());
+                await RunStatusRefreshAsync(shutdownSource.Token, StringTable.GetCachedString12358());
                 // Deriving the next deadline from the old one keeps scans on a steady cadence
                 // instead of drifting by each scan's duration.
-                deadline = NextDeadline(deadline, GetScanInterval());
+                deadline = GetNextDeadline(deadline, GetDeviceRefreshInterval());
             }
         }
         catch (OperationCanceledException)
@@ -528,7 +528,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         context.sources = ((IEnumerable<DeviceSource>)pluginPolicies.BluetoothSources)
             .Concat(new[] { DeviceSource.Classic, DeviceSource.Ble, DeviceSource.AirPods })
             .ToArray();
-        ForgetSources(context.sources);
+        RemoveEntriesBySources(context.sources);
         try
         {
             context.viewModel = Services.GetService<MainWindowViewModel>();
@@ -578,7 +578,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             }
             if (!idlePolicy.IsPaused && idlePolicy.PauseVersion == pauseVersion)
             {
-                StartProviderRead(deviceId, providerId);
+                QueueDeviceRead(deviceId, providerId);
             }
         }
         catch (OperationCanceledException)

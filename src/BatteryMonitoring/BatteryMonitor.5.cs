@@ -140,7 +140,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                     // Only Bluetooth radios are kept and subscribed; other radio kinds never raise
                     // OnSystemBluetoothChanged.
                     this.radios.Add(radio);
-                    radio.StateChanged += OnSystemBluetoothChanged;
+                    radio.StateChanged += OnRadioStateChanged;
                 }
             }
         }

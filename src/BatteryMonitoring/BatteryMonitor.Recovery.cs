@@ -19,7 +19,7 @@ public sealed partial class BatteryMonitor
 {
     public async Task ResetConnectionAsync(string reason)
     {
-        await ResetConnectionCoreAsync(shutdownSource.Token, reason);
+        await RunStatusRefreshAsync(shutdownSource.Token, reason);
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ public sealed partial class BatteryMonitor
                     break;
                 }
 
-                var isLongDelay = RequiresExtendedProbe(name);
+                var isLongDelay = IsMarkedDevice(name);
 
                 if (SuppressionGate.IsSuppressedFor(id))
                 {
@@ -104,7 +104,7 @@ public sealed partial class BatteryMonitor
                 else
                 {
                     Logger.Info(StringTable.GetCachedString12388() + id + StringTable.GetString8962() + name);
-                    await ResetConnectionCoreAsync(shutdownSource.Token, StringTable.GetCachedString12389() + id).ConfigureAwait(false);
+                    await RunStatusRefreshAsync(shutdownSource.Token, StringTable.GetCachedString12389() + id).ConfigureAwait(false);
 
                     await Task.Delay(isLongDelay ? StatusTimeout : RetryDelay, shutdownSource.Token).ConfigureAwait(false);
                     // The pause check is repeated after each delay because the policy can change
@@ -120,7 +120,7 @@ public sealed partial class BatteryMonitor
                     }
                     else
                     {
-                        await RefreshConnectionAsync(shutdownSource.Token, StringTable.GetCachedString12391() + id).ConfigureAwait(false);
+                        await RunBatteryRefreshAsync(shutdownSource.Token, StringTable.GetCachedString12391() + id).ConfigureAwait(false);
 
                         // The extra delayed refresh runs only for devices that need the long probe
                         // and are still not authorized, unless suppression was switched on during
@@ -140,7 +140,7 @@ public sealed partial class BatteryMonitor
                             }
                             else
                             {
-                                await RefreshConnectionAsync(shutdownSource.Token, StringTable.GetCachedString12393() + id).ConfigureAwait(false);
+                                await RunBatteryRefreshAsync(shutdownSource.Token, StringTable.GetCachedString12393() + id).ConfigureAwait(false);
                             }
                         }
                         else if (isLongDelay)
@@ -186,7 +186,7 @@ public sealed partial class BatteryMonitor
                 // A positive wait means the device or the global throttle fired too recently. The
                 // last-seen times are then stamped only after the delay, so the next throttle
                 // check is measured from when work really resumes.
-                wait = GetThrottleDelay(id, now);
+                wait = GetRemainingDedupeDelay(id, now);
                 if (wait <= TimeSpan.Zero)
                 {
                     lastGlobalSeen = now;
@@ -230,7 +230,7 @@ public sealed partial class BatteryMonitor
     /// Turns a plugin on or off. Returns a success flag and a message. disposeSemaphore serializes
     /// the changes to batteryProviders and providersById.
     /// </summary>
-    public async Task<(bool, string)> SetProviderEnabledAsync(string providerId, bool enable)
+    public async Task<(bool Success, string Message)> SetProviderEnabledAsync(string providerId, bool enable)
     {
         if (string.IsNullOrWhiteSpace(providerId))
         {
@@ -267,7 +267,7 @@ public sealed partial class BatteryMonitor
                     // saved as false.
                     AppSettings.SetPrefixedBool(plugin.Metadata.Id, passesAddon);
                     Logger.Debug($"{StringTable.GetCachedString12412()}{plugin.Metadata.Id}{StringTable.GetCachedString12413()}{plugin.IsEnabled}");
-                    RaiseProvidersChanged();
+                    SafeInvokePluginStatesChanged();
                     return (true, StringTable.GetCachedString12414());
                 }
 
@@ -290,7 +290,7 @@ public sealed partial class BatteryMonitor
                 plugin.IsEnabled = true;
                 AppSettings.SetPrefixedBool(plugin.Metadata.Id, passesAddon);
                 Logger.Debug($"{StringTable.GetCachedString12417()}{plugin.Metadata.Id}{StringTable.GetCachedString12418()}{provider.Name}{StringTable.GetCachedString12413()}{plugin.IsEnabled}");
-                RaiseProvidersChanged();
+                SafeInvokePluginStatesChanged();
                 return (true, StringTable.GetCachedString12414());
             }
             finally
@@ -334,15 +334,15 @@ public sealed partial class BatteryMonitor
                 RemoveDevice(deviceId);
             }
 
-            bluetoothOwnership.ReleaseOwner(plugin.Metadata.Id);
+            bluetoothOwnership.RemoveByPlugin(plugin.Metadata.Id);
 
-            if (TryGetProviderSource(plugin.Metadata.Id, out var source))
+            if (TryGetPluginSource(plugin.Metadata.Id, out var source))
             {
                 await ClearSourceAsync(source);
                 NotifySourceCleared(source);
             }
 
-            RaiseProvidersChanged();
+            SafeInvokePluginStatesChanged();
         }
         finally
         {

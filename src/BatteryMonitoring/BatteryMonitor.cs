@@ -15,6 +15,9 @@ using Localization;
 using Microsoft.Extensions.DependencyInjection;
 using UsbCapture;
 using Windows.Devices.Radios;
+using DeviceBatteryReader = App.Controls.DeviceBatteryReader;
+using DeviceMatcher = Devices.DeviceMatcher;
+using DeviceRegistry = UsbCapture.DeviceRegistry;
 
 namespace BatteryMonitoring;
 
@@ -122,7 +125,8 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         this.addonEntitlement = addonEntitlement;
         // The registry persists under the app data folder and uses DeviceMatcher to reject entries
         // that belong to a different device.
-        deviceRegistry = new IdentityRegistry(new DeviceEntryStore(() => Logger.GetAppDataPath("nativeBluetooth"), value => Logger.Log(value)), DeviceMatcher.IsMismatchedDevice);
+        var registryPath = Logger.GetAppDataPath("nativeBluetooth");
+        deviceRegistry = new IdentityRegistry(new DeviceEntryStore(() => File.Exists(registryPath) ? File.ReadAllText(registryPath) : string.Empty, value => File.WriteAllText(registryPath, value)), DeviceMatcher.IsMismatchedDevice);
         deviceRegistry.Diagnostic = value => Logger.Log(value);
         batteryProviders = [];
 
@@ -448,7 +452,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         lastGlobalSeen = now;
         lastSeenByKey[pluginId] = now;
         var generation = idlePolicy.PauseVersion;
-        _ = Task.Run(() => ApplyDeviceReadAsync(deviceId, pluginId, generation));
+        _ = Task.Run(() => ProcessPendingDevicesAsync(deviceId, pluginId, generation));
     }
 
     private static bool IsMarkedDevice(string deviceId)
@@ -571,9 +575,9 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         if (string.IsNullOrEmpty(deviceId))
             return;
 
-        // The fast read is cancelled before the UI removal so a late result cannot bring the
-        // device back.
-        CancelSingleDeviceFastRead(deviceId);
+        // The fast read is cancelled and the monitor's entry dropped before the UI removal so a
+        // late result cannot bring the device back.
+        ForgetDevice(deviceId);
         try
         {
             var mainWindowViewModel = Services.GetService<MainWindowViewModel>();

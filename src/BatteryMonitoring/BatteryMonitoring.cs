@@ -29,13 +29,13 @@ namespace BatteryMonitoring
             {
                 // The local presence record is updated before any UI work, so it stays current
                 // even when no view model is registered.
-                UpdateSourcePresence(DeviceSource.Classic, classicPresentIds);
+                RecordSourcePresence(DeviceSource.Classic, classicPresentIds);
                 MainWindowViewModel viewModel = Services.GetService<MainWindowViewModel>();
                 if (viewModel == null)
                 {
                     return;
                 }
-                DispatcherQueue dispatcherQueue = App.MainWindow?.DispatcherQueue;
+                DispatcherQueue dispatcherQueue = EasyBluetooth.App.MainWindow?.DispatcherQueue;
                 if (dispatcherQueue == null)
                 {
                     // With no window dispatcher, the view model is updated directly on the calling
@@ -82,13 +82,13 @@ namespace BatteryMonitoring
             }
             try
             {
-                UpdateSourcePresence(source, ids);
+                RecordSourcePresence(source, ids);
                 MainWindowViewModel viewModel = Services.GetService<MainWindowViewModel>();
                 if (viewModel == null)
                 {
                     return;
                 }
-                DispatcherQueue dispatcherQueue = App.MainWindow?.DispatcherQueue;
+                DispatcherQueue dispatcherQueue = EasyBluetooth.App.MainWindow?.DispatcherQueue;
                 if (dispatcherQueue == null)
                 {
                     viewModel.SyncSourcePresence(source, ids);

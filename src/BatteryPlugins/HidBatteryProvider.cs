@@ -16,6 +16,8 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using UsbCapture;
 using Strings = Localization.StringTable;
+using DeviceProtocol4 = DeviceProtocol2.DeviceProtocol4;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace BatteryPlugins
 {

@@ -9,6 +9,7 @@ using App.Devices;
 using Localization;
 using BatteryProtocol;
 using Plugins2;
+using HidDeviceScanner = DeviceProtocol3.HidDeviceScanner;
 
 namespace BatteryPlugins;
 

@@ -10,6 +10,8 @@ namespace BatteryProtocol
     {
         DeviceMatching = 0,
         BatteryPolling = 1,
+        Shared = 2,
+        a = 3,
     }
     internal interface IProbe : IDisposable
     {
@@ -23,23 +25,67 @@ namespace BatteryProtocol
     {
         Input = 0,
         Feature = 1,
+        PayloadOffset0 = 2,
+        ReportId00PayloadOffset1 = 3,
     }
     internal enum DeviceType2
     {
         Unknown = 0,
         Headset = 1,
         Earbuds = 2,
+        Keyboard = 3,
+        Mouse = 4,
+        OmniCompartment = 5,
     }
     internal enum ReportFormat
     {
         Short = 0,
         Long = 1,
     }
+    /// <summary>
+    /// How a provider matched a physical device; carried by its DeviceRegistration.
+    /// </summary>
     public enum MatchKind
     {
         None = 0,
         Partial = 1,
         Exact = 2,
+        A = 3,
+        a = 4,
+        ByIdentity = 5,
+        ByPhysicalKey = 6,
+        Candidate = 7,
+        Configured = 8,
+        Confirmed = 9,
+        Default = 10,
+        Direct = 11,
+        ExactProduct = 12,
+        ExactProvider = 13,
+        ExpectedIdentity = 14,
+        Family = 15,
+        HardwareModel = 16,
+        Inferred = 17,
+        Likely = 18,
+        Missing = 19,
+        Model = 20,
+        ModelName = 21,
+        Native = 22,
+        PhysicalAddress = 23,
+        PhysicalKey = 24,
+        PhysicalOnly = 25,
+        PhysicalRole = 26,
+        Pid = 27,
+        RequiresConfirmation = 28,
+        Role = 29,
+        RouteAndRole = 30,
+        SemanticRight = 31,
+        Shared = 32,
+        VendorOnly = 33,
+        VendorProduct = 34,
+        VerifiedIdentity = 35,
+        Weak = 36,
+        cDevice = 37,
+        cProduct = 38,
     }
     public enum DeviceKind
     {
@@ -62,17 +108,46 @@ namespace BatteryProtocol
         Retrying = 7,
         Succeeded = 8,
         Failed = 9,
+        None = Idle,
+        Unknown = 10,
+        Type1 = 11,
+        Type2 = 12,
+        Type3 = 13,
+        Type6 = 14,
+        Type8 = 15,
+        Type9 = 16,
+        Type13 = 17,
+        ExtendedType = 18,
+        Shared = 19,
+        Receiver = 20,
+        A = 21,
+        B = 22,
+        C = 23,
+        D = 24,
+        E = 25,
+        a = 26,
+        b = 27,
+        c = 28,
+        d = 29,
+        e = 30,
     }
     internal enum MouseProtocol
     {
         Legacy = 0,
         Current = 1,
+        Default = 2,
+        Standard = 3,
+        Alternate = 4,
     }
     internal enum ProfileKind
     {
         Default = 0,
         Mouse = 1,
         Earbuds = 2,
+        SingleBlock = 3,
+        MultiTag = 4,
+        Compact = 5,
+        KeyboardLegacy = 6,
     }
     internal enum QueryKind
     {

@@ -47,7 +47,7 @@ namespace DeviceProfiles
 
         private static bool IsAcceptableOwner(string pluginId, string modelKey)
             => pluginId == StringTable.LoadString3820()
-               && System.Linq.Enumerable.Any(DeviceCatalog2.Models, model => model.Key == modelKey);
+               && System.Linq.Enumerable.Any(global::Protocol.DeviceCatalog2.Models, model => model.Key == modelKey);
 
         private static bool AcceptsModelPromotion(string pluginId, string modelKey)
         {
@@ -126,8 +126,50 @@ namespace DeviceProfiles
         }
     }
 
+    /// <summary>
+    /// The identity rules DeviceEntryStore applies, under the names it calls them by.
+    /// </summary>
+    internal static class DeviceIdentityRules
+    {
+        internal static bool IsSameRoute(ResolvedDevice entry, DeviceRegistration identity)
+            => DeviceMatcher.MatchesCandidate(entry, identity);
+
+        internal static bool IsTransientEndpointKey(string key)
+            => string.IsNullOrWhiteSpace(key) || DeviceMatcher.ContainsKeyword(key);
+
+        internal static bool SameBrandModel(string lhsPluginId, string lhsModelKey, string rhsPluginId, string rhsModelKey)
+            => (string.Equals(lhsPluginId, rhsPluginId, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(lhsModelKey, rhsModelKey, StringComparison.OrdinalIgnoreCase))
+               || DeviceMatcher.IsPairedVariant(lhsPluginId, lhsModelKey, rhsPluginId, rhsModelKey);
+
+        internal static bool SameIdentity(ResolvedDevice existing, BatteryUpdate record)
+            => DeviceMatcher.IsSameDeviceProfile(existing, record);
+
+        internal static bool SameCompanionModel(string lhsPluginId, string lhsModelKey, string rhsPluginId, string rhsModelKey)
+            => (string.Equals(lhsPluginId, rhsPluginId, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(lhsModelKey, rhsModelKey, StringComparison.OrdinalIgnoreCase))
+               || DeviceMatcher.IsKnownVendorPair(lhsPluginId, lhsModelKey, rhsPluginId, rhsModelKey);
+    }
+
     internal static class CandidatePublisher
     {
+        // The providers call Bind under these names too.
+        internal static void A(IBatteryProviderContext context, DeviceRegistration registration,
+            string? verifiedDeviceId = null, string? verifiedDisplayName = null)
+            => Bind(context, registration, verifiedDeviceId, verifiedDisplayName);
+
+        internal static void Apply(IBatteryProviderContext context, DeviceRegistration registration,
+            string? verifiedDeviceId = null, string? verifiedDisplayName = null)
+            => Bind(context, registration, verifiedDeviceId, verifiedDisplayName);
+
+        internal static void Publish(IBatteryProviderContext context, DeviceRegistration registration,
+            string? verifiedDeviceId = null, string? verifiedDisplayName = null)
+            => Bind(context, registration, verifiedDeviceId, verifiedDisplayName);
+
+        internal static void PublishFailure(IBatteryProviderContext context, DeviceRegistration registration,
+            string? verifiedDeviceId = null, string? verifiedDisplayName = null)
+            => Bind(context, registration, verifiedDeviceId, verifiedDisplayName);
+
         internal static void Bind(IBatteryProviderContext context, DeviceRegistration registration,
             string? verifiedDeviceId = null, string? verifiedDisplayName = null)
         {
@@ -156,5 +198,24 @@ namespace DeviceProfiles
                 context.RegisterDevice(confirmed);
             }
         }
+    }
+}
+
+namespace EasyBluetooth.Shared.Settings
+{
+    // Route, role and plugin keys DeviceEntryStore checks for (new: not in the first commit).
+    internal static class BluetoothRouteKeys
+    {
+        internal const string Audio = "audio";
+    }
+
+    internal static class BluetoothRoleKeys
+    {
+        internal const string Selected = "selected";
+    }
+
+    internal static class PluginIdentifiers
+    {
+        internal const string Vendor14000HeadsetService = "vendor-14000-headset";
     }
 }

@@ -11,6 +11,7 @@ using EasyBluetooth;
 using App.Controls;
 using Localization;
 using UsbCapture;
+using DeviceBatteryReader = App.Controls.DeviceBatteryReader;
 
 namespace BatteryProviders;
 

@@ -12,6 +12,9 @@ using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
 using Localization;
 using UsbCapture;
+using DeviceSession = UsbCapture.DeviceSession;
+using DeviceRegistry = UsbCapture.DeviceRegistry;
+using DeviceIdentity2 = UsbCapture.DeviceIdentity2;
 
 namespace BatteryScanning;
 

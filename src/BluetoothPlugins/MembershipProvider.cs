@@ -5,6 +5,7 @@ using App.Controls;
 using App.Taskbar;
 using EasyBluetooth.Models;
 using Localization2;
+using EntitlementState = Localization2.EntitlementState;
 
 namespace BluetoothPlugins;
 

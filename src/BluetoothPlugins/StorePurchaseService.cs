@@ -285,7 +285,7 @@ public sealed class StorePurchaseService : IDeviceSession
     /// Launches the Microsoft Store purchase flow for the given product.
     /// Returns the full purchase result with specific status details.
     /// </summary>
-    public async Task<(bool success, string message)> PollStatusAsync(ReportKind product, CancellationToken cancellationToken)
+    public async Task<(bool Success, string Message)> PollStatusAsync(ReportKind product, CancellationToken cancellationToken)
     {
         string productId = StoreProducts.GetStoreProductId(product);
         // An unmapped product returns before any Store API is touched.

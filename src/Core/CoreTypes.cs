@@ -31,7 +31,7 @@ namespace Core
         string ActionKey { get; }
         string ActionDisplayName { get; }
         string DefaultHotkey { get; }
-        Task<HotkeyActionEventArgs> ExecuteAsync(DeviceHotkeyBinding binding, CancellationToken cancellationToken);
+        Task<HotkeyActionEventArgs?> ExecuteAsync(DeviceHotkeyBinding binding, CancellationToken cancellationToken);
     }
     public interface IDeviceControlProvider
     {
@@ -39,11 +39,20 @@ namespace Core
     }
     internal enum GuideStep
     {
-        Welcome = 0,
-        SelectDevice = 1,
-        SelectPlugin = 2,
-        Theme = 3,
-        Confirm = 4,
-        Finished = 5,
+        Idle = 0,
+        Invitation = 1,
+        Search = 2,
+        Return = 3,
+        ThemeGuide = 4,
+        ThemeSettings = 5,
+        ThemeConfirmation = 6,
+    }
+    /// <summary>
+    /// The stored answer to the plugin guide invitation; 0 means none is stored yet.
+    /// </summary>
+    internal enum PluginGuideInvitationState
+    {
+        Pending = 1,
+        Handled = 2,
     }
 }

@@ -12,7 +12,7 @@ public sealed partial class ProfileStorage
     /// A missing, unreadable or null-deserializing file gives a fresh empty state; only
     /// cancellation reaches the caller.
     /// </summary>
-    private static async Task<ProfileState<T0, T1>?> LoadOrCreateAsync<T0, T1>(
+    public async Task<ProfileState<T0, T1>> LoadAsync<T0, T1>(
         string deviceAddress,
         string profileId,
         CancellationToken cancellationToken = default)
@@ -46,7 +46,7 @@ public sealed partial class ProfileStorage
         }
     }
 
-    private static async Task SaveAsync<T0, T1>(
+    public async Task SaveAsync<T0, T1>(
         string deviceAddress,
         string profileId,
         ProfileState<T0, T1> stateToSave,
@@ -136,6 +136,8 @@ public sealed partial class ProfileStorage
         // Gives 64 lowercase hex characters, a fixed-length name that is safe for the file system.
         return Convert.ToHexString(hashBytes).ToLowerInvariant();
     }
+
+    private const string FileExtension = ".json";
 
     private static readonly JsonSerializerOptions SerializerOptionsValue = new()
     {

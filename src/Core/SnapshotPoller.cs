@@ -138,7 +138,7 @@ internal sealed class SnapshotPoller : IDisposable
             ExportAida(snapshot);
     }
 
-    private void ExportRtss(IReadOnlyList<DeviceSnapshot> snapshot)
+    private void ExportRtss(IReadOnlyList<BluetoothDeviceInfo> snapshot)
     {
         try
         {
@@ -163,12 +163,12 @@ internal sealed class SnapshotPoller : IDisposable
         }
     }
 
-    private void ExportAida(IReadOnlyList<DeviceSnapshot> snapshot)
+    private void ExportAida(IReadOnlyList<BluetoothDeviceInfo> snapshot)
     {
         try
         {
-            // 10 is passed straight to SnapshotGrouper.A; its meaning is defined there.
-            var values = SnapshotGrouper.A(snapshot, 10);
+            // AIDA64 has ten import slots, so at most the first 10 devices are written.
+            var values = SnapshotFormatter.ToImportValues(snapshot, 10);
             lock (_exportLock)
                 _aidaImporter.WriteImportValues(values, true);
             _aidaWritten = true;

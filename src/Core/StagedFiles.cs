@@ -2,6 +2,7 @@ using App.Taskbar;
 using EasyBluetooth.Services;
 using Localization;
 using Windows.Storage;
+using AppDataPaths = App.Taskbar.AppDataPaths;
 
 namespace Core;
 

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using App.Controls;
-using CommunityToolkit.WinUI;
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
 using EasyBluetooth.Services.Updates;

@@ -24,8 +24,8 @@ namespace DeviceCatalog
     internal enum ModelKind
     {
         Unknown = 0,
-        Wired = 1,
-        Wireless = 2,
+        Aj159P = 1,
+        DeluxM800Pro = 2,
     }
     internal enum DeviceFamily
     {
@@ -43,6 +43,8 @@ namespace DeviceCatalog
         Plus = 11,
         Edge = 12,
         Lite = 13,
+        Rongyuan = 14,
+        RongyuanReceiver = 15,
     }
     internal enum ChannelKind
     {

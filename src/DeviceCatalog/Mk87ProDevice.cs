@@ -117,7 +117,7 @@ internal static class Mk87ProDevice
     {
         // Both checks must pass; HasEmbeddedIdentity slices bytes 12..15 of the decoded payload,
         // so a payload shorter than 16 bytes throws instead of returning false.
-        if (Devices.FrameDecoder.TryDecode(frame, isWireless, out var payload) && HasEmbeddedIdentity(payload))
+        if (Devices.FrameDecoder.TryExtractPayload(frame, isWireless, out var payload) && HasEmbeddedIdentity(payload))
         {
             // Level and state are read straight from offsets 25 and 26 with no range check, so the
             // payload must be at least 27 bytes long.
@@ -125,7 +125,7 @@ internal static class Mk87ProDevice
             state = payload[26];
             // The raw state byte is returned as well, so callers can still see the value when the
             // decoder maps it to null.
-            charging = Devices.FrameDecoder.ToChargingState(state);
+            charging = Devices.FrameDecoder.ParseChargingState(state);
             return true;
         }
 

@@ -14,14 +14,22 @@ namespace DeviceProfiles
     }
     public enum DeviceRole
     {
-        Primary = 0,
-        Secondary = 1,
+        Mouse = 0,
+        Dock = 1,
+        Keyboard = 2,
+        Trackball = 3,
     }
     public enum PowerState
     {
         Unknown = 0,
         Awake = 1,
-        Sleeping = 2,
+        Asleep = 2,
+        Available = 3,
+        Failing = 4,
+        NotApplicable = 5,
+        MouseConnected = 6,
+        OnBattery = 7,
+        OnCharger = 8,
     }
     internal interface IReportChannel : IDisposable
     {
@@ -54,19 +62,19 @@ namespace DeviceProfiles
     }
     public enum LightingEffect
     {
-        Off = 0,
-        Static = 1,
-        Breathing = 2,
+        Static = 0,
+        Breathing = 1,
+        Spectrum = 2,
         Wave = 3,
     }
     internal enum DeviceRole2
     {
         Unknown = 0,
-        Mouse = 1,
-        Keyboard = 2,
-        Headset = 3,
-        Gamepad = 4,
-        Receiver = 5,
-        Other = 6,
+        Default = 1,
+        Extended = 2,
+        RoleA = 3,
+        RoleB = 4,
+        RoleC = 5,
+        RoleD = 6,
     }
 }

@@ -76,22 +76,22 @@ public sealed class MouseDevice
         byte rateCode;
         switch (pollingRate)
         {
-            case PollingRate2.Rate125:
+            case PollingRate2.Hz125:
                 rateCode = 64;
                 break;
-            case PollingRate2.Rate500:
+            case PollingRate2.Hz500:
                 rateCode = 16;
                 break;
-            case PollingRate2.Rate1000:
+            case PollingRate2.Hz1000:
                 rateCode = 8;
                 break;
-            case PollingRate2.Rate2000:
+            case PollingRate2.Hz2000:
                 rateCode = 4;
                 break;
-            case PollingRate2.Rate4000:
+            case PollingRate2.Hz4000:
                 rateCode = 2;
                 break;
-            case PollingRate2.Rate8000:
+            case PollingRate2.Hz8000:
                 rateCode = 1;
                 break;
             default:

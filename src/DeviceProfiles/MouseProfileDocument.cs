@@ -14,7 +14,7 @@ public sealed class LightingSettings {
     public int Brightness { get; set; } = 100;
     public int LastNonZeroBrightness { get; set; } = 100;
     public LightingEffect Effect { get; set; }
-    public string? Color { get; set; } = "00FFFFFF";
+    public string? Color { get; set; } = "FFFFFF";
 
     /// One effect cycle in seconds.
     public int PeriodSeconds { get; set; } = 4;
@@ -72,8 +72,6 @@ public sealed class LightingSettings {
     public byte[] GetColorBytes() {
         // A null color falls back to white; "#FF8800" becomes "FF8800" and then bytes FF 88 00.
         string hex = Color?.TrimStart('#') ?? "FFFFFF";
-        // The eight-digit default fails here, so Validate rejects a fresh instance until Color is
-        // set.
         if (hex.Length != 6) throw new ArgumentException(
             "Expected a normalized six-digit RGB color.");
         try {

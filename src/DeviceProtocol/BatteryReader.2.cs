@@ -171,7 +171,7 @@ namespace DeviceProtocol
             SecondaryCharging = this.SecondaryCharging;
         }
     }
-    internal static class ReportCatalog
+    internal static class AccessoryCatalog
     {
         /// <summary>
         /// PIDs are unique but names are not: the same suffix serves 8710 and 8869. Identify
@@ -475,6 +475,6 @@ namespace DeviceProtocol
         /// Built once during type initialisation and exposed read-only. The ReportSpec entries have
         /// only init setters, so they cannot change after construction either.
         /// </summary>
-        internal static readonly IReadOnlyList<ReportSpec> Catalog = BuildProfiles();
+        internal static readonly IReadOnlyList<ReportSpec> Accessories = BuildProfiles();
     }
 }

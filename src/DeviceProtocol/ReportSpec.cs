@@ -286,3 +286,26 @@ namespace DeviceProtocol
         }
     }
 }
+
+namespace DeviceProtocol
+{
+    /// <summary>
+    /// How AccessoryCatalog.TryParse decodes a device's battery reply. KP is zero: TryParse reads
+    /// its level one byte later than the other layouts of its branch.
+    /// </summary>
+    internal enum ReportLayout
+    {
+        KP = 0,
+        BatteryDock = 1,
+        Percent0To255 = 2,
+        Percent0To31 = 3,
+        Extended = 4,
+        Detailed = 5,
+        Dual = 6,
+        OpusDual = 7,
+        BladeLaptop = 8,
+        Naga = 9,
+        NagaV2 = 10,
+        Raw = 11,
+    }
+}

@@ -18,28 +18,32 @@ namespace DeviceProtocol2
     }
     internal enum DeviceVariant
     {
-        Standard = 0,
-        Pro = 1,
-        Mini = 2,
+        Unknown = 0,
+        Wired = 1,
+        Dongle = 2,
+        Primary = 3,
     }
     internal enum ConnectionKind
     {
-        Unknown = 0,
-        Wired = 1,
-        Wireless = 2,
+        A = 0,
+        a = 1,
+        B = 2,
+        Mouse = 3,
+        Headset = 4,
     }
     internal enum DeviceFamily
     {
-        Unknown = 0,
-        Generic = 1,
-        Mouse = 2,
-        Keyboard = 3,
-        Headset = 4,
-        Gamepad = 5,
-        Dongle = 6,
-        UsbDirect = 7,
-        Speaker = 8,
-        Other = 9,
+        A = 0,
+        a = 1,
+        B = 2,
+        b = 3,
+        C = 4,
+        c = 5,
+        E = 6,
+        e = 7,
+        Dongle = 8,
+        UsbDirect = 9,
+        Headset = 10,
     }
     internal interface IClock
     {

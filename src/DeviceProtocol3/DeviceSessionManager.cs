@@ -391,7 +391,7 @@ namespace DeviceProtocol3
             // A very-long link with usage 2807 is accepted only when its path contains the marker
             // string; otherwise the handle opened for the id lookup is closed and the link is
             // ignored.
-            if (kind == DeviceKind.b && usage == 2807 && path.IndexOf(StringTable.CBD(), StringComparison.OrdinalIgnoreCase) < 0)
+            if (kind == DeviceKind.Special && usage == 2807 && path.IndexOf(StringTable.CBD(), StringComparison.OrdinalIgnoreCase) < 0)
             {
                 global::EasyBluetooth.Services.Logger.A(StringTable.CBd() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path, StringTable.Caz(), StringTable.axa());
                 CloseHandle(handle);
@@ -425,9 +425,9 @@ namespace DeviceProtocol3
 
             var needsHandle = kind switch
             {
-                DeviceKind.a => (nint)session.DevShort == IntPtr.Zero,
-                DeviceKind.B => (nint)session.DevLong == IntPtr.Zero,
-                DeviceKind.b => (nint)session.DevVeryLong == IntPtr.Zero,
+                DeviceKind.HidppShort => (nint)session.DevShort == IntPtr.Zero,
+                DeviceKind.HidppLong => (nint)session.DevLong == IntPtr.Zero,
+                DeviceKind.Special => (nint)session.DevVeryLong == IntPtr.Zero,
                 _ => false,
             };
             // The session already holds a handle for this link kind, so only the usage is recorded
@@ -467,13 +467,13 @@ namespace DeviceProtocol3
 
             switch (kind)
             {
-                case DeviceKind.a:
+                case DeviceKind.HidppShort:
                     await session.A((nint)openHandle);
                     break;
-                case DeviceKind.B:
+                case DeviceKind.HidppLong:
                     await session.a((nint)openHandle);
                     break;
-                case DeviceKind.b:
+                case DeviceKind.Special:
                     global::EasyBluetooth.Services.Logger.A(StringTable.CBi() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path + StringTable.CBJ() + ((nint)session.DevVeryLong).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
                     await session.B((nint)openHandle);
                     break;

@@ -5,20 +5,30 @@ namespace DeviceProtocol3
 {
     internal enum PayloadKind
     {
-        Battery = 0,
-        Charging = 1,
+        PayloadOffset0 = 0,
+        ReportId00PayloadOffset1 = 1,
     }
     internal enum DeviceClass
     {
         Unknown = 0,
         Mouse = 1,
-        Keyboard = 2,
-        Headset = 3,
-        Gamepad = 4,
-        Speaker = 5,
-        Receiver = 6,
-        Mousepad = 7,
-        Other = 8,
+        WiredHeadset = 2,
+        UsbHeadset = 3,
+        Standard = 4,
+        Framed = 5,
+        Feature = 6,
+        FeatureReport = 7,
+        Bluetooth = 8,
+        Lightspeed = 9,
+        Unifying = 10,
+        Hidpp20 = 11,
+        HidppAdc = 12,
+        LongReport = 13,
+        RawReport = 14,
+        Report2 = 15,
+        Report36 = 16,
+        Report80 = 17,
+        Report80Legacy = 18,
     }
     /// <summary>
     /// Handle-based native HID calls. Read returns the byte count within timeoutMs, and Close
@@ -94,8 +104,8 @@ namespace DeviceProtocol3
     public enum DeviceKind : short
     {
         Unknown = 0,
-        Mouse = 1,
-        Keyboard = 2,
-        Headset = 3,
+        HidppShort = 1,
+        HidppLong = 2,
+        Special = 3,
     }
 }

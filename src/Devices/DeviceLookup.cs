@@ -86,7 +86,7 @@ namespace Devices
                         keys.Add(StringTable.BDG());
                     }
 
-                    if (FrameDecoder.IsKnownModel(endpoint.ProductName))
+                    if (FrameDecoder.IsTargetName(endpoint.ProductName))
                     {
                         keys.Add(StringTable.BDg());
                     }

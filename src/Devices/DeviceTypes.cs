@@ -6,9 +6,12 @@ namespace Devices
 {
     internal enum DeviceKind
     {
-        Unknown = 0,
-        Mouse = 1,
-        Keyboard = 2,
+        Input = 0,
+        Output = 1,
+        Feature = 2,
+        FeatureReport = 3,
+        a = 4,
+        B = 5,
     }
     internal interface ITimeSource
     {
@@ -34,8 +37,15 @@ namespace Devices
     }
     internal enum ProtocolKind
     {
-        Unknown = 0,
+        Standard = 0,
         Legacy = 1,
-        Current = 2,
+        Extended = 2,
+        Alternate = 3,
+        VendorHid = 4,
+        Primary = 5,
+        Secondary = 6,
+        LenovoOriginal = 7,
+        LenovoDuckyOneX = 8,
+        LenovoF6Js = 9,
     }
 }

@@ -129,7 +129,7 @@ internal sealed class BatteryPoller : IDisposable
 							ReadingBatch readResult = new ReportScanner(_timeProvider).ReadDevice(device, budget, cancellationToken);
 							lock (_sync)
 							{
-								foreach (KeyValuePair<byte, DeviceModel> identity in readResult.Identities)
+								foreach (KeyValuePair<byte, DeviceDefinition> identity in readResult.Identities)
 								{
 									DeviceEntry identityEntry = GetEntry(device, identity.Key, null);
 									// The entry is reset when the slot reports no identity, or
@@ -334,7 +334,7 @@ internal sealed class BatteryPoller : IDisposable
 		}
 	}
 
-	private DeviceEntry GetEntry(IHidDevice device, byte slot, DeviceModel model)
+	private DeviceEntry GetEntry(IHidDevice device, byte slot, DeviceDefinition model)
 	{
 		string lookupKey = BuildEntryKey(device, slot);
 		if (!_entries.TryGetValue(lookupKey, out var value))
@@ -512,7 +512,7 @@ internal sealed class BatteryPoller : IDisposable
 		internal int ProductId;
 		internal int LastPercent;
 		internal byte Slot;
-		internal DeviceModel Model;
+		internal DeviceDefinition Model;
 		internal string ConfirmedDeviceId;
 		internal string DisplayName;
 		internal bool HasReading;

@@ -10,7 +10,7 @@ namespace Devices2;
 /// </summary>
 internal readonly record struct BatteryReading2(
     byte Slot,
-    MouseModel? Model,
+    DeviceDefinition? Model,
     int Percent,
     bool? Charging,
     int Raw,
@@ -19,7 +19,7 @@ internal readonly record struct BatteryReading2(
 internal sealed class ReadingBatch
 {
     internal List<BatteryReading2> Readings { get; } = [];
-    internal Dictionary<byte, MouseModel?> Identities { get; } = [];
+    internal Dictionary<byte, DeviceDefinition?> Identities { get; } = [];
     internal uint? ConnectedSlots { get; set; }
 }
 
@@ -204,7 +204,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
         IHidDevice root,
         ReportExchange t,
         byte receiver,
-        MouseModel? model,
+        DeviceDefinition? model,
         ScanBudget budget,
         CancellationToken cancel,
         ReadingBatch result)

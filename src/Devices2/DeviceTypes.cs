@@ -22,14 +22,19 @@ namespace Devices2
     }
     internal enum DeviceFamilies
     {
-        Unknown = 0,
-        Headset = 1,
-        Speaker = 2,
+        Standard = 0,
+        Legacy = 1,
+        Alternate = 2,
+        Bragi = 3,
+        StatusReport = 4,
+        SteppedLevel = 5,
+        Marquee = 6,
+        Streaming = 7,
     }
     internal enum BatteryKind
     {
-        Single = 0,
-        Dual = 1,
+        Level = 0,
+        Percent = 1,
     }
     internal interface IRequestChannel : IDisposable
     {
@@ -40,10 +45,10 @@ namespace Devices2
     }
     internal enum ProtocolKind
     {
-        Unknown = 0,
-        V1 = 1,
-        V2 = 2,
-        V3 = 3,
+        A = 0,
+        a = 1,
+        B = 2,
+        b = 3,
     }
     internal enum ReportKind
     {

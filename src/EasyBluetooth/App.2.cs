@@ -63,7 +63,7 @@ public partial class App : Application
                 updateService.ApplyUpdatesAndRestart(update);
         }
     }
-    private async Task LoadAsync()
+    public async Task LoadStateAsync()
     {
         await HandleActivationAsync(true).ConfigureAwait(true);
     }
@@ -91,7 +91,7 @@ public partial class App : Application
             string overrideText = showOverride.HasValue ? showOverride.Value.ToString() : StringTable.StringAt677();
             Logger.A($"{StringTable.bgv()}{launchedMinimized}{StringTable.bgW()}{appIdentifier}{StringTable.bgw()}{overrideText}", StringTable.bgV(), StringTable.StringAt602(), 335);
             ShowMainWindow();
-            await ShutdownAsync().ConfigureAwait(true);
+            await FinishStartupAsync().ConfigureAwait(true);
             PluginGuide.a();
             if (!AppSettings.HasAcknowledgedUserNotice)
             {
@@ -100,7 +100,7 @@ public partial class App : Application
             }
 
             Logger.A($"{StringTable.bgX()}{shortDelay.TotalSeconds.ToString(StringTable.PX())}{StringTable.bgx()}", StringTable.bgV(), StringTable.StringAt602(), 353);
-            await RunStartupAsync().ConfigureAwait(true);
+            await RunActivationAsync().ConfigureAwait(true);
             // Set once the awaited call above returns, and before the entitlement texts are
             // synced.
             entitlementRefreshed = true;
@@ -119,7 +119,7 @@ public partial class App : Application
             StartServices();
             StartRefreshTimer();
             await RunDeferredStartupAsync().ConfigureAwait(true);
-            await CheckForUpdatesAsync().ConfigureAwait(true);
+            await RefreshChangelogAsync().ConfigureAwait(true);
             // Set only after services, the timer, deferred work and the update check have
             // finished. An exception before this point leaves it false, so the next call runs the
             // full path again.
@@ -139,7 +139,7 @@ public partial class App : Application
     /// async void: exceptions here are not observed by any caller. Only requested outcomes are
     /// handled.
     /// </summary>
-    private async void OnReferralBound(ReferralBindOutcomeDto? referral)
+    internal async void OnReferralBound(ReferralBindOutcomeDto? referral)
     {
         if (referral?.Requested != true)
             return;

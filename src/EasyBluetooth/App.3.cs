@@ -134,7 +134,7 @@ namespace EasyBluetooth
                 // OnAppActivated.
                 instance.Activated += this.OnAppActivated;
                 (this.launchedMinimized, this.appIdentifier) = App.ResolveLaunchState();
-                global::EasyBluetooth.Services.Logger.Info($"{global::Localization.StringTable.bHl()}{this.launchedMinimized}{global::Localization.StringTable.bgW()}{this.appIdentifier}", global::Localization.StringTable.bHK(), global::Localization.StringTable.StringAt602(), 267);
+                global::EasyBluetooth.Services.Logger.Info($"{(global::Localization.StringTable.bHl())}{this.launchedMinimized}{(global::Localization.StringTable.bgW())}{this.appIdentifier}", global::Localization.StringTable.bHK(), global::Localization.StringTable.StringAt602(), 267);
 
                 // Unpackaged builds refresh their run entry on every launch.
                 if (!global::Localization2.PackageDetector.IsPackaged())
@@ -156,7 +156,7 @@ namespace EasyBluetooth
             }
         }
 
-        private async System.Threading.Tasks.Task RefreshCommercialAsync(bool forceRefresh)
+        public async System.Threading.Tasks.Task UpdateTrayAsync(bool forceRefresh)
         {
             this.SyncEntitlementTexts();
             if (this.purchaseViewModel != null)

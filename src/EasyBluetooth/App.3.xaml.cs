@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.UI.Xaml;
-using EasyBluetooth.Helpers;
 using Microsoft.UI.Xaml.Input;
 using Windows.Storage;
 using Microsoft.UI.Dispatching;
@@ -17,6 +16,7 @@ using WinRT;
 using App.Controls;
 using App.Taskbar;
 using BatteryMonitoring;
+using BatteryMonitor = BatteryMonitoring.BatteryMonitor;
 using DeviceProfiles;
 using Localization2;
 using EasyBluetooth.Properties;
@@ -262,7 +262,7 @@ namespace EasyBluetooth
                         {
                             // Each widget gets its own try/catch, so one failing widget does not
                             // leave the rest open.
-                            PauseWidget(widgets[i].Key, widgets[i].Value, LogCategory.Lifecycle);
+                            PauseWidget(widgets[i].Key, widgets[i].Value, LogCategory.Lifecycle.ToString());
                         }
                         catch (Exception ex)
                         {

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Application = Microsoft.UI.Xaml.Application;
+using DeviceProfile2 = App.Battery.Protocol.DeviceProfile2;
 
 namespace EasyBluetooth
 {
@@ -24,6 +25,8 @@ namespace EasyBluetooth
     {
         private sealed partial class LoginRetryState
         {
+            public App app = null!;
+
             internal async Task RetryLoginAsync(CancellationToken cancellationToken)
             {
                 // The refresh is followed by a text sync so entitlement labels reflect the

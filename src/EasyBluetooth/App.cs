@@ -219,7 +219,7 @@ namespace EasyBluetooth
             }
             else
             {
-                _ = ResumeWidgetsAsync(token);
+                _ = RestoreAutoSplitAsync(token);
             }
         }
 
@@ -228,7 +228,7 @@ namespace EasyBluetooth
         /// merges the current devices back into the split list. That happens only if no newer
         /// toggle came in and background mode is still not disabled.
         /// </summary>
-        private async Task ResumeWidgetsAsync(int token)
+        private async Task RestoreAutoSplitAsync(int token)
         {
             try
             {

@@ -21,6 +21,9 @@ using Localization;
 using Localization2;
 using Plugins;
 using UsbCapture;
+using BatteryMonitor = BatteryMonitoring.BatteryMonitor;
+using DeviceBatteryReader = App.Controls.DeviceBatteryReader;
+using DeviceSession = DeviceProfiles.DeviceSession;
 
 namespace EasyBluetooth
 {
@@ -139,7 +142,7 @@ namespace EasyBluetooth
             // only shows up in the log.
             this.UnhandledException += (sender, e) =>
             {
-                Logger.LogException(e.Exception, nameof(App), nameof(App), 321);
+                Logger.LogException(e.Exception?.Message, e.Exception, nameof(App), nameof(App), 321);
 
                 // If it's not already handled, stop things from crashing the app
                 e.Handled = true;
@@ -148,8 +151,8 @@ namespace EasyBluetooth
             // Provide handling for exceptions that escape to the TaskScheduler layer (async/background).
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (sender, e) =>
             {
-                Logger.LogException(new Exception("TaskScheduler.UnobservedTaskException: " + (e.Exception?.Message ?? "null"),
-                    e.Exception), nameof(App), nameof(App), 137);
+                Logger.LogException("TaskScheduler.UnobservedTaskException: " + (e.Exception?.Message ?? "null"),
+                    e.Exception, nameof(App), nameof(App), 137);
                 // SetObserved stops an unobserved task fault from being escalated by the runtime
                 // once it has been logged.
                 e.SetObserved();
@@ -161,8 +164,8 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    Logger.LogException(new Exception("AppDomain.UnhandledException: " + (e.ExceptionObject?.ToString() ?? "null"),
-                        e.ExceptionObject as Exception), nameof(App), nameof(App), 147);
+                    Logger.LogException("AppDomain.UnhandledException: " + (e.ExceptionObject?.ToString() ?? "null"),
+                        e.ExceptionObject as Exception, nameof(App), nameof(App), 147);
                 }
                 catch { }
             };
@@ -176,7 +179,7 @@ namespace EasyBluetooth
                 {
                     try
                     {
-                        var msg = $"MainWindowPage Binding Failed - Target: {args.TargetElement?.GetType().Name ?? "null"}, Message: {args.Message}";
+                        var msg = $"MainWindowPage Binding Failed - Message: {args.Message}";
                         Logger.Log(msg, nameof(App), nameof(App), 157);
                     }
                     catch { }
@@ -190,7 +193,7 @@ namespace EasyBluetooth
                 {
                     try
                     {
-                        var msg = $"MainWindowPage ResourceKey lookup failed: {args.ResourceKey}";
+                        var msg = $"MainWindowPage ResourceKey lookup failed: {args.Message}";
                         Logger.Log(msg, nameof(App), nameof(App), 167);
                     }
                     catch { }

@@ -8,8 +8,11 @@ using HidSharp;
 using HidSharp.Reports;
 using Localization;
 using UsbCapture;
+using ReportProtocol = Devices2.ReportProtocol;
+using BatteryReading = Devices2.BatteryReading;
 
 namespace HidBattery;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 public sealed class DarmoSharkBatteryProvider : IBatteryProvider
 {

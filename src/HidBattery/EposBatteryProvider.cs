@@ -67,7 +67,7 @@ public sealed class EposBatteryProvider : IBatteryProvider
 
                     context.RegisterDevice(new DeviceRegistration
                     {
-                        PluginId = EposPluginInfo.Id,
+                        PluginId = BatteryPlugin3.PluginInfo.Id,
                         Source = DeviceSource.Epos,
                         PhysicalKey = DeviceScanner.ResolveDeviceKey(firstPath, candidateDevicesByDeviceId),
                         VendorId = unchecked((ushort)firstPath.VendorID),
@@ -140,7 +140,7 @@ public sealed class EposBatteryProvider : IBatteryProvider
 
                     context.RegisterDevice(new DeviceRegistration
                     {
-                        PluginId = EposPluginInfo.Id,
+                        PluginId = BatteryPlugin3.PluginInfo.Id,
                         Source = DeviceSource.Epos,
                         PhysicalKey = device.PhysicalKey,
                         VendorId = 0x1395,

@@ -15,19 +15,19 @@ public sealed class EvoworksBatteryPlugin : PluginBase
     /// </summary>
     public static readonly PluginManifest pluginInfo = new()
     {
-        Id = BatteryPlugin.PluginId,
-        BrandName = BatteryPlugin.BrandName,
+        Id = global::Protocol.BatteryPlugin.PluginId,
+        BrandName = global::Protocol.BatteryPlugin.BrandName,
         Version = new Version(1, 1, 0),
         Is24GPlugin = true,
         DeviceSource = EasyBluetooth.Models.DeviceSource.Evoworks,
         RequiresAuthorization = false,
         SupportedDevices = [KnownDevices.PrimaryModel.DeviceName, KnownDevices.SecondaryModel.DeviceName],
-        Author = BatteryPlugin.Author,
-        SearchKeywords = [BatteryPlugin.Keyword0, BatteryPlugin.Keyword1, BatteryPlugin.Keyword2, BatteryPlugin.Keyword3],
-        Description = BatteryPlugin.Description,
-        DescriptionEn = BatteryPlugin.DescriptionEn,
-        FirmwareUpgradeNotice = BatteryPlugin.FirmwareUpgradeNotice,
-        FirmwareUpgradeNoticeEn = BatteryPlugin.FirmwareUpgradeNoticeEn,
+        Author = global::Protocol.BatteryPlugin.Author,
+        SearchKeywords = [global::Protocol.BatteryPlugin.Keyword0, global::Protocol.BatteryPlugin.Keyword1, global::Protocol.BatteryPlugin.Keyword2, global::Protocol.BatteryPlugin.Keyword3],
+        Description = global::Protocol.BatteryPlugin.Description,
+        DescriptionEn = global::Protocol.BatteryPlugin.DescriptionEn,
+        FirmwareUpgradeNotice = global::Protocol.BatteryPlugin.FirmwareUpgradeNotice,
+        FirmwareUpgradeNoticeEn = global::Protocol.BatteryPlugin.FirmwareUpgradeNoticeEn,
     };
 
     /// <summary>

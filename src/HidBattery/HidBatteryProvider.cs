@@ -18,6 +18,7 @@ namespace HidBattery
     using Localization;
     using Protocol;
     using UsbCapture;
+    using DeviceScanner = UsbCapture.DeviceScanner;
 
     /// <summary>
     /// HID battery provider. Each physical device is tracked once; its HID paths are candidates
@@ -233,7 +234,7 @@ namespace HidBattery
                 var candidateId = candidateIdFactory(pair.Key);
                 context.RegisterDevice(new DeviceRegistration
                 {
-                    PluginId = PluginInfo.Id,
+                    PluginId = BatteryPlugin.PluginInfo.Id,
                     Source = DeviceSource.Delux,
                     PhysicalKey = DeviceScanner.ResolveDeviceKey(first, deviceIds),
                     VendorId = (ushort)first.VendorID,

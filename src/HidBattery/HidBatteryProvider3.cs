@@ -14,6 +14,7 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using Localization;
 using UsbCapture;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace HidBattery
 {

@@ -10,10 +10,10 @@ using Devices2;
 using EasyBluetooth;
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
-using EasyBluetooth.Services.Notifications;
 using EasyBluetooth.Services.Providers;
 using HidSharp;
 using UsbCapture;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace HidBattery
 {

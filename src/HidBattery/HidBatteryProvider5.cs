@@ -10,6 +10,7 @@ using Localization;
 using UsbCapture;
 
 namespace HidBattery;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 public sealed class HidBatteryProvider5 : IBatteryProvider, IDisposable
 {

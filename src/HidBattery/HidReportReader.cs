@@ -8,7 +8,7 @@ using static EasyBluetooth.Services.Logger;
 namespace HidBattery;
 
 /// <summary>Reads input reports from an opened HID stream on a background task until disposed.</summary>
-internal sealed class HidReportReader : IReportReader, IDisposable
+internal sealed class HidReportReader : IBackgroundReader, IDisposable
 {
     private readonly HidStream _stream;
     private readonly Task _readTask;

@@ -17,6 +17,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UsbCapture;
+using AppSettings = App.Controls.AppSettings;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace HidBattery2
 {
@@ -238,7 +240,7 @@ namespace HidBattery2
                             PruneMissing(
                                 presentKeys,
                                 context,
-                                _controllerPresence.A(cancellationToken));
+                                _controllerPresence.GetScanOptions(cancellationToken));
                         },
                         cancellationToken)
                     .ConfigureAwait(
@@ -2145,7 +2147,7 @@ namespace HidBattery2
 
                 // The evaluator decides from verification, defaults, options and identities
                 // whether a missing device is asleep rather than gone.
-                if (BatteryStateEvaluator.A(
+                if (BatteryStateEvaluator.ShouldHold(
                         pair.Value.HasVerifiedBattery,
                         defaults,
                         options,
@@ -2212,7 +2214,7 @@ namespace HidBattery2
                 entry.IsSleeping = true;
                 entry.LastIsCharging = false;
 
-                BatteryStateStore.A(
+                BatteryStateStore.ReportHeld(
                     context,
                     GameSirPlugin.PluginInfo.Id,
                     DeviceSource.Gamesir,
@@ -2238,7 +2240,7 @@ namespace HidBattery2
             {
                 entry.RecordBattery(percent, isCharging);
 
-                TransportIdentity? pathIdentity = TransportIdentity.A(entry.PreferredDevicePath);
+                TransportIdentity? pathIdentity = TransportIdentity.FromDevicePath(entry.PreferredDevicePath);
 
                 // Transport identities are only collected for reads with a real level, so an
                 // unknown (-1) read never adds to the identity set that PruneMissing uses.

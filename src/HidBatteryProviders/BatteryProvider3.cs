@@ -7,6 +7,7 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using Localization;
 using UsbCapture;
+using BatteryStatus2 = DeviceProtocol.BatteryStatus2;
 
 namespace HidBatteryProviders;
 

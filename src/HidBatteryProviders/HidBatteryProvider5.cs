@@ -18,6 +18,7 @@ using Windows.Devices.Enumeration;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Foundation;
 using Windows.Storage;
+using BatteryProtocol2 = BatteryProtocol.BatteryProtocol2;
 
 namespace HidBatteryProviders
 {
@@ -102,7 +103,7 @@ namespace HidBatteryProviders
                     var firstCandidate = candidates[0];
                     context.RegisterDevice(new DeviceRegistration
                     {
-                        PluginId = BuiltInProviderRegistry.GenericInputProvider.Id,
+                        PluginId = BatteryPlugin5.Descriptor.Id,
                         Source = DeviceSource.Sony,
                         PhysicalKey = DeviceScanner.ResolveDeviceKey(firstCandidate, guidByPath),
                         VendorId = (ushort)firstCandidate.VendorID,
@@ -171,7 +172,7 @@ namespace HidBatteryProviders
                     current.DisplayName = GetDisplayName(usbDevice, null);
                     context.RegisterDevice(new DeviceRegistration
                     {
-                        PluginId = BuiltInProviderRegistry.GenericInputProvider.Id,
+                        PluginId = BatteryPlugin5.Descriptor.Id,
                         Source = DeviceSource.Sony,
                         PhysicalKey = usbDevice.PhysicalKey,
                         VendorId = 0x054C,

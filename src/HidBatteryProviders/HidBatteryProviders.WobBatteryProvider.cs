@@ -3,6 +3,7 @@ namespace HidBatteryProviders
     using BatteryProtocol;
     using Core;
     using DeviceProtocol;
+    using BatteryReport2 = DeviceProtocol.BatteryReport2;
     using EasyBluetooth.Models;
     using EasyBluetooth.Services;
     using EasyBluetooth.Services.Providers;

@@ -15,6 +15,7 @@ using Localization;
 using UsbCapture;
 using HidDevice = HidSharp.HidDevice;
 using HidStream = HidSharp.HidStream;
+using HeadsetProtocol = DeviceProtocol.HeadsetProtocol;
 
 namespace HidBatteryProviders;
 
@@ -342,7 +343,7 @@ public sealed class SteelSeriesBatteryProvider : IBatteryProvider
         {
             context.ApplyRegistry(new BatteryUpdate
             {
-                PluginId = PluginDescriptor.SteelSeries.Id,
+                PluginId = BatteryPlugin.Descriptor.Id,
                 Source = DeviceSource.SteelSeries,
                 PhysicalKey = runtimeState.ExactModelPhysicalKey,
                 VendorId = 0x1038,
@@ -411,7 +412,7 @@ public sealed class SteelSeriesBatteryProvider : IBatteryProvider
         var isWiredHeadset = device.ProductID == 0x12C2;
         var candidate = new DeviceRegistration
         {
-            PluginId = PluginDescriptor.SteelSeries.Id,
+            PluginId = BatteryPlugin.Descriptor.Id,
             Source = DeviceSource.SteelSeries,
             PhysicalKey = runtimeState.ExactModelPhysicalKey,
             VendorId = 0x1038,
@@ -434,7 +435,7 @@ public sealed class SteelSeriesBatteryProvider : IBatteryProvider
         // adopted so both paths share one UI entry.
         if (isWiredHeadset && !runtimeState.IsVerified &&
             context.TryResolveDevice(
-              PluginDescriptor.SteelSeries.Id,
+              BatteryPlugin.Descriptor.Id,
               runtimeState.ExactModelPhysicalKey,
               StringTable.HeadsetRoleKey(),
               out var ownerId,

@@ -518,3 +518,16 @@ namespace Plugins
         public static string ProductName => StringTable.StringAt21518();
     }
 }
+
+namespace Protocol
+{
+    internal static class HwdProbeStrings
+    {
+        public static string RdrManufacturer => StringTable.StringAt21520();
+        public static string RdrProMockinProductName => StringTable.StringAt21521();
+        public static string RdrProSetePuroManufacturer => StringTable.StringAt21522();
+        public static string RdrProSetePuroProductName => StringTable.StringAt21523();
+        public static string RdrProductName => StringTable.StringAt21524();
+        public static string RdrProductionManufacturer => StringTable.StringAt21525();
+    }
+}

@@ -5,7 +5,7 @@ namespace Localization;
 internal partial class StringTable
 {
     // One slot past the highest slot that an accessor reads.
-    private static readonly string?[] CachedStrings = new string?[21519];
+    private static readonly string?[] CachedStrings = new string?[21531];
 
     // The packed store and its decoder are not part of this source tree: each slot stands in
     // for its text with its own number.
@@ -766,6 +766,7 @@ internal partial class StringTable
     public static string Bfi() => CachedStrings[14450] ?? DecodeAndCache(14450, 0, 0);
     public static string Bfj() => CachedStrings[14451] ?? DecodeAndCache(14451, 0, 0);
     public static string Bfk() => CachedStrings[14452] ?? DecodeAndCache(14452, 0, 0);
+    public static string Bfl() => CachedStrings[21519] ?? DecodeAndCache(21519, 0, 0);
     public static string Bfm() => CachedStrings[14453] ?? DecodeAndCache(14453, 0, 0);
     public static string Bfu() => CachedStrings[14454] ?? DecodeAndCache(14454, 0, 0);
     public static string Bfv() => CachedStrings[14455] ?? DecodeAndCache(14455, 0, 0);
@@ -1498,6 +1499,7 @@ internal partial class StringTable
     public static string CVm() => CachedStrings[15182] ?? DecodeAndCache(15182, 0, 0);
     public static string CVn() => CachedStrings[15183] ?? DecodeAndCache(15183, 0, 0);
     public static string CVo() => CachedStrings[15184] ?? DecodeAndCache(15184, 0, 0);
+    public static string CVp() => CachedStrings[21530] ?? DecodeAndCache(21530, 0, 0);
     public static string CVx() => CachedStrings[15185] ?? DecodeAndCache(15185, 0, 0);
     public static string CVy() => CachedStrings[15186] ?? DecodeAndCache(15186, 0, 0);
     public static string CVz() => CachedStrings[15187] ?? DecodeAndCache(15187, 0, 0);
@@ -4355,6 +4357,7 @@ internal partial class StringTable
     public static string PollingRateControl() => CachedStrings[18039] ?? DecodeAndCache(18039, 0, 0);
     public static string PollingRateControlDescription() => CachedStrings[18040] ?? DecodeAndCache(18040, 0, 0);
     public static string Pr() => CachedStrings[18041] ?? DecodeAndCache(18041, 0, 0);
+    public static string PriceQuotePath() => CachedStrings[21526] ?? DecodeAndCache(21526, 0, 0);
     public static string PrimaryCapabilities() => CachedStrings[18042] ?? DecodeAndCache(18042, 0, 0);
     public static string PrimaryDecodeRejected() => CachedStrings[18043] ?? DecodeAndCache(18043, 0, 0);
     public static string PrimaryDeviceName() => CachedStrings[18044] ?? DecodeAndCache(18044, 0, 0);
@@ -4496,6 +4499,8 @@ internal partial class StringTable
     public static string RecordOpening() => CachedStrings[18180] ?? DecodeAndCache(18180, 0, 0);
     public static string RectUnavailable() => CachedStrings[18181] ?? DecodeAndCache(18181, 0, 0);
     public static string ReferralOutcomeKey() => CachedStrings[18182] ?? DecodeAndCache(18182, 0, 0);
+    public static string ReferralRewardPathPrefix() => CachedStrings[21527] ?? DecodeAndCache(21527, 0, 0);
+    public static string ReferralRewardPathSuffix() => CachedStrings[21528] ?? DecodeAndCache(21528, 0, 0);
     public static string RefreshDoneForceLabel() => CachedStrings[18183] ?? DecodeAndCache(18183, 0, 0);
     public static string RefreshFailed() => CachedStrings[18184] ?? DecodeAndCache(18184, 0, 0);
     public static string RefreshFailedPrefix() => CachedStrings[18185] ?? DecodeAndCache(18185, 0, 0);
@@ -5101,6 +5106,12 @@ internal partial class StringTable
     public static string StringAt21516() => CachedStrings[21516] ?? DecodeAndCache(21516, 0, 0);
     public static string StringAt21517() => CachedStrings[21517] ?? DecodeAndCache(21517, 0, 0);
     public static string StringAt21518() => CachedStrings[21518] ?? DecodeAndCache(21518, 0, 0);
+    public static string StringAt21520() => CachedStrings[21520] ?? DecodeAndCache(21520, 0, 0);
+    public static string StringAt21521() => CachedStrings[21521] ?? DecodeAndCache(21521, 0, 0);
+    public static string StringAt21522() => CachedStrings[21522] ?? DecodeAndCache(21522, 0, 0);
+    public static string StringAt21523() => CachedStrings[21523] ?? DecodeAndCache(21523, 0, 0);
+    public static string StringAt21524() => CachedStrings[21524] ?? DecodeAndCache(21524, 0, 0);
+    public static string StringAt21525() => CachedStrings[21525] ?? DecodeAndCache(21525, 0, 0);
     public static string StringAt690() => CachedStrings[18375] ?? DecodeAndCache(18375, 0, 0);
     public static string StringAt691() => CachedStrings[18376] ?? DecodeAndCache(18376, 0, 0);
     public static string StringAt692() => CachedStrings[18377] ?? DecodeAndCache(18377, 0, 0);
@@ -6579,6 +6590,7 @@ internal partial class StringTable
     public static string bHi() => CachedStrings[19850] ?? DecodeAndCache(19850, 0, 0);
     public static string bHj() => CachedStrings[19851] ?? DecodeAndCache(19851, 0, 0);
     public static string bHk() => CachedStrings[19852] ?? DecodeAndCache(19852, 0, 0);
+    public static string bHl() => CachedStrings[21529] ?? DecodeAndCache(21529, 0, 0);
     public static string bHm() => CachedStrings[19853] ?? DecodeAndCache(19853, 0, 0);
     public static string bIG() => CachedStrings[19854] ?? DecodeAndCache(19854, 0, 0);
     public static string bIP() => CachedStrings[19855] ?? DecodeAndCache(19855, 0, 0);

@@ -4,11 +4,11 @@ namespace Localization2;
 
 public sealed record EntitlementState
 {
-	public int ExeCacheSchemaVersion { get; init; }
+	public int ExeCacheSchemaVersion { get; set; }
 
-	public ProductEntitlement Vip { get; init; } = new ProductEntitlement();
+	public ProductEntitlement Vip { get; set; } = new ProductEntitlement();
 
-	public ProductEntitlement Addon { get; init; } = new ProductEntitlement();
+	public ProductEntitlement Addon { get; set; } = new ProductEntitlement();
 
 	/// <summary>
 	/// Rebuilds the flat fields from Vip and Addon; Verified is true only when the Vip check
@@ -61,31 +61,31 @@ public sealed record EntitlementState
 		return migrated.WithVerificationAt(now);
 	}
 
-	public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
+	public DateTimeOffset TimestampUtc { get; set; } = DateTimeOffset.UtcNow;
 
-	public string UserId { get; init; }
+	public string UserId { get; set; }
 
-	public bool VipOwned { get; init; }
+	public bool VipOwned { get; set; }
 
-	public DateTime? VipExpireAtBeijing { get; init; }
+	public DateTime? VipExpireAtBeijing { get; set; }
 
-	public bool Addon24GOwned { get; init; }
+	public bool Addon24GOwned { get; set; }
 
-	public DateTime? Addon24GExpireAtBeijing { get; init; }
+	public DateTime? Addon24GExpireAtBeijing { get; set; }
 
-	public int StoreOwnershipSchemaVersion { get; init; }
+	public int StoreOwnershipSchemaVersion { get; set; }
 
-	public bool LegacyVipOwned { get; init; }
+	public bool LegacyVipOwned { get; set; }
 
-	public bool LegacyAddon24GOwned { get; init; }
+	public bool LegacyAddon24GOwned { get; set; }
 
-	public bool ProOwned { get; init; }
+	public bool ProOwned { get; set; }
 
-	public bool Verified { get; init; }
+	public bool Verified { get; set; }
 
-	public string VerificationMessage { get; init; }
+	public string VerificationMessage { get; set; }
 
-	public BatteryState Channel { get; init; }
+	public BatteryState Channel { get; set; }
 
 	/// <summary>
 	/// Starts every flag false and every date null, so nothing is owned until a check fills it in.

@@ -12,7 +12,7 @@ public interface IDeviceSession
 {
     BatteryState Channel { get; }
     /// <summary>
-    /// Failure is reported in the returned tuple, with ErrorMsg carrying the reason.
+    /// Failure is reported in the returned tuple, with Message carrying the reason.
     /// </summary>
-    Task<(bool IsSuccess, string ErrorMsg)> PollStatusAsync(ReportKind kind, CancellationToken cancellationToken);
+    Task<(bool Success, string Message)> PollStatusAsync(ReportKind kind, CancellationToken cancellationToken);
 }

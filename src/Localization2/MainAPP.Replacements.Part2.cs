@@ -1,4 +1,5 @@
 using App.Controls;
+using Core;
 using Localization;
 using System;
 using System.Collections.Generic;
@@ -23,12 +24,12 @@ namespace Localization2
 
         private MemoryMappedViewAccessor? _accessor;
 
-        public void WriteSensors(IReadOnlyList<X> sensors)
+        public void WriteSensors(IReadOnlyList<BluetoothDeviceInfo> sensors)
         {
             // Opens the mapping on the first write, or again after Clear has released it.
             EnsureMapping();
-            // The value 10 is passed to x.a along with the sensors.
-            string value = x.a(sensors, 10);
+            // At most the first 10 devices are written.
+            string value = SnapshotFormatter.FormatSensorValues(sensors, 10);
             WriteString(value);
         }
 

@@ -3,7 +3,7 @@
 namespace Localization2
 {
     /// <summary>
-    /// Only stores the path given to it.
+    /// A lock shared between processes: held while the marker file is open without sharing.
     /// </summary>
     internal sealed class MarkerFileLock
     {
@@ -12,6 +12,24 @@ namespace Localization2
         public MarkerFileLock(string path)
         {
             _path = path;
+        }
+
+        /// <summary>
+        /// Waits until no other process holds the file open; disposing the result releases it.
+        /// </summary>
+        public async Task<IDisposable> AcquireAsync(CancellationToken cancellationToken = default)
+        {
+            while (true)
+            {
+                try
+                {
+                    return new FileStream(_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                }
+                catch (IOException)
+                {
+                    await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+                }
+            }
         }
     }
 }

@@ -7,7 +7,11 @@ namespace Localization2
     /// </summary>
     public sealed record AuthTokens(string UserId, string? AccessToken, string? RefreshToken, long Revision)
     {
-        public bool IsLoggedIn => JwtTokens.IsExpired(AccessToken);
+        public string? AccessToken { get; set; } = AccessToken;
+
+        public long Revision { get; set; } = Revision;
+
+        public bool IsLoggedIn => JwtTokens.HasLiveExpiry(AccessToken);
 
         public bool IsRecoverable
         {
@@ -15,7 +19,7 @@ namespace Localization2
             {
                 if (!string.IsNullOrWhiteSpace(UserId))
                 {
-                    return JwtTokens.IsInvalidToken(RefreshToken);
+                    return JwtTokens.IsValidToken(RefreshToken);
                 }
                 return false;
             }

@@ -133,6 +133,11 @@ public sealed class NotificationService
     }
 
     /// <summary>
+    /// The settings window's test toast: a plain title and text notification.
+    /// </summary>
+    public AvailabilityResult SendToast(string title, string contentText) => ShowNotification(title, contentText);
+
+    /// <summary>
     /// Safe to call repeatedly: with no manager it returns at once, and the finally block always
     /// resets state even when Unregister throws.
     /// </summary>

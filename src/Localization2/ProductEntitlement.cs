@@ -4,15 +4,15 @@ namespace Localization2;
 
 public sealed record ProductEntitlement
 {
-	public bool ConfirmedOwned { get; init; }
+	public bool ConfirmedOwned { get; set; }
 
-	public DateTime? ExpireAtBeijing { get; init; }
+	public DateTime? ExpireAtBeijing { get; set; }
 
-	public DateTimeOffset? LastVerifiedAtUtc { get; init; }
+	public DateTimeOffset? LastVerifiedAtUtc { get; set; }
 
-	public PowerState Verification { get; init; }
+	public PowerState Verification { get; set; }
 
-	public string? FailureReason { get; init; }
+	public string? FailureReason { get; set; }
 
 	/// <summary>
 	/// A check counts only if it is not later than now and at most 72 hours old; a missing time

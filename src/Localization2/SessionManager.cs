@@ -148,8 +148,8 @@ namespace Localization2
                 }
 
                 if (string.IsNullOrWhiteSpace(userId)
-                    || !JwtTokens.IsExpired(accessToken)
-                    || !string.IsNullOrWhiteSpace(refreshToken) && !JwtTokens.IsInvalidToken(refreshToken))
+                    || !JwtTokens.HasLiveExpiry(accessToken)
+                    || !string.IsNullOrWhiteSpace(refreshToken) && !JwtTokens.IsValidToken(refreshToken))
                 {
                     warning(string.Concat(StringTable.bFO(), op, StringTable.bFo(), origin, StringTable.bFP()));
 
@@ -473,7 +473,7 @@ namespace Localization2
             // refresh entry is taken only under the condition below.
             string refreshKey = refreshNames.FirstOrDefault(name => name == accessKey);
 
-            if (refreshKey == null && !JwtTokens.IsExpired(accessToken))
+            if (refreshKey == null && !JwtTokens.HasLiveExpiry(accessToken))
             {
                 refreshKey = refreshNames.FirstOrDefault();
             }
@@ -492,7 +492,7 @@ namespace Localization2
             // is kept only if both entries share a name. Tokens that are not paired by name are
             // never combined.
             bool preferRefresh =
-                !JwtTokens.IsExpired(accessToken) && !string.IsNullOrWhiteSpace(refreshKey) && JwtTokens.IsInvalidToken(refreshToken);
+                !JwtTokens.HasLiveExpiry(accessToken) && !string.IsNullOrWhiteSpace(refreshKey) && JwtTokens.IsValidToken(refreshToken);
 
             return preferRefresh
                 ? new AuthTokens(refreshKey, accessKey == refreshKey ? accessToken : null, refreshToken, 0)

@@ -67,7 +67,7 @@ public sealed class SessionRefresher {
                 // Without a refresh token no request can be made, so the caller is told a new
                 // login is needed.
                 if (string.IsNullOrWhiteSpace(state.Session.RefreshToken)) {
-                    return new RefreshOutcome(Success: false, StringTable.COs(), NeedLogin: true, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, null);
+                    return new RefreshOutcome(Success: false, StringTable.COs(), SessionInvalid: true, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, null);
                 }
 
                 sessionManager.LogInfo(StringTable.COT() + state.OperationId + StringTable.alk() + state.Session.Revision + StringTable.COt() + JwtTokens.ShortHash(state.Session.RefreshToken));
@@ -112,7 +112,7 @@ public sealed class SessionRefresher {
                     handler.AppendLiteral(StringTable.arl());
                     handler.AppendFormatted(stopwatch.ElapsedMilliseconds);
                     sessionManager.LogWarning(handler.ToStringAndClear());
-                    return new RefreshOutcome(Success: false, string.IsNullOrWhiteSpace(response.Message) ? StringTable.COV() : response.Message, unauthorized, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, null);
+                    return new RefreshOutcome(Success: false, string.IsNullOrWhiteSpace(response.Message) ? StringTable.COV() : response.Message, unauthorized, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, null);
                 }
 
                 // A success response is applied only when all three fields are present and the
@@ -120,7 +120,7 @@ public sealed class SessionRefresher {
                 // another account could replace this session.
                 if (string.IsNullOrWhiteSpace(response.UserId) || string.IsNullOrWhiteSpace(response.AccessToken) || string.IsNullOrWhiteSpace(response.RefreshToken) || response.UserId.Trim() != state.Session.UserId) {
                     sessionManager.LogWarning(StringTable.COv() + state.OperationId + StringTable.alk() + state.Session.Revision);
-                    return new RefreshOutcome(Success: false, StringTable.COW(), NeedLogin: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, null);
+                    return new RefreshOutcome(Success: false, StringTable.COW(), SessionInvalid: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, null);
                 }
 
                 // The operation id and the session it started from let the manager reject this
@@ -133,11 +133,11 @@ public sealed class SessionRefresher {
                 // Not applied without a hard error means the result was rejected, so the call
                 // fails without a login prompt.
                 if (!result.Applied) {
-                    return new RefreshOutcome(Success: false, StringTable.COw(), NeedLogin: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, null);
+                    return new RefreshOutcome(Success: false, StringTable.COw(), SessionInvalid: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, null);
                 }
 
                 sessionManager.LogInfo(StringTable.COX() + state.OperationId + StringTable.alk() + result.Revision + StringTable.bJI() + response.HttpStatus + StringTable.arl() + stopwatch.ElapsedMilliseconds + StringTable.COx() + JwtTokens.ShortHash(response.RefreshToken.Trim()) + StringTable.COY() + (result.FullyPersisted ? StringTable.COZ() : StringTable.COy()));
-                return new RefreshOutcome(Success: true, StringTable.bjJ(), NeedLogin: false, state.Session.Revision, result.AccessPersisted, result.RefreshPersisted, SessionInvalidated: false, result.Revision);
+                return new RefreshOutcome(Success: true, StringTable.bjJ(), SessionInvalid: false, state.Session.Revision, result.AccessPersisted, result.RefreshPersisted, Discarded: false, result.Revision);
             }
             finally {
                 if (lockHandle != null) {
@@ -150,7 +150,7 @@ public sealed class SessionRefresher {
         }
         catch (Exception ex) {
             sessionManager.LogWarning(StringTable.COz() + state.OperationId + StringTable.alk() + state.Session.Revision + StringTable.arl() + stopwatch.ElapsedMilliseconds + StringTable.bIc() + ex.GetType().Name + StringTable.LH() + ex.HResult.ToString(StringTable.StringAt653()));
-            return new RefreshOutcome(Success: false, StringTable.CoA(), NeedLogin: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, null);
+            return new RefreshOutcome(Success: false, StringTable.CoA(), SessionInvalid: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, null);
         }
         finally {
             // Released here, not in the inner finally, because the gate is taken before the lock
@@ -169,16 +169,16 @@ public sealed class SessionRefresher {
 
     private RefreshOutcome AdoptConcurrentRefresh(AuthTokens current, ref RefreshState state) {
         sessionManager.LogInfo(StringTable.bfs() + state.OperationId + StringTable.alk() + current.Revision + StringTable.bFu() + JwtTokens.ShortHash(current.RefreshToken));
-        return new RefreshOutcome(Success: true, StringTable.bfT(), NeedLogin: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, current.Revision);
+        return new RefreshOutcome(Success: true, StringTable.bfT(), SessionInvalid: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, current.Revision);
     }
 
     private RefreshOutcome SkippedOutcome(ref RefreshState state) {
-        return new RefreshOutcome(Success: false, StringTable.bft(), NeedLogin: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: false, null);
+        return new RefreshOutcome(Success: false, StringTable.bft(), SessionInvalid: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: false, null);
     }
 
     private RefreshOutcome InvalidatedOutcome(ref RefreshState state) {
         sessionManager.LogInfo(StringTable.bfU() + state.OperationId + StringTable.bfu() + state.Session.Revision + StringTable.bfV() + sessionManager.Snapshot.Revision);
-        return new RefreshOutcome(Success: false, StringTable.bfv(), NeedLogin: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, SessionInvalidated: true, null);
+        return new RefreshOutcome(Success: false, StringTable.bfv(), SessionInvalid: false, state.Session.Revision, AccessPersisted: false, RefreshPersisted: false, Discarded: true, null);
     }
 
     /// <summary>

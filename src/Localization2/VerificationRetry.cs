@@ -7,7 +7,7 @@ namespace Localization2;
 /// </summary>
 internal static class VerificationRetry
 {
-    public static readonly TimeSpan[] BackoffIntervals = new[]
+    public static readonly TimeSpan[] RetryDelays = new[]
     {
         TimeSpan.FromSeconds(5),
         TimeSpan.FromSeconds(30),
@@ -34,7 +34,7 @@ internal static class VerificationRetry
         var retryCount = 0;
         // Runs at most three retries, one per interval, so the total wait is at most 5 s + 30 s +
         // 2 min = 155 s.
-        foreach (var interval in BackoffIntervals)
+        foreach (var interval in RetryDelays)
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Checked before each wait so the loop ends at once when every entry is already

@@ -52,18 +52,18 @@ namespace Localization2
         }
 
         /// <summary>
-        /// A token without a readable expiry is never treated as expired; only a parsed time at or
-        /// before now counts.
+        /// True only for a token with a readable expiry after now; a token without one is not
+        /// live.
         /// </summary>
-        public static bool IsExpired(string token) => GetExpiration(token) is { } exp && exp <= DateTimeOffset.UtcNow;
+        public static bool HasLiveExpiry(string token) => GetExpiration(token) is { } exp && exp > DateTimeOffset.UtcNow;
 
         /// <summary>
-        /// Blank tokens are not reported invalid; any other token is invalid when it lacks exactly
-        /// three dot-separated parts or has passed its expiry.
+        /// A blank token is not valid; any other token is valid when it has exactly three
+        /// dot-separated parts and has not passed a readable expiry.
         /// </summary>
-        public static bool IsInvalidToken(string token)
+        public static bool IsValidToken(string token)
             => !string.IsNullOrWhiteSpace(token)
-            && (token.Trim().Split('.').Length != 3 || IsExpired(token));
+            && token.Trim().Split('.').Length == 3 && !(GetExpiration(token) is { } exp && exp <= DateTimeOffset.UtcNow);
 
         public static string DescribeExpiry(string token)
         {

@@ -8,7 +8,7 @@ public sealed class BatteryPlugin : PluginBase
 {
     public static readonly PluginManifest DefaultMetadata = new()
     {
-        Id = Guid.Parse("d6b1f2a0-9c4b-4d2e-8a15-6f3c9d2e1b48"),
+        Id = Guid.Parse("d6b1f2a0-9c4b-4d2e-8a15-6f3c9d2e1b48").ToString(),
         BrandName = "红龙",
         Version = new Version(1, 0, 0),
         Is24GPlugin = true,

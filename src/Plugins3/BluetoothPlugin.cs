@@ -35,7 +35,7 @@ public sealed class BluetoothPlugin : PluginBase
     /// </summary>
     public IBatteryProvider CreateBatteryProvider()
     {
-        return new BatteryProvider(
+        return new BatteryScanning.BatteryProvider(
             callback => new BleAdvertisementScanner(callback),
             BleAdvertisementScanner.FindDevicesAsync,
             null);

@@ -8,6 +8,9 @@ using Localization;
 using System.Diagnostics;
 using UsbCapture;
 
+using DeviceRecord = App.Devices.DeviceRecord;
+using DeviceScanner = UsbCapture.DeviceScanner;
+using ProtocolFrames = Devices.ProtocolFrames;
 namespace Plugins3;
 
 /// <summary>
@@ -144,7 +147,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                         // otherwise the unverified state is reported.
                         bool flag = models.Length > 1
                             || (record.Model is not null && matchedModel is not null && record.Model != matchedModel)
-                            || (candidates.Length == 0 && entries.Any(entry => ProtocolFrames.IsKnownModel(entry.ProductName) || FrameDecoder.IsKnownModel(entry.ProductName)));
+                            || (candidates.Length == 0 && entries.Any(entry => ProtocolFrames.IsKnownModel(entry.ProductName) || FrameDecoder.IsTargetName(entry.ProductName)));
                         if (flag)
                         {
                             record.ClearVerification();

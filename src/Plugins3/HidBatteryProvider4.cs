@@ -15,6 +15,8 @@ using HidSharp;
 using Localization;
 using UsbCapture;
 
+using BatteryStatus3 = App.Codecs.BatteryStatus3;
+using DeviceScanner = UsbCapture.DeviceScanner;
 namespace Plugins3;
 
 public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable

@@ -2,6 +2,7 @@ using System;
 using App.Codecs;
 using UsbCapture;
 
+using DeviceRegistry = App.Codecs.DeviceRegistry;
 #pragma warning disable CS0419
 namespace Plugins3;
 

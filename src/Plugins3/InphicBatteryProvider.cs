@@ -9,6 +9,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using UsbCapture;
 
+using DeviceScanner = UsbCapture.DeviceScanner;
 namespace Plugins3;
 
 /// <summary>

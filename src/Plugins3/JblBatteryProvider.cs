@@ -13,6 +13,8 @@ using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
 using Localization;
 
+using DeviceDescriptor = App.Codecs.DeviceDescriptor;
+using DeviceProfile2 = App.Devices.DeviceProfile2;
 namespace Plugins3;
 
 public sealed class JblBatteryProvider : IBatteryProvider

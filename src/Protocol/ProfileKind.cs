@@ -3,11 +3,11 @@
 namespace Protocol;
 
 /// <summary>
-/// None is zero, the default when no profile is set.
+/// Default is zero, the value when no profile is set.
 /// </summary>
 internal enum ProfileKind
 {
-    None = 0,
+    Default = 0,
     Basic = 1,
     Extended = 2
 }

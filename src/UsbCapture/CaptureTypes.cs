@@ -9,17 +9,16 @@ namespace UsbCapture
     internal delegate bool RetryStep<TInput, TResult>(TInput input, int attempt, out TResult result);
     internal enum PluginDefaults
     {
-        None = 0,
-        Battery = 1,
-        Lighting = 2,
-        Dpi = 3,
-        PollingRate = 4,
-        Sleep = 5,
-        All = 6,
+        A = 0,
+        a = 1,
+        B = 2,
+        b = 3,
+        C = 4,
+        HoldDuration = 5,
     }
     internal interface ControllerPresenceSource
     {
-        ScanOptions Detect(CancellationToken cancellationToken);
+        ScanOptions GetScanOptions(CancellationToken cancellationToken);
     }
     /// <summary>
     /// A plugin exposes metadata and creates a battery provider. IsEnabled is settable at runtime.
@@ -36,6 +35,8 @@ namespace UsbCapture
         NotFound = 1,
         InvalidFormat = 2,
         AccessDenied = 3,
+        UnsupportedVersion = 4,
+        FileTooLarge = 5,
     }
     public interface DeviceSession
     {

@@ -23,14 +23,14 @@ namespace UsbCapture
         /// <summary>
         /// Null means the file carries no settings at all.
         /// </summary>
-        public AppSettings? Settings { get; set; }
+        public ExportedSettings? Settings { get; set; }
     }
 
     /// <summary>
     /// Every section is nullable so a partial export or an older file can omit a whole section
     /// without failing to deserialize.
     /// </summary>
-    internal sealed class AppSettings
+    internal sealed class ExportedSettings
     {
         // 通用
         public GeneralSettings? General { get; set; }

@@ -99,10 +99,10 @@ public sealed class DeviceRegistry
     public bool IsAvailable(string? id, DeviceSource source, bool allowUnregistered)
     {
         var device = Find(id);
-        // Bluetooth and Serial sources count as available only when no plugin has claimed the id.
-        // For other sources, with allowUnregistered set, the id must be registered under that same
-        // source.
-        return source is DeviceSource.Bluetooth or DeviceSource.Serial ? device == null : !allowUnregistered || device?.Source == source;
+        // The system Bluetooth sources (classic and BLE) count as available only when no plugin
+        // has claimed the id. For other sources, with allowUnregistered set, the id must be
+        // registered under that same source.
+        return source is DeviceSource.Classic or DeviceSource.Ble ? device == null : !allowUnregistered || device?.Source == source;
     }
 
     public void RemoveByPlugin(string pluginId)

@@ -24,7 +24,7 @@ internal static class SettingsBackup
         {
             AppVersion = global::App.Controls.AppInfo.DisplayVersion,
             ExportedAtUtc = DateTimeOffset.UtcNow,
-            Settings = new AppSettings
+            Settings = new ExportedSettings
             {
                 General = new GeneralSettings
                 {
@@ -125,7 +125,7 @@ internal static class SettingsBackup
     /// A null section or member means "keep the current value", so a partial document changes only
     /// what it names. The tray values above are the exception.
     /// </summary>
-    private static void ApplyCoreSettings(AppSettings settings)
+    private static void ApplyCoreSettings(ExportedSettings settings)
     {
         if (settings.General is { } general)
         {

@@ -10,6 +10,7 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using Localization;
 using UsbCapture;
+using DeviceStream = DeviceCatalog.DeviceStream;
 
 namespace App.Audeze;
 

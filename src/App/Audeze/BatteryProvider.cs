@@ -13,13 +13,14 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using Localization;
 using UsbCapture;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace App.Audeze
 {
     /// <summary>
     /// Provides audeze headphone device discovery and battery reading via USB HID.
     /// </summary>
-    public sealed class BatteryProvider : IBatteryProvider
+    public sealed class AudezeBatteryProvider : IBatteryProvider
     {
         /// <summary>
         /// Limit on the total wait for one probe's reply.

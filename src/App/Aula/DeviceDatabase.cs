@@ -562,3 +562,17 @@ internal static class DeviceDatabase
         return string.Concat(s.Where(c => !char.IsWhiteSpace(c))).ToUpperInvariant();
     }
 }
+
+/// <summary>
+/// One model descriptor: the family, the two model bytes the receiver reports and the model name.
+/// Key has the form MapModel builds from the same two bytes, so FindDescriptor takes its result.
+/// </summary>
+internal sealed record Device(string Family, int Cid, int Mid, string Name)
+{
+    public string Key => $"{StringTable.Bqo()}{Cid}{StringTable.StringAt649()}{Mid}";
+}
+
+/// <summary>
+/// One hardware record: the family, vendor and product id, whether the record has no name, and the name.
+/// </summary>
+internal sealed record DeviceInfo(string Family, int Vid, int Pid, bool IsUnnamed, string? Name);

@@ -632,13 +632,13 @@ public sealed class HidBatteryProvider : IBatteryProvider
     {
         switch (DeviceProtocol4.GetDeviceKind(productId))
         {
-            case ReportKind.A:
+            case ReportKind.Sh:
                 yield return new QueryCommand(StringTable.GetString12887(), Array.Empty<byte[]>(), QueryKind2.Current);
                 break;
-            case ReportKind.a:
+            case ReportKind.Sa:
                 yield return new QueryCommand(StringTable.GetString12886(), Array.Empty<byte[]>(), QueryKind2.Current);
                 break;
-            case ReportKind.b:
+            case ReportKind.Mh:
                 yield return new QueryCommand(StringTable.GetString12885(), Array.Empty<byte[]>(), QueryKind2.Window);
                 break;
             default:
@@ -1331,3 +1331,8 @@ public sealed class HidBatteryProvider : IBatteryProvider
         public bool UiReported { get; set; }
     }
 }
+
+/// <summary>
+/// One physical device: its key and its HID interfaces, best first.
+/// </summary>
+internal sealed record DeviceGroup<TKey, TDevices>(TKey PhysicalKey, TDevices Devices);

@@ -62,6 +62,11 @@ internal sealed class BatteryDevice
     public bool LevelUpdateFailed(IBatteryProviderContext context, int? level) =>
         level is { } value && !context.TryUpdateLevel(Id, value);
 
+    // True when the device must be queried: always on a plain scan, and with a level only when the
+    // context could not apply it to the current device.
+    public bool PollNeeded(IBatteryProviderContext context, int? level) =>
+        level is null || LevelUpdateFailed(context, level);
+
     // Registers the receiver as a candidate and adopts the routed device id once one resolves.
     public void PublishDevice(IBatteryProviderContext context)
     {

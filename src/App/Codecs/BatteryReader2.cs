@@ -3,7 +3,7 @@ namespace App.Codecs;
 using System.Runtime.CompilerServices;
 using Core;
 using EasyBluetooth.Services;
-using Devices;
+using global::Devices;
 
 /// <summary>
 /// Reads battery state through a probe output and one or more input interfaces, spending one shared

@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using Core;
 using EasyBluetooth.Services;
-using Devices;
+using global::Devices;
 
 /// <summary>
 /// Tries each device in order with a two-step exchange: a model poll, then a battery query. The

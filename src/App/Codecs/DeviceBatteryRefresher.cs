@@ -8,6 +8,8 @@ using global::EasyBluetooth.Services.Providers;
 using global::App.Devices;
 using global::Devices;
 using global::Battery.Plugins;
+using DeviceReport = Devices.DeviceReport;
+using BatteryState = Devices.BatteryState;
 
 namespace App.Codecs;
 

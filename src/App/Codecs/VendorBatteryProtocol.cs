@@ -1,6 +1,6 @@
 namespace App.Codecs;
 
-using Devices;
+using global::Devices;
 using Localization;
 
 internal static class DeviceRegistry2

@@ -292,7 +292,7 @@ namespace App.Controls
                 // The session write lock is held across the request and TryPersist so no refresh
                 // or other sign-in can replace the session between the server reply and storing
                 // it.
-                using (await AuthService.Session.AcquireWriteLockAsync(default).ConfigureAwait(false))
+                using (await AuthService.Session.AcquireLockAsync(default).ConfigureAwait(false))
                 {
                     var form = new List<KeyValuePair<string, string>>
                     {
@@ -366,7 +366,7 @@ namespace App.Controls
 
                             // Success is reported only when the new tokens were actually stored; a
                             // server success that cannot be persisted is returned as a failure.
-                            PersistenceResult persisted = AuthService.Session.TryPersist(
+                            PersistenceResult persisted = AuthService.Session.SignIn(
                                 newUserId, accessToken, refreshToken, StringTable.BindReferralSource(), null, null);
                             return persisted.Applied
                                 ? (true, StringTable.BindSucceeded(), outcome)
@@ -647,13 +647,13 @@ namespace App.Controls
             ExpirationQueryResult BuildDiscardedResult()
             {
                 return new ExpirationQueryResult(
-                    StatusCode: -1,
+                    Code: -1,
                     Message: StringTable.AuthSessionDiscarded(),
-                    RequiresLogin: true,
-                    VpnPassword: string.Empty,
+                    DataIsNull: true,
+                    Timestamp: string.Empty,
                     UserId: userIdLabel,
-                    VpnUsername: string.Empty,
-                    StartTime: string.Empty);
+                    ExpireTime: string.Empty,
+                    Sign: string.Empty);
             }
 
             try
@@ -673,7 +673,7 @@ namespace App.Controls
                 httpStatusCode = (int)response.StatusCode;
                 // The session may have changed while the request was in flight; an answer for a
                 // superseded session is dropped rather than reported to the caller.
-                if (!AuthService.Session.IsCurrent(expirationSnap))
+                if (!AuthService.Session.IsSnapshotCurrent(expirationSnap))
                 {
                     return BuildDiscardedResult();
                 }
@@ -708,7 +708,7 @@ namespace App.Controls
                             httpStatusCode = (int)response.StatusCode;
                             // Checked again after the retry, since the session can change during
                             // the second request too.
-                            if (!AuthService.Session.IsCurrent(expirationSnap))
+                            if (!AuthService.Session.IsSnapshotCurrent(expirationSnap))
                             {
                                 return BuildDiscardedResult();
                             }
@@ -725,13 +725,13 @@ namespace App.Controls
                             + StringTable.HttpStatusLogLabel() + httpStatusCode
                             + StringTable.ElapsedMsLogLabel() + sw.ElapsedMilliseconds);
                         return new ExpirationQueryResult(
-                            StatusCode: 401,
+                            Code: 401,
                             Message: string.IsNullOrWhiteSpace(refresh.Message) ? StringTable.AuthInvalidSessionRetryTip() : refresh.Message,
-                            RequiresLogin: true,
-                            VpnPassword: string.Empty,
+                            DataIsNull: true,
+                            Timestamp: string.Empty,
                             UserId: userIdLabel,
-                            VpnUsername: string.Empty,
-                            StartTime: string.Empty);
+                            ExpireTime: string.Empty,
+                            Sign: string.Empty);
                     }
                 }
 
@@ -748,13 +748,13 @@ namespace App.Controls
                         + StringTable.HttpStatusLogLabel() + httpStatusCode
                         + StringTable.ElapsedMsLogLabel() + sw.ElapsedMilliseconds);
                     return new ExpirationQueryResult(
-                        StatusCode: -1,
+                        Code: -1,
                         Message: StringTable.ExpirationEmptyBody(),
-                        RequiresLogin: true,
-                        VpnPassword: string.Empty,
+                        DataIsNull: true,
+                        Timestamp: string.Empty,
                         UserId: userIdLabel,
-                        VpnUsername: string.Empty,
-                        StartTime: string.Empty);
+                        ExpireTime: string.Empty,
+                        Sign: string.Empty);
                 }
 
                 using (JsonDocument doc = JsonDocument.Parse(body))
@@ -783,23 +783,23 @@ namespace App.Controls
                         if (dataElement.ValueKind == JsonValueKind.Null)
                         {
                             return new ExpirationQueryResult(
-                                StatusCode: code,
+                                Code: code,
                                 Message: message,
-                                RequiresLogin: true,
-                                VpnPassword: string.Empty,
+                                DataIsNull: true,
+                                Timestamp: string.Empty,
                                 UserId: userIdLabel,
-                                VpnUsername: string.Empty,
-                                StartTime: string.Empty);
+                                ExpireTime: string.Empty,
+                                Sign: string.Empty);
                         }
 
                         return new ExpirationQueryResult(
-                            StatusCode: code,
+                            Code: code,
                             Message: message,
-                            RequiresLogin: false,
-                            VpnPassword: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.VpnPassword)),
+                            DataIsNull: false,
+                            Timestamp: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.Timestamp)),
                             UserId: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.UserId)),
-                            VpnUsername: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.VpnUsername)),
-                            StartTime: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.StartTime)));
+                            ExpireTime: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.ExpireTime)),
+                            Sign: ReadStringPropertyOrDefault(dataElement, nameof(ExpirationQueryResult.Sign)));
                     }
                     else
                     {
@@ -809,13 +809,13 @@ namespace App.Controls
                             + StringTable.BizCodeLogLabel() + bizCode
                             + StringTable.ElapsedMsLogLabel() + sw.ElapsedMilliseconds);
                         return new ExpirationQueryResult(
-                            StatusCode: code,
+                            Code: code,
                             Message: message,
-                            RequiresLogin: true,
-                            VpnPassword: string.Empty,
+                            DataIsNull: true,
+                            Timestamp: string.Empty,
                             UserId: userIdLabel,
-                            VpnUsername: string.Empty,
-                            StartTime: string.Empty);
+                            ExpireTime: string.Empty,
+                            Sign: string.Empty);
                     }
                 }
             }
@@ -840,13 +840,13 @@ namespace App.Controls
             // Every caught failure other than caller cancellation falls through to this result,
             // which asks for login.
             return new ExpirationQueryResult(
-                StatusCode: -1,
+                Code: -1,
                 Message: StringTable.QueryFailedRetryLater(),
-                RequiresLogin: true,
-                VpnPassword: string.Empty,
+                DataIsNull: true,
+                Timestamp: string.Empty,
                 UserId: userIdLabel,
-                VpnUsername: string.Empty,
-                StartTime: string.Empty);
+                ExpireTime: string.Empty,
+                Sign: string.Empty);
         }
 
         private static string DescribeHost(string url)

@@ -15,26 +15,8 @@ using EasyBluetooth.Services;
 using App.Taskbar;
 
 namespace App.Controls{
-    public sealed partial class MainWindow2: global::Microsoft.UI.Xaml.Window, global::System.IDisposable, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class MainWindow2: global::Microsoft.UI.Xaml.Window, global::System.IDisposable
     {
-        [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool DestroyIcon(nint iconHandle);
-
-        [DllImport("user32.dll")]
-        private static extern nint GetForegroundWindow();
-
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(nint windowHandle, out uint processId);
-
-        [DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(nint windowHandle);
-
-        [DllImport("user32.dll")]
-        private static extern bool ShowWindow(nint windowHandle, int command);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsIconic(nint windowHandle);
-
         /// <summary>
         /// The Transparent skin gets explicit colours: a background with alpha 0 plus light hover
         /// and pressed tints. Any other skin sets every colour to null, which hands the title bar
@@ -216,7 +198,8 @@ namespace App.Controls{
         {
             try
             {
-                await ThemeConfigService.B(theme, true);
+                ThemeService.ApplySkin(theme, true);
+                await Task.CompletedTask;
             }
             catch
             {

@@ -1491,7 +1491,7 @@ namespace App.Controls
         {
             try
             {
-                string filePath = EasyBluetooth.Services.DeviceIconManager.GetIconFilePath(fileName);
+                string filePath = global::Core.StagedFiles.GetSafeDirectoryPath(fileName);
 
                 if (System.IO.File.Exists(filePath))
                 {

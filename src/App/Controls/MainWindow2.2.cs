@@ -14,7 +14,7 @@ using Microsoft.UI.Xaml;
 
 namespace App.Controls
 {
-    public sealed partial class MainWindow2 : Window, IDisposable, Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class MainWindow2 : Window, IDisposable
     {
         /// <summary>
         /// Cleared by the first Activated event, so the one-time work in OnFirstActivated runs once
@@ -42,7 +42,7 @@ namespace App.Controls
         {
             dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
             mainViewModel = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<MainWindowViewModel>(EasyBluetooth.App.Current.Services);
-            LoadXaml();
+            InitializeComponent();
             InitializeGuide();
             Localizer.LocalizeObject(this);
             if (contentHost.Resources.TryGetValue(StringTable.mQ(), out var storyboard) && storyboard is Microsoft.UI.Xaml.Media.Animation.Storyboard sb)
@@ -86,7 +86,7 @@ namespace App.Controls
             InitializeTrayIcon();
             Title = StringTable.kq();
             ViewModel.RequestTrayIconUpdate += UpdateTrayIcon;
-            ViewModel.RequestSettingsDialog += RefreshAsync;
+            ViewModel.RequestSettingsDialog += OpenSettingsAsync;
             ViewModel.RequestShowWindow += ShowMainWindow2;
             ViewModel.RequestOpenDeviceDetails += ShowDeviceDetails;
             ViewModel.RequestExit += ExitApplication;
@@ -96,10 +96,10 @@ namespace App.Controls
             AuthService.VipStateChanged += QueueBatteryRefresh;
             ThemePreviewManager.PreviewStarted += ShowOverlay;
             ThemePreviewManager.CountdownTick += UpdateOverlayText;
-            ThemePreviewManager.PreviewExpired += ApplyThemeAsync;
+            ThemePreviewManager.PreviewExpired += OnPreviewExpiredAsync;
             ThemePreviewManager.PreviewCancelled += HideOverlay;
             Activated += OnFirstActivated;
-            ViewModel.RequestOpenAbout += OpenAboutWindow;
+            ViewModel.RequestOpenAbout += OpenAbout;
             ViewModel.RequestOpenFeedback += ShowFeedback;
             ViewModel.RequestToggleAnnouncementsPanel += ToggleAnnouncementsPanel;
             CreateSpinAnimations();
@@ -644,9 +644,9 @@ namespace App.Controls
         /// </summary>
         private static (int CursorX, int CursorY) GetCursorPosition()
         {
-            if (DpiHelper.A(out var point))
+            if (DpiHelper.GetCursorPos(out var point))
             {
-                return (point.A, point.a);
+                return (point.X, point.Y);
             }
             return (0, 0);
         }

@@ -20,7 +20,7 @@ namespace App.Controls
     {
         private delegate nint NativeWndProc(nint hwnd, int message, nint wParam, nint lParam, ref bool handled);
 
-        private async Task ApplyThemeAsync(ThemeService.ThemeSkin theme)
+        private async Task OnPreviewExpiredAsync(ThemeService.ThemeSkin theme)
         {
             // Bringing the window forward is best effort; any failure is swallowed so the theme
             // notice is still shown.

@@ -58,7 +58,7 @@ namespace App.Controls
 
         #region 动画与视觉效果 / Animation & Visual Effects
         // 设备详情独立窗口 / Standalone device details window
-        private global::EasyBluetooth.Views.DeviceDetailsWindow? deviceDetailsWindow;
+        private global::EasyBluetooth.Views.DeviceDetailsWindow? reusableDetailsWindow;
         // Announcement details window
         private global::EasyBluetooth.Views.AnnouncementDetailsWindow? announcementDetailsWindow;
 
@@ -114,63 +114,6 @@ namespace App.Controls
         private DispatcherQueueInitializer titleBarHelper = null!;
         private DesktopAcrylicController? acrylicController;
         private SystemBackdropConfiguration? backdropConfiguration;
-
-        #region 界面元素 / UI elements
-        private Grid rootGrid;
-        private Image logoImage;
-        private Grid contentGrid;
-        private Border overlayBorder;
-        private Grid headerGrid;
-        private Grid bodyGrid;
-        private Grid footerGrid;
-        private Grid overlayGrid;
-        private Microsoft.UI.Xaml.Media.TranslateTransform guideTranslate;
-        private Border leftBorder;
-        private Border rightBorder;
-        private ListView deviceList;
-        private TextBlock statusText;
-        private Button inviteButton;
-        private Button closeButton;
-        private Microsoft.UI.Xaml.Media.ScaleTransform guideScale;
-        private TextBlock percentText;
-        private Grid contentHost;
-        private Border guideContainer;
-        private Border pluginGuideBorder;
-        private global::EasyBluetooth.Views.PluginGuideCard pluginGuideCard;
-        private ItemsControl navItems;
-        private TextBlock subtitleText;
-        private Button guideActionButton;
-        private Microsoft.UI.Xaml.Media.Animation.Storyboard collapseStoryboard;
-        private StackPanel headerPanel;
-        private StackPanel bodyPanel;
-        private StackPanel footerPanel;
-        private Microsoft.UI.Xaml.Shapes.Rectangle dividerRectangle;
-        private Button minimizeButton;
-        private Button maximizeButton;
-        private Button refreshButton;
-        private Button settingsButton;
-        private Button aboutButton;
-        private Button helpButton;
-        private Button guideInviteButton;
-        private MenuFlyoutItem showMenuItem;
-        private MenuFlyoutItem connectMenuItem;
-        private MenuFlyoutItem disconnectMenuItem;
-        private PathIcon inviteIcon;
-        private PathIcon closeIcon;
-        private Border detailsBorder;
-        private PathIcon expandIcon;
-        private PathIcon collapseIcon;
-        private Microsoft.UI.Xaml.Media.RotateTransform expandRotate;
-        private Microsoft.UI.Xaml.Media.RotateTransform collapseRotate;
-        private TextBlock versionText;
-        private Grid sidebarGrid;
-        private TextBlock deviceNameText;
-        private TextBlock addressText;
-        private TextBlock statusLabelText;
-        private Microsoft.UI.Xaml.Media.RectangleGeometry clipGeometry;
-        private Microsoft.UI.Xaml.Media.RectangleGeometry shadowClipGeometry;
-        private Microsoft.UI.Xaml.Shapes.Path iconPath;
-        #endregion
 
         [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
         private static extern bool DestroyIcon(
@@ -292,7 +235,7 @@ namespace App.Controls
                 return 1.0;
             }
 
-            uint af = DpiHelper.A(windowHandle);
+            uint af = DpiHelper.GetDpiForWindow(windowHandle);
             // The scale is relative to 96 DPI. For example, 144 DPI gives 1.5.
             return af / 96.0;
         }
@@ -490,7 +433,7 @@ namespace App.Controls
         /// <summary>当前 DPI 下的最小窗口尺寸(物理像素) / Minimum window size at current DPI (physical pixels)</summary>
         private (int, int) GetMinimumWindowSize()
         {
-            uint af = windowHandle == nint.Zero ? 96u : DpiHelper.A(windowHandle);
+            uint af = windowHandle == nint.Zero ? 96u : DpiHelper.GetDpiForWindow(windowHandle);
             double ag = af / 96.0;
             // A DPI change since the last call requests a fresh width pass, because defaultWidth
             // is in DIP and the measured panel widths can change with scaling. The size returned
@@ -507,7 +450,7 @@ namespace App.Controls
             int ah = Math.Max((int)Math.Round(defaultWidth * ag), MinWindowHeight);
             int ai = (int)Math.Round(BaseInsetOffset * ag);
             global::EasyBluetooth.Services.Logger.A(
-                $"{StringTable.mG()}{DpiHelper.A(windowHandle)}{StringTable.mg()}{ag.ToString(StringTable.mH())}{StringTable.mh()}{ah}{StringTable.StringAt609()}{ai}",
+                $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{ag.ToString(StringTable.mH())}{StringTable.mh()}{ah}{StringTable.StringAt609()}{ai}",
                 StringTable.mI(), StringTable.mD(), 348);
             return (ah, ai);
         }
@@ -520,7 +463,7 @@ namespace App.Controls
             int ag = (int)Math.Round(700 * af);
             int ah = (int)Math.Round(700 * af);
             global::EasyBluetooth.Services.Logger.A(
-                $"{StringTable.mG()}{DpiHelper.A(windowHandle)}{StringTable.mg()}{af.ToString(StringTable.mH())}{StringTable.mi()}{ag}{StringTable.StringAt609()}{ah}",
+                $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{af.ToString(StringTable.mH())}{StringTable.mi()}{ag}{StringTable.StringAt609()}{ah}",
                 StringTable.mJ(), StringTable.mD(), 367);
             return (ag, ah);
         }
@@ -543,8 +486,8 @@ namespace App.Controls
             {
                 var (ak, al) = GetMinimumWindowSize();
                 DpiHelper.MinMaxInfo* am = (DpiHelper.MinMaxInfo*)ai;
-                am->b.A = ak;
-                am->b.a = al;
+                am->ptMinTrackSize.X = ak;
+                am->ptMinTrackSize.Y = al;
                 aj = true;
             }
 

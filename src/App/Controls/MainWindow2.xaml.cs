@@ -31,23 +31,8 @@ using Windows.Foundation;
 #pragma warning disable CS8618
 namespace App.Controls;
 
-public sealed partial class MainWindow2 : Window, IDisposable, IComponentConnector
+public sealed partial class MainWindow2 : Window, IDisposable
 {
-  [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
-  private static extern bool DestroyIcon(IntPtr p0);
-
-  [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
-  private static extern IntPtr GetForegroundWindow();
-
-  [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-  private static extern uint GetWindowThreadProcessId(IntPtr p0, out uint p1);
-
-  [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-  private static extern bool ShowWindow(IntPtr p0, int p1);
-
-  [DllImport("user32.dll", EntryPoint = "IsIconic")]
-  private static extern bool IsIconic(IntPtr p0);
-
   private MenuFlyout BuildContextMenu()
   {
     MainWindow2.MenuCommandHandler handler = new MainWindow2.MenuCommandHandler();
@@ -309,8 +294,8 @@ public sealed partial class MainWindow2 : Window, IDisposable, IComponentConnect
     this.disposed = true;
     EasyBluetooth.App.Current.PluginGuide.b();
     this.pluginGuideCard.Detach();
-    this.has?.CloseForShutdown();
-    this.has = (DeviceDetailsWindow) null;
+    this.reusableDetailsWindow?.CloseForShutdown();
+    this.reusableDetailsWindow = (DeviceDetailsWindow) null;
     this.Closed -= new TypedEventHandler<object, WindowEventArgs>(this.OnWindowClosed);
     this.Activated -= new TypedEventHandler<object, WindowActivatedEventArgs>(this.OnFirstActivated);
     if (this.activatedHandler != null)
@@ -319,10 +304,10 @@ public sealed partial class MainWindow2 : Window, IDisposable, IComponentConnect
       this.activatedHandler = (TypedEventHandler<object, WindowActivatedEventArgs>) null;
     }
     this.appWindow.Closing -= new TypedEventHandler<AppWindow, AppWindowClosingEventArgs>(this.OnWindowClosing);
-    WindowDetacher.A((Window) this, (object) this.componentBindings);
-    this.componentBindings?.ResetComponents();
+    WindowDetacher.A((Window) this, (object) this.Bindings);
+    this.Bindings?.StopTracking();
     this.ViewModel.RequestTrayIconUpdate -= new System.Action<int>(this.UpdateTrayIcon);
-    this.ViewModel.RequestSettingsDialog -= new Func<Task>(this.RefreshAsync);
+    this.ViewModel.RequestSettingsDialog -= new Func<Task>(this.OpenSettingsAsync);
     this.ViewModel.RequestShowWindow -= new System.Action(this.ShowMainWindow2);
     this.ViewModel.RequestOpenDeviceDetails -= new System.Action<DeviceModel>(this.ShowDeviceDetails);
     this.ViewModel.RequestExit -= new System.Action(this.ExitApplication);
@@ -336,7 +321,7 @@ public sealed partial class MainWindow2 : Window, IDisposable, IComponentConnect
     this.ViewModel.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(this.OnViewModelPropertyChanged);
     ThemePreviewManager.PreviewStarted -= new System.Action<int>(this.ShowOverlay);
     ThemePreviewManager.CountdownTick -= new System.Action<int>(this.UpdateOverlayText);
-    ThemePreviewManager.PreviewExpired -= new Func<ThemeService.ThemeSkin, Task>(this.ApplyThemeAsync);
+    ThemePreviewManager.PreviewExpired -= new Func<ThemeService.ThemeSkin, Task>(this.OnPreviewExpiredAsync);
     ThemePreviewManager.PreviewCancelled -= new System.Action(this.HideOverlay);
     this.overlayHost?.C();
     this.overlayHost = (WindowStateManager) null;
@@ -453,15 +438,5 @@ public sealed partial class MainWindow2 : Window, IDisposable, IComponentConnect
         return obj2;
     }
     return default (T);
-  }
-
-  [DebuggerNonUserCode]
-  [GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2511")]
-  public void LoadXaml()
-  {
-    if (this.contentLoaded)
-      return;
-    this.contentLoaded = true;
-    Application.LoadComponent((object) this, new Uri(StringTable.Ob()), ComponentResourceLocation.Application);
   }
 }

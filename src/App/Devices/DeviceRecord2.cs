@@ -114,7 +114,7 @@ internal sealed class DeviceRecord2
         // again once samples stop.
         LastSampleUtc = sampleTime;
         SleepReported = false;
-        context.UpsertDevice(Localization.StringTable.GetDisplayName(), Id, level, charging ? Localization.StringTable.GetChargingStatus() : Localization.StringTable.GetNormalStatus(), EasyBluetooth.Models.DeviceSource.Lingbao, showInSignalList: false, isOnline: false, preferRomBattery: false, charging, isDisconnected: false, lastSample: sampleTime);
+        context.UpsertDevice(Localization.StringTable.GetDisplayName(), Id, level, charging ? Localization.StringTable.GetChargingStatus() : Localization.StringTable.GetNormalStatus(), EasyBluetooth.Models.DeviceSource.Lingbao, false, false, false, charging, false, sampleTime);
         return true;
     }
 

@@ -54,6 +54,13 @@ namespace App.Devices
         Mouse = 1,
         Keyboard = 2,
         Headset = 3,
+        HID = 4,
+        GOSPY = 5,
+        SetPoint = 6,
+        Gaming = 7,
+        FeatureReport = 8,
+        Hidpp = 9,
+        HidppTws = 10,
     }
     /// <summary>
     /// Milliseconds is a tick count for timeouts. Delay honours cancellation.
@@ -70,6 +77,12 @@ namespace App.Devices
         Usb = 1,
         Dongle = 2,
         Bluetooth = 3,
+        A = 4,
+        a = 5,
+        B = 6,
+        b = 7,
+        Bluetooth_EF15 = 8,
+        TrackballLeProtocol = 9,
     }
     internal enum DeviceMode
     {
@@ -78,5 +91,11 @@ namespace App.Devices
         Wireless = 2,
         Charging = 3,
         Sleeping = 4,
+        Default = 5,
+        Obsolete = 6,
+        Spare = 7,
+        A6 = 8,
+        Ble = 9,
+        HeadBand = 10,
     }
 }

@@ -9,6 +9,7 @@ using HidSharp;
 using UsbCapture;
 
 namespace App.Devices;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 /// <summary>
 /// Builds one descriptor per matching HID interface, flagging whether its battery reports look

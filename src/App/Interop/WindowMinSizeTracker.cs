@@ -154,8 +154,8 @@ namespace App.Interop
             {
                 var (width, height) = GetMinSizePhysical();
                 var info = Marshal.PtrToStructure<global::App.Controls.DpiHelper.MinMaxInfo>(lParam);
-                info.MinTrackSize.X = width;
-                info.MinTrackSize.Y = height;
+                info.ptMinTrackSize.X = width;
+                info.ptMinTrackSize.Y = height;
                 Marshal.StructureToPtr(info, lParam, false);
                 // Handled messages return zero and skip the default subclass procedure. Every
                 // other message is forwarded.

@@ -92,7 +92,7 @@ internal sealed class DeviceTrayOverlay : IDisposable
     private int _contentVersion;
     private int _renderedContentVersion = -1;
     private int _hoverIndex = -1;
-    private IReadOnlyList<DisplayDeviceInfo> _entries = Array.Empty<DisplayDeviceInfo>();
+    private IReadOnlyList<TileSprite> _entries = Array.Empty<TileSprite>();
 
     internal long RenderCount { get; private set; }
     internal bool Visible { get; private set; }
@@ -153,7 +153,7 @@ internal sealed class DeviceTrayOverlay : IDisposable
     /// Any exception during rendering hides the strip and reports Failed, so a drawing error never
     /// leaves a half-drawn overlay in the taskbar.
     /// </summary>
-    internal LabelKind TryRender(TaskbarState state, IReadOnlyList<DisplayDeviceInfo> entries, TrayIconRenderer renderer, bool dark, int iconSize, int batterySize)
+    internal LabelKind TryRender(TaskbarState state, IReadOnlyList<TileSprite> entries, TrayIconRenderer renderer, bool dark, int iconSize, int batterySize)
     {
         try
         {
@@ -179,7 +179,7 @@ internal sealed class DeviceTrayOverlay : IDisposable
         return LabelKind.Failed;
     }
 
-    private LabelKind TryRenderCore(TaskbarState state, IReadOnlyList<DisplayDeviceInfo> entries, TrayIconRenderer renderer, bool dark, int iconSize, int batterySize)
+    private LabelKind TryRenderCore(TaskbarState state, IReadOnlyList<TileSprite> entries, TrayIconRenderer renderer, bool dark, int iconSize, int batterySize)
     {
         if (_disposed)
         {
@@ -455,7 +455,7 @@ internal sealed class DeviceTrayOverlay : IDisposable
         return bitmap;
     }
 
-    private void DrawEntry(Graphics graphics, DisplayDeviceInfo entry, int x, int y, int height, bool showName = false, int width = 0)
+    private void DrawEntry(Graphics graphics, TileSprite entry, int x, int y, int height, bool showName = false, int width = 0)
     {
         // Icon and battery are capped to the row height so a small taskbar never clips them.
         int iconSize = Math.Min(_iconSize, height);
@@ -1381,6 +1381,6 @@ internal sealed class DeviceTrayOverlay : IDisposable
         _disposed = true;
         DestroyWindows();
         ClearImageCache();
-        _entries = Array.Empty<DisplayDeviceInfo>();
+        _entries = Array.Empty<TileSprite>();
     }
 }

@@ -519,19 +519,21 @@ public sealed class TrayController : IDisposable
         }
 
         // The shared geometry is cloned so clipping never changes activeGeometry itself.
-        TaskbarState clipped = geometry.Clone();
-        clipped.Bounds = new NativeMethods.NativeRect
+        TaskbarState clipped = geometry with
         {
-            Left = current.Left,
-            Top = current.Top,
-            Right = current.Left + current.Width,
-            Bottom = current.Top + current.Height
+            Bounds = new NativeMethods.NativeRect
+            {
+                Left = current.Left,
+                Top = current.Top,
+                Right = current.Left + current.Width,
+                Bottom = current.Top + current.Height
+            },
+            Intervals = intervals
         };
-        clipped.Intervals = intervals;
         return clipped;
     }
 
-    private bool DrawFrame(AppBarInfo? frame, IReadOnlyList<TrayRenderIcon> entries)
+    private bool DrawFrame(AppBarInfo? frame, IReadOnlyList<TileSprite> entries)
     {
         // While a trial start is pending nothing is drawn here; the trial starts only after a
         // successful ShowActive.
@@ -558,7 +560,7 @@ public sealed class TrayController : IDisposable
         return true;
     }
 
-    private void ShowActive(TaskbarState geometry, IReadOnlyList<TrayRenderIcon> entries)
+    private void ShowActive(TaskbarState geometry, IReadOnlyList<TileSprite> entries)
     {
         rasterCache ??= new DeviceTrayOverlay(dispatcher, ScheduleRefresh, OnOverlayTick, OpenSettings, RaiseBatteryDisplayChanged);
         if (iconsDirty)
@@ -605,7 +607,7 @@ public sealed class TrayController : IDisposable
         ManagementTickCore();
     }
 
-    private void ShowOnScreens(AppBarInfo? frame, IReadOnlyList<TrayRenderIcon> entries, string fallback)
+    private void ShowOnScreens(AppBarInfo? frame, IReadOnlyList<TileSprite> entries, string fallback)
     {
         if (!DrawFrame(frame, entries))
         {
@@ -640,7 +642,7 @@ public sealed class TrayController : IDisposable
                 taskbarHook ??= new ForegroundWatcher(dispatcher, OnWindowSignal);
                 taskbarHook.TrackWindow(frame?.Handle ?? nint.Zero);
                 SyncIdentity(frame);
-                List<TrayRenderIcon> entries = BuildEntries();
+                List<TileSprite> entries = BuildEntries();
                 if (entries.Count == 0)
                 {
                     Fail(DeviceSettingsHelper.DescribeMode(AppSettings.TrayMultiDeviceSelection));
@@ -787,10 +789,10 @@ public sealed class TrayController : IDisposable
         }
     }
 
-    private List<TrayRenderIcon> BuildEntries()
+    private List<TileSprite> BuildEntries()
     {
         HashSet<string> hiddenIds = new(AppSettings.HiddenDeviceIds, StringComparer.OrdinalIgnoreCase);
-        List<TrayRenderIcon> entries = viewModel.Devices
+        List<TileSprite> entries = viewModel.Devices
             .Select(device => ToEntry(device, hiddenIds))
             .ToList();
         DeviceSettings selection = AppSettings.TrayMultiDeviceSelection;
@@ -802,7 +804,7 @@ public sealed class TrayController : IDisposable
             AppSettings.TrayMultiDeviceSelection = selection;
         }
 
-        Dictionary<string, TrayRenderIcon> entriesByKey = entries
+        Dictionary<string, TileSprite> entriesByKey = entries
             .Where(entry => !string.IsNullOrWhiteSpace(entry.State.Key))
             .GroupBy(entry => entry.State.Key, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
@@ -814,7 +816,7 @@ public sealed class TrayController : IDisposable
             .ToList();
     }
 
-    private static TrayRenderIcon ToEntry(DeviceModel device, HashSet<string> hiddenIds)
+    private static TileSprite ToEntry(DeviceModel device, HashSet<string> hiddenIds)
     {
         string status = device.ConnectionStatus ?? StringTable.hx();
         // A sleeping device is never treated as connected, whatever its status text says.
@@ -834,7 +836,7 @@ public sealed class TrayController : IDisposable
         string? iconPath = device.IconConfig?.IsCustomIcon == true && !string.IsNullOrEmpty(device.IconConfig.CustomIconFileName)
             ? StagedFiles.GetSafeDirectoryPath(device.IconConfig.CustomIconFileName)
             : null;
-        return new TrayRenderIcon(record, device.DisplayIconGlyph, iconPath);
+        return new TileSprite(record, device.DisplayIconGlyph, iconPath);
     }
 
     /// <summary>

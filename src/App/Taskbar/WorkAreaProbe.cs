@@ -326,6 +326,14 @@ internal static partial class WorkAreaProbe
         void GetEnumerator(out b condition);
     }
 
+    /// <summary>IUIAutomationCondition: only handed from one call to the next.</summary>
+    [ComImport]
+    [Guid("352ffba8-0973-437c-a61f-f64cafd81df9")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface b
+    {
+    }
+
     [ComImport]
     [Guid("14314595-b4bc-4055-95f2-58f2e42c9855")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

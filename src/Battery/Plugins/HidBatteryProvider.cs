@@ -1,4 +1,5 @@
 namespace Battery.Plugins;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 using System;
 using System.Collections.Generic;

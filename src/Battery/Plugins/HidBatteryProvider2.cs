@@ -14,8 +14,10 @@ using EasyBluetooth.Services.Providers;
 using HidSharp;
 using UsbCapture;
 using Strings = Localization.StringTable;
+using BatteryProtocol2 = App.Codecs.BatteryProtocol2;
 
 namespace Battery.Plugins;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 public sealed class HidBatteryProvider2 : IBatteryProvider
 {

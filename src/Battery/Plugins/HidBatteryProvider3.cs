@@ -14,6 +14,7 @@ using HidSharp;
 using Localization;
 using Microsoft.Win32.SafeHandles;
 using UsbCapture;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace Battery.Plugins
 {

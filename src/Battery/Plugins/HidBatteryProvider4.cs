@@ -12,8 +12,12 @@ using UsbCapture;
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
+using ProtocolFrames = Devices.ProtocolFrames;
+using DeviceRecord = Devices.DeviceRecord;
+using DeviceProber = Devices.DeviceProber;
 
 namespace Battery.Plugins;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 /// <summary>
 /// Battery provider for HID devices that are grouped by physical key and queried with protocol frames.

@@ -8,11 +8,14 @@ namespace EasyBluetooth.Models
     {
         About = 0,
         UpdateHistory = 1,
+        Updates = UpdateHistory,
     }
     public enum ChargingState
     {
         Charging = 0,
         NotCharging = 1,
+        Yes = Charging,
+        No = NotCharging,
     }
     public enum DeviceControlFeatureId
     {
@@ -175,6 +178,7 @@ namespace EasyBluetooth.Models
     public enum HeaderUpgradeAction
     {
         Hidden = 0,
+        None = Hidden,
         VipComparison = 1,
         Addon24GOffer = 2,
     }
@@ -184,6 +188,12 @@ namespace EasyBluetooth.Models
         GeneralComparison = 1,
         VipFeature = 2,
         Addon24G = 3,
+        // Entry points named by their callers; each opens the page of the member it stands for.
+        Vip = Purchase,
+        MainService = Purchase,
+        BackupService = Addon24G,
+        Header24GOffer = Addon24G,
+        HeaderUpgradeMembership = GeneralComparison,
     }
     /// <summary>
     /// Exe offers and Store offers are separate kinds, so a purchase path must match the
@@ -219,6 +229,7 @@ namespace EasyBluetooth.Models
         Digital = 3,
         Native = 4,
         Ring = 5,
+        Modern = Native,
     }
     /// <summary>
     /// Records why the tray picked its device. NoDevices and UnknownBattery cover the cases where

@@ -1,12 +1,5 @@
 namespace EasyBluetooth.Models;
 
-public enum PurchaseEntryPoint
-{
-    GeneralComparison,
-    Addon24G,
-    VipFeature
-}
-
 public readonly record struct PurchaseNavigationState(
     PurchasePage Page,
     int? SelectedServerType);

@@ -57,6 +57,22 @@ public sealed class ExportDeviceSelectionState
         return true;
     }
 
+    /// <summary>
+    /// The devices to export, in the order given: in automatic mode all of them, in custom mode
+    /// those in the tier's profile; the free tier exports only the first.
+    /// </summary>
+    public IReadOnlyList<T> Filter<T>(IEnumerable<T> devices, Func<T, string?> keyOf, bool isVip)
+    {
+        var candidates = devices.Where(device => device != null);
+        if (Custom)
+        {
+            var profile = GetProfile(isVip);
+            candidates = candidates.Where(device => profile.Any(choice => SameKey(choice.Key, keyOf(device))));
+        }
+
+        return (isVip ? candidates : candidates.Take(1)).ToList();
+    }
+
     public void SetProfile(bool isVip, IEnumerable<ExportDeviceChoice> choices)
     {
         var devices = Normalize(choices);

@@ -38,6 +38,7 @@ public static class Logger
     public static void Debug(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void LogDebug(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void WriteDebug(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
+    public static void Syndiag(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void Diag(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void LogMuted(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void LogSubtle(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);

@@ -686,24 +686,6 @@ namespace EasyBluetooth.ViewModels
             RefreshTrayIconFromDevices();
         }
 
-        private async Task RestorePairedBatteryHistoryAsync()
-        {
-            PairedBatteryForegroundService.RunLocalBatteryNamingPass();
-
-            await LastKnownBatteryService.MigrateLegacyNameHistoryAsync();
-
-            var services = App.Current.Services;
-
-            var coordinator = services.GetService(typeof(EasyBluetooth.Services.Coordinators.DeviceCoordinator)) as EasyBluetooth.Services.Coordinators.DeviceCoordinator;
-            // When no coordinator is registered, the result is NotRun and no change is signalled.
-            var result = coordinator != null
-                ? await coordinator.RestorePairedBatteryHistoryAsync("eager startup", System.Threading.CancellationToken.None)
-                : RestoreCoordinationResult.NotRun;
-            if (result.Changed)
-            {
-                ExportPolicyChanged?.Invoke();
-            }
-        }
         public void RefreshHistoricalBatteryDisplay()
         {
             ExportPolicyChanged?.Invoke();

@@ -749,7 +749,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             // Saves state first, then updates the texts from local state only. Any failure leaves
             // the existing texts unchanged.
-            await App.Current.SaveStateAsync();
+            await App.Current.UpdateTrayAsync(true);
 
             SyncEntitlementTextsFromLocalState();
         }

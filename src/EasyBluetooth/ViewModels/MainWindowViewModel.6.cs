@@ -511,7 +511,7 @@ namespace EasyBluetooth.ViewModels
             return AppSettings.LowBatteryThreshold;
         }
 
-        private void RecalculateLowBatteryState(DeviceModel device, bool unsupported)
+        private void RecalculateLowBatteryState(DeviceModel device, bool unsupported = false)
         {
             var effectiveThreshold = ResolveVisualLowBatteryThreshold(device.DeviceId);
             // Devices with unknown battery (negative level) or no support are never flagged low,

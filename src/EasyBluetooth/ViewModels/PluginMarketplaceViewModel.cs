@@ -2,9 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
-using EasyBluetooth.Services.TouchHook;
-using EasyBluetooth.TouchHook.Abstractions;
-using EasyBluetooth.TouchHook.Core;
+using System.Diagnostics;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using App.Controls;
@@ -125,7 +123,7 @@ public partial class PluginMarketplaceViewModel : ObservableObject, IDisposable
         IsBusy = true;
         try
         {
-            var result = await _batteryMonitor.SetPluginEnabledAsync(pluginId, enabled);
+            (bool Success, string Message) result = await _batteryMonitor.SetProviderEnabledAsync(pluginId, enabled);
             Debug.WriteLine($"[PluginMarketplace][VM] SetPluginEnabledAsync serviceResult pluginId={pluginId}, enabled={enabled}, success={result.Success}, message='{result.Message}'");
             // Re-read from the monitor instead of flipping the item locally, so the UI shows the
             // state the monitor actually kept.
@@ -152,7 +150,7 @@ public partial class PluginMarketplaceViewModel : ObservableObject, IDisposable
     {
         // Add-on-required plugins first, then by brand name, falling back to the id when the brand
         // is blank, case-insensitive.
-        var snapshot = _batteryMonitor.GetPluginsSnapshot()
+        var snapshot = _batteryMonitor.GetPluginCatalog()
             .OrderByDescending(p => p.Metadata.IsAddonRequired)
             .ThenBy(p => string.IsNullOrWhiteSpace(p.Metadata.BrandName) ? p.Metadata.Id : p.Metadata.BrandName, StringComparer.OrdinalIgnoreCase)
             .ToList();

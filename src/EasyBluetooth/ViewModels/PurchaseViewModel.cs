@@ -16,6 +16,7 @@ using Windows.Services.Store;
 using WinRT.Interop;
 using App.Controls;
 using App.Taskbar;
+using EntitlementState = Localization2.EntitlementState;
 
 namespace EasyBluetooth.ViewModels
 {
@@ -517,7 +518,7 @@ namespace EasyBluetooth.ViewModels
                 // schema 1 or higher. An older schema is treated as not ready.
                 _storeOwnershipReady = snapshot.Verified &&
                                       snapshot.StoreOwnershipSchemaVersion >= 1;
-                _addonEntitlement.Apply(snapshot);
+                _addonEntitlement.ApplySnapshot(snapshot);
                 BuildStoreOffers(snapshot);
                 StatusMessage = _storeOwnershipReady ? string.Empty : L("PurchaseWindow.Status.StoreOwnershipRequired", "请联网刷新 Microsoft Store 授权后再购买");
             }
@@ -1373,7 +1374,7 @@ namespace EasyBluetooth.ViewModels
                 if (request != _entitlementRequest || !IsCurrentSession(generation, userId, true) || snapshot.UserId != userId) return;
                 _lastEntitlementSnapshot = snapshot;
                 _verifiedGeneration = generation;
-                _addonEntitlement.Apply(snapshot);
+                _addonEntitlement.ApplySnapshot(snapshot);
                 foreach (var offer in Offers)
                 {
                     var vip = offer.ServerType == 1;

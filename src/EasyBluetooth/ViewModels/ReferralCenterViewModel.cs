@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using App.Controls;
 using App.Taskbar;
+using EntitlementState = App.Taskbar.EntitlementState;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EasyBluetooth.Models;
@@ -181,7 +182,7 @@ public sealed partial class ReferralCenterViewModel : ObservableObject
                 await _entitlementService.RefreshAsync(default, false);
                 // Replay receives the snapshot produced by the refresh just above, so this order
                 // must be kept.
-                _addonEntitlementService.Replay(_entitlementService.CurrentSnapshot);
+                _addonEntitlementService.ApplySnapshot(_entitlementService.CurrentSnapshot);
                 await App.Current.UpdateTrayAsync(true);
             }
             catch (Exception ex)

@@ -170,7 +170,7 @@ public sealed partial class DeviceControlWindow
             CurrentStage = currentStage,
             Stages = stages,
         };
-        profile.PollingRate = GetSelectedOptionValue(_cobraPollingRateComboBox, PollingRate2.R1000Hz);
+        profile.PollingRate = GetSelectedOptionValue(_cobraPollingRateComboBox, PollingRate2.Hz1000);
         profile.SleepSeconds = sleepSeconds;
         profile.LightingEnabled = _cobraLightingPowerSwitch?.IsOn ?? true;
         profile.BrightnessPercent = brightness;
@@ -369,7 +369,7 @@ public sealed partial class DeviceControlWindow
         while (true)
         {
             StackPanel panel = new() { Spacing = 12 };
-            CobraHotkeySelectorRow row = CreateCobraHotkeySelectorRow(
+            HotkeySelectorRow row = CreateCobraHotkeySelectorRow(
                 "循环下一档",
                 selectedModifiers,
                 selectedKey);
@@ -470,7 +470,7 @@ public sealed partial class DeviceControlWindow
         await ShowMessageAsync("快捷键冲突", message);
     }
 
-    private static CobraHotkeySelectorRow CreateCobraHotkeySelectorRow(string title, VirtualKeyModifiers selectedModifiers, VirtualKey selectedKey)
+    private static HotkeySelectorRow CreateCobraHotkeySelectorRow(string title, VirtualKeyModifiers selectedModifiers, VirtualKey selectedKey)
     {
         StackPanel container = new() { Spacing = 4 };
         container.Children.Add(new TextBlock
@@ -511,7 +511,7 @@ public sealed partial class DeviceControlWindow
         grid.Children.Add(keyBox);
         container.Children.Add(grid);
 
-        return new CobraHotkeySelectorRow(container, modifierBox, keyBox);
+        return new HotkeySelectorRow(container, modifierBox, keyBox);
     }
 
     private static (VirtualKey Key, VirtualKeyModifiers Modifiers) GetSelectedCobraHotkey(ComboBox modifierBox, ComboBox keyBox)
@@ -653,6 +653,6 @@ public sealed partial class DeviceControlWindow
 
     private async void CobraSaveProfileButton_Click(object sender, RoutedEventArgs e)
     {
-        await SaveCurrentCobraProfileFromUiAsync(CancellationToken.None, showCompletionMessage: true).ConfigureAwait(true);
+        await SaveCurrentCobraProfileFromUiAsync(CancellationToken.None, showSavedDialog: true).ConfigureAwait(true);
     }
 }

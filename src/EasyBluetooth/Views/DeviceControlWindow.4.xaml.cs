@@ -332,7 +332,7 @@ public sealed partial class DeviceControlWindow : Window
     {
         // Alpha is forced to 255 because the picker has alpha disabled and the device colour has
         // no alpha.
-        return Windows.UI.Color.FromArgb(255, color.Red, color.Green, color.Blue);
+        return Windows.UI.Color.FromArgb(255, color.R, color.G, color.B);
     }
 
     private static RgbColor FromWindowsColor(Windows.UI.Color color)
@@ -462,6 +462,7 @@ public sealed partial class DeviceControlWindow : Window
     private async Task ShowModelPickerAsync()
     {
         var items = new ObservableCollection<DeviceModelPickerItem>();
+        ContentDialog? dialog = null;
         var searchBox = new TextBox { PlaceholderText = L("搜索品牌或型号") };
         var showAllSwitch = new ToggleSwitch
         {
@@ -479,18 +480,17 @@ public sealed partial class DeviceControlWindow : Window
         {
             // The selected id is remembered so a search or toggle refresh keeps the same entry
             // selected if it is still listed.
-            var selectedId = (listView.SelectedItem as DeviceModelPickerItem)?.Entry.Id;
+            var selectedId = (listView.SelectedItem as DeviceModelPickerItem)?.Entry.ModelId;
             items.Clear();
-            var search = _recognitionService.BuildSearch(
+            var search = _controlService.SearchModels(
                 _device,
-                _snapshot?.SelectedModelId,
-                searchBox.Text,
+                _snapshot?.Recognition.SelectedEntry?.ModelId,
                 showAllSwitch.IsOn);
-            foreach (var item in search.Entries.Select(entry => new DeviceModelPickerItem(entry, search.Note)))
+            foreach (var item in search.Select(found => new DeviceModelPickerItem(found.Entry, found.Match)).Where(item => item.Matches(searchBox.Text ?? string.Empty)))
             {
                 items.Add(item);
                 if (!string.IsNullOrWhiteSpace(selectedId)
-                    && string.Equals(item.Entry.Id, selectedId, StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(item.Entry.ModelId, selectedId, StringComparison.OrdinalIgnoreCase))
                 {
                     listView.SelectedItem = item;
                 }
@@ -513,7 +513,14 @@ public sealed partial class DeviceControlWindow : Window
         panel.Children.Add(listView);
         Refresh();
 
-        var dialog = new ContentDialog
+        // Saving needs a picked model; the primary button follows the list's selection.
+        void RefreshModelPickerActions()
+        {
+            if (dialog != null)
+                dialog.IsPrimaryButtonEnabled = listView.SelectedItem is DeviceModelPickerItem;
+        }
+
+        dialog = new ContentDialog
         {
             Title = L("选择设备型号"),
             Content = panel,
@@ -550,7 +557,7 @@ public sealed partial class DeviceControlWindow : Window
 
         if (item.IsAudezeEq)
         {
-            await RunEqOperationAsync(item, fromAction: true);
+            await RunEqOperationAsync(item, switching: true);
             return;
         }
         if (item.IsAcerControl)
@@ -607,7 +614,7 @@ public sealed partial class DeviceControlWindow : Window
             return;
         }
 
-        var result = await _controlService.ExecuteAsync(
+        var result = await _controlService.ApplyFeatureAsync(
             _device,
             item.State.Definition.FeatureId,
             value,
@@ -660,13 +667,13 @@ public sealed partial class DeviceControlWindow : Window
         try
         {
             var result = switching
-                ? await _controlService.ExecuteAsync(
+                ? await _controlService.ApplyFeatureAsync(
                     _device,
                     DeviceControlFeatureId.DpiStage,
                     value,
                     allowMismatch,
                     token)
-                : await _controlService.RefreshAsync(
+                : await _controlService.ReadFeatureAsync(
                     _device,
                     DeviceControlFeatureId.DpiStage,
                     token);

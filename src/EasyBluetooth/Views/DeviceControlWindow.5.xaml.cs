@@ -187,7 +187,7 @@ public sealed partial class DeviceControlWindow : Window
 
     private static bool IsBluetoothCaptureDevice(DeviceSource source)
     {
-        return source is DeviceSource.Rfcomm or DeviceSource.Ble or DeviceSource.AirPods or DeviceSource.WindowsBattery;
+        return source is DeviceSource.Classic or DeviceSource.Ble or DeviceSource.AirPods or DeviceSource.WindowsBattery;
     }
 
     private static bool IsUsbCaptureDevice(DeviceSource source)

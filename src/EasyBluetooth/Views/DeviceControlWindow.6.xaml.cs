@@ -1,10 +1,6 @@
-using CommunityToolkit.WinUI.Extensions;
-
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
 using EasyBluetooth.Services.DeviceControl;
-using EasyBluetooth.Services.DeviceControl.CapturedProtocols;
-using EasyBluetooth.Services.DeviceControl.Providers;
 
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -12,16 +8,13 @@ using Microsoft.UI.Xaml.Media;
 
 namespace EasyBluetooth.Views;
 
-public sealed partial class DeviceControlWindow : Microsoft.UI.Xaml.Window
+/// <summary>
+/// Holds the controls of one hotkey row, a modifier picker and a key picker, together with
+/// their container so the row can be read or removed as one unit.
+/// </summary>
+internal sealed class HotkeySelectorRow(StackPanel container, ComboBox modifierComboBox, ComboBox keyComboBox)
 {
-    /// <summary>
-    /// Holds the controls of one hotkey row, a modifier picker and a key picker, together with
-    /// their container so the row can be read or removed as one unit.
-    /// </summary>
-    private sealed class CobraHotkeySelectorRow(StackPanel container, ComboBox modifierComboBox, ComboBox keyComboBox)
-    {
-        public StackPanel Container { get; } = container;
-        public ComboBox ModifierComboBox { get; } = modifierComboBox;
-        public ComboBox KeyComboBox { get; } = keyComboBox;
-    }
+    public StackPanel Container { get; } = container;
+    public ComboBox ModifierComboBox { get; } = modifierComboBox;
+    public ComboBox KeyComboBox { get; } = keyComboBox;
 }

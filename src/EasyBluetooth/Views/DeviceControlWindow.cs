@@ -116,7 +116,7 @@ public sealed partial class DeviceControlWindow : Microsoft.UI.Xaml.Window
         public string DetailText => LocalizeDetailText(State);
         public string StatusText => L(State.StatusText);
         public DeviceControlSupportStatus Status => State.Status;
-        public Visibility ActionVisibility => Status is DeviceControlSupportStatus.Available or DeviceControlSupportStatus.NotAdapted
+        public Visibility ActionVisibility => Status is DeviceControlSupportStatus.Supported or DeviceControlSupportStatus.NotAdapted
             ? Visibility.Visible
             : Visibility.Collapsed;
         public string ActionText
@@ -132,14 +132,14 @@ public sealed partial class DeviceControlWindow : Microsoft.UI.Xaml.Window
                 if (IsAudezeEq)
                     return IsBusy ? "处理中…" : "切换";
 
-                return Status == DeviceControlSupportStatus.Available ? L("执行") : L("提交抓包/反馈");
+                return Status == DeviceControlSupportStatus.Supported ? L("执行") : L("提交抓包/反馈");
             }
         }
         /// <summary>
         /// Device-unsupported features are still listed but dimmed.
         /// </summary>
         public double ContentOpacity => Status == DeviceControlSupportStatus.DeviceUnsupported ? .56 : 1;
-        public Visibility InputRowVisibility => State.Input != null && Status == DeviceControlSupportStatus.Available
+        public Visibility InputRowVisibility => State.Input != null && Status == DeviceControlSupportStatus.Supported
             ? Visibility.Visible
             : Visibility.Collapsed;
         public Visibility NumberInputVisibility => State.Input?.Kind == DeviceControlInputKind.Number
@@ -175,7 +175,7 @@ public sealed partial class DeviceControlWindow : Microsoft.UI.Xaml.Window
             value = null;
             error = string.Empty;
             var input = State.Input;
-            if (input == null || Status != DeviceControlSupportStatus.Available)
+            if (input == null || Status != DeviceControlSupportStatus.Supported)
                 return true;
 
             if (input.Kind == DeviceControlInputKind.Number)

@@ -184,7 +184,7 @@ public sealed partial class DeviceControlWindow : Window
         if (sameDeviceId &&
             _featureItems.Any(item => item.IsAcerControl || item.IsAtkX1Dpi))
         {
-            var result = _controlService.A(device).Recognition;
+            var result = _controlService.GetSnapshot(device).Recognition;
             // A manual selection whose VID/PID disagrees with the device always rebuilds, so the
             // mismatch banner stays current.
             if (!result.ManualSelectionVidPidMismatch &&
@@ -223,7 +223,7 @@ public sealed partial class DeviceControlWindow : Window
         // flag left over from the old one.
         _acerOperationRunning = false;
 
-        _snapshot = _controlService.A(_device);
+        _snapshot = _controlService.GetSnapshot(_device);
         // Docks are identified by DeviceId prefix, independent of recognition; a null DeviceId
         // counts as not a dock.
         bool isRazerDock = _device.DeviceId?.StartsWith("RAZER_DOCK_", StringComparison.OrdinalIgnoreCase) == true;
@@ -234,7 +234,7 @@ public sealed partial class DeviceControlWindow : Window
         if (isRazerDock || isCobraController)
         {
             var live = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<LightingController>(App.Current.Services);
-            var session = live.a(_device.DeviceId);
+            var session = live.SessionByPhysicalKey(_device.DeviceId);
             // Preview mode never opens HID: its monitor's connection factory always fails, so the
             // panel can only display, not send commands.
             bool preview = !isRazerDock;
@@ -325,7 +325,7 @@ public sealed partial class DeviceControlWindow : Window
             {
                 item.SelectedOption = null;
             }
-            item.IsAtkX1Dpi = feature.Definition.FeatureId == DeviceControlFeatureId.AtkX1VendorDpiProfile &&
+            item.IsAtkX1Dpi = feature.Definition.FeatureId == DeviceControlFeatureId.DpiStage &&
                 feature.Status == DeviceControlSupportStatus.Supported &&
                 _snapshot.Recognition.SelectedEntry is { VendorId: 0x373B, ProductId: 0x11D9 or 0x11E7 };
             _featureItems.Add(item);
@@ -336,21 +336,21 @@ public sealed partial class DeviceControlWindow : Window
         {
             // Fire-and-forget reads of the current device state; only the first matching EQ and X1
             // item is read.
-            _ = RunEqOperationAsync(eqItem, refreshOnly: true);
+            _ = RunEqOperationAsync(eqItem, switching: false);
         }
 
         var x1Item = _featureItems.FirstOrDefault(item => item.IsAtkX1Dpi);
         if (x1Item is not null)
         {
             _atkX1Lifetime = new CancellationTokenSource();
-            _ = RunX1OperationAsync(x1Item, refreshOnly: true);
+            _ = RunX1OperationAsync(x1Item, switching: false);
         }
 
         if (_featureItems.Any(item => item.IsAcerControl))
         {
             _acerLifetime = new CancellationTokenSource();
             // Acer refresh covers all Acer items at once, hence no specific item is passed.
-            _ = RunAcerOperationAsync(null, refreshOnly: true);
+            _ = RunAcerOperationAsync(null, writing: false);
         }
 
         // Reapplied after the rebuild because the static texts may have been re-localised since

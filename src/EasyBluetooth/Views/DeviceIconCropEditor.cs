@@ -252,7 +252,7 @@ public sealed class DeviceIconCropEditor : UserControl, IDisposable
         var directory = StagedFiles.GetTempDirectory();
         // A random file name keeps successive exports from overwriting each other in the shared
         // temp folder.
-        var path = Path.Combine(directory, $"{Guid.NewGuid():N}.png");
+        var path = System.IO.Path.Combine(directory, $"{Guid.NewGuid():N}.png");
         await File.WriteAllBytesAsync(path, png);
         return path;
     }

@@ -425,7 +425,7 @@ namespace EasyBluetooth.Views
                     // Only the file staged in this session can be cropped. The already-persisted
                     // icon loads read-only, because the comparison with _previewTempFilePath fails
                     // for it.
-                    await _iconEditor.LoadAsync(imagePath, isEditable: imagePath == _previewTempFilePath);
+                    await _iconEditor.LoadAsync(imagePath, imagePath == _previewTempFilePath);
                 }
             }
             catch (Exception ex)

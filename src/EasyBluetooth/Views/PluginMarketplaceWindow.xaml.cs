@@ -175,7 +175,7 @@ namespace EasyBluetooth.Views
             if (!string.Equals(ViewModel.SearchText, newSearch, StringComparison.Ordinal))
             {
                 ViewModel.SearchText = newSearch;
-                App.Current.PluginGuide.RefreshSearchForHost(this);
+                App.Current.PluginGuide.ResetMarketplaceNotice(this);
             }
         }
 
@@ -434,7 +434,7 @@ namespace EasyBluetooth.Views
                 }
 
                 // 引导会话消费了结果时不再单独弹出失败提示，避免重复反馈。
-                bool guideConsumed = App.Current.PluginGuide.TryReportCommandCompleted(
+                bool guideConsumed = App.Current.PluginGuide.TryRecordPluginToggle(
                     guideSessionId, item.PluginId, desired, success, item.IsEnabled, message);
 
                 // The guide's return value decides whether a dialog is shown, so the same failure
@@ -450,7 +450,7 @@ namespace EasyBluetooth.Views
                 Logger.WriteError($"[PluginMarketplace][UI] Exception pluginId={item.PluginId}, desired={desired}, ex={ex}");
                 if (ts.IsLoaded) RestoreToggleVisualState(ts, item.IsEnabled);
                 // 异常路径按失败上报引导会话。
-                App.Current.PluginGuide.TryReportCommandCompleted(
+                App.Current.PluginGuide.TryRecordPluginToggle(
                     guideSessionId, item.PluginId, desired, false, item.IsEnabled, ex.Message);
             }
             finally
@@ -487,7 +487,7 @@ namespace EasyBluetooth.Views
         private void OnClosed(object sender, WindowEventArgs args)
         {
             // 关闭前先清理引导宿主
-            App.Current.PluginGuide.ClearHost(this);
+            App.Current.PluginGuide.DetachMarketplace(this);
             MarketGuideCard.Detach();
 
             Closed -= OnClosed;
@@ -524,8 +524,8 @@ namespace EasyBluetooth.Views
         /// </summary>
         private void InitializeMinSizeGuard()
         {
-            const double minW = 700;
-            const double minH = 552;
+            const int minW = 700;
+            const int minH = 552;
 
             _minSizeGuard = new WindowMinSizeTracker(
                 "PluginMarketplaceWindow",

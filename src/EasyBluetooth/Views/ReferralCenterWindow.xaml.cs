@@ -129,11 +129,11 @@ namespace EasyBluetooth.Views
             if (!_loaded)
             {
                 _loaded = true;
-                _ = ViewModel.LoadAsync(showSpinner: true);
+                _ = ViewModel.LoadAsync(resetInvites: true);
             }
             else
             {
-                _ = ViewModel.LoadAsync(showSpinner: false);
+                _ = ViewModel.LoadAsync(resetInvites: false);
             }
         }
 

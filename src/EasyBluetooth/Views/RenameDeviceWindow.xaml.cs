@@ -61,10 +61,10 @@ namespace EasyBluetooth.Views
             _windowStateManager = WindowStateBinder.Attach(
                 this,
                 nameof(RenameDeviceWindow),
-                saveWidth: w => AppSettings.RenameDeviceWindowWidth = w,
-                saveHeight: h => AppSettings.RenameDeviceWindowHeight = h,
-                saveX: x => AppSettings.RenameDeviceWindowX = x,
-                saveY: y => AppSettings.RenameDeviceWindowY = y);
+                w => AppSettings.RenameDeviceWindowWidth = w,
+                h => AppSettings.RenameDeviceWindowHeight = h,
+                x => AppSettings.RenameDeviceWindowX = x,
+                y => AppSettings.RenameDeviceWindowY = y);
 
             // 绑定窗口事件
             Activated += RenameDeviceWindow_Activated;
@@ -195,8 +195,8 @@ namespace EasyBluetooth.Views
                 nameof(RenameDeviceWindow),
                 _windowHandle,
                 GetDynamicMinWindowSizeLogical,
-                fallbackMinWidth: 520,
-                fallbackMinHeight: 320);
+                520,
+                320);
         }
 
         private (double minWidthLogical, double minHeightLogical) GetDynamicMinWindowSizeLogical()

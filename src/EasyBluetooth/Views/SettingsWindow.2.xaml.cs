@@ -662,7 +662,9 @@ namespace EasyBluetooth.Views
             // after load.
             ApplyLocalizedStaticTexts();
             Localizer.LocalizeObject(this);
-            _minSizeGuard?.Apply("RootLoaded");
+            _minSizeGuard?.ApplyMinSize("RootLoaded");
+            _settingsLoaded = true;
+            _settingsLoadTaskSource.TrySetResult(true);
         }
 
         /// <summary>
@@ -739,7 +741,7 @@ namespace EasyBluetooth.Views
 
         private void SettingsWindow_SizeChanged(object sender, WindowSizeChangedEventArgs args)
         {
-            _minSizeGuard?.Apply("WindowSizeChanged");
+            _minSizeGuard?.ApplyMinSize("WindowSizeChanged");
         }
 
         /// <summary>

@@ -599,6 +599,8 @@ public sealed partial class SettingsWindow : Window
         WindowDetacher.DetachBindings(this, Bindings);
         Bindings?.StopTracking();
         _isClosed = true;
+        // Waits for the settings load end here; they see the window closed.
+        _settingsLoadTaskSource.TrySetResult(false);
 
         App.Current.PluginGuide.CancelCountdown(this);
         ThemeGuideCard.Detach();

@@ -1,4 +1,3 @@
-using EasyBluetooth.Helpers;
 using EasyBluetooth.Services;
 using EasyBluetooth.Services.Updates;
 using EasyBluetooth.ViewModels;
@@ -115,69 +114,6 @@ namespace EasyBluetooth.Views
             {
                 Logger.A($"[SettingsTransfer] 导出用户设置失败: {ex.Message}", ex);
                 await ShowSettingsTransferDialogAsync("SettingsWindow.Dialog.SettingsTransferError.Title", "SettingsWindow.Dialog.SettingsExportError.Content");
-            }
-            finally
-            {
-                SetSettingsTransferBusy(false);
-            }
-        }
-
-        /// <summary>
-        /// 从备份文件显式选择导入；读取阶段不会直接写应用设置。
-        /// </summary>
-        private async void ImportSettingsButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (_isSettingsTransferBusy)
-            {
-                return;
-            }
-
-            SetSettingsTransferBusy(true);
-            try
-            {
-                var picker = new FileOpenPicker
-                {
-                    ViewMode = PickerViewMode.List,
-                    SuggestedStartLocation = PickerLocationId.DocumentsLibrary
-                };
-                picker.FileTypeFilter.Add(SettingsBackupFileExtension);
-                InitializeWithWindow.Initialize(picker, _windowHandle);
-
-                var file = await picker.PickSingleFileAsync();
-                if (file == null)
-                {
-                    return;
-                }
-
-                var properties = await file.GetBasicPropertiesAsync();
-                // The size is checked before reading so an oversized file is never loaded into
-                // memory; this case only sets the result text and shows no dialog.
-                if (properties.Size > MaximumSettingsBackupSize)
-                {
-                    SettingsTransferResult = Localizer.Translate("SettingsWindow.SettingsTransfer.Error.FileTooLarge");
-                    return;
-                }
-
-                var json = await FileIO.ReadTextAsync(file);
-                var document = SettingsSerializer.Deserialize(json);
-                // Import runs only after the whole file has been deserialized, so a parse failure
-                // leaves current settings untouched.
-                SettingsBackup.ImportSettings(document);
-
-                SettingsTransferResult = string.Format(Localizer.Translate("SettingsWindow.SettingsTransfer.Result.ImportedCount"), document.Settings.Count);
-                await ShowSettingsTransferDialogAsync("SettingsWindow.Dialog.SettingsImportDone.Title", "SettingsWindow.Dialog.SettingsImportDone.Content");
-            }
-            catch (JsonException ex)
-            {
-                Logger.A($"[SettingsTransfer] 用户导入文件解析失败: {ex.Message}", ex);
-                SettingsTransferResult = Localizer.Translate("SettingsWindow.SettingsTransfer.Error.InvalidFile");
-                await ShowSettingsTransferDialogAsync("SettingsWindow.Dialog.SettingsTransferError.Title", "SettingsWindow.Dialog.SettingsImportError.Content");
-            }
-            catch (Exception ex)
-            {
-                Logger.A($"[SettingsTransfer] 导入用户设置失败: {ex.Message}", ex);
-                SettingsTransferResult = Localizer.Translate("SettingsWindow.SettingsTransfer.Error.ReadFailed");
-                await ShowSettingsTransferDialogAsync("SettingsWindow.Dialog.SettingsTransferError.Title", "SettingsWindow.Dialog.SettingsImportError.Content");
             }
             finally
             {

@@ -9,7 +9,6 @@ using App.Taskbar;
 using Core;
 using EasyBluetooth.Services;
 using EasyBluetooth.ViewModels;
-using EasyBluetooth.Views.Auth;
 using EasyBluetooth.Services.Updates;
 using Localization2;
 using Microsoft.UI;
@@ -86,6 +85,8 @@ namespace EasyBluetooth.Views
         private WindowMinSizeTracker? _minSizeGuard;
         private bool _multiDeviceSettingsOpening;
         private bool _loadingLastKnownBattery;
+        private bool _settingsLoaded;
+        private readonly TaskCompletionSource<bool> _settingsLoadTaskSource = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         /// <summary>
         /// ViewModel 属性，用于访问应用状态

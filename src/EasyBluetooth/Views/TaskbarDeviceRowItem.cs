@@ -12,7 +12,7 @@ using Localization2;
 
 namespace EasyBluetooth.Views;
 
-[Bindable]
+[Microsoft.UI.Xaml.Data.Bindable]
 public sealed class TaskbarDeviceRowItem : INotifyPropertyChanged, IDisposable
 {
     private bool _disposed;

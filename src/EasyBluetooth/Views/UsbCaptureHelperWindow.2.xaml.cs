@@ -367,15 +367,15 @@ namespace EasyBluetooth.Views
             return string.Join('+', parts);
         }
 
-        private static IReadOnlyList<HotkeyKeyOption> BuildHotkeyKeyOptions()
+        private static IReadOnlyList<KeyOption> BuildHotkeyKeyOptions()
         {
-            var options = new List<HotkeyKeyOption>();
+            var options = new List<KeyOption>();
 
             for (var letter = 'A'; letter <= 'Z'; letter++)
             {
                 if (Enum.TryParse<VirtualKey>(letter.ToString(), out var key))
                 {
-                    options.Add(new HotkeyKeyOption(letter.ToString(), key));
+                    options.Add(new KeyOption(letter.ToString(), key));
                 }
             }
 
@@ -383,7 +383,7 @@ namespace EasyBluetooth.Views
             {
                 if (Enum.TryParse<VirtualKey>($"Number{number}", out var key))
                 {
-                    options.Add(new HotkeyKeyOption(number.ToString(), key));
+                    options.Add(new KeyOption(number.ToString(), key));
                 }
             }
 
@@ -391,7 +391,7 @@ namespace EasyBluetooth.Views
             {
                 if (Enum.TryParse<VirtualKey>($"F{functionKey}", out var key))
                 {
-                    options.Add(new HotkeyKeyOption($"F{functionKey}", key));
+                    options.Add(new KeyOption($"F{functionKey}", key));
                 }
             }
 
@@ -506,8 +506,8 @@ namespace EasyBluetooth.Views
 
         private static (VirtualKey key, VirtualKeyModifiers modifiers) GetSelectedHotkey(ComboBox modifierBox, ComboBox keyBox)
         {
-            var selectedModifier = modifierBox.SelectedItem as HotkeyModifierOption;
-            var selectedKey = keyBox.SelectedItem as HotkeyKeyOption;
+            var selectedModifier = modifierBox.SelectedItem as ModifierOption;
+            var selectedKey = keyBox.SelectedItem as KeyOption;
 
             // An empty selection falls back to Ctrl+Alt and Number1, mirroring the default for
             // snapshot A.
@@ -535,7 +535,7 @@ namespace EasyBluetooth.Views
             var modifierComboBox = new ComboBox
             {
                 ItemsSource = HotkeyModifierOptions,
-                DisplayMemberPath = nameof(HotkeyModifierOption.Display),
+                DisplayMemberPath = nameof(ModifierOption.Display),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 SelectedItem = HotkeyModifierOptions
                     .FirstOrDefault(item => item.Modifiers == selectedModifiers) ?? HotkeyModifierOptions[0]
@@ -543,7 +543,7 @@ namespace EasyBluetooth.Views
             var keyComboBox = new ComboBox
             {
                 ItemsSource = HotkeyKeyOptions,
-                DisplayMemberPath = nameof(HotkeyKeyOption.Display),
+                DisplayMemberPath = nameof(KeyOption.Display),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 SelectedItem = HotkeyKeyOptions
                     .FirstOrDefault(item => item.Key == selectedKey) ?? HotkeyKeyOptions[0]

@@ -54,7 +54,7 @@ namespace EasyBluetooth.Views
 
             _captureMode = FullInterfaceModeRadioButton.IsChecked == true
                 ? UsbCaptureMode.FullInterface
-                : UsbCaptureMode.Snapshot;
+                : UsbCaptureMode.SnapshotDiff;
             ApplyCaptureModeUi(refreshStatus: true);
         }
 

@@ -192,7 +192,7 @@ public sealed partial class UsbCaptureHelperWindow
             return;
         }
 
-        if (_captureMode == UsbCaptureMode.Target && (string.IsNullOrWhiteSpace(_selectedInterface) || _selectedAddresses.Count == 0))
+        if (_captureMode == UsbCaptureMode.SnapshotDiff && (string.IsNullOrWhiteSpace(_selectedInterface) || _selectedAddresses.Count == 0))
         {
             await ShowInfoDialogAsync(
                 L("UsbCaptureHelperWindow.Dialog.TargetMissing.Title", "目标未锁定"),
@@ -487,7 +487,7 @@ public sealed partial class UsbCaptureHelperWindow
             await StopLiveCaptureSessionAsync();
             // Force a flush so rows still queued when capture stops are shown, before the flush
             // timer is stopped on the next line.
-            FlushPendingPacketRows(forceFlush: true);
+            FlushPendingPacketRows(forceAll: true);
             StopPacketUiFlushTimer();
             StopCaptureMonitor();
             _captureProcess?.Dispose();

@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Interop;
-using EasyBluetooth.Helpers;
 using EasyBluetooth.Services;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

@@ -880,7 +880,7 @@ public partial class VoiceSettingsWindow : Window
                     {
                         // The returned bool is treated as "now playing", so the button shows Pause
                         // when true and Preview when false.
-                        bool isPreviewPlaying = VoicePlayer.PlayPreviewAsync(fileName);
+                        bool isPreviewPlaying = VoicePlayer.TogglePlayPause(fileName);
                         UpdatePreviewButtonText(isPreviewPlaying, fileName);
                     }
                     catch (Exception ex)

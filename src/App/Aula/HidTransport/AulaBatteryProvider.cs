@@ -14,8 +14,10 @@ using HidSharp;
 using Localization;
 using Protocol;
 using UsbCapture;
+using ReportParser = App.Codecs.ReportParser;
 
 namespace App.Aula.HidTransport;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 /// <summary>
 /// Read-only HID battery provider for Aula keyboards and receivers.
@@ -224,7 +226,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
             var deferCandidate = isPrimary || isMk87 && !state.IsVerified;
             var registration = new DeviceRegistration
             {
-                PluginId = AulaPlugin.Descriptor.Id,
+                PluginId = BatteryPlugin3.Descriptor.Id,
                 Source = DeviceSource.Aula,
                 PhysicalKey = ExtractPhysicalKey(deviceId),
                 VendorId = (ushort)first.VendorID,
@@ -278,7 +280,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
                 {
                     context.ApplyRegistry(new BatteryUpdate
                     {
-                        PluginId = AulaPlugin.Descriptor.Id,
+                        PluginId = BatteryPlugin3.Descriptor.Id,
                         Source = DeviceSource.Aula,
                         PhysicalKey = ExtractPhysicalKey(state.DeviceId),
                         VendorId = (ushort)first.VendorID,
@@ -305,7 +307,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
                 {
                     context.ApplyRegistry(new BatteryUpdate
                     {
-                        PluginId = AulaPlugin.Descriptor.Id,
+                        PluginId = BatteryPlugin3.Descriptor.Id,
                         Source = DeviceSource.Aula,
                         PhysicalKey = ExtractPhysicalKey(state.DeviceId),
                         VendorId = 0x320F,
@@ -404,7 +406,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
 
             providerContext?.RegisterDevice(new DeviceRegistration
             {
-                PluginId = AulaPlugin.Descriptor.Id,
+                PluginId = BatteryPlugin3.Descriptor.Id,
                 Source = DeviceSource.Aula,
                 PhysicalKey = physicalKey,
                 VendorId = (ushort)first.VendorID,
@@ -931,7 +933,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
     {
         var update = new BatteryUpdate
         {
-            PluginId = AulaPlugin.Descriptor.Id,
+            PluginId = BatteryPlugin3.Descriptor.Id,
             Source = DeviceSource.Aula,
             PhysicalKey = ExtractPhysicalKey(state.DeviceId),
             VendorId = 0x05AC,

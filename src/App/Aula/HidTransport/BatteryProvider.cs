@@ -16,6 +16,7 @@ using Localization;
 using UsbCapture;
 
 namespace App.Aula.HidTransport;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 /// <summary>
 /// Polls CK721 keyboards over HID. Keeps per-device state keyed by physical key and removes

@@ -14,6 +14,7 @@ using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
 using HidSharp;
 using UsbCapture;
+using AppSettings = App.Controls.AppSettings;
 
 namespace App.Aula.HidTransport;
 
@@ -193,7 +194,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
             runtimeDevice.PresencePhysicalKey = UsbCapture.DeviceScanner.ResolveDeviceKey(firstDev, serials);
             context.RegisterDevice(new DeviceRegistration
             {
-                PluginId = GamepadPlugin.Definition.Id,
+                PluginId = GamepadPlugin.Metadata.Id,
                 Source = DeviceSource.Betop,
                 PhysicalKey = UsbCapture.DeviceScanner.ResolveDeviceKey(firstDev, serials),
                 VendorId = (ushort)firstDev.VendorID,
@@ -623,7 +624,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
     {
         BatteryStateStore.ReportHeld(
             context,
-            GamepadPlugin.Definition.Id,
+            GamepadPlugin.Metadata.Id,
             DeviceSource.Betop,
             device.PresencePhysicalKey,
             device.DeviceId,

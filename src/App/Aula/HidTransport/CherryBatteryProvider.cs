@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using UsbCapture;
 
 namespace App.Aula.HidTransport;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 /// <summary>
 /// 樱葩键盘电量获取 Provider。
@@ -818,6 +819,6 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         /// This is null until the first successful read. It then steers the candidate order for
         /// that device.
         /// </summary>
-        public ProtocolKind? LastSuccessfulProtocolKind { get; set; }
+        public BatteryProtocolType? LastSuccessfulProtocolKind { get; set; }
     }
 }

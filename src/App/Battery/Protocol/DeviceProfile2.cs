@@ -18,7 +18,7 @@ namespace App.Battery.Protocol
 
         public DpiConfig DpiConfig { get; set; } = new DpiConfig();
 
-        public PollingRate2 PollingRate { get; set; } = PollingRate2.Rate1000Hz;
+        public PollingRate2 PollingRate { get; set; } = PollingRate2.Hz1000;
 
         public int SleepSeconds { get; set; } = 300;
 
@@ -30,7 +30,7 @@ namespace App.Battery.Protocol
 
         public RgbColor StaticColor { get; set; } = RgbColor.White;
 
-        public CobraLightingEffect LightingEffect { get; set; } = CobraLightingEffect.Static;
+        public CobraLightingEffect LightingEffect { get; set; } = CobraLightingEffect.StaticColor;
 
         public static DeviceProfile2 Create()
         {

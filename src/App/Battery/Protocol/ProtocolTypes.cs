@@ -20,15 +20,17 @@ namespace App.Battery.Protocol
     internal enum DeviceFamily
     {
         Unknown = 0,
-        Mouse = 1,
-        Keyboard = 2,
-        Headset = 3,
-        Mousepad = 4,
-        Dock = 5,
-        Receiver = 6,
-        Speaker = 7,
-        Microphone = 8,
-        Controller = 9,
+        Legacy = 1,
+        Alpha = 2,
+        Beta = 3,
+        Gamma = 4,
+        Delta = 5,
+        Epsilon = 6,
+        Zeta = 7,
+        Eta = 8,
+        Theta = 9,
+        Mars = 10,
+        Unlisted = 11,
     }
     public enum PollingRate2
     {
@@ -68,6 +70,7 @@ namespace App.Battery.Protocol
     /// </summary>
     public enum CobraLightingEffect
     {
+        StaticColor = 1,
         Spectrum = 8,
     }
     internal enum StatusLoopStateMachine
@@ -81,6 +84,10 @@ namespace App.Battery.Protocol
         Output = 1,
         Feature = 2,
         Vendor = 3,
+        Sh = 4,
+        Sa = 5,
+        Mh = 6,
+        Unknown = 7,
     }
     /// <summary>
     /// Sends with or without a loop-stage tag.
@@ -91,25 +98,25 @@ namespace App.Battery.Protocol
         void Send(byte[] data);
     }
     /// <summary>
-    /// Battery read sequence. The level is read before the charge query, and both are published
-    /// before closing.
+    /// Rapoo device family of an endpoint (EndpointRegistry in DeviceProtocol2).
     /// </summary>
     internal enum ReadBatteryStateMachine
     {
-        Idle = 0,
-        Opening = 1,
-        Opened = 2,
-        SendingQuery = 3,
-        AwaitingQuery = 4,
-        ReadingLevel = 5,
-        LevelRead = 6,
-        SendingCharge = 7,
-        AwaitingCharge = 8,
-        ReadingCharge = 9,
-        ChargeRead = 10,
-        Publishing = 11,
-        Closing = 12,
-        Completed = 13,
-        Failed = 14,
+        a = 0,
+        A = 1,
+        b = 2,
+        B = 3,
+        c = 4,
+        C = 5,
+        d = 6,
+        D = 7,
+        e = 8,
+        E = 9,
+        f = 10,
+        F = 11,
+        g = 12,
+        G = 13,
+        h = 14,
+        H = 15,
     }
 }

@@ -1,0 +1,68 @@
+using Xunit;
+
+namespace Program.Tests.DevicesB;
+
+public class CatalogueTests
+{
+    [Fact]
+    public void AtkRegistryResolvesWiredAndReceiverIds()
+    {
+        var wired = DeviceCatalog.DeviceRegistry.FindMatch(0x320F, 0x5088);
+        Assert.Equal(DeviceCatalog.DeviceRegistry.MatchKind.Device2, wired!.Value.Kind);
+        Assert.Null(wired.Value.Receiver);
+
+        var receiver = DeviceCatalog.DeviceRegistry.FindMatch(0x373B, 0x11DC);
+        Assert.Equal(DeviceCatalog.DeviceRegistry.MatchKind.Receiver2, receiver!.Value.Kind);
+        Assert.Equal((ushort)0x11DC, receiver.Value.Receiver.ProductId);
+        Assert.Same(receiver.Value.Device, DeviceCatalog.DeviceRegistry.FindDevice(0x373B, 0x11DC));
+
+        Assert.Null(DeviceCatalog.DeviceRegistry.FindMatch(0x1234, 0x5678));
+        Assert.Contains((ushort)0x3151, DeviceCatalog.DeviceRegistry.GetVendorIds());
+        Assert.All(DeviceCatalog.DeviceRegistry.GetDevices(), device => Assert.NotNull(device.Receivers));
+    }
+
+    [Fact]
+    public void AtkAliasedWiredIdFoldsIntoCanonical()
+    {
+        Assert.True(DeviceCatalog.DeviceRegistry.TryResolveWiredPid(0x373B, 0x11A6, out ushort pid));
+        Assert.Equal((ushort)0x11A7, pid);
+        Assert.False(DeviceCatalog.DeviceRegistry.TryResolveWiredPid(0x373B, 0x1234, out pid));
+        Assert.Equal((ushort)0x1234, pid);
+    }
+
+    [Fact]
+    public void CorsairReceiverAdmitsOnlyListedStandardDevicesOfItsVendor()
+    {
+        Assert.True(Devices2.DeviceCatalog2.IsAllowedProduct(2630, 2621));
+        Assert.False(Devices2.DeviceCatalog2.IsAllowedProduct(2630, 2603));
+        Assert.Null(Devices2.DeviceCatalog2.FindDevice(17228));
+        Assert.NotNull(Devices2.DeviceCatalog2.FindDevice(17228, 11925));
+        Assert.Equal(Devices2.DeviceFamilies.Standard, Devices2.DeviceCatalog2.GetFamily(1));
+        Assert.Equal(Devices2.DeviceCatalog2.Names.Length, Devices2.DeviceCatalog2.Names.Distinct().Count());
+    }
+
+    [Fact]
+    public void SteelSeriesReplyDecodesByLayout()
+    {
+        var kp = DeviceProtocol.AccessoryCatalog.Accessories.First(spec => spec.Pid == 8809);
+        byte[] reply = new byte[kp.Length];
+        reply[1] = kp.Command;
+        reply[2] = 3;
+        reply[4] = 80;
+        reply[5] = 1;
+        Assert.True(DeviceProtocol.AccessoryCatalog.TryParse(kp, reply, out var state));
+        Assert.Equal((80, true), (state.Percent, state.Charging));
+
+        var stepped = DeviceProtocol.AccessoryCatalog.Accessories.First(spec => spec.Pid == 4850);
+        reply[1] = stepped.Command;
+        reply[3] = 3;
+        reply[4] = 0;
+        Assert.True(DeviceProtocol.AccessoryCatalog.TryParse(stepped, reply, out state));
+        Assert.Equal((75, false), (state.Percent, state.Charging));
+
+        reply[4] = 4;
+        Assert.False(DeviceProtocol.AccessoryCatalog.TryParse(stepped, reply, out _));
+        reply[1] = 0;
+        Assert.False(DeviceProtocol.AccessoryCatalog.TryParse(kp, reply, out _));
+    }
+}

@@ -1,0 +1,80 @@
+using DeviceProfiles;
+using Devices2;
+using Xunit;
+
+namespace Program.Tests.DevicesB;
+
+public class CorsairRazerTests
+{
+    [Fact]
+    public void K100BatteryAndChargingRepliesAfterReportId()
+    {
+        var wireless = K100Protocol.WirelessTransport;
+        byte[] battery = { 0x00, wireless.ResponseRoute, 2, 0, 0x6B, 0x03 };
+        Assert.True(K100Protocol.TryParseBatteryLevel(wireless, battery, out var level, out int offset, out _));
+        Assert.Equal((1, 87), (offset, level.Percent));
+
+        byte[] charging = { wireless.ResponseRoute, 2, 0, 1, 0 };
+        Assert.True(K100Protocol.TryParseChargingState(wireless, charging, out _, out offset, out _));
+        Assert.Equal(0, offset);
+    }
+
+    [Fact]
+    public void K100RefusesOverRangeShortOrForeignReplies()
+    {
+        var wireless = K100Protocol.WirelessTransport;
+        Assert.False(K100Protocol.TryParseBatteryLevel(wireless, new byte[] { wireless.ResponseRoute, 2, 0, 0xE9, 0x03 }, out _, out _, out string error));
+        Assert.NotEmpty(error);
+        Assert.False(K100Protocol.TryParseBatteryLevel(wireless, new byte[] { wireless.ResponseRoute, 2, 0, 0 }, out _, out _, out _));
+        Assert.False(K100Protocol.TryParseBatteryLevel(K100Protocol.WiredTransport, new byte[] { wireless.ResponseRoute, 2, 0, 1, 0 }, out _, out int offset, out _));
+        Assert.Equal(-1, offset);
+    }
+
+    [Fact]
+    public void RazerEffectsFollowEffectIndexOrder()
+    {
+        Assert.Equal(new[] { LightingEffect.Static, LightingEffect.Breathing, LightingEffect.Spectrum, LightingEffect.Wave },
+            Enum.GetValues<LightingEffect>());
+
+        Assert.Equal(new byte[] { 255, 255, 255 }, new LightingSettings().GetColorBytes());
+        var breathing = new LightingSettings { Effect = LightingEffect.Breathing, PeriodSeconds = 4 };
+        Assert.All(ColorCalculator.BuildEffectFrames(breathing, 2, 0), channel => Assert.Equal(0, channel));
+        var still = new LightingSettings { Effect = LightingEffect.Static, PeriodSeconds = 4 };
+        Assert.Equal(ColorCalculator.BuildEffectFrames(still, 2, 0), ColorCalculator.BuildEffectFrames(still, 2, 1.3));
+        var wave = new LightingSettings { Effect = LightingEffect.Wave, PeriodSeconds = 4 };
+        byte[] frames = ColorCalculator.BuildEffectFrames(wave, 2, 0);
+        Assert.NotEqual(frames.AsSpan(0, 3).ToArray(), frames.AsSpan(3, 3).ToArray());
+    }
+
+    [Fact]
+    public void RazerLevelColourStepsAndRangeChecks()
+    {
+        Assert.Equal(new byte[] { 255, 0, 0 }, ColorCalculator.BuildGradientFrames(1, 10, 4));
+        Assert.All(ColorCalculator.BuildGradientFrames(1, 10, 0), channel => Assert.Equal(0, channel));
+        Assert.Equal(new byte[] { 0, 255, 0 }, ColorCalculator.BuildGradientFrames(1, 100, 0));
+        Assert.Throws<ArgumentOutOfRangeException>(() => ColorCalculator.BuildGradientFrames(1, 101, 0));
+        Assert.Equal(new byte[] { 0, 128, 0 }, ColorCalculator.BuildLevelFrames(1, 1.5));
+    }
+
+    [Fact]
+    public void RazerDpiStagesMustFitTheModel()
+    {
+        var model = ModelCatalog.FindModel(0x00DB)!;
+        Assert.Same(ModelCatalog.SupportedModel, model);
+        Assert.Null(ModelCatalog.FindModel(0x00A4));
+
+        var performance = new PerformanceSettings { CurrentStage = 2, PollingRate = 2000 };
+        performance.Stages.Add(new DpiStage3 { DpiX = 800, DpiY = 800 });
+        performance.Stages.Add(new DpiStage3 { DpiX = 26_000, DpiY = 1600 });
+        performance.Validate(model);
+
+        performance.CurrentStage = 3;
+        Assert.Throws<ArgumentException>(() => performance.Validate(model));
+        performance.CurrentStage = 1;
+        performance.PollingRate = 250;
+        Assert.Throws<ArgumentException>(() => performance.Validate(model));
+        performance.PollingRate = 1000;
+        performance.Stages[0].DpiY = 50;
+        Assert.Throws<ArgumentException>(() => performance.Validate(model));
+    }
+}
