@@ -772,7 +772,7 @@ namespace App.Controls
 
             // An icon background change re-applies the whole style, which also refreshes battery
             // and tray state.
-            if (e.PropertyName == "IconBackgroundColor")
+            if (e.PropertyName == nameof(DeviceModel.IsAlternateStyle))
             {
                 ApplyDeviceStyle(_device);
                 return;
@@ -781,25 +781,25 @@ namespace App.Controls
             // Battery-related changes refresh the ring state. Only value-changing properties
             // animate the ring; low-battery and opacity changes recolour it without replaying the
             // animation.
-            if (e.PropertyName == "IsLowBattery" ||
-                e.PropertyName == "CardBatteryOpacity" ||
-                e.PropertyName == "DeviceBatteryLevel" ||
-                e.PropertyName == "DeviceIsCharging" ||
-                e.PropertyName == "HistoricalBatteryOpacity" ||
+            if (e.PropertyName == nameof(DeviceModel.IsLowBattery) ||
+                e.PropertyName == nameof(DeviceModel.CardBatteryOpacity) ||
+                e.PropertyName == nameof(DeviceModel.CardBatteryRingValue) ||
+                e.PropertyName == nameof(DeviceModel.ChargingState) ||
+                e.PropertyName == nameof(DeviceModel.IsHistoricalBattery) ||
                 e.PropertyName == "DeviceBatteryEntryEffect")
             {
-                bool shouldAnimateRing = e.PropertyName == "DeviceBatteryLevel" ||
-                                         e.PropertyName == "DeviceIsCharging" ||
-                                         e.PropertyName == "HistoricalBatteryOpacity" ||
+                bool shouldAnimateRing = e.PropertyName == nameof(DeviceModel.CardBatteryRingValue) ||
+                                         e.PropertyName == nameof(DeviceModel.ChargingState) ||
+                                         e.PropertyName == nameof(DeviceModel.IsHistoricalBattery) ||
                                          e.PropertyName == "DeviceBatteryEntryEffect";
                 RefreshCardBatteryState(_device, shouldAnimateRing);
             }
 
             // Identity and name changes reload the icon, because the icon configuration comes from
             // the device.
-            if (e.PropertyName == "DeviceId" ||
-                e.PropertyName == "DeviceName" ||
-                e.PropertyName == "UserDisplayName")
+            if (e.PropertyName == nameof(DeviceModel.DeviceId) ||
+                e.PropertyName == nameof(DeviceModel.Name) ||
+                e.PropertyName == nameof(DeviceModel.IconConfig))
             {
                 RefreshIconBackgroundColor(_device);
             }
