@@ -50,7 +50,15 @@ public sealed partial class BatteryMonitor
 
     public Task ForceRefreshNow(string reason) => RunStatusRefreshAsync(shutdownSource.Token, reason);
 
-    public Task RefreshBatteryOnlyNow(string reason) => RunBatteryRefreshAsync(shutdownSource.Token, reason);
+    /// <summary>
+    /// A battery read the user asked for: the window's read flags are cleared first, so every
+    /// device shows as being read again.
+    /// </summary>
+    public async Task RefreshBatteryOnlyNow(string reason)
+    {
+        await ResetBatteryReadFlagsAsync();
+        await RunBatteryRefreshAsync(shutdownSource.Token, reason);
+    }
 
     public Task RefreshAllAsync(string reason) => RunGatedAsync(true, true, reason, shutdownSource.Token);
 
@@ -63,13 +71,23 @@ public sealed partial class BatteryMonitor
     public void E() => SignalAllLoops();
 
     /// <summary>
-    /// A device's hardware changed (e.g. an audio endpoint of that VID/PID came or went): its
-    /// plugin is read again through the read queue.
+    /// A device's hardware changed (e.g. an audio endpoint of that VID/PID came or went): after
+    /// ProbeDelay it is read again through the read queue; a newer change of the same VID/PID
+    /// restarts the delay, so a burst of notifications gives one read.
     /// </summary>
     public void InvalidateDevice(string reason, string vidPid)
     {
+        CancellationTokenSource cancellation;
+        lock (removalLock)
+        {
+            if (shutdownSource.IsCancellationRequested || disposed != 0) return;
+            if (cancelsByKey.TryGetValue(vidPid, out var existing))
+                existing.Cancel();
+            cancellation = CancellationTokenSource.CreateLinkedTokenSource(shutdownSource.Token);
+            cancelsByKey[vidPid] = cancellation;
+        }
         Logger.Info($"[BatteryMonitor] invalidate {vidPid}: {reason}");
-        QueueDeviceRead(reason, vidPid);
+        _ = DelayedProbeAsync(cancellation, vidPid, idlePolicy.PauseVersion, reason);
     }
 
     /// <summary>
@@ -140,6 +158,10 @@ public sealed partial class BatteryMonitor
         return RunGatedAsync(statusDue, batteryDue, reason, cancellationToken);
     }
 
+    /// <summary>
+    /// The device state lives in the window's view model (and the identity store, which saves
+    /// itself), so saving waits until the window has applied the updates queued so far.
+    /// </summary>
     private Task SaveStateAsync() => WaitForDispatcherAsync();
 
     private Task WaitForIdleAsync() => WaitForDispatcherAsync();
@@ -259,6 +281,7 @@ public sealed partial class BatteryMonitor
     /// </summary>
     private async Task<List<IBatteryProvider>> GetRunnableProvidersAsync(CancellationToken cancellationToken)
     {
+        cancellationToken.ThrowIfCancellationRequested();
         await disposeSemaphore.WaitAsync(cancellationToken);
         try
         {
@@ -492,7 +515,8 @@ public sealed partial class BatteryMonitor
 
     /// <summary>
     /// One single-level sample for deviceStates (ApplyStickyUpdate); a sample that carries no
-    /// level keeps the stored one when preserveBattery is set.
+    /// level keeps the stored one when preserveBattery is set. Entries carry the hashed id, as
+    /// MigrateDeviceEntry gives them.
     /// </summary>
     private sealed class SnapshotBuilder
     {
@@ -510,12 +534,12 @@ public sealed partial class BatteryMonitor
         public DateTimeOffset? batteryLastUpdatedUtc;
 
         internal DeviceEntry ToDeviceEntry(string entryKey)
-            => DeviceEntry.Create(entryKey, userConfigKey, id, name, source, ResolveConnectionLabel(status, false, battery), status, battery, isCharging, isSleeping, isBatteryUnsupported, batteryLastUpdatedUtc, null, null, null);
+            => DeviceEntry.Create(entryKey, userConfigKey, HashDeviceId(id), name, source, ResolveConnectionLabel(status, false, battery), status, battery, isCharging, isSleeping, isBatteryUnsupported, batteryLastUpdatedUtc, null, null, null);
 
         internal DeviceEntry MergeWith(string entryKey, DeviceEntry existing)
         {
             var level = preserveBattery && !battery.HasValue ? existing.Battery : battery;
-            return existing.Update(userConfigKey, id, name, source, ResolveConnectionLabel(status, false, level), status, level, isCharging, isSleeping, isBatteryUnsupported, batteryLastUpdatedUtc, existing.LeftBattery, existing.RightBattery, existing.CaseBattery);
+            return existing.Update(userConfigKey, HashDeviceId(id), name, source, ResolveConnectionLabel(status, false, level), status, level, isCharging, isSleeping, isBatteryUnsupported, batteryLastUpdatedUtc, existing.LeftBattery, existing.RightBattery, existing.CaseBattery);
         }
     }
 
@@ -541,10 +565,10 @@ public sealed partial class BatteryMonitor
         public DateTimeOffset? batteryLastUpdatedUtc;
 
         internal DeviceEntry ToDeviceEntry(string entryKey)
-            => DeviceEntry.Create(entryKey, userConfigKey, id, name, source, ResolveConnectionLabel(status, false, battery), status, battery, isCharging, false, false, batteryLastUpdatedUtc, leftBattery, rightBattery, caseBattery);
+            => DeviceEntry.Create(entryKey, userConfigKey, HashDeviceId(id), name, source, ResolveConnectionLabel(status, false, battery), status, battery, isCharging, false, false, batteryLastUpdatedUtc, leftBattery, rightBattery, caseBattery);
 
         internal DeviceEntry MergeWith(string entryKey, DeviceEntry existing)
-            => existing.Update(userConfigKey, id, name, source, ResolveConnectionLabel(status, false, battery), status, battery, isCharging, false, false, batteryLastUpdatedUtc, leftBattery, rightBattery, caseBattery);
+            => existing.Update(userConfigKey, HashDeviceId(id), name, source, ResolveConnectionLabel(status, false, battery), status, battery, isCharging, false, false, batteryLastUpdatedUtc, leftBattery, rightBattery, caseBattery);
     }
 
     /// <summary>

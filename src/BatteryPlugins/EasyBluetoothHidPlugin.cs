@@ -40,7 +40,7 @@ namespace BatteryPlugins
         };
         PluginManifest PluginBase.Metadata => DefaultMetadata;
 
-        public IBatteryProvider CreateBatteryProvider()=>new HidFallbackBatteryProvider();
+        public IBatteryProvider CreateBatteryProvider()=>new HidBatteryProvider3();
         public bool IsEnabled 
         { 
             get => _isEnabled;

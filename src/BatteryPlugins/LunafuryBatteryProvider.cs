@@ -411,7 +411,7 @@ public sealed class LunafuryBatteryProvider : IBatteryProvider
             }, cancellationToken);
             // Groups that the registry already knows under profile (14142, 1) are left to that
             // path and not polled here.
-            if (identity != null && DeviceRegistry.FindEntryForRow(DeviceRegistry.FindProfile(14142, 1), identity.VendorId, identity.ProductId) != null)
+            if (identity != null && App.Devices.DeviceRegistry.FindEntryForRow(App.Devices.DeviceRegistry.FindProfile(14142, 1), identity.VendorId, identity.ProductId) != null)
             {
                 groups.Remove(item.Key);
             }

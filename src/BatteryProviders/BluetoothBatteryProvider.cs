@@ -23,7 +23,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
 
     private const ushort SingleBatteryModelId2 = 0x201F;
 
-    private readonly BluetoothLEAdvertisementWatcher watcher;
+    private BluetoothLEAdvertisementWatcher? watcher;
 
     private readonly object sync = new();
 
@@ -76,8 +76,16 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
         [0x2003] = StringTable.blf()
     };
 
-    public BluetoothBatteryProvider()
+    /// <summary>
+    /// The watcher is made on the first scan, so constructing the provider touches no Bluetooth
+    /// API.
+    /// </summary>
+    private BluetoothLEAdvertisementWatcher EnsureWatcher()
     {
+        if (watcher != null)
+        {
+            return watcher;
+        }
         watcher = new BluetoothLEAdvertisementWatcher
         {
             ScanningMode = BluetoothLEScanningMode.Active
@@ -90,6 +98,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
             CompanyId = AppleCompanyId
         });
         watcher.Received += OnAdvertisementReceived;
+        return watcher;
     }
 
     public string Name => StringTable.bLS();
@@ -107,7 +116,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
         {
             if (!isWatching)
             {
-                watcher.Start();
+                EnsureWatcher().Start();
                 isWatching = true;
             }
         }
@@ -716,7 +725,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
             {
                 try
                 {
-                    watcher.Stop();
+                    watcher?.Stop();
                 }
                 catch
                 {
@@ -726,7 +735,10 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
         }
         try
         {
-            watcher.Received -= OnAdvertisementReceived;
+            if (watcher != null)
+            {
+                watcher.Received -= OnAdvertisementReceived;
+            }
         }
         catch
         {

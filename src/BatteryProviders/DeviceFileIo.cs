@@ -2,14 +2,15 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Microsoft.Win32.SafeHandles;
 
 namespace DeviceProfiles
 {
     /// <summary>
     /// Raw HID access through a file handle on the interface path (kernel32 CreateFile, hid.dll
-    /// feature reports), for interfaces HidSharp cannot drive. Partial: other parts add the calls
-    /// they make in their own files.
+    /// feature and input reports, interrupt-pipe reads and writes), for interfaces HidSharp cannot
+    /// drive.
     /// </summary>
     internal static partial class DeviceFileIo
     {
@@ -51,6 +52,64 @@ namespace DeviceProfiles
             if (!HidD_GetFeature(handle, buffer, buffer.Length))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
         }
+
+        // The other parts call the same operations under these names.
+        internal static SafeFileHandle Open(string devicePath, bool overlapped) => CreateOverlappedHandle(devicePath, overlapped);
+        internal static SafeFileHandle OpenDeviceHandle(string devicePath, bool overlapped) => CreateOverlappedHandle(devicePath, overlapped);
+        internal static void SetFeature(SafeFileHandle handle, byte[] report, bool overlapped) => SetFeatureReport(handle, report, overlapped);
+        internal static void GetFeature(SafeFileHandle handle, byte[] buffer, bool overlapped) => GetFeatureReport(handle, buffer, overlapped);
+
+        /// <summary>
+        /// Reads an input report through the control pipe (byte 0 holds the report id to ask for).
+        /// </summary>
+        internal static void ReadInputReport(SafeFileHandle handle, byte[] buffer, bool overlapped)
+        {
+            if (!HidD_GetInputReport(handle, buffer, buffer.Length))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
+
+        /// <summary>
+        /// Writes an output report through the interrupt pipe; an overlapped handle is waited on.
+        /// </summary>
+        internal static void Write(SafeFileHandle handle, byte[] report, bool overlapped)
+            => Transfer(handle, report, overlapped, write: true);
+
+        /// <summary>
+        /// Reads the next input report from the interrupt pipe; an overlapped handle is waited on.
+        /// </summary>
+        internal static void Read(SafeFileHandle handle, byte[] buffer, bool overlapped)
+            => Transfer(handle, buffer, overlapped, write: false);
+
+        private static unsafe void Transfer(SafeFileHandle handle, byte[] buffer, bool overlapped, bool write)
+        {
+            using var done = overlapped ? new ManualResetEvent(false) : null;
+            var native = new NativeOverlapped { EventHandle = done?.SafeWaitHandle.DangerousGetHandle() ?? IntPtr.Zero };
+            fixed (byte* data = buffer)
+            {
+                var ok = write
+                    ? WriteFile(handle, data, buffer.Length, out _, overlapped ? &native : null)
+                    : ReadFile(handle, data, buffer.Length, out _, overlapped ? &native : null);
+                if (ok)
+                    return;
+                var error = Marshal.GetLastWin32Error();
+                if (!overlapped || error != ErrorIoPending || !GetOverlappedResult(handle, &native, out _, true))
+                    throw new Win32Exception(overlapped && error == ErrorIoPending ? Marshal.GetLastWin32Error() : error);
+            }
+        }
+
+        private const int ErrorIoPending = 997;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern unsafe bool WriteFile(SafeFileHandle file, byte* buffer, int count, out int written, NativeOverlapped* overlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern unsafe bool ReadFile(SafeFileHandle file, byte* buffer, int count, out int read, NativeOverlapped* overlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern unsafe bool GetOverlappedResult(SafeFileHandle file, NativeOverlapped* overlapped, out int transferred, bool wait);
+
+        [DllImport("hid.dll", SetLastError = true)]
+        private static extern bool HidD_GetInputReport(SafeFileHandle device, byte[] reportBuffer, int reportBufferLength);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern SafeFileHandle CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile);

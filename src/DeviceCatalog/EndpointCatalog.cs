@@ -170,21 +170,18 @@ internal static class EndpointCatalog
 
                     foreach (string name in names)
                     {
-                        // The name is set on the value returned by Clone. The catalogue row itself
+                        // The name is set on the copy made by with. The catalogue row itself
                         // is never assigned a Name here.
-                        DeviceSpec copy = endpoint.Clone();
-                        copy.Name = name;
+                        DeviceSpec copy = endpoint with { Name = name };
                         yield return copy;
                     }
                 }
                 else if (endpoint.Pid == 20527)
                 {
-                    DeviceSpec first = endpoint.Clone();
-                    first.Name = StringTable.BqV();
+                    DeviceSpec first = endpoint with { Name = StringTable.BqV() };
                     yield return first;
 
-                    DeviceSpec second = endpoint.Clone();
-                    second.Name = StringTable.BTx();
+                    DeviceSpec second = endpoint with { Name = StringTable.BTx() };
                     yield return second;
                 }
             }

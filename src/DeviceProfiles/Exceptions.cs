@@ -15,5 +15,11 @@ internal sealed class ExchangeTimeoutException : TimeoutException
 
 public sealed class DeviceStatusException : InvalidOperationException
 {
+    public DeviceStatusException(byte control, byte op, byte status)
+        : base($"Device answered 0x{control:X2}/0x{op:X2} with status 0x{status:X2}")
+    {
+        Status = status;
+    }
+
     public byte Status { get; }
 }

@@ -11,5 +11,5 @@ public sealed class LightingSettings2
     /// Status starts at the localized normal text; the nullable settings stay null until a value is
     /// read.
     /// </summary>
-    public string Status { get; set; } = Localize.Get("RazerController_Status_Normal");
+    public string Status { get; set; } = Localization2.Localizer.Translate("RazerController_Status_Normal");
 }

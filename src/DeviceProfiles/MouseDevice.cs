@@ -131,7 +131,7 @@ public sealed class MouseDevice
         return SendAsync(7, 1, new byte[1] { b }, cancellationToken);
     }
 
-    private async Task SendAsync(byte commandClass, byte subCommand, byte[] payload, CancellationToken cancellationToken)
+    internal async Task SendAsync(byte commandClass, byte subCommand, byte[] payload, CancellationToken cancellationToken)
     {
         // A fixed preamble command is sent and confirmed before every real command, so each
         // SendAsync uses two sequence numbers.

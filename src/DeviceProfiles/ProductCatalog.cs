@@ -37,7 +37,7 @@ internal static class ProductCatalog {
         bool found = TransactionTable.TryGetValue(pid, out info);
         // This lookup runs after TryGetValue on purpose, so that found decides whether the table
         // byte survives the profile override.
-        DeviceProfile? profile = ProfileTable.FindProfile(pid);
+        var profile = ProfileTable.FindProfile(pid);
         if (profile != null) {
             // Example: for an ID in both tables with byte 0x3F, the result is the profile name
             // with 0x3F. For an ID only ProfileTable knows, the result is the profile name with

@@ -1,8 +1,8 @@
 namespace Devices;
 
 /// <summary>
-/// Describes a supported model. Protocol defaults to the first ProtocolKind value when it is not
-/// given.
+/// Describes a supported model. Protocol defaults to the first ProtocolKind value, and the USB
+/// manufacturer and product string indexes to null, when they are not given.
 /// </summary>
 internal sealed record DeviceProfile(
     string ModelKey,
@@ -10,6 +10,6 @@ internal sealed record DeviceProfile(
     ushort VendorId,
     ushort ProductId,
     string ProductName,
-    int? Manufacturer,
-    int? Product,
+    int? Manufacturer = null,
+    int? Product = null,
     ProtocolKind Protocol = default);

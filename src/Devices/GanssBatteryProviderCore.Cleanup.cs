@@ -17,7 +17,7 @@ namespace Devices
                 // caller that wins the remove disposes the record.
                 if (currentPhysicalKeys.Contains(entry.Key) || !_states.TryRemove(entry.Key, out var state)) continue;
 
-                state.Dispose();
+                state.ClearPath();
 
                 if (state.IsVerified && !string.IsNullOrWhiteSpace(state.DeviceId) && context is not null)
                 {

@@ -15,7 +15,7 @@ namespace Devices
         private void MarkUnsupported(IBatteryProviderContext context, DeviceRecord state, string reason)
         {
             _log($"[GanssPlugin] Unsupported {state.PhysicalKey}({state.ModelKey}): {reason}");
-            state.MarkUnsupported(context);
+            state.Persist(context);
         }
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace Devices
         private void Log(DeviceRecord state, string reason)
         {
             _log($"[GanssPlugin] {state.PhysicalKey}({state.ModelKey}): {reason}");
-            state.Dispose();
+            state.ClearPath();
         }
     }
 }

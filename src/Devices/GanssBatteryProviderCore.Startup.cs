@@ -68,7 +68,7 @@ namespace Devices
                 if (string.IsNullOrWhiteSpace(state.DeviceId)
                     && context.TryResolveDevice(DeviceBatteryPlugin.DefaultMetadata.Id, hidGroup.Key, "sidebox", out var kernelDeviceId, out var kernelDisplayName))
                 {
-                    state.RestoreVerifiedIdentity(kernelDeviceId, kernelDisplayName);
+                    state.ApplyNames(kernelDeviceId, kernelDisplayName);
                 }
 
                 // When a channel number is supplied and the context accepts it for a known device,
@@ -151,7 +151,7 @@ namespace Devices
                 }
 
                 var deviceId = DeviceLookup.DescribeDevice(resolvedProfile, hidGroup.Key);
-                state.MarkVerified(resolvedProfile, sample, deviceId);
+                state.ApplyDevice(resolvedProfile, sample, deviceId);
                 var confirmedDeviceId = state.DeviceId;
                 // Registry update uses the interface that actually answered, falling back to the
                 // first candidate if its path is not among them.

@@ -475,7 +475,7 @@ internal sealed class BatteryPoller : IDisposable
 		update.DisplayName = reading.Model.Name;
 		update.ConfirmedDeviceId = deviceId;
 		context.ApplyRegistry(update);
-		context.UpsertDevice(reading.Model.Name, deviceId, entry.LastPercent, entry.IsCharging ? "Charging" : "Discharging", DeviceSource.Corsair, system: false, ambiguous: false, locallyDisconnected: false, entry.IsCharging, staleRetained, entry.SampleTime);
+		context.UpsertDevice(reading.Model.Name, deviceId, entry.LastPercent, entry.IsCharging ? "Charging" : "Discharging", DeviceSource.Corsair, false, false, false, entry.IsCharging, staleRetained, entry.SampleTime);
 		if (sampleTicks.HasValue)
 		{
 			context.NotifyBatteryLevel(deviceId, sampleTicks.Value);

@@ -315,9 +315,9 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
         Logger.LogDebug($"BatteryPoller: {root.PhysicalKey} at {root.Path} pid=0x{root.ProductId:X4} {kind} n={req.Length} {Convert.ToHexString(req)}");
 
         if (t.Feature)
-            root.SendOutputReport(req);
-        else
             root.SendFeatureReport(req);
+        else
+            root.SendOutputReport(req);
 
         // Input reports are polled in reads of up to 250 ms each, and unrelated reports are
         // skipped until one passes accept or the budget runs out.

@@ -23,14 +23,14 @@ namespace Devices2
             [NotNullWhen(true)] out HidDevice? selected,
             out int reportId,
             out bool transferHealthy,
-            HidReportProbe.SendReadReport? sendReadReport = null)
+            HidDescriptorProbe.ReportCheck? sendReadReport = null)
         {
             // Out values are reset first so every false return leaves selected null and reportId
             // at -1.
             reportId = -1;
             selected = null;
             transferHealthy = false;
-            sendReadReport ??= new HidReportProbe.SendReadReport(HidReportProbe.ProbeReports);
+            sendReadReport ??= HidDescriptorProbe.CheckReports;
 
             var ranked = new List<(HidDevice Device, int ReportId)>();
             foreach (var d in devices)
@@ -50,7 +50,7 @@ namespace Devices2
                     var learnedReportId = 0;
                     // Learn runs only when no descriptor matches, and whichever succeeds leaves
                     // its report id in learnedReportId.
-                    if (HidReportProbe.MatchesAnyDescriptor(d, r => DeviceCatalog3.MatchesDescriptor(r, target, out learnedReportId)) ||
+                    if (HidDescriptorProbe.MatchesDescriptor(d, r => DeviceCatalog3.MatchesDescriptor(r, target, out learnedReportId)) ||
                         Learn(d.DevicePath, target, sendReadReport, out learnedReportId))
                         ranked.Add((d, learnedReportId));
                 }
@@ -88,7 +88,7 @@ namespace Devices2
             return false;
         }
 
-        private static bool Learn(string path, DeviceCatalog3.ProbeKind target, HidReportProbe.SendReadReport send, out int reportId)
+        private static bool Learn(string path, DeviceCatalog3.ProbeKind target, HidDescriptorProbe.ReportCheck send, out int reportId)
         {
             // The report id defaults to 1 and is set to 0 only for the output-129 layout.
             reportId = 1;

@@ -92,7 +92,7 @@ public partial class App : Application
             Logger.A($"{StringTable.bgv()}{launchedMinimized}{StringTable.bgW()}{appIdentifier}{StringTable.bgw()}{overrideText}", StringTable.bgV(), StringTable.StringAt602(), 335);
             ShowMainWindow();
             await FinishStartupAsync().ConfigureAwait(true);
-            PluginGuide.a();
+            PluginGuide.UpdateInvitationState();
             if (!AppSettings.HasAcknowledgedUserNotice)
             {
                 ShowUserNotice();
@@ -118,13 +118,14 @@ public partial class App : Application
 
             StartServices();
             StartRefreshTimer();
+            (mainAppWindow as MainWindow2)?.StartRefreshTimer();
             await RunDeferredStartupAsync().ConfigureAwait(true);
             await RefreshChangelogAsync().ConfigureAwait(true);
             // Set only after services, the timer, deferred work and the update check have
             // finished. An exception before this point leaves it false, so the next call runs the
             // full path again.
             pluginGuideAvailable = true;
-            PluginGuide.B();
+            PluginGuide.StartPollingIfNeeded();
             RefreshDevices();
             Logger.A($"{StringTable.bgy()}{flag}{StringTable.bgZ()}{AppSettings.LaunchMinimized}{StringTable.bgz()}{isReady}", StringTable.bgV(), StringTable.StringAt602(), 380);
             Logger.A(StringTable.bHA(), StringTable.bgV(), StringTable.StringAt602(), 382);

@@ -220,6 +220,7 @@ namespace EasyBluetooth
             else
             {
                 _ = RestoreAutoSplitAsync(token);
+                _ = ResumeWidgetsAsync(token);
             }
         }
 

@@ -246,7 +246,7 @@ namespace EasyBluetooth
             services.AddSingleton<NotificationService>();
             services.AddTransient<DeviceDetailsViewModel>();
             services.AddSingleton<IPortReader, DeviceSyncService>();
-            services.AddSingleton<IdleMonitor>(DelegateCache.Instance.CreatePollingService);
+            services.AddSingleton<IdleMonitor>(DeviceSyncService.CreateIdleMonitor);
             services.AddSingleton<BatteryMonitor>();
             services.AddSingleton<UnifiedApiSnapshotBuilder>();
             services.AddSingleton<GameBarPipeHost>();

@@ -150,7 +150,7 @@ public sealed class DarmoSharkBatteryProvider : IBatteryProvider
                 bool shaped = inputLength == DarmoSharkProtocol.ReportBufferLength
                     && outputLength == DarmoSharkProtocol.ReportBufferLength
                     && (HidDescriptorProbe.MatchesDescriptor(parent, ReportProtocol.HasVendorUsageItem)
-                        || HidDescriptorProbe.MatchesUsageLayout(parent.DevicePath, usage => usage == VendorUsage,
+                        || HidDescriptorProbe.CheckReports(parent.DevicePath, usage => usage == VendorUsage,
                             new (ReportType, byte, int)[]
                             {
                                 (ReportType.Input, DarmoSharkProtocol.ReportIdNone, inputLength),

@@ -5,7 +5,8 @@ using UsbCapture;
 namespace HidBatteryProviders;
 
 /// <summary>
-/// Plugin entry for SteelSeries headsets and mousepads (VID 0x1038); BatteryProvider2 runs both providers.
+/// Plugin entry for SteelSeries headsets (VID 0x1038). BatteryProvider2 would add the mousepad
+/// provider, which the tree does not have, so the headset provider is handed out on its own.
 /// </summary>
 public sealed class BatteryPlugin : PluginBase
 {
@@ -23,7 +24,7 @@ public sealed class BatteryPlugin : PluginBase
 
     PluginManifest PluginBase.Metadata => Descriptor;
 
-    public IBatteryProvider CreateBatteryProvider() => new BatteryProvider2();
+    public IBatteryProvider CreateBatteryProvider() => new SteelSeriesBatteryProvider();
 
     public bool IsEnabled { get; set; } = true;
 }

@@ -19,6 +19,7 @@ using Windows.Devices.HumanInterfaceDevice;
 using Windows.Foundation;
 using Windows.Storage;
 using BatteryProtocol2 = BatteryProtocol.BatteryProtocol2;
+using UsbDeviceRecord = BatteryProtocol.PingSerialPortScanner;
 
 namespace HidBatteryProviders
 {

@@ -173,7 +173,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
         private string _key;
         public readonly object SyncRoot;
         public readonly DeviceRecord2 Sampler;
-        public readonly SessionHandle Session;
+        public readonly SessionRegistry.SessionHandle Session;
         public IBatteryProviderContext Context;
         public int NotifyThreshold;
         private CancellationTokenSource _readCts;

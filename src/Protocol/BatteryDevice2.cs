@@ -69,7 +69,7 @@ internal sealed class BatteryDevice2
     {
         Model = model;
         // The association list holds only this session's physical key.
-        host.RegisterDevice(CreateRegistration() with { AssociationMembers = new SingleItemList<string>(PhysicalKey) });
+        host.RegisterDevice(CreateRegistration() with { AssociationMembers = [PhysicalKey] });
         host.ApplyRegistry(new BatteryUpdate
         {
             PluginId = BatteryPlugin.PluginId,

@@ -49,7 +49,7 @@ internal static class DeviceCatalog2
     /// this vendor id, while the catalog lookup is checked on its own.
     /// </summary>
     public static bool IsKnownDevice(ushort vendorId, ushort productId) =>
-        vendorId == VendorId && productId is 12518 || DeviceProtocol2.ModelCatalog.FindModel(vendorId, productId) is not null;
+        vendorId == VendorId && productId is 12518 || FindModel(vendorId, productId) is not null;
 
     public static bool MatchesReceiver(int vendorId, int productId) =>
         vendorId == VendorId && (productId is 12290 || FindModel(vendorId, productId) is not null);

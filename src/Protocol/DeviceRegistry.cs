@@ -4,6 +4,7 @@ using Devices;
 using EasyBluetooth.Models;
 using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
+using Localization;
 
 namespace Protocol;
 
@@ -38,7 +39,7 @@ internal sealed class DeviceRegistry
     {
         // Android-adapter keys are rewritten to the native prefix so the same controller keeps one
         // id whichever path reported it. A null key means no stable id can be formed.
-        string? target = identity.ToKey()?.Replace(HidSerialBinding.AndroidAdapterPrefix, HidSerialBinding.NativePrefix);
+        string? target = identity.ToKey()?.Replace(StringTable.TP(), StringTable.BfG());
         if (target == null)
         {
             return null;
@@ -196,7 +197,7 @@ internal sealed class DeviceRegistry
             {
                 if (snapshot.HasValidBattery)
                 {
-                    BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, snapshot.DisplayName, snapshot.DeviceId, DeviceSource.Flydigi, ConnectionProtocols.Kam);
+                    BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, snapshot.DisplayName, snapshot.DeviceId, DeviceSource.Flydigi, StringTable.Qz());
                     _ = matchedDeviceIds.Add(snapshot.DeviceId);
                     Logger.Write($"[EasyBluetooth][FLYDIGI_STATE] {sourceName} Preserve Device={snapshot.DeviceId}");
                 }
@@ -239,7 +240,7 @@ internal sealed class DeviceRegistry
                 && activeClaimIds.Contains(active.ClaimedXInputNonRoamableId, StringComparer.OrdinalIgnoreCase))
             {
                 ClaimedIdStore.ClaimId(active.ClaimedXInputNonRoamableId);
-                context.RemoveDevice(LegacyGameControllerProvider.ClaimPreferenceKey + active.ClaimedXInputNonRoamableId);
+                context.RemoveDevice(StringTable.GetXboxIdPrefix() + active.ClaimedXInputNonRoamableId);
                 return;
             }
 
@@ -261,7 +262,7 @@ internal sealed class DeviceRegistry
 
             ClaimedIdStore.ClaimId(complementClaim);
             active.ClaimedXInputNonRoamableId = complementClaim ?? string.Empty;
-            context.RemoveDevice(LegacyGameControllerProvider.ClaimPreferenceKey + complementClaim);
+            context.RemoveDevice(StringTable.GetXboxIdPrefix() + complementClaim);
             Logger.Write($"[EasyBluetooth][FLYDIGI_STATE] {sourceName} Refine legacy claim Claim={complementClaim} Device={active.DeviceId}");
             return;
         }
@@ -295,7 +296,7 @@ internal sealed class DeviceRegistry
 
     private static void ApplyFlydigi(IBatteryProviderContext context, string name, string deviceId, int percent, bool isCharging)
     {
-        context.UpsertDevice(name, deviceId, percent, ConnectionProtocols.Kam, DeviceSource.Flydigi, false, false, false, isCharging, false, null);
+        context.UpsertDevice(name, deviceId, percent, StringTable.Qz(), DeviceSource.Flydigi, false, false, false, isCharging, false, null);
     }
 
     private TrackedDevice? GetDeviceOrNull(string id)
@@ -341,7 +342,7 @@ internal sealed class DeviceRegistry
         {
             // Only the ProductNamed model takes its display name from the reported product name. A
             // blank name keeps the previous one.
-            if (ModelKey == Model.ProductNamed.Key && !string.IsNullOrWhiteSpace(device.ProductName))
+            if (ModelKey == StringTable.BFm() && !string.IsNullOrWhiteSpace(device.ProductName))
             {
                 DisplayName = device.ProductName;
             }

@@ -125,7 +125,7 @@ internal static class Eweadn
 		{
 			return default;
 		}
-		device.A();
+		device.Open();
 		byte[] statusReply=Exchange(SupportedDevices.A(),device,clock,budgetMilliseconds,cancellationToken);
 		if (statusReply==null)
 		{
@@ -175,14 +175,14 @@ internal static class Eweadn
 			return null;
 		}
 		Logger.A($"{StringTable.BHM()}{device.PhysicalKey}{StringTable.Wt()}{device.Path}{StringTable.BCj()}{Convert.ToHexString(request)}",StringTable.ayW(),StringTable.BHl(),88);
-		device.A(request);
+		device.WriteReport(request);
 		while (clock.Milliseconds<budgetMilliseconds)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
 			byte[] reply=new byte[17];
 			// Each read waits at most 100 ms and never past the budget, so the loop keeps checking
 			// cancellation and the clock.
-			int read=device.A(reply,(int)Math.Min(100L,budgetMilliseconds-clock.Milliseconds));
+			int read=device.ReadReport(reply,(int)Math.Min(100L,budgetMilliseconds-clock.Milliseconds));
 			// Replies shorter than 17 bytes are dropped and the loop keeps reading until the
 			// budget runs out.
 			if (read==17)

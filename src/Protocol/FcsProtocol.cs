@@ -207,7 +207,7 @@ internal static class FrameCodec
     /// </summary>
     public static bool SupportsConnection(DeviceInfo device)
     {
-        DeviceModel2? model = DeviceModels2.Find(device.DeviceType, device.DeviceCode);
+        var model = DeviceModels2.Find(device.DeviceType, device.DeviceCode);
         return model != null &&
             device.Category == DeviceCategory &&
             device.IsConnected &&
@@ -280,7 +280,7 @@ internal static class FrameCodec
             return null;
         }
 
-        DeviceModel2? model = DeviceModels2.Find(device.DeviceType, device.DeviceCode);
+        var model = DeviceModels2.Find(device.DeviceType, device.DeviceCode);
         
         return model is not null ? new DeviceIdentity2(model, device.Uid, device.DeviceMac) : null;
     }

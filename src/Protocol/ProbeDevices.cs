@@ -8,6 +8,7 @@ using Devices;
 using EasyBluetooth.Services;
 using HidSharp.Reports;
 using Localization;
+using ReportBuilder = App.Codecs.ReportBuilder;
 
 namespace Protocol;
 
@@ -227,11 +228,11 @@ internal static class ProbeDevices
 
         if (query)
         {
-            device.SetFeature(data);
+            device.SendFeatureReport(data);
         }
         else
         {
-            device.Write(data);
+            device.WriteReport(data);
         }
 
         while (timeSource.Milliseconds < timeoutMilliseconds)
@@ -247,13 +248,13 @@ internal static class ProbeDevices
                 // fetch.
                 buffer[0] = data[0];
 
-                device.GetFeature(buffer);
+                device.GetFeatureReport(buffer);
             }
             else
             {
                 // Each read waits at most 100 ms or the time left before the deadline, whichever
                 // is smaller, so the loop rechecks cancellation regularly.
-                read = device.Read(buffer, (int)Math.Min(100L, timeoutMilliseconds - timeSource.Milliseconds));
+                read = device.ReadReport(buffer, (int)Math.Min(100L, timeoutMilliseconds - timeSource.Milliseconds));
             }
             cancellationToken.ThrowIfCancellationRequested();
 

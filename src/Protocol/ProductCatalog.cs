@@ -116,13 +116,13 @@ namespace Protocol
             if (isG5Device) req[4] = rw();
             req[8] = 3;
             Logger.Log($"[HID] Going to ask {ddi.Path} for feature report of length {maxMsgLen}, content: {Convert.ToHexString(req)}");
-            ddi.SetFeature(req);
+            ddi.SendFeatureReport(req);
             sw.Delay((int)Math.Min(80, Math.Max(0, ms - sw.Milliseconds)), ct);
             if (sw.Milliseconds >= ms) return default;
 
             var res = new byte[maxMsgLen];
             res[0] = 6;
-            ddi.GetFeature(res);
+            ddi.GetFeatureReport(res);
             // The reply counts only if it still carries report ID 6, echoes the 0x81 command byte
             // at offset 3 and has a zero status at offset 5; otherwise the caller sees the default
             // status.

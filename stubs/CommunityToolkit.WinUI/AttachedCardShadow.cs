@@ -1,6 +1,7 @@
-// Stand-in for CommunityToolkit.WinUI.Media (package CommunityToolkit.WinUI.Media, not served
-// here): Effects.Shadow and AttachedCardShadow, with only the members this program uses (its XAML
-// and code-behind). Compiled only when not on Windows; on Windows the real package is referenced.
+// Stand-in for the packages CommunityToolkit.WinUI.Extensions (Effects.Shadow, AttachedShadowBase;
+// namespace CommunityToolkit.WinUI) and CommunityToolkit.WinUI.Media (AttachedCardShadow; namespace
+// CommunityToolkit.WinUI.Media), not served here, with only the members this program uses (its
+// XAML and code-behind). Compiled only when not on Windows; on Windows the real packages are referenced.
 // Partial, so other parts can add the members they call.
 using Microsoft.UI.Xaml;
 

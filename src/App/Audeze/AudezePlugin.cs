@@ -17,7 +17,7 @@ public sealed class AudezePlugin : PluginBase
         Is24GPlugin = true,
         DeviceSource = EasyBluetooth.Models.DeviceSource.Audeze,
         RequiresAuthorization = false,
-        SupportedDevices = new[] { "Audeze Maxwell" },
+        SupportedDevices = new[] { StringTable.Uf() },
         Author = StringTable.PluginAuthor(),
     };
 

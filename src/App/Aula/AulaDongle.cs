@@ -102,7 +102,7 @@ internal sealed class BatteryReader
             || Capture(r => r.Length > 7 && r[1] == 160 && r[3] == 0, out _) is not { } identity)
             return default;
         // Identity carries two little-endian 16-bit ids at offsets 4 and 6.
-        var model = EndpointCatalog.ResolveModel(_endpoint,
+        var model = EndpointTable.ResolveModel(_endpoint,
             BinaryPrimitives.ReadUInt16LittleEndian(identity.AsSpan(4)),
             BinaryPrimitives.ReadUInt16LittleEndian(identity.AsSpan(6)));
         // An answer that maps to no known model still counts as an observed identity.

@@ -5,8 +5,8 @@ namespace App.Aula;
 internal sealed record DeviceModel2(string Key, string DisplayName, string Identity);
 
 internal static class AulaProtocol {
-    public static readonly DeviceModel2 F99Model4K = new DeviceModel2("f99-keyboard-uf1m-4k", "F99 键盘（UF1M 4K）", "A3A5130401080170FF01606B");
-    public static readonly DeviceModel2 F99Model8KWireless = new DeviceModel2("f99-keyboard-uf1m-8k-wireless", "F99 键盘（UF1M 8K 无线）", "A3A5130501080170FF0160FF");
+    public static readonly DeviceModel2 PrimaryKeyboard = new DeviceModel2("f99-keyboard-uf1m-4k", "F99 键盘（UF1M 4K）", "A3A5130401080170FF01606B");
+    public static readonly DeviceModel2 SecondaryKeyboard = new DeviceModel2("f99-keyboard-uf1m-8k-wireless", "F99 键盘（UF1M 8K 无线）", "A3A5130501080170FF0160FF");
     public const int VendorId = 0x3554;
     public const int ProductId = 0xFA09;
     public const int ReportLength = 20;
@@ -66,10 +66,10 @@ internal static class AulaProtocol {
             return false;
         }
 
-        // The identity is the six bytes from offset 5 as upper-case hex, compared against each
+        // The identity is the twelve bytes from offset 5 as upper-case hex, compared against each
         // model's Identity string.
-        string identity = Convert.ToHexString(frame.Slice(5, 6));
-        model = identity == F99Model4K.Identity ? F99Model4K : identity == F99Model8KWireless.Identity ? F99Model8KWireless : null;
+        string identity = Convert.ToHexString(frame.Slice(5, 12));
+        model = identity == PrimaryKeyboard.Identity ? PrimaryKeyboard : identity == SecondaryKeyboard.Identity ? SecondaryKeyboard : null;
         // Returns true for any well-formed model frame, even when the identity is unrecognised and
         // the model is null; callers treat that as evidence of an unknown model.
         return true;

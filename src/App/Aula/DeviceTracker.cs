@@ -40,7 +40,7 @@ internal sealed class DeviceTracker(string physicalKey) {
         // context's stored identity, and only a display name matching one of the two known models
         // is accepted.
         if (Model == null && reportedModelKey == null && context.TryResolveDevice(PluginMetadata.CurrentId, PhysicalKey, PluginMetadata.RoleKey, out string? resolvedId, out string? resolvedName)) {
-            DeviceModel2? resolvedModel = resolvedName == AulaProtocol.F99Model4K.DisplayName ? AulaProtocol.F99Model4K : resolvedName == AulaProtocol.F99Model8KWireless.DisplayName ? AulaProtocol.F99Model8KWireless : null;
+            DeviceModel2? resolvedModel = resolvedName == AulaProtocol.PrimaryKeyboard.DisplayName ? AulaProtocol.PrimaryKeyboard : resolvedName == AulaProtocol.SecondaryKeyboard.DisplayName ? AulaProtocol.SecondaryKeyboard : null;
             if (resolvedModel != null) {
                 Model = resolvedModel;
                 DeviceId = resolvedId!;

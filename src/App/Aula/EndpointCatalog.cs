@@ -3,7 +3,7 @@ using Localization;
 
 namespace App.Aula;
 
-internal static class EndpointCatalog
+internal static class EndpointTable
 {
     internal const string PluginId = "aula-2.4g-plugin";
     /// <summary>

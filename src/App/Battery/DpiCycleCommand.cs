@@ -50,7 +50,7 @@ public sealed class DpiCycleCommand : HotkeyActionBase
                 hud.ShowMessage(Localize(StringTable.Bxc()), true);
                 return null;
             }
-            ProfileState<DeviceProfile2, SettingsPatch> state = await store.A<DeviceProfile2, SettingsPatch>(deviceKey, StringTable.Sp(), cancellationToken).ConfigureAwait(false);
+            ProfileState<DeviceProfile2, SettingsPatch> state = await store.LoadAsync<DeviceProfile2, SettingsPatch>(deviceKey, StringTable.Sp(), cancellationToken).ConfigureAwait(false);
             // Repairs every profile before one is picked, so GetSelectedProfile always finds at
             // least one profile with a usable DPI config.
             NormalizeState(state);
@@ -86,7 +86,7 @@ public sealed class DpiCycleCommand : HotkeyActionBase
             // Saving happens only after the device accepted the stage.
             target.LastKnownState ??= new SettingsPatch();
             state.LastKnownState.DpiConfig = dpiConfig.Clone();
-            await store.A(deviceKey, StringTable.Sp(), state, cancellationToken).ConfigureAwait(false);
+            await store.SaveAsync(deviceKey, StringTable.Sp(), state, cancellationToken).ConfigureAwait(false);
             DpiStage2 newStage = dpiConfig.Stages[nextStage - 1].Clone();
             string text = string.Format(Localize(StringTable.Bxe()), nextStage, stageCount, FormatStage(newStage));
             hud.ShowMessage(FormatWithDevice(binding.DeviceName, text));

@@ -33,12 +33,12 @@ internal sealed class BatteryReader2(ITimeSource clock)
 
         // Probe devices need the 179 output report. With a fallback they also need the 181 one, so
         // every candidate can send the probe frame.
-        PhysicalDevice[] probeDevices = [.. devices.Where(d => HasReport(d, DeviceKind.B, 179, 64) && (!hasFallback || HasReport(d, DeviceKind.B, 181, 21)))];
-        PhysicalDevice[] inputDevices = [.. devices.Where(d => HasReport(d, DeviceKind.a, 180, 21) || (hasFallback && HasReport(d, DeviceKind.a, 182, 18)))];
+        PhysicalDevice[] probeDevices = [.. devices.Where(d => HasReport(d, DeviceKind.Output, 179, 64) && (!hasFallback || HasReport(d, DeviceKind.Output, 181, 21)))];
+        PhysicalDevice[] inputDevices = [.. devices.Where(d => HasReport(d, DeviceKind.Input, 180, 21) || (hasFallback && HasReport(d, DeviceKind.Input, 182, 18)))];
         // The reader gives up unless some input carries report 180 and, with a fallback, some
         // input also carries report 182. Replies arrive on those ids.
-        if (probeDevices.Length == 0 || !inputDevices.Any(static d => HasReport(d, DeviceKind.a, 180, 21)) ||
-            hasFallback && !inputDevices.Any(static d => HasReport(d, DeviceKind.a, 182, 18)))
+        if (probeDevices.Length == 0 || !inputDevices.Any(static d => HasReport(d, DeviceKind.Input, 180, 21)) ||
+            hasFallback && !inputDevices.Any(static d => HasReport(d, DeviceKind.Input, 182, 18)))
         {
             return new DeviceReport(null, null, false);
         }
@@ -51,7 +51,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
             try
             {
                 ThrowIfStopped(cancellationToken);
-                device.A();
+                device.Open();
                 DrainInput(device, deadline, cancellationToken);
                 armed.Add(device);
             }
@@ -73,7 +73,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
             try
             {
                 ThrowIfStopped(cancellationToken);
-                probe.A();
+                probe.Open();
                 // Each probe gets an equal share of the time that is left. For example, with 300
                 // ms left and 3 probes remaining, this slot gets 100 ms, and time a slot leaves
                 // unused passes on to later slots.
@@ -182,7 +182,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
         }
 
         Logger.A($"応答 {device.Path} len={request.Length} hex={Convert.ToHexString(request)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 119);
-        device.A(request);
+        device.WriteReport(request);
 
         // An input that throws once is skipped for the rest of this exchange. When all inputs have
         // failed, the method returns early instead of spinning until the deadline.
@@ -202,13 +202,13 @@ internal sealed class BatteryReader2(ITimeSource clock)
                     continue;
                 }
 
-                byte[] buffer = new byte[input.Reports.Where(static r => r.Kind == DeviceKind.a).Select(static r => r.Length).DefaultIfEmpty(65).Max()];
+                byte[] buffer = new byte[input.Reports.Where(static r => r.Kind == DeviceKind.Input).Select(static r => r.Length).DefaultIfEmpty(65).Max()];
                 int read;
                 try
                 {
                     // Each read waits between 1 and 15 ms, so the loop keeps cycling through
                     // inputs and checking the deadline.
-                    read = input.A(buffer, (int)Math.Min(15L, Math.Max(1L, deadline - timeSource.Milliseconds)));
+                    read = input.ReadReport(buffer, (int)Math.Min(15L, Math.Max(1L, deadline - timeSource.Milliseconds)));
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
@@ -263,11 +263,11 @@ internal sealed class BatteryReader2(ITimeSource clock)
     /// </summary>
     private void DrainInput(PhysicalDevice device, long deadline, CancellationToken cancellationToken)
     {
-        byte[] buffer = new byte[device.Reports.Where(static r => r.Kind == DeviceKind.a).Select(static r => r.Length).DefaultIfEmpty(65).Max()];
+        byte[] buffer = new byte[device.Reports.Where(static r => r.Kind == DeviceKind.Input).Select(static r => r.Length).DefaultIfEmpty(65).Max()];
         for (int index = 0; index < 32 && timeSource.Milliseconds < deadline; index++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (device.A(buffer, 1) <= 0)
+            if (device.ReadReport(buffer, 1) <= 0)
             {
                 break;
             }

@@ -36,12 +36,12 @@ internal sealed class BatteryScanner(ITimeSource clock)
                 continue;
             }
 
-            DeviceRecord2? report = device.Reports.FirstOrDefault(r => r.Kind == (isNewProtocol ? DeviceKind.B : DeviceKind.a) && r.Length == (isNewProtocol ? 20 : 520));
+            DeviceRecord2? report = device.Reports.FirstOrDefault(r => r.Kind == (isNewProtocol ? DeviceKind.Output : DeviceKind.Input) && r.Length == (isNewProtocol ? 20 : 520));
             if (report is null)
             {
                 continue;
             }
-            if (!device.Reports.Any(r => r.Kind == DeviceKind.a && (!isNewProtocol || (r.Id == report.Id && r.Length == 20))))
+            if (!device.Reports.Any(r => r.Kind == DeviceKind.Input && (!isNewProtocol || (r.Id == report.Id && r.Length == 20))))
             {
                 continue;
             }
@@ -49,7 +49,7 @@ internal sealed class BatteryScanner(ITimeSource clock)
             try
             {
                 ThrowIfStopped(cancellationToken);
-                device.A();
+                device.Open();
                 byte[] request = isNewProtocol ? ReportBuilder.BuildStatusReport(report.Id) : ReportBuilder.BuildPollReport(report.Id);
                 byte reportId = report.Id;
                 bool useInterrupt = isNewProtocol;
@@ -103,7 +103,7 @@ internal sealed class BatteryScanner(ITimeSource clock)
             for (int index = 0; index < 32 && timeSource.Milliseconds < deadline; index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (device.A(drain, 1) <= 0)
+                if (device.ReadReport(drain, 1) <= 0)
                 {
                     break;
                 }
@@ -117,11 +117,11 @@ internal sealed class BatteryScanner(ITimeSource clock)
         Logger.A($"バッテリー {(useInterrupt ? "要求 IN0" : "要求 OUT0")} {device.Path} len={request.Length} hex={Convert.ToHexString(request)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 70);
         if (useInterrupt)
         {
-            device.A(request);
+            device.WriteReport(request);
         }
         else
         {
-            device.a(request);
+            device.SendFeatureReport(request);
         }
         while (timeSource.Milliseconds < deadline)
         {
@@ -130,14 +130,14 @@ internal sealed class BatteryScanner(ITimeSource clock)
             int read;
             if (useInterrupt)
             {
-                read = device.A(response, (int)Math.Min(100L, deadline - timeSource.Milliseconds));
+                read = device.ReadReport(response, (int)Math.Min(100L, deadline - timeSource.Milliseconds));
             }
             else
             {
                 // The feature-report path polls with a fresh buffer stamped with the report id on
                 // each pass, and counts every read as full length.
                 response[0] = reportId;
-                device.B(response);
+                device.GetFeatureReport(response);
                 read = response.Length;
             }
             if (read == response.Length && ReportBuilder.IsExpectedReport(response, reportId, useInterrupt, expectedCommand))

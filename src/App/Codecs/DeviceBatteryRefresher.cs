@@ -232,11 +232,11 @@ internal sealed class DeviceBatteryRefresher
 		PhysicalDevice probeVariant = variants[0];
 		if (DeviceCatalog3.IsFamilyOne(probeVariant.VendorId, probeVariant.ProductId))
 		{
-			return new T(timeSource).A(variants, timeoutMilliseconds, ct);
+			return new DeviceSession(timeSource).ProbeDevices(variants, timeoutMilliseconds, ct);
 		}
 		if (DeviceCatalog3.IsFamilyTwo(probeVariant.VendorId, probeVariant.ProductId))
 		{
-			return new BatteryReader2(timeSource).A(variants, timeoutMilliseconds, ct);
+			return new BatteryReader2(timeSource).Read(variants, timeoutMilliseconds, ct);
 		}
 		if (DeviceCatalog3.IsFamilyThree(probeVariant.VendorId, probeVariant.ProductId))
 		{

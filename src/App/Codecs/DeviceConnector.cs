@@ -175,9 +175,9 @@ internal sealed class DeviceConnector
 
         void ParseHidppResponse(ReadOnlySpan<byte> response)
         {
-            if (model.Family == DeviceFamily.HidppTws && FrameCodec.TryParseCaseBattery(response, out var unified))
+            if (model.Family == DeviceFamily.HidppTws && App.Devices.FrameCodec.TryParseCaseBattery(response, out var unified))
                 tws = unified;
-            if (model.Family == DeviceFamily.Hidpp && response.Length >= 2 && response[0] is (0x08 or 0x49) && FrameCodec.TryParseBattery(response[1], false, out var caseBattery))
+            if (model.Family == DeviceFamily.Hidpp && response.Length >= 2 && response[0] is (0x08 or 0x49) && App.Devices.FrameCodec.TryParseBattery(response[1], false, out var caseBattery))
                 batteries[CaseBattery] = caseBattery;
         }
     }
@@ -198,8 +198,8 @@ internal sealed class DeviceConnector
             // The frame is padded with zeros to the device's feature length.
             new byte[] { 0x88, 0xAA, 0xAB, 0x02, 0x01, 0x05 }.CopyTo(features, 0);
             Write(features);
-            Write(FrameCodec.BuildCommandFrame(0x1D00, candidate.FeatureLength));
-            Write(FrameCodec.BuildCommandFrame(0x1C00, candidate.FeatureLength));
+            Write(App.Devices.FrameCodec.BuildCommandFrame(0x1D00, candidate.FeatureLength));
+            Write(App.Devices.FrameCodec.BuildCommandFrame(0x1C00, candidate.FeatureLength));
         }
         else
         {
@@ -225,7 +225,7 @@ internal sealed class DeviceConnector
             if (response.Length == 0)
                 continue;
             List<Feature> reported;
-            if (isFeatureFamily ? !FrameCodec.TryParseShortFeatures(response, out reported) : !FrameCodec.TryParseFeatures(response, out reported, out _))
+            if (isFeatureFamily ? !App.Devices.FrameCodec.TryParseShortFeatures(response, out reported) : !App.Devices.FrameCodec.TryParseFeatures(response, out reported, out _))
                 continue;
             Logger.Info($"feature-read-response length={response.Length} data={Convert.ToHexString(response)} path={candidate.Path}");
             foreach (var feature in reported)
@@ -260,21 +260,21 @@ internal sealed class DeviceConnector
             // before any battery is kept or dropped.
             foreach (var feature in reported)
             {
-                if (!isFeatureFamily && feature.Id is (0x0D or 0x0E) && FrameCodec.TryParseBattery(feature.Data[0], true, out var battery))
+                if (!isFeatureFamily && feature.Id is (0x0D or 0x0E) && App.Devices.FrameCodec.TryParseBattery(feature.Data[0], true, out var battery))
                 {
                     if (feature.Id == 0x0E && model.HasSpare)
                         batteries[SpareBattery] = battery;
                     if (feature.Id == 0x0D && (!model.Is950 || connected == true))
                         batteries[CaseBattery] = battery;
                 }
-                if (isFeatureFamily && feature.Id == 0x1D00 && FrameCodec.TryParseBattery(feature.Data[0], false, out var caseBattery))
+                if (isFeatureFamily && feature.Id == 0x1D00 && App.Devices.FrameCodec.TryParseBattery(feature.Data[0], false, out var caseBattery))
                     batteries[CaseBattery] = caseBattery;
                 if (isFeatureFamily && feature.Id == 0x1C00)
                 {
                     // 0xFF marks the right bud as absent, so its earlier reading is removed.
                     if (feature.Data[0] == 0xFF)
                         batteries.Remove(RightBattery);
-                    else if (feature.Data[0] <= 1 && FrameCodec.TryParseBattery(feature.Data[1], false, out var rightBattery))
+                    else if (feature.Data[0] <= 1 && App.Devices.FrameCodec.TryParseBattery(feature.Data[1], false, out var rightBattery))
                         batteries[RightBattery] = rightBattery with { IsCharging = feature.Data[0] == 1 };
                 }
             }
@@ -308,7 +308,7 @@ internal sealed class DeviceConnector
         void WriteFeature(ushort id)
         {
             // 950 models always use 64-byte feature reports whatever the device reports.
-            Write(FrameCodec.BuildFeatureReport(id, model.Is950 ? 64 : candidate.FeatureLength));
+            Write(App.Devices.FrameCodec.BuildFeatureReport(id, model.Is950 ? 64 : candidate.FeatureLength));
         }
     }
 }

@@ -158,7 +158,7 @@ namespace App.Codecs
                 return null;
 
             Logger.Debug($"{StringTable.CachedText5617()}{device.PhysicalKey}{StringTable.GetString2327()}{device.Path}{StringTable.LookupString3329()}{request.Length}{StringTable.GetString3261()}{Convert.ToHexString(request)}");
-            device.Write(request);
+            device.WriteReport(request);
             while (_clock.Milliseconds < deadline)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -169,7 +169,7 @@ namespace App.Codecs
                 long attempt_ms = _clock.Milliseconds;
                 // The read timeout is capped at 100 ms, so cancellation is checked at least that
                 // often.
-                int bytes = device.Read(buffer, (int)Math.Min(100, deadline - _clock.Milliseconds));
+                int bytes = device.ReadReport(buffer, (int)Math.Min(100, deadline - _clock.Milliseconds));
                 if (_clock.Milliseconds == attempt_ms)
                     _clock.Delay(1, cancellationToken);
 

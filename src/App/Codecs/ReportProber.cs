@@ -39,7 +39,7 @@ internal sealed class ReportProber
         foreach (var device in devices)
         {
             CheckContinue(cancellationToken);
-            if (!t.A(device.VendorId, device.ProductId))
+            if (!FrameCodec.IsKnownDevice(device.VendorId, device.ProductId))
             {
                 continue;
             }
@@ -49,13 +49,13 @@ internal sealed class ReportProber
             bool wireless = device.ProductId == 0x106C;
             int expectedLength = wireless ? 20 : 64;
             foreach (var output in device.Reports
-                         .Where(report => report.Kind == DeviceKind.B && report.Length == expectedLength)
+                         .Where(report => report.Kind == DeviceKind.Output && report.Length == expectedLength)
                          .Distinct())
             {
                 // A report id counts only when it exists in both directions with the expected
                 // length, so a request always has a matching reply channel.
                 if (device.Reports.Any(report =>
-                        report.Kind == DeviceKind.a &&
+                        report.Kind == DeviceKind.Input &&
                         report.Id == output.Id &&
                         report.Length == expectedLength))
                 {
@@ -93,8 +93,8 @@ internal sealed class ReportProber
             var transport = candidate.Transport;
             try
             {
-                transport.A();
-                byte[] request = t.A(candidate.ReportId);
+                transport.Open();
+                byte[] request = FrameCodec.BuildStatusRequest(candidate.ReportId);
                 byte[]? response = RequestReport(
                     transport,
                     candidate.ReportId,
@@ -105,7 +105,7 @@ internal sealed class ReportProber
                     cancellationToken,
                     ref candidate.sequence,
                     false);
-                if (response != null && t.A(response, out BatteryState? state))
+                if (response != null && FrameCodec.TryParseInfo(response, out BatteryState? state))
                 {
                     return new DeviceReport(DefaultModel, state, false);
                 }
@@ -139,7 +139,7 @@ internal sealed class ReportProber
             long slotDeadline = now + (budgetEnd - now) / (wireless.Length - i);
             try
             {
-                candidate.Transport.A();
+                candidate.Transport.Open();
                 // The read value is stored on the candidate so the main pass can later skip idle
                 // ones.
                 candidate.lastValue = ReadValue(
@@ -150,7 +150,7 @@ internal sealed class ReportProber
                     cancellationToken,
                     ref candidate.sequence,
                     false);
-                if (t.A(candidate.lastValue))
+                if (FrameCodec.IsSpecialAddress(candidate.lastValue))
                 {
                     return true;
                 }
@@ -177,18 +177,18 @@ internal sealed class ReportProber
         ref int sequence,
         bool stopOnError = false)
     {
-        byte[] request = t.a(reportId);
+        byte[] request = FrameCodec.BuildConfigRequest(reportId);
         byte[]? response = RequestReport(
             device,
             reportId,
             wireless,
             request,
-            static report => t.A(report) != 0UL,
+            static report => FrameCodec.ParseAddress(report) != 0UL,
             deadline,
             cancellationToken,
             ref sequence,
             stopOnError);
-        return response != null ? t.A(response) : 0UL;
+        return response != null ? FrameCodec.ParseAddress(response) : 0UL;
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ internal sealed class ReportProber
 
     private static bool IsStatusReport(byte[] report)
     {
-        return t.A(report, out BatteryState? _);
+        return FrameCodec.TryParseInfo(report, out BatteryState? _);
     }
 
     private byte[]? RequestWired(
@@ -234,7 +234,7 @@ internal sealed class ReportProber
     {
         CheckContinue(cancellationToken);
         LogFrame(device, StringTable.ayV(), request);
-        device.A(request);
+        device.WriteReport(request);
         // Frames for other report ids or of the wrong size are ignored and reading continues until
         // the deadline.
         while (clock.Milliseconds < deadline)
@@ -270,7 +270,7 @@ internal sealed class ReportProber
         ref int sequence,
         bool stopOnError)
     {
-        var assembler = new u();
+        var assembler = new FrameAssembler();
         byte[]? matched = null;
         // The request is always sent as five chunks of up to 14 bytes each, so at most 70 bytes go
         // out.
@@ -281,7 +281,7 @@ internal sealed class ReportProber
             // advancing across calls. Example: sequence 9 gives sync 1.
             sequence++;
             int sync = sequence & 7;
-            byte[] frame = t.A(
+            byte[] frame = FrameCodec.BuildPacket(
                 reportId,
                 5,
                 chunk + 1,
@@ -294,12 +294,12 @@ internal sealed class ReportProber
             {
                 CheckContinue(cancellationToken);
                 LogFrame(device, $"{StringTable.BCG()}{chunk + 1}{StringTable.BCg()}{attempt + 1}", frame);
-                device.A(frame);
+                device.WriteReport(frame);
                 long attemptDeadline = Math.Min(deadline, clock.Milliseconds + 100L);
                 while (clock.Milliseconds < attemptDeadline && !acknowledged)
                 {
                     byte[]? response = ReadFrame(device, 20, attemptDeadline, cancellationToken);
-                    if (response == null || !t.A(response, reportId, out U chunkInfo))
+                    if (response == null || !FrameCodec.TryParsePacket(response, reportId, out Frame chunkInfo))
                     {
                         continue;
                     }
@@ -343,7 +343,7 @@ internal sealed class ReportProber
         while (clock.Milliseconds < deadline)
         {
             byte[]? response = ReadFrame(device, 20, deadline, cancellationToken);
-            if (response != null && t.A(response, reportId, out U chunkInfo) && chunkInfo.Payload.Length != 0)
+            if (response != null && FrameCodec.TryParsePacket(response, reportId, out Frame chunkInfo) && chunkInfo.Payload.Length != 0)
             {
                 byte[]? payload = Acknowledge(device, reportId, response, chunkInfo, assembler, cancellationToken);
                 if (stopOnError && IsErrorResponse(payload))
@@ -371,17 +371,17 @@ internal sealed class ReportProber
         PhysicalDevice device,
         byte reportId,
         byte[] frame,
-        U chunkInfo,
-        u assembler,
+        Frame chunkInfo,
+        FrameAssembler assembler,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         // Every data frame is acknowledged before it is handed to the assembler, which returns a
         // payload only when one is complete.
-        byte[] ack = t.A(reportId, frame);
+        byte[] ack = FrameCodec.BuildShortFrame(reportId, frame);
         LogFrame(device, StringTable.BCH(), ack);
-        device.A(ack);
-        return assembler.A(chunkInfo);
+        device.WriteReport(ack);
+        return assembler.Reassemble(chunkInfo);
     }
 
     private byte[]? ReadFrame(PhysicalDevice device, int length, long deadline, CancellationToken cancellationToken)
@@ -391,7 +391,7 @@ internal sealed class ReportProber
         long start = clock.Milliseconds;
         // A single read waits at most 100 ms and at least 1 ms so deadline checks and cancellation
         // stay responsive.
-        int read = device.A(buffer, (int)Math.Min(100L, Math.Max(1L, deadline - start)));
+        int read = device.ReadReport(buffer, (int)Math.Min(100L, Math.Max(1L, deadline - start)));
         cancellationToken.ThrowIfCancellationRequested();
         if (clock.Milliseconds >= deadline)
         {

@@ -467,7 +467,7 @@ public sealed partial class MainWindow2 : Window
     {
         // Called before hiding, outside the try, so an exception from it stops the window from
         // being hidden.
-        global::EasyBluetooth.App.Current.PluginGuide.C();
+        global::EasyBluetooth.App.Current.PluginGuide.HideIfIdle();
         try
         {
             overlayHost?.A(false);

@@ -792,7 +792,8 @@ namespace App.Controls
                 DispatcherQueue.TryEnqueue(RefreshDataAsync);
             }
         }
-        private void StartRefreshTimer()
+        /// <summary>The main window's 10-minute data refresh; App starts it with the services.</summary>
+        internal void StartRefreshTimer()
         {
             try
             {

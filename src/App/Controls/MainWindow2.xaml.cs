@@ -292,7 +292,7 @@ public sealed partial class MainWindow2 : Window, IDisposable
     if (this.disposed)
       return;
     this.disposed = true;
-    EasyBluetooth.App.Current.PluginGuide.b();
+    EasyBluetooth.App.Current.PluginGuide.Shutdown();
     this.pluginGuideCard.Detach();
     this.reusableDetailsWindow?.CloseForShutdown();
     this.reusableDetailsWindow = (DeviceDetailsWindow) null;

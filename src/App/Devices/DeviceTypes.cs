@@ -61,6 +61,7 @@ namespace App.Devices
         FeatureReport = 8,
         Hidpp = 9,
         HidppTws = 10,
+        Speaker = 11,
     }
     /// <summary>
     /// Milliseconds is a tick count for timeouts. Delay honours cancellation.

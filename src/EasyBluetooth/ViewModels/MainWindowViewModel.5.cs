@@ -226,7 +226,7 @@ public partial class MainWindowViewModel : ObservableObject
                     {
                         // Reuses the snapshot just fetched instead of making a second network
                         // request.
-                        _addonEntitlementService.ApplyEntitlementSnapshot(_entitlementService.CurrentSnapshot);
+                        _addonEntitlementService.ApplySnapshot(_entitlementService.CurrentSnapshot);
                     }
                     else
                     {

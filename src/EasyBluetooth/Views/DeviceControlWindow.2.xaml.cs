@@ -467,7 +467,7 @@ public sealed partial class DeviceControlWindow : Window
             await SaveCobraProfileSetAsync(cancellationToken);
             // The keep-alive service is switched to the selected profile only after a successful
             // load and save. A failed or cancelled load leaves it on its previous profile.
-            _cobraKeepAliveService.SetProfile(_cobraSelectedProfile);
+            _cobraKeepAliveService.ApplyProfile(_cobraSelectedProfile);
             SetCobraKeepAliveStatus(_cobraKeepAliveService.StatusText);
             SyncCobraDpiHotkeyUiFromSettings();
             SetCobraDpiHotkeyStatus(_deviceControlHotkeyService.StatusText);

@@ -65,4 +65,15 @@ public class CatalogueTests
         reply[1] = 0;
         Assert.False(DeviceProtocol.AccessoryCatalog.TryParse(kp, reply, out _));
     }
+
+    [Fact]
+    public void GanssModelResolvesByIdsExactNameAndHardwareIds()
+    {
+        var model = Devices.DeviceLookup.KnownDevices.First(profile => profile.Manufacturer is not null);
+        Assert.Contains(model, Devices.DeviceLookup.FindDevices(model.VendorId, model.ProductId, " " + model.ProductName + " "));
+        Assert.Empty(Devices.DeviceLookup.FindDevices(model.VendorId + 0x10000, model.ProductId, model.ProductName));
+        Assert.Empty(Devices.DeviceLookup.FindDevices(model.VendorId, model.ProductId, model.ProductName + "x"));
+        Assert.Same(model, Devices.DeviceLookup.MatchIdentity(model, model.Manufacturer, model.Product));
+        Assert.Null(Devices.DeviceLookup.MatchIdentity(model, model.Manufacturer, null));
+    }
 }

@@ -77,4 +77,48 @@ public class CorsairRazerTests
         performance.Stages[0].DpiY = 50;
         Assert.Throws<ArgumentException>(() => performance.Validate(model));
     }
+
+    /// <summary>A wired Corsair device: an output/input pair of id 0, 65 bytes, answering each read from a queue.</summary>
+    private sealed class CorsairDouble(int productId, params byte[][] replies) : IHidDevice
+    {
+        private readonly Queue<byte[]> _replies = new(replies);
+        public readonly List<(string Kind, byte[] Data)> Sent = new();
+        public string PhysicalKey => "usb-9";
+        public string Path => "hid-9";
+        public int ProductId => productId;
+        public IReadOnlyList<HidReport> Reports { get; } = new[] { new HidReport(ReportKind.Output, 0, 65), new HidReport(ReportKind.Input, 0, 65) };
+        public string BragiProtocol => "";
+        public void Close() { }
+        public void Dispose() { }
+        public void SendFeatureReport(byte[] data) => Sent.Add(("feature", data));
+        public void SendOutputReport(byte[] data) => Sent.Add(("output", data));
+        public void SendRequest(byte[] data) => throw new InvalidOperationException();
+        public int ReadReport(byte[] data, int timeout)
+        {
+            if (_replies.Count == 0) return 0;
+            byte[] reply = _replies.Dequeue();
+            reply.CopyTo(data, 0);
+            return reply.Length;
+        }
+    }
+
+    [Fact]
+    public void CorsairPollerSendsOutputRequestAndReportsLevel()
+    {
+        var device = new CorsairDouble(2621, new byte[] { 0, 7 }, new byte[] { 0, 100, 0, 0x37, 0x80, 4 });
+        var context = new ProviderContextDouble();
+        new BatteryPoller(_ => Task.FromResult<IReadOnlyList<IHidDevice>>(new[] { device })).RefreshAsync(context, null, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.Equal("output", device.Sent.Single().Kind);
+        Assert.Equal(new byte[] { 0, 100 }, device.Sent.Single().Data.Take(2));
+        var upsert = context.Upserts.Last();
+        Assert.Equal((DeviceCatalog2.FindDevice(2621)!.Name, 55, true), (upsert.Name, upsert.Battery, upsert.IsCharging));
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 100, 0, 0x37, 0x00, 4 })] // no valid flag
+    [InlineData(new byte[] { 100, 0, 0x65, 0x80, 1 })] // over 100
+    [InlineData(new byte[] { 100, 0, 0x37, 0x80, 3 })] // unknown state
+    [InlineData(new byte[] { 99, 0, 0x37, 0x80, 1 })] // other reply
+    public void CorsairStatusReplyIsRefused(byte[] reply)
+        => Assert.False(ReportScanner.TryParseReport(DeviceFamilies.Standard, reply, out _, out _, out _));
 }

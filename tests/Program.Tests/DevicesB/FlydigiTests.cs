@@ -64,4 +64,58 @@ public class FlydigiTests
         Assert.False(FrameCodec.TryScaleLevel(6, out percent));
         Assert.Equal(-1, percent);
     }
+
+    [Fact]
+    public void ReceiverPollReportsLevelAndChargingToTheHost()
+    {
+        var context = new ProviderContextDouble();
+        var dongle = new ReportStreamDouble(Report(0x18, true));
+        var tracker = new ReceiverBatteryTracker("usb-1", "flydigi:usb-1");
+        Assert.True(FlydigiBatteryProvider.PollReceiver(context, tracker, new[] { ((Stream)dongle, true) }, new[] { ((Stream)dongle, true) }, CancellationToken.None));
+        Assert.Equal(ReceiverProtocol.BuildRequest(true), dongle.Written.Single());
+        Assert.Equal(("flydigi:usb-1", 80, true), (context.Upserts.Single().DeviceId, context.Upserts.Single().Battery, context.Upserts.Single().IsCharging));
+    }
+
+    /// <summary>A controller battery report on report id 5: model type 28, uid 11 22 33 44, level byte.</summary>
+    private static byte[] ControllerReport(byte type, byte level)
+        => new byte[] { 5, 90, 165, 1, 0, type, 2, 0x11, 0x22, 0x33, 0x44, level }.Concat(new byte[20]).ToArray();
+
+    [Fact]
+    public void ControllerPollRegistersTheModelAndItsLevel()
+    {
+        var context = new ProviderContextDouble();
+        var pad = new ReportStreamDouble(ControllerReport(0x63, 3), ControllerReport(28, 3));
+        var tracker = new DeviceBatteryTracker("usb-2", 0x2412);
+        Assert.True(new FlydigiBatteryProvider().PollController(context, tracker, pad, 5, CancellationToken.None));
+        Assert.Equal(ReportParser.BuildReport(5), pad.Written.Single());
+        Assert.Equal((DeviceModels2.Find(28)!.Name, 60), (context.Upserts.Single().Name, context.Upserts.Single().Battery));
+        Assert.Equal(60, tracker.LastBattery);
+    }
+
+    [Fact]
+    public void ControllerLevelOutOfRangeKeepsIdentityOnlyAndAClosedStreamThrows()
+    {
+        var context = new ProviderContextDouble();
+        var pad = new ReportStreamDouble(ControllerReport(28, 0x10));
+        var tracker = new DeviceBatteryTracker("usb-3", 0x2412);
+        Assert.False(new FlydigiBatteryProvider().PollController(context, tracker, pad, 5, CancellationToken.None));
+        Assert.NotNull(tracker.Identity);
+        Assert.Empty(context.Upserts);
+        Assert.Throws<EndOfStreamException>(() => new FlydigiBatteryProvider().PollController(context, tracker, pad, 5, CancellationToken.None));
+    }
+
+    [Fact]
+    public void UnseenReceiverSleepsWhilePresentAndIsRemovedWhenGone()
+    {
+        var context = new ProviderContextDouble();
+        var receivers = new Dictionary<string, ReceiverBatteryTracker> { ["usb-1"] = new("usb-1", "id-1"), ["usb-2"] = new("usb-2", "id-2") };
+        receivers["usb-1"].ApplyConfirmedBattery(context, 50, true);
+        var active = new HashSet<string>();
+        ReceiverBatteryTracker.RetainReceivers(receivers, new HashSet<string>(), new HashSet<string> { "usb-1" }, true, false, context, active);
+        var slept = context.Upserts.Last();
+        Assert.Equal(("id-1", 50, true, false), (slept.DeviceId, slept.Battery, slept.IsSuppressed, slept.IsCharging));
+        Assert.Equal(new[] { "id-2" }, context.Removed);
+        Assert.Equal(new[] { "usb-1" }, receivers.Keys);
+        Assert.Equal(new[] { "id-1" }, active);
+    }
 }

@@ -117,6 +117,32 @@ public class TaskbarAndTrayTests
     }
 }
 
+public class TrayIconTests
+{
+    [Fact]
+    public void IconColourFollowsTheUsersBandLimitsAndColours()
+    {
+        var config = new TrayIconModel { UseCustomTrayIcon = true, Style = TrayIconStyle.Digital };
+        TrayIconThemes.SetThresholds(config, TrayIconStyle.Digital, new[] { 10, 30, 60 });
+        var bands = TrayIconThemes.GetIconOptions(TrayIconStyle.Digital, config);
+        Assert.Equal((11, 30), (bands[1].MinInclusive, bands[1].MaxInclusive));
+        TrayIconThemes.SetCustomColor(config, TrayIconStyle.Digital, bands[1].Id, "#112233");
+
+        var custom = System.Drawing.Color.FromArgb(0x11, 0x22, 0x33).ToArgb();
+        Assert.Equal(custom, new TrayIconRenderer(config, dark: false).GetLevelColor(25).ToArgb());
+        Assert.NotEqual(custom, new TrayIconRenderer(config, dark: false).GetLevelColor(31).ToArgb());
+        Assert.Equal(bands[3].Id, TrayIconThemes.GetIconOption(TrayIconStyle.Digital, 130, config).Id);
+        // With custom icons off the Default style is drawn, which has neither override.
+        config.UseCustomTrayIcon = false;
+        Assert.NotEqual(custom, new TrayIconRenderer(config, dark: false).GetLevelColor(25).ToArgb());
+
+        TrayIconThemes.SetThresholds(config, TrayIconStyle.Digital, new[] { 0, 0, 200 });
+        Assert.Equal(new[] { 1, 2, 99 }, TrayIconThemes.GetThresholds(config, TrayIconStyle.Digital));
+        TrayIconThemes.SetThresholds(config, TrayIconStyle.Digital, new[] { 20, 50, 80 });
+        Assert.Null(config.CustomThresholdSchemes);
+    }
+}
+
 public class ThemeTests
 {
     [Fact]

@@ -1,0 +1,22 @@
+namespace App.Devices;
+
+/// <summary>
+/// A receiver or wired id of the Lamzu family. Rows are 1-based indices into
+/// DeviceRegistry.Entries; a Candidate profile is never probed.
+/// </summary>
+internal sealed record DeviceProfile(int VendorId, int ProductId, int[] Rows, bool IsUsb = false, bool Candidate = false);
+
+/// <summary>
+/// The Lamzu model table. The tree gives no model names or profile rows, so both lists are empty.
+/// </summary>
+internal static class DeviceRegistry
+{
+    internal static IReadOnlyList<DeviceEntry> Entries { get; } = [];
+
+    internal static IReadOnlyList<DeviceProfile> Profiles { get; } = [];
+
+    internal static DeviceProfile? FindProfile(int vendorId, int productId) =>
+        Profiles.FirstOrDefault(profile => profile.VendorId == vendorId && profile.ProductId == productId);
+
+    internal static bool IsSupportedProfile(int vendorId, int productId) => FindProfile(vendorId, productId) != null;
+}
