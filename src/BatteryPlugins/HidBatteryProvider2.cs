@@ -462,7 +462,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
             // Which profiles are tried depends on the output length and on the last profile kind
             // that worked.
-            global::DeviceProtocol3.PayloadDescriptor[] profiles = Pd200wProtocol.A(outputLength, state.LastSuccessfulProfileKind);
+            global::DeviceProtocol3.PayloadDescriptor[] profiles = Pd200wProtocol.GetCandidates(outputLength, state.LastSuccessfulProfileKind);
 
             global::EasyBluetooth.Services.Logger.A(
                 $"{StringTable.bZm()}{traceId}{StringTable.bqv()}{state.DisplayName}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}",

@@ -14,7 +14,7 @@ using Localization;
 using UsbCapture;
 using DeviceSession = UsbCapture.DeviceSession;
 using DeviceRegistry = UsbCapture.DeviceRegistry;
-using DeviceIdentity2 = UsbCapture.DeviceIdentity2;
+using DeviceIdentity2 = App.Codecs.DeviceIdentity2;
 
 namespace BatteryScanning;
 

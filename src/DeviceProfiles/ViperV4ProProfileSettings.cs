@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MouseMode.Ui;
 using EasyBluetooth.Properties;
 
 namespace DeviceProfiles;

@@ -8,6 +8,7 @@ using HidBatteryProviders;
 using HidSharp;
 using Localization;
 using UsbCapture;
+using static DeviceProtocol.DeviceMapping;
 
 namespace DeviceProtocol
 {

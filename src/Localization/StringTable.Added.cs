@@ -5,7 +5,7 @@ namespace Localization;
 internal partial class StringTable
 {
     // One slot past the highest slot that an accessor reads.
-    private static readonly string?[] CachedStrings = new string?[21531];
+    private static readonly string?[] CachedStrings = new string?[21533];
 
     // The packed store and its decoder are not part of this source tree: each slot stands in
     // for its text with its own number.
@@ -980,6 +980,7 @@ internal partial class StringTable
     public static string BsM() => CachedStrings[14663] ?? DecodeAndCache(14663, 0, 0);
     public static string BsN() => CachedStrings[14664] ?? DecodeAndCache(14664, 0, 0);
     public static string BsO() => CachedStrings[14665] ?? DecodeAndCache(14665, 0, 0);
+    public static string BsV() => CachedStrings[21531] ?? DecodeAndCache(21531, 0, 0);
     public static string Bsa() => CachedStrings[14666] ?? DecodeAndCache(14666, 0, 0);
     public static string Bsb() => CachedStrings[14667] ?? DecodeAndCache(14667, 0, 0);
     public static string Bsc() => CachedStrings[14668] ?? DecodeAndCache(14668, 0, 0);
@@ -5993,6 +5994,7 @@ internal partial class StringTable
     public static string akD() => CachedStrings[19253] ?? DecodeAndCache(19253, 0, 0);
     public static string akS() => CachedStrings[19254] ?? DecodeAndCache(19254, 0, 0);
     public static string akn() => CachedStrings[19255] ?? DecodeAndCache(19255, 0, 0);
+    public static string alC() => CachedStrings[21532] ?? DecodeAndCache(21532, 0, 0);
     public static string alW() => CachedStrings[19256] ?? DecodeAndCache(19256, 0, 0);
     public static string ald() => CachedStrings[19257] ?? DecodeAndCache(19257, 0, 0);
     public static string alk() => CachedStrings[19258] ?? DecodeAndCache(19258, 0, 0);

@@ -252,7 +252,7 @@ namespace App.Aula {
                         ownedStream?.Dispose();
                     }
                 })];
-                Func<int, byte[]>[] reads = [.. candidates.Select(static input => (int timeout) => {
+                Func<int, byte[]>[] reads = [.. candidates.Select(static Func<int, byte[]> (input) => (int timeout) => {
                     // The poller passes each read's timeout, and the result is copied so the
                     // shared buffer can be reused.
                     input.Stream.ReadTimeout = timeout;

@@ -7,7 +7,8 @@ namespace App.Devices;
 internal sealed record DeviceProfile(int VendorId, int ProductId, int[] Rows, bool IsUsb = false, bool Candidate = false);
 
 /// <summary>
-/// The Lamzu model table. The tree gives no model names or profile rows, so both lists are empty.
+/// The Lamzu model table: the models, and the receiver and wired ids whose rows point at them. No
+/// models are listed yet, so both lists are empty and no device matches.
 /// </summary>
 internal static class DeviceRegistry
 {

@@ -15,6 +15,7 @@ using EasyBluetooth.Services.Providers;
 using ProtocolFrames = Devices.ProtocolFrames;
 using DeviceRecord = Devices.DeviceRecord;
 using DeviceProber = Devices.DeviceProber;
+using DeviceEntry = Devices.DeviceEntry;
 
 namespace Battery.Plugins;
 using DeviceScanner = UsbCapture.DeviceScanner;

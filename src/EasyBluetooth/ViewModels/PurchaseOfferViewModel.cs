@@ -92,11 +92,12 @@ namespace EasyBluetooth.ViewModels
             SetAmounts(order.ListPrice, order.DiscountAmount, order.PayableAmount);
 
         /// <summary>
-        /// The Store formats its own price; there is no numeric value or discount.
+        /// The Store formats its own price in the user's culture; the value is read back from that
+        /// text where it parses, and there is no discount.
         /// </summary>
         public void SetStoreFormattedPrice(string formattedPrice)
         {
-            PriceValue = 0m;
+            PriceValue = decimal.TryParse(formattedPrice, System.Globalization.NumberStyles.Currency, System.Globalization.CultureInfo.CurrentCulture, out var value) ? value : 0m;
             PriceText = string.IsNullOrWhiteSpace(formattedPrice) ? NoPrice : formattedPrice;
             PriceLoaded = PriceText != NoPrice;
             OriginalPriceText = string.Empty;

@@ -76,4 +76,20 @@ public class CatalogueTests
         Assert.Same(model, Devices.DeviceLookup.MatchIdentity(model, model.Manufacturer, model.Product));
         Assert.Null(Devices.DeviceLookup.MatchIdentity(model, model.Manufacturer, null));
     }
+
+    [Fact]
+    public void ValkyrieStatusAndModelRepliesParseAfterReportId()
+    {
+        byte[] feature = new byte[65];
+        new byte[] { 1, 80, 64, 0, 1, 1, 3, 0, 0 }.CopyTo(feature, 1);
+        Assert.True(DeviceProtocol.DeviceMapping.TryParseStatus(DeviceProtocol.DeviceMapping.AsPayloadSpan(feature), out var status));
+        Assert.Equal((true, false, 80, true), (status.IsAvailableFor(true), status.IsAvailableFor(false), status.BatteryFor(true), status.CanRead));
+        feature[7] = 4;
+        Assert.False(DeviceProtocol.DeviceMapping.TryParseStatus(DeviceProtocol.DeviceMapping.AsPayloadSpan(feature), out _));
+
+        byte[] model = { 0x8F, 0x48, 0x05, 0, 0 };
+        Assert.True(DeviceProtocol.DeviceMapping.TryFindKnownDevice(model, false, out var receiver));
+        Assert.Equal(1352u, receiver.Id);
+        Assert.False(DeviceProtocol.DeviceMapping.TryFindKnownDevice(model, true, out _));
+    }
 }

@@ -121,4 +121,21 @@ public class CorsairRazerTests
     [InlineData(new byte[] { 99, 0, 0x37, 0x80, 1 })] // other reply
     public void CorsairStatusReplyIsRefused(byte[] reply)
         => Assert.False(ReportScanner.TryParseReport(DeviceFamilies.Standard, reply, out _, out _, out _));
+
+    private static byte[] WobReply(params byte[] frame)
+    {
+        byte[] report = new byte[DeviceProtocol.WobProtocolHelpers.ReportLength];
+        frame.CopyTo(report, 1);
+        return report;
+    }
+
+    [Fact]
+    public void WobChargeReplyGivesLevelAndBadFramesAreRefused()
+    {
+        Assert.Equal(new DeviceProtocol.BatteryReport2(0xBB, 73, 1), DeviceProtocol.WobProtocolHelpers.TryParseReport(WobReply(0xBE, 0xBB, 6, 73, 1, 0xED)));
+        Assert.Equal(new DeviceProtocol.BatteryReport2(0x65, 1), DeviceProtocol.WobProtocolHelpers.TryParseReport(WobReply(0xBE, 0x65, 5, 1, 0xED)));
+        Assert.Null(DeviceProtocol.WobProtocolHelpers.TryParseReport(WobReply(0xBE, 0xBB, 6, 101, 1, 0xED)));
+        Assert.Null(DeviceProtocol.WobProtocolHelpers.TryParseReport(WobReply(0xBE, 0xBB, 6, 73, 1, 0xEE)));
+        Assert.Null(DeviceProtocol.WobProtocolHelpers.TryParseReport(WobReply(0xBE, 0x65, 5, 2, 0xED)));
+    }
 }

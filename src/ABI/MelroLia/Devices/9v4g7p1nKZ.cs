@@ -3,8 +3,6 @@ using WinRT.Interop;
 
 namespace ABI.MelroLia.Devices
 {
-    [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-    [global::System.Runtime.InteropServices.Guid("753E6EE6-0E1E-4995-870D-F194E192A701")]
     public static partial class MessageBReceivedEvent
     {
         private sealed partial class NativeDelegateWrapper : global::WinRT.IWinRTObject, global::System.Runtime.InteropServices.IDynamicInterfaceCastable, global::System.Runtime.InteropServices.Marshalling.IUnmanagedVirtualMethodTableProvider

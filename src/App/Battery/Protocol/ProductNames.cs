@@ -1,8 +1,8 @@
 namespace App.Battery.Protocol;
 
 /// <summary>
-/// Names of Rapoo mice by product id, for ids that EndpointRegistry in DeviceProtocol2 does not
-/// list. The tree gives no such names, so the list is empty.
+/// Names of Rapoo mice by product id, listed in the model catalogue beside the endpoints of
+/// DeviceProtocol2.EndpointRegistry. No names are listed yet, so the list is empty.
 /// </summary>
 internal static class ProductNames
 {
