@@ -66,7 +66,7 @@ internal static class EndpointRegistry
     /// </summary>
     public static string BuildEndpointKey(ushort pid, Guid containerId, string devicePath)
     {
-        if (DeviceProfiles.A.prw(containerId))
+        if (DeviceProfiles.DeviceMatcher.IsConcreteGuid(containerId))
         {
             return StringTable.aSn() + pid.ToString(StringTable.hW()) + StringTable.aSO() + containerId.ToString(StringTable.LN());
         }

@@ -9,6 +9,11 @@ namespace Localization2;
 /// <param name="HResult">Carries the underlying HRESULT when the failure is tied to a COM or Win32 exception.</param>
 public readonly record struct AvailabilityResult(bool Success, EventKind Availability, string ErrorMessage = null, int? HResult = null) {
     /// <summary>
+    /// The availability state and, when there is one, the HRESULT, for the diagnostics shown to the user.
+    /// </summary>
+    public string DiagnosticInfo => HResult is int hResult ? $"{Availability} (0x{hResult:X8})" : Availability.ToString();
+
+    /// <summary>
     /// Returns a successful result.
     /// </summary>
     public static AvailabilityResult Ok() {

@@ -4,8 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Core;
 using DeviceProfiles;
-using MouseMode.Contracts;
-using MouseMode.Ui;
 using EasyBluetooth.Properties;
 
 namespace Plugins;

@@ -602,7 +602,7 @@ public sealed partial class SettingsWindow : Window
         // Waits for the settings load end here; they see the window closed.
         _settingsLoadTaskSource.TrySetResult(false);
 
-        App.Current.PluginGuide.CancelCountdown(this);
+        App.Current.PluginGuide.OnSettingsWindowClosed(this);
         ThemeGuideCard.Detach();
 
         _windowStateManager?.Release();
