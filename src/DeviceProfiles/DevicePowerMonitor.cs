@@ -390,12 +390,7 @@ public sealed partial class DevicePowerMonitor : IAsyncDisposable
                 if (payload.Length != ledCount * 3)
                     throw new ArgumentException(StringTable.LedPayloadLengthMessage());
                 var current = await OpenConnectionAsync(cancellation).ConfigureAwait(false);
-                var data = new byte[5 + payload.Length];
-                // Byte 4 holds the index of the last LED, so eight LEDs give 7, followed by three
-                // colour bytes per LED.
-                data[4] = (byte)(ledCount - 1);
-                payload.CopyTo(data, 5);
-                await SendReportAsync(current, device, BuildReport(device, 0x0F, 0x03, data), StringTable.LedReportSource(), cancellation).ConfigureAwait(false);
+                await SendReportAsync(current, device, BuildReport(device, 0x0F, 0x03, BuildLedPayload(ledCount, payload)), StringTable.LedReportSource(), cancellation).ConfigureAwait(false);
                 return true;
             }
             catch
@@ -407,6 +402,16 @@ public sealed partial class DevicePowerMonitor : IAsyncDisposable
             }
         }
         finally { serialLock.Release(); }
+    }
+
+    internal static byte[] BuildLedPayload(int ledCount, byte[] colors)
+    {
+        var data = new byte[5 + colors.Length];
+        // Byte 4 holds the index of the last LED, so eight LEDs give 7, followed by three
+        // colour bytes per LED.
+        data[4] = (byte)(ledCount - 1);
+        colors.CopyTo(data, 5);
+        return data;
     }
 
     internal static Task SendReportAsync(DeviceConnection connection, DeviceIdentity2 device, byte[] report, string source, CancellationToken cancellation)

@@ -100,6 +100,9 @@ public sealed class LightingController : IDisposable
 		return _sessions.TryGetValue(physicalKeyFeature[DeviceKeyPrefix.Length..], out var session) ? session : null;
 	}
 
+	/// <summary>The session of a published dock device id (SessionByPhysicalKey under the watcher's name).</summary>
+	internal DevicePowerMonitor? FindSession(string? deviceId) => SessionByPhysicalKey(deviceId);
+
 	internal DevicePowerMonitor GetOrCreateSession(string deviceKey, Func<CancellationToken, Task<DeviceConnection>> open, string? transportPath = null)
 	{
 		lock (_transportLock)
@@ -115,7 +118,7 @@ public sealed class LightingController : IDisposable
 			session.IdentityChanged += (_, _) =>
 			{
 				_active.TryRemove((deviceKey, DeviceRole.Mouse), out _);
-				if (!session.Online) _active.TryRemove((deviceKey, DeviceRole.Keyboard), out _);
+				if (!session.Online) _active.TryRemove((deviceKey, DeviceRole.Dock), out _);
 			};
 			_sessions[deviceKey] = session;
 			_transports[deviceKey] = transportPath;
@@ -128,7 +131,7 @@ public sealed class LightingController : IDisposable
 		lock (_transportLock)
 		{
 			if (_sessions.TryRemove(deviceKey, out var session)) session.Close();
-			_loadedTargets.TryRemove((deviceKey, DeviceRole.Keyboard), out _);
+			_loadedTargets.TryRemove((deviceKey, DeviceRole.Dock), out _);
 			_loadedTargets.TryRemove((deviceKey, DeviceRole.Mouse), out _);
 			_transports.Remove(deviceKey);
 		}
@@ -174,7 +177,7 @@ public sealed class LightingController : IDisposable
 
 	private static void LogApply(DeviceIdentity2 target, string action, LightingSettings config)
 	{
-		Logger.Info($"Lighting {target.PhysicalKey}:{(target.Role == DeviceRole.Keyboard ? "keyboard" : "mouse")}:{target.ModelPid:X4} {action} started Enabled={config.Enabled} Brightness={config.Brightness} Effect={(int)config.Effect} Color={config.Color} Period={config.PeriodSeconds} Reverse={config.Reverse} OffDisplay={config.OffWhenDisplayOff} OffIdle={config.OffWhenIdle} IdleSeconds={config.IdleSeconds} SmartDimming={config.SmartDimming} DimmingPercent={config.DimmingPercent}");
+		Logger.Info($"Lighting {target.PhysicalKey}:{(target.Role == DeviceRole.Dock ? "dock" : "mouse")}:{target.ModelPid:X4} {action} started Enabled={config.Enabled} Brightness={config.Brightness} Effect={(int)config.Effect} Color={config.Color} Period={config.PeriodSeconds} Reverse={config.Reverse} OffDisplay={config.OffWhenDisplayOff} OffIdle={config.OffWhenIdle} IdleSeconds={config.IdleSeconds} SmartDimming={config.SmartDimming} DimmingPercent={config.DimmingPercent}");
 	}
 
 	public async Task SetConfigAsync(DevicePowerMonitor session, DeviceIdentity2 target, LightingSettings settings, CancellationToken cancellation)
@@ -381,7 +384,7 @@ public sealed class LightingController : IDisposable
 				if (now >= desiredTarget.NextDecisionLog)
 				{
 					desiredTarget.NextDecisionLog = now + Stopwatch.Frequency;
-					Logger.Info($"灯光状态 {target.PhysicalKey}:{(target.Role == DeviceRole.Keyboard ? "keyboard" : "mouse")} IdleOff={_idleOff} OffWhenDisplayOff={desiredTarget.Config.OffWhenDisplayOff} DisplayActive={displayActive} BrightnessScale={brightnessScale} OffWhenIdle={desiredTarget.Config.OffWhenIdle} IdleSeconds={desiredTarget.Config.IdleSeconds} Enabled={desiredTarget.Config.Enabled} ConfiguredBrightness={desiredTarget.Config.Brightness} BrightnessToWrite={brightness} ActualBrightness={desiredTarget.SentBrightness} CustomFrames={desiredTarget.CustomFrames}");
+					Logger.Info($"灯光状态 {target.PhysicalKey}:{(target.Role == DeviceRole.Dock ? "dock" : "mouse")} IdleOff={_idleOff} OffWhenDisplayOff={desiredTarget.Config.OffWhenDisplayOff} DisplayActive={displayActive} BrightnessScale={brightnessScale} OffWhenIdle={desiredTarget.Config.OffWhenIdle} IdleSeconds={desiredTarget.Config.IdleSeconds} Enabled={desiredTarget.Config.Enabled} ConfiguredBrightness={desiredTarget.Config.Brightness} BrightnessToWrite={brightness} ActualBrightness={desiredTarget.SentBrightness} CustomFrames={desiredTarget.CustomFrames}");
 				}
 				// A plain level write is skipped while a mode restore is pending and the light
 				// should be on. The restore below sends the full configuration, and a bare level
@@ -434,7 +437,7 @@ public sealed class LightingController : IDisposable
 					if (!restored) continue;
 					desiredTarget.NeedsModeRestore = false;
 					desiredTarget.SentBrightness = brightness;
-					Logger.Info($"灯光重新建立帧控制权 {target.PhysicalKey}:{(target.Role == DeviceRole.Keyboard ? "keyboard" : "mouse")} Brightness={brightness}");
+					Logger.Info($"灯光重新建立帧控制权 {target.PhysicalKey}:{(target.Role == DeviceRole.Dock ? "dock" : "mouse")} Brightness={brightness}");
 				}
 
 				var frameNow = Stopwatch.GetTimestamp();
@@ -443,7 +446,7 @@ public sealed class LightingController : IDisposable
 				var battery = asleep ? session.ChargingBatteryPercent : null;
 				if (battery != desiredTarget.ChargingBatteryPercent) { desiredTarget.ChargingBatteryPercent = battery; desiredTarget.NextFrameAt = 0; }
 				if (frameNow < desiredTarget.NextFrameAt) continue;
-				var ledCount = target.Role == DeviceRole.Keyboard ? 8 : ModelCatalog.FindModel(target.ModelPid).LedCount;
+				var ledCount = target.Role == DeviceRole.Dock ? 8 : ModelCatalog.FindModel(target.ModelPid).LedCount;
 				var elapsed = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency - desiredTarget.Start;
 				// Asleep, animation time counts from the power change, so the gradient starts
 				// fresh each time. It is clamped at 0.

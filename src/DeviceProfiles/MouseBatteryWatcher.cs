@@ -12,6 +12,7 @@ using Localization;
 using Microsoft.Extensions.DependencyInjection;
 using Plugins;
 using UsbCapture;
+using MouseMode.Ui;
 
 namespace DeviceProfiles;
 

@@ -118,7 +118,7 @@ internal static class ReportProtocol
         }
         BatteryReading2? reading = device.Kind switch
         {
-            DeviceClass.Report80 or DeviceClass.Report80Legacy => await App.Devices.a.A((byte)80, device.Kind == DeviceClass.Report80, exchange),
+            DeviceClass.Report80 or DeviceClass.Report80Legacy => await UnreadReports.QueryReport80Async((byte)80, device.Kind == DeviceClass.Report80, exchange),
             DeviceClass.LongReport => await TryReadAsync(exchange),
             DeviceClass.HidppAdc => await ProbeAsync(device.Pid, cache, exchange),
             DeviceClass.Report2 => await ReadKindAsync(exchange),
@@ -175,7 +175,7 @@ internal static class ReportProtocol
         // Feature 4100 is read with function 1 and its result is parsed by a different routine
         // from the other feature.
         byte[]? battery = await SendCommandAsync(exchange, batteryIndex, (feature == 4100) ? 1 : 0, 0, 0, 3);
-        BatteryReading2? reading = ((feature == 4100) ? BatteryStatusService.A((ReadOnlySpan<byte>)battery, (byte)2) : ReadingCalculator.CalculateFromFrame(pid, feature, (ReadOnlySpan<byte>)battery, cache));
+        BatteryReading2? reading = ((feature == 4100) ? BatteryStatusService.ParseUnifiedBatteryStatus((ReadOnlySpan<byte>)battery, (byte)2) : ReadingCalculator.CalculateFromFrame(pid, feature, (ReadOnlySpan<byte>)battery, cache));
         return (reading.HasValue ? new BatteryInfo(reading.Value, identifier) : default(BatteryInfo?));
     }
 
@@ -270,7 +270,7 @@ internal static class ReportProtocol
             return null;
         }
         byte[]? status = await ExchangeFrame(index[0], Array.Empty<byte>(), 3);
-        return App.Devices.a.A((ReadOnlySpan<byte>)status);
+        return UnreadReports.ParseLongReportStatus((ReadOnlySpan<byte>)status);
     }
 
     private static async System.Threading.Tasks.Task<System.Nullable<BatteryReading2>> ReadKindAsync(System.Func<byte[], System.Func<byte[], bool>, System.Threading.Tasks.Task<byte[]>> exchange)

@@ -485,7 +485,7 @@ namespace DeviceProtocol3
 		/// Voltage-to-percent points. They must stay ascending by Mv, because ToPercent takes the
 		/// first point at or above the input.
 		/// </summary>
-		private static readonly (int Mv, int Percent)[] voltageCurve = new (int, int)[16]
+		internal static readonly (int Mv, int Percent)[] voltageCurve = new (int, int)[16]
 		{
 			(3400, 0),
 			(3500, 5),
@@ -603,7 +603,7 @@ namespace DeviceProtocol3
 		/// Interpolates linearly between curve points, giving 0 below 3400 and 100 above 4200. For
 		/// 3725 mV, between (3700, 35) and (3750, 45): 35 + 25*10/50 = 40.
 		/// </summary>
-		private static int ToPercent(int millivolts)
+		internal static int ToPercent(int millivolts)
 		{
 			for (int index = 1; index < voltageCurve.Length; index++)
 			{

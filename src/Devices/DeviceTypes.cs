@@ -34,6 +34,19 @@ namespace Devices
         void GetFeatureReport(byte[] buffer);
         void WriteReport(byte[] buffer);
         int ReadReport(byte[] buffer, int timeoutMs);
+
+        /// <summary>
+        /// Drops up to 32 pending input frames (1 ms each), so an older reply is not read back. A
+        /// device without input reports has nothing to drop.
+        /// </summary>
+        void ClearCache()
+        {
+            int length = Reports.Where(static r => r.Kind == DeviceKind.Input).Select(static r => r.Length).DefaultIfEmpty(0).Max();
+            byte[] buffer = new byte[length];
+            for (int index = 0; index < 32 && length > 0 && ReadReport(buffer, 1) > 0; index++)
+            {
+            }
+        }
     }
     internal enum ProtocolKind
     {

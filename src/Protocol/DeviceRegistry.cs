@@ -193,7 +193,7 @@ internal sealed class DeviceRegistry
             // A UgNano1 while the service runs, or a device whose claimed XInput id is still
             // active, is kept disconnected rather than dropped. Every other stale device is
             // released and removed.
-            if ((snapshot.ModelKey == Model.UgNano1.Key && isServiceRunning) || xInputVolatile)
+            if ((snapshot.ModelKey == StringTable.BFm() && isServiceRunning) || xInputVolatile)
             {
                 if (snapshot.HasValidBattery)
                 {

@@ -87,10 +87,10 @@ internal static class Eweadn
 		// lookup gives the default code, it falls through to the fixed table below.
 		if (productId==62741&&mode==3)
 		{
-			ButtonCode code=SupportedDevices.A(type,family);
+			ButtonCode code=SupportedDevices.FindButtonCode(type,family);
 			if (code!=default(ButtonCode))
 			{
-				return new BatteryProtocol2.PowerModel(SupportedDevices.a(code),SupportedDevices.A(code));
+				return new BatteryProtocol2.PowerModel(SupportedDevices.ButtonModelKey(code),SupportedDevices.ButtonModelName(code));
 			}
 		}
 		// Each model appears once per product ID, with a mode byte that belongs to that ID. For
@@ -126,7 +126,7 @@ internal static class Eweadn
 			return default;
 		}
 		device.Open();
-		byte[] statusReply=Exchange(SupportedDevices.A(),device,clock,budgetMilliseconds,cancellationToken);
+		byte[] statusReply=Exchange(SupportedDevices.BuildModelRequest(),device,clock,budgetMilliseconds,cancellationToken);
 		if (statusReply==null)
 		{
 			return default;
@@ -146,14 +146,14 @@ internal static class Eweadn
 			// is not 1, the battery is not read and the model is reported with no percentage.
 			if (statusReply[12]==0||statusReply[12]==5)
 			{
-				byte[] chargingReply=Exchange(T.A(3,null),device,clock,budgetMilliseconds,cancellationToken);
+				byte[] chargingReply=Exchange(SupportedDevices.BuildRequest(3,null),device,clock,budgetMilliseconds,cancellationToken);
 				if (chargingReply==null||chargingReply[6]!=1)
 				{
 					return new BatteryProtocol2.BatteryStatus2(model,null,false,false);
 				}
 			}
-			byte[] batteryReply=Exchange(SupportedDevices.a(),device,clock,budgetMilliseconds,cancellationToken);
-			if (batteryReply!=null&&SupportedDevices.A(batteryReply,out int percent,out bool charging,out _))
+			byte[] batteryReply=Exchange(SupportedDevices.BuildBatteryRequest(),device,clock,budgetMilliseconds,cancellationToken);
+			if (batteryReply!=null&&SupportedDevices.TryParseBattery(batteryReply,out int percent,out bool charging,out _))
 			{
 				return new BatteryProtocol2.BatteryStatus2(model,percent,charging,false);
 			}
@@ -189,14 +189,14 @@ internal static class Eweadn
 			{
 				// If the reply check on 10 matches, the device is treated as having refused, and
 				// null is returned at once instead of waiting for more replies.
-				if (T.A(reply,10))
+				if (SupportedDevices.IsReply(reply,10))
 				{
 					return null;
 				}
 				// The reply must match the request code. For codes 1, 3 and 4, byte 5 must also be
 				// exactly 8, at least 1, or at least 2. Replies that fail are skipped, not treated
 				// as errors.
-				if (T.A(reply,request[1]) && (request[1]!=1 || reply[5]==8) && (request[1]!=3 || reply[5]>=1) && (request[1]!=4 || reply[5]>=2))
+				if (SupportedDevices.IsReply(reply,request[1]) && (request[1]!=1 || reply[5]==8) && (request[1]!=3 || reply[5]>=1) && (request[1]!=4 || reply[5]>=2))
 				{
 					Logger.A(StringTable.BHm()+device.Path+StringTable.BCj()+Convert.ToHexString(reply),StringTable.ayW(),StringTable.BHl(),102);
 					return reply;

@@ -3,6 +3,7 @@ using DeviceProfiles;
 using EasyBluetooth.Services;
 using Microsoft.Win32.SafeHandles;
 using System.ComponentModel;
+using MouseMode.Ui;
 
 namespace App.Battery;
 

@@ -108,7 +108,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
                     if (string.IsNullOrWhiteSpace(record.DeviceId)
                         && context.TryResolveDevice(StringTable.PluginId(), physicalKey, StringTable.RoleKey(), out var deviceId, out var displayName))
                     {
-                        record.SetIdentity(deviceId, displayName);
+                        record.ApplyNames(deviceId, displayName);
                     }
 
                     var orderedDevices = group
@@ -140,7 +140,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
                         succeeded = TryReadBattery(orderedDevices, cancellationToken, out batteryPercentage, out var successfulPath);
                         if (succeeded)
                         {
-                            record.SetSuccessfulPath(successfulPath);
+                            record.ApplyPath(successfulPath);
                         }
                     }
 
@@ -151,11 +151,11 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
                     {
                         if (isProbedModel && group.Any(x => LangtuProtocol.IsKnownProfile(x.ProductName)))
                         {
-                            record.MarkPending();
+                            record.ClearPath();
                         }
                         else
                         {
-                            record.MarkUnavailable(context);
+                            record.Persist(context);
                         }
 
                         // A failed read still notifies with the interval when the record is
@@ -276,13 +276,13 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
         var stopwatch = Stopwatch.StartNew();
         var orderedDevices = devices
             .Where(d => ProtocolFrames.IsExpectedIds(d.VendorID, d.ProductID))
-            .Where(d => FrameDecoder.IsKnownProduct(GetProductName(d)))
+            .Where(d => FrameDecoder.IsTargetName(GetProductName(d)))
             .OrderBy(d => d.DevicePath, StringComparer.OrdinalIgnoreCase)
-            .Select(d => new CandidateDevice(d.DevicePath, () => DeviceProbe.Open(d, cancellationToken, message => Logger.Info(StringTable.ProbeLogPrefix() + message), false)))
+            .Select(d => new CandidateDevice(d.DevicePath, () => DeviceProbe.OpenDevice(d, cancellationToken, message => Logger.Info(StringTable.ProbeLogPrefix() + message), false)))
             .ToArray();
         // The path that worked last is passed so the probe can start there. The stopwatch gives it
         // the time elapsed since this read began.
-        if (!DeviceProbe.TryProbe(orderedDevices, record.SuccessfulPath, () => stopwatch.ElapsedMilliseconds, PauseGate.ThrowIfDisallowed, cancellationToken,
+        if (!DeviceProbe.TryReadSample(orderedDevices, record.SuccessfulPath, () => stopwatch.ElapsedMilliseconds, PauseGate.ThrowIfDisallowed, cancellationToken,
             message => Logger.Info(StringTable.ProbeLogPrefix() + message), out var result, null))
         {
             return false;
@@ -291,7 +291,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
         batteryPercentage = result.Percent;
         // On success the probe result is stored on the record under a key built from the verified
         // prefix and the physical key.
-        record.ApplyProbeResult(result, DeviceScanner.CombineKey(StringTable.VerifiedKeyPrefix(), record.PhysicalKey));
+        record.ApplySample(result, DeviceScanner.CombineKey(StringTable.VerifiedKeyPrefix(), record.PhysicalKey));
         return true;
     }
 
