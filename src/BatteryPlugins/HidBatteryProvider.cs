@@ -17,6 +17,7 @@ using HidSharp;
 using UsbCapture;
 using Strings = Localization.StringTable;
 using DeviceProtocol4 = DeviceProtocol2.DeviceProtocol4;
+using DeviceRegistration = BatteryProtocol.DeviceRegistration;
 using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace BatteryPlugins

@@ -316,7 +316,7 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
                                     // Bluetooth-style direct device for the fallback; a receiver
                                     // PID device uses the flagged fallback only if it was marked
                                     // earlier.
-                                    var isMouseDirect = !BatteryDevice.IsReceiverPid(device.Pid);
+                                    var isMouseDirect = !HidppDevice.IsReceiverPid(device.Pid);
                                     var isReceiverDirect = !isMouseDirect && IsDirectMarked(device.Identifier);
                                     var connectionKind = isReceiverDirect
                                         ? StringTable.CachedString13621()
@@ -413,7 +413,7 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
                     return;
                 }
 
-                var devices = new List<BatteryDevice>();
+                var devices = new List<HidppDevice>();
                 if (sessionManager != null)
                 {
                     var responders = sessionManager.GetSessionsById();
@@ -711,7 +711,7 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
 
             var candidates = receiver.Session?.DeviceCollection.Values
                 .Where(static device => device.IsGpw5Ultra && !string.IsNullOrWhiteSpace(device.Identifier))
-                .ToArray() ?? Array.Empty<BatteryDevice>();
+                .ToArray() ?? Array.Empty<HidppDevice>();
             // With zero or several candidate devices it is not clear which battery belongs to the
             // receiver, so only the cached state is republished.
             if (candidates.Length != 1)
@@ -789,17 +789,17 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
         }
     }
 
-    private static void PublishFallback(IBatteryProviderContext context, BatteryDevice device, bool isBluetooth = false)
+    private static void PublishFallback(IBatteryProviderContext context, HidppDevice device, bool isBluetooth = false)
     {
         BatteryStatusPublisher.PublishBatteryUpdate(context, device.DeviceName, device.Identifier, DeviceSource.Logitech, GetPendingStatus(device), isBluetooth);
     }
 
-    private static void PublishFlaggedFallback(IBatteryProviderContext context, BatteryDevice device)
+    private static void PublishFlaggedFallback(IBatteryProviderContext context, HidppDevice device)
     {
         BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, device.DeviceName, device.Identifier, DeviceSource.Logitech, GetPendingStatus(device));
     }
 
-    private static string GetPendingStatus(BatteryDevice device)
+    private static string GetPendingStatus(HidppDevice device)
     {
         return StringTable.GetString1720();
     }

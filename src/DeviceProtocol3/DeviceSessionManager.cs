@@ -33,16 +33,16 @@ namespace DeviceProtocol3
         private readonly Dictionary<string, Guid> _containerIds = [];
 
         /// <summary>会话集合，索引键为会话标识。</summary>
-        private readonly Dictionary<Guid, P> _sessions = [];
+        private readonly Dictionary<Guid, ReceiverSession> _sessions = [];
 
         /// <summary>是否已启动。</summary>
         private bool _started;
 
         /// <summary>GPW5 物理接收者集合。</summary>
-        private Dictionary<string, n> _receivers = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, KeyBinding> _receivers = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>物理接收者快照。</summary>
-        internal IReadOnlyCollection<n> Gpw5Receivers => _receivers.Values.ToArray();
+        internal IReadOnlyCollection<KeyBinding> Gpw5Receivers => _receivers.Values.ToArray();
 
         public DeviceSessionManager(int retryTime, int pollPeriod, string[] disabledDevices)
         {
@@ -105,15 +105,15 @@ namespace DeviceProtocol3
                     ct.ThrowIfCancellationRequested();
                     // Devices that match IsLogitechDevice are skipped and only logged here,
                     // because SyncReceiversAsync handles them.
-                    if (LogitechDevices.IsLogitechDevice(current->uld, current->a))
+                    if (LogitechDevices.IsLogitechDevice(current->vendorId, current->productId))
                     {
-                        global::EasyBluetooth.Services.Logger.A(StringTable.axE() + HidDeviceExtensions.GetPath(*current) + StringTable.axe() + current->ulh + StringTable.axF() + current->ulg.ToString(StringTable.hW()) + StringTable.axf() + current->C.ToString(StringTable.hW()) + StringTable.axG(), StringTable.axD(), StringTable.axa());
-                        current = current->uli;
+                        global::EasyBluetooth.Services.Logger.A(StringTable.axE() + HidDeviceExtensions.GetPath(*current) + StringTable.axe() + current->interfaceNumber + StringTable.axF() + current->usagePage.ToString(StringTable.hW()) + StringTable.axf() + current->usage.ToString(StringTable.hW()) + StringTable.axG(), StringTable.axD(), StringTable.axa());
+                        current = current->next;
                         continue;
                     }
-                    if (ReportProtocol.FindDevice(current->uld, current->a) != null)
+                    if (ReportProtocol.FindDevice(current->vendorId, current->productId) != null)
                     {
-                        current = current->uli;
+                        current = current->next;
                         continue;
                     }
                     try
@@ -124,7 +124,7 @@ namespace DeviceProtocol3
                     {
                         global::EasyBluetooth.Services.Logger.A(StringTable.axg() + ex.Message, (Exception)null, StringTable.axD(), StringTable.axa());
                     }
-                    current = current->uli;
+                    current = current->next;
                 }
             }
             finally
@@ -144,9 +144,9 @@ namespace DeviceProtocol3
                 var enumeration = HidApi.Enumerate(1133, 50511);
                 try
                 {
-                    for (var entry = enumeration; entry != null; entry = entry->uli)
+                    for (var entry = enumeration; entry != null; entry = entry->next)
                     {
-                        dictionary[HidDeviceExtensions.GetPath(*entry)] = ((int)entry->ulg, (int)entry->C);
+                        dictionary[HidDeviceExtensions.GetPath(*entry)] = ((int)entry->usagePage, (int)entry->usage);
                     }
                 }
                 finally
@@ -172,12 +172,12 @@ namespace DeviceProtocol3
             ct.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
             var groups = hidDevices.GroupBy((HidDevice p0) => DeviceScanner.ResolveDeviceKey(p0, guidByPath), System.StringComparer.OrdinalIgnoreCase).ToArray();
-            var receivers = new Dictionary<string, n>(StringComparer.OrdinalIgnoreCase);
+            var receivers = new Dictionary<string, KeyBinding>(StringComparer.OrdinalIgnoreCase);
             foreach (var grouping in groups)
             {
                 // An existing receiver entry is kept so that its session and binding signature
                 // survive across polls. A new key starts with no session.
-                receivers[grouping.Key] = (!_receivers.TryGetValue(grouping.Key, out var existingReceiver) ? new n(grouping.Key, null, null) : existingReceiver);
+                receivers[grouping.Key] = (!_receivers.TryGetValue(grouping.Key, out var existingReceiver) ? new KeyBinding(grouping.Key, null, null) : existingReceiver);
             }
 
             // Receivers that were not seen in this poll have their sessions disposed before the
@@ -236,7 +236,7 @@ namespace DeviceProtocol3
                 if (pair == null)
                 {
                     gpw5Receiver.Session?.Dispose();
-                    _receivers[group.Key] = new n(group.Key, null, null);
+                    _receivers[group.Key] = new KeyBinding(group.Key, null, null);
                     global::EasyBluetooth.Services.Logger.a($"{StringTable.CaX()}{group.Key}", StringTable.Cau(), StringTable.axa());
                     continue;
                 }
@@ -252,14 +252,14 @@ namespace DeviceProtocol3
                     gpw5Session.Gpw5Cancellation = ct;
                     try
                     {
-                        await gpw5Session.B();
+                        await gpw5Session.BindAsync();
                         continue;
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        // Only the P.ebx failure disposes the session; with other errors it is
+                        // Only the DeviceDisconnectedException disposes the session; with other errors it is
                         // kept and retried on the next poll.
-                        if (ex is P.ebx)
+                        if (ex is ReceiverSession.DeviceDisconnectedException)
                         {
                             gpw5Session.Dispose();
                         }
@@ -292,31 +292,31 @@ namespace DeviceProtocol3
                     // handle did open.
                     if ((nint)outputHandle == IntPtr.Zero || (nint)inputHandle == IntPtr.Zero)
                     {
-                        _receivers[group.Key] = new n(group.Key, null, null);
+                        _receivers[group.Key] = new KeyBinding(group.Key, null, null);
                         global::EasyBluetooth.Services.Logger.a(StringTable.CaY() + group.Key + StringTable.arF() + pair.Output.Path + StringTable.are() + pair.Input.Path, StringTable.Cau(), StringTable.axa());
                     }
                     else
                     {
-                        var session = new P(_retryTime, _pollPeriod, _disabledDevices);
-                        session.A(guidByPath.GetValueOrDefault(pair.Output.Path), pair.Output.Path);
-                        session.A(group.Key);
-                        session.a((ushort)50511);
+                        var session = new ReceiverSession(_retryTime, _pollPeriod, _disabledDevices);
+                        session.SetContainer(guidByPath.GetValueOrDefault(pair.Output.Path), pair.Output.Path);
+                        session.SetPhysicalKey(group.Key);
+                        session.SetProductId((ushort)50511);
                         session.Gpw5Cancellation = ct;
-                        _receivers[group.Key] = new n(group.Key, session, pair.Signature);
+                        _receivers[group.Key] = new KeyBinding(group.Key, session, pair.Signature);
                         // The flag is set before the handles are passed, so a throw from the bind
                         // or from B() leaves handle cleanup to the session's Dispose in the catch
                         // below instead of closing them twice.
                         handedOver = true;
-                        session.A((nint)outputHandle, (nint)inputHandle, pair.Output.InputShort, pair.Input.InputShort);
-                        await session.B();
+                        session.BindReceiver((nint)outputHandle, (nint)inputHandle, pair.Output.InputShort, pair.Input.InputShort);
+                        await session.BindAsync();
                     }
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    // Only the P.ebx failure disposes the new session; other failures keep it
+                    // Only the DeviceDisconnectedException disposes the new session; other failures keep it
                     // stored in the receiver map, so the next poll can find it and reuse or
                     // replace it.
-                    if (ex is P.ebx)
+                    if (ex is ReceiverSession.DeviceDisconnectedException)
                     {
                         _receivers[group.Key].Session?.Dispose();
                     }
@@ -368,7 +368,7 @@ namespace DeviceProtocol3
                 return 0;
             }
             var path = HidDeviceExtensions.GetPath(device);
-            var usage = device.a;
+            var usage = device.productId;
             // The container id is cached by path, so a handle is opened only the first time a path
             // is seen. The same id groups several links of one device into a single session.
             var known = _containerIds.TryGetValue(path, out var containerId);
@@ -387,7 +387,7 @@ namespace DeviceProtocol3
             }
 
             global::EasyBluetooth.Services.Logger.A("" + StringTable.CBa() + path, StringTable.Caz(), StringTable.axa());
-            global::EasyBluetooth.Services.Logger.A(StringTable.CBB() + device.ulg.ToString(StringTable.hW()) + StringTable.axf() + device.C.ToString(StringTable.hW()) + StringTable.CBb() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()) + StringTable.CBc() + containerId, StringTable.Caz(), StringTable.axa());
+            global::EasyBluetooth.Services.Logger.A(StringTable.CBB() + device.usagePage.ToString(StringTable.hW()) + StringTable.axf() + device.usage.ToString(StringTable.hW()) + StringTable.CBb() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()) + StringTable.CBc() + containerId, StringTable.Caz(), StringTable.axa());
             // A very-long link with usage 2807 is accepted only when its path contains the marker
             // string; otherwise the handle opened for the id lookup is closed and the link is
             // ignored.
@@ -399,17 +399,17 @@ namespace DeviceProtocol3
             }
             if (!_sessions.TryGetValue(containerId, out var session))
             {
-                session = new P(_retryTime, _pollPeriod, _disabledDevices);
-                session.A(containerId, path);
+                session = new ReceiverSession(_retryTime, _pollPeriod, _disabledDevices);
+                session.SetContainer(containerId, path);
                 _sessions[containerId] = session;
                 global::EasyBluetooth.Services.Logger.A("" + StringTable.CBE() + containerId, StringTable.Caz(), StringTable.axa());
             }
             else
             {
-                session.A(containerId, path);
+                session.SetContainer(containerId, path);
                 var hasShort = (nint)session.DevShort != IntPtr.Zero;
                 var hasLong = (nint)session.DevLong != IntPtr.Zero;
-                var incomplete = session.DeviceCollection.Values.Any((o p0) => string.IsNullOrWhiteSpace(p0.DeviceName) || string.IsNullOrWhiteSpace(p0.Identifier));
+                var incomplete = session.DeviceCollection.Values.Any((HidppDevice p0) => string.IsNullOrWhiteSpace(p0.DeviceName) || string.IsNullOrWhiteSpace(p0.Identifier));
                 // An existing session is rebuilt when it has short and long handles but is still
                 // unbound and has no devices, or has devices missing a name or identifier.
                 if (hasShort && hasLong && !session.IsBound && (session.DeviceCollection.Count == 0 || incomplete) && !session.Disposed)
@@ -417,8 +417,8 @@ namespace DeviceProtocol3
                     var reason = ((session.DeviceCollection.Count == 0) ? StringTable.CBF() : StringTable.CBe());
                     global::EasyBluetooth.Services.Logger.a(StringTable.CBf() + reason + StringTable.CBG() + containerId, StringTable.Caz(), StringTable.axa());
                     session.Dispose();
-                    session = new P(_retryTime, _pollPeriod, _disabledDevices);
-                    session.A(containerId, path);
+                    session = new ReceiverSession(_retryTime, _pollPeriod, _disabledDevices);
+                    session.SetContainer(containerId, path);
                     _sessions[containerId] = session;
                 }
             }
@@ -435,13 +435,13 @@ namespace DeviceProtocol3
             // closed, because it is surplus.
             if (!needsHandle)
             {
-                session.a(usage);
+                session.SetProductId(usage);
                 global::EasyBluetooth.Services.Logger.A(StringTable.CBg() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()), StringTable.Caz(), StringTable.axa());
                 if (!session.IsBound)
                 {
                     try
                     {
-                        await session.B();
+                        await session.BindAsync();
                     }
                     catch (Exception ex) when (ex is not PauseBlockedException)
                     {
@@ -468,14 +468,14 @@ namespace DeviceProtocol3
             switch (kind)
             {
                 case DeviceKind.HidppShort:
-                    await session.A((nint)openHandle);
+                    await session.AttachShortAsync((nint)openHandle);
                     break;
                 case DeviceKind.HidppLong:
-                    await session.a((nint)openHandle);
+                    await session.AttachLongAsync((nint)openHandle);
                     break;
                 case DeviceKind.Special:
                     global::EasyBluetooth.Services.Logger.A(StringTable.CBi() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path + StringTable.CBJ() + ((nint)session.DevVeryLong).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
-                    await session.B((nint)openHandle);
+                    await session.AttachVeryLongAsync((nint)openHandle);
                     break;
                 default:
                     // Unknown kinds are closed here because no session takes ownership of the
@@ -484,7 +484,7 @@ namespace DeviceProtocol3
                     break;
             }
 
-            session.a(usage);
+            session.SetProductId(usage);
             return 0;
         }
 
@@ -518,14 +518,14 @@ namespace DeviceProtocol3
         {
             foreach (var (_, session) in _sessions)
             {
-                await Task.WhenAll(session.DeviceCollection.Values.Select(static d => d.A(CancellationToken.None)));
+                await Task.WhenAll(session.DeviceCollection.Values.Select(static d => d.ReadBatteryAsync(CancellationToken.None)));
             }
         }
 
         /// <summary>返回按标识索引的全部会话，包括仍可用的物理接收者会话。</summary>
-        public IReadOnlyDictionary<Guid, P> GetSessionsById()
+        public IReadOnlyDictionary<Guid, ReceiverSession> GetSessionsById()
         {
-            var result = new Dictionary<Guid, P>(_sessions);
+            var result = new Dictionary<Guid, ReceiverSession>(_sessions);
             var gpw5Receivers = _receivers;
             foreach (var gpw5Receiver in gpw5Receivers.Values)
             {
@@ -544,7 +544,7 @@ namespace DeviceProtocol3
         }
 
         /// <summary>在所有会话中查找并断开指定设备链路。</summary>
-        public void HandleDeviceRemoved(o device)
+        public void HandleDeviceRemoved(HidppDevice device)
         {
             foreach (var item in _sessions.Values)
             {
@@ -552,7 +552,7 @@ namespace DeviceProtocol3
                 // holds the same index is not disconnected.
                 if (item.DeviceCollection.TryGetValue((ushort)device.DeviceIdx, out var value) && ReferenceEquals(value, device))
                 {
-                    item.A((ushort)device.DeviceIdx);
+                    item.RemoveDevice((ushort)device.DeviceIdx);
                     global::EasyBluetooth.Services.Logger.A(StringTable.axl() + device.DeviceName + StringTable.axM() + device.DeviceIdx + StringTable.StringAt687(), StringTable.axm(), StringTable.axa());
                     return;
                 }

@@ -58,19 +58,19 @@ namespace DeviceProtocol3
         private readonly SemaphoreSlim _sync = new(1, 1);
         private readonly Dictionary<(int Pid, string PhysicalKey), TrackedDevice> _candidates = [];
         private readonly Func<long> _clock;
-        private readonly LogiHidppProtocolReader.SerializedCheckReports _checkReports;
+        private readonly Devices2.HidDescriptorProbe.ReportCheck _checkReports;
         private HashSet<string> _liveIds = new(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, string> _resolvedPhysicalKeys = new(StringComparer.OrdinalIgnoreCase);
         private bool _disposed;
 
         public HidBatteryMonitor(
             Func<long> clock = null,
-            LogiHidppProtocolReader.SerializedCheckReports checkReports = null)
+            Devices2.HidDescriptorProbe.ReportCheck checkReports = null)
         {
             // Environment.TickCount64 is monotonic milliseconds, which the back-off arithmetic
             // relies on. Tests can pass in their own clock.
             _clock = clock ?? (() => Environment.TickCount64);
-            _checkReports = checkReports ?? LogiHidppProtocolReader.CheckReports;
+            _checkReports = checkReports ?? Devices2.HidDescriptorProbe.CheckReports;
         }
 
         internal bool IsConfirmed(string candidateId) => Volatile.Read(ref _liveIds).Contains(candidateId);
@@ -304,7 +304,7 @@ namespace DeviceProtocol3
                             continue;
                         }
 
-                        var descriptor = LogiHidppProtocolReader.ReadReportDescriptor(hid);
+                        var descriptor = Devices2.HidDescriptorProbe.GetReportDescriptor(hid);
                         int expectedLength;
                         bool inputReady;
                         if (descriptor is not null)
@@ -501,7 +501,7 @@ namespace DeviceProtocol3
                 false,
                 false,
                 false,
-                result.Status == BatteryState.None,
+                result.Status == BatteryState.Charging,
                 false,
                 null);
         }

@@ -248,9 +248,7 @@ internal sealed class HidDeviceScanner : IDisposable
                         {
                             if (specs[index].Path == candidate.OutputPath)
                             {
-                                var spec = specs[index].Clone();
-                                spec.Write = null;
-                                specs[index] = spec;
+                                specs[index] = specs[index] with { Write = null };
                             }
                         }
                     }

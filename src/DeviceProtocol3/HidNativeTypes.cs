@@ -78,11 +78,21 @@ namespace DeviceProtocol3
         internal readonly int interfaceNumber;
         internal readonly unsafe HidDeviceInfo* next;
         internal readonly BusType busType;
+
+        internal unsafe byte* Path => path;
+
+        internal ushort UsagePage => usagePage;
+
+        internal ushort Usage => usage;
     }
+    /// <summary>
+    /// The Lunafury battery query: Standard sends the discharging prefix, Alternate the charging
+    /// one (ProtocolConstants).
+    /// </summary>
     internal enum DeviceProfile2
     {
-        Primary = 0,
-        Secondary = 1,
+        Standard = 0,
+        Alternate = 1,
     }
     [Flags]
     internal enum HotplugFlags

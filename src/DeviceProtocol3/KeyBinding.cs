@@ -14,7 +14,7 @@ namespace DeviceProtocol3
 	{
 		private readonly string physicalKey;
 
-		private readonly BindingSession session;
+		private readonly ReceiverSession session;
 
 		private readonly string bindingSignature;
 
@@ -41,7 +41,7 @@ namespace DeviceProtocol3
 			}
 		}
 
-		public BindingSession Session
+		public ReceiverSession Session
 		{
 			[CompilerGenerated]
 			get
@@ -69,7 +69,7 @@ namespace DeviceProtocol3
 			}
 		}
 
-		public KeyBinding(string PhysicalKey, BindingSession Session, string BindingSignature)
+		public KeyBinding(string PhysicalKey, ReceiverSession Session, string BindingSignature)
 		{
 			physicalKey = PhysicalKey;
 			session = Session;
@@ -121,7 +121,7 @@ namespace DeviceProtocol3
 		{
 			// Hashes the same three fields that Equals compares, so equal bindings hash alike.
 			// Null strings hash as 0.
-			return ((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(physicalKey)) * -1521134295 + EqualityComparer<BindingSession>.Default.GetHashCode(session)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(bindingSignature);
+			return ((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(physicalKey)) * -1521134295 + EqualityComparer<ReceiverSession>.Default.GetHashCode(session)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(bindingSignature);
 		}
 
 		[CompilerGenerated]
@@ -133,7 +133,7 @@ namespace DeviceProtocol3
 		[CompilerGenerated]
 		public bool Equals(KeyBinding other)
 		{
-			return (object)this == other || ((object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<string>.Default.Equals(physicalKey, other.physicalKey) && EqualityComparer<BindingSession>.Default.Equals(session, other.session) && EqualityComparer<string>.Default.Equals(bindingSignature, other.bindingSignature));
+			return (object)this == other || ((object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<string>.Default.Equals(physicalKey, other.physicalKey) && EqualityComparer<ReceiverSession>.Default.Equals(session, other.session) && EqualityComparer<string>.Default.Equals(bindingSignature, other.bindingSignature));
 		}
 
 		[CompilerGenerated]
@@ -152,7 +152,7 @@ namespace DeviceProtocol3
 		}
 
 		[CompilerGenerated]
-		public void Deconstruct(out string PhysicalKey, out BindingSession Session, out string BindingSignature)
+		public void Deconstruct(out string PhysicalKey, out ReceiverSession Session, out string BindingSignature)
 		{
 			PhysicalKey = this.PhysicalKey;
 			Session = this.Session;

@@ -39,7 +39,7 @@ internal static class ProtocolConstants
         return productId == ModelCodeA || productId == ModelCodeB || productId == 29 || productId == 22;
     }
 
-    public static byte[] BuildQueryBuffer(PowerState state, int length)
+    public static byte[] BuildQueryBuffer(DeviceProfile2 state, int length)
     {
         // The buffer is never shorter than 65 bytes, because byte 0 is a zero report ID and the
         // prefix is copied from index 1.
@@ -60,11 +60,11 @@ internal static class ProtocolConstants
     }
 
     /// <summary>
-    /// Every state other than Charging, including unknown ones, uses the discharging prefix.
+    /// Every profile other than Alternate, including unknown ones, uses the discharging prefix.
     /// </summary>
-    public static ReadOnlySpan<byte> GetQueryPrefix(PowerState state)
+    public static ReadOnlySpan<byte> GetQueryPrefix(DeviceProfile2 state)
     {
-        if (state != PowerState.Charging)
+        if (state != DeviceProfile2.Alternate)
         {
             return DischargingQueryPrefix;
         }
@@ -72,9 +72,9 @@ internal static class ProtocolConstants
         return ChargingQueryPrefix;
     }
 
-    public static string GetDeviceLabel(PowerState state)
+    public static string GetDeviceLabel(DeviceProfile2 state)
     {
-        if (state != PowerState.Charging)
+        if (state != DeviceProfile2.Alternate)
         {
             return StringTable.DischargingLabel();
         }

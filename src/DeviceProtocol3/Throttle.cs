@@ -24,6 +24,71 @@ internal static class Throttle
         return Math.Max(0, state.TimeoutMs - (int)state.clock());
     }
 
+    /// <summary>
+    /// Sends the ASTRO A50 battery command on each writable interface in turn and reads every
+    /// readable one until a reply with that command's sequence parses, or until the clock reaches
+    /// timeoutMs. The paths that wrote and answered are handed back.
+    /// </summary>
+    internal static bool TryExchange(IReadOnlyList<StorageSpec> specs, Func<long> clock, Func<byte> nextSequence, Action checkCancel,
+        System.Threading.CancellationToken cancellationToken, Action<string> log, out string? outputPath, out string? inputPath,
+        out int level, out bool charging, int timeoutMs)
+    {
+        var state = new ThrottleState { TimeoutMs = timeoutMs, clock = clock };
+        outputPath = inputPath = null;
+        level = -1;
+        charging = false;
+        foreach (StorageSpec writer in specs.Where(spec => spec.Write != null))
+        {
+            checkCancel();
+            if (GetRemainingMs(ref state) <= 0)
+            {
+                break;
+            }
+            byte sequence = nextSequence();
+            try
+            {
+                writer.Write(ReportValidator.BuildCommand(sequence, writer.PrependId), GetRemainingMs(ref state));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                log($"write {writer.Path}: {ex.Message}");
+                continue;
+            }
+            // Each pass gives every reader at most 50 ms, so no interface holds up the others.
+            while (GetRemainingMs(ref state) > 0)
+            {
+                foreach (StorageSpec reader in specs.Where(spec => spec.Read != null))
+                {
+                    checkCancel();
+                    cancellationToken.ThrowIfCancellationRequested();
+                    int wait = Math.Min(50, GetRemainingMs(ref state));
+                    if (wait <= 0)
+                    {
+                        break;
+                    }
+                    byte[] reply;
+                    try
+                    {
+                        reply = reader.Read(wait);
+                    }
+                    catch (TimeoutException)
+                    {
+                        continue;
+                    }
+                    if (ReportValidator.TryParseResponse(reply, sequence, reader.PrependId, out level, out charging, out _))
+                    {
+                        outputPath = writer.Path;
+                        inputPath = reader.Path;
+                        return true;
+                    }
+                }
+            }
+        }
+        level = -1;
+        charging = false;
+        return false;
+    }
+
     [StructLayout(LayoutKind.Auto)]
     private struct ThrottleState
     {
@@ -89,16 +154,16 @@ internal sealed class LogitechBatteryDevice
             (int)device.BatteryPercentage,
             device.Status switch
             {
-                BatteryState.Rechargeable => "可充电",
-                BatteryState.DisplayOnly => "仅显示",
-                BatteryState.NonRechargeable => "不可充电",
+                BatteryState.Charging => "可充电",
+                BatteryState.Full => "仅显示",
+                BatteryState.Discharging => "不可充电",
                 _ => "充电状态未知"
             },
             DeviceSource.Logitech,
             false,
             false,
             false,
-            device.Status == BatteryState.Rechargeable,
+            device.Status == BatteryState.Charging,
             false,
             null);
     }

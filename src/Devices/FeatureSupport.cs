@@ -10,7 +10,7 @@ internal static class FeatureSupport
     /// </summary>
     internal static bool IsSupportedDevice(
         HidDevice device,
-        global::UsbCapture.ReportValidator.ReportValidatorDelegate? checkReports = null
+        global::Devices2.HidDescriptorProbe.ReportCheck? checkReports = null
     )
     {
         if (!Hs98tDevice.IsHs98tDevicePath(device.DevicePath))
@@ -21,7 +21,7 @@ internal static class FeatureSupport
         // The descriptor must use report IDs, carry the vendor usage, and have 8-byte input and
         // output reports with ID ReportMarker.
         if (
-            global::UsbCapture.ReportValidator.CheckDescriptor(
+            global::Devices2.HidDescriptorProbe.MatchesDescriptor(
                 device,
                 _ =>
                     _.ReportsUseID
@@ -36,8 +36,8 @@ internal static class FeatureSupport
             return true;
         }
 
-        // Tests can inject checkReports. Otherwise it falls back to ReportValidator.CheckReports.
-        checkReports ??= global::UsbCapture.ReportValidator.CheckReports;
+        // Tests can inject checkReports. Otherwise it falls back to HidDescriptorProbe.CheckReports.
+        checkReports ??= global::Devices2.HidDescriptorProbe.CheckReports;
 
         // This fallback runs only when the descriptor check fails. It probes for one 8-byte input
         // report and one 8-byte output report, both with ID ReportMarker.

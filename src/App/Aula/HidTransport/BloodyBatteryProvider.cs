@@ -162,7 +162,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
     /// <summary>
     /// Sends the init report and reads for up to ResponseTimeoutMs. Level reports add their raw
     /// value to the device's last RetryCount samples; status reports give the charging state. The
-    /// level shown is the summary of a stable window, else the median of the samples so far.
+    /// level shown is the median of those samples, so one stray reading does not move it.
     /// </summary>
     internal static bool TryReadBattery(Stream stream, int inputLength, DeviceState entry, CancellationToken cancellationToken, out int percent, out bool charging)
     {
@@ -223,10 +223,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
             return false;
         }
 
-        byte raw = HeadsetProtocol.TryGetLevelSummary(entry.Samples, out byte selected, out _, out _)
-            ? selected
-            : HeadsetProtocol.GetMedian(entry.Samples);
-        percent = HeadsetProtocol.ToPercent(raw);
+        percent = HeadsetProtocol.ToPercent(HeadsetProtocol.GetMedian(entry.Samples));
         return true;
     }
 

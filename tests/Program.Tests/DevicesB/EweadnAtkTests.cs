@@ -1,0 +1,137 @@
+using DeviceCatalog;
+using Devices;
+using Localization;
+using Protocol;
+using Xunit;
+
+namespace Program.Tests.DevicesB;
+
+public class EweadnAtkTests
+{
+    /// <summary>Answers each report-8 request with the queued reply for its code.</summary>
+    private sealed class Report8Device(int productId, Dictionary<byte, byte[]> replies) : PhysicalDevice
+    {
+        private readonly Queue<byte[]> pending = new();
+        public readonly List<byte[]> Written = new();
+        public byte[]? Feature;
+        public string Path => "path";
+        public string PhysicalKey => "key";
+        public int VendorId => 13652;
+        public int ProductId => productId;
+        public IReadOnlyList<DeviceRecord2> Reports { get; } = [new(DeviceKind.Input, 8, 17)];
+        public void Open() { }
+        public void SendFeatureReport(byte[] buffer) => Written.Add(buffer);
+        public void GetFeatureReport(byte[] buffer) => Feature!.CopyTo(buffer, 0);
+        public void WriteReport(byte[] buffer)
+        {
+            Written.Add(buffer);
+            if (replies.TryGetValue(buffer[1], out byte[]? reply)) pending.Enqueue(reply);
+        }
+        public int ReadReport(byte[] buffer, int timeoutMs)
+        {
+            if (!pending.TryDequeue(out byte[]? reply)) return 0;
+            reply.CopyTo(buffer, 0);
+            return reply.Length;
+        }
+        public void Dispose() { }
+    }
+
+    private sealed class Clock : ITimeSource
+    {
+        public long Milliseconds { get; private set; }
+        public void Delay(int milliseconds, CancellationToken cancellationToken) => Milliseconds += milliseconds;
+    }
+
+    private static byte[] Reply(byte code, params (int Index, byte Value)[] bytes)
+    {
+        byte[] reply = new byte[17];
+        reply[0] = 8;
+        reply[1] = code;
+        foreach ((int index, byte value) in bytes) reply[index] = value;
+        return reply;
+    }
+
+    [Fact]
+    public void EweadnModelLinkAndBatteryRepliesGiveTheReading()
+    {
+        var device = new Report8Device(64309, new()
+        {
+            [1] = Reply(1, (5, 8), (10, 41), (11, 19), (12, 5)),
+            [3] = Reply(3, (5, 1), (6, 1)),
+            [4] = Reply(4, (5, 2), (6, 57), (7, 1)),
+        });
+
+        var status = Eweadn.ReadPresence(device, new Clock(), long.MaxValue, CancellationToken.None);
+
+        Assert.Equal(StringTable.BHE(), status.Model!.Key);
+        Assert.Equal(57, status.Percent);
+        Assert.True(status.Charging);
+        // Each request is report 8 with a last byte that brings its sum to 0x55.
+        Assert.Equal(new byte[] { 1, 3, 4 }, device.Written.Select(request => request[1]));
+        Assert.All(device.Written, request => Assert.Equal(0x55, request.Sum(value => value) & 0xFF));
+    }
+
+    [Fact]
+    public void EweadnUnlinkedReceiverGivesModelWithoutPercentAndRefusalStopsTheRead()
+    {
+        var unlinked = new Report8Device(64309, new()
+        {
+            [1] = Reply(1, (5, 8), (10, 41), (11, 15), (12, 5)),
+            [3] = Reply(3, (5, 1), (6, 0)),
+        });
+        var status = Eweadn.ReadPresence(unlinked, new Clock(), long.MaxValue, CancellationToken.None);
+        Assert.Equal(StringTable.BHF(), status.Model!.Key);
+        Assert.Null(status.Percent);
+
+        var refusing = new Report8Device(64309, new() { [1] = Reply(10) });
+        Assert.Equal(default, Eweadn.ReadPresence(refusing, new Clock(), 1000, CancellationToken.None));
+
+        Assert.False(SupportedDevices.TryParseBattery(Reply(4, (6, 101)), out _, out _, out _));
+    }
+
+    [Fact]
+    public void FeatureReportLevelAndChargingBitAfterDrain()
+    {
+        var device = new Report8Device(16576, new());
+        device.Feature = new byte[12];
+        device.Feature[0] = 6;
+        device.Feature[3] = 0x81;
+        device.Feature[9] = 1;
+        device.Feature[10] = 0x85;
+
+        var status = ProductCatalog.QueryBatteryLevel(device, 12, new Clock(), long.MaxValue, CancellationToken.None, () => 0);
+
+        Assert.Equal(5, status.Percent);
+        Assert.True(status.Charging);
+        Assert.Equal(new byte[] { 6, 0, 0, 0x81, 0, 0, 0, 0, 3, 0, 0, 0 }, device.Written.Single());
+    }
+
+    private sealed class Connection(Func<byte[], byte[]?> answer) : DeviceConnection
+    {
+        public DeviceCatalog.ReportLayout Layout => new(8, 17, 8, 17);
+        public byte[] WriteAndAwaitReply(byte[] request, byte reportId, int timeoutMs, Func<byte[], bool> isReply, int attempts)
+        {
+            byte[]? reply = answer(request);
+            return reply != null && isReply(reply) ? reply : null!;
+        }
+        public byte[] SendFeatureReport(byte[] request) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public void AtkLegacyMouseHandshakeThenBattery()
+    {
+        DeviceSpec spec = EndpointCatalog.Endpoints.First(endpoint => endpoint.Pid == 62737);
+        var connection = new Connection(request => request[1] switch
+        {
+            1 => Reply(1, (10, 118), (11, 2), (12, 0)),
+            4 => Reply(4, (6, 64), (7, 1)),
+            _ => null,
+        });
+
+        DeviceBatteryStatus status = DeviceIdentifier.Identify(spec, connection);
+
+        Assert.Equal(new DeviceBatteryStatus(spec.Name, 64, true, false), status);
+        Assert.Equal(spec, EndpointCatalog.FindEndpoint(13652, 62737, "x" + spec.Path + "x", null));
+        Assert.Null(EndpointCatalog.GetEndpointName(spec, 118, 2, 2));
+    }
+}
