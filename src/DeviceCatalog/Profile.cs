@@ -116,15 +116,15 @@ internal sealed class ReceiverKeyCache
         if (identity is { } confirmed)
         {
             if (confirmed.IsF1)
-                return _f1Keys[physicalKey] = CompositeId.Prefix + confirmed.UniqueId;
+                return _f1Keys[physicalKey] = ReceiverKeyCache.UidPrefix + confirmed.UniqueId;
             _f1Keys.Remove(physicalKey);
             return physicalKey;
         }
         // With no reply, the remembered mapping is preferred over the stored key.
         if (_f1Keys.TryGetValue(physicalKey, out var remembered)) return remembered;
-        // A stored key is adopted only if it is CompositeId.Prefix followed by exactly 8 hex
+        // A stored key is adopted only if it is ReceiverKeyCache.UidPrefix followed by exactly 8 hex
         // digits, the length of a parsed UniqueId. Once adopted, it is remembered.
-        if (historicalKey is not null && historicalKey.StartsWith(CompositeId.Prefix, StringComparison.Ordinal) && historicalKey.Length == CompositeId.Prefix.Length + 8 && historicalKey[CompositeId.Prefix.Length..].All(static c => Uri.IsHexDigit(c)))
+        if (historicalKey is not null && historicalKey.StartsWith(ReceiverKeyCache.UidPrefix, StringComparison.Ordinal) && historicalKey.Length == ReceiverKeyCache.UidPrefix.Length + 8 && historicalKey[ReceiverKeyCache.UidPrefix.Length..].All(static c => Uri.IsHexDigit(c)))
             return _f1Keys[physicalKey] = historicalKey;
         return physicalKey;
     }
@@ -207,9 +207,9 @@ internal sealed class ReceiverKeyMapper
             if (_friendSlots.ContainsKey(v1Pair.PhysicalKey))
                 continue;
             // With no reply, the slot is flagged only if its stored key was already this receiver
-            // key or began with CompositeId.Prefix.
+            // key or began with ReceiverKeyCache.UidPrefix.
             if (v1Pair.HistoricalKey == ToReceiverKey(v1Pair.PhysicalKey) ||
-                (v1Pair.HistoricalKey?.StartsWith(CompositeId.Prefix, StringComparison.Ordinal) ?? false))
+                (v1Pair.HistoricalKey?.StartsWith(ReceiverKeyCache.UidPrefix, StringComparison.Ordinal) ?? false))
                 _friendSlots[v1Pair.PhysicalKey] = true;
         }
         // Slots never decided count as candidates along with flagged ones. This keeps an unknown

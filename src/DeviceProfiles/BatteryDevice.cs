@@ -76,14 +76,14 @@ internal sealed class BatteryDevice
         context.UpsertDevice(
             RazerModels.ControllerModelName,
             Id,
-            batteryPercentage: percent ?? -1,
-            chargingStatus: RazerModels.ChargingStatus,
-            source: DeviceSource.Razer,
-            clearBattery: percent == null,
-            requireConnectedBattery: false,
-            preserveOnLowTelemetry: false,
-            isConnected: isConnected,
-            isCharging: percent.HasValue && !isDischarging,
-            lastUpdatedAt: null);
+            percent ?? -1,
+            RazerModels.ChargingStatus,
+            DeviceSource.Razer,
+            percent == null,
+            false,
+            false,
+            isConnected,
+            percent.HasValue && !isDischarging,
+            null);
     }
 }

@@ -28,7 +28,7 @@ internal static class DeviceRegistration {
     /// never updated.
     /// </summary>
     public static bool TryResolveDevice(IBatteryProviderContext context, string physicalKey, string? previousPmoId = null, bool updateStatus = false) {
-        if (HidBatteryProvider4.HasMatchingRecord(context, physicalKey)) {
+        if (HidBatteryProvider4.HasAccountedRelation(context, physicalKey)) {
             return true;
         }
         if (!ModelResolver.TryResolveModel(context, physicalKey, out string deviceId, out DeviceModel3 model)) {

@@ -136,9 +136,7 @@ internal static class FrameCodec
 			}
 			// The reading is cloned before the identifiers are set, so the instance returned by
 			// CreateReading is never changed.
-			BatteryStatus3 copy = reading.Clone();
-			copy.VendorId = ReadUInt16(payload);
-			copy.ProductId = ReadUInt16(payload.Slice(2));
+			BatteryStatus3 copy = reading with { VendorId = ReadUInt16(payload), ProductId = ReadUInt16(payload.Slice(2)) };
 			reading = copy;
 			return true;
 		}
@@ -244,9 +242,7 @@ internal static class FrameCodec
 		{
 			return false;
 		}
-		BatteryStatus3 copy = reading.Clone();
-		copy.VendorId = ReadUInt16(decoded);
-		copy.ProductId = ReadUInt16(decoded.Slice(2));
+		BatteryStatus3 copy = reading with { VendorId = ReadUInt16(decoded), ProductId = ReadUInt16(decoded.Slice(2)) };
 		reading = copy;
 		return true;
 	}

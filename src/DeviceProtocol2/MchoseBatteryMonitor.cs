@@ -143,7 +143,7 @@ internal sealed class MchoseBatteryMonitor : IDisposable
                         other.Dispose();
                     }
                     members = members.Where(d => d.VendorId == device.VendorId && d.ProductId == device.ProductId).ToArray();
-                    foreach (HidDeviceHandle handle in members.OfType<HidDeviceHandle>())
+                    foreach (BatteryPlugins.HidDeviceHandle handle in members.OfType<BatteryPlugins.HidDeviceHandle>())
                     {
                         handle.ApplyProfile(model, device.ProductName);
                     }
@@ -384,7 +384,7 @@ internal sealed class MchoseBatteryMonitor : IDisposable
 
     private static void PublishCandidate(IBatteryProviderContext context, DeviceBase device, DeviceFamily family, string? id, DeviceProfile? model)
     {
-        CandidatePublisher.Publish(context, new DeviceRegistration
+        CandidatePublisher.Publish(context, new global::BatteryProtocol.DeviceRegistration
         {
             PluginId = StringTable.PluginIdText(),
             Source = DeviceSource.Mchose,

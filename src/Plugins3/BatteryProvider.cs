@@ -47,7 +47,7 @@ public sealed class BatteryProvider : IBatteryProvider
         // wrapped with a key resolved from the GUID map.
         return DeviceList.Local
             .GetHidDevices()
-            .Where(device => DeviceRegistry.IsSupportedProfile(
+            .Where(device => App.Devices.DeviceRegistry.IsSupportedProfile(
                 device.VendorID,
                 device.ProductID))
             .Where(DeviceScanner.IsUnsupportedDevice)

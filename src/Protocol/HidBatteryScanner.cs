@@ -14,6 +14,8 @@ using HidSharp;
 using HidSharp.Reports;
 using Localization;
 using UsbCapture;
+using DeviceRecord2 = Devices.DeviceRecord2;
+using DeviceScanner = UsbCapture.DeviceScanner;
 
 namespace Protocol;
 
@@ -37,7 +39,7 @@ internal sealed class HidBatteryScanner
 		// Devices are grouped by the same tuple as the tracker key, so each group shares one
 		// tracker and one probe.
 		Dictionary<(string, int, int), HidDevice[]> devicesByKey = devices
-			.Where((HidDevice device) => BatteryProtocol2.IsKnownCommand(device.VendorID, device.ProductID) || ProbeDevices.LookupReportKind(device.VendorID, device.ProductID).HasValue || ProductCatalog.IsKnownProductCode(device.VendorID, device.ProductID) || ReceiverProtocol.IsSupported(device.VendorID, device.ProductID))
+			.Where((HidDevice device) => BatteryProtocol2.IsKnownCommand(device.VendorID, device.ProductID) || ProbeDevices.LookupReportKind(device.VendorID, device.ProductID).HasValue || ProductCatalog.IsKnownProductCode(device.VendorID, device.ProductID) || Eweadn.IsSupported(device.VendorID, device.ProductID))
 			.GroupBy((HidDevice device) => (productNameSelector(device), device.VendorID, device.ProductID))
 			.ToDictionary((IGrouping<(string, int, int), HidDevice> group) => group.Key, (IGrouping<(string, int, int), HidDevice> group) => group.ToArray());
 		foreach (KeyValuePair<(string, int, int), HidDevice[]> entry in devicesByKey)
@@ -60,23 +62,23 @@ internal sealed class HidBatteryScanner
 				cancellationToken.ThrowIfCancellationRequested();
 				tracker.ApplyReport(context, report, levelHint);
 			}
-			else if (ReceiverProtocol.IsSupported(key.VendorId, key.ProductId) || ProductCatalog.IsPrimaryProductCode(key.VendorId, key.ProductId))
+			else if (Eweadn.IsSupported(key.VendorId, key.ProductId) || ProductCatalog.IsPrimaryProductCode(key.VendorId, key.ProductId))
 			{
-				bool isReceiver = ReceiverProtocol.IsSupported(key.VendorId, key.ProductId);
+				bool isReceiver = Eweadn.IsSupported(key.VendorId, key.ProductId);
 				BatteryReports.DeviceReport report = Probe(group, key.Name, tracker.PreferredPath, cancellationToken, delegate(HidDevice device)
 				{
 					if (!isReceiver)
 					{
 						return ProductCatalog.EnumerateFeatureReports(device.GetReportDescriptor(), device.ProductID, GetProductName(device));
 					}
-					return ReceiverProtocol.EnumerateReports(device.GetReportDescriptor());
+					return Eweadn.EnumerateReportSignatures(device.GetReportDescriptor());
 				}, delegate(PhysicalDevice probeDevice, DeviceRecord2 item, ITimeSource time, long deadline)
 				{
 					if (!isReceiver)
 					{
 						return ProductCatalog.QueryBatteryLevel(probeDevice, item.Length, time, deadline, cancellationToken, tracker.NextRequestCount);
 					}
-					return ReceiverProtocol.QueryBattery(probeDevice, time, deadline, cancellationToken);
+					return Eweadn.ReadPresence(probeDevice, time, deadline, cancellationToken);
 				});
 				cancellationToken.ThrowIfCancellationRequested();
 				tracker.ApplyReport(context, report, levelHint);
@@ -95,7 +97,7 @@ internal sealed class HidBatteryScanner
 				bool isSlowDevice = BatteryProtocol2.MatchesAltCommandPair(key.VendorId, key.ProductId);
 				// Devices matching the alt command pair get a 9000 ms budget. All others get 3000
 				// ms.
-				BatteryReports.DeviceReport report = BatteryReports.Query(statuses, tracker.PreferredPath, isSlowDevice ? 9000 : 3000, () => Environment.TickCount64, () => ThrowIfCancelled(cancellationToken), cancellationToken, delegate(string message)
+				BatteryReports.DeviceReport report = BatteryReports.RunProbe(statuses, tracker.PreferredPath, isSlowDevice ? 9000 : 3000, () => Environment.TickCount64, () => ThrowIfCancelled(cancellationToken), cancellationToken, delegate(string message)
 				{
 					Logger.Info(logPrefix + ") " + message, "HidDeviceQuery");
 				});
@@ -168,7 +170,7 @@ internal sealed class HidBatteryScanner
 				long slotDeadline = now + (deadline - now) / (candidates.Count - i);
 				try
 				{
-					using HidProbeDevice probeDevice = new HidProbeDevice(device, name, new SingleItemList<DeviceRecord2>(item));
+					using HidPhysicalDevice probeDevice = new HidPhysicalDevice(device, name);
 					BatteryProtocol2.BatteryStatus2 status = query(probeDevice, item, waiter, slotDeadline);
 					// A foreign status or one with a percentage ends the probe at once. A status
 					// that only has a model is kept as a fallback, and a later such status
@@ -215,7 +217,7 @@ internal sealed class HidBatteryScanner
 				return Array.Empty<BatteryReports.BatteryStatus2>();
 			}
 			string productName = (isVendorScan ? GetProductName(device) : string.Empty);
-			return requests.Select((BatteryProtocol2.OutputRequest request) => new BatteryReports.BatteryStatus2(devicePath, BatteryProtocol2.BuildOutputPacket(request, isVendorScan), request, isVendorScan ? new BatteryReports.ReportParser((ReadOnlySpan<byte> data) => BatteryProtocol2.ParseHfdReport(device.ProductID, productName, data)) : new BatteryReports.ReportParser(BatteryProtocol2.ParseCompactReport), () => new HidStreamAdapter(device.Open(), maxInputLength))).ToArray();
+			return requests.Select((BatteryProtocol2.OutputRequest request) => new BatteryReports.BatteryStatus2(devicePath, BatteryProtocol2.BuildOutputPacket(request, isVendorScan), request, isVendorScan ? new BatteryReports.ReplyParser((ReadOnlySpan<byte> data) => BatteryProtocol2.ParseHfdReport(device.ProductID, productName, data)) : new BatteryReports.ReplyParser(BatteryProtocol2.ParseCompactReport), () => new HidStreamAdapter(device.Open(), maxInputLength))).ToArray();
 		}
 		catch (Exception ex) when (!(ex is OperationCanceledException))
 		{
@@ -296,7 +298,7 @@ internal sealed class HidBatteryScanner
 		{
 			ThrowIfCancelled(cancellationToken);
 			Dictionary<string, Guid> containerIds = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			return await Task.Run(() => CollectBatteryNames(context, DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUnsupportedDevice), (HidDevice device) => ProductNames.Resolve(DeviceScanner.ResolveDeviceKey(device, containerIds), device.VendorID, device.ProductID), levelHint, cancellationToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			return await Task.Run(() => CollectBatteryNames(context, DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUnsupportedDevice), (HidDevice device) => DeviceScanner.ResolveDeviceKey(device, containerIds), levelHint, cancellationToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{

@@ -161,7 +161,7 @@ internal static class ProbeDevices
         try
         {
             var response = isBasic
-                ? prober.RequestReport(device, reportId, isAlt, BatteryCodec.BuildRequest(reportId), buffer => buffer[0] == 0x87 && BatteryCodec.TryParse(buffer, out _), timeoutMilliseconds, cancellationToken, ref attempts, true)
+                ? prober.RequestReport(device, reportId, isAlt, App.Codecs.FrameCodec.BuildStatusRequest(reportId), buffer => buffer[0] == 0x87 && App.Codecs.FrameCodec.TryParseInfo(buffer, out _), timeoutMilliseconds, cancellationToken, ref attempts, true)
                 : GetData(
                     device,
                     useLongForm ? ReportBuilder.BuildInitReport(reportId) : ReportBuilder.BuildQueryReport(reportId),
@@ -176,7 +176,7 @@ internal static class ProbeDevices
             {
                 if (isBasic)
                 {
-                    BatteryCodec.TryParse(response, out state);
+                    App.Codecs.FrameCodec.TryParseInfo(response, out state);
                 }
                 else
                 {

@@ -91,6 +91,14 @@ namespace Protocol
             }
         }
 
+        /// <summary>
+        /// The battery requests of the other product codes, whose replies ParseStatusReport,
+        /// ParseModelReport and ParseChecksumReport read, are not in the tree, so no request is
+        /// offered and those devices stay unread.
+        /// </summary>
+        internal static IEnumerable<BatteryReports.BatteryStatus2> EnumerateBatteryReports(ReportDescriptor descriptor, string path, int vendorId, int productId, string productName, Func<BatteryReports.IReportChannel> open)
+            => [];
+
         internal static BatteryProtocol2.BatteryStatus2 QueryBatteryLevel(PhysicalDevice ddi, int maxMsgLen, ITimeSource sw, long ms, CancellationToken ct, Func<byte> rw)
         {
             ct.ThrowIfCancellationRequested();

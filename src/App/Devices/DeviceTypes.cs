@@ -24,6 +24,12 @@ namespace App.Devices
         Charging = 2,
         Full = 3,
         Error = 4,
+        // The names BatteryReading2 (ILibre3GlucoseEngine.cs) uses, in the same order.
+        C = Unknown,
+        a = Discharging,
+        B = Charging,
+        A = Full,
+        b = Error,
     }
     internal enum ReportKind
     {

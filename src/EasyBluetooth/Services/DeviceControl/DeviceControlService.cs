@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Audeze;
 using BluetoothPlugins;
 using Core;
 using EasyBluetooth.Models;
@@ -31,8 +30,10 @@ public sealed class DeviceControlService
     private readonly DeviceConfigManager _configManager;
     private readonly IReadOnlyList<DeviceControlBase> _controls;
 
+    // The Audeze EQ control (App/Audeze/AudezeEqPresetProvider.cs) is not in the build: its headset
+    // EQ commands (OnboardMode) are not in the source tree (README).
     public DeviceControlService(DeviceModelCatalog catalog, DeviceConfigManager configManager)
-        : this(catalog, configManager, [new MouseFeatureProvider(), new AudezeEqPresetProvider()])
+        : this(catalog, configManager, [new MouseFeatureProvider()])
     {
     }
 
