@@ -130,71 +130,129 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         deviceRegistry.Diagnostic = value => Logger.Log(value);
         batteryProviders = [];
 
+        // Registrations inside "#if PROTOCOL_UNAVAILABLE" are left out of the build: their providers
+        // need protocol values that the source tree does not hold (README, "Parts left out").
         RegisterPlugin(new Plugins.HeadsetPlugin());
         RegisterPlugin(new Plugins2.Plugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Audeze.AudezePlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Battery.Plugins.BatteryPlugin());
+#endif
         RegisterPlugin(new BatteryProviders2.BatteryPlugin());
         RegisterPlugin(new Plugins.BatteryPlugin2());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Battery.DongleBatteryPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryPlugins.BatteryPlugin3());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryPlugins.BatteryPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin4());
+#endif
         RegisterPlugin(new global::App.Aula.HidTransport.BatteryPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBattery.BatteryPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin3());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins.BatteryPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Battery.Plugins.BatteryPlugin2());
+#endif
         RegisterPlugin(new HidBattery.EvoworksBatteryPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryProviders2.HidBatteryPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBattery.DellPlugin());
+#endif
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin5());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryPlugins.BatteryPlugin4());
+#endif
         RegisterPlugin(new BatteryPlugins.BatteryPlugin5());
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Battery.Plugins.BatteryPlugin3());
+#endif
         RegisterPlugin(new Battery.Plugins.Hs98tPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryPlugins.LogitechAstroA50Plugin());
+#endif
         RegisterPlugin(new HidBatteryProviders.HidBatteryPlugin());
         RegisterPlugin(new Battery.Plugins.IkbcPlugin());
         RegisterPlugin(new BatteryProviders2.BatteryPlugin4());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BluetoothPlugins.BluetoothPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Aula.HidTransport.BatteryPlugin3());
+#endif
         RegisterPlugin(new HidBattery.DarmoSharkPlugin());
         RegisterPlugin(new HidBattery.BatteryProviderFactory());
         RegisterPlugin(new global::App.Battery.BatteryPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins.BatteryPlugin3());
+#endif
         RegisterPlugin(new Plugins3.JblPlugin());
         RegisterPlugin(new Plugins3.BatteryPlugin());
         RegisterPlugin(new Plugins3.InphicBatteryPlugin());
         RegisterPlugin(new HidBatteryProviders.BatteryProviderPlugin());
         RegisterPlugin(new Plugins3.MousePlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBattery.BatteryPlugin2());
+#endif
         RegisterPlugin(new Plugins3.BatteryPlugin2());
         RegisterPlugin(new Plugins3.BatteryPlugin3());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryProviders2.GameSirPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBattery.BatteryPlugin3());
+#endif
         RegisterPlugin(new BatteryProviders2.BatteryPlugin3());
         RegisterPlugin(new BatteryPlugins.MaonoPd200wPlugin());
         RegisterPlugin(new Plugins.DevicePlugin());
         RegisterPlugin(new BatteryProviders2.ControllerPlugin());
         RegisterPlugin(new HidBatteryProviders.PluginHolder());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Audeze.BatteryPlugin());
+#endif
         RegisterPlugin(new Plugins3.BatteryPlugin4());
         RegisterPlugin(new BatteryProviders2.BatteryPlugin2());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins3.LamzuPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin6());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Audeze.AudezePlugin2());
+#endif
         RegisterPlugin(new Plugins.ScyroxV6Plugin());
         RegisterPlugin(new global::App.Aula.HidTransport.CoolerMasterPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Audeze.Agm535RPlugin());
+#endif
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryPlugins.Rainbow2ProPlugin());
+#endif
         RegisterPlugin(new HidBatteryProviders.WeikavBatteryPlugin());
         RegisterPlugin(new BluetoothPlugins.BatteryPlugin());
         RegisterPlugin(new HidBattery.DradetecPlugin());
         RegisterPlugin(new HidBatteryProviders.WobBatteryPlugin());
         RegisterPlugin(new global::App.Aula.HidTransport.GamepadPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins.BurstProAirPlugin());
+#endif
         RegisterPlugin(new Battery.Plugins.DeviceBatteryPlugin());
         RegisterPlugin(new Plugins3.BatteryPluginFactory());
         RegisterPlugin(new global::App.Aula.HidTransport.BatteryPlugin2());
@@ -202,11 +260,15 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         RegisterPlugin(new HidBattery.KeyboardPlugin());
         RegisterPlugin(new global::App.Aula.HidTransport.HeadsetPlugin());
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin2());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryPlugins.BatteryPlugin2());
+#endif
         RegisterPlugin(new global::App.Aula.HidTransport.BoseQuietComfortPlugin());
         RegisterPlugin(new Plugins3.BluetoothPlugin());
         RegisterPlugin(new Battery.Plugins.GravastarPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins3.KeychronPlugin());
+#endif
         // Goes last and resolves to the DeviceBatteryReader overload, which adds the Bluetooth
         // providers unconditionally, outside the purchase and settings filter.
         RegisterPlugin(bluetoothService);

@@ -271,10 +271,10 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
                                         -1,
                                         pendingStatus,
                                         DeviceSource.Logitech,
-                                        hasError: false,
-                                        isCharging: false,
-                                        detached: false,
-                                        isStreaming: false
+                                        false,
+                                        false,
+                                        false,
+                                        false
                                     );
                                 }
 
@@ -304,10 +304,10 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
                                         (int)batteryInfo.BatteryPercentage,
                                         status,
                                         DeviceSource.Logitech,
-                                        hasError: false,
-                                        isCharging: false,
-                                        detached: false,
-                                        isStreaming: batteryInfo.Status == BatteryState.Charging
+                                        false,
+                                        false,
+                                        false,
+                                        batteryInfo.Status == BatteryState.Charging
                                     );
                                 }
                                 else
@@ -484,10 +484,10 @@ public sealed class LogitechBatteryProvider : IBatteryProvider, IDisposable
                                 (int)batteryInfo.BatteryPercentage,
                                 status,
                                 DeviceSource.Logitech,
-                                hasError: false,
-                                isCharging: false,
-                                detached: false,
-                                isStreaming: batteryInfo.Status == BatteryState.Charging
+                                false,
+                                false,
+                                false,
+                                batteryInfo.Status == BatteryState.Charging
                             );
                             reported.Add(device.Identifier);
                         }

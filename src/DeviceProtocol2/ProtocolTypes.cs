@@ -10,11 +10,11 @@ namespace DeviceProtocol2
     /// </summary>
     internal interface IDeviceTransport
     {
-        IReadOnlyList<DeviceRecord> GetDevices();
+        IReadOnlyList<DeviceRecord> EnumerateCandidates();
         /// <summary>
         /// When this returns false, check error. The response is meaningful only on success.
         /// </summary>
-        bool TryTransfer(DeviceRecord device, ControlRequest request, out byte[] response, out string error);
+        bool TryRead(DeviceRecord device, ControlRequest request, out byte[] response, out string error);
     }
     internal enum DeviceVariant
     {

@@ -7,6 +7,6 @@ internal readonly record struct ReadResult(
   BatteryStatus2 Frame,
   byte[] Response,
   byte[] ChargingResponse,
-  bool ChargingStateAvailable,
+  bool HasChargingState,
   int AttemptCount,
   string Error);

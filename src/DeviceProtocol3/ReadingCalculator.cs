@@ -46,12 +46,9 @@ internal static class ReadingCalculator
                 _ => BatteryState.Unknown,
             };
         }
-        // The cache latches a full battery once the charging voltage has peaked near the top of
-        // the curve and fallen back; the charging reading is what is recorded.
         BatteryReading2 reading = new BatteryReading2(FrameCodec.ToPercent(millivolts), state, millivolts, true);
-        bool full = state == BatteryState.Charging && cache.CheckThreshold(millivolts, FrameCodec.voltageCurve);
         cache.RecordReading(reading);
-        return full ? new BatteryReading2(reading.BatteryPercentage, BatteryState.Full, millivolts, true) : reading;
+        return reading;
     }
 
     private static int Millivolts(ReadOnlySpan<byte> frame) => (frame[0] << 8) | frame[1];

@@ -135,3 +135,64 @@ public class EweadnAtkTests
         Assert.Null(EndpointCatalog.GetEndpointName(spec, 118, 2, 2));
     }
 }
+
+public class PmoReaderTests
+{
+    [Fact]
+    public async Task BatteryQueryRunsItsCommandsThenCloses()
+    {
+        var replies = System.Threading.Channels.Channel.CreateUnbounded<byte[]>();
+        var sent = new List<byte>();
+        void Send(byte[] frame)
+        {
+            sent.Add(frame[2]);
+            byte[] reply = (byte[])frame.Clone();
+            reply[8] = 85;
+            if (frame[2] == 6) { reply[9] = 64; reply[10] = 1; }
+            replies.Writer.TryWrite(reply);
+        }
+
+        var reading = await DeviceProtocol2.BatteryReader2.ReadBatteryAsync(false, 0x1234, 8, 33,
+            ct => replies.Reader.ReadAsync(ct).AsTask(), Send, () => { }, CancellationToken.None, 3000);
+
+        Assert.Equal(new DeviceProtocol2.BatteryReading(0x1234, 64, 1), reading);
+        Assert.Equal(new byte[] { 16, 48, 6, 17 }, sent);
+    }
+}
+
+public class MisionReaderTests
+{
+    private sealed class Transport(params byte[][] replies) : DeviceProtocol2.IDeviceTransport
+    {
+        private readonly Queue<byte[]> pending = new(replies);
+        public readonly List<byte> Requests = new();
+        public IReadOnlyList<DeviceProtocol2.DeviceRecord> EnumerateCandidates() => [];
+        public bool TryRead(DeviceProtocol2.DeviceRecord device, DeviceProtocol2.ControlRequest request, out byte[] response, out string error)
+        {
+            Requests.Add(request.Request);
+            response = pending.Count > 0 ? pending.Dequeue() : [];
+            error = string.Empty;
+            return response.Length > 0;
+        }
+    }
+
+    [Fact]
+    public void ChargingThenBatteryControlRepliesGiveTheReadingAndZeroIsRetried()
+    {
+        var device = new DeviceProtocol2.DeviceRecord("key", "id", "path", "instance");
+        var transport = new Transport([0x86, 0], [0x87, 57]);
+
+        var result = new DeviceProtocol2.BatteryReader(transport, delay: (_, _) => { }).ReadAll([device], CancellationToken.None).Single();
+
+        Assert.True(result.Success);
+        Assert.Equal((57, true, true), (result.Frame.Percent, result.Frame.IsCharging, result.HasChargingState));
+        Assert.Equal(new byte[] { 0x86, 0x87 }, transport.Requests);
+
+        // A model that does not accept 0 % retries up to three times and then fails.
+        var share = device with { Model = new DeviceProtocol2.DeviceModel2(0x3206, 0x7015, 0, "mision-share", "Share", false, false) };
+        var zero = new Transport([0x87, 0], [0x87, 0], [0x87, 0]);
+        var failed = new DeviceProtocol2.BatteryReader(zero, delay: (_, _) => { }).ReadAll([share], CancellationToken.None).Single();
+        Assert.False(failed.Success);
+        Assert.Equal(3, failed.AttemptCount);
+    }
+}
