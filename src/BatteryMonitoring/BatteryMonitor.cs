@@ -168,9 +168,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         RegisterPlugin(new Battery.Plugins.BatteryPlugin2());
 #endif
         RegisterPlugin(new HidBattery.EvoworksBatteryPlugin());
-#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new BatteryProviders2.HidBatteryPlugin());
-#endif
 #if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBattery.DellPlugin());
 #endif

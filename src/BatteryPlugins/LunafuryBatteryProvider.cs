@@ -15,6 +15,7 @@ using Plugins3;
 using UsbCapture;
 
 using Logger = EasyBluetooth.Services.Logger;
+using DeviceProfile2 = DeviceProtocol3.DeviceProfile2;
 
 namespace BatteryPlugins;
 
@@ -393,7 +394,7 @@ public sealed class LunafuryBatteryProvider : IBatteryProvider
                 DeviceBase[] connections = item.Value.Select<HidDevice, DeviceBase>((HidDevice d) => new HidDeviceConnection(d, item.Key)).ToArray();
                 try
                 {
-                    SystemClock clock = new SystemClock();
+                    Plugins3.SystemClock clock = new Plugins3.SystemClock();
                     // The probe deadline is the cached deadline for this key, capped at one second
                     // from now.
                     long timeoutMs = Math.Min(ProbeCache.GetTimeoutMs(item.Key, clock.Milliseconds), clock.Milliseconds + 1000L);

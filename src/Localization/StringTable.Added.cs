@@ -5,7 +5,7 @@ namespace Localization;
 internal partial class StringTable
 {
     // One slot past the highest slot that an accessor reads.
-    private static readonly string?[] CachedStrings = new string?[21533];
+    private static readonly string?[] CachedStrings = new string?[21534];
 
     // The packed store and its decoder are not part of this source tree: each slot stands in
     // for its text with its own number.
@@ -4473,6 +4473,7 @@ internal partial class StringTable
     public static string ReadLegacyMember() => CachedStrings[18153] ?? DecodeAndCache(18153, 0, 0);
     public static string ReadLengthLabel() => CachedStrings[18154] ?? DecodeAndCache(18154, 0, 0);
     public static string ReadLogPrefix() => CachedStrings[18155] ?? DecodeAndCache(18155, 0, 0);
+    public static string ReadPathLabel() => CachedStrings[21533] ?? DecodeAndCache(21533, 0, 0);
     public static string ReadPrefix() => CachedStrings[18156] ?? DecodeAndCache(18156, 0, 0);
     public static string ReadProductNameMember() => CachedStrings[18157] ?? DecodeAndCache(18157, 0, 0);
     public static string ReadQueuedBehindPending() => CachedStrings[18158] ?? DecodeAndCache(18158, 0, 0);

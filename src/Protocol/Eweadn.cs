@@ -196,7 +196,7 @@ internal static class Eweadn
 				// The reply must match the request code. For codes 1, 3 and 4, byte 5 must also be
 				// exactly 8, at least 1, or at least 2. Replies that fail are skipped, not treated
 				// as errors.
-				if (SupportedDevices.IsReply(reply,request[1]) && (request[1]!=1 || reply[5]==8) && (request[1]!=3 || reply[5]>=1) && (request[1]!=4 || reply[5]>=2))
+				if (SupportedDevices.IsAcceptedReply(reply,request[1]))
 				{
 					Logger.A(StringTable.BHm()+device.Path+StringTable.BCj()+Convert.ToHexString(reply),StringTable.ayW(),StringTable.BHl(),102);
 					return reply;

@@ -47,6 +47,13 @@ internal static class SupportedDevices
     internal static bool IsReply(byte[] reply, byte code) => reply.Length >= 3 && reply[1] == code && reply[2] == 0;
 
     /// <summary>
+    /// The reply to a request: it echoes the code, and for codes 1, 3 and 4 byte 5 must be exactly
+    /// 8, at least 1, or at least 2.
+    /// </summary>
+    internal static bool IsAcceptedReply(byte[] reply, byte code)
+        => IsReply(reply, code) && (code != 1 || reply[5] == 8) && (code != 3 || reply[5] >= 1) && (code != 4 || reply[5] >= 2);
+
+    /// <summary>
     /// A battery reply with a percent above 100 is refused. The charging byte is 1 for charging;
     /// other values count as not charging.
     /// </summary>

@@ -89,7 +89,7 @@ namespace App.Audeze
                         Logger.Warn(message, StringTable.DescriptorMissSource(), StringTable.DescriptorMissTitle(), 36);
                         return null;
                     }
-                    layout.FeatureLength = featureLength;
+                    layout = layout with { FeatureLength = featureLength };
                     return spec;
                 }
                 if (!ReportLocator.TryFindReport(spec.Family, device.GetReportDescriptor(), out layout))

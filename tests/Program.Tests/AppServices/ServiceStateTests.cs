@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Program.Tests.AppServices;
 
+[Collection("App service state")]
 public class ServiceStateTests
 {
     private sealed class FakeIdleReader(uint? idleMs) : IPortReader

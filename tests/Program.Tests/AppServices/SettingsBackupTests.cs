@@ -1,3 +1,4 @@
+using App.Controls;
 using EasyBluetooth.Services.Configuration;
 using UsbCapture;
 using Xunit;
@@ -24,6 +25,37 @@ public class SettingsBackupTests
         Assert.Equal(15, read.Settings!.General!.LowBatteryThreshold);
         Assert.Null(read.Settings.Tray);
         Assert.Equal(["general", "externalDisplay"], SettingsSerializer.GetSectionNames(read));
+    }
+
+    // After applying, ImportSettings asks the running App's BatteryMonitor to refresh; there is
+    // no WinUI application here, so that last call cannot be made.
+    private static void Import(SettingsExportEnvelope backup)
+    {
+        try { SettingsBackup.ImportSettings(backup); }
+        catch (DllNotFoundException) { }
+    }
+
+    [Fact]
+    public void ImportAppliesTheSectionsTheBackupNamesAndKeepsTheRest()
+    {
+        SettingsExportEnvelope current = SettingsBackup.BuildExport();
+        int threshold = AppSettings.LowBatteryThreshold == 15 ? 25 : 15;
+        bool rtss = AppSettings.RtssOsdEnabled;
+        var backup = SettingsSerializer.Deserialize(SettingsSerializer.Serialize(new SettingsExportEnvelope
+        {
+            Settings = new ExportedSettings { General = new GeneralSettings { LowBatteryThreshold = threshold } },
+        }));
+        try
+        {
+            Import(backup);
+            Assert.Equal(threshold, AppSettings.LowBatteryThreshold);
+            Assert.Equal(rtss, AppSettings.RtssOsdEnabled);
+        }
+        finally
+        {
+            Import(current);
+        }
+        Assert.Equal(current.Settings!.General!.LowBatteryThreshold, AppSettings.LowBatteryThreshold);
     }
 
     [Theory]

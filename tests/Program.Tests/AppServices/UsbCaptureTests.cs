@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.IO.Pipes;
 using UsbCapture;
 using Xunit;
 
@@ -46,6 +47,35 @@ public class UsbCaptureTests
             Assert.Equal(8, packets[1].OriginalLength);
             Assert.Equal(0.5, packets[1].RelativeSeconds, 6);
             Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(100), packets[0].Timestamp);
+        }
+    }
+
+    [Fact]
+    public async Task CapturePipeSavesTheStreamAndReportsItsPackets()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"capture-{Guid.NewGuid():N}.pcap");
+        var packets = new List<CapturedPacket>();
+        try
+        {
+            await using (var server = new PipeServer(path))
+            {
+                server.PacketsRead += batch => { lock (packets) packets.AddRange(batch); };
+                server.Start();
+                Assert.True(await server.WaitConnectedAsync(TimeSpan.FromSeconds(5)));
+                using (var client = new NamedPipeClientStream(".", server.PipeName, PipeDirection.Out))
+                {
+                    await client.ConnectAsync(5000);
+                    await client.WriteAsync(Capture());
+                }
+                await server.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+
+            Assert.Equal(Capture(), File.ReadAllBytes(path));
+            Assert.Equal([1, 2], packets.Select(p => p.Number));
+        }
+        finally
+        {
+            File.Delete(path);
         }
     }
 

@@ -90,6 +90,26 @@ public class EweadnAtkTests
     }
 
     [Fact]
+    public void DirectHidProbeReadingReachesTheHostAndRefusalIsNoAnswer()
+    {
+        var replies = new Dictionary<byte, byte[]> { [1] = Reply(1, (5, 8), (10, 41), (11, 19)), [4] = Reply(4, (5, 2), (6, 80), (7, 1)) };
+        var pending = new Queue<byte[]>();
+        int budget = 50;
+        BatteryProviders2.BatteryReading2 Probe() => BatteryProviders2.ReportProbe.Probe(
+            request => { if (replies.TryGetValue(request[1], out byte[]? reply)) pending.Enqueue(reply); },
+            _ => pending.TryDequeue(out byte[]? reply) ? reply : null, () => budget--, () => { }, CancellationToken.None);
+
+        Assert.IsType<BatteryProviders2.BatteryProvider>(new BatteryProviders2.HidBatteryPlugin().CreateBatteryProvider());
+        var state = new BatteryProviders2.BatteryDevice("key", "hid:key");
+        var context = new ProviderContextDouble();
+        state.ApplyReading(context, Probe());
+        Assert.Equal(("hid:key", 80, true), (context.Upserts.Single().DeviceId, context.Upserts.Single().Battery, context.Upserts.Single().IsCharging));
+
+        replies[1] = Reply(10);
+        Assert.False(Probe().HasModelResponse);
+    }
+
+    [Fact]
     public void FeatureReportLevelAndChargingBitAfterDrain()
     {
         var device = new Report8Device(16576, new());

@@ -53,7 +53,7 @@ internal sealed class BatteryScanner {
 		ThrowIfCanceled(cancellationToken);
 		// Candidates are grouped by resolved key, so the several HID interfaces of one physical
 		// device are probed together as a single entry.
-		var list = RazerBatteryProvider.GetDevices()
+		var list = DeviceProfiles.RazerBatteryProvider.EnumerateHidDevices()
 			.Where(device => BarracudaConstants.IsBarracuda(device.VendorID, device.ProductID))
 			.Where(DeviceScanner.IsUnsupportedDevice)
 			.Where(device => !string.IsNullOrWhiteSpace(device.DevicePath))
