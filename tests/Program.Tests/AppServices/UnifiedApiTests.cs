@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -138,5 +140,39 @@ public class UnifiedApiTests : IDisposable
         AppSettings.UnifiedApiEnabled = false;
         server.ApplyConfiguration();
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("/api/v1"));
+    }
+
+    // The host's own pipe carries Windows access rules; here one connection of a plain pipe is
+    // handed to the handler that each accepted Game Bar connection runs through.
+    private static async Task<JsonElement> AskGameBarAsync(GameBarPipeHost host, string line)
+    {
+        string name = "gamebar-test-" + Guid.NewGuid().ToString("N");
+        using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync());
+        var handle = typeof(GameBarPipeHost).GetMethod("HandleClientAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var handled = (Task)handle.Invoke(host, [server, name, 1, 1L, CancellationToken.None])!;
+        await client.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
+        string? reply = await new StreamReader(client).ReadLineAsync();
+        await handled;
+        return JsonDocument.Parse(reply!).RootElement.Clone();
+    }
+
+    [Fact]
+    public async Task GameBarRequestLineIsAnsweredWithThePayloadAndAnyOtherRequestIsRefused()
+    {
+        AppSettings.UnifiedApiEnabled = true;
+        using var host = new GameBarPipeHost(Builder(new DeviceModel { Name = "Mouse", DeviceId = "BT-1", Source = DeviceSource.Ble, BatteryLevel = 80 }));
+        const string request = "{\"type\":\"easybluetooth.gamebar_widget_state.request\",\"schemaVersion\":1}";
+
+        JsonElement reply = await AskGameBarAsync(host, request);
+        Assert.Equal(200, reply.GetProperty("code").GetInt32());
+        JsonElement device = reply.GetProperty("data").GetProperty("devices")[0];
+        Assert.Equal(("Mouse", 80), (device.GetProperty("name").GetString(), device.GetProperty("battery").GetInt32()));
+
+        Assert.Equal(400, (await AskGameBarAsync(host, request.Replace("request", "Request"))).GetProperty("code").GetInt32());
+        Assert.Equal(400, (await AskGameBarAsync(host, "not json")).GetProperty("code").GetInt32());
+        AppSettings.UnifiedApiEnabled = false;
+        Assert.Equal(503, (await AskGameBarAsync(host, request)).GetProperty("code").GetInt32());
     }
 }
