@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using HidSharp;
 using HidSharp.Reports;
-using Microsoft.Win32.SafeHandles;
+using static DeviceProtocol.HidReportReader;
 
 namespace Devices2;
 
@@ -85,41 +85,4 @@ internal static class HidDescriptorProbe
 
         return false;
     }
-
-    private const int HidpStatusSuccess = 0x00110000;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct HidpCaps
-    {
-        public ushort Usage, UsagePage, InputReportByteLength, OutputReportByteLength, FeatureReportByteLength;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 17)]
-        public ushort[] Reserved;
-        public ushort NumberLinkCollectionNodes, NumberInputButtonCaps, NumberInputValueCaps, NumberInputDataIndices,
-            NumberOutputButtonCaps, NumberOutputValueCaps, NumberOutputDataIndices,
-            NumberFeatureButtonCaps, NumberFeatureValueCaps, NumberFeatureDataIndices;
-    }
-
-    /// <summary>HIDP_VALUE_CAPS (72 bytes); only the fields read here are named.</summary>
-    [StructLayout(LayoutKind.Explicit, Size = 72)]
-    private struct HidpValueCaps
-    {
-        [FieldOffset(2)] public byte ReportID;
-        [FieldOffset(8)] public ushort LinkUsage;
-        [FieldOffset(10)] public ushort LinkUsagePage;
-    }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFileW(string path, uint access, uint share, nint security, uint mode, uint flags, nint template);
-
-    [DllImport("hid.dll", SetLastError = true)]
-    private static extern bool HidD_GetPreparsedData(SafeFileHandle handle, out nint preparsed);
-
-    [DllImport("hid.dll")]
-    private static extern bool HidD_FreePreparsedData(nint preparsed);
-
-    [DllImport("hid.dll")]
-    private static extern int HidP_GetCaps(nint preparsed, out HidpCaps caps);
-
-    [DllImport("hid.dll")]
-    private static extern int HidP_GetValueCaps(int reportType, [In, Out] HidpValueCaps[] valueCaps, ref ushort length, nint preparsed);
 }

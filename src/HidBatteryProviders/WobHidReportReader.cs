@@ -91,10 +91,10 @@ namespace DeviceProtocol
             return bits;
         }
 
-        private const int HidpStatusSuccess = 0x00110000;
+        internal const int HidpStatusSuccess = 0x00110000;
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct HidpCaps
+        internal struct HidpCaps
         {
             public ushort Usage, UsagePage, InputReportByteLength, OutputReportByteLength, FeatureReportByteLength;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 17)]
@@ -106,7 +106,7 @@ namespace DeviceProtocol
 
         /// <summary>HIDP_VALUE_CAPS (72 bytes); only the fields read here are named.</summary>
         [StructLayout(LayoutKind.Explicit, Size = 72)]
-        private struct HidpValueCaps
+        internal struct HidpValueCaps
         {
             [FieldOffset(2)] public byte ReportID;
             [FieldOffset(6)] public ushort LinkCollection;
@@ -117,18 +117,18 @@ namespace DeviceProtocol
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern SafeFileHandle CreateFileW(string path, uint access, uint share, nint security, uint mode, uint flags, nint template);
+        internal static extern SafeFileHandle CreateFileW(string path, uint access, uint share, nint security, uint mode, uint flags, nint template);
 
         [DllImport("hid.dll", SetLastError = true)]
-        private static extern bool HidD_GetPreparsedData(SafeFileHandle handle, out nint preparsed);
+        internal static extern bool HidD_GetPreparsedData(SafeFileHandle handle, out nint preparsed);
 
         [DllImport("hid.dll")]
-        private static extern bool HidD_FreePreparsedData(nint preparsed);
+        internal static extern bool HidD_FreePreparsedData(nint preparsed);
 
         [DllImport("hid.dll")]
-        private static extern int HidP_GetCaps(nint preparsed, out HidpCaps caps);
+        internal static extern int HidP_GetCaps(nint preparsed, out HidpCaps caps);
 
         [DllImport("hid.dll")]
-        private static extern int HidP_GetValueCaps(int reportType, [In, Out] HidpValueCaps[] valueCaps, ref ushort length, nint preparsed);
+        internal static extern int HidP_GetValueCaps(int reportType, [In, Out] HidpValueCaps[] valueCaps, ref ushort length, nint preparsed);
     }
 }
