@@ -131,7 +131,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         batteryProviders = [];
 
         // Registrations inside "#if PROTOCOL_UNAVAILABLE" are left out of the build: their providers
-        // need protocol values that the source tree does not hold (README, "Parts left out").
+        // need protocol values that the source tree does not hold, or are not in it (README, "Parts left out").
         RegisterPlugin(new Plugins.HeadsetPlugin());
         RegisterPlugin(new Plugins2.Plugin());
 #if PROTOCOL_UNAVAILABLE
@@ -141,7 +141,9 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         RegisterPlugin(new Battery.Plugins.BatteryPlugin());
 #endif
         RegisterPlugin(new BatteryProviders2.BatteryPlugin());
+#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins.BatteryPlugin2());
+#endif
 #if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Battery.DongleBatteryPlugin());
 #endif

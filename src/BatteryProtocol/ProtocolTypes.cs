@@ -145,9 +145,11 @@ namespace BatteryProtocol
         Mouse = 1,
         Earbuds = 2,
         SingleBlock = 3,
-        MultiTag = 4,
-        Compact = 5,
-        KeyboardLegacy = 6,
+        KeyboardLegacy = 4,
+        // The headset protocol's profiles name the kinds that the reply parser reads as Mouse
+        // (0xCC header, charging asked apart) and KeyboardLegacy (level offset 11 after report id 0).
+        Compact = Mouse,
+        MultiTag = KeyboardLegacy,
     }
     internal enum QueryKind
     {

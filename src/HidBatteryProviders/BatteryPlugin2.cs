@@ -42,7 +42,7 @@ namespace HidBatteryProviders
         /// </summary>
         public IBatteryProvider CreateBatteryProvider()
         {
-            return new HidBatteryProvider();
+            return new global::BatteryProviders.HidBatteryProvider();
         }
     }
 }

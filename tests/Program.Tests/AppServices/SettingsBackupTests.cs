@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Program.Tests.AppServices;
 
+[Collection("App service state")]
 public class SettingsBackupTests
 {
     [Fact]

@@ -12,7 +12,7 @@ using DeviceBatteryReader = App.Controls.DeviceBatteryReader;
 
 namespace Program.Tests.BatteryService;
 
-[Collection("Plugin settings")]
+[Collection("App service state")]
 public class BatteryMonitorTests
 {
     private sealed class NoInput : IPortReader

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Program.Tests.Windows;
 
+[Collection("App service state")]
 public class DeviceControlServiceTests : IDisposable
 {
     private readonly string _savedSelections = AppSettings.DeviceModelSelectionsJson;

@@ -4,6 +4,7 @@ using Xunit;
 namespace Program.Tests.Windows;
 
 /// <summary>The settings window's export and import path (SettingsBackup over the serializer).</summary>
+[Collection("App service state")]
 public class SettingsTransferTests
 {
     [Fact]

@@ -12,7 +12,7 @@ using DeviceBatteryReader = App.Controls.DeviceBatteryReader;
 namespace Program.Tests.Windows2;
 
 // Shares the plugin settings with BatteryMonitorTests, so the two never run at the same time.
-[Collection("Plugin settings")]
+[Collection("App service state")]
 public class MarketplaceTests
 {
     private sealed class FakePlugin(PluginManifest metadata) : PluginBase
