@@ -250,9 +250,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         RegisterPlugin(new HidBattery.DradetecPlugin());
         RegisterPlugin(new HidBatteryProviders.WobBatteryPlugin());
         RegisterPlugin(new global::App.Aula.HidTransport.GamepadPlugin());
-#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins.BurstProAirPlugin());
-#endif
         RegisterPlugin(new Battery.Plugins.DeviceBatteryPlugin());
         RegisterPlugin(new Plugins3.BatteryPluginFactory());
         RegisterPlugin(new global::App.Aula.HidTransport.BatteryPlugin2());

@@ -152,6 +152,11 @@ namespace BatteryProtocol
         public static string SetupApiEnumFailedPrefix => StringTable.StringAt21209();
         public static string SetupApiError => StringTable.StringAt21210();
     }
+    internal static class RoccatProtocol
+    {
+        public static string MouseCollectionMarker => StringTable.StringAt21600();
+        public static string UsbHidTransport => StringTable.StringAt21601();
+    }
 }
 
 namespace Core
@@ -511,6 +516,11 @@ namespace Localization2
 
 namespace Plugins
 {
+    internal static class KonePureMilitaryProfile
+    {
+        public static string ModelKey => StringTable.StringAt21602();
+        public static string RoleKey => StringTable.StringAt21603();
+    }
     internal static class RoccatPluginStrings
     {
         public static string ChargingState => StringTable.StringAt21516();

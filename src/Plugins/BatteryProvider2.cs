@@ -11,6 +11,7 @@ using EasyBluetooth.Services;
 using EasyBluetooth.Services.Providers;
 using HidSharp;
 using UsbCapture;
+using BatteryResponseSource = BatteryProtocol.ReportKind;
 
 namespace Plugins;
 
