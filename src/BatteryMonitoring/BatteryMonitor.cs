@@ -231,9 +231,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
 #if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new Plugins3.LamzuPlugin());
 #endif
-#if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new HidBatteryProviders.BatteryPlugin6());
-#endif
 #if PROTOCOL_UNAVAILABLE
         RegisterPlugin(new global::App.Audeze.AudezePlugin2());
 #endif

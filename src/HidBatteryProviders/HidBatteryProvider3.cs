@@ -13,6 +13,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UsbCapture;
+using ReportBuilder = Devices.ReportBuilder;
 
 namespace HidBatteryProviders
 {
@@ -505,7 +506,7 @@ namespace HidBatteryProviders
                 // first reading that parses wins.
                 if (device.GetMaxFeatureReportLength() >= 64)
                 {
-                    var featureRequest = DeviceCatalog2.CreateQueryBuffer(
+                    var featureRequest = ReportBuilder.CreateQueryBuffer(
                                              device.GetMaxFeatureReportLength());
 
                     if (TryReadWanlingBatteryPayload(
@@ -540,7 +541,7 @@ namespace HidBatteryProviders
                 if (device.GetMaxOutputReportLength() >= 64
                     && device.GetMaxInputReportLength() > 0)
                 {
-                    var outputRequest = DeviceCatalog2.CreateQueryBuffer(
+                    var outputRequest = ReportBuilder.CreateQueryBuffer(
                                             device.GetMaxOutputReportLength());
 
                     if (TryReadWanlingBatteryPayload(
@@ -618,7 +619,7 @@ namespace HidBatteryProviders
                 {
                     attempt++;
 
-                    var response = DeviceCatalog2.CreateLeadBuffer(
+                    var response = ReportBuilder.CreateHeaderBuffer(
                         device.GetMaxFeatureReportLength());
 
                     stream.GetFeature(response);
