@@ -10,7 +10,7 @@ namespace HidBattery;
 
 /// <summary>Writes one 0x08 request over the HID control path and reads back the 0x08 response.</summary>
 [SupportedOSPlatform("windows")]
-internal sealed partial class WindowsHidDevice : IReportTransport, IDisposable
+internal sealed partial class WindowsHidDevice : IRequestChannel, IDisposable
 {
     /// <summary>
     /// IOCTL codes for setting and getting a HID feature report on the control path.
@@ -53,7 +53,7 @@ internal sealed partial class WindowsHidDevice : IReportTransport, IDisposable
     /// report ID 0x08, which selects the report to fetch. The result is cut to the byte count that
     /// was actually returned.
     /// </summary>
-    public byte[] ExchangeReport(byte[] request, Func<int> generation, CancellationToken cancellationToken)
+    public byte[] Exchange(byte[] request, Func<int> generation, CancellationToken cancellationToken)
     {
         ReportProbe.CheckCancellation(cancellationToken);
         TransferReport(IoctlSet, request, generation, cancellationToken);
@@ -61,6 +61,34 @@ internal sealed partial class WindowsHidDevice : IReportTransport, IDisposable
         request8[0] = Protocol2.FeatureReportId;
         var length = TransferReport(IoctlGet, request8, generation, cancellationToken);
         return request8[..length];
+    }
+
+    /// <summary>
+    /// Issues one overlapped IOCTL with the buffer as both input and output and returns the byte
+    /// count it gave. A pending request is waited on for the caller's timeout; on timeout or
+    /// cancellation it is cancelled and waited out before the buffer is released, and a request
+    /// that still completed keeps its result.
+    /// </summary>
+    private unsafe int TransferReport(uint code, byte[] buffer, Func<int> generation, CancellationToken cancellationToken)
+    {
+        using var done = new ManualResetEvent(false);
+        var overlapped = new NativeOverlapped { EventHandle = done.SafeWaitHandle.DangerousGetHandle() };
+        fixed (byte* data = buffer)
+        {
+            if (DeviceIoControl(_handle, code, data, buffer.Length, data, buffer.Length, out var written, &overlapped))
+                return written;
+            var error = Marshal.GetLastWin32Error();
+            if (error != ErrorIoPending)
+                throw new Win32Exception(error);
+            var signalled = WaitHandle.WaitAny([done, cancellationToken.WaitHandle], generation()) == 0;
+            if (!signalled)
+                CancelIoEx(_handle, &overlapped);
+            if (GetOverlappedResult(_handle, &overlapped, out written, true))
+                return written;
+            error = Marshal.GetLastWin32Error();
+            ReportProbe.CheckCancellation(cancellationToken);
+            throw signalled ? new Win32Exception(error) : new TimeoutException();
+        }
     }
 
     public void Dispose() => _handle.Dispose();

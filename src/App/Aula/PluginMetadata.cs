@@ -8,7 +8,7 @@ namespace StandardPlugins;
 /// </summary>
 internal static class PluginMetadata
 {
-    public static string CurrentId => global::App.Aula.HidTransport.BatteryPlugin3.Descriptor.Id;
+    public static string CurrentId => global::App.Aula.AulaProtocol.PluginKey;
 
     public static string RouteKey => string.Empty;
 

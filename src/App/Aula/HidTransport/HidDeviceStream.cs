@@ -39,7 +39,7 @@ sealed class HidDeviceStream : IResponseSession, IDisposable
     {
         cancellationToken.ThrowIfCancellationRequested();
         PauseGate.ThrowIfDisallowed();
-        var (reportId, minLength, inputLength) = ReportFamilies.Describe(identity.Family);
+        var (reportId, minLength, inputLength) = BatteryReader.ProtocolFor(identity.Family);
         // Busy devices are driven through feature reports; others through output reports.
         var useFeature = identity.Family == ChannelKind.Busy;
         var maxInput = device.GetMaxInputReportLength();
