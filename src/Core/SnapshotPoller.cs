@@ -167,8 +167,8 @@ internal sealed class SnapshotPoller : IDisposable
     {
         try
         {
-            // AIDA64 has ten import slots, so at most the first 10 devices are written.
-            var values = SnapshotFormatter.ToImportValues(snapshot, 10);
+            // 10 is passed straight to DeviceReport.GetTopDevices; its meaning is defined there.
+            var values = DeviceReport.GetTopDevices(snapshot, 10);
             lock (_exportLock)
                 _aidaImporter.WriteImportValues(values, true);
             _aidaWritten = true;

@@ -28,8 +28,8 @@ namespace Localization2
         {
             // Opens the mapping on the first write, or again after Clear has released it.
             EnsureMapping();
-            // At most the first 10 devices are written.
-            string value = SnapshotFormatter.FormatSensorValues(sensors, 10);
+            // The value 10 is passed to DeviceReport.BuildDeviceSummary along with the sensors.
+            string value = DeviceReport.BuildDeviceSummary(sensors, 10);
             WriteString(value);
         }
 

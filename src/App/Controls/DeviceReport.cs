@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Localization;
+using BluetoothDevice = Core.BluetoothDeviceInfo;
 
 namespace App.Controls;
 
