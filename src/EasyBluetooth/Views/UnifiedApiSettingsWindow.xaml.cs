@@ -218,8 +218,13 @@ public sealed partial class UnifiedApiSettingsWindow : Window
     {
         var host = string.Equals(AppSettings.UnifiedApiBindMode, "lan", StringComparison.OrdinalIgnoreCase) ? "+" : "127.0.0.1";
         UnifiedApiAddressText.Text = string.Format(LT("地址：{0}", "Address: {0}", "Dirección: {0}"),
-            $"http://{host}:{AppSettings.UnifiedApiPort}/api/v1/status");
+            ApiUrl(host, AppSettings.UnifiedApiPort));
     }
+
+    /// <summary>
+    /// The address UnifiedApiServer answers.
+    /// </summary>
+    internal static string ApiUrl(string host, int port) => $"http://{host}:{port}/api/v1";
 
     private void ApplyServiceSettings()
     {
@@ -395,25 +400,11 @@ public sealed partial class UnifiedApiSettingsWindow : Window
     private async void TestLanReachabilityButton_Click(object sender, RoutedEventArgs e)
     {
         var port = AppSettings.UnifiedApiPort;
-        var localhostUrl = $"http://127.0.0.1:{port}/api/v1/status";
-        var dnsLocalhostUrl = $"http://localhost:{port}/api/v1/status";
+        var localhostUrl = ApiUrl("127.0.0.1", port);
+        var dnsLocalhostUrl = ApiUrl("localhost", port);
         var lanAddress = GetFirstLanIPv4();
-        var lanUrl = string.IsNullOrWhiteSpace(lanAddress) ? null : $"http://{lanAddress}:{port}/api/v1/status";
-        // Each probe fails after 5 seconds, so an unreachable address cannot hang the dialog for
-        // long.
-        using var httpClient = HttpClientFactory.CreateHttpClient(TimeSpan.FromSeconds(5));
-        // The token header is added only when auth is on and the token is not blank. Otherwise the
-        // probes go out without it.
-        if (AppSettings.UnifiedApiAuthEnabled)
-        {
-            var token = (AppSettings.UnifiedApiToken ?? string.Empty).Trim();
-            if (!string.IsNullOrWhiteSpace(token))
-            {
-                // Remove before Add keeps a single header value.
-                httpClient.DefaultRequestHeaders.Remove("X-Api-Token");
-                httpClient.DefaultRequestHeaders.Add("X-Api-Token", token);
-            }
-        }
+        var lanUrl = string.IsNullOrWhiteSpace(lanAddress) ? null : ApiUrl(lanAddress, port);
+        using var httpClient = CreateProbeClient();
         var loopbackResult = await ProbeUrlAsync(httpClient, localhostUrl);
         var localhostNameResult = await ProbeUrlAsync(httpClient, dnsLocalhostUrl);
         var lanResult = lanUrl is null
@@ -440,6 +431,28 @@ public sealed partial class UnifiedApiSettingsWindow : Window
             XamlRoot = Content.XamlRoot
         };
         await DialogGate.ShowConfirmAsync(resultDialog, -1);
+    }
+
+    /// <summary>
+    /// Each probe fails after 5 seconds, so an unreachable address cannot hang the dialog for long.
+    /// The token header is added only when auth is on and the token is not blank. Otherwise the
+    /// probes go out without it.
+    /// </summary>
+    internal static HttpClient CreateProbeClient()
+    {
+        var httpClient = HttpClientFactory.CreateHttpClient(TimeSpan.FromSeconds(5));
+        if (AppSettings.UnifiedApiAuthEnabled)
+        {
+            var token = (AppSettings.UnifiedApiToken ?? string.Empty).Trim();
+            if (!string.IsNullOrWhiteSpace(token))
+            {
+                // The server compares the whole Authorization header with the token, so it goes
+                // out unparsed. Remove before Add keeps a single header value.
+                httpClient.DefaultRequestHeaders.Remove("Authorization");
+                httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+            }
+        }
+        return httpClient;
     }
 
     /// <summary>

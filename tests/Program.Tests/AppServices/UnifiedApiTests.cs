@@ -11,6 +11,7 @@ using App.Controls;
 using Core;
 using EasyBluetooth.Models;
 using EasyBluetooth.ViewModels;
+using EasyBluetooth.Views;
 using Localization;
 using Localization2;
 using UsbCapture;
@@ -140,6 +141,30 @@ public class UnifiedApiTests : IDisposable
         AppSettings.UnifiedApiEnabled = false;
         server.ApplyConfiguration();
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("/api/v1"));
+    }
+
+    [Fact]
+    public async Task SettingsWindowsReachabilityTestAsksTheAddressAndHeaderTheServerServes()
+    {
+        int port = FreePort();
+        AppSettings.UnifiedApiPort = port;
+        AppSettings.UnifiedApiAuthEnabled = true;
+        AppSettings.UnifiedApiToken = "secret";
+        AppSettings.UnifiedApiEnabled = true;
+        using var server = new UnifiedApiServer(Builder(new DeviceModel { Name = "Mouse", DeviceId = "BT-1", Source = DeviceSource.Ble, BatteryLevel = 80 }));
+        server.ApplyConfiguration();
+        using var http = UnifiedApiSettingsWindow.CreateProbeClient();
+        string address = UnifiedApiSettingsWindow.ApiUrl("127.0.0.1", port);
+
+        using (HttpResponseMessage response = await http.GetAsync(address))
+        {
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Equal("Mouse", reply.RootElement.GetProperty("data").GetProperty("devices")[0].GetProperty("name").GetString());
+        }
+        AppSettings.UnifiedApiToken = "other";
+        using (HttpResponseMessage response = await http.GetAsync(address))
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
     // The host's own pipe carries Windows access rules; here one connection of a plain pipe is
