@@ -119,7 +119,7 @@ namespace EasyBluetooth
             }
         }
 
-        private async Task RefreshSoonAsync()
+        internal async Task RefreshSoonAsync()
         {
             // The quick refresh is bounded by shortDelay and forced, so the finally block skips
             // its own retry and this method reschedules after it returns.

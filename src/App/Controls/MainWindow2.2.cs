@@ -785,6 +785,9 @@ namespace App.Controls
             if (isFirstActivation)
             {
                 isFirstActivation = false;
+                // Ends the suspension the constructor began: from the first showing on, the user's
+                // size and position changes are saved.
+                overlayHost?.B();
                 Localizer.LocalizeObject(this);
                 RefreshTheme();
                 // Data loading is queued rather than run inline so it starts after activation has

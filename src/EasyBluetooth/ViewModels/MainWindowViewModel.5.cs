@@ -747,9 +747,9 @@ public partial class MainWindowViewModel : ObservableObject
 
         try
         {
-            // Saves state first, then updates the texts from local state only. Any failure leaves
-            // the existing texts unchanged.
-            await App.Current.UpdateTrayAsync(true);
+            // The forced short entitlement refresh first, then the texts from local state only.
+            // Any failure leaves the existing texts unchanged.
+            await App.Current.RefreshSoonAsync();
 
             SyncEntitlementTextsFromLocalState();
         }

@@ -77,4 +77,33 @@ public class SessionTests
         Assert.True(manager.IsRevisionUnchanged(revision));
         Assert.Empty(vault.Values);
     }
+
+    [Fact]
+    public async Task InvalidSessionNoticeSignsOutItsRevisionButNoNewerSession()
+    {
+        // App.HandleRevisionAsync -> ApplySessionAsync -> AuthService.LogoutAsync(source, revision)
+        // on a manager with the credential lock, as AuthService builds it.
+        string lockPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock");
+        var vault = new MemoryVault();
+        var manager = new SessionManager(() => vault, _ => { }, _ => { }, new MarkerFileLock(lockPath));
+        manager.SignIn("u1", Jwt(DateTimeOffset.UtcNow.AddHours(1)), Jwt(DateTimeOffset.UtcNow.AddDays(30)));
+        long noticed = manager.Snapshot.Revision;
+
+        manager.SignIn("u1", Jwt(DateTimeOffset.UtcNow.AddHours(2)), Jwt(DateTimeOffset.UtcNow.AddDays(30)));
+        Assert.Null(await manager.ApplyRevisionAsync("server", noticed));
+        Assert.True(manager.Snapshot.IsLoggedIn);
+
+        // Another process replaced the stored session since this one last read it.
+        var accessEntry = vault.Values.Keys.Single(k => vault.Values[k] == manager.Snapshot.AccessToken);
+        long current = manager.Snapshot.Revision;
+        vault.Values[accessEntry] = Jwt(DateTimeOffset.UtcNow.AddHours(3));
+        Assert.Null(await manager.ApplyRevisionAsync("server", current));
+        Assert.Equal("u1", manager.Snapshot.UserId);
+
+        long? signedOut = await manager.ApplyRevisionAsync("server", manager.Snapshot.Revision);
+        Assert.NotNull(signedOut);
+        Assert.Empty(vault.Values);
+        Assert.True(manager.IsRevisionUnchanged(signedOut!.Value));
+        File.Delete(lockPath);
+    }
 }
