@@ -163,7 +163,7 @@ namespace EasyBluetooth
         /// Closes the widget window and waits for its Closed event before showing a new one, so two
         /// windows never coexist. If there is no window yet, it just shows one.
         /// </summary>
-        private async Task RecreateWidgetWindowAsync()
+        internal async Task RecreateWidgetWindowAsync()
         {
             if (widgetWindow == null)
             {
@@ -206,7 +206,7 @@ namespace EasyBluetooth
             ShowWidgetWindows(false);
         }
 
-        private async Task RecreateDeviceWidgetAsync(string deviceKey)
+        internal async Task RecreateDeviceWidgetAsync(string deviceKey)
         {
             if (string.IsNullOrWhiteSpace(deviceKey))
             {

@@ -585,14 +585,14 @@ namespace EasyBluetooth
         }
 
         /// <summary>
-        /// Applies visibility to the combined window and to each active window. A failure on one
-        /// window is logged and does not stop the rest.
+        /// Applies the widget background switch (true: no background) to the combined window and to
+        /// each active window. A failure on one window is logged and does not stop the rest.
         /// </summary>
-        private void ApplySuspendState(bool visible)
+        private void ApplySuspendState(bool backgroundDisabled)
         {
             try
             {
-                widgetWindow?.B(visible);
+                widgetWindow?.B(backgroundDisabled);
             }
             catch (Exception ex)
             {
@@ -603,7 +603,7 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    windows[i].Value.B(visible);
+                    windows[i].Value.B(backgroundDisabled);
                 }
                 catch (Exception ex2)
                 {

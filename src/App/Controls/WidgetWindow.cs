@@ -30,19 +30,18 @@ public sealed class WidgetWindow : Window
         _deviceId = deviceId;
         Title = deviceId == null ? "EasyBluetooth" : "EasyBluetooth " + deviceId;
         Content = new ScrollViewer { Content = _cards };
-        if (AppSettings.WidgetBackgroundDisabled && Content is ScrollViewer viewer)
-        {
-            viewer.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
-        }
+        B(AppSettings.WidgetBackgroundDisabled);
+        if (AppSettings.WidgetMousePassthroughEnabled) a(true);
 
         if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
-            presenter.IsAlwaysOnTop = AppSettings.WidgetMainAlwaysOnTop;
+            presenter.IsAlwaysOnTop = IsAlwaysOnTop(_deviceId);
             presenter.IsMaximizable = false;
             presenter.IsMinimizable = false;
         }
         RestoreBounds();
         _viewModel.Devices.CollectionChanged += OnDevicesChanged;
+        _cards.SizeChanged += OnCardsSizeChanged;
         Closed += OnClosed;
         RefreshDevices();
     }
@@ -69,7 +68,68 @@ public sealed class WidgetWindow : Window
         _cards.Children.Clear();
         foreach (var device in SelectDevices(_viewModel.Devices, _deviceId, AppSettings.WidgetSplitDeviceIds))
         {
-            _cards.Children.Add(new DeviceCard { Device = device });
+            var card = new DeviceCard
+            {
+                Device = device,
+                EnableSplitDevice = _deviceId == null,
+                EnableUnsplitDevice = _deviceId != null,
+                EnableWidgetAlwaysOnTopMenu = true,
+                IsWidgetAlwaysOnTop = IsAlwaysOnTop(_deviceId),
+            };
+            card.RequestSplitDevice += OnSplitDevice;
+            card.RequestUnsplitDevice += OnUnsplitDevice;
+            card.RequestSetWidgetAlwaysOnTop += OnSetAlwaysOnTop;
+            _cards.Children.Add(card);
+        }
+    }
+
+    /// <summary>The always-on-top setting of this widget: the combined widget's, or its device's own.</summary>
+    internal static bool IsAlwaysOnTop(string? deviceId) =>
+        deviceId == null ? AppSettings.WidgetMainAlwaysOnTop : AppSettings.IsAlwaysOnTopForDevice(deviceId);
+
+    /// <summary>The saved bounds of this widget: the combined widget's layout, or its device's own.</summary>
+    internal static bool TryLoadLayout(string? deviceId, out WidgetWindowLayout layout) =>
+        deviceId == null ? AppSettings.TryLoadWidgetMainLayout(out layout) : AppSettings.TryGetDeviceWindowLayout(deviceId, out layout);
+
+    internal static void SaveLayout(string? deviceId, WidgetWindowLayout layout)
+    {
+        if (deviceId == null) AppSettings.SaveWidgetMainLayout(layout);
+        else AppSettings.SetDeviceWindowLayout(deviceId, layout);
+    }
+
+    /// <summary>The client height (pixels) that fits the cards, or null when auto height is off.</summary>
+    internal static int? AutoHeight(double contentHeight, double scale) =>
+        AppSettings.WidgetAutoAdjustHeightEnabled && contentHeight > 0 ? (int)Math.Ceiling(contentHeight * scale) : null;
+
+    private void OnCardsSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (AutoHeight(e.NewSize.Height, _cards.XamlRoot?.RasterizationScale ?? 1.0) is int height)
+            AppWindow.ResizeClient(new SizeInt32(AppWindow.ClientSize.Width, height));
+    }
+
+    /// <summary>A card of the combined widget asks for a widget of its own.</summary>
+    private void OnSplitDevice(DeviceModel device)
+    {
+        AppSettings.AddSplitDevice(device.Id);
+        App.Current.ShowDeviceWidget(device.Id);
+        RefreshDevices();
+    }
+
+    private void OnUnsplitDevice(DeviceModel device) => App.Current.RemoveSplitDevice(device.Id);
+
+    /// <summary>Stores the widget's always-on-top choice and opens the widget again with it.</summary>
+    private void OnSetAlwaysOnTop(bool alwaysOnTop)
+    {
+        if (_deviceId == null)
+        {
+            AppSettings.WidgetMainAlwaysOnTop = alwaysOnTop;
+            App.Current.RefreshAlwaysOnTop();
+            _ = App.Current.RecreateWidgetWindowAsync();
+        }
+        else
+        {
+            AppSettings.SetAlwaysOnTopForDevice(_deviceId, alwaysOnTop);
+            _ = App.Current.RecreateDeviceWidgetAsync(_deviceId);
         }
     }
 
@@ -88,14 +148,26 @@ public sealed class WidgetWindow : Window
         if (active) RefreshDevices();
     }
 
-    /// <summary>Shows or hides the widget without closing it.</summary>
-    public void B(bool visible)
+    /// <summary>The widget background switch: true takes the background away.</summary>
+    public void B(bool backgroundDisabled)
     {
-        if (visible) AppWindow.Show(false);
-        else AppWindow.Hide();
+        if (Content is ScrollViewer viewer)
+            viewer.Background = backgroundDisabled ? new SolidColorBrush(Microsoft.UI.Colors.Transparent) : null;
     }
 
-    public void a(bool visible) => B(visible);
+    private const int GwlExStyle = -20;
+    private const int WsExTransparent = 0x00000020;
+    private const int WsExLayered = 0x00080000;
+    private const int LwaAlpha = 0x2;
+
+    /// <summary>Mouse pass-through: clicks go through the widget to the windows below (a transparent layered window).</summary>
+    public void a(bool passthrough)
+    {
+        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
+        int style = DpiHelper.GetWindowLong(hwnd, GwlExStyle);
+        DpiHelper.SetWindowLong(hwnd, GwlExStyle, passthrough ? style | WsExLayered | WsExTransparent : style & ~(WsExLayered | WsExTransparent));
+        if (passthrough) DpiHelper.SetLayeredWindowAttributes(hwnd, 0, 255, LwaAlpha);
+    }
 
     /// <summary>Before Close: stops following the list and, when asked, saves the bounds.</summary>
     public void PrepareForClose(bool saveBounds)
@@ -113,7 +185,7 @@ public sealed class WidgetWindow : Window
     public void A(string reason)
     {
         EasyBluetooth.Services.Logger.Info("[Widget] hide: " + reason);
-        B(false);
+        AppWindow.Hide();
     }
 
     /// <summary>Applies the always-on-top setting again.</summary>
@@ -121,7 +193,7 @@ public sealed class WidgetWindow : Window
     {
         if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
-            presenter.IsAlwaysOnTop = AppSettings.WidgetMainAlwaysOnTop;
+            presenter.IsAlwaysOnTop = IsAlwaysOnTop(_deviceId);
         }
     }
 
@@ -138,22 +210,13 @@ public sealed class WidgetWindow : Window
     {
         try
         {
-            if (_deviceId == null)
-            {
-                if (AppSettings.WidgetWindowWidth is int w && AppSettings.WidgetWindowHeight is int h && w > 0 && h > 0)
-                    AppWindow.Resize(new SizeInt32(w, h));
-                else
-                    AppWindow.Resize(new SizeInt32(320, 240));
-                if (AppSettings.WidgetWindowX is int x && AppSettings.WidgetWindowY is int y)
-                    AppWindow.Move(new PointInt32(x, y));
-            }
-            else if (AppSettings.TryGetDeviceWindowLayout(_deviceId, out var layout) && layout.Width > 0 && layout.Height > 0)
+            if (TryLoadLayout(_deviceId, out var layout) && layout.Width > 0 && layout.Height > 0)
             {
                 AppWindow.MoveAndResize(new RectInt32(layout.X, layout.Y, layout.Width, layout.Height));
             }
             else
             {
-                AppWindow.Resize(new SizeInt32(320, 140));
+                AppWindow.Resize(new SizeInt32(320, _deviceId == null ? 240 : 140));
             }
         }
         catch (Exception ex)
@@ -169,17 +232,7 @@ public sealed class WidgetWindow : Window
             var position = AppWindow.Position;
             var size = AppWindow.Size;
             if (size.Width <= 0 || size.Height <= 0) return;
-            if (_deviceId == null)
-            {
-                AppSettings.WidgetWindowX = position.X;
-                AppSettings.WidgetWindowY = position.Y;
-                AppSettings.WidgetWindowWidth = size.Width;
-                AppSettings.WidgetWindowHeight = size.Height;
-            }
-            else
-            {
-                AppSettings.SetDeviceWindowLayout(_deviceId, new WidgetWindowLayout { Version = 1, X = position.X, Y = position.Y, Width = size.Width, Height = size.Height });
-            }
+            SaveLayout(_deviceId, new WidgetWindowLayout { Version = 1, X = position.X, Y = position.Y, Width = size.Width, Height = size.Height });
         }
         catch (Exception ex)
         {
