@@ -633,15 +633,9 @@ namespace EasyBluetooth
                     1863);
 
                 var window = new WidgetWindow(mainViewModel, deviceId);
-                WindowDetacher.AttachToWindow(window, (_, _) =>
-                {
-                    // Removal checks identity so a replacement window stored under the same id is
-                    // not dropped when the old one closes.
-                    if (activeWidgets.TryGetValue(deviceId, out var stored) && ReferenceEquals(stored, window))
-                    {
-                        activeWidgets.Remove(deviceId);
-                    }
-                });
+                // Removal checks identity so a replacement window stored under the same id is
+                // not dropped when the old one closes; a close by the user also un-splits the device.
+                WindowDetacher.AttachToWindow(window, new DeviceWidgetContext { Owner = this, Key = deviceId, Window = window }.OnWindowClosedCleanup);
                 activeWidgets[deviceId] = window;
                 window.Activate();
                 Logger.LogInformation(StringTable.StringAt695() + deviceId, StringTable.StringAt690(), "App.xaml.cs", 1894);

@@ -154,8 +154,8 @@ namespace BatteryProtocol
     }
     internal static class RoccatProtocol
     {
-        public static string MouseCollectionMarker => StringTable.StringAt21600();
-        public static string UsbHidTransport => StringTable.StringAt21601();
+        public static string MouseCollectionMarker => StringTable.StringAt21534();
+        public static string UsbHidTransport => StringTable.StringAt21535();
     }
 }
 
@@ -518,8 +518,8 @@ namespace Plugins
 {
     internal static class KonePureMilitaryProfile
     {
-        public static string ModelKey => StringTable.StringAt21602();
-        public static string RoleKey => StringTable.StringAt21603();
+        public static string ModelKey => StringTable.StringAt21536();
+        public static string RoleKey => StringTable.StringAt21537();
     }
     internal static class RoccatPluginStrings
     {

@@ -5,7 +5,7 @@ namespace Localization;
 internal partial class StringTable
 {
     // One slot past the highest slot that an accessor reads.
-    private static readonly string?[] CachedStrings = new string?[21604];
+    private static readonly string?[] CachedStrings = new string?[21538];
 
     // The packed store and its decoder are not part of this source tree: each slot stands in
     // for its text with its own number.
@@ -5114,10 +5114,10 @@ internal partial class StringTable
     public static string StringAt21523() => CachedStrings[21523] ?? DecodeAndCache(21523, 0, 0);
     public static string StringAt21524() => CachedStrings[21524] ?? DecodeAndCache(21524, 0, 0);
     public static string StringAt21525() => CachedStrings[21525] ?? DecodeAndCache(21525, 0, 0);
-    public static string StringAt21600() => CachedStrings[21600] ?? DecodeAndCache(21600, 0, 0);
-    public static string StringAt21601() => CachedStrings[21601] ?? DecodeAndCache(21601, 0, 0);
-    public static string StringAt21602() => CachedStrings[21602] ?? DecodeAndCache(21602, 0, 0);
-    public static string StringAt21603() => CachedStrings[21603] ?? DecodeAndCache(21603, 0, 0);
+    public static string StringAt21534() => CachedStrings[21534] ?? DecodeAndCache(21534, 0, 0);
+    public static string StringAt21535() => CachedStrings[21535] ?? DecodeAndCache(21535, 0, 0);
+    public static string StringAt21536() => CachedStrings[21536] ?? DecodeAndCache(21536, 0, 0);
+    public static string StringAt21537() => CachedStrings[21537] ?? DecodeAndCache(21537, 0, 0);
     public static string StringAt690() => CachedStrings[18375] ?? DecodeAndCache(18375, 0, 0);
     public static string StringAt691() => CachedStrings[18376] ?? DecodeAndCache(18376, 0, 0);
     public static string StringAt692() => CachedStrings[18377] ?? DecodeAndCache(18377, 0, 0);
