@@ -22,12 +22,15 @@ public sealed partial class BatteryMonitor
         await RunStatusRefreshAsync(shutdownSource.Token, reason);
     }
 
+    private Task SyncSourcePresenceAsync(DeviceSource source) =>
+        UpdateViewModelAsync(viewModel => ApplySourcePresence(viewModel, source));
+
     /// <summary>
-    /// Applies the presence of a source to the main window view model on the UI thread and waits
-    /// until it has been applied. With no window dispatcher, it is applied on the calling thread.
-    /// All exceptions are swallowed, so presence sync never breaks the caller.
+    /// Applies an update (a source's presence, a cleared source) to the main window view model on
+    /// the UI thread and waits until it has been applied. With no window dispatcher, it is applied
+    /// on the calling thread. All exceptions are swallowed, so the update never breaks the caller.
     /// </summary>
-    private async Task SyncSourcePresenceAsync(DeviceSource source)
+    private async Task UpdateViewModelAsync(Action<MainWindowViewModel> apply)
     {
         try
         {
@@ -40,7 +43,7 @@ public sealed partial class BatteryMonitor
             var dispatcher = EasyBluetooth.App.MainWindow?.DispatcherQueue;
             if (dispatcher == null)
             {
-                ApplySourcePresence(viewModel, source);
+                apply(viewModel);
                 return;
             }
 
@@ -51,7 +54,7 @@ public sealed partial class BatteryMonitor
                 {
                     try
                     {
-                        ApplySourcePresence(viewModel, source);
+                        apply(viewModel);
                     }
                     finally
                     {

@@ -411,32 +411,10 @@ public sealed partial class BatteryMonitor
     /// <summary>
     /// Takes a disabled plugin's source off the monitor's and the window's lists.
     /// </summary>
-    private async Task ClearSourceAsync(DeviceSource source)
+    private Task ClearSourceAsync(DeviceSource source)
     {
         RemoveEntriesBySource(source);
-        try
-        {
-            var viewModel = Services.GetService<MainWindowViewModel>();
-            if (viewModel == null)
-                return;
-            var dispatcher = EasyBluetooth.App.MainWindow?.DispatcherQueue;
-            if (dispatcher == null)
-            {
-                RemoveDevicesBySource(viewModel, source);
-                return;
-            }
-            var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            if (!dispatcher.TryEnqueue(() =>
-                {
-                    RemoveDevicesBySource(viewModel, source);
-                    completion.TrySetResult(true);
-                }))
-                return;
-            await completion.Task;
-        }
-        catch
-        {
-        }
+        return UpdateViewModelAsync(viewModel => RemoveDevicesBySource(viewModel, source));
     }
 
     private void NotifySourceCleared(DeviceSource source)
