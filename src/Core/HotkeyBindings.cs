@@ -35,7 +35,7 @@ public sealed record HotkeyConflict(string DeviceKey, string DeviceName, string 
 /// <summary>Store names of the device actions' profile files.</summary>
 public static class DeviceActionKeys
 {
-    public const string ViperV4ProProfileSettings = "razer-viper-v4-pro.profile";
+    public const string ViperV4ProProfileSettings = "razer-viper-v4-pro";
 }
 
 /// <summary>
