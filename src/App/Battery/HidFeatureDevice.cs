@@ -168,7 +168,7 @@ public sealed class HidFeatureDevice : DeviceConnection, IAsyncDisposable
             inputReport[0] = 0x00;
 
             await Task.Run(
-                    () => DeviceFileIo.ReadInputReport(
+                    () => DeviceFileIo.GetFeature(
                         _handle,
                         inputReport,
                         overlapped: false),
