@@ -126,9 +126,10 @@ internal static class SetupApi
                 };
 
                 var buf     = new byte[16];
-                // Fallback path built from the device name, used when no valid address can be
+                var pidHex  = pid == 1325 ? "033F" : "033E";
+                // Fallback path built from the device instance ID, used when no valid address can be
                 // read.
-                var phys    = @"\\?\BTHENUM#{2BC39D34-0008-40AC-A1E5-38733C503857}_VID&0002248A_PID&033E#9&207fb294&0&" + deviceName;
+                var phys    = @"\\?\" + iid.Replace('\\', '#');
 
                 if (SetupDiGetDeviceProperty(dis, ref data, ref key, out _, buf, buf.Length, out _, 0))
                 {
@@ -136,7 +137,7 @@ internal static class SetupApi
                     // when Mac accepts it.
                     var guid = new Guid(buf);
                     if (Mac.IsValidMac(guid))
-                        phys = $@"\\?\BTHENUM#{{2BC39D34-0008-40AC-A1E5-38733C503857}}_VID&0002248A_PID&033E#{guid:N}";
+                        phys = $@"\\?\BTHENUM#{{2BC39D34-0008-40AC-A1E5-38733C503857}}_VID&0002248A_PID&{pidHex}#{guid:N}";
                 }
 
                 devices.Add(new PortInfo(deviceName, pid, phys));
