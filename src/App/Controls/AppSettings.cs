@@ -1790,10 +1790,11 @@ public static class AppSettings
         }
 
         // Any existing entry for the new id is removed first, so the list never holds it twice.
-        // This runs before the write, and the index found above is still valid afterwards. It only
-        // removes entries that differ from the earlier id (ignoring case), so the target slot does
-        // not shift, unless an entry for the new id sat before that index.
+        // This runs before the write, and the index is looked up again afterwards. It only
+        // removes entries that differ from the earlier id (ignoring case), but the target slot
+        // shifts when an entry for the new id sat before that index.
         hidden.RemoveAll(id => string.Equals(id, currentDeviceId, StringComparison.OrdinalIgnoreCase));
+        previousIndex = hidden.FindIndex(id => string.Equals(id, previousDeviceId, StringComparison.OrdinalIgnoreCase));
         hidden[previousIndex] = currentDeviceId;
         HiddenDeviceIds = hidden.ToArray();
         Logger.Trace(StringTable.KD() + previousDeviceId + StringTable.Kd() + currentDeviceId, StringTable.KE(), StringTable.IF(), 1696);
