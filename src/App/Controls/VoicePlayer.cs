@@ -192,13 +192,15 @@ namespace App.Controls
                     return;
                 }
 
-                // Unlike Play, this never sets IsPlaying or _currentFile, so Pause, Resume and
-                // TogglePlayPause ignore audio started here.
+                // Like Play, this sets IsPlaying and _currentFile (here to the full path), so
+                // Pause, Resume and TogglePlayPause see audio started here.
                 var file = StorageFile.GetFileFromPathAsync(fullPath).GetAwaiter().GetResult();
                 var source = MediaSource.CreateFromStorageFile(file);
 
                 _player!.Source = source;
                 _player.Play();
+                IsPlaying = true;
+                _currentFile = fullPath;
                 Logger.A($"[VoicePlayer] Playing from path: {fullPath}");
             }
             catch (Exception ex)
