@@ -142,7 +142,8 @@ namespace App.Devices {
 					return default;
 				if (vendor == 13869 && direct.Pid != 53367)
 					return default;
-				return new DeviceState(direct, ParseBattery(info, receiver), false);
+				byte[] report = QueryLongReport(transport, 65, 1);
+				return new DeviceState(direct, report != null ? ParseBattery(report, receiver) : null, false);
 			}
 			DeviceCandidate candidate = (receiver ? ParseReceiverInfo(info) : QueryDirectModel(transport));
 			if (candidate.Model == null)
