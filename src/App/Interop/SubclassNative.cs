@@ -14,7 +14,9 @@ namespace App.Interop
         [DllImport("comctl32.dll", EntryPoint = "RemoveWindowSubclass")]
         public static extern int RemoveWindowSubclass(nint hWnd, SubclassProc subclassProc, nint subclassId);
         [DllImport("comctl32.dll", EntryPoint = "DefSubclassProc")]
-        public static extern nint DefSubclassProc(nint hWnd, nint message, nint wParam, nint lParam, nint subclassId, nint refData);
+        private static extern nint DefSubclassProcNative(nint hWnd, uint message, nint wParam, nint lParam);
+        public static nint DefSubclassProc(nint hWnd, nint message, nint wParam, nint lParam, nint subclassId, nint refData)
+            => DefSubclassProcNative(hWnd, unchecked((uint)message), wParam, lParam);
         /// <summary>
         /// Unhandled messages should go to DefSubclassProc so normal window behaviour continues.
         /// </summary>
