@@ -385,7 +385,7 @@ namespace App.Controls
             // A measured width includes the margins. The fallbacks below do not add the margins
             // again.
             double ag = af.ActualWidth + af.Margin.Left + af.Margin.Right;
-            if (ag > 0)
+            if (af.ActualWidth > 0)
             {
                 return ag;
             }

@@ -219,7 +219,7 @@ namespace App.Interop
                 return fallback;
             }
             var width = element.ActualWidth + element.Margin.Left + element.Margin.Right;
-            if (width > 0)
+            if (element.ActualWidth > 0)
             {
                 return width;
             }
@@ -243,7 +243,7 @@ namespace App.Interop
                 return fallback;
             }
             var height = element.ActualHeight + element.Margin.Top + element.Margin.Bottom;
-            if (height > 0)
+            if (element.ActualHeight > 0)
             {
                 return height;
             }
