@@ -34,7 +34,8 @@ internal sealed class RtssSharedMemory
     private const int MinVersionForOsdArrayLock = 0x0002000E;
     private const int MinVersionForOsdEx2 = 0x00020014;
     private const string OsdOwner = "EasyBluetooth.RTSS";
-    private static readonly Encoding AnsiEncoding = Encoding.Default;
+    // The system's ANSI code page (code page 0), which the overlay reads; not the UI culture's.
+    private static readonly Encoding AnsiEncoding = CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.Default;
 
     /// <summary>
     /// Writes text into this app's own OSD slot, claiming a free slot if it has none yet; false
@@ -330,14 +331,13 @@ internal sealed class RtssSharedMemory
 
     private static void WriteFixedAnsiString(MemoryMappedViewAccessor accessor, long offset, int length, string text)
     {
-        // The buffer fills the whole field, so unused bytes are zeroed; copying at most length - 1
-        // bytes always leaves a trailing zero terminator.
+        // The buffer fills the whole field, so unused bytes are zeroed; encoding into at most
+        // length - 1 bytes always leaves a trailing zero terminator, and stops before a character
+        // that no longer fits whole.
         byte[] buffer = new byte[length];
         if (!string.IsNullOrEmpty(text))
         {
-            byte[] bytes = AnsiEncoding.GetBytes(text);
-            int count = Math.Min(bytes.Length, length - 1);
-            Array.Copy(bytes, buffer, count);
+            AnsiEncoding.GetEncoder().Convert(text, buffer.AsSpan(0, length - 1), true, out _, out _, out _);
         }
 
         accessor.WriteArray(offset, buffer, 0, buffer.Length);
