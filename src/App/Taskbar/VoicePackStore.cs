@@ -100,9 +100,9 @@ namespace App.Taskbar
                 {
                     Logger.Error(StringTable.aba() + ex.Message, ex, StringTable.aBZ(), StringTable.aBz());
                     _voicePacks = new List<VoicePackModel>();
-                    // Marked loaded even on failure, so a corrupt file yields an empty list for
-                    // the whole process and is not retried. The next Save overwrites it.
-                    _isLoaded = true;
+                    // Left unloaded on failure, so the next call retries the read instead of
+                    // keeping an empty list for the whole process.
+                    _isLoaded = false;
                 }
             }
         }
@@ -152,6 +152,12 @@ namespace App.Taskbar
 
             lock (_lock)
             {
+                // An unreadable file is not overwritten with this one record.
+                if (!_isLoaded)
+                {
+                    throw new InvalidOperationException(StringTable.aba());
+                }
+
                 // 检查是否已存在相同ID的记录
                 var existing = _voicePacks.FirstOrDefault(vp => vp.Id == voicePack.Id);
                 // Same Id replaces the old record instead of duplicating it, but the old record's
