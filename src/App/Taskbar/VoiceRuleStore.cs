@@ -47,6 +47,7 @@ namespace App.Taskbar
         private readonly object _lock = new object();
         private readonly string _filePath; // 语音规则配置文件路径
         private bool _isInitialized = false;
+        private bool _loadFailed = false;
 
         #endregion
 
@@ -79,7 +80,7 @@ namespace App.Taskbar
                 // re-entrant, so calling this while holding it is allowed.
                 if (_isInitialized) return;
                 Load();
-                _isInitialized = true;
+                _isInitialized = !_loadFailed;
             }
         }
 
@@ -94,6 +95,7 @@ namespace App.Taskbar
         {
             try
             {
+                _loadFailed = false;
                 if (!File.Exists(_filePath))
                 {
                     Logger.Info(StringTable.abK(), StringTable.abk(), StringTable.abj());
@@ -112,6 +114,8 @@ namespace App.Taskbar
                 {
                     // 过滤掉语音包数量超过限制的规则（防止序列化异常的旧数据）
                     _rules = loaded.Where(r => ValidateRuleLimits(r)).ToList();
+                    // A stored rule without a Thresholds list is read as one with no thresholds.
+                    _rules.ForEach(r => r.Thresholds ??= []);
                     Logger.Info(StringTable.abL() + _rules.Count + StringTable.abl(), StringTable.abk(), StringTable.abj());
                 }
                 else
@@ -123,6 +127,7 @@ namespace App.Taskbar
             {
                 Logger.Error(StringTable.abM() + ex.Message, ex, StringTable.abk(), StringTable.abj());
                 _rules = new List<VoiceRuleModel>();
+                _loadFailed = true;
             }
         }
 
@@ -228,13 +233,13 @@ namespace App.Taskbar
                 int? oldBaseThreshold = null;
                 var existing = _rules.FirstOrDefault(r =>
                     r.DeviceId == rule.DeviceId && r.EventType == rule.EventType);
-                // An existing rule with an empty Thresholds array is not removed, so the new rule
-                // is added next to it as a duplicate key. A null Thresholds here throws.
-                if (existing != null && existing.Thresholds.Length > 0)
+                // An existing rule is always replaced; its base threshold is read only when it
+                // has one.
+                if (existing != null)
                 {
-                    oldBaseThreshold = existing.Thresholds[0];
-                    // Removed before the add so each (DeviceId, EventType) pair keeps one rule;
-                    // this relies on the check above passing.
+                    if (existing.Thresholds != null && existing.Thresholds.Length > 0)
+                        oldBaseThreshold = existing.Thresholds[0];
+                    // Removed before the add so each (DeviceId, EventType) pair keeps one rule.
                     _rules.Remove(existing);
                     Logger.Info(StringTable.abQ() + rule.DeviceId + StringTable.abq() + rule.EventType, StringTable.abp(), StringTable.abj());
                 }
@@ -323,6 +328,8 @@ namespace App.Taskbar
         /// </summary>
         private void Save()
         {
+            if (_loadFailed)
+                throw new InvalidOperationException(StringTable.abM());
             try
             {
                 string json = JsonSerializer.Serialize(_rules, new JsonSerializerOptions
@@ -352,6 +359,8 @@ namespace App.Taskbar
             lock (_lock)
             {
                 _rules.Clear();
+                // Clearing is meant to overwrite the file, so an unreadable one does not block it.
+                _loadFailed = false;
                 Save();
                 Logger.Warning(StringTable.aby(), StringTable.abZ(), StringTable.abj());
             }
