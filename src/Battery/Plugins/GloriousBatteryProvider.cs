@@ -104,7 +104,7 @@ namespace Battery.Plugins
                             // through merging with another verified entry.
                             ApplyIdentification(key, device, reading);
                             device.UiReported = true;
-                            context.UpsertDevice(device.DisplayName, device.DeviceId, reading.Percent, reading.IsCharging ? "充電中 / charging" : "未応答 / unresponsive", DeviceSource.Glorious, false, false, false, reading.IsCharging, false);
+                            context.UpsertDevice(device.DisplayName, device.DeviceId, reading.Percent, reading.IsCharging ? "充電中 / charging" : "放電中 / discharging", DeviceSource.Glorious, false, false, false, reading.IsCharging, false);
                             Logger.A($"[Glorious] 検出済み={device.DisplayName} identified=0x{reading.ProductId:X4}->0x{device.CanonicalPid:X4} 残量={reading.Percent}% 充電中={reading.IsCharging}.", "Refresh", SourceKey);
                         }
                     }
@@ -167,7 +167,7 @@ namespace Battery.Plugins
                         else
                         {
                             ApplyIdentification(item.Key, value, reading);
-                            context.UpsertDevice(value.DisplayName, value.DeviceId, reading.Percent, reading.IsCharging ? "充電中 / charging" : "未応答 / unresponsive", DeviceSource.Glorious, false, false, false, reading.IsCharging, false);
+                            context.UpsertDevice(value.DisplayName, value.DeviceId, reading.Percent, reading.IsCharging ? "充電中 / charging" : "放電中 / discharging", DeviceSource.Glorious, false, false, false, reading.IsCharging, false);
                         }
                     }
                     // Any entry whose key was not enumerated this round is dropped, including
