@@ -19,7 +19,7 @@ internal static class DevicePathNormalizer
         int containerIdx = normalized.IndexOf("{container-id-", StringComparison.OrdinalIgnoreCase);
         if (containerIdx < 0) return normalized;
 
-        int startIdx = containerIdx + 4;
+        int startIdx = containerIdx + "{container-id-".Length;
         int hashIdx = normalized.IndexOf('#', startIdx);
         if (hashIdx < 0) return normalized;
 
