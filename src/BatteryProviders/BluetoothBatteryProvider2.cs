@@ -248,7 +248,9 @@ namespace BatteryProviders
                         // Once ConnectDeviceAsync has cached a connection under this key, the
                         // cache owns the device object and disposes it later; otherwise it is
                         // released here.
-                        if (bleDevice != null && !_cachedConnections.ContainsKey(bleInfo.Id))
+                        if (bleDevice != null
+                            && !(_cachedConnections.TryGetValue(bleInfo.Id, out var ownedConnection)
+                                && ReferenceEquals(ownedConnection.Device, bleDevice)))
                         {
                             try
                             {
@@ -607,6 +609,12 @@ namespace BatteryProviders
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
                 Logger.Error(StringTable.GetCachedString12515() + ex.Message);
+                // A connection cached for this device object before the error is dropped as well.
+                if (_cachedConnections.TryGetValue(rawDeviceId, out var failedConnection)
+                    && ReferenceEquals(failedConnection.Device, bleDevice))
+                {
+                    TryCleanupDisconnectedCache(rawDeviceId, ex.Message);
+                }
                 // Any error while connecting disables the device for an hour so each scan doesn't
                 // retry a failing device.
                 DisableDevice(rawDeviceId);
