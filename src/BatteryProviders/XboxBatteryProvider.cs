@@ -57,9 +57,9 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 			try
 			{
 				var discovery = await DiscoverDevicesAsync(context, slot, knownDevices, token);
-				// Set as soon as discovery returns, so even if a later Bluetooth step throws, the
-				// devices found here are still passed to RefreshSourceAsync.
-				refreshSource = true;
+				// Set here only when discovery reported a controller, since that path ends the cycle;
+				// the other paths set it once their scan pass has finished.
+				refreshSource = discovery.DeviceConnected;
 				// A controller read through device properties is reported, and the
 				// RawGameController pass is skipped this cycle.
 				if (discovery.DeviceConnected)
@@ -207,11 +207,13 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 			return false;
 		}
 
+		bool scanCompleted = false;
 		var workTask = Task.Run(() =>
 		{
 			try
 			{
 				ScanXboxRawGameControllersSync(context, slot, knownDevices, pairedIds, excludedIds, token);
+				scanCompleted = true;
 			}
 			catch (OperationCanceledException ex) when (!(ex is PauseBlockedException) && token.IsCancellationRequested)
 			{
@@ -239,7 +241,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 		}
 
 		await workTask;
-		return true;
+		return scanCompleted;
 	}
 
 	private static void ScanXboxRawGameControllersSync(
