@@ -78,6 +78,11 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
                     if (!entry.NeedsUpdate(context, value))
                     {
+                        if (value != null)
+                        {
+                            context.NotifyBatteryLevel(entry.Id, value.Value);
+                        }
+
                         continue;
                     }
 
