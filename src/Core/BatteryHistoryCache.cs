@@ -61,6 +61,12 @@ namespace Core
 
             try
             {
+                canonicalDeviceId = ResolveAlias(null, canonicalDeviceId);
+                if (aliasDeviceId.Equals(canonicalDeviceId, StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+
                 // Avoid deadlocks when two merges run concurrently: always lock the keys in sorted order.
                 string[] keysInOrder = new[] { aliasDeviceId, canonicalDeviceId }
                     .OrderBy(k => k, StringComparer.OrdinalIgnoreCase)
