@@ -246,9 +246,9 @@ public sealed class DeviceModelCatalog
             && (entry.ProductId.Value == productId.Value || entry.ChargingProductId == productId.Value);
         bool matchesVidPid = matchesVidPidOnly;
         // Keywords are normalized the same way as the device text, so punctuation and case
-        // differences do not block a match. A keyword that normalizes to empty would match every
-        // name, because Contains("") is true.
-        bool matchesStrongName = entry.NameKeywords.Any(keyword => normalizedName.Contains(NormalizeText(keyword), StringComparison.OrdinalIgnoreCase));
+        // differences do not block a match. A keyword that normalizes to empty or only spaces is
+        // skipped, because Contains would otherwise match almost every name.
+        bool matchesStrongName = entry.NameKeywords.Any(keyword => !string.IsNullOrWhiteSpace(NormalizeText(keyword)) && normalizedName.Contains(NormalizeText(keyword), StringComparison.OrdinalIgnoreCase));
         bool matchesPathName = entry.PathKeywords.Any(keyword => normalizedPath.Contains(NormalizeText(keyword), StringComparison.OrdinalIgnoreCase));
         bool matchesSignature = entry.Signatures.Any(signature =>
             normalizedPath.Contains(NormalizeText(signature), StringComparison.OrdinalIgnoreCase)
@@ -1264,7 +1264,7 @@ public sealed class DeviceModelCatalog
         // The cut starts at the first '(' or '/', whichever comes first, along with the whitespace
         // in front of it.
         string collapsed = Regex.Replace(modelName, @"\s*[\(/].*$", " ", RegexOptions.IgnoreCase);
-        collapsed = Regex.Replace(collapsed, @"[^a-z0-9]+", " ").Trim(' ', '-', '/', '(', ')');
+        collapsed = Regex.Replace(collapsed, @"[^a-z0-9]+", " ", RegexOptions.IgnoreCase).Trim(' ', '-', '/', '(', ')');
         if (!string.IsNullOrWhiteSpace(collapsed) && !keywords.Any(value => string.Equals(value, collapsed, StringComparison.OrdinalIgnoreCase)))
         {
             keywords.Add(collapsed);
