@@ -109,7 +109,11 @@ internal sealed class SnapshotPoller : IDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                ExportOnce();
+                try { ExportOnce(); }
+                catch (Exception ex)
+                {
+                    Logger.a("统一 API 导出线程异常: " + ex.Message, StringTable.bKb(), StringTable.vi());
+                }
                 // Cancelling the delay ends the wait early; the while check then exits the loop.
                 try { await Task.Delay(PollInterval, ct); }
                 catch (OperationCanceledException) { }
