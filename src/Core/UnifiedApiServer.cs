@@ -260,8 +260,15 @@ public sealed class UnifiedApiServer : IDisposable
             {
                 Logger.Warn($"Unified API request failed: {ex.Message}");
                 // If the handler had already started writing the body, this second write may
-                // itself throw. Nothing here catches that.
-                await WriteAsync(context.Response, HttpStatusCode.InternalServerError, HttpStatusCode.InternalServerError, "internal_error");
+                // itself throw. That error is logged and the loop keeps running.
+                try
+                {
+                    await WriteAsync(context.Response, HttpStatusCode.InternalServerError, HttpStatusCode.InternalServerError, "internal_error");
+                }
+                catch (Exception writeEx)
+                {
+                    Logger.Warn($"Unified API error response failed: {writeEx.Message}");
+                }
             }
             finally
             {
