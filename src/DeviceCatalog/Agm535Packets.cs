@@ -31,9 +31,9 @@ internal static class Agm535Packets
 
     public static bool MatchesName(string aliasOrPath)
     {
-        return aliasOrPath.Contains("FF07", StringComparison.OrdinalIgnoreCase) ||
-               aliasOrPath.Contains("VID_2FAA&PID_FF07", StringComparison.OrdinalIgnoreCase) ||
-               aliasOrPath.EndsWith("{2FAA:FF07}", StringComparison.OrdinalIgnoreCase);
+        return aliasOrPath.Contains("FFE7", StringComparison.OrdinalIgnoreCase) ||
+               aliasOrPath.Contains("VID_0BDA&PID_FFE7", StringComparison.OrdinalIgnoreCase) ||
+               aliasOrPath.EndsWith("{0BDA:FFE7}", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
