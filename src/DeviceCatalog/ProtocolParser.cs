@@ -106,7 +106,6 @@ internal sealed class ProtocolParser
         {
             _longReports.Clear();
             _expectedCarrierCount = 0;
-            return false;
         }
 
         _expectedCarrierCount = carrierCount;
