@@ -30,6 +30,7 @@ internal static class FrameExchange
             // Reuses a receive left over from an earlier command so that two reads never run on
             // the channel at once; the receive is started before the request goes out so the reply
             // cannot be missed.
+            if (pendingReceive is { IsFaulted: true }) pendingReceive = null;
             pendingReceive ??= receiveAsync(linkedCts.Token);
             onStep();
 
