@@ -49,6 +49,8 @@ internal sealed class MchoseBatteryMonitor : IDisposable
         // waiting or enumerating may take long enough for a pause to begin.
         PauseGate.ThrowIfDisallowed();
         await _refreshGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        IGrouping<string, DeviceBase>[]? groups = null;
+        int processedGroups = 0;
         try
         {
             PauseGate.ThrowIfDisallowed();
@@ -59,7 +61,7 @@ internal sealed class MchoseBatteryMonitor : IDisposable
 
             IReadOnlyList<DeviceBase> devices = _enumerate();
             PauseGate.ThrowIfDisallowed();
-            IGrouping<string, DeviceBase>[] groups = devices
+            groups = devices
                 .GroupBy(d => d.PhysicalKey, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
             Logger.Debug($"{StringTable.RefreshPrefix()}{filter?.ToString() ?? StringTable.AllFilterText()}{StringTable.DevicesLabel()}{devices.Count}{StringTable.GroupsLabel()}{groups.Length}");
@@ -79,6 +81,7 @@ internal sealed class MchoseBatteryMonitor : IDisposable
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 PauseGate.ThrowIfDisallowed();
+                processedGroups++;
 
                 // Ordering by path makes the first member, and with it the chosen identity, stable
                 // across refreshes.
@@ -183,6 +186,14 @@ internal sealed class MchoseBatteryMonitor : IDisposable
                 DeviceSession session;
                 lock (_sync)
                 {
+                    if (_disposed)
+                    {
+                        foreach (DeviceBase member in members)
+                        {
+                            member.Dispose();
+                        }
+                        continue;
+                    }
                     // On reuse the freshly enumerated handles are disposed right away, because the
                     // existing reader keeps its own.
                     if (_sessions.TryGetValue(group.Key, out DeviceSession? existing) && existing.PathSignature == pathSignature && existing.Protocol == family)
@@ -275,6 +286,19 @@ internal sealed class MchoseBatteryMonitor : IDisposable
                     context.NotifyBatteryLevel(session.ConfirmedId, filter.Value);
                 }
             }
+        }
+        catch
+        {
+            // Groups not yet reached are never handed to a session, so their handles are
+            // disposed here.
+            if (groups != null)
+            {
+                foreach (DeviceBase member in groups.Skip(processedGroups).SelectMany(g => g))
+                {
+                    member.Dispose();
+                }
+            }
+            throw;
         }
         finally
         {
@@ -417,8 +441,8 @@ internal sealed class MchoseBatteryMonitor : IDisposable
     public void Dispose()
     {
         // Dispose holds _sync, so it cannot interleave with OnReadingReceived. Each session is
-        // removed through the context it last refreshed with. An in-flight refresh sees _disposed
-        // only at its start.
+        // removed through the context it last refreshed with. An in-flight refresh checks
+        // _disposed at its start and before it adds a session.
         lock (_sync)
         {
             if (_disposed)
