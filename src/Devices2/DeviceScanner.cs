@@ -72,7 +72,7 @@ namespace Devices2
                 var probeBudget = ProbeTimeoutMilliseconds - (int)probeWatch.ElapsedMilliseconds;
                 // Guess candidates are still tried after the budget runs out, because Guess keeps
                 // its own timer.
-                if (candidateReportId >= 0 && probeBudget <= 0) break;
+                if (candidateReportId >= 0 && probeBudget <= 0) continue;
                 // The remaining budget is split evenly over the devices left, e.g. 2400 ms with 3
                 // left gives 800 ms each; the floor of 1 avoids a zero timeout.
                 var perDeviceTimeout = Math.Max(1, probeBudget / (ranked.Count - i));
