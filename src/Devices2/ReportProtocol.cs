@@ -34,7 +34,7 @@ internal static class ReportProtocol
         return vendorId == VendorId
             && productId == ProductId
             && (devicePath.Contains(UsbVidPid, StringComparison.OrdinalIgnoreCase)
-                || devicePath.Contains(@"VID_369E&PID_6901", StringComparison.OrdinalIgnoreCase)
+                || devicePath.Contains(@"VID_3654&PID_6901", StringComparison.OrdinalIgnoreCase)
                 || devicePath.EndsWith("#dradetecwireless#1", StringComparison.OrdinalIgnoreCase));
     }
 
