@@ -128,9 +128,9 @@ internal static class ReportProtocols
 
         foreach (int start in offsets)
         {
-            // Only BatteryIndex is bounds-checked here. The header and charging reads assume those
-            // indices stay below it, which holds for all four descriptors.
-            if (data.Length <= start + descriptor.BatteryIndex)
+            // BatteryIndex and ChargingIndex are bounds-checked here. The header reads assume those
+            // indices stay below them, which holds for all four descriptors.
+            if (data.Length <= start + Math.Max(descriptor.BatteryIndex, descriptor.ChargingIndex))
             {
                 continue;
             }
