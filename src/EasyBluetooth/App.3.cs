@@ -127,6 +127,7 @@ namespace EasyBluetooth
                 {
                     var activatedArgs = global::Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().GetActivatedEventArgs();
                     await instance.RedirectActivationToAsync(activatedArgs);
+                    this.Exit();
                     return;
                 }
 
