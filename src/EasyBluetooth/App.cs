@@ -28,7 +28,7 @@ namespace EasyBluetooth
                 // Captured in a local so the delayed task checks its own source. If it read the
                 // field instead, it would see a newer source.
                 var source = startCancellation;
-                _ = Task.Run(async () =>
+                _ = ((Func<Task>)(async () =>
                 {
                     try
                     {
@@ -47,7 +47,7 @@ namespace EasyBluetooth
                     {
                         Logger.a("FreDebounceSync error: " + ex.Message, "App_WidgetWindow.cs");
                     }
-                });
+                }))();
             }
             catch (Exception ex)
             {
@@ -528,13 +528,13 @@ namespace EasyBluetooth
             var cancellationTokenSource = new CancellationTokenSource();
             CancellationToken token = cancellationTokenSource.Token;
             pendingCancellations[deviceId] = cancellationTokenSource;
-            _ = Task.Run(async () =>
+            _ = ((Func<Task>)(async () =>
             {
                 try
                 {
                     Logger.A($"SplitWindowPreCloseSchedule | source={source} deviceId={deviceId} delayMs=520");
-                    // The pause runs 520 ms later on a worker thread.
-                    await Task.Delay(520, token).ConfigureAwait(continueOnCapturedContext: false);
+                    // The pause runs 520 ms later on the calling thread's context.
+                    await Task.Delay(520, token).ConfigureAwait(continueOnCapturedContext: true);
                     if (!token.IsCancellationRequested)
                     {
                         PauseWidget(deviceId, window, source);
@@ -548,7 +548,7 @@ namespace EasyBluetooth
                 {
                     Logger.A("SplitWindowPreCloseScheduleFailed | source=" + source + " | deviceId=" + deviceId, ex);
                 }
-            });
+            }))();
         }
 
         private void CancelWidgetTask(string deviceId)
