@@ -194,9 +194,9 @@ namespace EasyBluetooth.ViewModels
 
             manager.Start();
 
-            // Only the visible Devices list is searched, so an entry that sits only in
-            // HiddenDevices is not found here, and a new visible one is added.
-            var device = FindByDeviceId(WindowsBatteryDeviceId);
+            // Both the visible Devices list and HiddenDevices are searched, so a hidden entry is
+            // refreshed in place and no new visible one is added.
+            var device = FindByDeviceId(WindowsBatteryDeviceId) ?? FindHiddenByDeviceId(WindowsBatteryDeviceId);
             if (device == null)
             {
                 // IsAlternateStyle alternates by the position the new row will take. For example,
@@ -259,7 +259,7 @@ namespace EasyBluetooth.ViewModels
                 return;
             }
 
-            var device = FindByDeviceId(WindowsBatteryDeviceId);
+            var device = FindByDeviceId(WindowsBatteryDeviceId) ?? FindHiddenByDeviceId(WindowsBatteryDeviceId);
             if (device == null)
             {
                 return;
@@ -278,8 +278,8 @@ namespace EasyBluetooth.ViewModels
             UpdateTrayToolTip();
             RefreshTrayIconFromDevices();
             // The alert check runs last, after the level and charging state are updated, so it
-            // evaluates the new values.
-            CheckSingleDeviceAlert(device);
+            // evaluates the new values. A hidden entry is refreshed but raises no alert.
+            if (Devices.Contains(device)) CheckSingleDeviceAlert(device);
         }
         /// <summary>
         /// A null or whitespace stored name clears CustomName rather than keeping an earlier value.
