@@ -545,6 +545,7 @@ namespace EasyBluetooth.Views
         {
             if (_isInitializing || _suppressTestDeviceHandlers) return;
 
+            if (double.IsNaN(sender.Value)) return;
             var value = (int)Math.Round(sender.Value);
             SetTestBatterySilently(value);
 

@@ -398,6 +398,7 @@ namespace EasyBluetooth.Views
         private void AirPodsRssiBox_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)
         {
             if (_isInitializing || _suppressAirPodsRssiHandlers) return;
+            if (double.IsNaN(sender.Value)) return;
             int value = (int)Math.Round(sender.Value);
             SetAirPodsRssiSilently(value);
             PersistAirPodsRssiThreshold(value, "Box");
@@ -494,6 +495,7 @@ namespace EasyBluetooth.Views
         {
             if (_isInitializing || _suppressThresholdBoxHandlers) return;
 
+            if (double.IsNaN(sender.Value)) return;
             int value = (int)Math.Round(sender.Value);
             Logger.Info($"[Settings] ThresholdBox_ValueChanged触发: {value}%");
             AppSettings.LowBatteryThreshold = value;
