@@ -1162,9 +1162,9 @@ public partial class VoiceSettingsWindow : Window
         }
         
         list.Add(newThreshold);
-        // Sorting ascending can move the base threshold out of index 0 if a smaller value is
-        // added, e.g. base 20 plus new 15 gives [15, 20].
-        list.Sort();
+        // Only the values after index 0 are sorted ascending, so the base threshold stays at
+        // index 0 even when a smaller value is added.
+        list.Sort(1, list.Count - 1, null);
         _currentRule.Thresholds = list.ToArray();
         
         SaveCurrentRule();
