@@ -82,6 +82,11 @@ namespace HidBattery2
             StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
+        /// Keys already claimed in the current round, through GetOrCreateEntry or a cached entry.
+        /// </summary>
+        private readonly HashSet<string> _touchedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
         /// _refreshLock is per instance with a count of 1. It is released in the finally below even
         /// when the round throws.
         /// </summary>
@@ -212,6 +217,8 @@ namespace HidBattery2
                             // Each pass returns the keys it saw. The union must contain every live
                             // key before PruneMissing runs, or live devices would be pruned.
                             HashSet<string> presentKeys = new(StringComparer.OrdinalIgnoreCase);
+
+                            _touchedKeys.Clear();
 
                             presentKeys.UnionWith(
                                 RefreshGamepads(context, source, readRoundId, refreshTrigger, cancellationToken));
@@ -1264,6 +1271,7 @@ namespace HidBattery2
                 if (existing != null && CanUseCache(source, existing))
                 {
                     keys.Add(existing.PhysicalKey);
+                    _touchedKeys.Add(existing.PhysicalKey);
 
                     if (readRoundId.HasValue)
                     {
@@ -1302,6 +1310,7 @@ namespace HidBattery2
                     if (existing?.HasVerifiedBattery == true)
                     {
                         keys.Add(existing.PhysicalKey);
+                        _touchedKeys.Add(existing.PhysicalKey);
 
                         Publish(existing, existing.LastBatteryPercent, existing.LastIsCharging, context, true, false, false);
                     }
@@ -2089,16 +2098,20 @@ namespace HidBattery2
         {
             // An existing entry under the exact key, compared case-insensitively, is returned
             // unchanged, and the caller refreshes its identity.
+            _touchedKeys.Add(physicalKey);
+
             if (_entries.TryGetValue(physicalKey, out var existing))
             {
                 return existing;
             }
 
-            // A new key inherits the first verified entry with the same display name, so a device
+            // A new key inherits the first verified entry with the same display name that was not
+            // already claimed in this round, so a device
             // that shows up under a new path keeps its level and DeviceId. Which one is taken is
             // not defined when several entries share a name.
             KeyValuePair<string, DeviceEntry> previous = _entries.FirstOrDefault(
-                pair => pair.Value.HasVerifiedBattery && pair.Value.DisplayName == displayName);
+                pair => pair.Value.HasVerifiedBattery && pair.Value.DisplayName == displayName &&
+                        !_touchedKeys.Contains(pair.Key));
 
             var entry = new DeviceEntry(physicalKey, previous.Value?.DeviceId ?? deviceId, displayName);
 
