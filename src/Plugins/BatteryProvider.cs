@@ -559,8 +559,8 @@ namespace Plugins
                 return;
             }
 
-            // 休眠时不报告电量,其余 clamp 到 [0, 100]
-            int battery = result.IsSleeping
+            // 休眠或无电量时不报告电量,其余 clamp 到 [0, 100]
+            int battery = result.IsSleeping || result.Battery < 0
                 ? -1
                 : Math.Clamp(result.Battery, 0, 100);
 
