@@ -133,14 +133,14 @@ public sealed class DeviceRegistry
 
     /// <summary>
     /// Yields the raw id first, then derived keys that both Register and lookups share. For
-    /// example, "VID_046D&amp;PID_C539" yields itself and then "0XC539" (the last 4-hex-digit run).
+    /// example, "c539" yields itself and then "0XC539" (an id that is a single 4-hex-digit value).
     /// </summary>
     private static IEnumerable<string> NormalizeIdentifier(string? id)
     {
         if (string.IsNullOrWhiteSpace(id)) yield break;
         yield return id;
-        var compact = Regex.Matches(id, "[0-9A-Fa-f]{4}", RegexOptions.IgnoreCase);
-        if (compact.Count > 0) yield return "0X" + compact[^1].Value.ToUpperInvariant();
+        var compact = Regex.Matches(id, "^(?:0x)?[0-9A-Fa-f]{4}$", RegexOptions.IgnoreCase);
+        if (compact.Count > 0) yield return "0X" + compact[^1].Value[^4..].ToUpperInvariant();
         if (id.StartsWith(@"\\?\", StringComparison.OrdinalIgnoreCase))
         {
             // For device paths starting with \\?\, a 12-hex-digit run bounded by & or _ and & or #
