@@ -61,24 +61,6 @@ public sealed class PipeServer : IAsyncDisposable
     public async Task<bool> WaitConnectedAsync(TimeSpan timeout)
     {
         // Returns false on timeout, cancellation or failure.
-        var completed = await Task.WhenAny(_listenerReady.Task, Task.Delay(timeout)).ConfigureAwait(false);
-        if (completed != _listenerReady.Task)
-        {
-            return false;
-        }
-
-        try
-        {
-            return await _listenerReady.Task.ConfigureAwait(false);
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    public async Task<bool> WaitStartedAsync(TimeSpan timeout)
-    {
         var completed = await Task.WhenAny(_connectionReady.Task, Task.Delay(timeout)).ConfigureAwait(false);
         if (completed != _connectionReady.Task)
         {
@@ -88,6 +70,24 @@ public sealed class PipeServer : IAsyncDisposable
         try
         {
             return await _connectionReady.Task.ConfigureAwait(false);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public async Task<bool> WaitStartedAsync(TimeSpan timeout)
+    {
+        var completed = await Task.WhenAny(_listenerReady.Task, Task.Delay(timeout)).ConfigureAwait(false);
+        if (completed != _listenerReady.Task)
+        {
+            return false;
+        }
+
+        try
+        {
+            return await _listenerReady.Task.ConfigureAwait(false);
         }
         catch
         {
@@ -133,9 +133,10 @@ public sealed class PipeServer : IAsyncDisposable
 
         try
         {
-            // GetDirectoryName returns null for a root or bare path, so the current directory is
-            // created instead.
-            Directory.CreateDirectory(Path.GetDirectoryName(_outputPath) ?? Environment.CurrentDirectory);
+            // GetDirectoryName returns null for a root path and an empty string for a bare path,
+            // so the current directory is created instead.
+            var outputDirectory = Path.GetDirectoryName(_outputPath);
+            Directory.CreateDirectory(string.IsNullOrEmpty(outputDirectory) ? Environment.CurrentDirectory : outputDirectory);
 
             using var pipeStream = new NamedPipeServerStream(
                 _pipeName,

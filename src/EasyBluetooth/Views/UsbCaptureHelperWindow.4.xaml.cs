@@ -248,11 +248,11 @@ public sealed partial class UsbCaptureHelperWindow
 
             if (_useLivePipeCapture && _liveCaptureSession is not null)
             {
-                // The pipe server already reported a connection while the session was being
-                // created. This second wait of up to 5 seconds covers the point after the elevated
-                // process has started. If it times out, the capture is restarted with file polling
-                // instead of being left without live packets.
-                var connected = await _liveCaptureSession.WaitStartedAsync(TimeSpan.FromSeconds(5));
+                // The pipe server only reported its listener while the session was being created.
+                // This wait of up to 5 seconds is for the elevated process to connect. If it times
+                // out, the capture is restarted with file polling instead of being left without
+                // live packets.
+                var connected = await _liveCaptureSession.WaitConnectedAsync(TimeSpan.FromSeconds(5));
                 if (!connected)
                 {
                     Services.Logger.Warning($"[UsbCaptureHelperWindow] USBPcap live pipe did not connect within 5 seconds; restarting with file polling: pid={GetCaptureProcessIdForLog()}, output={_currentCapturePath}");
@@ -359,7 +359,7 @@ public sealed partial class UsbCaptureHelperWindow
 
         if (_useLivePipeCapture && _liveCaptureSession is not null)
         {
-            var connected = await _liveCaptureSession.WaitStartedAsync(TimeSpan.FromSeconds(5));
+            var connected = await _liveCaptureSession.WaitConnectedAsync(TimeSpan.FromSeconds(5));
             if (!connected)
             {
                 Services.Logger.Warning($"[UsbCaptureHelperWindow] USBPcap live pipe did not connect within 5 seconds after internal restart; switching to file polling: pid={GetCaptureProcessIdForLog()}, output={_currentCapturePath}");
@@ -527,10 +527,10 @@ public sealed partial class UsbCaptureHelperWindow
             session = new PipeServer(_currentCapturePath);
             WireLiveCaptureSession(session);
             session.Start();
-            // If no connection arrives within 2 seconds, the session is unwired and disposed, and
+            // If the listener is not up within 2 seconds, the session is unwired and disposed, and
             // null is returned. The caller then treats a null result as the signal to use file
             // polling.
-            var connected = await session.WaitConnectedAsync(TimeSpan.FromSeconds(2));
+            var connected = await session.WaitStartedAsync(TimeSpan.FromSeconds(2));
 
             if (!connected)
             {

@@ -61,7 +61,7 @@ public class UsbCaptureTests
             {
                 server.PacketsRead += batch => { lock (packets) packets.AddRange(batch); };
                 server.Start();
-                Assert.True(await server.WaitConnectedAsync(TimeSpan.FromSeconds(5)));
+                Assert.True(await server.WaitStartedAsync(TimeSpan.FromSeconds(5)));
                 using (var client = new NamedPipeClientStream(".", server.PipeName, PipeDirection.Out))
                 {
                     await client.ConnectAsync(5000);
