@@ -2,6 +2,7 @@ using System.Reflection;
 using App.Codecs;
 using BatteryProtocol;
 using EasyBluetooth.Models;
+using HidSharp;
 using Program.Tests.DevicesB;
 using Xunit;
 using BatteryStatus3 = App.Codecs.BatteryStatus3;
@@ -116,5 +117,57 @@ public class Plugins3ReplyTests
         Assert.False(record.TryApplySample(context, payload.AsSpan(0, 32), 0x522C, DeviceProbing.Receiver, DateTimeOffset.UtcNow));
         Assert.False(record.TryApplySample(context, payload, 0x1234, DeviceProbing.Receiver, DateTimeOffset.UtcNow));
         Assert.Single(context.Upserts);
+    }
+
+    [Fact]
+    public void KeychronKnownReceiverTakesItsBatteryFromReportSixtyFiveNotFromTheInfoReply()
+    {
+        // Info (report 1): status 1, vendor 0x3434, pid 0xD033, bytes 11/12 unused; report 65: charging 1, level 80.
+        byte[] info = new byte[65], battery = new byte[65];
+        info[1] = 1; info[4] = 1; info[5] = 1; info[7] = 0x34; info[8] = 0x34; info[9] = 0x33; info[10] = 0xD0;
+        battery[1] = 65; battery[4] = 1; battery[11] = 1; battery[12] = 80;
+        var device = new KeychronDouble(new() { [1] = info, [65] = battery });
+
+        var state = App.Devices.DeviceProber2.ProbeDevices(
+            [new App.Devices.InterfaceInfo(device, App.Devices.WireKind.B, new Dictionary<byte, int> { [0] = 65 })],
+            0xD033, () => Environment.TickCount64, CancellationToken.None);
+
+        Assert.Equal("MDMINI03", state.Model.Name);
+        Assert.Equal(new App.Devices.BatteryStatus2(80, true), state.Battery);
+    }
+
+    /// <summary>A receiver interface whose stream answers each written command with the reply for its report byte.</summary>
+    private sealed class KeychronDouble(Dictionary<byte, byte[]> replies) : HidDevice
+    {
+        public readonly Queue<byte[]> Pending = new();
+        public byte[]? ReplyTo(byte[] command) => replies.GetValueOrDefault(command[1]);
+        public override string DevicePath => "hid#vid_3434&pid_d033";
+        public override int VendorID => 0x3434;
+        public override int ProductID => 0xD033;
+        public override int ReleaseNumberBcd => 0;
+        public override int GetMaxInputReportLength() => 65;
+        public override int GetMaxOutputReportLength() => 65;
+        public override int GetMaxFeatureReportLength() => 0;
+        public override string GetFileSystemName() => DevicePath;
+        public override string GetFriendlyName() => "double";
+        protected override DeviceStream OpenDeviceDirectly(OpenConfiguration openConfig) => new KeychronStream(this);
+    }
+
+    private sealed class KeychronStream(KeychronDouble device) : HidStream(device)
+    {
+        public override int ReadTimeout { get; set; }
+        public override int WriteTimeout { get; set; }
+        public override void GetFeature(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override void SetFeature(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (device.ReplyTo(buffer[offset..(offset + count)]) is { } reply) device.Pending.Enqueue(reply);
+        }
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (!device.Pending.TryDequeue(out byte[]? reply)) throw new TimeoutException();
+            reply.CopyTo(buffer, offset);
+            return reply.Length;
+        }
     }
 }
