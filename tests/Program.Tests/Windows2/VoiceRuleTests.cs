@@ -4,6 +4,7 @@ using App.Controls;
 using App.Taskbar;
 using EasyBluetooth.Models;
 using EasyBluetooth.ViewModels;
+using Localization;
 using Xunit;
 
 namespace Program.Tests.Windows2;
@@ -21,6 +22,8 @@ public class VoiceRuleTests : IDisposable
         AppSettings.UseToastNotification = _toast;
         AuthService.SetVipStatus(false, null);
     }
+
+    private static readonly string RulesFile = Path.Combine(AppDataPaths.GetAppDataDirectory(), StringTable.abI());
 
     private static VoiceRuleModel Rule(string? deviceId, int priority, params int[] thresholds)
         => new() { DeviceId = deviceId, Thresholds = thresholds, Priority = priority, Enabled = true };
@@ -62,5 +65,32 @@ public class VoiceRuleTests : IDisposable
         Assert.False(IsLow(31));
         Assert.False(IsLow(-1));
         Assert.False(IsLow(5, unsupported: true));
+    }
+
+    [Fact]
+    public void UnreadableRulesFileIsKeptOnSaveAndOverwrittenOnlyByClear()
+    {
+        AuthService.SetVipStatus(true, DateTime.Now.AddDays(30));
+        File.WriteAllText(RulesFile, "[{");
+        var store = VoiceRuleStore.Instance;
+        store.ReloadRules();
+        Assert.Throws<InvalidOperationException>(() => store.AddRule(Rule("BT-1", 1, 30)));
+        Assert.Equal("[{", File.ReadAllText(RulesFile));
+
+        store.ClearRules();
+        store.AddRule(Rule("BT-1", 1, 30));
+        Assert.Single(store.GetAllRules());
+    }
+
+    [Fact]
+    public void StoredRuleWithEmptyOrMissingThresholdsIsReplacedNotDuplicated()
+    {
+        AuthService.SetVipStatus(true, DateTime.Now.AddDays(30));
+        File.WriteAllText(RulesFile, """[{"DeviceId":"BT-1","Thresholds":[]},{"DeviceId":"BT-2","Thresholds":null}]""");
+        var store = VoiceRuleStore.Instance;
+        store.ReloadRules();
+        store.AddRule(Rule("BT-1", 1, 30));
+        store.AddRule(Rule("BT-2", 1, 40));
+        Assert.Equal(["BT-1", "BT-2"], store.GetAllRules().Select(r => r.DeviceId).Order());
     }
 }
