@@ -2,6 +2,7 @@ using App.Controls;
 using App.Taskbar;
 using Core;
 using EasyBluetooth.Models;
+using Localization;
 using NAudio.Wave;
 using Xunit;
 
@@ -71,6 +72,27 @@ public class VoicePackTests : IDisposable
         finally
         {
             File.Delete(ogg);
+        }
+    }
+
+    [Fact]
+    public void UnreadablePackListIsNotOverwrittenAndIsReadAgainOnceRepaired()
+    {
+        string file = Path.Combine(AppDataPaths.GetAppDataDirectory(), StringTable.aBx());
+        var pack = new VoicePackModel { Name = "a", FileName = "a.pcm" };
+        File.WriteAllText(file, "[{");
+        try
+        {
+            Assert.Throws<InvalidOperationException>(() => VoicePackStore.AddPack(pack));
+            Assert.Equal("[{", File.ReadAllText(file));
+
+            File.WriteAllText(file, "[]");
+            VoicePackStore.AddPack(pack);
+            Assert.Same(pack, VoicePackStore.FindPackById(pack.Id.ToString()));
+        }
+        finally
+        {
+            File.Delete(file);
         }
     }
 }
