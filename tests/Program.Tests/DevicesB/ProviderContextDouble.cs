@@ -9,6 +9,7 @@ internal sealed class ProviderContextDouble : IBatteryProviderContext
 {
     public readonly List<(string Name, string DeviceId, int Battery, string Status, DeviceSource Source, bool IsSuppressed, bool IsCharging)> Upserts = new();
     public readonly List<string> Removed = new();
+    public readonly List<(DeviceSource Source, IReadOnlySet<string> DeviceIds)> Refreshed = new();
 
     public IServiceProvider Services => null!;
 
@@ -28,7 +29,11 @@ internal sealed class ProviderContextDouble : IBatteryProviderContext
         return false;
     }
     public void UpdateDeviceStatus(string oldDeviceId, string newDeviceId, DeviceSource source, string? displayName) { }
-    public Task RefreshSourceAsync(DeviceSource source, IReadOnlySet<string> deviceIds) => Task.CompletedTask;
+    public Task RefreshSourceAsync(DeviceSource source, IReadOnlySet<string> deviceIds)
+    {
+        Refreshed.Add((source, deviceIds));
+        return Task.CompletedTask;
+    }
     public Task RefreshDevicesAsync(IReadOnlySet<string> classicPresentIds) => Task.CompletedTask;
     public Task NotifyDevicesAsync(IReadOnlySet<string> bleIds) => Task.CompletedTask;
     public void ApplyBatteryReport(string name, string deviceId, DeviceSource source, int left, int right, int casePower, string connectionStatus, bool isCharging) { }
