@@ -39,6 +39,23 @@ public class HistoryTests
     }
 
     [Fact]
+    public async Task AliasLinkedToAnAliasIsMergedIntoTheHistoryItsReadsResolveTo()
+    {
+        var cache = new BatteryHistoryCache();
+        string first = "first-" + Guid.NewGuid().ToString("N");
+        string second = "second-" + Guid.NewGuid().ToString("N");
+        string canonical = "canon-" + Guid.NewGuid().ToString("N");
+
+        await cache.RecordSampleAsync(null, first, 55, "Connected");
+        await cache.LinkAliasAsync(first, canonical);
+        await cache.RecordSampleAsync(null, second, 60, "Connected");
+        await cache.LinkAliasAsync(second, first);
+
+        var samples = await cache.GetHistoryAsync(null, second, DateTimeOffset.Now.AddHours(-1));
+        Assert.Equal(new[] { 55, 60 }, samples.Select(sample => sample.BatteryLevel));
+    }
+
+    [Fact]
     public void LastKnownLevelKeepsTheNewestSampleAndBacksUpUnreadableJsonOnce()
     {
         string? stored = "{not json";
