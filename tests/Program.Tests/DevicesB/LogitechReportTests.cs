@@ -88,6 +88,16 @@ public class LogitechReportTests
             && entry.Sources.Contains(EasyBluetooth.Models.DeviceSource.Eweadn));
     }
 
+    [Theory]
+    [InlineData(EasyBluetooth.Models.DeviceSource.WanlingJingji, "Wireless Mouse")]
+    [InlineData(EasyBluetooth.Models.DeviceSource.DarmoShark, "N3 Mouse")]
+    public void CatalogKeywordThatIsOnlySpaceOrDigitsMatchesNoOtherName(EasyBluetooth.Models.DeviceSource source, string name)
+    {
+        var device = new EasyBluetooth.Models.DeviceModel { DeviceId = "dev", Name = name, Source = source };
+
+        Assert.DoesNotContain(new Core.DeviceModelCatalog().FindMatches(device, includeFallback: false), match => match.MatchesName);
+    }
+
     [Fact]
     public void AstroA50ExchangeMatchesTheSequenceOnAnyReader()
     {
