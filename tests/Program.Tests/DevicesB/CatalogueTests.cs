@@ -22,6 +22,24 @@ public class CatalogueTests
     }
 
     [Fact]
+    public void JsonReplyStartingAfterAnUnfinishedOneIsReadFromItsFirstCarrier()
+    {
+        static byte[] Carrier(int index, int count, string json)
+        {
+            byte[] report = new byte[21];
+            report[0] = 0x02; report[1] = report[2] = 0xEE; report[3] = (byte)index; report[4] = (byte)count;
+            System.Text.Encoding.ASCII.GetBytes(json).CopyTo(report, 5);
+            report[19] = report[20] = 0xEF;
+            return report;
+        }
+
+        var parser = new DeviceCatalog.ProtocolParser();
+        Assert.False(parser.TryParseValues(Carrier(0, 2, "{\"Power5\":40,"), 4, out _));
+        Assert.True(parser.TryParseValues(Carrier(0, 1, "{\"Power5\":57}"), 4, out var values));
+        Assert.Equal(57, values["Power5"]);
+    }
+
+    [Fact]
     public void AtkAliasedWiredIdFoldsIntoCanonical()
     {
         Assert.True(DeviceCatalog.DeviceRegistry.TryResolveWiredPid(0x373B, 0x11A6, out ushort pid));
