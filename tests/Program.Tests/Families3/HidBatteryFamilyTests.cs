@@ -81,6 +81,7 @@ public class HidBatteryFamilyTests
         byte[] a950 = { 0x09, 0x04, 0, 0, 0, 0, 45, 0 };
         Assert.True(global::Devices2.ReportProtocols.TryParseBatteryResponse(a950, global::Devices2.ReportProtocols.A950Report08, out reading, out offset, out _));
         Assert.Equal((45, false, 0), (reading.Percent, reading.IsCharging, offset));
+        Assert.False(global::Devices2.ReportProtocols.TryParseBatteryResponse(a950[..7], global::Devices2.ReportProtocols.A950Report08, out _, out _, out _)); // short read ends before the charge byte
     }
 
     private static byte[] DradetecReply(byte sequence, params byte[] tlv)
@@ -103,8 +104,9 @@ public class HidBatteryFamilyTests
 
     // DradetecPlugin (DarmoSharkBatteryProvider): FE frame with TLV payload and CRC; battery item 01, bit 7 = charging.
     [Fact]
-    public void DradetecBatteryItemGivesLevelAndChargeBitAndABadCrcOrOtherSequenceIsRefused()
+    public void DradetecUsbPathIsAcceptedAndItsBatteryItemGivesLevelAndChargeBitAndABadCrcOrOtherSequenceIsRefused()
     {
+        Assert.True(global::Devices2.ReportProtocol.IsSupportedDevice(0x3654, 0x6901, @"\\?\hid#vid_3654&pid_6901&mi_01#7&2a1b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}"));
         byte[] reply = DradetecReply(3, 0x05, 0x01, 0x09, 0x01, 0x01, 0xD5);
         var reading = global::Devices2.ReportProtocol.ParseBatteryReport(reply, 3);
         Assert.Equal((85, true, 15), (reading!.Value.Percent, reading.Value.IsCharging, reading.Value.ReportOffset));
