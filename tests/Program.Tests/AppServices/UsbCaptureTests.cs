@@ -62,9 +62,11 @@ public class UsbCaptureTests
                 server.PacketsRead += batch => { lock (packets) packets.AddRange(batch); };
                 server.Start();
                 Assert.True(await server.WaitStartedAsync(TimeSpan.FromSeconds(5)));
+                Assert.False(await server.WaitConnectedAsync(TimeSpan.FromMilliseconds(200)));
                 using (var client = new NamedPipeClientStream(".", server.PipeName, PipeDirection.Out))
                 {
                     await client.ConnectAsync(5000);
+                    Assert.True(await server.WaitConnectedAsync(TimeSpan.FromSeconds(5)));
                     await client.WriteAsync(Capture());
                 }
                 await server.Completion.WaitAsync(TimeSpan.FromSeconds(5));
@@ -77,6 +79,14 @@ public class UsbCaptureTests
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public async Task CapturePipeToABareFileNameStartsListening()
+    {
+        await using var server = new PipeServer($"capture-{Guid.NewGuid():N}.pcap");
+        server.Start();
+        Assert.True(await server.WaitStartedAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
