@@ -60,4 +60,14 @@ public class DeviceKeyTests
         Assert.False(DeviceIdentity.IsPlaceholderDeviceId("BT_AABBCCDDEEFF"));
         Assert.False(DeviceIdentity.IsPlaceholderDeviceId(@"BTHENUM\{0000111e-0000-1000-8000-00805f9b34fb}_LOCALMFG&0002\7&1&AABBCCDDEEFF_C00000000"));
     }
+
+    [Fact]
+    public void RegistryClaimsTheRegisteredBluetoothDeviceAndNoOtherOne()
+    {
+        static string Instance(string address) => $@"BTHENUM\{{0000111e-0000-1000-8000-00805f9b34fb}}_LOCALMFG&0002\7&1&{address}_C00000000";
+        var registry = new DeviceRegistry();
+        Assert.True(registry.Register("ikf", EasyBluetooth.Models.DeviceSource.Ikf, "ikf-1", [Instance("AABBCCDDEEFF")]));
+        Assert.True(registry.Contains(Instance("AABBCCDDEEFF")));
+        Assert.False(registry.Contains(Instance("112233445566")));
+    }
 }
