@@ -33,7 +33,7 @@ namespace BatteryMonitoring
             try
             {
                 deviceRegistry.ApplyClaim(registration);
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.bIP()}{registration.PluginId}{StringTable.aKD()}{registration.PhysicalKey}"
                     + $"{StringTable.aWd()}{registration.VendorId.ToString(StringTable.hW())}"
                     + $"{StringTable.aWE()}{registration.ProductId.ToString(StringTable.hW())}"
@@ -45,7 +45,7 @@ namespace BatteryMonitoring
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.bIq() + ex.Message, StringTable.bIQ(), StringTable.bIG(), 1535);
+                Logger.Warn(StringTable.bIq() + ex.Message, StringTable.bIQ(), StringTable.bIG(), 1535);
             }
         }
 
@@ -59,7 +59,7 @@ namespace BatteryMonitoring
             try
             {
                 IReadOnlyList<BatteryPromotion> promotions = deviceRegistry.ConfirmRecord(update, DateTimeOffset.UtcNow);
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.bIR()}{update.PluginId}{StringTable.aKD()}{update.PhysicalKey}{StringTable.aKa()}{update.EffectiveRoleKey}"
                     + $"{StringTable.Kp()}{update.ModelKey}{StringTable.HK()}{update.ConfirmedDeviceId}",
                     StringTable.bIr(),
@@ -67,7 +67,7 @@ namespace BatteryMonitoring
                     1549);
                 foreach (BatteryPromotion promotion in promotions)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.bIS()}{promotion.OldDeviceId}{StringTable.bIs()}{promotion.ConfirmedDeviceId}{StringTable.oE()}{promotion.Source}",
                         StringTable.bIr(),
                         StringTable.bIG(),
@@ -77,7 +77,7 @@ namespace BatteryMonitoring
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.bIT() + ex.Message, StringTable.bIr(), StringTable.bIG(), 1560);
+                Logger.Warn(StringTable.bIT() + ex.Message, StringTable.bIr(), StringTable.bIG(), 1560);
             }
         }
 
@@ -169,7 +169,7 @@ namespace BatteryMonitoring
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.bIU() + ex.Message, StringTable.bIu(), StringTable.bIG(), 1635);
+                Logger.Warn(StringTable.bIU() + ex.Message, StringTable.bIu(), StringTable.bIG(), 1635);
             }
         }
 
@@ -230,7 +230,7 @@ namespace BatteryMonitoring
             context.PauseVersion = bluetoothOwnership.GetMaxRevision(context.DeviceId8);
             if (string.IsNullOrEmpty(context.Address))
             {
-                Logger.a($"{StringTable.bIV()}{context.DeviceId8}{StringTable.bIv()}{context.Source5}", StringTable.bIW(), StringTable.bIG(), 1676);
+                Logger.Warn($"{StringTable.bIV()}{context.DeviceId8}{StringTable.bIv()}{context.Source5}", StringTable.bIW(), StringTable.bIG(), 1676);
                 return;
             }
 
@@ -257,7 +257,7 @@ namespace BatteryMonitoring
                 }
                 catch (Exception ex)
                 {
-                    Logger.a(StringTable.bIw() + context.DeviceId8 + StringTable.Pz() + ex.Message, StringTable.bIW(), StringTable.bIG(), 1692);
+                    Logger.Warn(StringTable.bIw() + context.DeviceId8 + StringTable.Pz() + ex.Message, StringTable.bIW(), StringTable.bIG(), 1692);
                 }
 
                 // Registry failures are logged but not applied directly, so a failed registration
@@ -278,11 +278,11 @@ namespace BatteryMonitoring
         {
             if (pluginPolicies.ContainsSource(source))
             {
-                Logger.C(message, StringTable.bIX(), StringTable.bIG(), 1795);
+                Logger.Warn(message, StringTable.bIX(), StringTable.bIG(), 1795);
                 return;
             }
 
-            Logger.A(message, StringTable.bIX(), StringTable.bIG(), 1796);
+            Logger.Info(message, StringTable.bIX(), StringTable.bIG(), 1796);
         }
 
         private static bool MatchesSpecialMarker(string value)
@@ -322,7 +322,7 @@ namespace BatteryMonitoring
             // Unnamed reports are logged and dropped before any entry is written.
             if (string.IsNullOrEmpty(name))
             {
-                Logger.a($"{StringTable.bIy()}{source}{StringTable.bIZ()}{deviceId}{StringTable.aJd()}", StringTable.bIz(), StringTable.bIG(), 1821);
+                Logger.Warn($"{StringTable.bIy()}{source}{StringTable.bIZ()}{deviceId}{StringTable.aJd()}", StringTable.bIz(), StringTable.bIG(), 1821);
                 return;
             }
 
@@ -345,7 +345,7 @@ namespace BatteryMonitoring
         {
             if (string.IsNullOrEmpty(name))
             {
-                Logger.a(StringTable.biA() + deviceId + StringTable.aJd(), StringTable.bia(), StringTable.bIG(), 1838);
+                Logger.Warn(StringTable.biA() + deviceId + StringTable.aJd(), StringTable.bia(), StringTable.bIG(), 1838);
                 return;
             }
 
@@ -403,7 +403,7 @@ namespace BatteryMonitoring
                 return;
             }
 
-            Logger.A(
+            Logger.Info(
                 $"{StringTable.biB()}{initialSnapshot.Name}{StringTable.Lq()}{initialSnapshot.DeviceId}{StringTable.bib()}{initialSnapshot.LeftBattery}"
                 + $"{StringTable.aIl()}{initialSnapshot.RightBattery}{StringTable.aIM()}{initialSnapshot.CaseBattery}",
                 StringTable.bia(),
@@ -477,7 +477,7 @@ namespace BatteryMonitoring
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.biC() + ex.Message, StringTable.bic(), StringTable.bIG(), 1967);
+                Logger.Warn(StringTable.biC() + ex.Message, StringTable.bic(), StringTable.bIG(), 1967);
             }
         }
 
@@ -799,7 +799,7 @@ namespace BatteryMonitoring
 
         public void ApplyIdlePollingSettings()
         {
-            Logger.A(
+            Logger.Info(
                 $"{StringTable.biD()}{AppSettings.PauseBatteryPollingWhenIdleEnabled}{StringTable.bid()}{AppSettings.BatteryPollingIdleTimeoutMinutes}",
                 StringTable.biE(),
                 StringTable.bIG(),

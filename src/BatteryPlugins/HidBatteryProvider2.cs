@@ -58,7 +58,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                 Dictionary<string, List<HidDevice>> groups = GroupDevices(hidDevices, guidsByKey);
 
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     StringTable.GetString12948() +
                     13615.ToString(StringTable.hW()) +
                     StringTable.GetCachedString12636() +
@@ -86,7 +86,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                     foreach (HidDevice device in group)
                     {
-                        global::EasyBluetooth.Services.Logger.A(
+                        global::EasyBluetooth.Services.Logger.Info(
                             StringTable.GetString12949() +
                             state.DisplayName +
                             StringTable.aWd() +
@@ -99,7 +99,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                             StringTable.bZM(),
                             57);
 
-                        global::EasyBluetooth.Services.Logger.A(
+                        global::EasyBluetooth.Services.Logger.Info(
                             StringTable.GetString12950() +
                             device.GetMaxInputReportLength().ToString() +
                             StringTable.BSN() +
@@ -171,7 +171,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                     // than passed to UpsertDevice as a real level.
                     if (TryHandleEmptyReading(context, state, reading))
                     {
-                        global::EasyBluetooth.Services.Logger.A(
+                        global::EasyBluetooth.Services.Logger.Info(
                             StringTable.GetString12951() +
                             state.DisplayName +
                             StringTable.afq() +
@@ -199,7 +199,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                             false,
                             default(DateTimeOffset?));
 
-                        global::EasyBluetooth.Services.Logger.A(
+                        global::EasyBluetooth.Services.Logger.Info(
                             StringTable.GetString12952() +
                             state.DisplayName +
                             StringTable.afq() +
@@ -221,7 +221,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             }
             catch (Exception ex) when (ex is not global::Core.PauseBlockedException)
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     StringTable.GetString12953() + ex.Message,
                     ex,
                     StringTable.GetCachedString12551(),
@@ -272,7 +272,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                     // and its last UI entry is not overwritten with a placeholder.
                     if (!TryReadBattery(group, state, cancellationToken, out BatteryReading reading))
                     {
-                        global::EasyBluetooth.Services.Logger.A(
+                        global::EasyBluetooth.Services.Logger.Info(
                             StringTable.GetString12954() +
                             state.DisplayName +
                             StringTable.HK() +
@@ -315,7 +315,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             }
             catch (Exception ex) when (ex is not global::Core.PauseBlockedException)
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     StringTable.GetString12955() + ex.Message,
                     ex,
                     StringTable.GetCachedString12545(),
@@ -335,7 +335,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             if (!knownKeys.Contains(kvp.Key) &&
                 devices.TryRemove(kvp.Key, out var removed))
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     StringTable.bZl() +
                     removed.DisplayName,
                     StringTable.axi(),
@@ -439,7 +439,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
             if (outputLength < 64)
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}",
                     StringTable.BLF(),
                     StringTable.bZM());
@@ -448,7 +448,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
             if (inputLength < 8)
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}",
                     StringTable.BLF(),
                     StringTable.bZM());
@@ -464,17 +464,17 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             // that worked.
             global::DeviceProtocol3.PayloadDescriptor[] profiles = Pd200wProtocol.GetCandidates(outputLength, state.LastSuccessfulProfileKind);
 
-            global::EasyBluetooth.Services.Logger.A(
+            global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.bZm()}{traceId}{StringTable.bqv()}{state.DisplayName}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}",
                 StringTable.BLF(),
                 StringTable.bZM());
 
-            global::EasyBluetooth.Services.Logger.A(
+            global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.bZm()}{traceId}{StringTable.bqW()}{inputLength}{StringTable.BSN()}{outputLength}{StringTable.BSn()}{featureLength}",
                 StringTable.BLF(),
                 StringTable.bZM());
 
-            global::EasyBluetooth.Services.Logger.A(
+            global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.bZm()}{traceId}{StringTable.bZO()}{state.LastSuccessfulProfileKind?.ToString() ?? StringTable.bqX()}{StringTable.bqx()}{FormatProfiles(profiles)}",
                 StringTable.BLF(),
                 StringTable.bZM());
@@ -483,7 +483,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             {
                 global::DeviceProtocol3.PayloadDescriptor profile = profiles[index];
 
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZo()}{profile.Name}{StringTable.BkA()}{profile.PayloadOffset}{StringTable.alW()}{index + 1}{StringTable.hv()}{profiles.Length}",
                     StringTable.BLF(),
                     StringTable.bZM());
@@ -500,7 +500,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                     // read.
                     state.LastSuccessfulProfileKind = profile.Kind;
 
-                    global::EasyBluetooth.Services.Logger.A(
+                    global::EasyBluetooth.Services.Logger.Info(
                         $"{StringTable.bZm()}{traceId}{StringTable.bZP()}{profile.Name}{StringTable.bqZ()}{changed}",
                         StringTable.BLF(),
                         StringTable.bZM());
@@ -509,7 +509,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 }
             }
 
-            global::EasyBluetooth.Services.Logger.a(
+            global::EasyBluetooth.Services.Logger.Warn(
                 $"{StringTable.bZm()}{traceId}{StringTable.bZp()}{devicePath}{StringTable.bqx()}{FormatProfiles(profiles)}",
                 StringTable.BLF(),
                 StringTable.bZM());
@@ -518,7 +518,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
         }
         catch (Exception ex) when (ex is not global::Core.PauseBlockedException)
         {
-            global::EasyBluetooth.Services.Logger.a(
+            global::EasyBluetooth.Services.Logger.Warn(
                 $"{StringTable.bZm()}{traceId}{StringTable.bnJ()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}{StringTable.afs()}" +
                 ex.Message,
                 StringTable.BLF(),
@@ -546,7 +546,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
         byte[] batteryQuery = Pd200wProtocol.BuildBatteryQuery(profile, device.GetMaxOutputReportLength());
 
-        global::EasyBluetooth.Services.Logger.A(
+        global::EasyBluetooth.Services.Logger.Info(
             $"{StringTable.bZm()}{traceId}{StringTable.bRD()}{profile.Name}{StringTable.bZQ()}{batteryQuery.Length}{StringTable.aFs()}" +
             FormatBytes(batteryQuery),
             StringTable.bRE(),
@@ -563,7 +563,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
         byte[] chargingQuery = Pd200wProtocol.BuildChargingQuery(profile, device.GetMaxOutputReportLength());
 
-        global::EasyBluetooth.Services.Logger.A(
+        global::EasyBluetooth.Services.Logger.Info(
             $"{StringTable.bZm()}{traceId}{StringTable.bZq()}{profile.Name}{StringTable.bZQ()}{chargingQuery.Length}{StringTable.aFs()}" +
             FormatBytes(chargingQuery),
             StringTable.bRE(),
@@ -583,7 +583,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
         }
         else
         {
-            global::EasyBluetooth.Services.Logger.A(
+            global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.bZm()}{traceId}{StringTable.bZR()}{state.LastIsCharging}{StringTable.Wt()}{state.DevicePath}",
                 StringTable.bRE(),
                 StringTable.bZM());
@@ -629,7 +629,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                 if (read <= 0)
                 {
-                    global::EasyBluetooth.Services.Logger.A(
+                    global::EasyBluetooth.Services.Logger.Info(
                         $"{StringTable.bZm()}{traceId}{StringTable.bZr()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.Wt()}{state.DevicePath}",
                         StringTable.bZS(),
                         StringTable.bZM());
@@ -641,7 +641,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 // Only the bytes actually read are passed to the parser.
                 byte[] frame = buffer.Take(read).ToArray();
 
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZs()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.afp()}{read}{StringTable.aFs()}" +
                     FormatBytes(frame),
                     StringTable.bZS(),
@@ -653,7 +653,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                         out int offset,
                         out string reason))
                 {
-                    global::EasyBluetooth.Services.Logger.A(
+                    global::EasyBluetooth.Services.Logger.Info(
                         $"{StringTable.bZm()}{traceId}{StringTable.bZT()}{profile.Name}{StringTable.aFA()}{offset}{StringTable.afq()}{level.Percent}{StringTable.Wt()}{state.DevicePath}",
                         StringTable.bZS(),
                         StringTable.bZM());
@@ -661,14 +661,14 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                     return true;
                 }
 
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZt()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.VY()}{reason}{StringTable.Wt()}{state.DevicePath}",
                     StringTable.bZS(),
                     StringTable.bZM());
             }
             catch (TimeoutException)
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZU()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.aGe()}{stream.ReadTimeout}{StringTable.Wt()}{state.DevicePath}",
                     StringTable.bZS(),
                     StringTable.bZM());
@@ -682,7 +682,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             }
         }
 
-        global::EasyBluetooth.Services.Logger.a(
+        global::EasyBluetooth.Services.Logger.Warn(
             $"{StringTable.bZm()}{traceId}{StringTable.bRI()}{profile.Name}{StringTable.bNU()}{3000}{StringTable.Wt()}{state.DevicePath}",
             StringTable.bZS(),
             StringTable.bZM());
@@ -723,7 +723,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                 if (read <= 0)
                 {
-                    global::EasyBluetooth.Services.Logger.A(
+                    global::EasyBluetooth.Services.Logger.Info(
                         $"{StringTable.bZm()}{traceId}{StringTable.bZu()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.Wt()}{state.DevicePath}",
                         StringTable.bZV(),
                         StringTable.bZM());
@@ -732,7 +732,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                 byte[] frame = buffer.Take(read).ToArray();
 
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZv()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.afp()}{read}{StringTable.aFs()}" +
                     FormatBytes(frame),
                     StringTable.bZV(),
@@ -744,7 +744,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                         out int offset,
                         out string reason))
                 {
-                    global::EasyBluetooth.Services.Logger.A(
+                    global::EasyBluetooth.Services.Logger.Info(
                         $"{StringTable.bZm()}{traceId}{StringTable.bZW()}{profile.Name}{StringTable.aFA()}{offset}{StringTable.bmR()}{charging.State.ToString(StringTable.aBN())}{StringTable.aGD()}{charging.IsCharging}{StringTable.Wt()}{state.DevicePath}",
                         StringTable.bZV(),
                         StringTable.bZM());
@@ -752,14 +752,14 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                     return true;
                 }
 
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZw()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.VY()}{reason}{StringTable.Wt()}{state.DevicePath}",
                     StringTable.bZV(),
                     StringTable.bZM());
             }
             catch (TimeoutException)
             {
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.bZm()}{traceId}{StringTable.bZX()}{profile.Name}{StringTable.alW()}{attempt}{StringTable.aGe()}{stream.ReadTimeout}{StringTable.Wt()}{state.DevicePath}",
                     StringTable.bZV(),
                     StringTable.bZM());
@@ -771,7 +771,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             }
         }
 
-        global::EasyBluetooth.Services.Logger.a(
+        global::EasyBluetooth.Services.Logger.Warn(
             $"{StringTable.bZm()}{traceId}{StringTable.bZx()}{profile.Name}{StringTable.bNU()}{3000}{StringTable.Wt()}{state.DevicePath}",
             StringTable.bZV(),
             StringTable.bZM());
@@ -806,7 +806,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             return false;
         }
 
-        global::EasyBluetooth.Services.Logger.A(
+        global::EasyBluetooth.Services.Logger.Info(
             $"{StringTable.bZY()}{state.DisplayName}{StringTable.HK()}{state.DeviceId}{StringTable.bZy()}{reading.ChargingFrameSeen}",
             StringTable.bZZ(),
             StringTable.bZM());

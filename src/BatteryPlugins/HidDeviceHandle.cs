@@ -160,7 +160,7 @@ namespace BatteryPlugins
 
         private void LogDevice(string detail)
         {
-            Logger.b(
+            Logger.Debug(
                 $"{StringTable.byc()}{detail}{StringTable.aKD()}{PhysicalKey}{StringTable.Wt()}{Path}",
                 StringTable.byD(),
                 StringTable.byd(),

@@ -154,10 +154,6 @@ namespace DeviceProfiles
     internal static class CandidatePublisher
     {
         // The providers call Bind under these names too.
-        internal static void A(IBatteryProviderContext context, DeviceRegistration registration,
-            string? verifiedDeviceId = null, string? verifiedDisplayName = null)
-            => Bind(context, registration, verifiedDeviceId, verifiedDisplayName);
-
         internal static void Apply(IBatteryProviderContext context, DeviceRegistration registration,
             string? verifiedDeviceId = null, string? verifiedDisplayName = null)
             => Bind(context, registration, verifiedDeviceId, verifiedDisplayName);

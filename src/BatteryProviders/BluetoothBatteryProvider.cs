@@ -171,10 +171,10 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
                     {
                         continue;
                     }
-                    global::EasyBluetooth.Services.Logger.b(StringTable.GetCachedString12467() + args.BluetoothAddress.ToString(StringTable.BbC()) + StringTable.GetCachedString12468() + advertisement.dataLength + StringTable.Cpu() + advertisement.rawHex, StringTable.GetCachedString12470(), StringTable.bLZ(), 174);
+                    global::EasyBluetooth.Services.Logger.Debug(StringTable.GetCachedString12467() + args.BluetoothAddress.ToString(StringTable.BbC()) + StringTable.GetCachedString12468() + advertisement.dataLength + StringTable.Cpu() + advertisement.rawHex, StringTable.GetCachedString12470(), StringTable.bLZ(), 174);
                     if (!string.IsNullOrWhiteSpace(failReason))
                     {
-                        global::EasyBluetooth.Services.Logger.b(string.Concat(StringTable.GetCachedString12471(), failReason), StringTable.GetCachedString12470(), StringTable.bLZ(), 177);
+                        global::EasyBluetooth.Services.Logger.Debug(string.Concat(StringTable.GetCachedString12471(), failReason), StringTable.GetCachedString12470(), StringTable.bLZ(), 177);
                     }
                     continue;
                 }
@@ -191,14 +191,14 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
                 bool logDiagnostics = verbose && (!throttled || ShouldLogDiagnostics());
                 if (logDiagnostics)
                 {
-                    global::EasyBluetooth.Services.Logger.b(StringTable.GetCachedString12472() + args.BluetoothAddress.ToString(StringTable.BbC()) + StringTable.GetCachedString12468() + advertisement.dataLength + StringTable.Cpu() + advertisement.rawHex, StringTable.GetCachedString12470(), StringTable.bLZ(), 198);
+                    global::EasyBluetooth.Services.Logger.Debug(StringTable.GetCachedString12472() + args.BluetoothAddress.ToString(StringTable.BbC()) + StringTable.GetCachedString12468() + advertisement.dataLength + StringTable.Cpu() + advertisement.rawHex, StringTable.GetCachedString12470(), StringTable.bLZ(), 198);
                     string addressState = FormatConnection(addressConnected);
                     string contextState = FormatConnection(contextConnected);
                     string componentStatus = StringTable.GetCachedString12473() + DescribeComponentStatus(advertisement.leftRaw) + StringTable.aIl() + DescribeComponentStatus(advertisement.rightRaw) + StringTable.aIM() + DescribeComponentStatus(advertisement.caseRaw);
-                    global::EasyBluetooth.Services.Logger.b(StringTable.GetCachedString12474() + device.modelName + StringTable.GetCachedString12475() + device.modelId.ToString(StringTable.hW()) + StringTable.GetCachedString12476() + device.modelId.ToString(StringTable.hW()) + StringTable.GetCachedString12477() + StringTable.GetCachedString12478() + advertisement.leftRaw + StringTable.aci() + device.leftPercent + StringTable.GetCachedString12479() + advertisement.rightRaw + StringTable.aci() + device.rightPercent + StringTable.GetCachedString12480() + StringTable.GetCachedString12481() + advertisement.caseRaw + StringTable.aci() + device.casePercent + StringTable.GetCachedString12482() + device.isCharging + StringTable.VY() + StringTable.GetCachedString12483() + advertisement.isFlipped + StringTable.GetCachedString12484() + advertisement.chargeStatusRaw.ToString(StringTable.aBN()) + StringTable.VY() + componentStatus + StringTable.GetCachedString12485() + addressState + StringTable.GetCachedString12486() + contextState, StringTable.GetCachedString12470(), StringTable.bLZ(), 205);
+                    global::EasyBluetooth.Services.Logger.Debug(StringTable.GetCachedString12474() + device.modelName + StringTable.GetCachedString12475() + device.modelId.ToString(StringTable.hW()) + StringTable.GetCachedString12476() + device.modelId.ToString(StringTable.hW()) + StringTable.GetCachedString12477() + StringTable.GetCachedString12478() + advertisement.leftRaw + StringTable.aci() + device.leftPercent + StringTable.GetCachedString12479() + advertisement.rightRaw + StringTable.aci() + device.rightPercent + StringTable.GetCachedString12480() + StringTable.GetCachedString12481() + advertisement.caseRaw + StringTable.aci() + device.casePercent + StringTable.GetCachedString12482() + device.isCharging + StringTable.VY() + StringTable.GetCachedString12483() + advertisement.isFlipped + StringTable.GetCachedString12484() + advertisement.chargeStatusRaw.ToString(StringTable.aBN()) + StringTable.VY() + componentStatus + StringTable.GetCachedString12485() + addressState + StringTable.GetCachedString12486() + contextState, StringTable.GetCachedString12470(), StringTable.bLZ(), 205);
                     if (!string.IsNullOrWhiteSpace(state.deviceNames))
                     {
-                        global::EasyBluetooth.Services.Logger.b(StringTable.GetCachedString12487() + state.deviceNames, StringTable.GetCachedString12470(), StringTable.bLZ(), 212);
+                        global::EasyBluetooth.Services.Logger.Debug(StringTable.GetCachedString12487() + state.deviceNames, StringTable.GetCachedString12470(), StringTable.bLZ(), 212);
                     }
                 }
 
@@ -210,7 +210,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
                 {
                     if (logDiagnostics)
                     {
-                        global::EasyBluetooth.Services.Logger.b(StringTable.GetCachedString12488() + FormatConnection(addressConnected) + StringTable.GetCachedString12489() + FormatConnection(contextConnected) + StringTable.GetCachedString12490() + args.BluetoothAddress.ToString(StringTable.BbC()) + StringTable.GetCachedString12491() + device.modelName + StringTable.GetCachedString12492() + device.modelId.ToString(StringTable.hW()) + StringTable.StringAt687(), StringTable.GetCachedString12470(), StringTable.bLZ(), 219);
+                        global::EasyBluetooth.Services.Logger.Debug(StringTable.GetCachedString12488() + FormatConnection(addressConnected) + StringTable.GetCachedString12489() + FormatConnection(contextConnected) + StringTable.GetCachedString12490() + args.BluetoothAddress.ToString(StringTable.BbC()) + StringTable.GetCachedString12491() + device.modelName + StringTable.GetCachedString12492() + device.modelId.ToString(StringTable.hW()) + StringTable.StringAt687(), StringTable.GetCachedString12470(), StringTable.bLZ(), 219);
                     }
 
                     string addressKey = BuildAddressKey(args.BluetoothAddress, device.modelId);
@@ -589,7 +589,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
         {
             lastLoggedThreshold = threshold;
             lastThresholdLog = now;
-            global::EasyBluetooth.Services.Logger.b(StringTable.bLx() + threshold + StringTable.bLY() + message, StringTable.bLy(), StringTable.bLZ(), 591);
+            global::EasyBluetooth.Services.Logger.Debug(StringTable.bLx() + threshold + StringTable.bLY() + message, StringTable.bLy(), StringTable.bLZ(), 591);
         }
     }
 

@@ -33,7 +33,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
             try
             {
                 var matches = CollectDevices(physicalKeys);
-                Logger.A($"{StringTable.CXy()}{13853.ToString(StringTable.hW())}{StringTable.CXZ()}{matches.Count}", StringTable.GetCachedString12551(), StringTable.CGV(), 33);
+                Logger.Info($"{StringTable.CXy()}{13853.ToString(StringTable.hW())}{StringTable.CXZ()}{matches.Count}", StringTable.GetCachedString12551(), StringTable.CGV(), 33);
 
                 // The set is built from every matched group, including groups that are skipped, so
                 // a known device whose read fails this scan is not removed.
@@ -71,8 +71,8 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
 
                     foreach (var stream in streams)
                     {
-                        Logger.A($"{StringTable.CXz()}{device.DisplayName}{StringTable.aWd()}{stream.VendorID.ToString(StringTable.hW())}{StringTable.aWE()}{stream.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{stream.DevicePath}", StringTable.GetCachedString12551(), StringTable.CGV(), 64);
-                        Logger.A($"{StringTable.CxA()}{stream.GetMaxInputReportLength()}{StringTable.BSN()}{stream.GetMaxOutputReportLength()}{StringTable.BSn()}{stream.GetMaxFeatureReportLength()}", StringTable.GetCachedString12551(), StringTable.CGV(), 65);
+                        Logger.Info($"{StringTable.CXz()}{device.DisplayName}{StringTable.aWd()}{stream.VendorID.ToString(StringTable.hW())}{StringTable.aWE()}{stream.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{stream.DevicePath}", StringTable.GetCachedString12551(), StringTable.CGV(), 64);
+                        Logger.Info($"{StringTable.CxA()}{stream.GetMaxInputReportLength()}{StringTable.BSN()}{stream.GetMaxOutputReportLength()}{StringTable.BSn()}{stream.GetMaxFeatureReportLength()}", StringTable.GetCachedString12551(), StringTable.CGV(), 65);
                     }
 
                     // A device that has already been verified is not queried again during a scan.
@@ -92,7 +92,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                     // scan tries it again and it is not put in the UI without a reading.
                     if (!TryReadBattery(streams, device, cancellationToken, out var reading))
                     {
-                        Logger.A(StringTable.Cxa() + device.DisplayName + StringTable.HK() + device.DeviceId, StringTable.GetCachedString12551(), StringTable.CGV(), 81);
+                        Logger.Info(StringTable.Cxa() + device.DisplayName + StringTable.HK() + device.DeviceId, StringTable.GetCachedString12551(), StringTable.CGV(), 81);
                         continue;
                     }
 
@@ -103,14 +103,14 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                     device.UiReported = true;
                     context.UpsertDevice(device.DisplayName, device.DeviceId, reading.Percent, reading.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.Finalmouse, false, false, false, reading.IsCharging);
 
-                    Logger.A($"{StringTable.CxB()}{device.DisplayName}{StringTable.afq()}{reading.Percent}{StringTable.Cxb()}{reading.VoltageMv}{StringTable.CxC()}{reading.IsCharging}", StringTable.GetCachedString12551(), StringTable.CGV(), 99);
+                    Logger.Info($"{StringTable.CxB()}{device.DisplayName}{StringTable.afq()}{reading.Percent}{StringTable.Cxb()}{reading.VoltageMv}{StringTable.CxC()}{reading.IsCharging}", StringTable.GetCachedString12551(), StringTable.CGV(), 99);
                 }
 
                 RemoveMissingDevices(activeDeviceIds);
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(StringTable.Cxc() + ex.Message, ex, StringTable.GetCachedString12551(), StringTable.CGV(), 106);
+                Logger.Info(StringTable.Cxc() + ex.Message, ex, StringTable.GetCachedString12551(), StringTable.CGV(), 106);
             }
         }, cancellationToken).ConfigureAwait(false);
     }
@@ -150,7 +150,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                     device.DisplayName = ResolveDisplayName(streams);
                     if (!TryReadBattery(streams, device, cancellationToken, out var reading))
                     {
-                        Logger.A(StringTable.CxD() + device.DisplayName + StringTable.HK() + device.DeviceId, StringTable.GetCachedString12545(), StringTable.CGV(), 144);
+                        Logger.Info(StringTable.CxD() + device.DisplayName + StringTable.HK() + device.DeviceId, StringTable.GetCachedString12545(), StringTable.CGV(), 144);
                         // On a failed read the update is published as flagged and the cached
                         // charging state is kept, so the last known values are not lost.
                         BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, device.DisplayName, device.DeviceId, DeviceSource.Finalmouse, StringTable.Qz());
@@ -167,7 +167,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(StringTable.Cxd() + ex.Message, ex, StringTable.GetCachedString12545(), StringTable.CGV(), 166);
+                Logger.Info(StringTable.Cxd() + ex.Message, ex, StringTable.GetCachedString12545(), StringTable.CGV(), 166);
             }
         }, cancellationToken).ConfigureAwait(false);
     }
@@ -190,7 +190,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                 continue;
             }
 
-            Logger.A(StringTable.CGu() + removedDevice.DisplayName, StringTable.axi(), StringTable.CGV(), 182);
+            Logger.Info(StringTable.CGu() + removedDevice.DisplayName, StringTable.axi(), StringTable.CGV(), 182);
             // RemoveDevice is skipped while no scan or refresh has set the context yet.
             _context?.RemoveDevice(removedDevice.DeviceId);
         }
@@ -270,7 +270,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
         // the largest score in ScoreStream.
         if (outputLength < 64)
         {
-            Logger.A(
+            Logger.Info(
                 $"{StringTable.CGv()}{probeId}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}",
                 StringTable.BLF(),
                 StringTable.CGV(),
@@ -282,7 +282,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
         // stream is not opened.
         if (inputLength < 6)
         {
-            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 249);
+            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 249);
             return false;
         }
 
@@ -294,14 +294,14 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
             var batteryRequest = FrameProtocol.GetBatteryQuery();
             var stateRequest = FrameProtocol.GetChargingQuery();
 
-            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.CGW()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 259);
-            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.bqW()}{inputLength}{StringTable.BSN()}{outputLength}{StringTable.BSn()}{featureLength}", StringTable.BLF(), StringTable.CGV(), 260);
-            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.CGw()}{batteryRequest.Length}{StringTable.aFs()}{FormatHex(batteryRequest)}", StringTable.BLF(), StringTable.CGV(), 261);
+            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.CGW()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 259);
+            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.bqW()}{inputLength}{StringTable.BSN()}{outputLength}{StringTable.BSn()}{featureLength}", StringTable.BLF(), StringTable.CGV(), 260);
+            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.CGw()}{batteryRequest.Length}{StringTable.aFs()}{FormatHex(batteryRequest)}", StringTable.BLF(), StringTable.CGV(), 261);
             // Both queries are sent before any read, so the loop below collects the two replies in
             // whatever order they arrive.
             stream.Write(batteryRequest);
 
-            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.CGX()}{stateRequest.Length}{StringTable.aFs()}{FormatHex(stateRequest)}", StringTable.BLF(), StringTable.CGV(), 263);
+            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.CGX()}{stateRequest.Length}{StringTable.aFs()}{FormatHex(stateRequest)}", StringTable.BLF(), StringTable.CGV(), 263);
             stream.Write(stateRequest);
 
             var readBufferLength = Math.Max(inputLength, 64);
@@ -329,12 +329,12 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                     var bytesRead = stream.Read(buffer, 0, buffer.Length);
                     if (bytesRead <= 0)
                     {
-                        Logger.A($"{StringTable.CGv()}{probeId}{StringTable.CcQ()}{readCount}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 286);
+                        Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.CcQ()}{readCount}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 286);
                     }
                     else
                     {
                         var payload = buffer.Take(bytesRead).ToArray();
-                        Logger.A($"{StringTable.CGv()}{probeId}{StringTable.afP()}{readCount}{StringTable.afp()}{bytesRead}{StringTable.aFs()}{FormatHex(payload)}", StringTable.BLF(), StringTable.CGV(), 291);
+                        Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.afP()}{readCount}{StringTable.afp()}{bytesRead}{StringTable.aFs()}{FormatHex(payload)}", StringTable.BLF(), StringTable.CGV(), 291);
 
                         var hasUsefulFrame = false;
                         var summary = string.Empty;
@@ -348,7 +348,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                             percent = batteryPacket.Percent;
                             voltageMv = batteryPacket.VoltageMv;
                             hasUsefulFrame = true;
-                            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.CGx()}{payloadLength}{StringTable.CGY()}{voltageMv}{StringTable.CGy()}{percent}{StringTable.bOf()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 303);
+                            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.CGx()}{payloadLength}{StringTable.CGY()}{voltageMv}{StringTable.CGy()}{percent}{StringTable.bOf()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 303);
                         }
 
                         if (FrameProtocol.TryParseCharging(payload, out var statePacket, out var stateFrameLength, out stateSummary))
@@ -356,7 +356,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                             hasChargingFrame = true;
                             isCharging = statePacket.IsCharging;
                             hasUsefulFrame = true;
-                            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.CGZ()}{stateFrameLength}{StringTable.bmR()}{statePacket.State.ToString(StringTable.aBN())}{StringTable.aGD()}{isCharging}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 311);
+                            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.CGZ()}{stateFrameLength}{StringTable.bmR()}{statePacket.State.ToString(StringTable.aBN())}{StringTable.aGD()}{isCharging}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 311);
                         }
 
                         // Return as soon as both answers have arrived; otherwise keep reading
@@ -369,13 +369,13 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
 
                         if (!hasUsefulFrame)
                         {
-                            Logger.A($"{StringTable.CGv()}{probeId}{StringTable.Ccq()}{readCount}{StringTable.afq()}{summary}{StringTable.aGD()}{stateSummary}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 322);
+                            Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.Ccq()}{readCount}{StringTable.afq()}{summary}{StringTable.aGD()}{stateSummary}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 322);
                         }
                     }
                 }
                 catch (TimeoutException)
                 {
-                    Logger.A($"{StringTable.CGv()}{probeId}{StringTable.bmh()}{readCount}{StringTable.aGe()}{((Stream)stream).ReadTimeout}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 328);
+                    Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.bmh()}{readCount}{StringTable.aGe()}{((Stream)stream).ReadTimeout}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 328);
                 }
 
                 if (stopwatch.ElapsedMilliseconds < 3000)
@@ -391,19 +391,19 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
                 // lastIsCharging, and ChargingFrameSeen is false.
                 if (!hasChargingFrame)
                 {
-                    Logger.A($"{StringTable.CGv()}{probeId}{StringTable.bZR()}{lastIsCharging}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 341);
+                    Logger.Info($"{StringTable.CGv()}{probeId}{StringTable.bZR()}{lastIsCharging}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 341);
                 }
 
                 reading = new BatteryReading(percent, isCharging, voltageMv, hasChargingFrame);
                 return true;
             }
 
-            Logger.a($"{StringTable.CGv()}{probeId}{StringTable.CGz()}{3000}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 348);
+            Logger.Warn($"{StringTable.CGv()}{probeId}{StringTable.CGz()}{3000}{StringTable.Wt()}{devicePath}", StringTable.BLF(), StringTable.CGV(), 348);
             return false;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.a($"{StringTable.CGv()}{probeId}{StringTable.bnJ()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}{StringTable.afs()}{ex.Message}", StringTable.BLF(), StringTable.CGV(), 353);
+            Logger.Warn($"{StringTable.CGv()}{probeId}{StringTable.bnJ()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}{StringTable.afs()}{ex.Message}", StringTable.BLF(), StringTable.CGV(), 353);
             return false;
         }
     }

@@ -109,7 +109,7 @@ internal sealed class BatteryProvider : PrimaryBatteryProvider, IBatteryProvider
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
-            Logger.a(StringTable.CachedString13661() + ex.GetType().Name + StringTable.zk(), StringTable.GetCachedString12551(), StringTable.CVL(), 60);
+            Logger.Warn(StringTable.CachedString13661() + ex.GetType().Name + StringTable.zk(), StringTable.GetCachedString12551(), StringTable.CVL(), 60);
             return;
         }
 
@@ -181,7 +181,7 @@ internal sealed class BatteryProvider : PrimaryBatteryProvider, IBatteryProvider
 
             dongle.IsStale = true;
             context.UpsertDevice(StringTable.Cdb(), dongle.Id, -1, StringTable.Qx(), DeviceSource.Ikf, false, false, false, false, true, null);
-            Logger.b(StringTable.CVk(), StringTable.zd(), StringTable.CVL(), 108);
+            Logger.Debug(StringTable.CVk(), StringTable.zd(), StringTable.CVL(), 108);
         }
 
         if (activeScan?.IsRunning == true)
@@ -191,7 +191,7 @@ internal sealed class BatteryProvider : PrimaryBatteryProvider, IBatteryProvider
             if (!warnedNoDonglePresent && devices.Count == 0 && now - scanStartedAt >= StaleAfter)
             {
                 warnedNoDonglePresent = true;
-                Logger.b(StringTable.CVl(), StringTable.zd(), StringTable.CVL(), 116);
+                Logger.Debug(StringTable.CVl(), StringTable.zd(), StringTable.CVL(), 116);
             }
 
             return true;
@@ -212,7 +212,7 @@ internal sealed class BatteryProvider : PrimaryBatteryProvider, IBatteryProvider
             // A callback can run after the scan stopped; the generation keeps it out of the next scan.
             activeScan = createScan(update => Apply(generation, update));
             activeScan.Run();
-            Logger.b(StringTable.CVM(), StringTable.zd(), StringTable.CVL(), 129);
+            Logger.Debug(StringTable.CVM(), StringTable.zd(), StringTable.CVL(), 129);
 
             return true;
         }
@@ -221,7 +221,7 @@ internal sealed class BatteryProvider : PrimaryBatteryProvider, IBatteryProvider
             // A scan that threw during creation or Run is disposed and the generation advanced, so
             // none of its callbacks are applied.
             StopScan();
-            Logger.a(StringTable.CVm() + ex.GetType().Name + StringTable.zk(), StringTable.zd(), StringTable.CVL(), 135);
+            Logger.Warn(StringTable.CVm() + ex.GetType().Name + StringTable.zk(), StringTable.zd(), StringTable.CVL(), 135);
 
             return false;
         }
@@ -441,7 +441,7 @@ internal sealed class BatteryProvider : PrimaryBatteryProvider, IBatteryProvider
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.CVo() + ex.GetType().Name + StringTable.zk(), StringTable.CVP(), StringTable.CVL(), 251);
+            Logger.Warn(StringTable.CVo() + ex.GetType().Name + StringTable.zk(), StringTable.CVP(), StringTable.CVL(), 251);
         }
     }
 

@@ -178,7 +178,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                                        DeviceProtocol4.IsValidAckReport(descriptor.ReportsUseID, report.ReportID, report.Length, true)) &&
                                    maxOutputLength == requiredBufferSize;
 
-                    Logger.A($"[{sessionId}] [CHECK] {entry.Id} on path: {device.DevicePath}, "
+                    Logger.Info($"[{sessionId}] [CHECK] {entry.Id} on path: {device.DevicePath}, "
                              + $"Input: {maxInputLength}, Output: {maxOutputLength}, Feature: {device.GetMaxFeatureReportLength()}, "
                              + $"UsesID: {descriptor.ReportsUseID}(RequiredBufferSize: {requiredBufferSize}), "
                              + $"IsSuitableForRead: {canRead}, IsSuitableForWrite: {canWrite}");
@@ -201,7 +201,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    Logger.a($"[{sessionId}] Failed to open device {device.DevicePath}: {ex.HResult:X8} - {ex.Message}");
+                    Logger.Warn($"[{sessionId}] Failed to open device {device.DevicePath}: {ex.HResult:X8} - {ex.Message}");
                 }
             }
 
@@ -241,7 +241,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
                     ThrowIfCancelled(cancellationToken);
                     var report = DeviceProtocol4.BuildQueryReport(output.Item2);
-                    Logger.A($"{StringTable.CnM()}{sessionId}{StringTable.CnQ()}{entry.Id}"
+                    Logger.Info($"{StringTable.CnM()}{sessionId}{StringTable.CnQ()}{entry.Id}"
                              + $"{StringTable.GetCachedString12603()}{output.Item2}{StringTable.aGa()}{report.Length}"
                              + $"{StringTable.GetCachedString12604()}{output.Item1.DevicePath}"
                              + $"{StringTable.aFs()}{Convert.ToHexString(report)}");
@@ -272,7 +272,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 cancellationToken,
                 (isWrite, index, ex) =>
                 {
-                    Logger.a($"{StringTable.CnM()}{sessionId}{StringTable.xC()}{(isWrite ? StringTable.bnV() : StringTable.vf())}"
+                    Logger.Warn($"{StringTable.CnM()}{sessionId}{StringTable.xC()}{(isWrite ? StringTable.bnV() : StringTable.vf())}"
                              + $"{StringTable.GetCachedString12600()}{entry.Id}{StringTable.Wt()}"
                              + $"{(isWrite ? outputs[index].Item1.DevicePath : inputs[index].Item1.DevicePath)}"
                              + $"{StringTable.aWG()}{(ex as Win32Exception)?.NativeErrorCode ?? ex.HResult}"
@@ -288,7 +288,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     var response = hasHeader && data.Length > offset + 8
                         ? data[offset + 8].ToString(StringTable.aBN())
                         : StringTable.Pr();
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CnM()}{sessionId}{StringTable.GetCachedString12601()}{entry.Id}"
                         + $"{StringTable.alW()}{packetCount}{StringTable.Wt()}{inputs[index].Item1.DevicePath}"
                         + $"{StringTable.aGa()}{data.Length}{StringTable.aFs()}{payload}"
@@ -307,7 +307,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
             }
             else
             {
-                Logger.A($"[{sessionId}] Battery query failed (success: {writerIndex >= 0}) at attempt {packetCount}, for {stopwatch.ElapsedMilliseconds}");
+                Logger.Info($"[{sessionId}] Battery query failed (success: {writerIndex >= 0}) at attempt {packetCount}, for {stopwatch.ElapsedMilliseconds}");
             }
 
             return success;

@@ -123,7 +123,7 @@ using Localization2;
 
             var context = StoreContext.GetDefault();
             StoreAppLicense appLicense = await context.GetAppLicenseAsync().AsTask(cancellationToken).ConfigureAwait(false);
-            global::EasyBluetooth.Services.Logger.A(StringTable.cAA() + appLicense.IsActive + StringTable.cAa() + (appLicense.AddOnLicenses?.Count ?? 0) + StringTable.cAB() + DescribeAddOns(appLicense), StringTable.aiL(), StringTable.cAb(), 133);
+            global::EasyBluetooth.Services.Logger.Info(StringTable.cAA() + appLicense.IsActive + StringTable.cAa() + (appLicense.AddOnLicenses?.Count ?? 0) + StringTable.cAB() + DescribeAddOns(appLicense), StringTable.aiL(), StringTable.cAb(), 133);
 
             bool legacyVipOwned = false;
             bool legacyAddonOwned = false;
@@ -152,7 +152,7 @@ using Localization2;
                     // An ExtendedError is logged but the returned Products are still examined.
                     if (queryResult.ExtendedError != null && queryResult.ExtendedError.HResult != 0)
                     {
-                        global::EasyBluetooth.Services.Logger.a(StringTable.cAD() + queryResult.ExtendedError.HResult.ToString(StringTable.StringAt653()) + StringTable.StringAt654() + queryResult.ExtendedError.Message, StringTable.aiL(), StringTable.cAb(), 167);
+                        global::EasyBluetooth.Services.Logger.Warn(StringTable.cAD() + queryResult.ExtendedError.HResult.ToString(StringTable.StringAt653()) + StringTable.StringAt654() + queryResult.ExtendedError.Message, StringTable.aiL(), StringTable.cAb(), 167);
                     }
 
                     // Only flags still false are updated, so a collection miss never clears
@@ -172,11 +172,11 @@ using Localization2;
                         proOwned = ContainsProduct(queryResult.Products, proProductId);
                     }
 
-                    global::EasyBluetooth.Services.Logger.A(StringTable.cAd() + legacyVipOwned + StringTable.cAE() + legacyAddonOwned + StringTable.cAe() + proOwned + StringTable.cAF() + (queryResult.Products?.Count ?? 0), StringTable.aiL(), StringTable.cAb(), 185);
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.cAd() + legacyVipOwned + StringTable.cAE() + legacyAddonOwned + StringTable.cAe() + proOwned + StringTable.cAF() + (queryResult.Products?.Count ?? 0), StringTable.aiL(), StringTable.cAb(), 185);
                 }
                 catch (Exception ex)
                 {
-                    global::EasyBluetooth.Services.Logger.a(StringTable.cAf() + ex.GetType().Name + StringTable.StringAt652() + ex.HResult.ToString(StringTable.StringAt653()) + StringTable.StringAt654() + ex.Message, StringTable.aiL(), StringTable.cAb(), 190);
+                    global::EasyBluetooth.Services.Logger.Warn(StringTable.cAf() + ex.GetType().Name + StringTable.StringAt652() + ex.HResult.ToString(StringTable.StringAt653()) + StringTable.StringAt654() + ex.Message, StringTable.aiL(), StringTable.cAb(), 190);
                 }
             }
 

@@ -100,7 +100,7 @@ public static class ExportSelectionStore
         }
         catch (JsonException ex)
         {
-            Logger.a("导出设备设置 JSON 格式无效: " + ex.Message, "Settings", StringTable.vG(), 80);
+            Logger.Warn("导出设备设置 JSON 格式无效: " + ex.Message, "Settings", StringTable.vG(), 80);
             // Invalid JSON falls back to custom mode with empty lists, so nothing is exported
             // rather than every device.
             return new ExportDeviceSelectionState

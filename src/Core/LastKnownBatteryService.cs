@@ -36,7 +36,7 @@ internal static class LastKnownBatteryService
               static () => AppSettings.LastKnownBatteryCacheJson,
               static json => AppSettings.LastKnownBatteryCacheJson = json,
               static json => AppSettings.LastKnownBatteryCacheRecoveryJson = json,
-              static message => Logger.a(message, StringTable.bki(),
+              static message => Logger.Warn(message, StringTable.bki(),
                                          StringTable.bkJ(), 14));
 
     /// <summary>

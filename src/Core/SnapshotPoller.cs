@@ -71,7 +71,7 @@ internal sealed class SnapshotPoller : IDisposable
             // restart.
             if (_loopTask != null && !_loopTask.IsCompleted)
             {
-                Logger.A(
+                Logger.Info(
                     $"统一 API 导出请求已合并: rtss={rtss}, aida={aida}",
                     StringTable.vI(),
                     StringTable.vi());
@@ -80,7 +80,7 @@ internal sealed class SnapshotPoller : IDisposable
 
             _cts = new CancellationTokenSource();
             _loopTask = Task.Run(() => RunLoopAsync(_cts!.Token));
-            Logger.A(
+            Logger.Info(
                 $"统一 API 导出线程已启动: rtss={rtss}, aida={aida}",
                 StringTable.vI(),
                 StringTable.vi());
@@ -112,7 +112,7 @@ internal sealed class SnapshotPoller : IDisposable
                 try { ExportOnce(); }
                 catch (Exception ex)
                 {
-                    Logger.a("统一 API 导出线程异常: " + ex.Message, StringTable.bKb(), StringTable.vi());
+                    Logger.Warn("统一 API 导出线程异常: " + ex.Message, StringTable.bKb(), StringTable.vi());
                 }
                 // Cancelling the delay ends the wait early; the while check then exits the loop.
                 try { await Task.Delay(PollInterval, ct); }
@@ -122,7 +122,7 @@ internal sealed class SnapshotPoller : IDisposable
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            Logger.a("统一 API 导出线程异常: " + ex.Message, StringTable.bKb(), StringTable.vi());
+            Logger.Warn("统一 API 导出线程异常: " + ex.Message, StringTable.bKb(), StringTable.vi());
         }
     }
 
@@ -153,7 +153,7 @@ internal sealed class SnapshotPoller : IDisposable
             // Logs the start on the first success and on recovery after a failure, not on every
             // pass.
             if (!_rtssHealthy || !_rtssStarted)
-                Logger.A(
+                Logger.Info(
                     $"统一 RTSS 导出已启动: devices={snapshot.Count}, payload={StringTable.vL()}",
                     StringTable.vl(),
                     StringTable.vi());
@@ -178,7 +178,7 @@ internal sealed class SnapshotPoller : IDisposable
             _aidaWritten = true;
 
             if (!_aidaStarted || !_aidaHealthy)
-                Logger.A(
+                Logger.Info(
                     $"统一 AIDA64 导出已启动: values={values.Count}, payload={StringTable.vN()}",
                     StringTable.vn(),
                     StringTable.vi());
@@ -198,7 +198,7 @@ internal sealed class SnapshotPoller : IDisposable
         // A repeated identical error is logged once; a new message or a failure after a success is
         // logged again.
         if (_rtssHealthy || !string.Equals(_lastRtssError, message, StringComparison.Ordinal))
-            Logger.a("统一 RTSS 导出失败: " + message, StringTable.vo(), StringTable.vi());
+            Logger.Warn("统一 RTSS 导出失败: " + message, StringTable.vo(), StringTable.vi());
         _rtssHealthy = false;
         _lastRtssError = message;
     }
@@ -207,7 +207,7 @@ internal sealed class SnapshotPoller : IDisposable
     {
         string message = ex.GetType().Name + ": " + ex.Message;
         if (_aidaHealthy || !string.Equals(_lastAidaError, message, StringComparison.Ordinal))
-            Logger.a("统一 AIDA64 导出失败: " + message, StringTable.vp(), StringTable.vi());
+            Logger.Warn("统一 AIDA64 导出失败: " + message, StringTable.vp(), StringTable.vi());
         _aidaHealthy = false;
         _lastAidaError = message;
     }
@@ -221,11 +221,11 @@ internal sealed class SnapshotPoller : IDisposable
             // Clearing both flags makes the next successful write log a start again.
             _rtssHealthy = _rtssStarted = false;
             _lastRtssError = string.Empty;
-            Logger.A("统一 RTSS 已停止和释放: " + reason, StringTable.vq(), StringTable.vi());
+            Logger.Info("统一 RTSS 已停止和释放: " + reason, StringTable.vq(), StringTable.vi());
         }
         catch (Exception ex)
         {
-            Logger.a("统一 RTSS 停止失败: " + ex.Message, StringTable.vq(), StringTable.vi());
+            Logger.Warn("统一 RTSS 停止失败: " + ex.Message, StringTable.vq(), StringTable.vi());
         }
     }
 
@@ -238,11 +238,11 @@ internal sealed class SnapshotPoller : IDisposable
                 _aidaImporter.WriteImportValues([], true);
             _aidaHealthy = _aidaStarted = false;
             _lastAidaError = string.Empty;
-            Logger.A("统一 AIDA64 已停止和释放: " + reason, StringTable.vS(), StringTable.vi());
+            Logger.Info("统一 AIDA64 已停止和释放: " + reason, StringTable.vS(), StringTable.vi());
         }
         catch (Exception ex)
         {
-            Logger.a("统一 AIDA64 停止失败: " + ex.Message, StringTable.vS(), StringTable.vi());
+            Logger.Warn("统一 AIDA64 停止失败: " + ex.Message, StringTable.vS(), StringTable.vi());
         }
     }
 
@@ -263,6 +263,6 @@ internal sealed class SnapshotPoller : IDisposable
         _cts = null;
         _loopTask = null;
         if (task != null)
-            Logger.A("统一 API 导出线程已停止", StringTable.vt(), StringTable.vi());
+            Logger.Info("统一 API 导出线程已停止", StringTable.vt(), StringTable.vi());
     }
 }

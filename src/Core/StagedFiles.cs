@@ -121,7 +121,7 @@ public static class StagedFiles
             {
                 // There is no exception to pass here; the failure reason is carried only in the
                 // message.
-                Logger.A(StringTable.bkb() + errorMessage, (Exception)null, StringTable.bkC());
+                Logger.Info(StringTable.bkb() + errorMessage, (Exception)null, StringTable.bkC());
                 return null;
             }
 
@@ -142,7 +142,7 @@ public static class StagedFiles
                 await sourceStream.CopyToAsync(destinationStream);
             }
 
-            Logger.A(StringTable.bkc() + targetPath, StringTable.bkC());
+            Logger.Info(StringTable.bkc() + targetPath, StringTable.bkC());
 
             // Only the file name is returned, not the full path. CopyNamedFileAsync returns a full
             // path instead.
@@ -150,7 +150,7 @@ public static class StagedFiles
         }
         catch (Exception ex)
         {
-            Logger.A(StringTable.bkD() + ex.Message, ex, StringTable.bkC());
+            Logger.Info(StringTable.bkD() + ex.Message, ex, StringTable.bkC());
             // A null name makes SanitizeFileName throw, and that exception is caught here and
             // turned into a null result.
             return null;
@@ -183,14 +183,14 @@ public static class StagedFiles
                 await sourceStream.CopyToAsync(destinationStream);
             }
 
-            Logger.A(StringTable.bkd() + destinationPath, StringTable.bkE());
+            Logger.Info(StringTable.bkd() + destinationPath, StringTable.bkE());
 
             // Callers get the absolute destination path, not just the name.
             return destinationPath;
         }
         catch (Exception ex)
         {
-            Logger.A(StringTable.bke() + ex.Message, ex, StringTable.bkE());
+            Logger.Info(StringTable.bke() + ex.Message, ex, StringTable.bkE());
             return null;
         }
     }
@@ -213,13 +213,13 @@ public static class StagedFiles
                 File.Delete(savePath);
 
                 // Log a message indicating that the file was deleted.
-                Logger.A(StringTable.wb() + savePath, StringTable.wC());
+                Logger.Info(StringTable.wb() + savePath, StringTable.wC());
             }
         }
         catch (Exception ex)
         {
             // Log any unexpected errors encountered when file removal failed
-            Logger.A(StringTable.wD() + ex.Message, ex, StringTable.wC());
+            Logger.Info(StringTable.wD() + ex.Message, ex, StringTable.wC());
         }
     }
 
@@ -260,7 +260,7 @@ public static class StagedFiles
                 // in the loop stay in place.
                 if (!sizeValid)
                 {
-                    Logger.A(StringTable.bkF() + iconNames[i] + StringTable.bJS() + sizeMessage, (Exception)null, StringTable.bkf());
+                    Logger.Info(StringTable.bkF() + iconNames[i] + StringTable.bJS() + sizeMessage, (Exception)null, StringTable.bkf());
                     return false;
                 }
 
@@ -276,7 +276,7 @@ public static class StagedFiles
                 }
 
                 // Log successful copy
-                Logger.A(StringTable.bkG() + targetPath, StringTable.bkf());
+                Logger.Info(StringTable.bkG() + targetPath, StringTable.bkf());
             }
 
             // Null slots are skipped, so a true result can leave older files in those slots
@@ -285,7 +285,7 @@ public static class StagedFiles
         }
         catch (Exception ex)
         {
-            Logger.A(StringTable.bkg() + ex.Message, ex, StringTable.bkf());
+            Logger.Info(StringTable.bkg() + ex.Message, ex, StringTable.bkf());
             return false;
         }
     }
@@ -315,13 +315,13 @@ public static class StagedFiles
                 }
 
                 // Log a message indicating that all files were deleted.
-                Logger.A($"{StringTable.wd()}{files.Length}{StringTable.wE()}", StringTable.we());
+                Logger.Info($"{StringTable.wd()}{files.Length}{StringTable.wE()}", StringTable.we());
             }
         }
         catch (Exception ex)
         {
             // Log any unexpected errors encountered when file removal failed
-            Logger.A(StringTable.wF() + ex.Message, ex, StringTable.we());
+            Logger.Info(StringTable.wF() + ex.Message, ex, StringTable.we());
         }
     }
 
@@ -375,13 +375,13 @@ public static class StagedFiles
                 // Ensure the temporary directory exists again after deletion.
                 AppDataPaths.EnsureDirectory(tempDir);
                 // Log a message indicating that the directory and all its contents were deleted.
-                Logger.A(StringTable.wI(), StringTable.wi());
+                Logger.Info(StringTable.wI(), StringTable.wi());
             }
         }
         catch (Exception ex)
         {
             // Log any unexpected errors encountered when temp folder removal failed
-            Logger.A(StringTable.wJ() + ex.Message, ex, StringTable.wi());
+            Logger.Info(StringTable.wJ() + ex.Message, ex, StringTable.wi());
         }
     }
 

@@ -18,7 +18,7 @@ namespace DeviceCatalog
                 var probe = new HidBatteryProbe(device, kind, displayName);
                 if (probe._stream == null)
                 {
-                    Logger.a($"{StringTable.BrO()}{displayName}", StringTable.Bro(), StringTable.BrP(), 153);
+                    Logger.Warn($"{StringTable.BrO()}{displayName}", StringTable.Bro(), StringTable.BrP(), 153);
                     probe.Dispose();
                     return default;
                 }
@@ -26,7 +26,7 @@ namespace DeviceCatalog
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.Brp()}{displayName}{StringTable.VY()}{ex.Message}", StringTable.Bro(), StringTable.BrP(), 162);
+                Logger.Warn($"{StringTable.Brp()}{displayName}{StringTable.VY()}{ex.Message}", StringTable.Bro(), StringTable.BrP(), 162);
                 return default;
             }
         }
@@ -41,7 +41,7 @@ namespace DeviceCatalog
                 var probe = new HidBatteryProbe(device, kind, displayName);
                 if (probe._stream == null)
                 {
-                    Logger.a($"{StringTable.BrQ()}{displayName}", StringTable.Brq(), StringTable.BrP(), 181);
+                    Logger.Warn($"{StringTable.BrQ()}{displayName}", StringTable.Brq(), StringTable.BrP(), 181);
                     probe.Dispose();
                     return default;
                 }
@@ -49,7 +49,7 @@ namespace DeviceCatalog
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.BrR()}{displayName}{StringTable.VY()}{ex.Message}", StringTable.Brq(), StringTable.BrP(), 190);
+                Logger.Warn($"{StringTable.BrR()}{displayName}{StringTable.VY()}{ex.Message}", StringTable.Brq(), StringTable.BrP(), 190);
                 return default;
             }
         }

@@ -48,7 +48,7 @@ namespace DeviceCatalog
 
             // Read the last error right away, before logging can overwrite it.
             int firstError = Marshal.GetLastWin32Error();
-            Logger.A($"{StringTable.Brs()}{firstError}{StringTable.BrT()}", StringTable.Brt(), StringTable.BrP(), 228);
+            Logger.Info($"{StringTable.Brs()}{firstError}{StringTable.BrT()}", StringTable.Brt(), StringTable.BrP(), 228);
 
             sent = useFeature
                 ? HidSetOutputReport(handle, report, (uint)report.Length)
@@ -57,7 +57,7 @@ namespace DeviceCatalog
             if (!sent)
             {
                 int secondError = Marshal.GetLastWin32Error();
-                Logger.A($"{StringTable.BrU()}{secondError}", StringTable.Brt(), StringTable.BrP(), 237);
+                Logger.Info($"{StringTable.BrU()}{secondError}", StringTable.Brt(), StringTable.BrP(), 237);
             }
 
             return sent;
@@ -231,7 +231,7 @@ namespace DeviceCatalog
 
             if (_device == null || _stream == null || string.IsNullOrEmpty(_devicePath))
             {
-                Logger.a(StringTable.BrZ(), StringTable.Brz(), StringTable.BrP(), 404);
+                Logger.Warn(StringTable.BrZ(), StringTable.Brz(), StringTable.BrP(), 404);
                 return default;
             }
 
@@ -253,7 +253,7 @@ namespace DeviceCatalog
             if (handle == InvalidHandleValue || handle.ToInt32() == -1)
             {
                 var openError = Marshal.GetLastWin32Error();
-                Logger.a($"{StringTable.BSA()}{_displayName}{StringTable.BSa()}{openError}", StringTable.Brz(), StringTable.BrP(), 438);
+                Logger.Warn($"{StringTable.BSA()}{_displayName}{StringTable.BSa()}{openError}", StringTable.Brz(), StringTable.BrP(), 438);
                 return default;
             }
             try
@@ -276,7 +276,7 @@ namespace DeviceCatalog
                     // GetLastWin32Error comes after CloseHandle here. CloseHandle also sets the
                     // last error, so this value may be CloseHandle's rather than the write's.
                     var writeError = Marshal.GetLastWin32Error();
-                    Logger.a($"{StringTable.BSB()}{_displayName}{StringTable.BSa()}{writeError}", StringTable.Brz(), StringTable.BrP(), 458);
+                    Logger.Warn($"{StringTable.BSB()}{_displayName}{StringTable.BSa()}{writeError}", StringTable.Brz(), StringTable.BrP(), 458);
                     return default;
                 }
 
@@ -306,17 +306,17 @@ namespace DeviceCatalog
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        Logger.a($"{StringTable.BSb()}{ex.Message}", StringTable.Brz(), StringTable.BrP(), 502);
+                        Logger.Warn($"{StringTable.BSb()}{ex.Message}", StringTable.Brz(), StringTable.BrP(), 502);
                         break;
                     }
                 }
 
-                Logger.a($"{StringTable.BSC()}{attemptCount}{StringTable.BSc()}{_displayName}", StringTable.Brz(), StringTable.BrP(), 507);
+                Logger.Warn($"{StringTable.BSC()}{attemptCount}{StringTable.BSc()}{_displayName}", StringTable.Brz(), StringTable.BrP(), 507);
                 return default;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.a($"{StringTable.BSD()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Brz(), StringTable.BrP(), 512);
+                Logger.Warn($"{StringTable.BSD()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Brz(), StringTable.BrP(), 512);
                 return default;
             }
         }
@@ -341,7 +341,7 @@ namespace DeviceCatalog
                 return default;
             }
 
-            Logger.A($"{StringTable.BSd()}{level}{StringTable.BSE()}{charging}", StringTable.BSe(), StringTable.BrP(), 537);
+            Logger.Info($"{StringTable.BSd()}{level}{StringTable.BSE()}{charging}", StringTable.BSe(), StringTable.BrP(), 537);
             return (level, charging, false);
         }
 
@@ -357,7 +357,7 @@ namespace DeviceCatalog
             var handle = CreateFile(_devicePath, GenericWrite | GenericRead, FileShareRead | FileShareWrite, 0, OpenExisting, 0, 0);
             if (handle == InvalidHandleValue || handle.ToInt64() == -1)
             {
-                Logger.a($"{StringTable.BSF()}{Marshal.GetLastWin32Error()}", StringTable.BSf(), StringTable.BrP(), 558);
+                Logger.Warn($"{StringTable.BSF()}{Marshal.GetLastWin32Error()}", StringTable.BSf(), StringTable.BrP(), 558);
                 return false;
             }
 
@@ -367,7 +367,7 @@ namespace DeviceCatalog
 
                 if (!HidSetOutputReport(handle, request, (uint)request.Length))
                 {
-                    Logger.a($"{StringTable.BSG()}{Marshal.GetLastWin32Error()}{StringTable.BSg()}{ToHex(request, 8)}", StringTable.BSf(), StringTable.BrP(), 567);
+                    Logger.Warn($"{StringTable.BSG()}{Marshal.GetLastWin32Error()}{StringTable.BSg()}{ToHex(request, 8)}", StringTable.BSf(), StringTable.BrP(), 567);
                     return false;
                 }
             }
@@ -395,7 +395,7 @@ namespace DeviceCatalog
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    Logger.a($"{StringTable.BSH()}{ex.Message}", StringTable.BSf(), StringTable.BrP(), 593);
+                    Logger.Warn($"{StringTable.BSH()}{ex.Message}", StringTable.BSf(), StringTable.BrP(), 593);
                     break;
                 }
             }
@@ -413,7 +413,7 @@ namespace DeviceCatalog
 
             if (_device == null || _stream == null || string.IsNullOrEmpty(_devicePath))
             {
-                Logger.a(StringTable.BSh(), StringTable.BSI(), StringTable.BrP(), 606);
+                Logger.Warn(StringTable.BSh(), StringTable.BSI(), StringTable.BrP(), 606);
                 return default;
             }
 
@@ -428,10 +428,10 @@ namespace DeviceCatalog
             string firstToken = ExtractToken(_devicePath, StringTable.apQ());
             string secondToken = ExtractToken(_devicePath, StringTable.BSi());
             bool hasMarker = _devicePath.Contains(StringTable.BSJ(), StringComparison.OrdinalIgnoreCase);
-            Logger.A($"{StringTable.BSj()}{_displayName}{StringTable.BSK()}{_vendorId.ToString(StringTable.hW())}{StringTable.BIm()}{_productId.ToString(StringTable.hW())}", StringTable.BSI(), StringTable.BrP(), 623);
-            Logger.A($"{StringTable.BSk()}{firstToken}{StringTable.BSL()}{secondToken}{StringTable.BSl()}{(hasMarker ? StringTable.BSM() : StringTable.acq())}", StringTable.BSI(), StringTable.BrP(), 624);
-            Logger.A($"{StringTable.BSm()}{_device.GetMaxInputReportLength()}{StringTable.BSN()}{_device.GetMaxOutputReportLength()}{StringTable.BSn()}{_device.GetMaxFeatureReportLength()}", StringTable.BSI(), StringTable.BrP(), 625);
-            Logger.A(StringTable.BSO() + BitConverter.ToString(command).Replace(StringTable.uw(), StringTable.StringAt610()), StringTable.BSI(), StringTable.BrP(), 626);
+            Logger.Info($"{StringTable.BSj()}{_displayName}{StringTable.BSK()}{_vendorId.ToString(StringTable.hW())}{StringTable.BIm()}{_productId.ToString(StringTable.hW())}", StringTable.BSI(), StringTable.BrP(), 623);
+            Logger.Info($"{StringTable.BSk()}{firstToken}{StringTable.BSL()}{secondToken}{StringTable.BSl()}{(hasMarker ? StringTable.BSM() : StringTable.acq())}", StringTable.BSI(), StringTable.BrP(), 624);
+            Logger.Info($"{StringTable.BSm()}{_device.GetMaxInputReportLength()}{StringTable.BSN()}{_device.GetMaxOutputReportLength()}{StringTable.BSn()}{_device.GetMaxFeatureReportLength()}", StringTable.BSI(), StringTable.BrP(), 625);
+            Logger.Info(StringTable.BSO() + BitConverter.ToString(command).Replace(StringTable.uw(), StringTable.StringAt610()), StringTable.BSI(), StringTable.BrP(), 626);
 
             bool sent = false;
             try
@@ -439,11 +439,11 @@ namespace DeviceCatalog
                 NextReadTimeout(true);
                 _stream.SetFeature(report);
                 sent = true;
-                Logger.A(StringTable.BSo(), StringTable.BSI(), StringTable.BrP(), 635);
+                Logger.Info(StringTable.BSo(), StringTable.BSI(), StringTable.BrP(), 635);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.A(StringTable.BSP() + ex.Message, StringTable.BSI(), StringTable.BrP(), 639);
+                Logger.Info(StringTable.BSP() + ex.Message, StringTable.BSI(), StringTable.BrP(), 639);
             }
 
             if (!sent)
@@ -453,7 +453,7 @@ namespace DeviceCatalog
                 if (handle == InvalidHandleValue || handle.ToInt32() == -1)
                 {
                     int openError = Marshal.GetLastWin32Error();
-                    Logger.A($"{StringTable.BSp()}{openError}", StringTable.BSI(), StringTable.BrP(), 657);
+                    Logger.Info($"{StringTable.BSp()}{openError}", StringTable.BSI(), StringTable.BrP(), 657);
                     return default;
                 }
 
@@ -469,13 +469,13 @@ namespace DeviceCatalog
 
                 if (sent)
                 {
-                    Logger.A(StringTable.BSQ(), StringTable.BSI(), StringTable.BrP(), 673);
+                    Logger.Info(StringTable.BSQ(), StringTable.BSI(), StringTable.BrP(), 673);
                 }
             }
 
             if (!sent)
             {
-                Logger.A(StringTable.BSq(), StringTable.BSI(), StringTable.BrP(), 679);
+                Logger.Info(StringTable.BSq(), StringTable.BSI(), StringTable.BrP(), 679);
                 return default;
             }
 
@@ -504,31 +504,31 @@ namespace DeviceCatalog
                         int level = batteryByte & 0x7F;
                         if (level > 100)
                         {
-                            Logger.A($"{StringTable.BSR()}{batteryByte.ToString(StringTable.aBN())}{StringTable.afq()}{level}", StringTable.BSI(), StringTable.BrP(), 707);
+                            Logger.Info($"{StringTable.BSR()}{batteryByte.ToString(StringTable.aBN())}{StringTable.afq()}{level}", StringTable.BSI(), StringTable.BrP(), 707);
                             continue;
                         }
 
                         string bits = Convert.ToString(batteryByte, 2).PadLeft(8, '0');
                         string hex = BitConverter.ToString(buffer, 0, Math.Min(read, 20)).Replace(StringTable.uw(), StringTable.StringAt610());
-                        Logger.A($"{StringTable.BSr()}{layout}{StringTable.BSS()}{batteryIndex}{StringTable.BSs()}{batteryByte.ToString(StringTable.aBN())}{StringTable.aci()}{bits}{StringTable.BST()}{level}{StringTable.BSE()}{charging}", StringTable.BSI(), StringTable.BrP(), 713);
-                        Logger.A(StringTable.BSt() + hex + StringTable.pP(), StringTable.BSI(), StringTable.BrP(), 714);
+                        Logger.Info($"{StringTable.BSr()}{layout}{StringTable.BSS()}{batteryIndex}{StringTable.BSs()}{batteryByte.ToString(StringTable.aBN())}{StringTable.aci()}{bits}{StringTable.BST()}{level}{StringTable.BSE()}{charging}", StringTable.BSI(), StringTable.BrP(), 713);
+                        Logger.Info(StringTable.BSt() + hex + StringTable.pP(), StringTable.BSI(), StringTable.BrP(), 714);
                         return (level, charging, false);
                     }
 
                     string rawHex = BitConverter.ToString(buffer, 0, Math.Min(read, 20)).Replace(StringTable.uw(), StringTable.StringAt610());
-                    Logger.A($"{StringTable.BSU()}{read}{StringTable.aFs()}{rawHex}{StringTable.pP()}", StringTable.BSI(), StringTable.BrP(), 719);
+                    Logger.Info($"{StringTable.BSU()}{read}{StringTable.aFs()}{rawHex}{StringTable.pP()}", StringTable.BSI(), StringTable.BrP(), 719);
                 }
                 catch (TimeoutException)
                 {
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    Logger.A(StringTable.BSu() + ex.Message, StringTable.BSI(), StringTable.BrP(), 727);
+                    Logger.Info(StringTable.BSu() + ex.Message, StringTable.BSI(), StringTable.BrP(), 727);
                     break;
                 }
             }
 
-            Logger.A($"{StringTable.BSV()}{attemptCount}{StringTable.BSc()}{_displayName}", StringTable.BSI(), StringTable.BrP(), 732);
+            Logger.Info($"{StringTable.BSV()}{attemptCount}{StringTable.BSc()}{_displayName}", StringTable.BSI(), StringTable.BrP(), 732);
             return null;
         }
 
@@ -540,7 +540,7 @@ namespace DeviceCatalog
         {
             if (_device == null || _stream == null)
             {
-                Logger.a(StringTable.BSv(), StringTable.BSW(), StringTable.BrP(), 743);
+                Logger.Warn(StringTable.BSv(), StringTable.BSW(), StringTable.BrP(), 743);
                 return default;
             }
 
@@ -548,8 +548,8 @@ namespace DeviceCatalog
             var maxInput = _device.GetMaxInputReportLength();
             var maxOutput = _device.GetMaxOutputReportLength();
             var maxFeature = _device.GetMaxFeatureReportLength();
-            Logger.A($"{StringTable.BSw()}{_displayName}{StringTable.BSK()}{_vendorId.ToString(StringTable.hW())}{StringTable.BIm()}{_productId.ToString(StringTable.hW())}{StringTable.BSX()}{maxInput}{StringTable.BSN()}{maxOutput}{StringTable.BSn()}{maxFeature}{StringTable.BSx()}{_devicePath}", StringTable.BSW(), StringTable.BrP(), 752);
-            Logger.A($"{StringTable.BSY()}{request.Length}{StringTable.aFs()}{ToHex(request, request.Length)}", StringTable.BSW(), StringTable.BrP(), 753);
+            Logger.Info($"{StringTable.BSw()}{_displayName}{StringTable.BSK()}{_vendorId.ToString(StringTable.hW())}{StringTable.BIm()}{_productId.ToString(StringTable.hW())}{StringTable.BSX()}{maxInput}{StringTable.BSN()}{maxOutput}{StringTable.BSn()}{maxFeature}{StringTable.BSx()}{_devicePath}", StringTable.BSW(), StringTable.BrP(), 752);
+            Logger.Info($"{StringTable.BSY()}{request.Length}{StringTable.aFs()}{ToHex(request, request.Length)}", StringTable.BSW(), StringTable.BrP(), 753);
 
             try
             {
@@ -565,7 +565,7 @@ namespace DeviceCatalog
                         // The reply's ready flag is returned in the charging slot of the tuple.
                         if (TryParseStatusReport(buffer, read, out int level, out bool ready, out int offset, out string error))
                         {
-                            Logger.A($"{StringTable.BSy()}{level}{StringTable.BSE()}{ready}{StringTable.aFA()}{offset}", StringTable.BSW(), StringTable.BrP(), 772);
+                            Logger.Info($"{StringTable.BSy()}{level}{StringTable.BSE()}{ready}{StringTable.aFA()}{offset}", StringTable.BSW(), StringTable.BrP(), 772);
                             return (level, ready, false);
                         }
                     }
@@ -575,12 +575,12 @@ namespace DeviceCatalog
                     }
                 }
 
-                Logger.a($"{StringTable.BSZ()}{3}{StringTable.BSc()}{_displayName}", StringTable.BSW(), StringTable.BrP(), 784);
+                Logger.Warn($"{StringTable.BSZ()}{3}{StringTable.BSc()}{_displayName}", StringTable.BSW(), StringTable.BrP(), 784);
                 return default;
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.BSz()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.BSW(), StringTable.BrP(), 789);
+                Logger.Warn($"{StringTable.BSz()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.BSW(), StringTable.BrP(), 789);
                 return default;
             }
         }
@@ -593,7 +593,7 @@ namespace DeviceCatalog
         {
             if (_device == null || _stream == null)
             {
-                Logger.a(StringTable.BsA(), StringTable.Bsa(), StringTable.BrP(), 801);
+                Logger.Warn(StringTable.BsA(), StringTable.Bsa(), StringTable.BrP(), 801);
                 return default;
             }
 
@@ -634,17 +634,17 @@ namespace DeviceCatalog
                     }
                     catch (Exception ex)
                     {
-                        Logger.a($"{StringTable.BsB()}{ex.Message}", StringTable.Bsa(), StringTable.BrP(), 861);
+                        Logger.Warn($"{StringTable.BsB()}{ex.Message}", StringTable.Bsa(), StringTable.BrP(), 861);
                         break;
                     }
                 }
 
-                Logger.a($"{StringTable.Bsb()}{3}{StringTable.BSc()}{_displayName}", StringTable.Bsa(), StringTable.BrP(), 866);
+                Logger.Warn($"{StringTable.Bsb()}{3}{StringTable.BSc()}{_displayName}", StringTable.Bsa(), StringTable.BrP(), 866);
                 return default;
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.BsC()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Bsa(), StringTable.BrP(), 871);
+                Logger.Warn($"{StringTable.BsC()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Bsa(), StringTable.BrP(), 871);
                 return default;
             }
         }
@@ -653,7 +653,7 @@ namespace DeviceCatalog
         {
             if (_device == null || _stream == null)
             {
-                Logger.a(StringTable.Bsc(), StringTable.BsD(), StringTable.BrP(), 883);
+                Logger.Warn(StringTable.Bsc(), StringTable.BsD(), StringTable.BrP(), 883);
                 return default;
             }
 
@@ -670,7 +670,7 @@ namespace DeviceCatalog
                         int read = _stream.Read(buffer);
                         if (ProductFilter.A(buffer, read, out int level, out bool charging))
                         {
-                            Logger.A($"{StringTable.Bsd()}{_displayName}{StringTable.BsE()}{level}{StringTable.BSE()}{charging}{StringTable.Bse()}", StringTable.BsD(), StringTable.BrP(), 905);
+                            Logger.Info($"{StringTable.Bsd()}{_displayName}{StringTable.BsE()}{level}{StringTable.BSE()}{charging}{StringTable.Bse()}", StringTable.BsD(), StringTable.BrP(), 905);
                             return (level, charging, false);
                         }
                     }
@@ -680,12 +680,12 @@ namespace DeviceCatalog
                     }
                 }
 
-                Logger.a($"{StringTable.BsF()}{3}{StringTable.Bsf()}{_displayName}", StringTable.BsD(), StringTable.BrP(), 915);
+                Logger.Warn($"{StringTable.BsF()}{3}{StringTable.Bsf()}{_displayName}", StringTable.BsD(), StringTable.BrP(), 915);
                 return default;
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.BsG()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.BsD(), StringTable.BrP(), 920);
+                Logger.Warn($"{StringTable.BsG()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.BsD(), StringTable.BrP(), 920);
                 return default;
             }
         }
@@ -726,7 +726,7 @@ namespace DeviceCatalog
         {
             if (_device == null || _stream == null)
             {
-                Logger.a(StringTable.BsH(), StringTable.Bsh(), StringTable.BrP(), 968);
+                Logger.Warn(StringTable.BsH(), StringTable.Bsh(), StringTable.BrP(), 968);
                 return default;
             }
 
@@ -735,7 +735,7 @@ namespace DeviceCatalog
             int featureLength = _device.GetMaxFeatureReportLength();
             if (featureLength < 64)
             {
-                Logger.a($"{StringTable.BsI()}{featureLength}{StringTable.Wt()}{_devicePath}", StringTable.Bsh(), StringTable.BrP(), 975);
+                Logger.Warn($"{StringTable.BsI()}{featureLength}{StringTable.Wt()}{_devicePath}", StringTable.Bsh(), StringTable.BrP(), 975);
                 return default;
             }
 
@@ -767,12 +767,12 @@ namespace DeviceCatalog
                     }
                 }
 
-                Logger.a($"{StringTable.Bsi()}{3000}{StringTable.BsJ()}{_displayName}", StringTable.Bsh(), StringTable.BrP(), 1010);
+                Logger.Warn($"{StringTable.Bsi()}{3000}{StringTable.BsJ()}{_displayName}", StringTable.Bsh(), StringTable.BrP(), 1010);
                 return default;
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.Bsj()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Bsh(), StringTable.BrP(), 1015);
+                Logger.Warn($"{StringTable.Bsj()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Bsh(), StringTable.BrP(), 1015);
                 return default;
             }
         }
@@ -781,7 +781,7 @@ namespace DeviceCatalog
         {
             if (_device == null || _stream == null)
             {
-                Logger.a(StringTable.BsK(), StringTable.Bsk(), StringTable.BrP(), 1028);
+                Logger.Warn(StringTable.BsK(), StringTable.Bsk(), StringTable.BrP(), 1028);
                 return default;
             }
 
@@ -826,17 +826,17 @@ namespace DeviceCatalog
                     }
                     catch (Exception ex)
                     {
-                        Logger.a($"{StringTable.BsL()}{ex.Message}", StringTable.Bsk(), StringTable.BrP(), 1084);
+                        Logger.Warn($"{StringTable.BsL()}{ex.Message}", StringTable.Bsk(), StringTable.BrP(), 1084);
                         break;
                     }
                 }
 
-                Logger.a($"{StringTable.Bsl()}{600}{StringTable.BsJ()}{_displayName}", StringTable.Bsk(), StringTable.BrP(), 1089);
+                Logger.Warn($"{StringTable.Bsl()}{600}{StringTable.BsJ()}{_displayName}", StringTable.Bsk(), StringTable.BrP(), 1089);
                 return default;
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.BsM()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Bsk(), StringTable.BrP(), 1094);
+                Logger.Warn($"{StringTable.BsM()}{_displayName}{StringTable.VY()}{ex.Message}", StringTable.Bsk(), StringTable.BrP(), 1094);
                 return default;
             }
         }
@@ -863,14 +863,14 @@ namespace DeviceCatalog
                         // attempts, instead of the default three output-report attempts.
                         if (_vendorId == 0x373B)
                         {
-                            Logger.A(StringTable.Bsm() + _displayName + StringTable.BsN(), StringTable.aFq(), StringTable.BrP(), 1118);
+                            Logger.Info(StringTable.Bsm() + _displayName + StringTable.BsN(), StringTable.aFq(), StringTable.BrP(), 1118);
                             var phaseOne = ReadViaOutputReport(1);
                             if (phaseOne.HasValue)
                             {
                                 return phaseOne;
                             }
 
-                            Logger.A(StringTable.Bsn() + _displayName, StringTable.aFq(), StringTable.BrP(), 1126);
+                            Logger.Info(StringTable.Bsn() + _displayName, StringTable.aFq(), StringTable.BrP(), 1126);
                             var phaseTwo = ReadViaFeatureReport(2);
                             if (phaseTwo.HasValue)
                             {
@@ -897,7 +897,7 @@ namespace DeviceCatalog
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.a(StringTable.BsO() + _displayName + StringTable.VY() + ex.Message, StringTable.aFq(), StringTable.BrP(), 1163);
+                Logger.Warn(StringTable.BsO() + _displayName + StringTable.VY() + ex.Message, StringTable.aFq(), StringTable.BrP(), 1163);
                 return default;
             }
         }

@@ -60,7 +60,7 @@ internal sealed class DisplayStateMonitor : IDisposable {
             throw new InvalidOperationException("Display-power notification registration failed.");
         }
         runtime.DisplayStateAvailable = true;
-        Logger.A("UI", "INFO", "Connected native therapy display-state notifications.", 0x18);
+        Logger.Info("UI", "INFO", "Connected native therapy display-state notifications.", 0x18);
     }
 
     private IntPtr SubclassCallback(IntPtr window, uint message, IntPtr wParam, IntPtr lParam, nuint subclassId, IntPtr referenceData) {

@@ -92,7 +92,7 @@ internal static class BatteryReader
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                Logger.e(
+                Logger.Error(
                     $"{probeScope.DevicePath} probe failed: HR={exception.HResult.ToString(StringTable.StringAt653())}:{exception.Message}");
             }
         }
@@ -195,12 +195,12 @@ internal static class BatteryReader
                     (reading.Value.Command == expectedCommand ||
                      raceOfflineState && reading.Value.IsOffline))
                 {
-                    Logger.i(
+                    Logger.Info(
                         $"{responseName} response: length={length}, report={Convert.ToHexString(buffer.AsSpan(0, length))}, command={reading.Value.Command:X2}, raw={reading.Value.Value}, charge={reading.Value.ChargeState:X2}");
                     return reading;
                 }
 
-                Logger.d(
+                Logger.Debug(
                     $"{responseName} non-matching response: length={length}, command={expectedCommand:X2}");
             }
             catch (TimeoutException)
@@ -237,7 +237,7 @@ internal static class BatteryReader
         }
 
         var request = WobProtocolHelpers.BuildStatusRequest(command);
-        Logger.i($"{probeScope.DevicePath} request: length={request.Length}, report={Convert.ToHexString(request)}");
+        Logger.Info($"{probeScope.DevicePath} request: length={request.Length}, report={Convert.ToHexString(request)}");
         // The write may use only what is left of this device's share, and it is skipped once that
         // share is gone.
         var writeTimeout = probeScope.DeadlineMs - context.Clock();

@@ -62,19 +62,19 @@ namespace DeviceProtocol3
             HidApi.Init();
             if (!NativeLoader.LoadLibrary())
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.axA(), StringTable.MY(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.axA(), StringTable.MY(), StringTable.axa());
             }
             _started = true;
-            global::EasyBluetooth.Services.Logger.A(StringTable.axB(), StringTable.MY(), StringTable.axa());
+            global::EasyBluetooth.Services.Logger.Info(StringTable.axB(), StringTable.MY(), StringTable.axa());
         }
 
         /// <summary>执行一次设备轮询。</summary>
         /// <param name="ct">取消令牌。</param>
         public void StartWithCancellation(CancellationToken ct)
         {
-            global::EasyBluetooth.Services.Logger.A(StringTable.axb(), StringTable.vu(), StringTable.axa());
+            global::EasyBluetooth.Services.Logger.Info(StringTable.axb(), StringTable.vu(), StringTable.axa());
             PollDevices(ct);
-            global::EasyBluetooth.Services.Logger.A(StringTable.axC(), StringTable.vu(), StringTable.axa());
+            global::EasyBluetooth.Services.Logger.Info(StringTable.axC(), StringTable.vu(), StringTable.axa());
         }
 
         /// <summary>同步物理接收者会话，然后枚举设备链路并创建或绑定会话。</summary>
@@ -89,12 +89,12 @@ namespace DeviceProtocol3
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.axc() + ex.Message, StringTable.axD(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.axc() + ex.Message, StringTable.axD(), StringTable.axa());
             }
             var enumeration = HidApi.Enumerate(1133, 0);
             if (enumeration == null)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.axd(), StringTable.axD(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.axd(), StringTable.axD(), StringTable.axa());
                 return;
             }
             try
@@ -107,7 +107,7 @@ namespace DeviceProtocol3
                     // because SyncReceiversAsync handles them.
                     if (LogitechDevices.IsLogitechDevice(current->vendorId, current->productId))
                     {
-                        global::EasyBluetooth.Services.Logger.A(StringTable.axE() + HidDeviceExtensions.GetPath(*current) + StringTable.axe() + current->interfaceNumber + StringTable.axF() + current->usagePage.ToString(StringTable.hW()) + StringTable.axf() + current->usage.ToString(StringTable.hW()) + StringTable.axG(), StringTable.axD(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Info(StringTable.axE() + HidDeviceExtensions.GetPath(*current) + StringTable.axe() + current->interfaceNumber + StringTable.axF() + current->usagePage.ToString(StringTable.hW()) + StringTable.axf() + current->usage.ToString(StringTable.hW()) + StringTable.axG(), StringTable.axD(), StringTable.axa());
                         current = current->next;
                         continue;
                     }
@@ -122,7 +122,7 @@ namespace DeviceProtocol3
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        global::EasyBluetooth.Services.Logger.A(StringTable.axg() + ex.Message, (Exception)null, StringTable.axD(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Info(StringTable.axg() + ex.Message, (Exception)null, StringTable.axD(), StringTable.axa());
                     }
                     current = current->next;
                 }
@@ -213,7 +213,7 @@ namespace DeviceProtocol3
                         bool hasShortInput = reportDescriptor.InputReports.Any((Report p0) => reportDescriptor.ReportsUseID && p0.ReportID == 16 && p0.Length == 7);
                         bool hasLongInput = reportDescriptor.InputReports.Any((Report p0) => reportDescriptor.ReportsUseID && p0.ReportID == 17 && p0.Length == 20);
                         endpoints.Add(new HidDeviceEndpoint(device.DevicePath, hasOutput, hasShortInput, hasLongInput));
-                        global::EasyBluetooth.Services.Logger.A(StringTable.Cas() + group.Key + StringTable.Wt() + device.DevicePath + StringTable.are() + string.Join(',', reportDescriptor.InputReports.Select((Report p0) => p0.ReportID.ToString(StringTable.aBN()) + StringTable.hv() + p0.Length)) + StringTable.arF() + string.Join(',', reportDescriptor.OutputReports.Select((Report p0) => p0.ReportID.ToString(StringTable.aBN()) + StringTable.hv() + p0.Length)) + StringTable.aWT() + reportDescriptor.ReportsUseID + StringTable.CaT() + hasOutput + StringTable.Cat() + hasShortInput + StringTable.CaU() + hasLongInput, StringTable.Cau(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Info(StringTable.Cas() + group.Key + StringTable.Wt() + device.DevicePath + StringTable.are() + string.Join(',', reportDescriptor.InputReports.Select((Report p0) => p0.ReportID.ToString(StringTable.aBN()) + StringTable.hv() + p0.Length)) + StringTable.arF() + string.Join(',', reportDescriptor.OutputReports.Select((Report p0) => p0.ReportID.ToString(StringTable.aBN()) + StringTable.hv() + p0.Length)) + StringTable.aWT() + reportDescriptor.ReportsUseID + StringTable.CaT() + hasOutput + StringTable.Cat() + hasShortInput + StringTable.CaU() + hasLongInput, StringTable.Cau(), StringTable.axa());
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
@@ -225,7 +225,7 @@ namespace DeviceProtocol3
                             ? new HidUsage(value.Item1, value.Item2)
                             : new HidUsage(null, null));
                         usages.Add(hidUsage);
-                        global::EasyBluetooth.Services.Logger.a(StringTable.CaV() + group.Key + StringTable.Wt() + device.DevicePath + StringTable.Cav() + (hidUsage.UsagePage?.ToString(StringTable.hW()) ?? StringTable.Pr()) + StringTable.CaW() + (hidUsage.Usage?.ToString(StringTable.hW()) ?? StringTable.Pr()) + StringTable.Caw() + (hidUsage.UsagePage == 12 && hidUsage.Usage == 1) + StringTable.mC() + ex.Message, StringTable.Cau(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Warn(StringTable.CaV() + group.Key + StringTable.Wt() + device.DevicePath + StringTable.Cav() + (hidUsage.UsagePage?.ToString(StringTable.hW()) ?? StringTable.Pr()) + StringTable.CaW() + (hidUsage.Usage?.ToString(StringTable.hW()) ?? StringTable.Pr()) + StringTable.Caw() + (hidUsage.UsagePage == 12 && hidUsage.Usage == 1) + StringTable.mC() + ex.Message, StringTable.Cau(), StringTable.axa());
                     }
                 }
 
@@ -237,7 +237,7 @@ namespace DeviceProtocol3
                 {
                     gpw5Receiver.Session?.Dispose();
                     _receivers[group.Key] = new KeyBinding(group.Key, null, null);
-                    global::EasyBluetooth.Services.Logger.a($"{StringTable.CaX()}{group.Key}", StringTable.Cau(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Warn($"{StringTable.CaX()}{group.Key}", StringTable.Cau(), StringTable.axa());
                     continue;
                 }
 
@@ -263,7 +263,7 @@ namespace DeviceProtocol3
                         {
                             gpw5Session.Dispose();
                         }
-                        global::EasyBluetooth.Services.Logger.a(StringTable.Cax() + group.Key + StringTable.mC() + ex.Message, StringTable.Cau(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Warn(StringTable.Cax() + group.Key + StringTable.mC() + ex.Message, StringTable.Cau(), StringTable.axa());
                         continue;
                     }
                 }
@@ -293,7 +293,7 @@ namespace DeviceProtocol3
                     if ((nint)outputHandle == IntPtr.Zero || (nint)inputHandle == IntPtr.Zero)
                     {
                         _receivers[group.Key] = new KeyBinding(group.Key, null, null);
-                        global::EasyBluetooth.Services.Logger.a(StringTable.CaY() + group.Key + StringTable.arF() + pair.Output.Path + StringTable.are() + pair.Input.Path, StringTable.Cau(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Warn(StringTable.CaY() + group.Key + StringTable.arF() + pair.Output.Path + StringTable.are() + pair.Input.Path, StringTable.Cau(), StringTable.axa());
                     }
                     else
                     {
@@ -320,7 +320,7 @@ namespace DeviceProtocol3
                     {
                         _receivers[group.Key].Session?.Dispose();
                     }
-                    global::EasyBluetooth.Services.Logger.a(StringTable.Cay() + group.Key + StringTable.mC() + ex.Message, StringTable.Cau(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Warn(StringTable.Cay() + group.Key + StringTable.mC() + ex.Message, StringTable.Cau(), StringTable.axa());
                 }
                 finally
                 {
@@ -355,7 +355,7 @@ namespace DeviceProtocol3
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.axH() + ex.GetType().Name + StringTable.Pz() + ex.Message, StringTable.axh(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.axH() + ex.GetType().Name + StringTable.Pz() + ex.Message, StringTable.axh(), StringTable.axa());
             }
         }
 
@@ -378,22 +378,22 @@ namespace DeviceProtocol3
                 handle = (HidDeviceHandle)HidApi.OpenPath(ref device);
                 if ((nint)handle == IntPtr.Zero)
                 {
-                    global::EasyBluetooth.Services.Logger.a("" + StringTable.CaZ() + path, StringTable.Caz(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Warn("" + StringTable.CaZ() + path, StringTable.Caz(), StringTable.axa());
                     return 0;
                 }
-                global::EasyBluetooth.Services.Logger.A("" + StringTable.CBA() + ((nint)handle).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Info("" + StringTable.CBA() + ((nint)handle).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
                 NativeLoader.GetContainerId((nint)handle, out containerId);
                 _containerIds[path] = containerId;
             }
 
-            global::EasyBluetooth.Services.Logger.A("" + StringTable.CBa() + path, StringTable.Caz(), StringTable.axa());
-            global::EasyBluetooth.Services.Logger.A(StringTable.CBB() + device.usagePage.ToString(StringTable.hW()) + StringTable.axf() + device.usage.ToString(StringTable.hW()) + StringTable.CBb() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()) + StringTable.CBc() + containerId, StringTable.Caz(), StringTable.axa());
+            global::EasyBluetooth.Services.Logger.Info("" + StringTable.CBa() + path, StringTable.Caz(), StringTable.axa());
+            global::EasyBluetooth.Services.Logger.Info(StringTable.CBB() + device.usagePage.ToString(StringTable.hW()) + StringTable.axf() + device.usage.ToString(StringTable.hW()) + StringTable.CBb() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()) + StringTable.CBc() + containerId, StringTable.Caz(), StringTable.axa());
             // A very-long link with usage 2807 is accepted only when its path contains the marker
             // string; otherwise the handle opened for the id lookup is closed and the link is
             // ignored.
             if (kind == DeviceKind.Special && usage == 2807 && path.IndexOf(StringTable.CBD(), StringComparison.OrdinalIgnoreCase) < 0)
             {
-                global::EasyBluetooth.Services.Logger.A(StringTable.CBd() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path, StringTable.Caz(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Info(StringTable.CBd() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path, StringTable.Caz(), StringTable.axa());
                 CloseHandle(handle);
                 return 0;
             }
@@ -402,7 +402,7 @@ namespace DeviceProtocol3
                 session = new ReceiverSession(_retryTime, _pollPeriod, _disabledDevices);
                 session.SetContainer(containerId, path);
                 _sessions[containerId] = session;
-                global::EasyBluetooth.Services.Logger.A("" + StringTable.CBE() + containerId, StringTable.Caz(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Info("" + StringTable.CBE() + containerId, StringTable.Caz(), StringTable.axa());
             }
             else
             {
@@ -415,7 +415,7 @@ namespace DeviceProtocol3
                 if (hasShort && hasLong && !session.IsBound && (session.DeviceCollection.Count == 0 || incomplete) && !session.Disposed)
                 {
                     var reason = ((session.DeviceCollection.Count == 0) ? StringTable.CBF() : StringTable.CBe());
-                    global::EasyBluetooth.Services.Logger.a(StringTable.CBf() + reason + StringTable.CBG() + containerId, StringTable.Caz(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Warn(StringTable.CBf() + reason + StringTable.CBG() + containerId, StringTable.Caz(), StringTable.axa());
                     session.Dispose();
                     session = new ReceiverSession(_retryTime, _pollPeriod, _disabledDevices);
                     session.SetContainer(containerId, path);
@@ -436,7 +436,7 @@ namespace DeviceProtocol3
             if (!needsHandle)
             {
                 session.SetProductId(usage);
-                global::EasyBluetooth.Services.Logger.A(StringTable.CBg() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()), StringTable.Caz(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Info(StringTable.CBg() + kind + StringTable.CBC() + usage.ToString(StringTable.hW()), StringTable.Caz(), StringTable.axa());
                 if (!session.IsBound)
                 {
                     try
@@ -445,7 +445,7 @@ namespace DeviceProtocol3
                     }
                     catch (Exception ex) when (ex is not PauseBlockedException)
                     {
-                        global::EasyBluetooth.Services.Logger.a("" + StringTable.CBH() + ex.Message, StringTable.Caz(), StringTable.axa());
+                        global::EasyBluetooth.Services.Logger.Warn("" + StringTable.CBH() + ex.Message, StringTable.Caz(), StringTable.axa());
                     }
                 }
                 CloseHandle(handle);
@@ -457,12 +457,12 @@ namespace DeviceProtocol3
             var openHandle = ((nint)handle != IntPtr.Zero ? handle : (HidDeviceHandle)HidApi.OpenPath(ref device));
             if ((nint)openHandle == IntPtr.Zero)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.CBh() + path, StringTable.Caz(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.CBh() + path, StringTable.Caz(), StringTable.axa());
                 return 0;
             }
             if ((nint)handle == IntPtr.Zero)
             {
-                global::EasyBluetooth.Services.Logger.A(StringTable.CBI() + ((nint)openHandle).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Info(StringTable.CBI() + ((nint)openHandle).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
             }
 
             switch (kind)
@@ -474,7 +474,7 @@ namespace DeviceProtocol3
                     await session.AttachLongAsync((nint)openHandle);
                     break;
                 case DeviceKind.Special:
-                    global::EasyBluetooth.Services.Logger.A(StringTable.CBi() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path + StringTable.CBJ() + ((nint)session.DevVeryLong).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.CBi() + usage.ToString(StringTable.hW()) + StringTable.Wt() + path + StringTable.CBJ() + ((nint)session.DevVeryLong).ToString(StringTable.NJ()), StringTable.Caz(), StringTable.axa());
                     await session.AttachVeryLongAsync((nint)openHandle);
                     break;
                 default:
@@ -502,13 +502,13 @@ namespace DeviceProtocol3
                 // handles but no devices is only logged and kept.
                 if (!hasShort && !hasLong && !hasVeryLong)
                 {
-                    global::EasyBluetooth.Services.Logger.A(StringTable.axI() + key, StringTable.axi(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.axI() + key, StringTable.axi(), StringTable.axa());
                     session.Dispose();
                     _sessions.Remove(key);
                 }
                 else if (session.DeviceCollection.Count == 0)
                 {
-                    global::EasyBluetooth.Services.Logger.A(StringTable.axj() + key + StringTable.axK() + hasShort + StringTable.axk() + hasLong + StringTable.axL() + hasVeryLong, StringTable.axi(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.axj() + key + StringTable.axK() + hasShort + StringTable.axk() + hasLong + StringTable.axL() + hasVeryLong, StringTable.axi(), StringTable.axa());
                 }
             }
         }
@@ -553,7 +553,7 @@ namespace DeviceProtocol3
                 if (item.DeviceCollection.TryGetValue((ushort)device.DeviceIdx, out var value) && ReferenceEquals(value, device))
                 {
                     item.RemoveDevice((ushort)device.DeviceIdx);
-                    global::EasyBluetooth.Services.Logger.A(StringTable.axl() + device.DeviceName + StringTable.axM() + device.DeviceIdx + StringTable.StringAt687(), StringTable.axm(), StringTable.axa());
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.axl() + device.DeviceName + StringTable.axM() + device.DeviceIdx + StringTable.StringAt687(), StringTable.axm(), StringTable.axa());
                     return;
                 }
             }
@@ -594,7 +594,7 @@ namespace DeviceProtocol3
                 _containerIds.Clear();
                 HidApi.Exit();
                 _started = false;
-                global::EasyBluetooth.Services.Logger.A(StringTable.axN(), StringTable.acg(), StringTable.axa());
+                global::EasyBluetooth.Services.Logger.Info(StringTable.axN(), StringTable.acg(), StringTable.axa());
             }
             GC.SuppressFinalize(this);
         }

@@ -61,7 +61,7 @@ internal static partial class DeviceModels
 			{
 				if (line.StartsWith(StringTable.BEc(), StringComparison.Ordinal) || VerboseProtocolLogs)
 				{
-					Logger.A(StringTable.BED() + line);
+					Logger.Info(StringTable.BED() + line);
 				}
 			}
 			logFlushed = true;
@@ -168,7 +168,7 @@ internal static partial class DeviceModels
 			}
 			if (outcome != SendOutcome.Sent && VerboseProtocolLogs)
 			{
-				Logger.A(StringTable.BEo() + outcome + StringTable.BEP() + identity.PhysicalKey + StringTable.BEp() + reportId.ToString(StringTable.aBN()) + StringTable.aGA() + payload.Length);
+				Logger.Info(StringTable.BEo() + outcome + StringTable.BEP() + identity.PhysicalKey + StringTable.BEp() + reportId.ToString(StringTable.aBN()) + StringTable.aGA() + payload.Length);
 			}
 			return true;
 		}
@@ -338,13 +338,13 @@ internal static partial class DeviceModels
 		RegisterDeviceWithLog(device, StringTable.BEY(), dictionary, list);
 		foreach (DeviceIdentity2 value in dictionary.Values)
 		{
-			Logger.A($"{StringTable.BEy()}{value.VendorId.ToString(StringTable.hW())}{StringTable.aWE()}{value.ProductId.ToString(StringTable.hW())}{StringTable.BEW()}{value.InstanceId}{StringTable.BEZ()}{value.IsWireless}");
+			Logger.Info($"{StringTable.BEy()}{value.VendorId.ToString(StringTable.hW())}{StringTable.aWE()}{value.ProductId.ToString(StringTable.hW())}{StringTable.BEW()}{value.InstanceId}{StringTable.BEZ()}{value.IsWireless}");
 		}
 		// When nothing registered, only the first log line is written and only with verbose
 		// tracing.
 		if (dictionary.Count == 0 && list.Count > 0 && VerboseProtocolLogs)
 		{
-			Logger.A(StringTable.BeA() + list[0]);
+			Logger.Info(StringTable.BeA() + list[0]);
 		}
 	}
 
@@ -352,7 +352,7 @@ internal static partial class DeviceModels
 	{
 		if (!TryDescribeDevice(device, out var identity, out var error))
 		{
-			Logger.A(StringTable.Bea() + error);
+			Logger.Info(StringTable.Bea() + error);
 			return;
 		}
 		devicesByKey.TryRemove(identity.PhysicalKey, out var _);
@@ -373,14 +373,14 @@ internal static partial class DeviceModels
 			}
 		}
 		channelStates.TryRemove(identity.PhysicalKey, out var _);
-		Logger.A($"{StringTable.Beb()}{identity.VendorId.ToString(StringTable.hW())}{StringTable.aWE()}{identity.ProductId.ToString(StringTable.hW())}{StringTable.BEW()}{identity.InstanceId}");
+		Logger.Info($"{StringTable.Beb()}{identity.VendorId.ToString(StringTable.hW())}{StringTable.aWE()}{identity.ProductId.ToString(StringTable.hW())}{StringTable.BEW()}{identity.InstanceId}");
 	}
 
 	private static void HandleMessageReceived(D4XDevice device, byte[] data)
 	{
 		if (!TryDescribeDevice(device, out var identity, out var error))
 		{
-			Logger.a(StringTable.BeC() + error + StringTable.aGA() + ((data != null) ? data.Length : 0));
+			Logger.Warn(StringTable.BeC() + error + StringTable.aGA() + ((data != null) ? data.Length : 0));
 		}
 		else
 		{

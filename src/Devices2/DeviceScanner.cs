@@ -58,7 +58,7 @@ namespace Devices2
                 {
                     // One failing device is logged and skipped so it cannot stop the scan;
                     // cancellation still propagates.
-                    Logger.A($"列举设备 {d.DevicePath} 时异常：{ex.Message}");
+                    Logger.Info($"列举设备 {d.DevicePath} 时异常：{ex.Message}");
                 }
             }
 
@@ -131,7 +131,7 @@ namespace Devices2
                 // before writing.
                 if (remaining <= 0) return false;
                 stream.WriteTimeout = remaining;
-                Logger.A($"OTA探测：{target} path={d.DevicePath} w=0x{Convert.ToHexString(probe)}");
+                Logger.Info($"OTA探测：{target} path={d.DevicePath} w=0x{Convert.ToHexString(probe)}");
                 if (target == DeviceCatalog3.ProbeKind.MouseReport)
                 {
                     // The mouse path needs at least 30 ms, the pause between setting and getting
@@ -164,14 +164,14 @@ namespace Devices2
                         var count = stream.Read(response, 0, response.Length);
                         var span = response.AsSpan(0, count);
                         if (DeviceCatalog3.TryParseResponse(target, span, reportId, out actualReportId, out transferHealthy)) return true;
-                        Logger.A($"OTA探测：{target} path={d.DevicePath} len={count}");
+                        Logger.Info($"OTA探测：{target} path={d.DevicePath} len={count}");
                     }
                     catch (TimeoutException) { }
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.A($"OTA探测：{target} path={d.DevicePath}，{ex.Message}");
+                Logger.Info($"OTA探测：{target} path={d.DevicePath}，{ex.Message}");
             }
             return false;
         }
@@ -193,18 +193,18 @@ namespace Devices2
                 // packet, cannot be probed.
                 if (capacity < 11 || outputCapacity < writeLength)
                 {
-                    Logger.A($"猜测OTA：PID 0x{d.ProductID:X4} 猜测写入报告或读取缓冲区太小 (input={capacity}, output={outputCapacity}, required={writeLength})，设备：{path}");
+                    Logger.Info($"猜测OTA：PID 0x{d.ProductID:X4} 猜测写入报告或读取缓冲区太小 (input={capacity}, output={outputCapacity}, required={writeLength})，设备：{path}");
                     return false;
                 }
 
                 using var stream = d.Open();
                 stream.ReadTimeout = ReadSliceMilliseconds;
                 var probe = DeviceCatalog3.BuildPacket(d.ProductID, outputCapacity);
-                Logger.A($"OTA猜测：PID 0x{d.ProductID:X4} 尝试 rid=0（由输出报告长度={probe.Length}确定） w=0x{FormatHex(probe)}，设备：{path}");
+                Logger.Info($"OTA猜测：PID 0x{d.ProductID:X4} 尝试 rid=0（由输出报告长度={probe.Length}确定） w=0x{FormatHex(probe)}，设备：{path}");
                 ct.ThrowIfCancellationRequested();
                 PauseGate.ThrowIfDisallowed();
                 stream.Write(probe);
-                Logger.A($"OTA猜测：PID 0x{d.ProductID:X4} 已一次性写入全部 rid=0 报告，设备：{path}");
+                Logger.Info($"OTA猜测：PID 0x{d.ProductID:X4} 已一次性写入全部 rid=0 报告，设备：{path}");
 
                 var sw = Stopwatch.StartNew();
                 // This loop always uses the full 3000 ms constant, separate from the shared budget
@@ -221,17 +221,17 @@ namespace Devices2
                         var span = response.AsSpan(0, Math.Max(0, count));
                         if (DeviceCatalog3.TryFindBatteryReport(span, out reportId, out var msgId, out var detail))
                         {
-                            Logger.A($"OTA猜测：识别成功 actualRid={reportId} msgId={msgId}，响应：0x{FormatHex(span.ToArray())}");
+                            Logger.Info($"OTA猜测：识别成功 actualRid={reportId} msgId={msgId}，响应：0x{FormatHex(span.ToArray())}");
                             return true;
                         }
-                        Logger.A($"OTA猜测：未知 rid=0 响应（len={count}），设备：{path}");
+                        Logger.Info($"OTA猜测：未知 rid=0 响应（len={count}），设备：{path}");
                     }
                     catch (TimeoutException) { }
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.A($"猜测OTA：猜测探测异常：{ex.Message}，设备：{path}");
+                Logger.Info($"猜测OTA：猜测探测异常：{ex.Message}，设备：{path}");
             }
             return false;
         }

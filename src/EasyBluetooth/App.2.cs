@@ -81,7 +81,7 @@ public partial class App : Application
             // window as it is.
             if (pluginGuideAvailable)
             {
-                Logger.A(StringTable.bgu() + (showOverride.HasValue ? showOverride.Value.ToString() : StringTable.StringAt677()), StringTable.bgV(), StringTable.StringAt602(), 326);
+                Logger.Info(StringTable.bgu() + (showOverride.HasValue ? showOverride.Value.ToString() : StringTable.StringAt677()), StringTable.bgV(), StringTable.StringAt602(), 326);
                 if (showOverride.GetValueOrDefault())
                     ActivateMainWindow();
 
@@ -89,7 +89,7 @@ public partial class App : Application
             }
 
             string overrideText = showOverride.HasValue ? showOverride.Value.ToString() : StringTable.StringAt677();
-            Logger.A($"{StringTable.bgv()}{launchedMinimized}{StringTable.bgW()}{appIdentifier}{StringTable.bgw()}{overrideText}", StringTable.bgV(), StringTable.StringAt602(), 335);
+            Logger.Info($"{StringTable.bgv()}{launchedMinimized}{StringTable.bgW()}{appIdentifier}{StringTable.bgw()}{overrideText}", StringTable.bgV(), StringTable.StringAt602(), 335);
             ShowMainWindow();
             await FinishStartupAsync().ConfigureAwait(true);
             PluginGuide.UpdateInvitationState();
@@ -99,13 +99,13 @@ public partial class App : Application
                 AppSettings.HasAcknowledgedUserNotice = true;
             }
 
-            Logger.A($"{StringTable.bgX()}{shortDelay.TotalSeconds.ToString(StringTable.PX())}{StringTable.bgx()}", StringTable.bgV(), StringTable.StringAt602(), 353);
+            Logger.Info($"{StringTable.bgX()}{shortDelay.TotalSeconds.ToString(StringTable.PX())}{StringTable.bgx()}", StringTable.bgV(), StringTable.StringAt602(), 353);
             await RunActivationAsync().ConfigureAwait(true);
             // Set once the awaited call above returns, and before the entitlement texts are
             // synced.
             entitlementRefreshed = true;
             SyncEntitlementTexts();
-            Logger.A(StringTable.bgY(), StringTable.bgV(), StringTable.StringAt602(), 358);
+            Logger.Info(StringTable.bgY(), StringTable.bgV(), StringTable.StringAt602(), 358);
             SubscribeToServiceEvents();
             SubscribeNotifications();
             bool isReady = await ConfirmExitAsync().ConfigureAwait(true);
@@ -127,8 +127,8 @@ public partial class App : Application
             pluginGuideAvailable = true;
             PluginGuide.StartPollingIfNeeded();
             RefreshDevices();
-            Logger.A($"{StringTable.bgy()}{flag}{StringTable.bgZ()}{AppSettings.LaunchMinimized}{StringTable.bgz()}{isReady}", StringTable.bgV(), StringTable.StringAt602(), 380);
-            Logger.A(StringTable.bHA(), StringTable.bgV(), StringTable.StringAt602(), 382);
+            Logger.Info($"{StringTable.bgy()}{flag}{StringTable.bgZ()}{AppSettings.LaunchMinimized}{StringTable.bgz()}{isReady}", StringTable.bgV(), StringTable.StringAt602(), 380);
+            Logger.Info(StringTable.bHA(), StringTable.bgV(), StringTable.StringAt602(), 382);
         }
         finally
         {
@@ -171,21 +171,21 @@ public partial class App : Application
     {
         if (!AppSettings.WidgetEnabled)
         {
-            Logger.A(StringTable.bHC(), StringTable.bHc(), StringTable.StringAt602(), 606);
+            Logger.Info(StringTable.bHC(), StringTable.bHc(), StringTable.StringAt602(), 606);
             return;
         }
 
-        Logger.A(StringTable.bHD(), StringTable.bHc(), StringTable.StringAt602(), 610);
+        Logger.Info(StringTable.bHD(), StringTable.bHc(), StringTable.StringAt602(), 610);
         DateTime startTime = DateTime.UtcNow;
         MainWindowViewModel viewModel = Services.GetRequiredService<MainWindowViewModel>();
         if (AuthService.IsLoggedIn)
         {
-            Logger.A(StringTable.bHd(), StringTable.bHc(), StringTable.StringAt602(), 617);
+            Logger.Info(StringTable.bHd(), StringTable.bHc(), StringTable.StringAt602(), 617);
             while ((DateTime.UtcNow - startTime).TotalSeconds < 5d)
             {
                 if (StartupEntitlementRefreshCompleted)
                 {
-                    Logger.A($"{StringTable.bHE()}{AuthService.IsVip}{StringTable.bHe()}{StatusFormatter.FormatNullableDate(AuthService.VipExpirationTime)}", StringTable.bHc(), StringTable.StringAt602(), 622);
+                    Logger.Info($"{StringTable.bHE()}{AuthService.IsVip}{StringTable.bHe()}{StatusFormatter.FormatNullableDate(AuthService.VipExpirationTime)}", StringTable.bHc(), StringTable.StringAt602(), 622);
                     break;
                 }
 
@@ -196,7 +196,7 @@ public partial class App : Application
             // the toggle matches what is actually shown.
             if (!StartupEntitlementRefreshCompleted)
             {
-                Logger.a(StringTable.bHF(), StringTable.bHc(), StringTable.StringAt602(), 630);
+                Logger.Warn(StringTable.bHF(), StringTable.bHc(), StringTable.StringAt602(), 630);
                 AppSettings.WidgetEnabled = false;
                 viewModel.IsWidgetEnabled = false;
                 return;
@@ -204,18 +204,18 @@ public partial class App : Application
         }
         else
         {
-            Logger.A(StringTable.bHf(), StringTable.bHc(), StringTable.StringAt602(), 638);
+            Logger.Info(StringTable.bHf(), StringTable.bHc(), StringTable.StringAt602(), 638);
         }
 
         // A user who is not logged in reaches this check without waiting.
         if (AuthService.IsVip)
         {
-            Logger.A(StringTable.bHG(), StringTable.bHc(), StringTable.StringAt602(), 643);
+            Logger.Info(StringTable.bHG(), StringTable.bHc(), StringTable.StringAt602(), 643);
             ShowWidget();
         }
         else
         {
-            Logger.a($"{StringTable.bHg()}{AuthService.IsVip}{StringTable.Bmx()}", StringTable.bHc(), StringTable.StringAt602(), 648);
+            Logger.Warn($"{StringTable.bHg()}{AuthService.IsVip}{StringTable.Bmx()}", StringTable.bHc(), StringTable.StringAt602(), 648);
             AppSettings.WidgetEnabled = false;
             viewModel.IsWidgetEnabled = false;
         }

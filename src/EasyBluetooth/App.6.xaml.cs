@@ -27,14 +27,14 @@ namespace EasyBluetooth
 
             if (AuthService.IsLoggedIn && !ignoreSignedIn)
             {
-                EasyBluetooth.Services.Logger.A(StringTable.bho() + trigger + StringTable.bhP(), StringTable.bhp(), StringTable.StringAt602(), 1369);
+                EasyBluetooth.Services.Logger.Info(StringTable.bho() + trigger + StringTable.bhP(), StringTable.bhp(), StringTable.StringAt602(), 1369);
                 return;
             }
 
             // The persisted session must be recoverable (refresh token present and usable).
             if (!AuthService.IsSessionRecoverable)
             {
-                EasyBluetooth.Services.Logger.a(StringTable.bho() + trigger + StringTable.bhQ() + AuthService.HasRefreshToken + StringTable.bhq() + AuthService.HasUsableRefreshToken, StringTable.bhp(), StringTable.StringAt602(), 1376);
+                EasyBluetooth.Services.Logger.Warn(StringTable.bho() + trigger + StringTable.bhQ() + AuthService.HasRefreshToken + StringTable.bhq() + AuthService.HasUsableRefreshToken, StringTable.bhp(), StringTable.StringAt602(), 1376);
                 return;
             }
 
@@ -43,7 +43,7 @@ namespace EasyBluetooth
             {
                 if (deviceListLoaded)
                 {
-                    EasyBluetooth.Services.Logger.A(StringTable.bho() + trigger + StringTable.bhR(), StringTable.bhp(), StringTable.StringAt602(), 1385);
+                    EasyBluetooth.Services.Logger.Info(StringTable.bho() + trigger + StringTable.bhR(), StringTable.bhp(), StringTable.StringAt602(), 1385);
                     return;
                 }
                 // The flag is set before the refresh call, so a failed or cancelled launch refresh
@@ -56,11 +56,11 @@ namespace EasyBluetooth
                 BackendClient client = Services.GetService<BackendClient>();
                 if (client == null)
                 {
-                    EasyBluetooth.Services.Logger.a(StringTable.bhr(), StringTable.bhp(), StringTable.StringAt602(), 1397);
+                    EasyBluetooth.Services.Logger.Warn(StringTable.bhr(), StringTable.bhp(), StringTable.StringAt602(), 1397);
                     return;
                 }
 
-                EasyBluetooth.Services.Logger.A(StringTable.bho() + trigger + StringTable.bhS() + ignoreSignedIn, StringTable.bhp(), StringTable.StringAt602(), 1401);
+                EasyBluetooth.Services.Logger.Info(StringTable.bho() + trigger + StringTable.bhS() + ignoreSignedIn, StringTable.bhp(), StringTable.StringAt602(), 1401);
 
                 // ConfigureAwait(false) means the rest of this method may run off the UI thread.
                 RefreshOutcome outcome = await client.RefreshSession(cancellationToken, null).ConfigureAwait(false);
@@ -69,10 +69,10 @@ namespace EasyBluetooth
                     if (isLaunchCheck)
                         telemetryStarted = true;
 
-                    EasyBluetooth.Services.Logger.A(StringTable.bhs() + trigger + StringTable.bhT(), StringTable.bhp(), StringTable.StringAt602(), 1410);
+                    EasyBluetooth.Services.Logger.Info(StringTable.bhs() + trigger + StringTable.bhT(), StringTable.bhp(), StringTable.StringAt602(), 1410);
                 }
                 if (!outcome.Success)
-                    EasyBluetooth.Services.Logger.a($"{StringTable.bht()}{outcome.SessionInvalid}{StringTable.pW()}{outcome.Message}", StringTable.bhp(), StringTable.StringAt602(), 1415);
+                    EasyBluetooth.Services.Logger.Warn($"{StringTable.bht()}{outcome.SessionInvalid}{StringTable.pW()}{outcome.Message}", StringTable.bhp(), StringTable.StringAt602(), 1415);
 
                 // Only a failure that marks the session invalid goes on; network or other failures
                 // leave the session untouched.
@@ -110,11 +110,11 @@ namespace EasyBluetooth
                 // locally.
                 if (hasSnapshot)
                 {
-                    EasyBluetooth.Services.Logger.a(StringTable.bhV() + outcome.Message, StringTable.bhp(), StringTable.StringAt602(), 1441);
+                    EasyBluetooth.Services.Logger.Warn(StringTable.bhV() + outcome.Message, StringTable.bhp(), StringTable.StringAt602(), 1441);
                     return;
                 }
 
-                EasyBluetooth.Services.Logger.a(StringTable.bhv() + reason + StringTable.bhW() + outcome.Message, StringTable.bhp(), StringTable.StringAt602(), 1446);
+                EasyBluetooth.Services.Logger.Warn(StringTable.bhv() + reason + StringTable.bhW() + outcome.Message, StringTable.bhp(), StringTable.StringAt602(), 1446);
 
                 await HandleRevisionAsync(StringTable.bhw(), outcome.Revision, StringTable.bhX()).ConfigureAwait(false);
             }
@@ -122,7 +122,7 @@ namespace EasyBluetooth
             {
                 // Every failure, cancellation included, is logged and swallowed, so callers never
                 // see an exception.
-                EasyBluetooth.Services.Logger.a(StringTable.bhx() + ex.Message, StringTable.bhp(), StringTable.StringAt602(), 1460);
+                EasyBluetooth.Services.Logger.Warn(StringTable.bhx() + ex.Message, StringTable.bhp(), StringTable.StringAt602(), 1460);
             }
         }
 

@@ -45,13 +45,13 @@ namespace EasyBluetooth
                     }
                     catch (Exception ex)
                     {
-                        Logger.a("FreDebounceSync error: " + ex.Message, "App_WidgetWindow.cs");
+                        Logger.Warn("FreDebounceSync error: " + ex.Message, "App_WidgetWindow.cs");
                     }
                 }))();
             }
             catch (Exception ex)
             {
-                Logger.a("FreDebounceSync start error: " + reason + " | " + ex.Message, "App_WidgetWindow.cs");
+                Logger.Warn("FreDebounceSync start error: " + reason + " | " + ex.Message, "App_WidgetWindow.cs");
             }
         }
 
@@ -96,11 +96,11 @@ namespace EasyBluetooth
                 // The combined window is closed only after the per-device windows are shown.
                 CloseWidgetWindow();
                 ApplySuspendState(true);
-                Logger.A($"FreSyncSettings done | reason={reason} widgetEnabled=true splitEnabled={connectedIds.Length} unsplit={unsplitIds.Length} all={allIds.Length}");
+                Logger.Info($"FreSyncSettings done | reason={reason} widgetEnabled=true splitEnabled={connectedIds.Length} unsplit={unsplitIds.Length} all={allIds.Length}");
             }
             catch (Exception ex)
             {
-                Logger.a("FreSyncSettings error: " + reason + " | " + ex.Message, "App_WidgetWindow.cs");
+                Logger.Warn("FreSyncSettings error: " + reason + " | " + ex.Message, "App_WidgetWindow.cs");
             }
             finally
             {
@@ -119,14 +119,14 @@ namespace EasyBluetooth
 
         public void ApplyWidgetState(bool show)
         {
-            Logger.A($"BackgroundWindowsShow enter | show={show} fre={widgetWindow != null} windows={activeWidgets.Count}");
+            Logger.Info($"BackgroundWindowsShow enter | show={show} fre={widgetWindow != null} windows={activeWidgets.Count}");
             try
             {
                 widgetWindow?.a(show);
             }
             catch (Exception ex)
             {
-                Logger.a("FreWindowShow error: " + ex.Message, "BackgroundWindowsShow");
+                Logger.Warn("FreWindowShow error: " + ex.Message, "BackgroundWindowsShow");
             }
             // A snapshot is taken, so callbacks that change activeWidgets during the loop do not
             // break the enumeration.
@@ -139,7 +139,7 @@ namespace EasyBluetooth
                 }
                 catch (Exception ex2)
                 {
-                    Logger.a("BackgroundWindowShow error: " + windows[i].Key + " | " + ex2.Message, "BackgroundWindowsShow");
+                    Logger.Warn("BackgroundWindowShow error: " + windows[i].Key + " | " + ex2.Message, "BackgroundWindowsShow");
                 }
             }
         }
@@ -176,10 +176,10 @@ namespace EasyBluetooth
                 }
                 catch (Exception ex)
                 {
-                    Logger.a("CloseWindows error: " + ex.Message, "CloseWindows");
+                    Logger.Warn("CloseWindows error: " + ex.Message, "CloseWindows");
                 }
             }
-            Logger.A($"WidgetAlwaysOnTop | enabled={AppSettings.WidgetMainAlwaysOnTop} count={allWindows.Count}");
+            Logger.Info($"WidgetAlwaysOnTop | enabled={AppSettings.WidgetMainAlwaysOnTop} count={allWindows.Count}");
         }
 
         public void RefreshAlwaysOnTop()
@@ -190,7 +190,7 @@ namespace EasyBluetooth
             }
             catch (Exception ex)
             {
-                Logger.a("SyncAlwaysOnTopCheckBox error: " + ex.Message, "SyncAlwaysOnTopCheckBox");
+                Logger.Warn("SyncAlwaysOnTopCheckBox error: " + ex.Message, "SyncAlwaysOnTopCheckBox");
             }
         }
 
@@ -202,7 +202,7 @@ namespace EasyBluetooth
         {
             int token = Interlocked.Increment(ref backgroundRequestCount);
             AppSettings.WidgetBackgroundDisabled = disabled;
-            Logger.A($"WidgetCheckBoxChanged | enabled={disabled} widgetEnabled={AppSettings.WidgetEnabled} fre={widgetWindow != null} windows={activeWidgets.Count}");
+            Logger.Info($"WidgetCheckBoxChanged | enabled={disabled} widgetEnabled={AppSettings.WidgetEnabled} fre={widgetWindow != null} windows={activeWidgets.Count}");
             if (disabled)
             {
                 // When background mode is disabled, devices are split if widgets are enabled.
@@ -236,7 +236,7 @@ namespace EasyBluetooth
                 bool repaired = ReconcileSplitDevices();
                 if (repaired)
                 {
-                    Logger.A($"BackgroundRestoreAutoSplit start | token={token}");
+                    Logger.Info($"BackgroundRestoreAutoSplit start | token={token}");
                     // ConfigureAwait(false) means the code after this can run off the UI thread.
                     await Task.Delay(1500).ConfigureAwait(continueOnCapturedContext: false);
                     if (token == backgroundRequestCount && !AppSettings.WidgetBackgroundDisabled)
@@ -248,30 +248,30 @@ namespace EasyBluetooth
                             // skipped.
                             if (restored.Length == 0)
                             {
-                                Logger.A($"BackgroundRestoreAutoSplit skip finalize | token={token}");
+                                Logger.Info($"BackgroundRestoreAutoSplit skip finalize | token={token}");
                                 return;
                             }
                             AppSettings.WidgetSplitDeviceIds = restored;
                             AppSettings.WidgetBackgroundAutoSplitDeviceIds = restored;
-                            Logger.A($"BackgroundRestoreAutoSplit finalize | token={token} split={restored.Length}");
+                            Logger.Info($"BackgroundRestoreAutoSplit finalize | token={token} split={restored.Length}");
                             return;
                         }
                         catch (Exception ex)
                         {
-                            Logger.a("BackgroundRestoreAutoSplit finalize error: " + ex.Message, "CloseAutoSplitWindowsForBackground");
+                            Logger.Warn("BackgroundRestoreAutoSplit finalize error: " + ex.Message, "CloseAutoSplitWindowsForBackground");
                             return;
                         }
                     }
-                    Logger.A($"BackgroundRestoreAutoSplit abort | expectedToken={token} | currentToken={backgroundRequestCount} | disabled={AppSettings.WidgetBackgroundDisabled}");
+                    Logger.Info($"BackgroundRestoreAutoSplit abort | expectedToken={token} | currentToken={backgroundRequestCount} | disabled={AppSettings.WidgetBackgroundDisabled}");
                 }
                 else
                 {
-                    Logger.A($"BackgroundRestoreAutoSplit none | token={token}");
+                    Logger.Info($"BackgroundRestoreAutoSplit none | token={token}");
                 }
             }
             catch (Exception ex2)
             {
-                Logger.a("CloseAutoSplitWindowsForBackground error: " + ex2.Message, "CloseAutoSplitWindowsForBackground");
+                Logger.Warn("CloseAutoSplitWindowsForBackground error: " + ex2.Message, "CloseAutoSplitWindowsForBackground");
             }
         }
 
@@ -291,12 +291,12 @@ namespace EasyBluetooth
                     .ToArray();
                 AppSettings.WidgetSplitDeviceIds = merged;
                 AppSettings.WidgetBackgroundAutoSplitDeviceIds = merged;
-                Logger.A($"BackgroundSplitListRestoreEnabled | restored={merged.Length}");
+                Logger.Info($"BackgroundSplitListRestoreEnabled | restored={merged.Length}");
                 return merged;
             }
             catch (Exception ex)
             {
-                Logger.a("BackgroundSplitListRestoreEnabled error: " + ex.Message, "BackgroundSplitListRestoreEnabled");
+                Logger.Warn("BackgroundSplitListRestoreEnabled error: " + ex.Message, "BackgroundSplitListRestoreEnabled");
                 return AppSettings.WidgetSplitDeviceIds;
             }
         }
@@ -327,14 +327,14 @@ namespace EasyBluetooth
                 AppSettings.WidgetBackgroundAutoSplitDeviceIds = Array.Empty<string>();
                 splitIds = keptIds;
                 result = true;
-                Logger.A($"BackgroundRestoreAutoSplit list repair | removedAutoSplit={autoSplitIds.Length} keptUserSplit={keptIds.Length}");
+                Logger.Info($"BackgroundRestoreAutoSplit list repair | removedAutoSplit={autoSplitIds.Length} keptUserSplit={keptIds.Length}");
             }
             if (splitIds.Length != 0 && AllDevicesConnected(splitIds))
             {
                 PauseWidgets(splitIds, "BackgroundRestore");
                 AppSettings.WidgetSplitDeviceIds = Array.Empty<string>();
                 result = true;
-                Logger.A("BackgroundRestoreAutoSplit split list restored");
+                Logger.Info("BackgroundRestoreAutoSplit split list restored");
             }
             return result;
         }
@@ -356,7 +356,7 @@ namespace EasyBluetooth
             }
             catch (Exception ex)
             {
-                Logger.a("AreAllDevicesInSplitSet error: " + ex.Message, "AreAllDevicesInSplitSet");
+                Logger.Warn("AreAllDevicesInSplitSet error: " + ex.Message, "AreAllDevicesInSplitSet");
                 return false;
             }
         }
@@ -371,7 +371,7 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    Logger.A("CloseFreWindow start");
+                    Logger.Info("CloseFreWindow start");
                     try
                     {
                         widgetWindow.A(true);
@@ -381,11 +381,11 @@ namespace EasyBluetooth
                     }
                     widgetWindow.Close();
                     widgetWindow = null;
-                    Logger.A("CloseFreWindow closed");
+                    Logger.Info("CloseFreWindow closed");
                 }
                 catch (Exception ex)
                 {
-                    Logger.A("CloseFreWindow error", ex, "CloseFreWindow");
+                    Logger.Info("CloseFreWindow error", ex, "CloseFreWindow");
                 }
             }
         }
@@ -439,7 +439,7 @@ namespace EasyBluetooth
                     }
                     catch (Exception ex)
                     {
-                        Logger.A("AutoSplitCloseFailed | source=" + source + " | deviceId=" + entry.Key, ex, "CloseAutoSplitWindowsForBackground");
+                        Logger.Info("AutoSplitCloseFailed | source=" + source + " | deviceId=" + entry.Key, ex, "CloseAutoSplitWindowsForBackground");
                     }
                 }
             }
@@ -495,7 +495,7 @@ namespace EasyBluetooth
         {
             try
             {
-                Logger.A($"SplitWindowHide | source={source} deviceId={deviceId} markAutoHidden={markAutoHidden}");
+                Logger.Info($"SplitWindowHide | source={source} deviceId={deviceId} markAutoHidden={markAutoHidden}");
                 if (!markAutoHidden)
                 {
                     window.A("AutoSplit hide: " + source);
@@ -514,7 +514,7 @@ namespace EasyBluetooth
             }
             catch (Exception ex)
             {
-                Logger.A("SplitWindowHideFailed | source=" + source + " | deviceId=" + deviceId, ex, "SplitWindowHide");
+                Logger.Info("SplitWindowHideFailed | source=" + source + " | deviceId=" + deviceId, ex, "SplitWindowHide");
             }
         }
 
@@ -532,7 +532,7 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    Logger.A($"SplitWindowPreCloseSchedule | source={source} deviceId={deviceId} delayMs=520");
+                    Logger.Info($"SplitWindowPreCloseSchedule | source={source} deviceId={deviceId} delayMs=520");
                     // The pause runs 520 ms later on the calling thread's context.
                     await Task.Delay(520, token).ConfigureAwait(continueOnCapturedContext: true);
                     if (!token.IsCancellationRequested)
@@ -542,11 +542,11 @@ namespace EasyBluetooth
                 }
                 catch (OperationCanceledException)
                 {
-                    Logger.A("SplitWindowPreCloseCanceled | source=" + source + " | deviceId=" + deviceId);
+                    Logger.Info("SplitWindowPreCloseCanceled | source=" + source + " | deviceId=" + deviceId);
                 }
                 catch (Exception ex)
                 {
-                    Logger.A("SplitWindowPreCloseScheduleFailed | source=" + source + " | deviceId=" + deviceId, ex);
+                    Logger.Info("SplitWindowPreCloseScheduleFailed | source=" + source + " | deviceId=" + deviceId, ex);
                 }
             }))();
         }
@@ -573,14 +573,14 @@ namespace EasyBluetooth
         {
             try
             {
-                Logger.A($"SplitWindowClose | source={source} deviceId={deviceId}");
+                Logger.Info($"SplitWindowClose | source={source} deviceId={deviceId}");
                 window.A(source);
                 activeWidgets.Remove(deviceId);
                 hiddenDeviceWindows[deviceId] = window;
             }
             catch (Exception ex)
             {
-                Logger.A("SplitWindowCloseFailed | source=" + source + " | deviceId=" + deviceId, ex);
+                Logger.Info("SplitWindowCloseFailed | source=" + source + " | deviceId=" + deviceId, ex);
             }
         }
 
@@ -596,7 +596,7 @@ namespace EasyBluetooth
             }
             catch (Exception ex)
             {
-                Logger.a("FreWindowVisibility error: " + ex.Message, "SetBackgroundWindowsVisibility");
+                Logger.Warn("FreWindowVisibility error: " + ex.Message, "SetBackgroundWindowsVisibility");
             }
             List<KeyValuePair<string, WidgetWindow>> windows = activeWidgets.ToList();
             for (int i = 0; i < windows.Count; i++)
@@ -607,7 +607,7 @@ namespace EasyBluetooth
                 }
                 catch (Exception ex2)
                 {
-                    Logger.a("BackgroundWindowVisibility error: " + windows[i].Key + " | " + ex2.Message, "SetBackgroundWindowsVisibility");
+                    Logger.Warn("BackgroundWindowVisibility error: " + windows[i].Key + " | " + ex2.Message, "SetBackgroundWindowsVisibility");
                 }
             }
         }
@@ -621,7 +621,7 @@ namespace EasyBluetooth
         {
             try
             {
-                Logger.A($"ReopenWindowsForLiveUpdate start | fre={widgetWindow == null} windows={activeWidgets.Count} suppressed={isBatchUpdating}");
+                Logger.Info($"ReopenWindowsForLiveUpdate start | fre={widgetWindow == null} windows={activeWidgets.Count} suppressed={isBatchUpdating}");
                 isBatchUpdating = true;
                 List<KeyValuePair<string, WidgetWindow>> windows = activeWidgets.ToList();
                 for (int i = 0; i < windows.Count; i++)
@@ -629,18 +629,18 @@ namespace EasyBluetooth
                     KeyValuePair<string, WidgetWindow> entry = windows[i];
                     try
                     {
-                        Logger.A("ReopenWindowsForLiveUpdate window | deviceId=" + entry.Key);
+                        Logger.Info("ReopenWindowsForLiveUpdate window | deviceId=" + entry.Key);
                         PauseWidget(entry.Key, entry.Value, "ReopenWindowsForLiveUpdate");
                     }
                     catch (Exception ex)
                     {
-                        Logger.A("ReopenWindowsForLiveUpdate_WindowFailed | deviceId=" + entry.Key, ex);
+                        Logger.Info("ReopenWindowsForLiveUpdate_WindowFailed | deviceId=" + entry.Key, ex);
                     }
                 }
-                Logger.A("ReopenWindowsForLiveUpdate freWindow skipped");
+                Logger.Info("ReopenWindowsForLiveUpdate freWindow skipped");
                 if (widgetWindow != null)
                 {
-                    Logger.A("CloseFreWindow start");
+                    Logger.Info("CloseFreWindow start");
                     try
                     {
                         widgetWindow.A(true);
@@ -650,18 +650,18 @@ namespace EasyBluetooth
                     }
                     widgetWindow.Close();
                     widgetWindow = null;
-                    Logger.A("CloseFreWindow closed");
+                    Logger.Info("CloseFreWindow closed");
                 }
-                Logger.A("ReopenWindowsForLiveUpdate done");
+                Logger.Info("ReopenWindowsForLiveUpdate done");
             }
             catch (Exception exception)
             {
-                Logger.A("ReopenWindowsForLiveUpdate failed", exception);
+                Logger.Info("ReopenWindowsForLiveUpdate failed", exception);
             }
             finally
             {
                 isBatchUpdating = false;
-                Logger.A("ReopenWindowsForLiveUpdate end");
+                Logger.Info("ReopenWindowsForLiveUpdate end");
             }
         }
     }

@@ -42,7 +42,7 @@ namespace HidBattery
                     // The grouping runs inside Task.Run because enumerating HID devices and the
                     // blocking reads would otherwise hold up the caller.
                     var hidDevicesByBluetoothDevice = GroupDevices(bluetoothMap);
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CYW()}{6421.ToString(StringTable.hW())}{StringTable.CYw()}{((ushort)2049).ToString(StringTable.hW())}{StringTable.ahV()}{((ushort)1844).ToString(StringTable.hW())}{StringTable.ahV()}{((ushort)1829).ToString(StringTable.hW())}{StringTable.ahV()}{((ushort)1853).ToString(StringTable.hW())}{StringTable.GetCachedString12584()}{hidDevicesByBluetoothDevice.Count}",
                         StringTable.GetCachedString12551(),
                         StringTable.Cir());
@@ -85,11 +85,11 @@ namespace HidBattery
 
                         foreach (var hidDevice in hidDevices)
                         {
-                            Logger.A(
+                            Logger.Info(
                                 $"{StringTable.CYX()}{device.DisplayName}{StringTable.aWE()}{hidDevice.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{hidDevice.DevicePath}",
                                 StringTable.GetCachedString12551(),
                                 StringTable.Cir());
-                            Logger.A(
+                            Logger.Info(
                                 $"{StringTable.CYx()}{hidDevice.GetMaxInputReportLength()}{StringTable.BSN()}{hidDevice.GetMaxOutputReportLength()}{StringTable.BSn()}{hidDevice.GetMaxFeatureReportLength()}",
                                 StringTable.GetCachedString12551(),
                                 StringTable.Cir());
@@ -117,7 +117,7 @@ namespace HidBattery
                                 cancellationToken,
                                 out var batteryStatus))
                         {
-                            Logger.A(string.Concat(
+                            Logger.Info(string.Concat(
                                     StringTable.CYY(),
                                     device.DisplayName,
                                     StringTable.HK(),
@@ -137,7 +137,7 @@ namespace HidBattery
                         device.IsVerified = true;
                         device.UiReported = true;
                         context.UpsertDevice(device.DisplayName, device.DeviceId, batteryStatus.Percent, batteryStatus.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.DarmoShark, false, false, false, batteryStatus.IsCharging, false, null);
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CYy()}{device.DisplayName}{StringTable.afq()}{batteryStatus.Percent}{StringTable.BSE()}{batteryStatus.IsCharging}",
                             StringTable.GetCachedString12551(),
                             StringTable.Cir());
@@ -149,7 +149,7 @@ namespace HidBattery
                 }
                 catch (Exception ex) when (ex is not PauseBlockedException)
                 {
-                    Logger.A(string.Concat(StringTable.CYZ(), ex.Message), ex, StringTable.GetCachedString12551(), StringTable.Cir());
+                    Logger.Info(string.Concat(StringTable.CYZ(), ex.Message), ex, StringTable.GetCachedString12551(), StringTable.Cir());
                 }
             }, cancellationToken).ConfigureAwait(false);
         }
@@ -198,7 +198,7 @@ namespace HidBattery
                                 cancellationToken,
                                 out var batteryStatus))
                         {
-                            Logger.A(string.Concat(
+                            Logger.Info(string.Concat(
                                     StringTable.CYz(),
                                     device.DisplayName,
                                     StringTable.HK(),
@@ -223,7 +223,7 @@ namespace HidBattery
                 }
                 catch (Exception ex) when (ex is not PauseBlockedException)
                 {
-                    Logger.A(string.Concat(StringTable.CyA(), ex.Message), ex, StringTable.GetCachedString12545(), StringTable.Cir());
+                    Logger.Info(string.Concat(StringTable.CyA(), ex.Message), ex, StringTable.GetCachedString12545(), StringTable.Cir());
                 }
             }, cancellationToken).ConfigureAwait(false);
         }
@@ -243,7 +243,7 @@ namespace HidBattery
                     continue;
                 }
 
-                Logger.A(StringTable.CiR() + removedDevice.DisplayName,
+                Logger.Info(StringTable.CiR() + removedDevice.DisplayName,
                     StringTable.axi(), StringTable.Cir());
                 // Uses the context saved by the most recent scan or refresh, and does nothing if
                 // none has been saved.
@@ -333,7 +333,7 @@ namespace HidBattery
                 // bonuses to the same thresholds.
                 if (outputReportLength < 64)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CiS()}{operationId}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputReportLength}{StringTable.afY()}{inputReportLength}{StringTable.afN()}{featureReportLength}{StringTable.Wt()}{devicePath}",
                         StringTable.BLF(),
                         StringTable.Cir());
@@ -342,7 +342,7 @@ namespace HidBattery
 
                 if (inputReportLength < 64)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CiS()}{operationId}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputReportLength}{StringTable.afY()}{inputReportLength}{StringTable.afN()}{featureReportLength}{StringTable.Wt()}{devicePath}",
                         StringTable.BLF(),
                         StringTable.Cir());
@@ -352,7 +352,7 @@ namespace HidBattery
                 var commands = DarmoSharkProtocol.ProfilesForProduct(device.ProductID);
                 if (commands.Count == 0)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CiS()}{operationId}{StringTable.Cis()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}",
                         StringTable.BLF(),
                         StringTable.Cir());
@@ -366,11 +366,11 @@ namespace HidBattery
                 // TryQueryCommand are checked regularly.
                 stream.ReadTimeout = 250;
 
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.CiS()}{operationId}{StringTable.CGW()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}{StringTable.CiT()}{DescribeCommands(commands)}",
                     StringTable.BLF(),
                     StringTable.Cir());
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.CiS()}{operationId}{StringTable.bqW()}{inputReportLength}{StringTable.BSN()}{outputReportLength}{StringTable.BSn()}{featureReportLength}",
                     StringTable.BLF(),
                     StringTable.Cir());
@@ -397,7 +397,7 @@ namespace HidBattery
                     }
                 }
 
-                Logger.a(
+                Logger.Warn(
                     $"{StringTable.CiS()}{operationId}{StringTable.Cit()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}{StringTable.bqx()}{DescribeCommands(commands)}",
                     StringTable.BLF(),
                     StringTable.Cir());
@@ -405,7 +405,7 @@ namespace HidBattery
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     $"{StringTable.CiS()}{operationId}{StringTable.bnJ()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{outputReportLength}{StringTable.afY()}{inputReportLength}{StringTable.afN()}{featureReportLength}{StringTable.Wt()}{devicePath}{StringTable.afs()}{ex.Message}",
                     StringTable.BLF(),
                     StringTable.Cir());
@@ -434,7 +434,7 @@ namespace HidBattery
             var useLongReport = outputReportLength >= 65;
             var commandBytes = DarmoSharkProtocol.BuildQuery(command, useLongReport);
 
-            Logger.A(
+            Logger.Info(
                 $"{StringTable.CiS()}{operationId}{StringTable.CiU()}{command.Name}{StringTable.Ciu()}{useLongReport}{StringTable.aWO()}{((byte)0).ToString(StringTable.aBN())}{StringTable.aGa()}{commandBytes.Length}{StringTable.aFs()}{FormatBytes(commandBytes)}",
                 StringTable.CiV(),
                 StringTable.Cir());
@@ -443,14 +443,14 @@ namespace HidBattery
             {
                 stream.Write(commandBytes);
 
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.CiS()}{operationId}{StringTable.Civ()}{command.Name}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}",
                     StringTable.CiV(),
                     StringTable.Cir());
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     $"{StringTable.CiS()}{operationId}{StringTable.CiW()}{command.Name}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}{StringTable.afs()}{ex.Message}",
                     StringTable.CiV(),
                     StringTable.Cir());
@@ -478,7 +478,7 @@ namespace HidBattery
                     var bytesReadCount = stream.Read(buffer, 0, buffer.Length);
                     if (bytesReadCount <= 0)
                     {
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CiS()}{operationId}{StringTable.Ciw()}{command.Name}{StringTable.alW()}{readCount}{StringTable.Wt()}{devicePath}",
                             StringTable.CiV(),
                             StringTable.Cir());
@@ -486,14 +486,14 @@ namespace HidBattery
                     else
                     {
                         var payload = buffer.Take(bytesReadCount).ToArray();
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CiS()}{operationId}{StringTable.CiX()}{command.Name}{StringTable.alW()}{readCount}{StringTable.afp()}{bytesReadCount}{StringTable.aFs()}{FormatBytes(payload)}",
                             StringTable.CiV(),
                             StringTable.Cir());
 
                         if (TryParseResponse(payload, command, out batteryStatus, out var offset, out var reason, out var headerMatched))
                         {
-                            Logger.A(
+                            Logger.Info(
                                 $"{StringTable.CiS()}{operationId}{StringTable.Cix()}{command.Name}{StringTable.aFA()}{offset}{StringTable.afq()}{batteryStatus.Percent}{StringTable.aGD()}{batteryStatus.IsCharging}{StringTable.CiY()}{batteryStatus.DetectedDeviceName ?? StringTable.Ciy()}{StringTable.Wt()}{devicePath}",
                                 StringTable.CiV(),
                                 StringTable.Cir());
@@ -506,14 +506,14 @@ namespace HidBattery
                         // continues.
                         if (headerMatched)
                         {
-                            Logger.A(
+                            Logger.Info(
                                 $"{StringTable.CiS()}{operationId}{StringTable.CiZ()}{command.Name}{StringTable.alW()}{readCount}{StringTable.aFQ()}{reason}{StringTable.Wt()}{devicePath}",
                                 StringTable.CiV(),
                                 StringTable.Cir());
                             return false;
                         }
 
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CiS()}{operationId}{StringTable.Ciz()}{command.Name}{StringTable.alW()}{readCount}{StringTable.aFQ()}{reason}{StringTable.Wt()}{devicePath}",
                             StringTable.CiV(),
                             StringTable.Cir());
@@ -521,7 +521,7 @@ namespace HidBattery
                 }
                 catch (TimeoutException)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CiS()}{operationId}{StringTable.CJA()}{command.Name}{StringTable.alW()}{readCount}{StringTable.aGe()}{stream.ReadTimeout}{StringTable.Wt()}{devicePath}",
                         StringTable.CiV(),
                         StringTable.Cir());
@@ -535,7 +535,7 @@ namespace HidBattery
                 }
             }
 
-            Logger.a(
+            Logger.Warn(
                 $"{StringTable.CiS()}{operationId}{StringTable.CJa()}{command.Name}{StringTable.bNU()}{3000}{StringTable.Wt()}{devicePath}",
                 StringTable.CiV(),
                 StringTable.Cir());

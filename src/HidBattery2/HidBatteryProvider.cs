@@ -198,7 +198,7 @@ namespace HidBattery2
                     when (ex is not PauseBlockedException
                               and not OperationCanceledException)
                 {
-                    Logger.a(
+                    Logger.Warn(
                         StringTable.CachedString13675() +
                         ex.GetType().Name +
                         StringTable.Pz() +
@@ -282,7 +282,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvo() + source + StringTable.RI() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.CvP(),
                     StringTable.Cvp());
@@ -292,7 +292,7 @@ namespace HidBattery2
                 return keys;
             }
 
-            Logger.A(
+            Logger.Info(
                 StringTable.CvQ() + source + StringTable.byI() + FormatRound(readRoundId) +
                 StringTable.PB() + gamepads.Count + StringTable.Cvq() + diagnostics.Count,
                 StringTable.CvP(),
@@ -302,7 +302,7 @@ namespace HidBattery2
             {
                 foreach (string line in diagnostics.Take(16))
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.CvR() + line,
                         StringTable.CvP(),
                         StringTable.Cvp());
@@ -349,7 +349,7 @@ namespace HidBattery2
 
                 if (!ProtocolHelper.IsGameSirNameMatch(trigger))
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvr() + StringTable.CvS() + trigger + StringTable.Cvs() +
                         StringTable.CvT() + entry.HasVerifiedBattery + StringTable.BIN() + gamepad.PhysicalKey,
                         StringTable.CvP(),
@@ -435,14 +435,14 @@ namespace HidBattery2
 
             try
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + readId + StringTable.CvU() + gamepad.PhysicalKey + StringTable.Cvu() + knownPads.Count,
                     StringTable.CvV(),
                     StringTable.Cvp());
 
                 if (!GamepadScanner.PulseGamepad(gamepad, cancellationToken, out string pulseError))
                 {
-                    Logger.a(
+                    Logger.Warn(
                         StringTable.Cvt() + readId + StringTable.Cvv() + gamepad.PhysicalKey + StringTable.RI() + pulseError,
                         StringTable.CvV(),
                         StringTable.Cvp());
@@ -457,7 +457,7 @@ namespace HidBattery2
 
                 if (!wokenPad.HasValue)
                 {
-                    Logger.a(
+                    Logger.Warn(
                         StringTable.Cvt() + readId + StringTable.CvW() + 5000,
                         StringTable.CvV(),
                         StringTable.Cvp());
@@ -465,7 +465,7 @@ namespace HidBattery2
                     return;
                 }
 
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + readId + StringTable.Cvw() + wokenPad.Value.Describe(),
                     StringTable.CvV(),
                     StringTable.Cvp());
@@ -476,7 +476,7 @@ namespace HidBattery2
 
                     published = true;
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + readId + StringTable.CvX() + reading.Percent + StringTable.BSE() +
                         reading.IsCharging + StringTable.HK() + entry.DeviceId,
                         StringTable.CvV(),
@@ -484,7 +484,7 @@ namespace HidBattery2
                 }
                 else
                 {
-                    Logger.a(
+                    Logger.Warn(
                         StringTable.Cvt() + readId + StringTable.Cvx() + gamepad.PhysicalKey,
                         StringTable.CvV(),
                         StringTable.Cvp());
@@ -493,7 +493,7 @@ namespace HidBattery2
             catch (OperationCanceledException ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + readId + StringTable.CvY(),
                     StringTable.CvV(),
                     StringTable.Cvp());
@@ -505,7 +505,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvt() + readId + StringTable.Cvy() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.CvV(),
                     StringTable.Cvp());
@@ -527,7 +527,7 @@ namespace HidBattery2
                     }
                     else
                     {
-                        Logger.a(
+                        Logger.Warn(
                             StringTable.Cvt() + readId + StringTable.CvZ(),
                             StringTable.CvV(),
                             StringTable.Cvp());
@@ -558,7 +558,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvz() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.CWA(),
                     StringTable.Cvp());
@@ -594,7 +594,7 @@ namespace HidBattery2
                 {
                     if (candidates.Count > 1)
                     {
-                        Logger.a(
+                        Logger.Warn(
                             StringTable.Cvt() + readId + StringTable.CWa() + candidates.Count,
                             StringTable.CWB(),
                             StringTable.Cvp());
@@ -624,7 +624,7 @@ namespace HidBattery2
 
             if (!sent)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvt() + readId + StringTable.CWb() + error,
                     StringTable.CWC(),
                     StringTable.Cvp());
@@ -636,7 +636,7 @@ namespace HidBattery2
 
             if (!sent)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvt() + readId + StringTable.CWc() + error,
                     StringTable.CWC(),
                     StringTable.Cvp());
@@ -644,7 +644,7 @@ namespace HidBattery2
                 return;
             }
 
-            Logger.A(
+            Logger.Info(
                 StringTable.Cvt() + readId + StringTable.CWD() + ((byte)5).ToString(StringTable.aBN()) +
                 StringTable.all() + Convert.ToHexString(ack),
                 StringTable.CWC(),
@@ -658,7 +658,7 @@ namespace HidBattery2
 
                 if (gamepads.Count >= expectedGamepadCount)
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + readId + StringTable.CWd() + gamepads.Count +
                         StringTable.arl() + stopwatch.ElapsedMilliseconds,
                         StringTable.CWC(),
@@ -670,7 +670,7 @@ namespace HidBattery2
                 Thread.Sleep(100);
             }
 
-            Logger.a(
+            Logger.Warn(
                 StringTable.Cvt() + readId + StringTable.CWE() + expectedGamepadCount + StringTable.BDe() + 5000,
                 StringTable.CWC(),
                 StringTable.Cvp());
@@ -708,7 +708,7 @@ namespace HidBattery2
             string roundId = Guid.NewGuid().ToString(StringTable.iD()).Substring(0, 8);
             var stopwatch = Stopwatch.StartNew();
 
-            Logger.A(
+            Logger.Info(
                 StringTable.Cvt() + roundId + StringTable.CWe() + source + StringTable.byI() +
                 FormatRound(readRoundId) + StringTable.aCM() + _entries.Count,
                 StringTable.CWF(),
@@ -724,7 +724,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.CWf() + source + StringTable.RI() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.CWF(),
                     StringTable.Cvp());
@@ -732,7 +732,7 @@ namespace HidBattery2
                 return keys;
             }
 
-            Logger.A(
+            Logger.Info(
                 StringTable.Cvt() + roundId + StringTable.CWG() + source + StringTable.PB() + devices.Count +
                 StringTable.Cvq() + diagnostics.Count + StringTable.arl() + stopwatch.ElapsedMilliseconds,
                 StringTable.CWF(),
@@ -742,7 +742,7 @@ namespace HidBattery2
 
             if (devices.Count == 0)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + roundId + StringTable.CWg(),
                     StringTable.CWF(),
                     StringTable.Cvp());
@@ -797,7 +797,7 @@ namespace HidBattery2
 
                     Publish(entry, entry.LastBatteryPercent, entry.LastIsCharging, context, false, false, false);
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + roundId + StringTable.CWH() + source + StringTable.byI() +
                         FormatRound(readRoundId) + StringTable.bTZ() + entry.DisplayName + StringTable.afq() +
                         entry.LastBatteryPercent + StringTable.BSE() + entry.LastIsCharging + StringTable.CWh() + verifiedAgeMs,
@@ -809,7 +809,7 @@ namespace HidBattery2
 
                 if (VerboseProtocolLogs)
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + roundId + StringTable.CWI() + source + StringTable.byI() +
                         FormatRound(readRoundId) + StringTable.BIN() + device.PhysicalKey + StringTable.CWi() + known +
                         StringTable.CWh() + entry.AgeMs + StringTable.Cfu() + entry.HasVerifiedBattery +
@@ -823,7 +823,7 @@ namespace HidBattery2
                 {
                     Publish(entry, reading.Percent, reading.IsCharging, context, false, true, false);
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + roundId + StringTable.CWL() + source + StringTable.byI() +
                         FormatRound(readRoundId) + StringTable.bTZ() + entry.DisplayName + StringTable.afq() +
                         reading.Percent + StringTable.BSE() + reading.IsCharging + StringTable.HK() + entry.DeviceId +
@@ -839,7 +839,7 @@ namespace HidBattery2
 
                     PauseGate.ThrowIfDisallowed();
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + roundId + StringTable.CWl() + source + StringTable.byI() +
                         FormatRound(readRoundId) + StringTable.BIN() + device.PhysicalKey + StringTable.Cfu() +
                         entry.HasVerifiedBattery + StringTable.arl() + stopwatch.ElapsedMilliseconds,
@@ -852,7 +852,7 @@ namespace HidBattery2
                     {
                         Publish(entry, entry.LastBatteryPercent, entry.LastIsCharging, context, true, false, false);
 
-                        Logger.A(
+                        Logger.Info(
                             StringTable.Cvt() + roundId + StringTable.CWM() + device.PhysicalKey + StringTable.afq() +
                             entry.LastBatteryPercent + StringTable.aGD() + entry.LastIsCharging,
                             StringTable.CWF(),
@@ -863,7 +863,7 @@ namespace HidBattery2
 
             if (VerboseProtocolLogs)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + roundId + StringTable.CWm() + source + StringTable.byI() +
                     FormatRound(readRoundId) + StringTable.CaH() + keys.Count + StringTable.aCM() + _entries.Count +
                     StringTable.arl() + stopwatch.ElapsedMilliseconds + StringTable.apK() + DeviceModels.BuildStatusReport(),
@@ -880,7 +880,7 @@ namespace HidBattery2
             IReadOnlyList<DeviceModels.DeviceIdentity2> devices,
             IReadOnlyList<string> diagnostics)
         {
-            Logger.A(
+            Logger.Info(
                 StringTable.Cvt() + roundId + StringTable.CWN() + source + StringTable.PB() + devices.Count,
                 StringTable.CWn(),
                 StringTable.Cvp());
@@ -892,7 +892,7 @@ namespace HidBattery2
 
             foreach (DeviceModels.DeviceIdentity2 device in devices)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + roundId + StringTable.CWO() + device.Describe() + StringTable.bTZ() + device.DisplayName,
                     StringTable.CWn(),
                     StringTable.Cvp());
@@ -900,7 +900,7 @@ namespace HidBattery2
 
             foreach (string line in diagnostics.Take(16))
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + roundId + StringTable.CWo() + line,
                     StringTable.CWn(),
                     StringTable.Cvp());
@@ -908,7 +908,7 @@ namespace HidBattery2
 
             if (diagnostics.Count > 16)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + roundId + StringTable.CWP() + diagnostics.Count,
                     StringTable.CWn(),
                     StringTable.Cvp());
@@ -958,7 +958,7 @@ namespace HidBattery2
 
             try
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + readId + StringTable.CWq() + source + StringTable.byI() +
                     FormatRound(readRoundId) + StringTable.BIN() + pad.PhysicalKey + StringTable.CWR() +
                     Convert.ToHexString(query) + StringTable.CWr() + maxAttempts + StringTable.CWS() + 3000 +
@@ -968,7 +968,7 @@ namespace HidBattery2
 
                 if (VerboseProtocolLogs)
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + readId + StringTable.CWt() + pad.Describe() + StringTable.CWU() + 300 +
                         StringTable.CWu() + 50 + StringTable.apK() + DeviceModels.BuildStatusReport(),
                         StringTable.CWT(),
@@ -994,7 +994,7 @@ namespace HidBattery2
 
                 if (VerboseProtocolLogs)
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + readId + StringTable.CWX() + 300 + StringTable.CWx() + 10 +
                         StringTable.CWY() + 3000,
                         StringTable.CWT(),
@@ -1021,7 +1021,7 @@ namespace HidBattery2
 
                     if (VerboseProtocolLogs)
                     {
-                        Logger.A(
+                        Logger.Info(
                             StringTable.Cvt() + readId + StringTable.CWz() + attempt + StringTable.CWr() + maxAttempts +
                             StringTable.arl() + stopwatch.ElapsedMilliseconds,
                             StringTable.CWT(),
@@ -1096,11 +1096,11 @@ namespace HidBattery2
 
                     if (succeeded)
                     {
-                        Logger.A(summary, StringTable.CWT(), StringTable.Cvp());
+                        Logger.Info(summary, StringTable.CWT(), StringTable.Cvp());
                     }
                     else
                     {
-                        Logger.a(summary, StringTable.CWT(), StringTable.Cvp());
+                        Logger.Warn(summary, StringTable.CWT(), StringTable.Cvp());
                     }
                 }
             }
@@ -1120,7 +1120,7 @@ namespace HidBattery2
                 return true;
             }
 
-            Logger.a(
+            Logger.Warn(
                 StringTable.Cvt() + readId + StringTable.CwH() + step + StringTable.BEp() +
                 reportId.ToString(StringTable.aBN()) + StringTable.arl() + stopwatch.ElapsedMilliseconds +
                 StringTable.aFQ() + error,
@@ -1221,7 +1221,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvt() + StringTable.Cwi() + StringTable.afM() + roundId + StringTable.CwJ() + source +
                     StringTable.RI() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.Cwj(),
@@ -1230,7 +1230,7 @@ namespace HidBattery2
                 return keys;
             }
 
-            Logger.A(
+            Logger.Info(
                 StringTable.Cvt() + StringTable.Cwi() + StringTable.afM() + roundId + StringTable.CwK() + source +
                 StringTable.byI() + FormatRound(readRoundId) + StringTable.bue() + devices.Count,
                 StringTable.Cwj(),
@@ -1280,7 +1280,7 @@ namespace HidBattery2
 
                     Publish(existing, existing.LastBatteryPercent, existing.LastIsCharging, context, false, false, false);
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + StringTable.Cwi() + StringTable.afM() + roundId + StringTable.Cwk() +
                         existing.DisplayName + StringTable.afq() + existing.LastBatteryPercent + StringTable.BSE() +
                         existing.LastIsCharging + StringTable.CWh() + existing.LastVerifiedAgeMs,
@@ -1347,7 +1347,7 @@ namespace HidBattery2
 
                 Publish(entry, reading.Percent, reading.IsCharging, context, false, true, reading.IsFromCache);
 
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.CwL() +
                     reading.Percent + StringTable.aGD() + reading.IsCharging + StringTable.Cwl() + reading.IsFromCache +
                     StringTable.aFA() + frameType + StringTable.HK() + entry.DeviceId,
@@ -1393,7 +1393,7 @@ namespace HidBattery2
 
             if (_entries.TryRemove(duplicate.Key, out _))
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.CwM() + duplicate.Key + StringTable.bnf() + physicalKey + StringTable.HK() + entry.DeviceId,
                     StringTable.Cwm(),
                     StringTable.Cvp());
@@ -1422,7 +1422,7 @@ namespace HidBattery2
 
             if (_entries.TryRemove(duplicate.Key, out _))
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.CwN() + duplicate.Key + StringTable.bnf() + physicalKey + StringTable.HK() + entry.DeviceId,
                     StringTable.Cwn(),
                     StringTable.Cvp());
@@ -1452,7 +1452,7 @@ namespace HidBattery2
 
             if (_entries.TryRemove(duplicate.Key, out _))
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + profile.LogTag + StringTable.CwO() + duplicate.Key + StringTable.bnf() +
                     physicalKey + StringTable.HK() + entry.DeviceId,
                     StringTable.Cwo(),
@@ -1542,7 +1542,7 @@ namespace HidBattery2
             // than that can't carry the exchange.
             if (outputLength < 32 || inputLength < 14)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.CwQ() + probeId + StringTable.Cks() + inputLength + StringTable.afx() + outputLength +
                     StringTable.Wt() + path,
                     StringTable.Cwq(),
@@ -1588,7 +1588,7 @@ namespace HidBattery2
                             // match from it is skipped so it isn't keyed under the wrong profile.
                             if (device.ProductID == 4176 && !ReferenceEquals(profile, AlternateProfile))
                             {
-                                Logger.A(
+                                Logger.Info(
                                     StringTable.CwQ() + probeId + StringTable.CwR() +
                                     device.ProductID.ToString(StringTable.hW()) + StringTable.Pz() + detail,
                                     StringTable.Cwq(),
@@ -1602,7 +1602,7 @@ namespace HidBattery2
 
                         if (VerboseProtocolLogs)
                         {
-                            Logger.A(
+                            Logger.Info(
                                 StringTable.CwQ() + probeId + StringTable.Cwr() + read + StringTable.RI() + detail +
                                 StringTable.aFs() + FormatBytes(buffer.Take(read).ToArray(), Math.Min(read, 64)),
                                 StringTable.Cwq(),
@@ -1622,7 +1622,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.CwQ() + probeId + StringTable.CkU() + ex.GetType().Name + StringTable.Pz() + ex.Message +
                     StringTable.Wt() + path,
                     StringTable.Cwq(),
@@ -1698,7 +1698,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.CwJ() + source +
                     StringTable.RI() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.CwT(),
@@ -1707,7 +1707,7 @@ namespace HidBattery2
                 return keys;
             }
 
-            Logger.A(
+            Logger.Info(
                 StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.CwK() + source +
                 StringTable.byI() + FormatRound(readRoundId) + StringTable.bue() + devices.Count,
                 StringTable.CwT(),
@@ -1770,7 +1770,7 @@ namespace HidBattery2
 
                 if (VerboseProtocolLogs)
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.Cwt() + physicalKey +
                         StringTable.aWE() + primary.ProductID.ToString(StringTable.hW()) +
                         StringTable.afY() + primary.GetMaxInputReportLength() +
@@ -1785,7 +1785,7 @@ namespace HidBattery2
                 {
                     Publish(entry, entry.LastBatteryPercent, entry.LastIsCharging, context, false, false, false);
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.CwU() +
                         entry.LastBatteryPercent + StringTable.BSE() + entry.LastIsCharging + StringTable.CWh() +
                         entry.LastVerifiedAgeMs,
@@ -1796,7 +1796,7 @@ namespace HidBattery2
                 {
                     Publish(entry, reading.Percent, reading.IsCharging, context, false, true, reading.IsFromCache);
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.CwL() +
                         reading.Percent + StringTable.aGD() + reading.IsCharging + StringTable.Cwl() +
                         reading.IsFromCache + StringTable.HK() + entry.DeviceId,
@@ -1809,7 +1809,7 @@ namespace HidBattery2
 
                     PauseGate.ThrowIfDisallowed();
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cvt() + profile.LogTag + StringTable.afM() + roundId + StringTable.Cwu() +
                         physicalKey + StringTable.Cfu() + entry.HasVerifiedBattery,
                         StringTable.CwT(),
@@ -1872,7 +1872,7 @@ namespace HidBattery2
             // before the device is opened.
             if (outputLength < profile.ReportLength || inputLength < profile.ResponseMinimumLength)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + profile.LogTag + StringTable.afM() + readId + StringTable.Cks() + inputLength +
                     StringTable.afx() + outputLength + StringTable.Wt() + path,
                     StringTable.CwV(),
@@ -1890,7 +1890,7 @@ namespace HidBattery2
 
                 byte[] request = profile.BuildQuery();
 
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + profile.LogTag + StringTable.afM() + readId + StringTable.CcP() + request.Length +
                     StringTable.aFs() + FormatBytes(request, request.Length) + StringTable.Wt() + path,
                     StringTable.CwV(),
@@ -1920,7 +1920,7 @@ namespace HidBattery2
 
                         if (VerboseProtocolLogs)
                         {
-                            Logger.A(
+                            Logger.Info(
                                 StringTable.Cvt() + profile.LogTag + StringTable.afM() + readId + StringTable.afP() +
                                 readCount + StringTable.afp() + read + StringTable.aFs() +
                                 FormatBytes(buffer.Take(read).ToArray(), Math.Min(read, 64)),
@@ -1940,7 +1940,7 @@ namespace HidBattery2
                                     reading.IsFromCache);
                             }
 
-                            Logger.A(
+                            Logger.Info(
                                 StringTable.Cvt() + profile.LogTag + StringTable.afM() + readId + StringTable.CEl() +
                                 reading.Percent + StringTable.aGD() + reading.IsCharging + StringTable.Cwl() +
                                 reading.IsFromCache + StringTable.aFA() + frameType + StringTable.alW() + readCount,
@@ -1961,7 +1961,7 @@ namespace HidBattery2
                     }
                 }
 
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + profile.LogTag + StringTable.afM() + readId + StringTable.Ckw() + lastDetail +
                     StringTable.Wt() + path,
                     StringTable.CwV(),
@@ -1972,7 +1972,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.Cvt() + profile.LogTag + StringTable.afM() + readId + StringTable.CkU() +
                     ex.GetType().Name + StringTable.Pz() + ex.Message + StringTable.Wt() + path,
                     StringTable.CwV(),
@@ -2125,7 +2125,7 @@ namespace HidBattery2
                 // The old key is removed so one device never shows up as two entries.
                 _entries.TryRemove(previous.Key, out _);
 
-                Logger.A(
+                Logger.Info(
                     StringTable.Cwv() + previous.Key + StringTable.bIs() + physicalKey + StringTable.CfP() + entry.DeviceId,
                     StringTable.CwW(),
                     StringTable.Cvp());
@@ -2171,14 +2171,14 @@ namespace HidBattery2
                     // false. It stays in _entries, so it is checked again next round.
                     Publish(pair.Value, pair.Value.LastBatteryPercent, false, context, true, false, false);
 
-                    Logger.A(
+                    Logger.Info(
                         StringTable.Cww() + pair.Value.DeviceId + StringTable.mC() + reason,
                         StringTable.axi(),
                         StringTable.Cvp());
                 }
                 else if (_entries.TryRemove(pair.Key, out var removed))
                 {
-                    Logger.A(
+                    Logger.Info(
                         StringTable.CwX() + removed.DisplayName + StringTable.BIN() + removed.PhysicalKey,
                         StringTable.axi(),
                         StringTable.Cvp());
@@ -2198,7 +2198,7 @@ namespace HidBattery2
             catch (Exception ex)
                 when (ex is not PauseBlockedException)
             {
-                Logger.a(
+                Logger.Warn(
                     StringTable.Cwx() + ex.GetType().Name + StringTable.Pz() + ex.Message,
                     StringTable.axi(),
                     StringTable.Cvp());

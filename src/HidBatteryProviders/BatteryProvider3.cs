@@ -78,7 +78,7 @@ public sealed class BatteryProvider3 : IBatteryProvider, IDisposable
             var physicalReceiverCount = discoveries.Select(static t => t.PhysicalKey)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Count();
-            EasyBluetooth.Services.Logger.A(StringTable.bpG() + 10462.ToString(StringTable.hW()) + StringTable.BIm() + ((ushort)4868).ToString(StringTable.hW()) + StringTable.bpg() + physicalReceiverCount + StringTable.bpH() + groups.Count, StringTable.bph(), StringTable.bpI());
+            EasyBluetooth.Services.Logger.Info(StringTable.bpG() + 10462.ToString(StringTable.hW()) + StringTable.BIm() + ((ushort)4868).ToString(StringTable.hW()) + StringTable.bpg() + physicalReceiverCount + StringTable.bpH() + groups.Count, StringTable.bph(), StringTable.bpI());
 
             foreach (var pair in groups)
             {
@@ -122,7 +122,7 @@ public sealed class BatteryProvider3 : IBatteryProvider, IDisposable
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            EasyBluetooth.Services.Logger.A(StringTable.bpJ() + ex.Message, ex, StringTable.bph(), StringTable.bpI());
+            EasyBluetooth.Services.Logger.Info(StringTable.bpJ() + ex.Message, ex, StringTable.bph(), StringTable.bpI());
         }
     }
 
@@ -189,7 +189,7 @@ public sealed class BatteryProvider3 : IBatteryProvider, IDisposable
                     }
                     else
                     {
-                        EasyBluetooth.Services.Logger.b(StringTable.bpj() + state.DeviceId + StringTable.Wt() + devicePath + StringTable.aFQ() + error, StringTable.bpK(), StringTable.bpI());
+                        EasyBluetooth.Services.Logger.Debug(StringTable.bpj() + state.DeviceId + StringTable.Wt() + devicePath + StringTable.aFQ() + error, StringTable.bpK(), StringTable.bpI());
                     }
                 }
                 catch (TimeoutException)

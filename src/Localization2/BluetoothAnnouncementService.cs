@@ -46,7 +46,7 @@ public sealed class AnnouncementRepository
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.Coa() + ex.Message, StringTable.CoB(), StringTable.Cob());
+            Logger.Warn(StringTable.Coa() + ex.Message, StringTable.CoB(), StringTable.Cob());
             return null;
         }
     }

@@ -42,7 +42,7 @@ public sealed class NotificationService
                 if (!AppNotificationManager.IsSupported())
                 {
                     Availability = EventKind.Warn;
-                    global::EasyBluetooth.Services.Logger.a(StringTable.bfY(), StringTable.bfy(), StringTable.bfZ());
+                    global::EasyBluetooth.Services.Logger.Warn(StringTable.bfY(), StringTable.bfy(), StringTable.bfZ());
                     return AvailabilityResult.Fail(Availability, StringTable.bfz());
                 }
                 if (_manager == null)
@@ -59,7 +59,7 @@ public sealed class NotificationService
                     // Set only after Register returns, so an exception from Register leaves the
                     // service unregistered and the next call tries again.
                     _isRegistered = true;
-                    global::EasyBluetooth.Services.Logger.A(StringTable.bGA(), StringTable.bfy(), StringTable.bfZ());
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.bGA(), StringTable.bfy(), StringTable.bfZ());
                 }
                 var setting = _manager.Setting;
                 if (setting != AppNotificationSetting.Enabled)
@@ -69,7 +69,7 @@ public sealed class NotificationService
                     Availability = setting == AppNotificationSetting.Unsupported
                         ? EventKind.Warn
                         : EventKind.Fatal;
-                    global::EasyBluetooth.Services.Logger.a($"{StringTable.bGa()}{setting}", StringTable.bfy(), StringTable.bfZ());
+                    global::EasyBluetooth.Services.Logger.Warn($"{StringTable.bGa()}{setting}", StringTable.bfy(), StringTable.bfZ());
                     return AvailabilityResult.Fail(
                         Availability,
                         $"{StringTable.bGB()}{setting}{StringTable.Lk()}");
@@ -80,7 +80,7 @@ public sealed class NotificationService
             catch (Exception ex)
             {
                 Availability = EventKind.Err;
-                global::EasyBluetooth.Services.Logger.A($"{StringTable.bGb()}{ex.GetType().Name}{StringTable.LH()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.pW()}{ex.Message}", ex, StringTable.bfy(), StringTable.bfZ());
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.bGb()}{ex.GetType().Name}{StringTable.LH()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.pW()}{ex.Message}", ex, StringTable.bfy(), StringTable.bfZ());
                 return AvailabilityResult.Fail(Availability, ex.Message, ex.HResult);
             }
         }
@@ -155,12 +155,12 @@ public sealed class NotificationService
                 if (_isRegistered)
                 {
                     _manager.Unregister();
-                    global::EasyBluetooth.Services.Logger.A(StringTable.bGi(), StringTable.bGJ(), StringTable.bfZ());
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.bGi(), StringTable.bGJ(), StringTable.bfZ());
                 }
             }
             catch (Exception ex)
             {
-                global::EasyBluetooth.Services.Logger.a($"{StringTable.bGj()}{ex.GetType().Name}{StringTable.LH()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.pW()}{ex.Message}", StringTable.bGJ(), StringTable.bfZ());
+                global::EasyBluetooth.Services.Logger.Warn($"{StringTable.bGj()}{ex.GetType().Name}{StringTable.LH()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.pW()}{ex.Message}", StringTable.bGJ(), StringTable.bfZ());
             }
             finally
             {
@@ -180,7 +180,7 @@ public sealed class NotificationService
         var result = CheckAvailability();
         if (!result.Success)
         {
-            global::EasyBluetooth.Services.Logger.a($"{StringTable.bGK()}{title}{StringTable.bGk()}{result.Availability}{StringTable.bGL()}{contentText}", StringTable.bGl(), StringTable.bfZ());
+            global::EasyBluetooth.Services.Logger.Warn($"{StringTable.bGK()}{title}{StringTable.bGk()}{result.Availability}{StringTable.bGL()}{contentText}", StringTable.bGl(), StringTable.bfZ());
             return result;
         }
         lock (_syncRoot)
@@ -188,7 +188,7 @@ public sealed class NotificationService
             try
             {
                 _manager!.Show(notification);
-                global::EasyBluetooth.Services.Logger.A($"{StringTable.bGM()}{title}{StringTable.bGL()}{contentText}", StringTable.bGl(), StringTable.bfZ());
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.bGM()}{title}{StringTable.bGL()}{contentText}", StringTable.bGl(), StringTable.bfZ());
                 return AvailabilityResult.Ok();
             }
             catch (Exception ex)
@@ -204,7 +204,7 @@ public sealed class NotificationService
     private AvailabilityResult HandleShowFailure(string title, string contentText, Exception ex)
     {
         Availability = EventKind.Fatal;
-        global::EasyBluetooth.Services.Logger.A($"{StringTable.bGm()}{title}{StringTable.bGL()}{contentText}{StringTable.bGN()}{ex.GetType().Name}{StringTable.LH()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.pW()}{ex.Message}", ex, StringTable.bGn(), StringTable.bfZ());
+        global::EasyBluetooth.Services.Logger.Info($"{StringTable.bGm()}{title}{StringTable.bGL()}{contentText}{StringTable.bGN()}{ex.GetType().Name}{StringTable.LH()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.pW()}{ex.Message}", ex, StringTable.bGn(), StringTable.bfZ());
         return AvailabilityResult.Fail(Availability, ex.Message, ex.HResult);
     }
 
@@ -218,7 +218,7 @@ public sealed class NotificationService
         }
         catch (Exception ex)
         {
-            global::EasyBluetooth.Services.Logger.a(StringTable.bGO() + ex.Message, StringTable.bGo(), StringTable.bfZ());
+            global::EasyBluetooth.Services.Logger.Warn(StringTable.bGO() + ex.Message, StringTable.bGo(), StringTable.bfZ());
         }
     }
 }

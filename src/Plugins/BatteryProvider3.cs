@@ -48,7 +48,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                         .First())
                     .OrderByDescending(ScoreDevice)
                     .ToList();
-                Logger.A(StringTable.GetString12820() + 13652.ToString(StringTable.hW()) + StringTable.GetString12663() + candidates.Count + StringTable.GetString12664() + 64009.ToString(StringTable.hW()), StringTable.GetCachedString12551(), StringTable.bSe());
+                Logger.Info(StringTable.GetString12820() + 13652.ToString(StringTable.hW()) + StringTable.GetString12663() + candidates.Count + StringTable.GetString12664() + 64009.ToString(StringTable.hW()), StringTable.GetCachedString12551(), StringTable.bSe());
                 HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 int pendingProbes = 0;
                 foreach (HidDevice device in candidates)
@@ -67,8 +67,8 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     state.DevicePath = device.DevicePath ?? string.Empty;
                     state.ProductId = (ushort)device.ProductID;
                     state.DisplayName = GetDisplayName(device);
-                    Logger.A(StringTable.GetString12821() + state.DisplayName + StringTable.GetCachedString12613() + device.VendorID.ToString(StringTable.hW()) + StringTable.BIm() + device.ProductID.ToString(StringTable.hW()) + StringTable.BSx() + state.DevicePath + StringTable.StringAt687(), StringTable.GetCachedString12551(), StringTable.bSe());
-                    Logger.A(StringTable.GetString12822() + device.GetMaxInputReportLength() + StringTable.BSN() + device.GetMaxOutputReportLength() + StringTable.BSn() + device.GetMaxFeatureReportLength(), StringTable.GetCachedString12551(), StringTable.bSe());
+                    Logger.Info(StringTable.GetString12821() + state.DisplayName + StringTable.GetCachedString12613() + device.VendorID.ToString(StringTable.hW()) + StringTable.BIm() + device.ProductID.ToString(StringTable.hW()) + StringTable.BSx() + state.DevicePath + StringTable.StringAt687(), StringTable.GetCachedString12551(), StringTable.bSe());
+                    Logger.Info(StringTable.GetString12822() + device.GetMaxInputReportLength() + StringTable.BSN() + device.GetMaxOutputReportLength() + StringTable.BSn() + device.GetMaxFeatureReportLength(), StringTable.GetCachedString12551(), StringTable.bSe());
                     // Verified devices are not probed again during a scan. Their readings come
                     // from ReportValueAsync, and the scan only makes sure the UI entry exists.
                     if (state.IsVerified)
@@ -82,7 +82,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     }
                     if (!HasOutputPath(device))
                     {
-                        Logger.A(StringTable.GetString12823() + ScoreDevice(device) + StringTable.Wt() + state.DevicePath, StringTable.GetCachedString12551(), StringTable.bSe());
+                        Logger.Info(StringTable.GetString12823() + ScoreDevice(device) + StringTable.Wt() + state.DevicePath, StringTable.GetCachedString12551(), StringTable.bSe());
                         continue;
                     }
                     // At most two devices are probed per scan. The count covers every probe
@@ -90,7 +90,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     // Skipped devices get another chance on the next scan.
                     if (pendingProbes >= 2)
                     {
-                        Logger.A(StringTable.GetString12824() + ScoreDevice(device) + StringTable.Wt() + state.DevicePath, StringTable.GetCachedString12551(), StringTable.bSe());
+                        Logger.Info(StringTable.GetString12824() + ScoreDevice(device) + StringTable.Wt() + state.DevicePath, StringTable.GetCachedString12551(), StringTable.bSe());
                         continue;
                     }
                     pendingProbes++;
@@ -99,7 +99,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                         state.IsVerified = true;
                         state.UiReported = true;
                         providerContext.UpsertDevice(state.DisplayName, state.DeviceId, reading.Percent, reading.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.Redragon, false, false, false, reading.IsCharging, false, null);
-                        Logger.A(StringTable.GetString12825() + state.DisplayName + StringTable.GetCachedString12616() + reading.Percent + StringTable.GetCachedString12617() + reading.IsCharging, StringTable.GetCachedString12551(), StringTable.bSe());
+                        Logger.Info(StringTable.GetString12825() + state.DisplayName + StringTable.GetCachedString12616() + reading.Percent + StringTable.GetCachedString12617() + reading.IsCharging, StringTable.GetCachedString12551(), StringTable.bSe());
                     }
                     else if (!state.UiReported && ShouldReportWithoutBattery(state, device))
                     {
@@ -111,7 +111,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(StringTable.GetString12826() + ex.Message, ex, StringTable.GetCachedString12551(), StringTable.bSe());
+                Logger.Info(StringTable.GetString12826() + ex.Message, ex, StringTable.GetCachedString12551(), StringTable.bSe());
             }
         }, cancellation).ConfigureAwait(continueOnCapturedContext: false);
     }
@@ -146,7 +146,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     state.DevicePath = device.DevicePath ?? string.Empty;
                     if (!TryReadBattery(device, state, cancellation, out var reading))
                     {
-                        Logger.A(StringTable.GetString12827() + state.DisplayName + StringTable.HK() + state.DeviceId, StringTable.GetCachedString12545(), StringTable.bSe());
+                        Logger.Info(StringTable.GetString12827() + state.DisplayName + StringTable.HK() + state.DeviceId, StringTable.GetCachedString12545(), StringTable.bSe());
                         // A failed read flags the existing entry and does not remove it. Removal
                         // happens only when the device is missing from enumeration.
                         BatteryStatusPublisher.PublishBatteryUpdateFlagged(providerContext, state.DisplayName, state.DeviceId, DeviceSource.Redragon, StringTable.Qz());
@@ -160,7 +160,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(StringTable.GetString12828() + ex.Message, ex, StringTable.GetCachedString12545(), StringTable.bSe());
+                Logger.Info(StringTable.GetString12828() + ex.Message, ex, StringTable.GetCachedString12545(), StringTable.bSe());
             }
         }, cancellation).ConfigureAwait(continueOnCapturedContext: false);
     }
@@ -174,7 +174,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
             // TryRemove result stops a double removal when another pass runs at the same time.
             if (!presentIds.Contains(kvp.Key) && devices.TryRemove(kvp.Key, out removed))
             {
-                Logger.A(StringTable.bSE() + removed.DisplayName, StringTable.axi(), StringTable.bSe());
+                Logger.Info(StringTable.bSE() + removed.DisplayName, StringTable.axi(), StringTable.bSe());
                 // context is null until StartScanAsync or ReportValueAsync has run, and then the
                 // removal only updates local state.
                 context?.RemoveDevice(removed.DeviceId);
@@ -199,8 +199,8 @@ public sealed class BatteryProvider3 : IBatteryProvider
         {
             using HidStream hidStream = device.Open();
             hidStream.ReadTimeout = 250;
-            Logger.A(StringTable.bSF() + probeId + StringTable.bOZ(), StringTable.Bkz(), StringTable.bSe());
-            Logger.A(StringTable.bSF() + probeId + StringTable.bOz() + descriptor, StringTable.Bkz(), StringTable.bSe());
+            Logger.Info(StringTable.bSF() + probeId + StringTable.bOZ(), StringTable.Bkz(), StringTable.bSe());
+            Logger.Info(StringTable.bSF() + probeId + StringTable.bOz() + descriptor, StringTable.Bkz(), StringTable.bSe());
             WriteReport(hidStream, probeId, batteryQuery, StringTable.arV());
             Stopwatch stopwatch = Stopwatch.StartNew();
             int pollCount = 0;
@@ -219,10 +219,10 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     // A non-positive count yields an empty array, which FormatBytes prints as an
                     // empty string.
                     byte[] data = buffer.Take(Math.Max(bytesRead, 0)).ToArray();
-                    Logger.A(StringTable.bSF() + probeId + StringTable.boA() + pollCount + StringTable.boa() + bytesRead + StringTable.bJS() + FormatBytes(data), StringTable.Bkz(), StringTable.bSe());
+                    Logger.Info(StringTable.bSF() + probeId + StringTable.boA() + pollCount + StringTable.boa() + bytesRead + StringTable.bJS() + FormatBytes(data), StringTable.Bkz(), StringTable.bSe());
                     if (bytesRead <= 0)
                     {
-                        Logger.a(StringTable.bSF() + probeId + StringTable.boB() + bytesRead, StringTable.Bkz(), StringTable.bSe());
+                        Logger.Warn(StringTable.bSF() + probeId + StringTable.boB() + bytesRead, StringTable.Bkz(), StringTable.bSe());
                         continue;
                     }
                     // Pre-battery packets are checked before the final-frame parse. Identity a or
@@ -231,15 +231,15 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     if (BatteryPacketSignatures.TryParsePreBatteryPacket(data, out DeviceIdentity2 identity, out int signatureOffset))
                     {
                         state.LastSharedIdentity = identity;
-                        Logger.A(StringTable.bSF() + probeId + StringTable.bob() + identity + StringTable.aFA() + signatureOffset + StringTable.awE() + FormatBytes(data), StringTable.Bkz(), StringTable.bSe());
+                        Logger.Info(StringTable.bSF() + probeId + StringTable.bob() + identity + StringTable.aFA() + signatureOffset + StringTable.awE() + FormatBytes(data), StringTable.Bkz(), StringTable.bSe());
                         if (identity == DeviceIdentity2.a)
                         {
-                            Logger.a(StringTable.bSF() + probeId + StringTable.bSf() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
+                            Logger.Warn(StringTable.bSF() + probeId + StringTable.bSf() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
                             return false;
                         }
                         if (BatteryPacketSignatures.IsExtendedSignature(identity))
                         {
-                            Logger.a(StringTable.bSF() + probeId + StringTable.bSG() + identity + StringTable.boc() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
+                            Logger.Warn(StringTable.bSF() + probeId + StringTable.bSG() + identity + StringTable.boc() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
                             return false;
                         }
                         if (identity == DeviceIdentity2.B)
@@ -250,27 +250,27 @@ public sealed class BatteryProvider3 : IBatteryProvider
                     }
                     if (!TryParseFinalBattery(data, out reading, out var frameOffset, out var reason))
                     {
-                        Logger.a(StringTable.bSF() + probeId + StringTable.boD() + pollCount + StringTable.VY() + reason, StringTable.Bkz(), StringTable.bSe());
+                        Logger.Warn(StringTable.bSF() + probeId + StringTable.boD() + pollCount + StringTable.VY() + reason, StringTable.Bkz(), StringTable.bSe());
                         continue;
                     }
                     if (!canReport)
                     {
-                        Logger.a(StringTable.bSF() + probeId + StringTable.bSg() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
+                        Logger.Warn(StringTable.bSF() + probeId + StringTable.bSg() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
                         continue;
                     }
-                    Logger.A(StringTable.bSF() + probeId + StringTable.bod() + frameOffset + StringTable.afq() + reading.Percent + StringTable.aGD() + reading.IsCharging + StringTable.Wt() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
+                    Logger.Info(StringTable.bSF() + probeId + StringTable.bod() + frameOffset + StringTable.afq() + reading.Percent + StringTable.aGD() + reading.IsCharging + StringTable.Wt() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
                     return true;
                 }
                 catch (TimeoutException)
                 {
-                    Logger.A(StringTable.bSF() + probeId + StringTable.boe() + pollCount + StringTable.StringAt687(), StringTable.Bkz(), StringTable.bSe());
+                    Logger.Info(StringTable.bSF() + probeId + StringTable.boe() + pollCount + StringTable.StringAt687(), StringTable.Bkz(), StringTable.bSe());
                 }
             }
-            Logger.a(StringTable.bSF() + probeId + StringTable.boF() + pollCount + StringTable.Wt() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
+            Logger.Warn(StringTable.bSF() + probeId + StringTable.boF() + pollCount + StringTable.Wt() + state.DevicePath, StringTable.Bkz(), StringTable.bSe());
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.a(StringTable.bSF() + probeId + StringTable.bof() + ex.Message, StringTable.Bkz(), StringTable.bSe());
+            Logger.Warn(StringTable.bSF() + probeId + StringTable.bof() + ex.Message, StringTable.Bkz(), StringTable.bSe());
         }
         return false;
     }
@@ -284,7 +284,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
 
     private static void WriteReport(HidStream stream, string probeId, byte[] report, string label)
     {
-        Logger.A(StringTable.bSF() + probeId + StringTable.boG() + label + StringTable.bog() + BitConverter.ToString(report), StringTable.boH(), StringTable.bSe());
+        Logger.Info(StringTable.bSF() + probeId + StringTable.boG() + label + StringTable.bog() + BitConverter.ToString(report), StringTable.boH(), StringTable.bSe());
         stream.Write(report);
     }
 

@@ -348,7 +348,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
                                                 // accepted; the path filter above and the error
                                                 // handler below both compare against it.
                                                 lastDevicePath = device.DevicePath;
-                                                Logger.A(string.Concat(CachedString13647(), _key, Wt(), device.DevicePath, alC(), device.ProductID.ToString(hW()), aGa(), num.ToString(), BsV(), buffer[1].ToString(aBN()), aFs(), Convert.ToHexString(buffer.AsSpan(0, num))), CachedString13645(), CachedString13646(), 170);
+                                                Logger.Info(string.Concat(CachedString13647(), _key, Wt(), device.DevicePath, alC(), device.ProductID.ToString(hW()), aGa(), num.ToString(), BsV(), buffer[1].ToString(aBN()), aFs(), Convert.ToHexString(buffer.AsSpan(0, num))), CachedString13645(), CachedString13646(), 170);
                                                 // A threshold of zero, as used by StartScanAsync,
                                                 // records samples without notifying.
                                                 if (NotifyThreshold > 0)
@@ -374,7 +374,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
                                 lease.TryRead(_ => Session.Session.Invalidate());
                             }
 
-                            Logger.a(string.Concat(CachedString13644(), _key, Wt(), device.DevicePath, aiI(), ex.HResult.ToString(StringAt653()), aFQ(), ex.Message), CachedString13645(), CachedString13646(), 182);
+                            Logger.Warn(string.Concat(CachedString13644(), _key, Wt(), device.DevicePath, aiI(), ex.HResult.ToString(StringAt653()), aFQ(), ex.Message), CachedString13645(), CachedString13646(), 182);
                         }
                     }, CancellationToken.None);
                 }
@@ -387,7 +387,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
             }
             catch (Exception ex)
             {
-                Logger.a(CachedString13648() + _key + Pz() + ex.Message, CachedString13645(), CachedString13646(), 191);
+                Logger.Warn(CachedString13648() + _key + Pz() + ex.Message, CachedString13645(), CachedString13646(), 191);
             }
         }
     }

@@ -137,7 +137,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
             try
             {
                 Dictionary<string, List<HidDevice>> dictionary = GroupDevices(guidsByDeviceId);
-                global::EasyBluetooth.Services.Logger.A($"{StringTable.CuW()}{13869.ToString(StringTable.hW())}{StringTable.GetCachedString12584()}{dictionary.Count}");
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.CuW()}{13869.ToString(StringTable.hW())}{StringTable.GetCachedString12584()}{dictionary.Count}");
                 // Snapshot of every key seen in this scan, taken before the loop. Groups that fail
                 // the query stay in the set and are therefore not removed.
                 HashSet<string> hashSet = new HashSet<string>(dictionary.Keys, StringComparer.OrdinalIgnoreCase);
@@ -156,8 +156,8 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     orAdd.DisplayName = GetDisplayName(value);
                     foreach (HidDevice item2 in value)
                     {
-                        global::EasyBluetooth.Services.Logger.A($"{StringTable.Cuw()}{orAdd.DisplayName}{StringTable.aWE()}{item2.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{item2.DevicePath}");
-                        global::EasyBluetooth.Services.Logger.A($"[DeviceDetect] 报告长度: Input={item2.GetMaxInputReportLength()}, Output={item2.GetMaxOutputReportLength()}, Feature={item2.GetMaxFeatureReportLength()}");
+                        global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cuw()}{orAdd.DisplayName}{StringTable.aWE()}{item2.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{item2.DevicePath}");
+                        global::EasyBluetooth.Services.Logger.Info($"[DeviceDetect] 报告长度: Input={item2.GetMaxInputReportLength()}, Output={item2.GetMaxOutputReportLength()}, Feature={item2.GetMaxFeatureReportLength()}");
                     }
                     // Devices already verified are not queried again during discovery, because
                     // polling handles them. They are only given a UI row if they have never had
@@ -187,7 +187,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     orAdd.IsVerified = true;
                     orAdd.UiReported = true;
                     context.UpsertDevice(orAdd.DisplayName, orAdd.DeviceId, query.Percent, query.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.JingZao, false, false, false, query.IsCharging, false, null);
-                    global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider] 设备枚举通过校验, 已上报 UI: {orAdd.DisplayName}, Percent={query.Percent}, IsCharging={query.IsCharging}");
+                    global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider] 设备枚举通过校验, 已上报 UI: {orAdd.DisplayName}, Percent={query.Percent}, IsCharging={query.IsCharging}");
                 }
                 // Runs after the loop. If cancellation or a pause exception leaves the loop early,
                 // no stale devices are removed on this pass.
@@ -195,7 +195,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
-                global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider] DiscoverDevicesAsync 异常: {ex.Message}", ex);
+                global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider] DiscoverDevicesAsync 异常: {ex.Message}", ex);
             }
         }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
@@ -228,7 +228,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     // clear IsVerified, so the device is polled again next time.
                     if (!TryQueryGroup(value2, value, cancellationToken, out BatteryReading query))
                     {
-                        global::EasyBluetooth.Services.Logger.A(StringTable.Cuy() + value.DisplayName + StringTable.HK() + value.DeviceId);
+                        global::EasyBluetooth.Services.Logger.Info(StringTable.Cuy() + value.DisplayName + StringTable.HK() + value.DeviceId);
                         BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, value.DisplayName, value.DeviceId, DeviceSource.JingZao, StringTable.Qz());
                     }
                     else
@@ -242,7 +242,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
-                global::EasyBluetooth.Services.Logger.A(StringTable.CuZ() + ex.Message, ex);
+                global::EasyBluetooth.Services.Logger.Info(StringTable.CuZ() + ex.Message, ex);
             }
         }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
@@ -258,7 +258,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
         {
             if (!currentDeviceIds.Contains(item.Key) && devices.TryRemove(item.Key, out DeviceState? value))
             {
-                global::EasyBluetooth.Services.Logger.A(StringTable.Ccn() + value.DisplayName);
+                global::EasyBluetooth.Services.Logger.Info(StringTable.Ccn() + value.DisplayName);
                 currentContext?.RemoveDevice(value.DeviceId);
             }
         }
@@ -321,14 +321,14 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
             // too small are rejected without any I/O.
             if (maxOutputReportLength < 64)
             {
-                global::EasyBluetooth.Services.Logger.A($"{StringTable.Cco()}{text}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{text2}");
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{text2}");
                 return false;
             }
             // Parsing needs at least offset 0 plus 21 bytes, because the status byte is at index
             // 20.
             if (maxInputReportLength < 21)
             {
-                global::EasyBluetooth.Services.Logger.A($"{StringTable.Cco()}{text}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{text2}");
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{text2}");
                 return false;
             }
             using HidStream hidStream = device.Open();
@@ -336,9 +336,9 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
             // wait, so there are roughly a dozen read attempts with 50 ms sleeps between them.
             hidStream.ReadTimeout = 250;
             byte[] val = ProtocolFrames.BuildQueryFrame(maxOutputReportLength);
-            global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider]#{text} 尝试写入 REQ_BATTERY (长度={val.Length}): {FormatHex(val)}");
+            global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 尝试写入 REQ_BATTERY (长度={val.Length}): {FormatHex(val)}");
             hidStream.Write(val);
-            global::EasyBluetooth.Services.Logger.A($"{StringTable.Cco()}{text}{StringTable.Ccp()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{text2}");
+            global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.Ccp()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{text2}");
             // Buffer size is never below 21, which is the minimum length TryParseResponse accepts
             // at offset 0.
             int num = Math.Max(maxInputReportLength, 21);
@@ -356,25 +356,25 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     int num3 = hidStream.Read(array, 0, array.Length);
                     if (num3 <= 0)
                     {
-                        global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider]#{text} 轮询#{num2}: 读取长度<=0 [路径: {text2}");
+                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 读取长度<=0 [路径: {text2}");
                     }
                     else
                     {
                         // Only the bytes actually read are parsed, so stale buffer contents cannot
                         // match the header.
                         byte[] source = array.Take(num3).ToArray();
-                        global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider]#{text} 轮询#{num2}: 读取成功 Length={num3}, Raw={FormatHex(source)}");
+                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 读取成功 Length={num3}, Raw={FormatHex(source)}");
                         if (TryParseResponse(source, out query, out var offset, out var error))
                         {
-                            global::EasyBluetooth.Services.Logger.A($"{StringTable.Cco()}{text}{StringTable.afQ()}{offset}{StringTable.afq()}{query.Percent}{StringTable.aGD()}{query.IsCharging}{StringTable.Wt()}{text2}");
+                            global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.afQ()}{offset}{StringTable.afq()}{query.Percent}{StringTable.aGD()}{query.IsCharging}{StringTable.Wt()}{text2}");
                             return true;
                         }
-                        global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider]#{text} 轮询#{num2}: 解析失败: {error} [路径: {text2}");
+                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 解析失败: {error} [路径: {text2}");
                     }
                 }
                 catch (TimeoutException)
                 {
-                    global::EasyBluetooth.Services.Logger.A($"[JingZaoProvider]#{text} 轮询#{num2}: 读取超时 (ReadTimeout={hidStream.ReadTimeout}ms) [路径: {text2}");
+                    global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 读取超时 (ReadTimeout={hidStream.ReadTimeout}ms) [路径: {text2}");
                 }
                 // Skips the sleep once the deadline has passed, so the loop exits without an extra
                 // 50 ms delay.
@@ -383,12 +383,12 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     Thread.Sleep(50);
                 }
             }
-            global::EasyBluetooth.Services.Logger.a($"[JingZaoProvider]#{text} 总耗时 {3000}ms 未读取到有效回复, 放弃候选 [路径: {text2}");
+            global::EasyBluetooth.Services.Logger.Warn($"[JingZaoProvider]#{text} 总耗时 {3000}ms 未读取到有效回复, 放弃候选 [路径: {text2}");
             return false;
         }
         catch (Exception ex) when (!(ex is PauseBlockedException))
         {
-            global::EasyBluetooth.Services.Logger.a($"[JingZaoProvider]#{text} 打开/通讯 异常: PID={device.ProductID:X4} OutLen={maxOutputReportLength} InLen={maxInputReportLength} FeatureLen={maxFeatureReportLength} Path={text2} {ex.Message}");
+            global::EasyBluetooth.Services.Logger.Warn($"[JingZaoProvider]#{text} 打开/通讯 异常: PID={device.ProductID:X4} OutLen={maxOutputReportLength} InLen={maxInputReportLength} FeatureLen={maxFeatureReportLength} Path={text2} {ex.Message}");
             return false;
         }
     }

@@ -64,7 +64,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
             try
             {
                 var candidates = GetCandidateGroups(deviceGuids);
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.CVH()}{IncottVendorId.ToString(StringTable.hW())}{StringTable.CVh()}{PrimaryProductId.ToString(StringTable.hW())}{StringTable.ahV()}{SecondaryProductId.ToString(StringTable.hW())}{StringTable.GetCachedString12584()}{candidates.Count}",
                     StringTable.GetCachedString12551(),
                     StringTable.CDM(),
@@ -107,7 +107,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                     identity.ProductId = (ushort)firstDevice.ProductID;
                     // A candidate is registered before probing; the device id is only offered once
                     // the entry has passed passive verification.
-                    CandidatePublisher.A(
+                    CandidatePublisher.Bind(
                         context,
                         new DeviceRegistration
                         {
@@ -124,12 +124,12 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
 
                     foreach (var device in group)
                     {
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CVI()}{identity.DisplayName}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}",
                             StringTable.GetCachedString12551(),
                             StringTable.CDM(),
                             92);
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CVi()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}",
                             StringTable.GetCachedString12551(),
                             StringTable.CDM(),
@@ -141,7 +141,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                     // entry, now that it is confirmed in the UI.
                     if (identity.AdoptedIdentity && identity.UiReported)
                     {
-                        CandidatePublisher.A(
+                        CandidatePublisher.Bind(
                             context,
                             new DeviceRegistration
                             {
@@ -171,7 +171,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(
+                Logger.Info(
                     string.Concat(StringTable.CVJ(), ex.Message),
                     ex,
                     StringTable.GetCachedString12551(),
@@ -230,7 +230,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(
+                Logger.Info(
                     string.Concat(StringTable.CVj(), ex.Message),
                     ex,
                     StringTable.GetCachedString12545(),
@@ -518,7 +518,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
         if (identity.HasPassiveLockedPath &&
             !passiveCandidatePaths.Contains(identity.PassiveLockedPath, StringComparer.OrdinalIgnoreCase))
         {
-            Logger.A(
+            Logger.Info(
                 $"{StringTable.CDL()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}{StringTable.Cbk()}{identity.PassiveLockedPath}",
                 StringTable.CDl(),
                 StringTable.CDM(),
@@ -527,7 +527,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
             identity.StopPassiveMonitoring();
             if (identity.StopVerification(true))
             {
-                Logger.A(
+                Logger.Info(
                     StringTable.CDm() + identity.DeviceId + StringTable.bVQ() + identity.PhysicalKey,
                     StringTable.CDl(),
                     StringTable.CDM(),
@@ -536,7 +536,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
         }
         else if (!identity.HasPassiveLockedPath && changed && identity.IsPassiveMonitoring)
         {
-            Logger.A(
+            Logger.Info(
                 StringTable.CDN() + identity.DeviceId + StringTable.bVQ() + identity.PhysicalKey,
                 StringTable.CDl(),
                 StringTable.CDM(),
@@ -546,7 +546,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
 
         if (changed && identity.StopVerification(true))
         {
-            Logger.A(
+            Logger.Info(
                 StringTable.CDn() + identity.DeviceId + StringTable.bVQ() + identity.PhysicalKey,
                 StringTable.CDl(),
                 StringTable.CDM(),
@@ -583,14 +583,14 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
         // the attempt count, so the next attempt after another silence waits the retry delay.
         if (identity.StopVerification(false))
         {
-            Logger.A(
+            Logger.Info(
                 StringTable.CDO() + identity.DeviceId + StringTable.bVQ() + identity.PhysicalKey,
                 StringTable.bmP(),
                 StringTable.CDM(),
                 292);
         }
 
-        Logger.A(
+        Logger.Info(
             $"{StringTable.CDo()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}{StringTable.BdB()}{identity.IsPassiveVerified}{StringTable.bue()}{passiveCandidatePaths.Length}",
             StringTable.bmP(),
             StringTable.CDM(),
@@ -633,7 +633,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                     return;
                 }
 
-                Logger.A(
+                Logger.Info(
                     StringTable.CachedString13658() + identity.DeviceId + StringTable.bVQ() + identity.PhysicalKey,
                     StringTable.bmP(),
                     StringTable.CDM(),
@@ -671,7 +671,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
             return;
         }
 
-        Logger.A(
+        Logger.Info(
             $"{StringTable.CDP()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}{StringTable.alW()}{attemptNumber}{StringTable.bIm()}{(int)delay.TotalMilliseconds}",
             StringTable.CbP(),
             StringTable.CDM(),
@@ -722,7 +722,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                 return;
             }
 
-            Logger.A(
+            Logger.Info(
                 $"{StringTable.CachedString13659()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}{StringTable.alW()}{attemptNumber}",
                 StringTable.CbP(),
                 StringTable.CDM(),
@@ -738,7 +738,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.a(
+            Logger.Warn(
                 $"{StringTable.CachedString13660()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}{StringTable.afs()}{ex.GetType().Name}{StringTable.Pz()}{ex.Message}",
                 StringTable.CbP(),
                 StringTable.CDM(),
@@ -885,7 +885,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                     {
                         if (!string.IsNullOrEmpty(diagnostics))
                         {
-                            Logger.b(
+                            Logger.Debug(
                                 $"{StringTable.CDp()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}{StringTable.Wt()}{passivePath}{StringTable.aFQ()}{diagnostics}",
                                 StringTable.CDQ(),
                                 StringTable.CDM(),
@@ -962,7 +962,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                                 // The log uses the first-pass sample and offset while the applied
                                 // values come from parsedSample; they can differ if the session
                                 // identity changed in between.
-                                Logger.A(
+                                Logger.Info(
                                     $"{StringTable.CVK()}{identity.DeviceId}{StringTable.Kp()}{sample.Model}{StringTable.aWE()}{sample.ProductId.ToString(StringTable.hW())}{StringTable.aFA()}{offset}{StringTable.afq()}{sample.Percent}{StringTable.aGD()}{sample.IsCharging}{StringTable.Wt()}{passivePath}{StringTable.aGa()}{bytesRead}{StringTable.awE()}{reportBuffer[offset + 1].ToString(StringTable.aBN())}{StringTable.aFs()}{FormatBytes(reportBuffer.Take(bytesRead))}",
                                     StringTable.CDQ(),
                                     StringTable.CDM(),
@@ -1069,7 +1069,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
             return;
         }
 
-        Logger.A(
+        Logger.Info(
             $"{StringTable.CDq()}{elapsed.TotalSeconds.ToString(StringTable.CbS())}{StringTable.Cbs()}{identity.DeviceId}{StringTable.bVQ()}{identity.PhysicalKey}",
             StringTable.CDR(),
             StringTable.CDM(),
@@ -1213,7 +1213,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
                 removedIdentity.StopPassiveMonitoring();
                 removedIdentity.StopVerification(false);
                 removedIdentity.IdentityHandle.Dispose();
-                Logger.A(
+                Logger.Info(
                     StringTable.CDv() + removedIdentity.DisplayName + StringTable.HK() + removedIdentity.DeviceId,
                     StringTable.axi(),
                     StringTable.CDM(),

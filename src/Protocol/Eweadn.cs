@@ -161,7 +161,7 @@ internal static class Eweadn
 		}
 		catch (Exception ex) when (!(ex is OperationCanceledException))
 		{
-			Logger.a($"{StringTable.BHL()}{device.Path}{StringTable.Bbz()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.RI()}{ex.Message}",StringTable.ayW(),StringTable.BHl(),79);
+			Logger.Warn($"{StringTable.BHL()}{device.Path}{StringTable.Bbz()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.RI()}{ex.Message}",StringTable.ayW(),StringTable.BHl(),79);
 			return new BatteryProtocol2.BatteryStatus2(model,null,false,false);
 		}
 	}
@@ -174,7 +174,7 @@ internal static class Eweadn
 		{
 			return null;
 		}
-		Logger.A($"{StringTable.BHM()}{device.PhysicalKey}{StringTable.Wt()}{device.Path}{StringTable.BCj()}{Convert.ToHexString(request)}",StringTable.ayW(),StringTable.BHl(),88);
+		Logger.Info($"{StringTable.BHM()}{device.PhysicalKey}{StringTable.Wt()}{device.Path}{StringTable.BCj()}{Convert.ToHexString(request)}",StringTable.ayW(),StringTable.BHl(),88);
 		device.WriteReport(request);
 		while (clock.Milliseconds<budgetMilliseconds)
 		{
@@ -198,7 +198,7 @@ internal static class Eweadn
 				// as errors.
 				if (SupportedDevices.IsAcceptedReply(reply,request[1]))
 				{
-					Logger.A(StringTable.BHm()+device.Path+StringTable.BCj()+Convert.ToHexString(reply),StringTable.ayW(),StringTable.BHl(),102);
+					Logger.Info(StringTable.BHm()+device.Path+StringTable.BCj()+Convert.ToHexString(reply),StringTable.ayW(),StringTable.BHl(),102);
 					return reply;
 				}
 			}

@@ -116,7 +116,7 @@ internal static class SettingsBackup
         ActionRollback.RunWithRollback(
             () => ApplyCoreSettings(document.Settings),
             () => ApplyCoreSettings(snapshotBeforeCoreApply.Settings),
-            ex => Logger.A("Settings import failed: " + ex.Message, ex));
+            ex => Logger.Info("Settings import failed: " + ex.Message, ex));
 
         (EasyBluetooth.App.Current.Services.GetService(typeof(BatteryMonitor)) as BatteryMonitor)?.E();
     }

@@ -194,7 +194,7 @@ namespace App.Audeze
                 }
                 catch (Exception ex) when (ex is not PauseBlockedException)
                 {
-                    Logger.A(StringTable.CZN() + ex.Message, ex, StringTable.buc(), StringTable.CMj(), 77);
+                    Logger.Info(StringTable.CZN() + ex.Message, ex, StringTable.buc(), StringTable.CMj(), 77);
                 }
             }
             finally
@@ -213,7 +213,7 @@ namespace App.Audeze
             {
                 var maxInputLength = hidDevice.GetMaxInputReportLength();
                 var maxOutputLength = hidDevice.GetMaxOutputReportLength();
-                Logger.A(
+                Logger.Info(
                     $"{StringTable.CMi()}{probeId}{StringTable.CMJ()}{devicePath}{StringTable.BSX()}{maxInputLength}{StringTable.BSN()}{maxOutputLength}{StringTable.BSn()}{hidDevice.GetMaxFeatureReportLength()}",
                     StringTable.arj(),
                     StringTable.CMj(),
@@ -222,7 +222,7 @@ namespace App.Audeze
                 // write is sent.
                 if (!U.A(devicePath, maxInputLength, maxOutputLength))
                 {
-                    Logger.A(StringTable.CMi() + probeId + StringTable.CMK(), StringTable.arj(), StringTable.CMj(), 93);
+                    Logger.Info(StringTable.CMi() + probeId + StringTable.CMK(), StringTable.arj(), StringTable.CMj(), 93);
                     return false;
                 }
 
@@ -231,7 +231,7 @@ namespace App.Audeze
                     var request = U.a();
                     cancellationToken.ThrowIfCancellationRequested();
                     PauseGate.ThrowIfDisallowed();
-                    Logger.A(
+                    Logger.Info(
                         $"{StringTable.CMi()}{probeId}{StringTable.CMk()}{request.Length}{StringTable.aFs()}{Convert.ToHexString(request)}",
                         StringTable.arj(),
                         StringTable.CMj(),
@@ -271,14 +271,14 @@ namespace App.Audeze
                         cancellationToken.ThrowIfCancellationRequested();
                         PauseGate.ThrowIfDisallowed();
                         readCount++;
-                        Logger.A(
+                        Logger.Info(
                             $"{StringTable.CMi()}{probeId}{StringTable.CML()}{readCount}{StringTable.aGa()}{response.Length}{StringTable.aFs()}{Convert.ToHexString(response)}",
                             StringTable.arj(),
                             StringTable.CMj(),
                             115);
                         if (U.A(response, out batteryPercentage, out var parseDetail))
                         {
-                            Logger.A(
+                            Logger.Info(
                                 $"{StringTable.CMi()}{probeId}{StringTable.CMl()}{batteryPercentage}{StringTable.CMM()}",
                                 StringTable.arj(),
                                 StringTable.CMj(),
@@ -286,10 +286,10 @@ namespace App.Audeze
                             return true;
                         }
 
-                        Logger.A(StringTable.CMi() + probeId + StringTable.CMm() + parseDetail, StringTable.arj(), StringTable.CMj(), 121);
+                        Logger.Info(StringTable.CMi() + probeId + StringTable.CMm() + parseDetail, StringTable.arj(), StringTable.CMj(), 121);
                     }
 
-                    Logger.a(
+                    Logger.Warn(
                         $"{StringTable.CMi()}{probeId}{StringTable.CMN()}{readCount}{StringTable.Wt()}{devicePath}",
                         StringTable.arj(),
                         StringTable.CMj(),
@@ -303,7 +303,7 @@ namespace App.Audeze
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
                 var nativeErrorCode = ex is Win32Exception win32Exception ? win32Exception.NativeErrorCode : 0;
-                Logger.a(
+                Logger.Warn(
                     $"{StringTable.CMi()}{probeId}{StringTable.CMn()}{devicePath}{StringTable.aWG()}{nativeErrorCode}{StringTable.RI()}{ex.Message}",
                     StringTable.arj(),
                     StringTable.CMj(),

@@ -174,7 +174,7 @@ internal sealed class DeviceScanner
             }
             catch (Exception ex2) when (ex2 is not OperationCanceledException)
             {
-                Logger.a(StringTable.Blq() + ex2.Message, StringTable.BlR(), StringTable.Blr());
+                Logger.Warn(StringTable.Blq() + ex2.Message, StringTable.BlR(), StringTable.Blr());
             }
         }
 
@@ -237,7 +237,7 @@ internal sealed class DeviceScanner
             }
             catch (Exception ex2) when (ex2 is not OperationCanceledException)
             {
-                Logger.a(StringTable.BlS() + ex2.Message, StringTable.Bls(), StringTable.Blr());
+                Logger.Warn(StringTable.BlS() + ex2.Message, StringTable.Bls(), StringTable.Blr());
             }
         }
 

@@ -47,7 +47,7 @@ internal sealed class DeviceTracker(string physicalKey) {
             }
         }
         if (includeCandidate && Model is not null) {
-            CandidatePublisher.A(context, registration with {
+            CandidatePublisher.Bind(context, registration with {
                 ModelKey = Model.Key, CandidateDeviceId = DeviceId, CandidateDisplayName = Model?.DisplayName
             }, null, null);
         }

@@ -79,7 +79,7 @@ public sealed class DpiCycleCommand : HotkeyActionBase
             if (!applied)
             {
                 hud.ShowMessage(Localize(StringTable.GetString12852()), true);
-                Logger.A(StringTable.GetString12853(), StringTable.GetString12854(), StringTable.GetString12855(), 82);
+                Logger.Info(StringTable.GetString12853(), StringTable.GetString12854(), StringTable.GetString12855(), 82);
                 return null;
             }
             ProfileState<DeviceProfile2, SettingsPatch> target = state;
@@ -96,7 +96,7 @@ public sealed class DpiCycleCommand : HotkeyActionBase
         {
             string message = IsConnectionError(ex) ? Localize(StringTable.BxF()) : Localize(StringTable.BxG());
             hud.ShowMessage(message, true);
-            Logger.a(StringTable.GetString12856() + ex.Message, StringTable.GetString12854(), StringTable.GetString12855(), 111);
+            Logger.Warn(StringTable.GetString12856() + ex.Message, StringTable.GetString12854(), StringTable.GetString12855(), 111);
             // Cancellation skips this block and is never shown as an error; other failures are
             // shown and logged, then rethrown.
             throw;

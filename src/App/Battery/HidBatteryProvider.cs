@@ -70,16 +70,16 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 .Where(HasReportCapacity)
                 .ToList();
 
-            Logger.A($"{StringTable.GetString12862()}{SiwotechVid.ToString(StringTable.hW())}{StringTable.GetCachedString12609()}{devices.Count}{StringTable.GetString12863()}{eligibleDevices.Count}");
+            Logger.Info($"{StringTable.GetString12862()}{SiwotechVid.ToString(StringTable.hW())}{StringTable.GetCachedString12609()}{devices.Count}{StringTable.GetString12863()}{eligibleDevices.Count}");
             if (devices.Count == 0)
             {
-                Logger.A($"{StringTable.GetString12864()}{SiwotechVid.ToString(StringTable.hW())}{StringTable.GetString12865()}");
+                Logger.Info($"{StringTable.GetString12864()}{SiwotechVid.ToString(StringTable.hW())}{StringTable.GetString12865()}");
             }
             else if (eligibleDevices.Count == 0)
             {
                 foreach (var device in devices.OrderBy(candidate => candidate.ProductID).ThenBy(candidate => candidate.DevicePath, StringComparer.OrdinalIgnoreCase))
                 {
-                    Logger.A($"{StringTable.GetString12866()}{device.ProductID.ToString(StringTable.hW())}{StringTable.BSX()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}{StringTable.BSx()}{device.DevicePath}");
+                    Logger.Info($"{StringTable.GetString12866()}{device.ProductID.ToString(StringTable.hW())}{StringTable.BSX()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}{StringTable.BSx()}{device.DevicePath}");
                 }
             }
 
@@ -120,7 +120,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 UpdateStateCandidateIdentity(state, matched);
                 state.DisplayName = ResolveDisplayName(matched, state.CanonicalPid, state.LastJsonDeviceName);
 
-                Logger.A($"{StringTable.GetString12868()}{physicalKey}{StringTable.HK()}{state.DeviceId}{StringTable.GetString12869()}{matched.Count}{StringTable.bTZ()}{state.DisplayName}");
+                Logger.Info($"{StringTable.GetString12868()}{physicalKey}{StringTable.HK()}{state.DeviceId}{StringTable.GetString12869()}{matched.Count}{StringTable.bTZ()}{state.DisplayName}");
 
                 // On a failed read, a verified device is published flagged with its last identity,
                 // while an unverified one is only queued to be shown once after the loop.
@@ -128,7 +128,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 {
                     if (state.IsVerified)
                     {
-                        Logger.A(string.Concat(StringTable.GetString12870(), state.DisplayName, StringTable.HK(), state.DeviceId));
+                        Logger.Info(string.Concat(StringTable.GetString12870(), state.DisplayName, StringTable.HK(), state.DeviceId));
                         BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, state.DisplayName, state.DeviceId, DeviceSource.Rawm, StringTable.Qz());
                         state.UiReported = true;
                     }
@@ -154,7 +154,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     battery.IsCharging,
                     false,
                     null);
-                Logger.A($"{StringTable.GetString12871()}{state.DisplayName}{StringTable.CDw()}{battery.ProductId.ToString(StringTable.hW())}{StringTable.bne()}{state.CanonicalPid.ToString(StringTable.hW())}{StringTable.afq()}{battery.Percent}{StringTable.BSE()}{battery.IsCharging}");
+                Logger.Info($"{StringTable.GetString12871()}{state.DisplayName}{StringTable.CDw()}{battery.ProductId.ToString(StringTable.hW())}{StringTable.bne()}{state.CanonicalPid.ToString(StringTable.hW())}{StringTable.afq()}{battery.Percent}{StringTable.BSE()}{battery.IsCharging}");
             }
 
             // Shown after the loop because a later successful read in the same cycle can merge the
@@ -165,7 +165,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.A(string.Concat(StringTable.GetString12872(), ex.Message), ex);
+            Logger.Info(string.Concat(StringTable.GetString12872(), ex.Message), ex);
         }
     }
 
@@ -207,10 +207,10 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 .ThenBy(entry => entry.Key, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            Logger.A($"{StringTable.GetString12874()}{generation}{StringTable.GetString12875()}{devices.Count}{StringTable.GetString12876()}{eligibleDevices.Count}{StringTable.GetString12877()}{groups.Count}{StringTable.GetString12878()}{entries.Count}{StringTable.GetString12879()}{JoinKeys(groups.Keys)}");
+            Logger.Info($"{StringTable.GetString12874()}{generation}{StringTable.GetString12875()}{devices.Count}{StringTable.GetString12876()}{eligibleDevices.Count}{StringTable.GetString12877()}{groups.Count}{StringTable.GetString12878()}{entries.Count}{StringTable.GetString12879()}{JoinKeys(groups.Keys)}");
             if (entries.Count > 0 && groups.Count == 0)
             {
-                Logger.A($"{StringTable.GetString12880()}{generation}{StringTable.GetString12881()}{JoinKeys(entries.Select(entry => entry.Key))}{StringTable.bVr()}{DescribeDevices(devices)}");
+                Logger.Info($"{StringTable.GetString12880()}{generation}{StringTable.GetString12881()}{JoinKeys(entries.Select(entry => entry.Key))}{StringTable.bVr()}{DescribeDevices(devices)}");
             }
 
             foreach (var entry in entries)
@@ -228,7 +228,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 // drops it.
                 if (!groups.TryGetValue(entry.Key, out var matched))
                 {
-                    Logger.A($"{StringTable.GetString12882()}{generation}{StringTable.VY()}{DescribeState(state)}{StringTable.GetString12879()}{JoinKeys(groups.Keys)}{StringTable.bVr()}{DescribeDevices(devices)}");
+                    Logger.Info($"{StringTable.GetString12882()}{generation}{StringTable.VY()}{DescribeState(state)}{StringTable.GetString12879()}{JoinKeys(groups.Keys)}{StringTable.bVr()}{DescribeDevices(devices)}");
                     continue;
                 }
 
@@ -239,7 +239,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 {
                     if (state.IsVerified)
                     {
-                        Logger.A(string.Concat(StringTable.GetString12883(), state.DisplayName, StringTable.HK(), state.DeviceId));
+                        Logger.Info(string.Concat(StringTable.GetString12883(), state.DisplayName, StringTable.HK(), state.DeviceId));
                         BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, state.DisplayName, state.DeviceId, DeviceSource.Rawm, StringTable.Qz());
                     }
                     else
@@ -274,7 +274,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.A(string.Concat(StringTable.GetString12884(), ex.Message), ex);
+            Logger.Info(string.Concat(StringTable.GetString12884(), ex.Message), ex);
         }
     }
 
@@ -374,7 +374,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
             }
             else
             {
-                Logger.A($"{StringTable.bVN()}{reason}{StringTable.bTZ()}{moved.DisplayName}{StringTable.HK()}{moved.DeviceId}{StringTable.bnF()}{oldKey}{StringTable.bnf()}{newKey}{StringTable.bVn()}{FormatPid(moved.LastSeenPid)}{StringTable.bVO()}{FormatPid(moved.CanonicalPid)}{StringTable.bsN()}{ValueOrNone(moved.PreferredDevicePath)}");
+                Logger.Info($"{StringTable.bVN()}{reason}{StringTable.bTZ()}{moved.DisplayName}{StringTable.HK()}{moved.DeviceId}{StringTable.bnF()}{oldKey}{StringTable.bnf()}{newKey}{StringTable.bVn()}{FormatPid(moved.LastSeenPid)}{StringTable.bVO()}{FormatPid(moved.CanonicalPid)}{StringTable.bsN()}{ValueOrNone(moved.PreferredDevicePath)}");
             }
         }
     }
@@ -468,7 +468,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
             // verified device of one canonical PID the same id, so the UI row is kept while any
             // other entry still holds it.
             var shared = IsDeviceIdShared(removed.DeviceId, kvp.Key);
-            Logger.A($"{StringTable.bVp()}{reason}{StringTable.bTZ()}{removed.DisplayName}{StringTable.HK()}{removed.DeviceId}{StringTable.bVQ()}{removed.PhysicalKey}{StringTable.bVn()}{FormatPid(removed.LastSeenPid)}{StringTable.bVO()}{FormatPid(removed.CanonicalPid)}{StringTable.BdB()}{removed.IsVerified}{StringTable.bsN()}{ValueOrNone(removed.PreferredDevicePath)}{StringTable.bVq()}{foundKeys.Count}{StringTable.bVR()}{JoinKeys(foundKeys)}{StringTable.bVr()}{probeSummary}{StringTable.bVS()}{shared}");
+            Logger.Info($"{StringTable.bVp()}{reason}{StringTable.bTZ()}{removed.DisplayName}{StringTable.HK()}{removed.DeviceId}{StringTable.bVQ()}{removed.PhysicalKey}{StringTable.bVn()}{FormatPid(removed.LastSeenPid)}{StringTable.bVO()}{FormatPid(removed.CanonicalPid)}{StringTable.BdB()}{removed.IsVerified}{StringTable.bsN()}{ValueOrNone(removed.PreferredDevicePath)}{StringTable.bVq()}{foundKeys.Count}{StringTable.bVR()}{JoinKeys(foundKeys)}{StringTable.bVr()}{probeSummary}{StringTable.bVS()}{shared}");
             if (!shared)
             {
                 _context?.RemoveDevice(removed.DeviceId);
@@ -515,7 +515,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         // or changes PID.
         if (_states.TryRemove(verified.Key, out _))
         {
-            Logger.A($"{StringTable.bVs()}{incomingPid.ToString(StringTable.hW())}{StringTable.bne()}{oldPid.ToString(StringTable.hW())}{StringTable.bnF()}{verified.Key}{StringTable.bnf()}{physicalKey}{StringTable.bnG()}{state.DeviceId}{StringTable.bng()}{oldDeviceId}");
+            Logger.Info($"{StringTable.bVs()}{incomingPid.ToString(StringTable.hW())}{StringTable.bne()}{oldPid.ToString(StringTable.hW())}{StringTable.bnF()}{verified.Key}{StringTable.bnf()}{physicalKey}{StringTable.bnG()}{state.DeviceId}{StringTable.bng()}{oldDeviceId}");
         }
 
         // An empty old id never reached the UI, so nothing is removed for it.
@@ -592,11 +592,11 @@ public sealed class HidBatteryProvider : IBatteryProvider
         var traceId = Guid.NewGuid().ToString(StringTable.iD()).Substring(0, 8);
         try
         {
-            Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bVt()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
-            Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bNK()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}");
+            Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bVt()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
+            Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bNK()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}");
             if (!HasReportCapacity(device))
             {
-                Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bNk()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
+                Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bNk()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
                 return false;
             }
 
@@ -617,13 +617,13 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     }
                 }
 
-                Logger.a($"{StringTable.bVT()}{traceId}{StringTable.bVU()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
+                Logger.Warn($"{StringTable.bVT()}{traceId}{StringTable.bVU()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
                 return false;
             }
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.a($"{StringTable.bVT()}{traceId}{StringTable.bNM()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}{StringTable.afs()}{ex.Message}");
+            Logger.Warn($"{StringTable.bVT()}{traceId}{StringTable.bNM()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}{StringTable.afs()}{ex.Message}");
             return false;
         }
     }
@@ -656,7 +656,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         var productId = (ushort)device.ProductID;
         try
         {
-            Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bVu()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}");
+            Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bVu()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}");
             // Window queries send their own timed step sequence and skip the prelude and
             // single-frame path below.
             if (command.QueryKind == QueryKind2.Window)
@@ -676,7 +676,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
                 if (!TryReadResponse(device, stream, traceId, command.Name, productId, ct, out battery))
                 {
-                    Logger.a($"{StringTable.bVT()}{traceId}{StringTable.bVv()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}");
+                    Logger.Warn($"{StringTable.bVT()}{traceId}{StringTable.bVv()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}");
                     return false;
                 }
 
@@ -717,7 +717,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
             if (!TryReadResponse(device, stream, traceId, command.Name, productId, ct, out battery))
             {
-                Logger.a($"{StringTable.bVT()}{traceId}{StringTable.bVv()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}");
+                Logger.Warn($"{StringTable.bVT()}{traceId}{StringTable.bVv()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}");
                 return false;
             }
 
@@ -725,7 +725,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.a($"{StringTable.bVT()}{traceId}{StringTable.bVw()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}{StringTable.afs()}{ex.Message}");
+            Logger.Warn($"{StringTable.bVT()}{traceId}{StringTable.bVw()}{command.Name}{StringTable.aWE()}{productId.ToString(StringTable.hW())}{StringTable.afs()}{ex.Message}");
             return false;
         }
     }
@@ -734,11 +734,11 @@ public sealed class HidBatteryProvider : IBatteryProvider
     {
         if (!TryPadPayload(device, payload, out var padded))
         {
-            Logger.a($"{StringTable.bVT()}{traceId}{StringTable.bVX()}{label}{StringTable.aGA()}{payload.Length}{StringTable.bVx()}{device.GetMaxOutputReportLength()}");
+            Logger.Warn($"{StringTable.bVT()}{traceId}{StringTable.bVX()}{label}{StringTable.aGA()}{payload.Length}{StringTable.bVx()}{device.GetMaxOutputReportLength()}");
             return false;
         }
 
-        Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bVy()}{label}{StringTable.aGa()}{padded.Length}{StringTable.aFs()}{ToHex(padded)}");
+        Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bVy()}{label}{StringTable.aGa()}{padded.Length}{StringTable.aFs()}{ToHex(padded)}");
         stream.Write(padded);
         if (delayAfterMs > 0)
         {
@@ -782,7 +782,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 // first timeout after 800 ms instead of running the full 5000 ms.
                 if (!answered && responseCount > 0 && stopwatch.ElapsedMilliseconds >= FullFrameExtensionAfterFirstResponseMs)
                 {
-                    Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bVZ()}{label}{StringTable.aWE()}{productId.ToString(StringTable.hW())}{StringTable.arl()}{stopwatch.ElapsedMilliseconds}");
+                    Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bVZ()}{label}{StringTable.aWE()}{productId.ToString(StringTable.hW())}{StringTable.arl()}{stopwatch.ElapsedMilliseconds}");
                     return false;
                 }
 
@@ -794,7 +794,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 // A short read is trimmed so the parsers and the hex log only see received bytes.
                 var frame = read == buffer.Length ? buffer : buffer.Take(read).ToArray();
                 responseCount++;
-                Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bvA()}{label}{StringTable.bva()}{responseCount}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(frame)}");
+                Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bvA()}{label}{StringTable.bva()}{responseCount}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(frame)}");
 
                 var data = StripReportId(frame);
                 // Frames starting 0xBF or 0x91 are appended from offset 1; frames starting 0xC0
@@ -818,13 +818,13 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     // Leftover responses are read off before returning so they do not appear as
                     // replies to the next command on this stream.
                     DrainResponses(stream, traceId, label, bufferLength, ct);
-                    Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bvb()}{label}{StringTable.VY()}{primaryDetail}");
+                    Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bvb()}{label}{StringTable.VY()}{primaryDetail}");
                     return true;
                 }
 
                 if (!string.IsNullOrWhiteSpace(primaryDetail))
                 {
-                    Logger.A(StringTable.bVT() + traceId + StringTable.xC() + primaryDetail);
+                    Logger.Info(StringTable.bVT() + traceId + StringTable.xC() + primaryDetail);
                 }
 
                 var longDetail = string.Empty;
@@ -833,25 +833,25 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 if (TryContinueFrame(data, primaryAssembler, StringTable.bvB(), UiticReportLength, isLongFrame && primaryAssembler.HasBufferedData, productId, out battery, out longDetail))
                 {
                     DrainResponses(stream, traceId, label, bufferLength, ct);
-                    Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bvC()}{label}{StringTable.VY()}{longDetail}");
+                    Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bvC()}{label}{StringTable.VY()}{longDetail}");
                     return true;
                 }
 
                 if (!string.IsNullOrWhiteSpace(longDetail))
                 {
-                    Logger.A(StringTable.bVT() + traceId + StringTable.xC() + longDetail);
+                    Logger.Info(StringTable.bVT() + traceId + StringTable.xC() + longDetail);
                 }
 
                 if (TryAppendFrame(data, secondaryAssembler, StringTable.bvc(), 2, isSecondaryFrame, productId, out battery, out var secondaryDetail))
                 {
                     DrainResponses(stream, traceId, label, bufferLength, ct);
-                    Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bvb()}{label}{StringTable.VY()}{secondaryDetail}");
+                    Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bvb()}{label}{StringTable.VY()}{secondaryDetail}");
                     return true;
                 }
 
                 if (!string.IsNullOrWhiteSpace(secondaryDetail))
                 {
-                    Logger.A(StringTable.bVT() + traceId + StringTable.xC() + secondaryDetail);
+                    Logger.Info(StringTable.bVT() + traceId + StringTable.xC() + secondaryDetail);
                 }
             }
         }
@@ -910,7 +910,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     if (drained <= 4)
                     {
                         var frame = read == buffer.Length ? buffer : buffer.Take(read).ToArray();
-                        Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bvD()}{label}{StringTable.bva()}{drained}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(frame)}");
+                        Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bvD()}{label}{StringTable.bva()}{drained}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(frame)}");
                     }
                 }
             }
@@ -922,7 +922,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
         if (drained > 0)
         {
-            Logger.A($"{StringTable.bVT()}{traceId}{StringTable.bvE()}{label}{StringTable.bve()}{drained}{StringTable.arl()}{stopwatch.ElapsedMilliseconds}");
+            Logger.Info($"{StringTable.bVT()}{traceId}{StringTable.bvE()}{label}{StringTable.bve()}{drained}{StringTable.arl()}{stopwatch.ElapsedMilliseconds}");
         }
     }
 

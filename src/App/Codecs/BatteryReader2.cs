@@ -57,7 +57,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                global::EasyBluetooth.Services.Logger.a($"起動ARM失敗 {device.Path}: 0x{ex.HResult:X8} {ex.Message}", "ConnectingBatteryReader.Read", "Core/Connecting/Battery", 37);
+                global::EasyBluetooth.Services.Logger.Warn($"起動ARM失敗 {device.Path}: 0x{ex.HResult:X8} {ex.Message}", "ConnectingBatteryReader.Read", "Core/Connecting/Battery", 37);
             }
         }
 
@@ -89,7 +89,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                global::EasyBluetooth.Services.Logger.a($"接続時読取失敗 {probe.Path}: 0x{ex.HResult:X8} {ex.Message}", "ConnectingBatteryReader.Read", "Core/Connecting/Battery", 56);
+                global::EasyBluetooth.Services.Logger.Warn($"接続時読取失敗 {probe.Path}: 0x{ex.HResult:X8} {ex.Message}", "ConnectingBatteryReader.Read", "Core/Connecting/Battery", 56);
             }
         }
         return new DeviceReport(lastModel, null, false);
@@ -181,7 +181,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
             return null;
         }
 
-        Logger.A($"応答 {device.Path} len={request.Length} hex={Convert.ToHexString(request)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 119);
+        Logger.Info($"応答 {device.Path} len={request.Length} hex={Convert.ToHexString(request)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 119);
         device.WriteReport(request);
 
         // An input that throws once is skipped for the rest of this exchange. When all inputs have
@@ -213,7 +213,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     failed.Add(input);
-                    Logger.a($"非ブロッキング受信失敗 {input.Path}: 0x{ex.HResult:X8} {ex.Message}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 139);
+                    Logger.Warn($"非ブロッキング受信失敗 {input.Path}: 0x{ex.HResult:X8} {ex.Message}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 139);
                     continue;
                 }
 
@@ -227,7 +227,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
                 Span<byte> data = buffer.AsSpan(0, read);
                 if (data[0] == 180 || data[0] == 182)
                 {
-                    Logger.A($"入力 {input.Path} len={read} hex={Convert.ToHexString(data)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 146);
+                    Logger.Info($"入力 {input.Path} len={read} hex={Convert.ToHexString(data)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 146);
                 }
 
                 // The rebind notice is recorded even when the frame is not the awaited reply.
@@ -254,7 +254,7 @@ internal sealed class BatteryReader2(ITimeSource clock)
                 return null;
             }
         }
-        Logger.A($"{device.Path} 応答なし cid={reportId} sub={subCommand}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 161);
+        Logger.Info($"{device.Path} 応答なし cid={reportId} sub={subCommand}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 161);
         return null;
     }
 

@@ -82,7 +82,7 @@ internal sealed class BatteryScanner(ITimeSource clock)
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.a($"HIDバッテリー読取失敗 {device.Path}: 0x{ex.HResult:X8} {ex.Message}", "ConnectingBatteryReader.Read", "Core/Connecting/Battery", 48);
+                Logger.Warn($"HIDバッテリー読取失敗 {device.Path}: 0x{ex.HResult:X8} {ex.Message}", "ConnectingBatteryReader.Read", "Core/Connecting/Battery", 48);
             }
         }
         return new DeviceReport(model, null, false);
@@ -114,7 +114,7 @@ internal sealed class BatteryScanner(ITimeSource clock)
                 return null;
             }
         }
-        Logger.A($"バッテリー {(useInterrupt ? "要求 IN0" : "要求 OUT0")} {device.Path} len={request.Length} hex={Convert.ToHexString(request)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 70);
+        Logger.Info($"バッテリー {(useInterrupt ? "要求 IN0" : "要求 OUT0")} {device.Path} len={request.Length} hex={Convert.ToHexString(request)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 70);
         if (useInterrupt)
         {
             device.WriteReport(request);
@@ -142,7 +142,7 @@ internal sealed class BatteryScanner(ITimeSource clock)
             }
             if (read == response.Length && ReportBuilder.IsExpectedReport(response, reportId, useInterrupt, expectedCommand))
             {
-                Logger.A($"バッテリー {(useInterrupt ? "入力 IN0" : "入力 OUT0")} {device.Path} len={read} hex={Convert.ToHexString(response)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 87);
+                Logger.Info($"バッテリー {(useInterrupt ? "入力 IN0" : "入力 OUT0")} {device.Path} len={read} hex={Convert.ToHexString(response)}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 87);
                 if (expectedCommand is 5 or 130)
                 {
                     Span<byte> modelId = response.AsSpan(useInterrupt ? 5 : 8, 6);
@@ -160,7 +160,7 @@ internal sealed class BatteryScanner(ITimeSource clock)
             }
             else if (read > 0)
             {
-                Logger.A($"バッテリー無関係 {device.Path} len={read}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 98);
+                Logger.Info($"バッテリー無関係 {device.Path} len={read}", "VendorBatteryReader.Read", "Core/Connecting/Battery", 98);
             }
             // Sleeps up to 10 ms between polls, never past the deadline.
             timeSource.Delay((int)Math.Min(10L, Math.Max(0L, deadline - timeSource.Milliseconds)), cancellationToken);

@@ -182,7 +182,7 @@ internal sealed class DeviceBatteryRefresher
 					else if (context.TryResolveDevice(StringTable.BcT(), group.Key, StringTable.PZ(), out var deviceId, out var displayName))
 					{
 						state.DeviceId = deviceId;
-						CandidatePublisher.A(context, BuildRegistration(probeVariant, state), deviceId, displayName);
+						CandidatePublisher.Bind(context, BuildRegistration(probeVariant, state), deviceId, displayName);
 						// Known device with no reading: reported with level -1.
 						context.UpsertDevice(displayName, deviceId, -1, StringTable.Qz(), DeviceSource.Gravastar, false, false, false, false, true, null);
 					}
@@ -220,7 +220,7 @@ internal sealed class DeviceBatteryRefresher
 				}
 				catch (Exception ex)
 				{
-					Logger.a(StringTable.CFc() + current.Path + StringTable.RI() + ex.Message, StringTable.buc(), StringTable.CFD());
+					Logger.Warn(StringTable.CFc() + current.Path + StringTable.RI() + ex.Message, StringTable.buc(), StringTable.CFD());
 				}
 			}
 			syncLock.Release();
@@ -279,7 +279,7 @@ internal sealed class DeviceBatteryRefresher
 
 	private static void RegisterCandidate(IBatteryProviderContext context, PhysicalDevice probeVariant, CacheEntry state)
 	{
-		CandidatePublisher.A(context, BuildRegistration(probeVariant, state), null, null);
+		CandidatePublisher.Bind(context, BuildRegistration(probeVariant, state), null, null);
 	}
 
 	/// <summary>

@@ -112,7 +112,7 @@ internal sealed class ReportProber
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.a(
+                Logger.Warn(
                     $"{StringTable.BCE()}{transport.Path}{StringTable.aiI()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.StringAt610()}{ex.Message}");
             }
         }
@@ -157,7 +157,7 @@ internal sealed class ReportProber
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.a(
+                Logger.Warn(
                     $"{StringTable.BCF()}{candidate.Transport.Path}{StringTable.aiI()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.StringAt610()}{ex.Message}");
             }
         }
@@ -435,7 +435,7 @@ internal sealed class ReportProber
 
     private static void LogFrame(PhysicalDevice device, string label, byte[] frame)
     {
-        Logger.A(
+        Logger.Info(
             $"{StringTable.BCI()}{label}{StringTable.BCi()}{device.PhysicalKey}{StringTable.BCJ()}{device.Path}{StringTable.afp()}{frame.Length}{StringTable.BCj()}{Convert.ToHexString(frame)}");
     }
 

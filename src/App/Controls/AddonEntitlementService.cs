@@ -92,7 +92,7 @@ public sealed class AddonEntitlementService
         HasNetworkError = hasError;
         LastErrorCode = (hasError ? (-1) : 0);
         LastErrorMessage = (hasError ? StringTable.pk() : string.Empty);
-        EasyBluetooth.Services.Logger.A(IsPurchased.ToString());
+        EasyBluetooth.Services.Logger.Info(IsPurchased.ToString());
         if (changed)
         {
             // Listeners are notified on the UI thread only. ApplySnapshot may run on a pool thread

@@ -51,7 +51,7 @@ namespace App.Controls{
                     titleBar.ButtonHoverForegroundColor = foreground;
                     titleBar.ButtonPressedBackgroundColor = pressedBackground;
                     titleBar.ButtonPressedForegroundColor = foreground;
-                    Logger.A(Localization.StringTable.nH(), Localization.StringTable.nh(), Localization.StringTable.mD(), 2336);
+                    Logger.Info(Localization.StringTable.nH(), Localization.StringTable.nh(), Localization.StringTable.mD(), 2336);
                 }
                 else
                 {
@@ -67,12 +67,12 @@ namespace App.Controls{
                     titleBar.ButtonHoverForegroundColor = null;
                     titleBar.ButtonPressedBackgroundColor = null;
                     titleBar.ButtonPressedForegroundColor = null;
-                    Logger.A(Localization.StringTable.nI(), Localization.StringTable.nh(), Localization.StringTable.mD(), 2353);
+                    Logger.Info(Localization.StringTable.nI(), Localization.StringTable.nh(), Localization.StringTable.mD(), 2353);
                 }
             }
             catch (System.Exception ex)
             {
-                Logger.a(Localization.StringTable.ni() + ex.Message, Localization.StringTable.nh(), Localization.StringTable.mD(), 2358);
+                Logger.Warn(Localization.StringTable.ni() + ex.Message, Localization.StringTable.nh(), Localization.StringTable.mD(), 2358);
             }
         }
         /// <summary>
@@ -296,7 +296,7 @@ namespace App.Controls{
 
                 App.Interop.PropertyApplier.ApplySettings(trayIcon);
                 trayIcon.ForceCreate(true);
-                Logger.A(Localization.StringTable.nk(), Localization.StringTable.nL(), Localization.StringTable.mD(), 2687);
+                Logger.Info(Localization.StringTable.nk(), Localization.StringTable.nL(), Localization.StringTable.mD(), 2687);
 
                 // -1 is passed here, before any level is known. The icon is set only after
                 // ForceCreate has created the tray icon.
@@ -308,7 +308,7 @@ namespace App.Controls{
             }
             catch (Exception ex)
             {
-                Logger.A(Localization.StringTable.nl(), ex, Localization.StringTable.nL(), Localization.StringTable.mD(), 2700);
+                Logger.Info(Localization.StringTable.nl(), ex, Localization.StringTable.nL(), Localization.StringTable.mD(), 2700);
             }
         }
 

@@ -271,7 +271,7 @@ namespace App.Controls
                 }
                 
                 // 性能日志
-                Logger.A($"FindAllAsync took {sw.ElapsedMilliseconds} ms, connected={connectedDeviceNames.Count}, total={devices.Count}");
+                Logger.Info($"FindAllAsync took {sw.ElapsedMilliseconds} ms, connected={connectedDeviceNames.Count}, total={devices.Count}");
                 
                 // 步骤 3：在后台线程读取所有设备的电量
                 if (connectedDeviceNames.Count > 0)
@@ -286,17 +286,17 @@ namespace App.Controls
                     
                     batteryReadSw.Stop();
                     totalSw.Stop();
-                    Logger.A($"Battery read took {batteryReadSw.ElapsedMilliseconds} ms, devices={result.Count}, total={totalSw.ElapsedMilliseconds} ms");
+                    Logger.Info($"Battery read took {batteryReadSw.ElapsedMilliseconds} ms, devices={result.Count}, total={totalSw.ElapsedMilliseconds} ms");
                 }
                 else
                 {
                     totalSw.Stop();
-                    Logger.A($"No connected devices found, total={totalSw.ElapsedMilliseconds} ms");
+                    Logger.Info($"No connected devices found, total={totalSw.ElapsedMilliseconds} ms");
                 }
             }
             catch (Exception ex)
             {
-                Logger.a($"Error: {ex.Message}");
+                Logger.Warn($"Error: {ex.Message}");
             }
             return result;
         }
@@ -427,7 +427,7 @@ namespace App.Controls
 
                     if (level.HasValue)
                     {
-                        Logger.A($"Battery read: path={path}, name='{matchedName}', id={stableId}, level={level.Value}%");
+                        Logger.Info($"Battery read: path={path}, name='{matchedName}', id={stableId}, level={level.Value}%");
                         // The count goes up only on the first level for a model, so a device with
                         // several nodes is counted once. A later node still overwrites the level.
                         if (model.BatteryLevel < 0)
@@ -441,7 +441,7 @@ namespace App.Controls
                     }
                     else
                     {
-                        Logger.A($"Battery read skipped/failed: path={path}, name='{matchedName}', id={stableId}, current={model.BatteryLevel}%");
+                        Logger.Info($"Battery read skipped/failed: path={path}, name='{matchedName}', id={stableId}, current={model.BatteryLevel}%");
                         model.IsBatteryRead = true;
 
                         // 如果尚未有电量，标记为不支持
@@ -457,12 +457,12 @@ namespace App.Controls
                 // 将聚合的设备添加到结果中
                 foreach (var device in aggregated.Values)
                 {
-                    Logger.A($"Added device: {device.Name}, id={device.DeviceId}, battery={device.BatteryLevel}%, unsupported={device.IsBatteryUnsupported}, read={device.IsBatteryRead}");
+                    Logger.Info($"Added device: {device.Name}, id={device.DeviceId}, battery={device.BatteryLevel}%, unsupported={device.IsBatteryUnsupported}, read={device.IsBatteryRead}");
                     results.Add(device);
                 }
 
                 SetupDiDestroyDeviceInfoList(infoSet);
-                Logger.A($"SetupAPI summary: enumerated={enumeratedCount}, matched={matchedCount}, batteryRead={batteryReadCount}, alreadyRead={alreadyReadCount}, aggregated={aggregated.Count}");
+                Logger.Info($"SetupAPI summary: enumerated={enumeratedCount}, matched={matchedCount}, batteryRead={batteryReadCount}, alreadyRead={alreadyReadCount}, aggregated={aggregated.Count}");
             }
         }
 

@@ -117,7 +117,7 @@ public sealed partial class MainWindow2 : Window
             var details = new global::EasyBluetooth.Views.AnnouncementDetailsWindow(announcement);
             // The closed handler drops both references, so a closed window is never updated or
             // activated again.
-            WindowDetacher.A(details, (_, _) =>
+            WindowDetacher.Attach(details, (_, _) =>
             {
                 // 移除窗口引用
                 detailWindows.Remove(details);
@@ -163,7 +163,7 @@ public sealed partial class MainWindow2 : Window
         }
         catch (Exception ex)
         {
-            Logger.a($"{StringTable.Nj()}{ex.Message}", StringTable.NK(), StringTable.mD());
+            Logger.Warn($"{StringTable.Nj()}{ex.Message}", StringTable.NK(), StringTable.mD());
             return false;
         }
     }
@@ -188,11 +188,11 @@ public sealed partial class MainWindow2 : Window
             // size and position.
             ShowWindow(windowHandle, 5);
 
-            Logger.A($"{StringTable.Nk()}{windowHandle}", StringTable.NL(), StringTable.mD());
+            Logger.Info($"{StringTable.Nk()}{windowHandle}", StringTable.NL(), StringTable.mD());
         }
         catch (Exception ex)
         {
-            Logger.a($"{StringTable.Nl()}{ex.Message}", StringTable.NL(), StringTable.mD());
+            Logger.Warn($"{StringTable.Nl()}{ex.Message}", StringTable.NL(), StringTable.mD());
             // On failure a plain show is still attempted so the window does not stay hidden.
             appWindow?.Show();
         }
@@ -278,19 +278,19 @@ public sealed partial class MainWindow2 : Window
                         // becomes 480 by 700.
                         if (width < minWidth || height < minHeight)
                         {
-                            Logger.A($"{StringTable.Nm()}{width}{StringTable.StringAt609()}{height}{StringTable.mN()}{minWidth}{StringTable.StringAt609()}{minHeight}", StringTable.NM(),
+                            Logger.Info($"{StringTable.Nm()}{width}{StringTable.StringAt609()}{height}{StringTable.mN()}{minWidth}{StringTable.StringAt609()}{minHeight}", StringTable.NM(),
                                 StringTable.mD());
                             width = Math.Max(width, minWidth);
                             height = Math.Max(height, minHeight);
                         }
 
                         appWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
-                        Logger.A($"{StringTable.NN()}{width}{StringTable.StringAt609()}{height}{StringTable.StringAt610()}{(AppSettings.MainWindowWidth.HasValue ? StringTable.StringAt612() : StringTable.StringAt611())}",
+                        Logger.Info($"{StringTable.NN()}{width}{StringTable.StringAt609()}{height}{StringTable.StringAt610()}{(AppSettings.MainWindowWidth.HasValue ? StringTable.StringAt612() : StringTable.StringAt611())}",
                             StringTable.NM(), StringTable.mD());
                     }
                     catch (Exception resizeEx)
                     {
-                        Logger.a($"{StringTable.Nn()}{resizeEx.Message}", StringTable.NM(), StringTable.mD());
+                        Logger.Warn($"{StringTable.Nn()}{resizeEx.Message}", StringTable.NM(), StringTable.mD());
                     }
 
                     // The size is read back after resizing because the system may adjust it; the
@@ -328,7 +328,7 @@ public sealed partial class MainWindow2 : Window
                         {
                             // 仅当不是最大化时才移动位置，防止触发最大化/全屏
                             appWindow.Move(new Windows.Graphics.PointInt32(savedX, savedY));
-                            Logger.A($"{StringTable.NO()}{savedX}{StringTable.Nf()}{savedY}", StringTable.NM(), StringTable.mD());
+                            Logger.Info($"{StringTable.NO()}{savedX}{StringTable.Nf()}{savedY}", StringTable.NM(), StringTable.mD());
                             positionHandled = true;
                         }
                         else
@@ -340,18 +340,18 @@ public sealed partial class MainWindow2 : Window
                     }
                     else
                     {
-                        Logger.A($"{StringTable.No()}{savedX}{StringTable.StringAt649()}{savedY}{StringTable.NP()}", StringTable.NM(), StringTable.mD());
+                        Logger.Info($"{StringTable.No()}{savedX}{StringTable.StringAt649()}{savedY}{StringTable.NP()}", StringTable.NM(), StringTable.mD());
                     }
                 }
             }
             catch (Exception ex)
             {
-                Logger.a($"{StringTable.Np()}{ex.Message}", StringTable.NM(), StringTable.mD());
+                Logger.Warn($"{StringTable.Np()}{ex.Message}", StringTable.NM(), StringTable.mD());
             }
             finally
             {
                 overlayHost?.B();
-                Logger.A(StringTable.NQ(), StringTable.NM(), StringTable.mD());
+                Logger.Info(StringTable.NQ(), StringTable.NM(), StringTable.mD());
             }
 
             // Fallback: right side of the work area, 20 pixels from the edge, centred vertically.
@@ -390,7 +390,7 @@ public sealed partial class MainWindow2 : Window
                     if (!isMaximized)
                     {
                         appWindow.Move(new Windows.Graphics.PointInt32(x, y));
-                        Logger.A($"{StringTable.Nq()}{x}{StringTable.Nf()}{y}", StringTable.NM(), StringTable.mD());
+                        Logger.Info($"{StringTable.Nq()}{x}{StringTable.Nf()}{y}", StringTable.NM(), StringTable.mD());
                     }
                 }
                 catch (COMException)
@@ -427,11 +427,11 @@ public sealed partial class MainWindow2 : Window
                         // 亚克力不可用时回退到 Mica
                         ClearThemeState();
                         SystemBackdrop = new MicaBackdrop { Kind = MicaKind.BaseAlt };
-                        Logger.a(StringTable.NR(), StringTable.Nr(), StringTable.mD());
+                        Logger.Warn(StringTable.NR(), StringTable.Nr(), StringTable.mD());
                     }
                     else
                     {
-                        Logger.A(StringTable.NS(), StringTable.Nr(), StringTable.mD());
+                        Logger.Info(StringTable.NS(), StringTable.Nr(), StringTable.mD());
                     }
                     break;
 
@@ -452,7 +452,7 @@ public sealed partial class MainWindow2 : Window
         bool applied = BackdropHelper.TrySetAcrylicBackdrop(this, ThemeService.CurrentSkin, ref titleBarHelper, ref acrylicController, ref backdropConfiguration);
         if (!applied)
         {
-            Logger.a(StringTable.Ns(), StringTable.NT(), StringTable.mD());
+            Logger.Warn(StringTable.Ns(), StringTable.NT(), StringTable.mD());
         }
 
         return applied;
@@ -475,11 +475,11 @@ public sealed partial class MainWindow2 : Window
             // Set only after Hide succeeds, so the next placement call re-applies size and
             // position only for a real hide.
             isHiddenToTray = true;
-            Logger.A(StringTable.Nt() + reason, StringTable.NU(), StringTable.mD());
+            Logger.Info(StringTable.Nt() + reason, StringTable.NU(), StringTable.mD());
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.Nu() + reason + StringTable.NV() + ex.Message, StringTable.NU(), StringTable.mD());
+            Logger.Warn(StringTable.Nu() + reason + StringTable.NV() + ex.Message, StringTable.NU(), StringTable.mD());
         }
     }
 
@@ -674,7 +674,7 @@ public sealed partial class MainWindow2 : Window
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.NY() + ex.Message, StringTable.Ny(), StringTable.mD());
+            Logger.Warn(StringTable.NY() + ex.Message, StringTable.Ny(), StringTable.mD());
         }
     }
 
@@ -774,7 +774,7 @@ public sealed partial class MainWindow2 : Window
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.nF() + ex.Message, StringTable.nf(), StringTable.mD());
+            Logger.Warn(StringTable.nF() + ex.Message, StringTable.nf(), StringTable.mD());
         }
     }
 
@@ -790,7 +790,7 @@ public sealed partial class MainWindow2 : Window
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.nG() + ex.Message, StringTable.ng(), StringTable.mD());
+            Logger.Warn(StringTable.nG() + ex.Message, StringTable.ng(), StringTable.mD());
         }
     }
 }

@@ -82,7 +82,7 @@ namespace App.Controls
             appWindow.Hide();
             isHiddenToTray = true;
             Closed += OnWindowClosed;
-            WindowContentRegistrar.A(this, new (string, object)[] { (StringTable.mr(), Content) });
+            WindowContentRegistrar.Register(this, new (string, object)[] { (StringTable.mr(), Content) });
             InitializeTrayIcon();
             Title = StringTable.kq();
             ViewModel.RequestTrayIconUpdate += UpdateTrayIcon;
@@ -115,7 +115,7 @@ namespace App.Controls
         {
             if (isShutdown)
             {
-                Logger.A(StringTable.mS(), StringTable.ms(), StringTable.mD(), 601);
+                Logger.Info(StringTable.mS(), StringTable.ms(), StringTable.mD(), 601);
                 return;
             }
             overlayHost?.A(false);
@@ -154,7 +154,7 @@ namespace App.Controls
             {
                 return;
             }
-            Logger.A(StringTable.mT(), StringTable.mt(), StringTable.mD(), 639);
+            Logger.Info(StringTable.mT(), StringTable.mt(), StringTable.mD(), 639);
             try
             {
                 if (overlayHost != null)
@@ -166,11 +166,11 @@ namespace App.Controls
                         var initialized = overlayHost.A();
                         if (initialized)
                         {
-                            Logger.A(StringTable.mU(), StringTable.mt(), StringTable.mD(), 649);
+                            Logger.Info(StringTable.mU(), StringTable.mt(), StringTable.mD(), 649);
                         }
                         else
                         {
-                            Logger.A(StringTable.mu(), StringTable.mt(), StringTable.mD(), 653);
+                            Logger.Info(StringTable.mu(), StringTable.mt(), StringTable.mD(), 653);
                         }
                     }
                     else
@@ -182,7 +182,7 @@ namespace App.Controls
             }
             catch (Exception plex)
             {
-                Logger.a(StringTable.mV() + plex.Message, StringTable.mt(), StringTable.mD(), 668);
+                Logger.Warn(StringTable.mV() + plex.Message, StringTable.mt(), StringTable.mD(), 668);
             }
             // Set even when the cleanup above threw, so a failed cleanup never leaves the window
             // blocking its own close.
@@ -191,7 +191,7 @@ namespace App.Controls
         }
         private void OnWindowClosed(object sender, WindowEventArgs args)
         {
-            Logger.A(StringTable.mv(), StringTable.mW(), StringTable.mD(), 677);
+            Logger.Info(StringTable.mv(), StringTable.mW(), StringTable.mD(), 677);
             // Unsubscribed before Dispose so the handler cannot run twice for the same window.
             Closed -= OnWindowClosed;
             Dispose();
@@ -216,11 +216,11 @@ namespace App.Controls
             dragDropPanel = FindFirstChild<DragDropStackPanel>(navItems);
             if (dragDropPanel != null)
             {
-                Logger.A(StringTable.mw(), StringTable.mX(), StringTable.mD(), 703);
+                Logger.Info(StringTable.mw(), StringTable.mX(), StringTable.mD(), 703);
             }
             else
             {
-                Logger.a(StringTable.mx(), StringTable.mX(), StringTable.mD(), 707);
+                Logger.Warn(StringTable.mx(), StringTable.mX(), StringTable.mD(), 707);
             }
             Activated -= activatedHandler;
             activatedHandler = null;
@@ -243,7 +243,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.my() + ex.Message, null, StringTable.mZ(), StringTable.mD(), 736);
+                Logger.Info(StringTable.my() + ex.Message, null, StringTable.mZ(), StringTable.mD(), 736);
             }
         }
         private void BeginDragIndicator()
@@ -300,7 +300,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.mz() + ex.Message, null, StringTable.NA(), StringTable.mD(), 814);
+                Logger.Info(StringTable.mz() + ex.Message, null, StringTable.NA(), StringTable.mD(), 814);
             }
         }
         private void OnDragLeave(object sender, DragEventArgs e)
@@ -419,7 +419,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.Na() + ex.Message, null, StringTable.NB(), StringTable.mD(), 969);
+                Logger.Info(StringTable.Na() + ex.Message, null, StringTable.NB(), StringTable.mD(), 969);
                 return;
             }
             finally
@@ -444,7 +444,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.Nb() + ex.Message, null, StringTable.NC(), StringTable.mD(), 997);
+                Logger.Info(StringTable.Nb() + ex.Message, null, StringTable.NC(), StringTable.mD(), 997);
             }
         }
         /// <summary>
@@ -484,7 +484,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.Nc() + ex.Message, null, StringTable.ND(), StringTable.mD(), 1040);
+                Logger.Info(StringTable.Nc() + ex.Message, null, StringTable.ND(), StringTable.mD(), 1040);
             }
             return result;
         }
@@ -501,11 +501,11 @@ namespace App.Controls
                 {
                     dash.RefreshBattery();
                 }
-                Logger.A($"{StringTable.Nd()}{dashItems.Count}", StringTable.NE(), StringTable.mD(), 1065);
+                Logger.Info($"{StringTable.Nd()}{dashItems.Count}", StringTable.NE(), StringTable.mD(), 1065);
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.Ne() + ex.Message, StringTable.NE(), StringTable.mD(), 1069);
+                Logger.Warn(StringTable.Ne() + ex.Message, StringTable.NE(), StringTable.mD(), 1069);
             }
         }
         private void EnqueueCallback()
@@ -629,11 +629,11 @@ namespace App.Controls
                 var pos = appWindow.Position;
                 AppSettings.MainWindowX = pos.X;
                 AppSettings.MainWindowY = pos.Y;
-                Logger.A($"{StringTable.NF()}{pos.X}{StringTable.Nf()}{pos.Y}", StringTable.NG(), StringTable.mD(), 1215);
+                Logger.Info($"{StringTable.NF()}{pos.X}{StringTable.Nf()}{pos.Y}", StringTable.NG(), StringTable.mD(), 1215);
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.Ng() + ex.Message, StringTable.NG(), StringTable.mD(), 1219);
+                Logger.Warn(StringTable.Ng() + ex.Message, StringTable.NG(), StringTable.mD(), 1219);
             }
         }
         private void OnPositionChanged(Microsoft.UI.Windowing.AppWindow sender, object args)
@@ -696,7 +696,7 @@ namespace App.Controls
                 closedHandler.Details.EnableReuse();
                 // The closed handler captures this window and the new details window so it can act
                 // on that specific instance when it closes.
-                WindowDetacher.A(closedHandler.Details, closedHandler.OnDeviceDetailsClosed);
+                WindowDetacher.Attach(closedHandler.Details, closedHandler.OnDeviceDetailsClosed);
                 detailWindows.Add(closedHandler.Details);
                 reusableDetailsWindow = closedHandler.Details;
                 closedHandler.Details.ShowForReuse();
@@ -740,7 +740,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.NH() + ex.Message, null, StringTable.Nh(), StringTable.mD(), 1353);
+                Logger.Info(StringTable.NH() + ex.Message, null, StringTable.Nh(), StringTable.mD(), 1353);
             }
         }
         private void OnDeviceItemUnloaded(object sender, RoutedEventArgs e)
@@ -757,7 +757,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                Logger.A(StringTable.NI() + ex.Message, null, StringTable.Ni(), StringTable.mD(), 1374);
+                Logger.Info(StringTable.NI() + ex.Message, null, StringTable.Ni(), StringTable.mD(), 1374);
             }
         }
         private void OnRequestOpenHistory(DeviceModel device)

@@ -315,7 +315,7 @@ namespace App.Controls
                 }
 
                 defaultWidth = al;
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.MZ()}{defaultWidth}{StringTable.Mz()}{ag.ToString(StringTable.mA())}{StringTable.ma()}{ah.ToString(StringTable.mA())}{StringTable.mB()}{ai.ToString(StringTable.mA())}{StringTable.mb()}{aj.ToString(StringTable.mA())}{StringTable.mC()}{af}",
                     StringTable.mc(), StringTable.mD(), 238);
                 // 布局稳定 → 调整窗口尺寸
@@ -324,7 +324,7 @@ namespace App.Controls
             }
             catch (Exception ex)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.md() + ex.Message, StringTable.mc(), StringTable.mD(), 244);
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.md() + ex.Message, StringTable.mc(), StringTable.mD(), 244);
             }
         }
 
@@ -360,13 +360,13 @@ namespace App.Controls
                 }
 
                 appWindow.Resize(new SizeInt32(ak, al));
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.mE()}{size.Width}{StringTable.StringAt609()}{size.Height}{StringTable.Kd()}{ak}{StringTable.StringAt609()}{al}{StringTable.mC()}{af}",
                     StringTable.me(), StringTable.mD(), 274);
             }
             catch (Exception ex)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.mF() + ex.Message, StringTable.me(), StringTable.mD(), 278);
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.mF() + ex.Message, StringTable.me(), StringTable.mD(), 278);
             }
         }
 
@@ -449,7 +449,7 @@ namespace App.Controls
             // is always 0. Example: defaultWidth 600 at 144 DPI gives max(900, 700) = 900 by 0.
             int ah = Math.Max((int)Math.Round(defaultWidth * ag), MinWindowHeight);
             int ai = (int)Math.Round(BaseInsetOffset * ag);
-            global::EasyBluetooth.Services.Logger.A(
+            global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{ag.ToString(StringTable.mH())}{StringTable.mh()}{ah}{StringTable.StringAt609()}{ai}",
                 StringTable.mI(), StringTable.mD(), 348);
             return (ah, ai);
@@ -462,7 +462,7 @@ namespace App.Controls
             // this is 1050×1050.
             int ag = (int)Math.Round(700 * af);
             int ah = (int)Math.Round(700 * af);
-            global::EasyBluetooth.Services.Logger.A(
+            global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{af.ToString(StringTable.mH())}{StringTable.mi()}{ag}{StringTable.StringAt609()}{ah}",
                 StringTable.mJ(), StringTable.mD(), 367);
             return (ag, ah);
@@ -515,16 +515,16 @@ namespace App.Controls
 
                 if (af != 0)
                 {
-                    global::EasyBluetooth.Services.Logger.A(StringTable.mj(), StringTable.mK(), StringTable.mD(), 428);
+                    global::EasyBluetooth.Services.Logger.Info(StringTable.mj(), StringTable.mK(), StringTable.mD(), 428);
                 }
                 else
                 {
-                    global::EasyBluetooth.Services.Logger.a(StringTable.mk(), StringTable.mK(), StringTable.mD(), 432);
+                    global::EasyBluetooth.Services.Logger.Warn(StringTable.mk(), StringTable.mK(), StringTable.mD(), 432);
                 }
             }
             catch (Exception ex)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.mL() + ex.Message, StringTable.mK(), StringTable.mD(), 437);
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.mL() + ex.Message, StringTable.mK(), StringTable.mD(), 437);
             }
         }
 
@@ -557,19 +557,19 @@ namespace App.Controls
 
                 if (ak != af || al != ag)
                 {
-                    global::EasyBluetooth.Services.Logger.A(
+                    global::EasyBluetooth.Services.Logger.Info(
                         $"{StringTable.mm()}{af}{StringTable.StringAt609()}{ag}{StringTable.mN()}{ai}{StringTable.StringAt609()}{aj}{StringTable.mn()}{ak}{StringTable.StringAt609()}{al}",
                         StringTable.mO(), StringTable.mD(), 459);
                 }
 
                 appWindow.Resize(new SizeInt32(ak, al));
-                global::EasyBluetooth.Services.Logger.A(
+                global::EasyBluetooth.Services.Logger.Info(
                     $"{StringTable.mo()}{ak}{StringTable.StringAt609()}{al}{StringTable.StringAt610()}{(ah ? StringTable.StringAt612() : StringTable.StringAt611())}",
                     StringTable.mO(), StringTable.mD(), 463);
             }
             catch (Exception ex)
             {
-                global::EasyBluetooth.Services.Logger.a(StringTable.mP() + ex.Message, StringTable.mO(), StringTable.mD(), 467);
+                global::EasyBluetooth.Services.Logger.Warn(StringTable.mP() + ex.Message, StringTable.mO(), StringTable.mD(), 467);
             }
             finally
             {

@@ -278,7 +278,7 @@ public sealed partial class MainWindow2 : Window, IDisposable
     }
     catch (Exception ex)
     {
-      Logger.A(StringTable.OA() + ex.Message, (Exception) null, StringTable.Oa(), StringTable.mD(), 3153);
+      Logger.Info(StringTable.OA() + ex.Message, (Exception) null, StringTable.Oa(), StringTable.mD(), 3153);
     }
   }
 
@@ -304,7 +304,7 @@ public sealed partial class MainWindow2 : Window, IDisposable
       this.activatedHandler = (TypedEventHandler<object, WindowActivatedEventArgs>) null;
     }
     this.appWindow.Closing -= new TypedEventHandler<AppWindow, AppWindowClosingEventArgs>(this.OnWindowClosing);
-    WindowDetacher.A((Window) this, (object) this.Bindings);
+    WindowDetacher.Detach((Window) this, (object) this.Bindings);
     this.Bindings?.StopTracking();
     this.ViewModel.RequestTrayIconUpdate -= new System.Action<int>(this.UpdateTrayIcon);
     this.ViewModel.RequestSettingsDialog -= new Func<Task>(this.OpenSettingsAsync);
@@ -384,7 +384,7 @@ public sealed partial class MainWindow2 : Window, IDisposable
     catch
     {
     }
-    WindowDetacher.A((Window) this);
+    WindowDetacher.Detach((Window) this);
   }
 
   private void OpenAbout(AboutWindowSection af) => EasyBluetooth.App.Current.ShowAbout(af);

@@ -33,7 +33,7 @@ namespace App.Controls
             // replays from the start instead of resuming.
             _player.MediaEnded += (s, e) =>
             {
-                Logger.A("[VoicePlayer] Playback ended");
+                Logger.Info("[VoicePlayer] Playback ended");
                 IsPlaying = false;
                 _currentFile = null;
                 PlaybackStateChanged?.Invoke(false);
@@ -41,15 +41,15 @@ namespace App.Controls
 
             _player.MediaFailed += (s, e) =>
             {
-                Logger.A($"[VoicePlayer] Play failed: {e.ErrorMessage}", (Exception?)null);
-                Logger.A($"[VoicePlayer] Extended error: {e.ExtendedErrorCode}", (Exception?)null);
+                Logger.Info($"[VoicePlayer] Play failed: {e.ErrorMessage}", (Exception?)null);
+                Logger.Info($"[VoicePlayer] Extended error: {e.ExtendedErrorCode}", (Exception?)null);
                 IsPlaying = false;
                 _currentFile = null;
                 PlaybackStateChanged?.Invoke(false);
             };
 
             _initialized = true;
-            Logger.A("[VoicePlayer] MediaPlayer initialized");
+            Logger.Info("[VoicePlayer] MediaPlayer initialized");
         }
 
         #region Playback Methods
@@ -61,7 +61,7 @@ namespace App.Controls
         {
             if (string.IsNullOrEmpty(filePath))
             {
-                Logger.a("[VoicePlayer] Play called with null/empty path");
+                Logger.Warn("[VoicePlayer] Play called with null/empty path");
                 return;
             }
 
@@ -70,20 +70,20 @@ namespace App.Controls
                 EnsurePlayer();
 
                 string fullPath = global::App.Taskbar.AppDataPaths.GetAppDataPath(filePath);
-                Logger.A($"[VoicePlayer] Relative path: {filePath}");
-                Logger.A($"[VoicePlayer] Full path: {fullPath}");
+                Logger.Info($"[VoicePlayer] Relative path: {filePath}");
+                Logger.Info($"[VoicePlayer] Full path: {fullPath}");
                 
                 // A missing file returns without touching IsPlaying, so any previous playback
                 // state is kept.
                 if (!System.IO.File.Exists(fullPath))
                 {
-                    Logger.A($"[VoicePlayer] File not found: {fullPath}", (Exception?)null);
+                    Logger.Info($"[VoicePlayer] File not found: {fullPath}", (Exception?)null);
                     return;
                 }
 
                 // Log the file size
                 var fileInfo = new System.IO.FileInfo(fullPath);
-                Logger.A($"[VoicePlayer] File size: {fileInfo.Length} bytes");
+                Logger.Info($"[VoicePlayer] File size: {fileInfo.Length} bytes");
 
                 // Blocks the calling thread until the WinRT file lookup completes, so Play runs
                 // synchronously.
@@ -91,19 +91,19 @@ namespace App.Controls
                 var source = MediaSource.CreateFromStorageFile(file);
                 
                 _player!.Source = source;
-                Logger.A($"[VoicePlayer] Volume: {_player.Volume}, AudioCategory: {_player.AudioCategory}");
+                Logger.Info($"[VoicePlayer] Volume: {_player.Volume}, AudioCategory: {_player.AudioCategory}");
                 _player.Play();
                 
                 IsPlaying = true;
                 // Stores the relative path as given, not the full path, so TogglePlayPause and
                 // IsPlayingFile must be called with that same relative string.
                 _currentFile = filePath;
-                Logger.A($"[VoicePlayer] Play started: {filePath}");
+                Logger.Info($"[VoicePlayer] Play started: {filePath}");
             }
             catch (Exception ex)
             {
-                Logger.A($"[VoicePlayer] Play failed: {ex.Message}", ex);
-                Logger.A($"[VoicePlayer] Stack: {ex.StackTrace}", (Exception?)null);
+                Logger.Info($"[VoicePlayer] Play failed: {ex.Message}", ex);
+                Logger.Info($"[VoicePlayer] Stack: {ex.StackTrace}", (Exception?)null);
                 IsPlaying = false;
                 _currentFile = null;
             }
@@ -118,7 +118,7 @@ namespace App.Controls
             {
                 _player.Pause();
                 IsPlaying = false;
-                Logger.A("[VoicePlayer] Paused");
+                Logger.Info("[VoicePlayer] Paused");
             }
         }
 
@@ -131,7 +131,7 @@ namespace App.Controls
             {
                 _player.Play();
                 IsPlaying = true;
-                Logger.A("[VoicePlayer] Resumed");
+                Logger.Info("[VoicePlayer] Resumed");
             }
         }
 
@@ -178,7 +178,7 @@ namespace App.Controls
         {
             if (string.IsNullOrEmpty(fullPath))
             {
-                Logger.a("[VoicePlayer] PlayFromPath called with null/empty path");
+                Logger.Warn("[VoicePlayer] PlayFromPath called with null/empty path");
                 return;
             }
 
@@ -188,7 +188,7 @@ namespace App.Controls
 
                 if (!System.IO.File.Exists(fullPath))
                 {
-                    Logger.A($"[VoicePlayer] File not found: {fullPath}", (Exception?)null);
+                    Logger.Info($"[VoicePlayer] File not found: {fullPath}", (Exception?)null);
                     return;
                 }
 
@@ -201,11 +201,11 @@ namespace App.Controls
                 _player.Play();
                 IsPlaying = true;
                 _currentFile = fullPath;
-                Logger.A($"[VoicePlayer] Playing from path: {fullPath}");
+                Logger.Info($"[VoicePlayer] Playing from path: {fullPath}");
             }
             catch (Exception ex)
             {
-                Logger.A($"[VoicePlayer] Play failed: {ex.Message}", ex);
+                Logger.Info($"[VoicePlayer] Play failed: {ex.Message}", ex);
             }
         }
 
@@ -221,7 +221,7 @@ namespace App.Controls
                 _player.Pause();
                 IsPlaying = false;
                 _currentFile = null;
-                Logger.A("[VoicePlayer] Stopped");
+                Logger.Info("[VoicePlayer] Stopped");
             }
         }
 
@@ -237,7 +237,7 @@ namespace App.Controls
             if (volume > 1) volume = 1;
             
             _player!.Volume = volume;
-            Logger.A($"[VoicePlayer] Volume set to {volume:P0}");
+            Logger.Info($"[VoicePlayer] Volume set to {volume:P0}");
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace App.Controls
                 _initialized = false;
                 IsPlaying = false;
                 _currentFile = null;
-                Logger.A("[VoicePlayer] Disposed");
+                Logger.Info("[VoicePlayer] Disposed");
             }
         }
 

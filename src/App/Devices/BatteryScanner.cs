@@ -112,7 +112,7 @@ namespace App.Devices
                 PromoteHistoricalIdentity = false,
                 InvalidateHistoricalIdentity = invalidateHistory
             };
-            CandidatePublisher.A(context, registration, null, null);
+            CandidatePublisher.Bind(context, registration, null, null);
         }
 
         internal async Task ScanAsync(IBatteryProviderContext context, int? level, CancellationToken token)
@@ -267,7 +267,7 @@ namespace App.Devices
                 // still disposed and the lock is always released.
                 foreach (var device in devices)
                     try { device.Dispose(); }
-                    catch (Exception ex) { Logger.a(StringTable.Cce() + device.Path + StringTable.Pz() + ex.Message, StringTable.buc(), StringTable.CcF(), 123); }
+                    catch (Exception ex) { Logger.Warn(StringTable.Cce() + device.Path + StringTable.Pz() + ex.Message, StringTable.buc(), StringTable.CcF(), 123); }
                 scanLock.Release();
             }
         }

@@ -50,7 +50,7 @@ namespace App.Devices
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
-                    EasyBluetooth.Services.Logger.a($"[DRV] 0x55 探测异常 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
+                    EasyBluetooth.Services.Logger.Warn($"[DRV] 0x55 探测异常 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
                 }
             }
             return null;
@@ -169,7 +169,7 @@ namespace App.Devices
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
-                    EasyBluetooth.Services.Logger.a($"[DRV] -3 探测异常 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
+                    EasyBluetooth.Services.Logger.Warn($"[DRV] -3 探测异常 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
                 }
             }
             // An entry was found but no battery status was read, so the status and path are null.
@@ -195,7 +195,7 @@ namespace App.Devices
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
-                EasyBluetooth.Services.Logger.a($"[DRV] 写入/读取异常 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
+                EasyBluetooth.Services.Logger.Warn($"[DRV] 写入/读取异常 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
                 return null;
             }
         }
@@ -212,7 +212,7 @@ namespace App.Devices
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
-                EasyBluetooth.Services.Logger.a($"[DRV] FB13 写入失败 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
+                EasyBluetooth.Services.Logger.Warn($"[DRV] FB13 写入失败 {device.Path} hr=0x{ex.HResult:X8} {ex.Message}");
                 return null;
             }
         }
@@ -243,7 +243,7 @@ namespace App.Devices
                     return buffer;
                 }
 
-                EasyBluetooth.Services.Logger.A($"[DRV] FB13 读取 {device.Path} len={buffer.Length}");
+                EasyBluetooth.Services.Logger.Info($"[DRV] FB13 读取 {device.Path} len={buffer.Length}");
                 clock.Delay((int)Math.Min(50L, Math.Max(0L, deadline - clock.Milliseconds)), ct);
             }
 
@@ -275,7 +275,7 @@ namespace App.Devices
                         LogPacket(device, "Resp", data);
                         return data;
                     }
-                    EasyBluetooth.Services.Logger.A($"[DRV] 读取 {device.Path} len={read}");
+                    EasyBluetooth.Services.Logger.Info($"[DRV] 读取 {device.Path} len={read}");
                 }
             }
 
@@ -284,7 +284,7 @@ namespace App.Devices
 
         private static void LogPacket(DeviceBase device, string tag, byte[] data)
         {
-            EasyBluetooth.Services.Logger.A(
+            EasyBluetooth.Services.Logger.Info(
                 $"[P] phys={device.PhysicalKey} vid=0x{device.VendorId:X4} pid=0x{device.ProductId:X4} path={device.Path} report={string.Join(global::Localization.StringTable.StringAt649(), device.Reports)} tag={tag} len={data.Length} data={Convert.ToHexString(data)}");
         }
     }

@@ -63,7 +63,7 @@ namespace App.Devices {
 					if (state.Model != null)
 						best = state;
 				} catch (Exception ex) when (!(ex is OperationCanceledException)) {
-					Logger.a(info.Device.DevicePath + " - " + ex.Message);
+					Logger.Warn(info.Device.DevicePath + " - " + ex.Message);
 				}
 			}
 			return best;

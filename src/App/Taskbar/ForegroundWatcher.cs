@@ -36,7 +36,7 @@ namespace App.Taskbar
  // Covers events 0x8001 to 0x800B in the owning process only, out of context; the delegate is held
  // in a field so the collector cannot free it while the hook still calls it.
  hook=NativeMethods.SetWinEventHook(0x8001u,0x800Bu,IntPtr.Zero,callback,processId,0u,0u);
- if(hook==IntPtr.Zero){Logger.a(StringTable.aAi(),StringTable.aAJ(),StringTable.aAj(),33);}}
+ if(hook==IntPtr.Zero){Logger.Warn(StringTable.aAi(),StringTable.aAJ(),StringTable.aAj(),33);}}
  /// <summary>Processes one native observation.</summary>
  private void OnWinEvent(nint eventHook,uint eventType,nint hwnd,int idObject,int idChild,uint threadId,uint time){
  // Only whole-window events from the current hook count; events from a hook that has since been
@@ -70,7 +70,7 @@ namespace App.Taskbar
  // of stalling forever.
  if(!dispatcher.TryEnqueue(new DispatcherQueueHandler(Flush))){pending=false;}
  }
- catch(Exception ex){Logger.a(StringTable.aAK()+ex.Message,StringTable.aAk(),StringTable.aAj(),69);}}
+ catch(Exception ex){Logger.Warn(StringTable.aAK()+ex.Message,StringTable.aAk(),StringTable.aAj(),69);}}
  /// <summary>Reads the taskbar geometry, monitor, DPI and visibility.</summary>
  internal static AppBarInfo? GetTaskbarInfo(){
  nint handle=NativeMethods.FindWindowW(StringTable.yz(),null);

@@ -28,7 +28,7 @@ internal static class LayoutDiagnostics
             LastValues[key] = value;
         }
 
-        Logger.A(StringTable.Zt() + key + StringTable.Pz() + value);
+        Logger.Info(StringTable.Zt() + key + StringTable.Pz() + value);
     }
 
     internal static string FormatHandle(nint handle) =>

@@ -38,7 +38,6 @@ public static class WindowContentRegistrar
 
     internal static void Unregister(Window window) => Entries.Remove(window);
 
-    public static void A(Window window, params (string Name, object Part)[] parts) => Register(window, parts);
     public static void Attach(Window window, params (string Name, object Part)[] parts) => Register(window, parts);
     public static void Apply(Window window, params (string Name, object Part)[] parts) => Register(window, parts);
     public static void ApplyToRootWindow(Window window, params (string Name, object Part)[] parts) => Register(window, parts);

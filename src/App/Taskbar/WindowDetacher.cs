@@ -36,9 +36,6 @@ public static class WindowDetacher
     /// <summary>The window's x:Bind bindings are stopped by the caller; the window is detached.</summary>
     public static void Detach(Window window, object? bindings) => Detach(window);
 
-    public static void A(Window window, Action<Window, WindowEventArgs> closed) => Attach(window, closed);
-    public static void A(Window window, object? bindings) => Detach(window, bindings);
-    public static void A(Window window) => Detach(window);
     public static void AttachToWindow(Window window, Action<Window, WindowEventArgs> closed) => Attach(window, closed);
     public static void AttachClosed(Window window, Action<Window, WindowEventArgs> closed) => Attach(window, closed);
     public static void SubscribeClosed(Window window, Action<Window, WindowEventArgs> closed) => Attach(window, closed);

@@ -79,11 +79,11 @@ internal static class WindowTracker
             trackedHandle = nextWindowHandle;
             trackedName = name ?? string.Empty;
             trackedAt = DateTimeOffset.UtcNow;
-            Logger.A($"{StringTable.yd()}{DescribeState()}", $"{StringTable.yE()}", $"{StringTable.ye()}");
+            Logger.Info($"{StringTable.yd()}{DescribeState()}", $"{StringTable.yE()}", $"{StringTable.ye()}");
         }
         catch (Exception e)
         {
-            Logger.a($"{StringTable.yF()}{e.Message}", $"{StringTable.yE()}", $"{StringTable.ye()}");
+            Logger.Warn($"{StringTable.yF()}{e.Message}", $"{StringTable.yE()}", $"{StringTable.ye()}");
         }
     }
 
@@ -96,6 +96,6 @@ internal static class WindowTracker
         trackedHandle = handle;
         trackedName = name ?? string.Empty;
         trackedAt = DateTimeOffset.UtcNow;
-        Logger.A($"{StringTable.yd()}{DescribeState()}", $"{StringTable.yf()}", $"{StringTable.ye()}");
+        Logger.Info($"{StringTable.yd()}{DescribeState()}", $"{StringTable.yf()}", $"{StringTable.ye()}");
     }
 }

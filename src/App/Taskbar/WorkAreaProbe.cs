@@ -216,7 +216,7 @@ internal static partial class WorkAreaProbe
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.Zn() + ex.Message);
+            Logger.Warn(StringTable.Zn() + ex.Message);
             string taskBarReadFailed = $"{StringTable.Zo()}{ex.GetType().Name}{StringTable.ZP()}{ex.HResult.ToString(StringTable.StringAt653())}";
             return GetMinimalTaskbarFactory(taskBarReadFailed);
         }

@@ -68,7 +68,7 @@ namespace App.Taskbar
                 }
                 catch (Exception ex)
                 {
-                    Logger.A("打开 VIP 购买页面失败: " + ex.Message, (Exception?)null, "VIP功能");
+                    Logger.Info("打开 VIP 购买页面失败: " + ex.Message, (Exception?)null, "VIP功能");
                 }
             }
         }
@@ -112,12 +112,12 @@ namespace App.Taskbar
             dontShowAgain.Checked += delegate
             {
                 AppSettings.ShowPremiumFeatureWarning = false;
-                Logger.A("VIP功能提示已关闭", "用户界面");
+                Logger.Info("VIP功能提示已关闭", "用户界面");
             };
             dontShowAgain.Unchecked += delegate
             {
                 AppSettings.ShowPremiumFeatureWarning = true;
-                Logger.A("VIP功能提示已启用", "用户界面");
+                Logger.Info("VIP功能提示已启用", "用户界面");
             };
             return panel;
         }
@@ -127,11 +127,11 @@ namespace App.Taskbar
             try
             {
                 ShowToast("VIP功能提示: " + message);
-                Logger.A("VIP功能提示已显示: " + message, "用户界面");
+                Logger.Info("VIP功能提示已显示: " + message, "用户界面");
             }
             catch (Exception ex)
             {
-                Logger.A("显示Toast通知失败，降级到日志: " + ex.Message, (Exception?)null, "用户界面");
+                Logger.Info("显示Toast通知失败，降级到日志: " + ex.Message, (Exception?)null, "用户界面");
             }
         }
 
@@ -149,7 +149,7 @@ namespace App.Taskbar
             }
             catch (Exception ex)
             {
-                Logger.A("显示App Notification失败，降级到轻量Toast: " + ex.Message, (Exception?)null, "用户界面");
+                Logger.Info("显示App Notification失败，降级到轻量Toast: " + ex.Message, (Exception?)null, "用户界面");
             }
         }
     }
@@ -527,7 +527,7 @@ namespace App.Taskbar
                 // The token is captured from the new source inside the lock, before Stop can null
                 // the field.
                 pollTask = Task.Run(() => PollAsync(cancellation.Token));
-                Logger.A(StringTable.Yi(), StringTable.vI());
+                Logger.Info(StringTable.Yi(), StringTable.vI());
             }
         }
 
@@ -557,7 +557,7 @@ namespace App.Taskbar
             }
             catch (Exception ex)
             {
-                Logger.a(StringTable.bkx() + ex.Message, StringTable.bKb());
+                Logger.Warn(StringTable.bkx() + ex.Message, StringTable.bKb());
             }
         }
 
@@ -583,7 +583,7 @@ namespace App.Taskbar
                 // repeating on every poll is logged once.
                 if (!string.Equals(lastStatus, status, StringComparison.Ordinal))
                 {
-                    Logger.A(StringTable.Yj() + status, "RTSS-OSD");
+                    Logger.Info(StringTable.Yj() + status, "RTSS-OSD");
                     lastStatus = status;
                 }
 
@@ -594,7 +594,7 @@ namespace App.Taskbar
             lastPublished = false;
             if (!string.Equals(lastStatus, status, StringComparison.Ordinal))
             {
-                Logger.a(StringTable.Yj() + status, "RTSS-OSD");
+                Logger.Warn(StringTable.Yj() + status, "RTSS-OSD");
                 lastStatus = status;
             }
         }
@@ -626,12 +626,12 @@ namespace App.Taskbar
                     string status;
                     if (overlay.ClearOverlayText(out status))
                     {
-                        Logger.A(StringTable.Yj() + status, "RTSS-OSD");
+                        Logger.Info(StringTable.Yj() + status, "RTSS-OSD");
                     }
                 }
                 catch (Exception ex)
                 {
-                    Logger.a(StringTable.YL() + ex.Message, "RTSS-OSD");
+                    Logger.Warn(StringTable.YL() + ex.Message, "RTSS-OSD");
                 }
             }
 

@@ -238,7 +238,7 @@ public sealed class CachedBatteryProvider : EasyBluetooth.Services.Providers.IBa
                     }
                     catch (Exception ex)
                     {
-                        EasyBluetooth.Services.Logger.A($"{StringTable.Cdl()}{group.Key}{StringTable.Wt()}{device.Path}{StringTable.Bbz()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.aFQ()}{ex.Message}", StringTable.zd(), StringTable.CdM(), 127);
+                        EasyBluetooth.Services.Logger.Info($"{StringTable.Cdl()}{group.Key}{StringTable.Wt()}{device.Path}{StringTable.Bbz()}{ex.HResult.ToString(StringTable.StringAt653())}{StringTable.aFQ()}{ex.Message}", StringTable.zd(), StringTable.CdM(), 127);
                     }
                 }
                 // Roles that were not reset are registered again. Those with a known id but no
@@ -330,7 +330,7 @@ public sealed class CachedBatteryProvider : EasyBluetooth.Services.Providers.IBa
         candidate.CandidateDeviceId = ((candidate.CandidateDeviceId.Length != 0) ? candidate.CandidateDeviceId : (_stableId(device.PhysicalKey) + StringTable.VO() + roleKey));
         candidate.CandidateDisplayName = displayName;
         candidate.ModelId = modelId;
-        EasyBluetooth.Services.Logger.A($"{StringTable.CdN()}{device.PhysicalKey}{StringTable.aKa()}{roleKey}{StringTable.Kp()}{modelId}{StringTable.Bes()}{candidate.CandidateDeviceId}{StringTable.awe()}{battery}{StringTable.aGD()}{charging}{StringTable.Wt()}{device.Path}", StringTable.avT(), StringTable.CdM(), 170);
+        EasyBluetooth.Services.Logger.Info($"{StringTable.CdN()}{device.PhysicalKey}{StringTable.aKa()}{roleKey}{StringTable.Kp()}{modelId}{StringTable.Bes()}{candidate.CandidateDeviceId}{StringTable.awe()}{battery}{StringTable.aGD()}{charging}{StringTable.Wt()}{device.Path}", StringTable.avT(), StringTable.CdM(), 170);
         context.ApplyRegistry(new BatteryUpdate
         {
             PluginId = IkbcPlugin.DefaultMetadata.Id,

@@ -33,7 +33,7 @@ namespace Battery.Plugins
             {
                 if (!seenKeys.Contains(item.Key) && _devices.TryRemove(item.Key, out DeviceEntry? removed))
                 {
-                    Logger.A("[Glorious] removed: " + removed.DisplayName + " id=" + removed.DeviceId, "RemoveStaleDevices", SourceKey);
+                    Logger.Info("[Glorious] removed: " + removed.DisplayName + " id=" + removed.DeviceId, "RemoveStaleDevices", SourceKey);
                     // After a merge two keys may share one device ID, and the UI row is removed
                     // only when no remaining entry still uses it.
                     if (!IsDeviceIdInUse(removed.DeviceId, item.Key))
@@ -82,7 +82,7 @@ namespace Battery.Plugins
             // The old entry is dropped so that it neither shows up as stale nor matches again.
             if (_devices.TryRemove(match.Key, out _))
             {
-                Logger.A($"[Glorious] pid=0x{productId:X4}->0x{canonicalPid:X4} merged {match.Key} into {physicalKey}: id={device.DeviceId} (was {previousId}).", "AdoptVerifiedDeviceId", SourceKey);
+                Logger.Info($"[Glorious] pid=0x{productId:X4}->0x{canonicalPid:X4} merged {match.Key} into {physicalKey}: id={device.DeviceId} (was {previousId}).", "AdoptVerifiedDeviceId", SourceKey);
             }
         }
 

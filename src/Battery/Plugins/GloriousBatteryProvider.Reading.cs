@@ -48,7 +48,7 @@ namespace Battery.Plugins
             {
                 if (!IsFeatureCapable(device))
                 {
-                    Logger.A($"[{batchTag}] [Unknown:Glorious] feature 未対応: pid=0x{device.ProductID:X4} path={device.DevicePath}.", "TryReadBattery", SourceKey);
+                    Logger.Info($"[{batchTag}] [Unknown:Glorious] feature 未対応: pid=0x{device.ProductID:X4} path={device.DevicePath}.", "TryReadBattery", SourceKey);
                     return false;
                 }
 
@@ -57,8 +57,8 @@ namespace Battery.Plugins
                     // Each read waits at most 250 ms, so the 3000 ms retry loops below poll about
                     // a dozen times when reads time out.
                     stream.ReadTimeout = 250;
-                    Logger.A($"[{batchTag}] [Unknown:Glorious] detected: {entry.DisplayName}, pid=0x{device.ProductID:X4} path={device.DevicePath}.", "TryReadBattery", SourceKey);
-                    Logger.A($"[{batchTag}] [Unknown:Glorious] feature 応答情報: 入力={device.GetMaxInputReportLength()} 出力={device.GetMaxOutputReportLength()} 設定={device.GetMaxFeatureReportLength()}.", "TryReadBattery", SourceKey);
+                    Logger.Info($"[{batchTag}] [Unknown:Glorious] detected: {entry.DisplayName}, pid=0x{device.ProductID:X4} path={device.DevicePath}.", "TryReadBattery", SourceKey);
+                    Logger.Info($"[{batchTag}] [Unknown:Glorious] feature 応答情報: 入力={device.GetMaxInputReportLength()} 出力={device.GetMaxOutputReportLength()} 設定={device.GetMaxFeatureReportLength()}.", "TryReadBattery", SourceKey);
                     // The 64-byte minimum matches the buffer size the query frames use.
                     if (device.GetMaxFeatureReportLength() >= 64)
                     {
@@ -86,13 +86,13 @@ namespace Battery.Plugins
                             return true;
                         }
                     }
-                    Logger.a($"[{batchTag}] [Unknown:Glorious] detected 失敗: path={device.DevicePath}", "TryReadBattery", SourceKey);
+                    Logger.Warn($"[{batchTag}] [Unknown:Glorious] detected 失敗: path={device.DevicePath}", "TryReadBattery", SourceKey);
                     return false;
                 }
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
-                Logger.a($"[{batchTag}] [Unknown:Glorious] initialize: pid=0x{device.ProductID:X4} path={device.DevicePath}: {ex.Message}", "TryReadBattery", SourceKey);
+                Logger.Warn($"[{batchTag}] [Unknown:Glorious] initialize: pid=0x{device.ProductID:X4} path={device.DevicePath}: {ex.Message}", "TryReadBattery", SourceKey);
                 return false;
             }
         }
@@ -102,7 +102,7 @@ namespace Battery.Plugins
             reading = default;
             try
             {
-                Logger.A($"[{batchTag}] [Unknown:Glorious] SET Feature ({request.Length} bytes) {ToHex(request)}.", "TryFeatureExchange", SourceKey);
+                Logger.Info($"[{batchTag}] [Unknown:Glorious] SET Feature ({request.Length} bytes) {ToHex(request)}.", "TryFeatureExchange", SourceKey);
                 stream.SetFeature(request);
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 int attempt = 0;
@@ -116,24 +116,24 @@ namespace Battery.Plugins
                     // can parse as a frame.
                     byte[] response = ReportBuilder.CreateHeaderBuffer(device.GetMaxFeatureReportLength());
                     stream.GetFeature(response);
-                    Logger.A($"[{batchTag}] [Unknown:Glorious] GET Feature attempt={attempt}: {response.Length} bytes response={ToHex(response)}.", "TryFeatureExchange", SourceKey);
+                    Logger.Info($"[{batchTag}] [Unknown:Glorious] GET Feature attempt={attempt}: {response.Length} bytes response={ToHex(response)}.", "TryFeatureExchange", SourceKey);
                     if (TryParseBatteryResponse(response, (ushort)device.ProductID, out reading, out int payloadStart, out string failureReason))
                     {
-                        Logger.A($"[{batchTag}] [Unknown:Glorious] GET Feature attempt={attempt} payload start={payloadStart}: battery={reading.Percent}%, charging={reading.IsCharging} path={device.DevicePath}.", "TryFeatureExchange", SourceKey);
+                        Logger.Info($"[{batchTag}] [Unknown:Glorious] GET Feature attempt={attempt} payload start={payloadStart}: battery={reading.Percent}%, charging={reading.IsCharging} path={device.DevicePath}.", "TryFeatureExchange", SourceKey);
                         return true;
                     }
-                    Logger.a($"[{batchTag}] [Unknown:Glorious] GET Feature attempt={attempt}: {failureReason}.", "TryFeatureExchange", SourceKey);
+                    Logger.Warn($"[{batchTag}] [Unknown:Glorious] GET Feature attempt={attempt}: {failureReason}.", "TryFeatureExchange", SourceKey);
                     if (stopwatch.ElapsedMilliseconds < 3000L)
                     {
                         Thread.Sleep(50);
                     }
                 }
-                Logger.a($"[{batchTag}] [Unknown:Glorious] GET Feature grace before failing: {3000} ms path={device.DevicePath}.", "TryFeatureExchange", SourceKey);
+                Logger.Warn($"[{batchTag}] [Unknown:Glorious] GET Feature grace before failing: {3000} ms path={device.DevicePath}.", "TryFeatureExchange", SourceKey);
                 return false;
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
-                Logger.a($"[{batchTag}] [Unknown:Glorious] GET Feature verification: {ex.Message}", "TryFeatureExchange", SourceKey);
+                Logger.Warn($"[{batchTag}] [Unknown:Glorious] GET Feature verification: {ex.Message}", "TryFeatureExchange", SourceKey);
                 return false;
             }
         }
@@ -143,7 +143,7 @@ namespace Battery.Plugins
             reading = default;
             try
             {
-                Logger.A($"[{batchTag}] [Unknown:Glorious] {transferName} を送信 ({transfer.Length} バイト) {ToHex(transfer)}.", "TryReadBattery", SourceKey);
+                Logger.Info($"[{batchTag}] [Unknown:Glorious] {transferName} を送信 ({transfer.Length} バイト) {ToHex(transfer)}.", "TryReadBattery", SourceKey);
                 sendTransfer(stream);
                 // Reads use at least 64 bytes even if the device reports a smaller input length.
                 int bufferLength = Math.Max(device.GetMaxInputReportLength(), 64);
@@ -159,35 +159,35 @@ namespace Battery.Plugins
                         int count = stream.Read(buffer, 0, buffer.Length);
                         if (count <= 0)
                         {
-                            Logger.a($"[{batchTag}] [Unknown:Glorious] read_nonblocking {transferName} attempt={attempt}: {count} bytes path={device.DevicePath}.", "TryReadBattery", SourceKey);
+                            Logger.Warn($"[{batchTag}] [Unknown:Glorious] read_nonblocking {transferName} attempt={attempt}: {count} bytes path={device.DevicePath}.", "TryReadBattery", SourceKey);
                             // An empty read goes straight to the next attempt without the 50 ms
                             // sleep.
                             continue;
                         }
                         byte[] response = buffer.Take(count).ToArray();
-                        Logger.A($"[{batchTag}] [Unknown:Glorious] read_nonblocking {transferName} attempt={attempt}: {count} bytes response={ToHex(response)}.", "TryReadBattery", SourceKey);
+                        Logger.Info($"[{batchTag}] [Unknown:Glorious] read_nonblocking {transferName} attempt={attempt}: {count} bytes response={ToHex(response)}.", "TryReadBattery", SourceKey);
                         if (TryParseBatteryResponse(response, (ushort)device.ProductID, out reading, out int payloadStart, out string failureReason))
                         {
-                            Logger.A($"[{batchTag}] [Unknown:Glorious] {transferName} attempt={attempt} payload start={payloadStart}: battery={reading.Percent}%, charging={reading.IsCharging} path={device.DevicePath}.", "TryReadBattery", SourceKey);
+                            Logger.Info($"[{batchTag}] [Unknown:Glorious] {transferName} attempt={attempt} payload start={payloadStart}: battery={reading.Percent}%, charging={reading.IsCharging} path={device.DevicePath}.", "TryReadBattery", SourceKey);
                             return true;
                         }
-                        Logger.a($"[{batchTag}] [Unknown:Glorious] {transferName} attempt={attempt}: {failureReason}.", "TryReadBattery", SourceKey);
+                        Logger.Warn($"[{batchTag}] [Unknown:Glorious] {transferName} attempt={attempt}: {failureReason}.", "TryReadBattery", SourceKey);
                     }
                     catch (TimeoutException)
                     {
-                        Logger.A($"[{batchTag}] [Unknown:Glorious] {transferName} attempt={attempt}: max_wait {250} ms path={device.DevicePath}.", "TryReadBattery", SourceKey);
+                        Logger.Info($"[{batchTag}] [Unknown:Glorious] {transferName} attempt={attempt}: max_wait {250} ms path={device.DevicePath}.", "TryReadBattery", SourceKey);
                     }
                     if (stopwatch.ElapsedMilliseconds < 3000L)
                     {
                         Thread.Sleep(50);
                     }
                 }
-                Logger.a($"[{batchTag}] [Unknown:Glorious] {transferName} grace before failing: {3000} ms path={device.DevicePath}.", "TryReadBattery", SourceKey);
+                Logger.Warn($"[{batchTag}] [Unknown:Glorious] {transferName} grace before failing: {3000} ms path={device.DevicePath}.", "TryReadBattery", SourceKey);
                 return false;
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
-                Logger.a($"[{batchTag}] [Unknown:Glorious] {transferName} verification: {ex.Message}", "TryReadBattery", SourceKey);
+                Logger.Warn($"[{batchTag}] [Unknown:Glorious] {transferName} verification: {ex.Message}", "TryReadBattery", SourceKey);
                 return false;
             }
         }

@@ -57,7 +57,7 @@ namespace Battery.Plugins
                      where DeviceScanner.IsUnsupportedDevice(d)
                      select d).ToList();
                     Dictionary<string, List<HidDevice>> candidates = GroupPhysicalCandidates(hidDevices, guidsByKey);
-                    Logger.A($"[Glorious] 枚挙完了 vid=0x{VendorId:X4} HID={hidDevices.Count} 件, 物理デバイス={candidates.Count} 件.", "Refresh", SourceKey);
+                    Logger.Info($"[Glorious] 枚挙完了 vid=0x{VendorId:X4} HID={hidDevices.Count} 件, 物理デバイス={candidates.Count} 件.", "Refresh", SourceKey);
                     // Snapshot of the keys found in this scan; it is used afterwards to remove
                     // entries that disappeared.
                     HashSet<string> hashSet = new HashSet<string>(candidates.Keys, StringComparer.OrdinalIgnoreCase);
@@ -76,8 +76,8 @@ namespace Battery.Plugins
                         device.DisplayName = GetDisplayName(device.CanonicalPid);
                         foreach (HidDevice candidate in devices)
                         {
-                            Logger.A($"[Glorious] 候補={device.DisplayName} pid=0x{candidate.ProductID:X4} path={candidate.DevicePath}.", "Refresh", SourceKey);
-                            Logger.A($"[Glorious] 詳細 入力={candidate.GetMaxInputReportLength()} 出力={candidate.GetMaxOutputReportLength()} 設定={candidate.GetMaxFeatureReportLength()}.", "Refresh", SourceKey);
+                            Logger.Info($"[Glorious] 候補={device.DisplayName} pid=0x{candidate.ProductID:X4} path={candidate.DevicePath}.", "Refresh", SourceKey);
+                            Logger.Info($"[Glorious] 詳細 入力={candidate.GetMaxInputReportLength()} 出力={candidate.GetMaxOutputReportLength()} 設定={candidate.GetMaxFeatureReportLength()}.", "Refresh", SourceKey);
                         }
                         BatteryReading reading;
                         // All interfaces of the physical device are tried in preference order;
@@ -88,7 +88,7 @@ namespace Battery.Plugins
                             // and the entry stays verified.
                             if (device.IsVerified)
                             {
-                                Logger.A("Glorioso: " + device.DisplayName + " は未検証です / is unverified: " + device.DeviceId, "Refresh", SourceKey);
+                                Logger.Info("Glorioso: " + device.DisplayName + " は未検証です / is unverified: " + device.DeviceId, "Refresh", SourceKey);
                                 BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, device.DisplayName, device.DeviceId, DeviceSource.Glorious, "未応答 / unresponsive");
                                 device.UiReported = true;
                             }
@@ -105,7 +105,7 @@ namespace Battery.Plugins
                             ApplyIdentification(key, device, reading);
                             device.UiReported = true;
                             context.UpsertDevice(device.DisplayName, device.DeviceId, reading.Percent, reading.IsCharging ? "充電中 / charging" : "放電中 / discharging", DeviceSource.Glorious, false, false, false, reading.IsCharging, false);
-                            Logger.A($"[Glorious] 検出済み={device.DisplayName} identified=0x{reading.ProductId:X4}->0x{device.CanonicalPid:X4} 残量={reading.Percent}% 充電中={reading.IsCharging}.", "Refresh", SourceKey);
+                            Logger.Info($"[Glorious] 検出済み={device.DisplayName} identified=0x{reading.ProductId:X4}->0x{device.CanonicalPid:X4} 残量={reading.Percent}% 充電中={reading.IsCharging}.", "Refresh", SourceKey);
                         }
                     }
                     // Runs after the loop so that an entry merged away during identification is
@@ -114,7 +114,7 @@ namespace Battery.Plugins
                 }
                 catch (Exception exception) when (!(exception is PauseBlockedException))
                 {
-                    Logger.A("[Glorioso:Glorious] 更新中の未処理例外 / Unhandled exception during refresh: " + exception.Message, exception, "Refresh", SourceKey);
+                    Logger.Info("[Glorioso:Glorious] 更新中の未処理例外 / Unhandled exception during refresh: " + exception.Message, exception, "Refresh", SourceKey);
                 }
             }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
@@ -160,7 +160,7 @@ namespace Battery.Plugins
                             // no placeholder row.
                             if (value.IsVerified)
                             {
-                                Logger.A("Glorioso: " + value.DisplayName + " は未検証です / is unverified: " + value.DeviceId, "ReverifyGlorious", SourceKey);
+                                Logger.Info("Glorioso: " + value.DisplayName + " は未検証です / is unverified: " + value.DeviceId, "ReverifyGlorious", SourceKey);
                                 BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, value.DisplayName, value.DeviceId, DeviceSource.Glorious, "未応答 / unresponsive");
                             }
                         }
@@ -176,7 +176,7 @@ namespace Battery.Plugins
                 }
                 catch (Exception exception) when (!(exception is PauseBlockedException))
                 {
-                    Logger.A("[Glorioso:Glorious] 更新中の未処理例外 / Unhandled exception during refresh: " + exception.Message, exception, "ReverifyGlorious", SourceKey);
+                    Logger.Info("[Glorioso:Glorious] 更新中の未処理例外 / Unhandled exception during refresh: " + exception.Message, exception, "ReverifyGlorious", SourceKey);
                 }
             }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }

@@ -74,7 +74,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 .OrderByDescending(GetCandidateScore)
                 .ToList();
 
-            Logger.A(
+            Logger.Info(
                 Strings.CVx() + VendorId.ToString(Strings.hW()) +
                 Strings.GetString12663() + devices.Count +
                 Strings.GetString12664() + ProductId.ToString(Strings.hW()));
@@ -96,13 +96,13 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 entry.ProductId = (ushort)device.ProductID;
                 entry.DisplayName = GetDisplayName(device);
 
-                Logger.A(
+                Logger.Info(
                     Strings.CVY() + entry.DisplayName +
                     Strings.GetCachedString12613() + device.VendorID.ToString(Strings.hW()) +
                     Strings.BIm() + device.ProductID.ToString(Strings.hW()) +
                     Strings.BSx() + entry.DevicePath +
                     Strings.StringAt687());
-                Logger.A(
+                Logger.Info(
                     Strings.CVy() + device.GetMaxInputReportLength() +
                     Strings.BSN() + device.GetMaxOutputReportLength() +
                     Strings.BSn() + device.GetMaxFeatureReportLength());
@@ -119,11 +119,11 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 }
                 else if (!HasUsableReportLengths(device))
                 {
-                    Logger.A(Strings.CVZ() + GetCandidateScore(device) + Strings.Wt() + entry.DevicePath);
+                    Logger.Info(Strings.CVZ() + GetCandidateScore(device) + Strings.Wt() + entry.DevicePath);
                 }
                 else if (probeCount >= 2)
                 {
-                    Logger.A(Strings.CVz() + GetCandidateScore(device) + Strings.Wt() + entry.DevicePath);
+                    Logger.Info(Strings.CVz() + GetCandidateScore(device) + Strings.Wt() + entry.DevicePath);
                 }
                 else
                 {
@@ -157,7 +157,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                             false,
                             null);
 
-                        Logger.A(
+                        Logger.Info(
                             Strings.CvA() + entry.DisplayName +
                             Strings.GetCachedString12616() + reading.Percent +
                             Strings.GetCachedString12617() + reading.IsCharging);
@@ -171,7 +171,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
         }
         catch (Exception exception) when (exception is not PauseBlockedException)
         {
-            Logger.A(Strings.Cva() + exception.Message, exception);
+            Logger.Info(Strings.Cva() + exception.Message, exception);
         }
     }
 
@@ -209,7 +209,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                     entry.DevicePath = device.DevicePath ?? string.Empty;
                     if (!TryReadBattery(device, entry, cancellationToken, out BatteryReading reading))
                     {
-                        Logger.A(Strings.CvB() + entry.DisplayName + Strings.HK() + entry.DeviceId);
+                        Logger.Info(Strings.CvB() + entry.DisplayName + Strings.HK() + entry.DeviceId);
                         BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, entry.DisplayName, entry.DeviceId, DeviceSource.Hp, Strings.Qz());
                     }
                     else
@@ -236,7 +236,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
         }
         catch (Exception exception) when (exception is not PauseBlockedException)
         {
-            Logger.A(Strings.Cvb() + exception.Message, exception);
+            Logger.Info(Strings.Cvb() + exception.Message, exception);
         }
     }
 
@@ -249,7 +249,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             // it does not throw.
             if (!activeDeviceIds.Contains(item.Key) && _devices.TryRemove(item.Key, out DeviceEntry? removed))
             {
-                Logger.A(Strings.CeG() + removed.DisplayName);
+                Logger.Info(Strings.CeG() + removed.DisplayName);
                 _context?.RemoveDevice(removed.DeviceId);
             }
         }
@@ -290,8 +290,8 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
         {
             using HidStream stream = device.Open();
             stream.ReadTimeout = 250;
-            Logger.A(Strings.CeH() + traceId + Strings.bOZ());
-            Logger.A(Strings.CeH() + traceId + Strings.bOz() + deviceDescription);
+            Logger.Info(Strings.CeH() + traceId + Strings.bOZ());
+            Logger.Info(Strings.CeH() + traceId + Strings.bOz() + deviceDescription);
             WriteReport(stream, traceId, BatteryQuery, Strings.arV());
 
             Stopwatch stopwatch = Stopwatch.StartNew();
@@ -311,7 +311,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 {
                     int read = stream.Read(buffer, 0, buffer.Length);
                     byte[] data = buffer.Take(Math.Max(read, 0)).ToArray();
-                    Logger.A(
+                    Logger.Info(
                         Strings.CeH() + traceId +
                         Strings.boA() + attempt +
                         Strings.boa() + read +
@@ -319,14 +319,14 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                     if (read <= 0)
                     {
-                        Logger.a(Strings.CeH() + traceId + Strings.boB() + read);
+                        Logger.Warn(Strings.CeH() + traceId + Strings.boB() + read);
                         continue;
                     }
 
                     if (BatteryPacketSignatures.TryParsePreBatteryPacket(data, out DeviceIdentity2 identity, out int packetOffset))
                     {
                         entry.LastSharedIdentity = identity;
-                        Logger.A(
+                        Logger.Info(
                             Strings.CeH() + traceId +
                             Strings.bob() + identity +
                             Strings.aFA() + packetOffset +
@@ -337,7 +337,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                         // whether to show a placeholder entry.
                         if (BatteryPacketSignatures.IsExtendedSignature(identity))
                         {
-                            Logger.a(
+                            Logger.Warn(
                                 Strings.CeH() + traceId +
                                 Strings.bSG() + identity +
                                 Strings.boc() + entry.DevicePath);
@@ -349,14 +349,14 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
                     if (!TryParseFinalResponse(data, out reading, out int headerOffset, out string failure))
                     {
-                        Logger.a(
+                        Logger.Warn(
                             Strings.CeH() + traceId +
                             Strings.boD() + attempt +
                             Strings.VY() + failure);
                         continue;
                     }
 
-                    Logger.A(
+                    Logger.Info(
                         Strings.CeH() + traceId +
                         Strings.bod() + headerOffset +
                         Strings.afq() + reading.Percent +
@@ -366,18 +366,18 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 }
                 catch (TimeoutException)
                 {
-                    Logger.A(Strings.CeH() + traceId + Strings.boe() + attempt + Strings.StringAt687());
+                    Logger.Info(Strings.CeH() + traceId + Strings.boe() + attempt + Strings.StringAt687());
                 }
             }
 
-            Logger.a(
+            Logger.Warn(
                 Strings.CeH() + traceId +
                 Strings.boF() + attempt +
                 Strings.Wt() + entry.DevicePath);
         }
         catch (Exception exception) when (exception is not PauseBlockedException)
         {
-            Logger.a(Strings.CeH() + traceId + Strings.bof() + exception.Message);
+            Logger.Warn(Strings.CeH() + traceId + Strings.bof() + exception.Message);
         }
 
         return false;
@@ -394,7 +394,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
     private static void WriteReport(HidStream stream, string traceId, byte[] report, string label)
     {
-        Logger.A(
+        Logger.Info(
             Strings.CeH() + traceId +
             Strings.boG() + label +
             Strings.bog() + BitConverter.ToString(report));
@@ -414,7 +414,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
 
         if (Ks99Device.IsSupportedDevice(device))
         {
-            Logger.A(
+            Logger.Info(
                 Strings.Ceh() + device.VendorID.ToString(Strings.hW()) +
                 Strings.BIm() + device.ProductID.ToString(Strings.hW()) +
                 Strings.BSx() + device.DevicePath);

@@ -62,7 +62,7 @@ namespace Battery.Plugins
                     .Where(DeviceScanner.IsUnsupportedDevice)
                     .ToList();
                 Dictionary<string, List<HidDevice>> groups = GroupDevices(devices, deviceGuids);
-                Logger.A($"{StringTable.Cvd()}{VendorId.ToString(StringTable.hW())}{StringTable.GetCachedString12609()}{devices.Count}{StringTable.GetCachedString12610()}{groups.Count}", StringTable.GetCachedString12551(), StringTable.Cem(), 49);
+                Logger.Info($"{StringTable.Cvd()}{VendorId.ToString(StringTable.hW())}{StringTable.GetCachedString12609()}{devices.Count}{StringTable.GetCachedString12610()}{groups.Count}", StringTable.GetCachedString12551(), StringTable.Cem(), 49);
                 var presentKeys = new HashSet<string>(groups.Keys, StringComparer.OrdinalIgnoreCase);
 
                 foreach (KeyValuePair<string, List<HidDevice>> group in groups)
@@ -77,8 +77,8 @@ namespace Battery.Plugins
 
                     foreach (HidDevice device in groupDevices)
                     {
-                        Logger.A($"{StringTable.CvE()}{state.DisplayName}{StringTable.GetCachedString12613()}{device.VendorID.ToString(StringTable.hW())}{StringTable.BIm()}{device.ProductID.ToString(StringTable.hW())}{StringTable.BSx()}{device.DevicePath}{StringTable.StringAt687()}", StringTable.GetCachedString12551(), StringTable.Cem(), 66);
-                        Logger.A($"{StringTable.Cve()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}", StringTable.GetCachedString12551(), StringTable.Cem(), 67);
+                        Logger.Info($"{StringTable.CvE()}{state.DisplayName}{StringTable.GetCachedString12613()}{device.VendorID.ToString(StringTable.hW())}{StringTable.BIm()}{device.ProductID.ToString(StringTable.hW())}{StringTable.BSx()}{device.DevicePath}{StringTable.StringAt687()}", StringTable.GetCachedString12551(), StringTable.Cem(), 66);
+                        Logger.Info($"{StringTable.Cve()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}", StringTable.GetCachedString12551(), StringTable.Cem(), 67);
                     }
 
                     // A verified device is not probed during a scan; it is only shown once, and
@@ -106,7 +106,7 @@ namespace Battery.Plugins
                         ApplyReading(key, state, groupDevices, reading);
                         state.UiReported = true;
                         context.UpsertDevice(state.DisplayName, state.DeviceId, reading.Percent, reading.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.GWolves, false, false, false, reading.IsCharging, false, null);
-                        Logger.A($"{StringTable.CvF()}{state.DisplayName}{StringTable.GetCachedString12616()}{reading.Percent}{StringTable.GetCachedString12617()}{reading.IsCharging}", StringTable.GetCachedString12551(), StringTable.Cem(), 105);
+                        Logger.Info($"{StringTable.CvF()}{state.DisplayName}{StringTable.GetCachedString12616()}{reading.Percent}{StringTable.GetCachedString12617()}{reading.IsCharging}", StringTable.GetCachedString12551(), StringTable.Cem(), 105);
                     }
                 }
 
@@ -116,7 +116,7 @@ namespace Battery.Plugins
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(StringTable.Cvf() + ex.Message, ex, StringTable.GetCachedString12551(), StringTable.Cem(), 112);
+                Logger.Info(StringTable.Cvf() + ex.Message, ex, StringTable.GetCachedString12551(), StringTable.Cem(), 112);
             }
         }
 
@@ -147,7 +147,7 @@ namespace Battery.Plugins
                         state.DisplayName = ResolveDisplayName(groupDevices, state.CanonicalProductId);
                         if (!FindReading(groupDevices, state, out BatteryReading reading))
                         {
-                            Logger.A(string.Concat(StringTable.CvG(), state.DisplayName, StringTable.HK(), state.DeviceId), StringTable.GetCachedString12545(), StringTable.Cem(), 156);
+                            Logger.Info(string.Concat(StringTable.CvG(), state.DisplayName, StringTable.HK(), state.DeviceId), StringTable.GetCachedString12545(), StringTable.Cem(), 156);
                             // A failed read of a previously verified device is published as
                             // flagged rather than removing it.
                             BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, state.DisplayName, state.DeviceId, DeviceSource.GWolves, StringTable.Qz());
@@ -166,7 +166,7 @@ namespace Battery.Plugins
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.A(StringTable.Cvg() + ex.Message, ex, StringTable.GetCachedString12545(), StringTable.Cem(), 178);
+                Logger.Info(StringTable.Cvg() + ex.Message, ex, StringTable.GetCachedString12545(), StringTable.Cem(), 178);
             }
         }
 
@@ -179,7 +179,7 @@ namespace Battery.Plugins
                 // notifies.
                 if (!presentKeys.Contains(entry.Key) && _devices.TryRemove(entry.Key, out DeviceState state))
                 {
-                    Logger.A(StringTable.CeM() + state.DisplayName, StringTable.axi(), StringTable.Cem(), 194);
+                    Logger.Info(StringTable.CeM() + state.DisplayName, StringTable.axi(), StringTable.Cem(), 194);
                     // Several keys can map to the same DeviceId after canonical merging, so the UI
                     // entry is removed only when no other remaining key still uses that id.
                     if (!IsDeviceIdShared(state.DeviceId, entry.Key))
@@ -255,7 +255,7 @@ namespace Battery.Plugins
             // the shared id.
             if (_devices.TryRemove(match.Key, out _))
             {
-                Logger.A($"{StringTable.CeN()}{productId.ToString(StringTable.hW())}{StringTable.bne()}{canonicalProductId.ToString(StringTable.hW())}{StringTable.bnF()}{match.Key}{StringTable.bnf()}{key}{StringTable.bnG()}{state.DeviceId}{StringTable.bng()}{previousId}", StringTable.bnH(), StringTable.Cem(), 255);
+                Logger.Info($"{StringTable.CeN()}{productId.ToString(StringTable.hW())}{StringTable.bne()}{canonicalProductId.ToString(StringTable.hW())}{StringTable.bnF()}{match.Key}{StringTable.bnf()}{key}{StringTable.bnG()}{state.DeviceId}{StringTable.bng()}{previousId}", StringTable.bnH(), StringTable.Cem(), 255);
             }
 
             // The id this entry had before the merge now has no owner in the map, so its UI row is
@@ -318,12 +318,12 @@ namespace Battery.Plugins
                 state.DevicePath = device.DevicePath ?? string.Empty;
                 using HidStream stream = device.Open();
                 stream.ReadTimeout = ReadTimeoutMs;
-                Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNj()}{state.DisplayName}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{state.DevicePath}", StringTable.CeO(), StringTable.Cem(), 311);
-                Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNK()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}", StringTable.CeO(), StringTable.Cem(), 312);
+                Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNj()}{state.DisplayName}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{state.DevicePath}", StringTable.CeO(), StringTable.Cem(), 311);
+                Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNK()}{device.GetMaxInputReportLength()}{StringTable.BSN()}{device.GetMaxOutputReportLength()}{StringTable.BSn()}{device.GetMaxFeatureReportLength()}", StringTable.CeO(), StringTable.Cem(), 312);
 
                 if (!HasProbeInterface(device))
                 {
-                    Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNk()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{state.DevicePath}", StringTable.CeO(), StringTable.Cem(), 316);
+                    Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNk()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{state.DevicePath}", StringTable.CeO(), StringTable.Cem(), 316);
                     return false;
                 }
 
@@ -355,12 +355,12 @@ namespace Battery.Plugins
                     }
                 }
 
-                Logger.a(StringTable.Cen() + probeId + StringTable.bNl() + state.DevicePath, StringTable.CeO(), StringTable.Cem(), 345);
+                Logger.Warn(StringTable.Cen() + probeId + StringTable.bNl() + state.DevicePath, StringTable.CeO(), StringTable.Cem(), 345);
                 return false;
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNM()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{state.DevicePath}{StringTable.afs()}{ex.Message}", StringTable.CeO(), StringTable.Cem(), 350);
+                Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNM()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{state.DevicePath}{StringTable.afs()}{ex.Message}", StringTable.CeO(), StringTable.Cem(), 350);
                 return false;
             }
         }
@@ -378,7 +378,7 @@ namespace Battery.Plugins
                 state.DevicePath = devicePath;
                 if (string.IsNullOrWhiteSpace(devicePath))
                 {
-                    Logger.A($"{StringTable.Cen()}{probeId}{StringTable.Ceo()}{productId.ToString(StringTable.hW())}", StringTable.CeP(), StringTable.Cem(), 370);
+                    Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.Ceo()}{productId.ToString(StringTable.hW())}", StringTable.CeP(), StringTable.Cem(), 370);
                     return false;
                 }
 
@@ -387,20 +387,20 @@ namespace Battery.Plugins
                 // opening.
                 if (outputLength < 17)
                 {
-                    Logger.A($"{StringTable.Cen()}{probeId}{StringTable.Cep()}{productId.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 376);
+                    Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.Cep()}{productId.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 376);
                     return false;
                 }
 
                 if (inputLength < 8)
                 {
-                    Logger.A($"{StringTable.Cen()}{probeId}{StringTable.CeQ()}{productId.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 382);
+                    Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.CeQ()}{productId.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 382);
                     return false;
                 }
 
                 using HidStream stream = device.Open();
                 stream.ReadTimeout = ReadTimeoutMs;
                 byte[] request = ProductRegistry.a.A();
-                Logger.A($"{StringTable.Cen()}{probeId}{StringTable.Ceq()}{((ushort)520).ToString(StringTable.hW())}{StringTable.bmb()}{((byte)2).ToString(StringTable.aBN())}{StringTable.aWO()}{((byte)8).ToString(StringTable.aBN())}{StringTable.aGa()}{request.Length}{StringTable.aFs()}{ToHex(request)}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 390);
+                Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.Ceq()}{((ushort)520).ToString(StringTable.hW())}{StringTable.bmb()}{((byte)2).ToString(StringTable.aBN())}{StringTable.aWO()}{((byte)8).ToString(StringTable.aBN())}{StringTable.aGa()}{request.Length}{StringTable.aFs()}{ToHex(request)}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 390);
 
                 // The request is written through a separate handle opened on the same path, while
                 // replies are read from the HidStream opened above.
@@ -425,24 +425,24 @@ namespace Battery.Plugins
                         int read = stream.Read(buffer, 0, buffer.Length);
                         if (read <= 0)
                         {
-                            Logger.A($"{StringTable.Cen()}{probeId}{StringTable.CeR()}{attempt}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 410);
+                            Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.CeR()}{attempt}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 410);
                         }
                         else
                         {
                             byte[] response = buffer.Take(read).ToArray();
-                            Logger.A($"{StringTable.Cen()}{probeId}{StringTable.Cer()}{attempt}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(response)}", StringTable.CeP(), StringTable.Cem(), 415);
+                            Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.Cer()}{attempt}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(response)}", StringTable.CeP(), StringTable.Cem(), 415);
                             if (TryParseReceiverResponse(response, productId, out reading, out string reason))
                             {
-                                Logger.A($"{StringTable.Cen()}{probeId}{StringTable.CeS()}{reading.Percent}{StringTable.aGD()}{reading.IsCharging}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 419);
+                                Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.CeS()}{reading.Percent}{StringTable.aGD()}{reading.IsCharging}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 419);
                                 return true;
                             }
 
-                            Logger.A($"{StringTable.Cen()}{probeId}{StringTable.Ces()}{attempt}{StringTable.aFQ()}{reason}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 423);
+                            Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.Ces()}{attempt}{StringTable.aFQ()}{reason}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 423);
                         }
                     }
                     catch (TimeoutException)
                     {
-                        Logger.A($"{StringTable.Cen()}{probeId}{StringTable.CeT()}{attempt}{StringTable.aGe()}{ReadTimeoutMs}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 428);
+                        Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.CeT()}{attempt}{StringTable.aGe()}{ReadTimeoutMs}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 428);
                     }
 
                     // No sleep after the deadline has passed, so the loop ends without an extra 50
@@ -453,12 +453,12 @@ namespace Battery.Plugins
                     }
                 }
 
-                Logger.a($"{StringTable.Cen()}{probeId}{StringTable.Cet()}{ProbeTimeoutMs}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 437);
+                Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.Cet()}{ProbeTimeoutMs}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 437);
                 return false;
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.a($"{StringTable.Cen()}{probeId}{StringTable.CeU()}{productId.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}{StringTable.afs()}{ex.Message}", StringTable.CeP(), StringTable.Cem(), 442);
+                Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.CeU()}{productId.ToString(StringTable.hW())}{StringTable.afx()}{outputLength}{StringTable.afY()}{inputLength}{StringTable.afN()}{featureLength}{StringTable.Wt()}{devicePath}{StringTable.afs()}{ex.Message}", StringTable.CeP(), StringTable.Cem(), 442);
                 return false;
             }
         }
@@ -468,7 +468,7 @@ namespace Battery.Plugins
             reading = default;
             try
             {
-                Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNm()}{featureReport.Length}{StringTable.aFs()}{ToHex(featureReport)}", StringTable.bNN(), StringTable.Cem(), 453);
+                Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNm()}{featureReport.Length}{StringTable.aFs()}{ToHex(featureReport)}", StringTable.bNN(), StringTable.Cem(), 453);
                 stream.SetFeature(featureReport);
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 int attempt = 0;
@@ -479,26 +479,26 @@ namespace Battery.Plugins
                     // stale reply from an earlier attempt is never reparsed.
                     byte[] buffer = ProductRegistry.eme.a(device.GetMaxFeatureReportLength());
                     stream.GetFeature(buffer);
-                    Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNn()}{attempt}{StringTable.afp()}{buffer.Length}{StringTable.aFs()}{ToHex(buffer)}", StringTable.bNN(), StringTable.Cem(), 465);
+                    Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNn()}{attempt}{StringTable.afp()}{buffer.Length}{StringTable.aFs()}{ToHex(buffer)}", StringTable.bNN(), StringTable.Cem(), 465);
                     if (TryParseBatteryReport(buffer, productId, out reading, out int offset, out string reason))
                     {
-                        Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNO()}{attempt}{StringTable.aFA()}{offset}{StringTable.afq()}{reading.Percent}{StringTable.aGD()}{reading.IsCharging}{StringTable.Wt()}{state.DevicePath}", StringTable.bNN(), StringTable.Cem(), 469);
+                        Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNO()}{attempt}{StringTable.aFA()}{offset}{StringTable.afq()}{reading.Percent}{StringTable.aGD()}{reading.IsCharging}{StringTable.Wt()}{state.DevicePath}", StringTable.bNN(), StringTable.Cem(), 469);
                         return true;
                     }
 
-                    Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNo()}{attempt}{StringTable.VY()}{reason}", StringTable.bNN(), StringTable.Cem(), 473);
+                    Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNo()}{attempt}{StringTable.VY()}{reason}", StringTable.bNN(), StringTable.Cem(), 473);
                     if (stopwatch.ElapsedMilliseconds < ProbeTimeoutMs)
                     {
                         Thread.Sleep(PollDelayMs);
                     }
                 }
 
-                Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNP()}{ProbeTimeoutMs}{StringTable.Wt()}{state.DevicePath}", StringTable.bNN(), StringTable.Cem(), 481);
+                Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNP()}{ProbeTimeoutMs}{StringTable.Wt()}{state.DevicePath}", StringTable.bNN(), StringTable.Cem(), 481);
                 return false;
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.a(StringTable.Cen() + probeId + StringTable.bNp() + ex.Message, StringTable.bNN(), StringTable.Cem(), 486);
+                Logger.Warn(StringTable.Cen() + probeId + StringTable.bNp() + ex.Message, StringTable.bNN(), StringTable.Cem(), 486);
                 return false;
             }
         }
@@ -508,7 +508,7 @@ namespace Battery.Plugins
             reading = default;
             try
             {
-                Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNQ()}{mode}{StringTable.aGa()}{request.Length}{StringTable.aFs()}{ToHex(request)}", StringTable.bNq(), StringTable.Cem(), 497);
+                Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNQ()}{mode}{StringTable.aGa()}{request.Length}{StringTable.aFs()}{ToHex(request)}", StringTable.bNq(), StringTable.Cem(), 497);
                 send(stream);
                 // At least 64 bytes so a report longer than the declared input length still fits.
                 int bufferLength = Math.Max(device.GetMaxInputReportLength(), 64);
@@ -523,25 +523,25 @@ namespace Battery.Plugins
                         int read = stream.Read(buffer, 0, buffer.Length);
                         if (read <= 0)
                         {
-                            Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNR()}{mode}{StringTable.alW()}{attempt}{StringTable.bNr()}{read}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 514);
+                            Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNR()}{mode}{StringTable.alW()}{attempt}{StringTable.bNr()}{read}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 514);
                             // continue skips the 50 ms pause below, so zero-byte reads loop
                             // straight back to another read until the deadline.
                             continue;
                         }
 
                         byte[] response = buffer.Take(read).ToArray();
-                        Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNS()}{mode}{StringTable.alW()}{attempt}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(response)}", StringTable.bNq(), StringTable.Cem(), 519);
+                        Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNS()}{mode}{StringTable.alW()}{attempt}{StringTable.afp()}{read}{StringTable.aFs()}{ToHex(response)}", StringTable.bNq(), StringTable.Cem(), 519);
                         if (TryParseBatteryReport(response, productId, out reading, out int offset, out string reason))
                         {
-                            Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNs()}{mode}{StringTable.alW()}{attempt}{StringTable.aFA()}{offset}{StringTable.afq()}{reading.Percent}{StringTable.aGD()}{reading.IsCharging}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 523);
+                            Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNs()}{mode}{StringTable.alW()}{attempt}{StringTable.aFA()}{offset}{StringTable.afq()}{reading.Percent}{StringTable.aGD()}{reading.IsCharging}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 523);
                             return true;
                         }
 
-                        Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNT()}{mode}{StringTable.alW()}{attempt}{StringTable.VY()}{reason}", StringTable.bNq(), StringTable.Cem(), 527);
+                        Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNT()}{mode}{StringTable.alW()}{attempt}{StringTable.VY()}{reason}", StringTable.bNq(), StringTable.Cem(), 527);
                     }
                     catch (TimeoutException)
                     {
-                        Logger.A($"{StringTable.Cen()}{probeId}{StringTable.bNt()}{mode}{StringTable.alW()}{attempt}{StringTable.aGe()}{ReadTimeoutMs}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 531);
+                        Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNt()}{mode}{StringTable.alW()}{attempt}{StringTable.aGe()}{ReadTimeoutMs}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 531);
                     }
 
                     if (stopwatch.ElapsedMilliseconds < ProbeTimeoutMs)
@@ -550,12 +550,12 @@ namespace Battery.Plugins
                     }
                 }
 
-                Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNt()}{mode}{StringTable.bNU()}{ProbeTimeoutMs}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 540);
+                Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNt()}{mode}{StringTable.bNU()}{ProbeTimeoutMs}{StringTable.Wt()}{state.DevicePath}", StringTable.bNq(), StringTable.Cem(), 540);
                 return false;
             }
             catch (Exception ex) when (ex is not PauseBlockedException)
             {
-                Logger.a($"{StringTable.Cen()}{probeId}{StringTable.bNu()}{mode}{StringTable.afs()}{ex.Message}", StringTable.bNq(), StringTable.Cem(), 545);
+                Logger.Warn($"{StringTable.Cen()}{probeId}{StringTable.bNu()}{mode}{StringTable.afs()}{ex.Message}", StringTable.bNq(), StringTable.Cem(), 545);
                 return false;
             }
         }

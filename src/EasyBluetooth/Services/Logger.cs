@@ -31,9 +31,6 @@ public static class Logger
     public static void Write(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("INFO", message, arg1, arg2, arg3, arg4);
     public static void WriteLine(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("INFO", message, arg1, arg2, arg3, arg4);
     public static void WriteInfo(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("INFO", message, arg1, arg2, arg3, arg4);
-    public static void A(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("INFO", message, arg1, arg2, arg3, arg4);
-    public static void I(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("INFO", message, arg1, arg2, arg3, arg4);
-    public static void i(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("INFO", message, arg1, arg2, arg3, arg4);
 
     public static void Debug(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void LogDebug(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
@@ -42,26 +39,17 @@ public static class Logger
     public static void Diag(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void LogMuted(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void LogSubtle(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
-    public static void D(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
-    public static void d(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
-    public static void b(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("DEBUG", message, arg1, arg2, arg3, arg4);
     public static void Trace(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("TRACE", message, arg1, arg2, arg3, arg4);
-    public static void T(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("TRACE", message, arg1, arg2, arg3, arg4);
 
     public static void Warn(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
     public static void Warning(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
     public static void LogWarning(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
     public static void LogNotice(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
-    public static void W(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
-    public static void a(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
-    public static void C(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("WARN", message, arg1, arg2, arg3, arg4);
 
     public static void Error(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("ERROR", message, arg1, arg2, arg3, arg4);
     public static void LogError(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("ERROR", message, arg1, arg2, arg3, arg4);
     public static void LogException(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("ERROR", message, arg1, arg2, arg3, arg4);
     public static void WriteError(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("ERROR", message, arg1, arg2, arg3, arg4);
-    public static void E(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("ERROR", message, arg1, arg2, arg3, arg4);
-    public static void e(string? message, object? arg1 = null, object? arg2 = null, object? arg3 = null, object? arg4 = null) => Write("ERROR", message, arg1, arg2, arg3, arg4);
 
     public static Task VerboseAsync(string? message)
     {

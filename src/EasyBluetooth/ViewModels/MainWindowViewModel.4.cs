@@ -78,7 +78,7 @@ public partial class MainWindowViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                Logger.W($"[LastKnownBattery] Part save failed: {ex.Message}");
+                Logger.Warn($"[LastKnownBattery] Part save failed: {ex.Message}");
             }
         }
 
@@ -184,7 +184,7 @@ public partial class MainWindowViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                Logger.W($"[LastKnownBattery] Failed to save sample: {ex.Message}");
+                Logger.Warn($"[LastKnownBattery] Failed to save sample: {ex.Message}");
             }
         }
 
@@ -297,7 +297,7 @@ public partial class MainWindowViewModel : ObservableObject
             // 2.4G 设备试用期限制覆盖
             Apply24GTrialBatteryRestriction();
 
-            Logger.I($"[Battery] 设备 {name} (ID: {deviceId}) 已隐藏，电量状态已更新到隐藏列表");
+            Logger.Info($"[Battery] 设备 {name} (ID: {deviceId}) 已隐藏，电量状态已更新到隐藏列表");
             return;
         }
 
@@ -377,7 +377,7 @@ public partial class MainWindowViewModel : ObservableObject
             device.IsSleeping = true;
             device.IsBatteryUnsupported = false;
             RecalculateLowBatteryState(device);
-            Logger.I($"[设备休眠] {device.Name} 进入休眠状态");
+            Logger.Info($"[设备休眠] {device.Name} 进入休眠状态");
         }
         else
         {
@@ -480,11 +480,11 @@ public partial class MainWindowViewModel : ObservableObject
     {
         if (IsAddonRestricted24GSource(source))
         {
-            Logger.T(message);
+            Logger.Trace(message);
         }
         else
         {
-            Logger.I(message);
+            Logger.Info(message);
         }
     }
 
@@ -562,13 +562,13 @@ public partial class MainWindowViewModel : ObservableObject
                 Devices.Add(device);
             }
 
-            Logger.I($"[ViewModel] 应用设备排序，共 {Devices.Count} 个设备");
+            Logger.Info($"[ViewModel] 应用设备排序，共 {Devices.Count} 个设备");
 
             RefreshDeviceOrderDependentState();
         }
         catch (Exception ex)
         {
-            Logger.E($"[ViewModel] 应用设备排序失败: {ex.Message}");
+            Logger.Error($"[ViewModel] 应用设备排序失败: {ex.Message}");
         }
     }
 
@@ -583,7 +583,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         var savedOrder = DeviceOrderService.LoadOrder();
         ApplyDeviceOrder(savedOrder);
-        Logger.I($"[ViewModel] 应用保存的排序，{savedOrder.Length} 个设备");
+        Logger.Info($"[ViewModel] 应用保存的排序，{savedOrder.Length} 个设备");
     }
 
     
@@ -606,7 +606,7 @@ public partial class MainWindowViewModel : ObservableObject
         }
 
         DeviceModel device;
-        Logger.I($"[FindOrCreateDevice] Name='{name}', DeviceId='{deviceId}', Source={source}, Existing={existingById != null}");
+        Logger.Info($"[FindOrCreateDevice] Name='{name}', DeviceId='{deviceId}', Source={source}, Existing={existingById != null}");
 
         if (existingById != null)
         {
@@ -622,7 +622,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
                 if (IsBluetoothUiSource(source))
                 {
-                    Logger.W($"[FindOrCreateDevice][Bluetooth] 设备身份迁移：Name='{name}', OldDeviceId='{existingById.DeviceId}', NewDeviceId='{deviceId}', OldSource={existingById.Source}, NewSource={source}");
+                    Logger.Warn($"[FindOrCreateDevice][Bluetooth] 设备身份迁移：Name='{name}', OldDeviceId='{existingById.DeviceId}', NewDeviceId='{deviceId}', OldSource={existingById.Source}, NewSource={source}");
                 }
 
                 existingById.DeviceId = deviceId;
@@ -658,7 +658,7 @@ public partial class MainWindowViewModel : ObservableObject
         HasDevices = Devices.Count > 0;
         EmptyStateVisibility = HasDevices ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
 
-        Logger.I($"[FindOrCreateDevice] 创建新设备，插入位置={insertIndex}，当前设备总数={Devices.Count}");
+        Logger.Info($"[FindOrCreateDevice] 创建新设备，插入位置={insertIndex}，当前设备总数={Devices.Count}");
 
         return device;
     }
@@ -666,17 +666,17 @@ public partial class MainWindowViewModel : ObservableObject
     private async void OnAuthStateChanged()
     {
         // 增加计数器
-        Logger.D($">>> OnAuthStateChanged 被调用 #{++_authChangedCallCount}");
-        Logger.D($"_isUpdatingAuth = {_isUpdatingAuth}");
+        Logger.Debug($">>> OnAuthStateChanged 被调用 #{++_authChangedCallCount}");
+        Logger.Debug($"_isUpdatingAuth = {_isUpdatingAuth}");
 
         // 防止重入调用
         if (_isUpdatingAuth)
         {
-            Logger.W($"⚠ 检测到重入调用，跳过");
+            Logger.Warn($"⚠ 检测到重入调用，跳过");
             return;
         }
         _isUpdatingAuth = true;
-        Logger.I($"✓ 获得锁，开始处理");
+        Logger.Info($"✓ 获得锁，开始处理");
 
         try
         {
@@ -684,12 +684,12 @@ public partial class MainWindowViewModel : ObservableObject
             var dispatcher = App.MainWindow?.DispatcherQueue;
             if (dispatcher == null)
             {
-                Logger.W("dispatcher 为 null，直接调用 UpdateAuthUiAsync");
+                Logger.Warn("dispatcher 为 null，直接调用 UpdateAuthUiAsync");
                 await UpdateAuthUiAsync();
                 return;
             }
 
-            Logger.D("通过 dispatcher.TryEnqueue 调度 UpdateAuthUiAsync");
+            Logger.Debug("通过 dispatcher.TryEnqueue 调度 UpdateAuthUiAsync");
             var enqueued = dispatcher.TryEnqueue(async () =>
             {
                 await UpdateAuthUiAsync();
@@ -697,15 +697,15 @@ public partial class MainWindowViewModel : ObservableObject
 
             if (!enqueued)
             {
-                Logger.W("TryEnqueue失败，直接调用 UpdateAuthUiAsync");
+                Logger.Warn("TryEnqueue失败，直接调用 UpdateAuthUiAsync");
                 await UpdateAuthUiAsync();
             }
         }
         finally
         {
             _isUpdatingAuth = false;
-            Logger.I($"✓ 释放锁");
-            Logger.D($"<<< OnAuthStateChanged 结束");
+            Logger.Info($"✓ 释放锁");
+            Logger.Debug($"<<< OnAuthStateChanged 结束");
         }
     }
 
@@ -719,7 +719,7 @@ public partial class MainWindowViewModel : ObservableObject
         // 授权状态变化时刷新历史电量显示（VIP/试用过期等场景）
         RefreshHistoricalBatteryDisplay();
 
-        Logger.D($">>> OnVipStateChanged 被调用");
+        Logger.Debug($">>> OnVipStateChanged 被调用");
 
         // An unverified snapshot ends processing early, so neither the VIP text nor the skin
         // rollback runs in that state.
@@ -740,7 +740,7 @@ public partial class MainWindowViewModel : ObservableObject
                 var expText = expDate.Year > 2200 ? Localizer.Localize("VIP：永久") : Localizer.Localize("VIP：已购买");
                 ExpirationText = expText;
                 ExpirationVisibility = Microsoft.UI.Xaml.Visibility.Visible;
-                Logger.I("VIP 有效期已更新: " + ExpirationText);
+                Logger.Info("VIP 有效期已更新: " + ExpirationText);
             }
         }
         else
@@ -748,17 +748,17 @@ public partial class MainWindowViewModel : ObservableObject
             // VIP 已撤销：清空有效期，回滚皮肤
             ExpirationText = Localizer.Localize("VIP：未购买");
             ExpirationVisibility = Microsoft.UI.Xaml.Visibility.Visible;
-            Logger.I("VIP 已撤销，清空有效期");
+            Logger.Info("VIP 已撤销，清空有效期");
 
             // When VIP is lost, the skin is reset to the default only if a custom skin is active.
             if (ThemeService.IsCustomSkin(ThemeService.CurrentSkin))
             {
-                Logger.I("VIP 撤销，回滚皮肤");
+                Logger.Info("VIP 撤销，回滚皮肤");
                 ThemeService.ApplySkin(ThemeService.ThemeSkin.Default, true);
             }
         }
 
-        Logger.D("<<< OnVipStateChanged 结束");
+        Logger.Debug("<<< OnVipStateChanged 结束");
         RefreshUpgradeMembershipEntry();
     }
 

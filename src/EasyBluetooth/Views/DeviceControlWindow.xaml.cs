@@ -158,7 +158,7 @@ public sealed partial class DeviceControlWindow : Window
 
         SizeChanged += DeviceControlWindow_SizeChanged;
         Closed += DeviceControlWindow_Closed;
-        WindowContentRegistrar.A(this, new (string, object)[] { ("root", Content) });
+        WindowContentRegistrar.Register(this, new (string, object)[] { ("root", Content) });
         Activated += DeviceControlWindow_Activated;
 
         // The first snapshot is built through UpdateDevice; with the same device id, it still

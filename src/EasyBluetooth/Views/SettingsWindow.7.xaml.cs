@@ -112,7 +112,7 @@ namespace EasyBluetooth.Views
             }
             catch (Exception ex)
             {
-                Logger.A($"[SettingsTransfer] 导出用户设置失败: {ex.Message}", ex);
+                Logger.Info($"[SettingsTransfer] 导出用户设置失败: {ex.Message}", ex);
                 await ShowSettingsTransferDialogAsync("SettingsWindow.Dialog.SettingsTransferError.Title", "SettingsWindow.Dialog.SettingsExportError.Content");
             }
             finally

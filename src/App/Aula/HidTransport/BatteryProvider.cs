@@ -251,7 +251,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 ThrowIfCancellationRequested(cancellationToken);
                 int inputLength = inputDevice.GetMaxInputReportLength();
                 int outputLength = inputDevice.GetMaxOutputReportLength();
-                Logger.A(
+                Logger.Info(
                     $"[{queryCorrelation}] Cooler Master accessory input candidate " +
                     $"{inputDevice.DevicePath}; input={inputLength}, output={outputLength}, " +
                     $"feature={inputDevice.GetMaxFeatureReportLength()}",
@@ -272,7 +272,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"[{queryCorrelation}] Cooler Master input open failed on " +
                         $"{inputDevice.DevicePath}: 0x{exception.HResult:X8}; {exception.Message}",
                         "CoolerMasterBatteryProvider",
@@ -315,7 +315,7 @@ public sealed class BatteryProvider : IBatteryProvider
                     ThrowIfCancellationRequested(cancellationToken);
 
                     byte[] query = Ck721Device.BuildProbePacket();
-                    Logger.A(
+                    Logger.Info(
                         $"[{queryCorrelation}] Cooler Master battery query via " +
                         $"{outputDevice.DevicePath}; length={query.Length}, bytes={Convert.ToHexString(query)}",
                         "CoolerMasterBatteryProvider",
@@ -354,7 +354,7 @@ public sealed class BatteryProvider : IBatteryProvider
                                 string responseBytes = preamble
                                     ? Convert.ToHexString(response)
                                     : StringTable.HiddenResponse;
-                                Logger.A(
+                                Logger.Info(
                                     $"[{queryCorrelation}] Cooler Master response {inputChannels[inputIndex].Device.DevicePath}; " +
                                     $"length={response.Length}, bytes={responseBytes}, elapsed={elapsedMs}ms, " +
                                     $"count={count}, responsive={responsive}",
@@ -363,7 +363,7 @@ public sealed class BatteryProvider : IBatteryProvider
                             },
                             (inputIndex, exception) =>
                             {
-                                Logger.A(
+                                Logger.Info(
                                     $"[{queryCorrelation}] Cooler Master input read failed on " +
                                     $"{inputChannels[inputIndex].Device.DevicePath}: 0x{exception.HResult:X8}; {exception.Message}",
                                     "CoolerMasterBatteryProvider",
@@ -380,7 +380,7 @@ public sealed class BatteryProvider : IBatteryProvider
                         return true;
                     }
 
-                    Logger.A(
+                    Logger.Info(
                         $"[{queryCorrelation}] Cooler Master battery query timed out after " +
                         $"{querySpan.ElapsedMilliseconds}ms via {outputDevice.DevicePath}",
                         "CoolerMasterBatteryProvider",
@@ -388,7 +388,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
-                    Logger.A(
+                    Logger.Info(
                         $"[{queryCorrelation}] Cooler Master battery query failed on " +
                         $"{outputDevice.DevicePath}: 0x{exception.HResult:X8}; {exception.Message}",
                         "CoolerMasterBatteryProvider",

@@ -145,7 +145,7 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
 				DeviceSource.BitDo, false, false, false, false, false, null);														//	Keeps BitDo precedence over native sources.
 			if (scanIntervalSeconds.HasValue) context.NotifyBatteryLevel(entry.DeviceId,										//	BitDo
 				scanIntervalSeconds.Value);														//	Records successful BitDo scan time.
-            Logger.A($"8BitDo battery updated: {entry.DisplayName}, PID={productId:x4}, Battery={battery}%, PhysicalKey={physicalKey}",
+            Logger.Info($"8BitDo battery updated: {entry.DisplayName}, PID={productId:x4}, Battery={battery}%, PhysicalKey={physicalKey}",
 				Strings.Core, Strings.PhysicalKeyFound, 116);								//	Reports selected BitDo HID interface.
 		}
 		// Cancellation must stop before removal: a partial pass leaves activeKeys complete but
@@ -189,7 +189,7 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
             CandidateDisplayName = isKnown ? profile.Name : null};
         // The confirmed ID is passed only when the entry was verified under this same PID, so a
         // PID change does not carry an older identity across.
-        global::DeviceProfiles.CandidatePublisher.A(context, registration,
+        global::DeviceProfiles.CandidatePublisher.Bind(context, registration,
             entry.IsVerified && entry.ProductId == productId ? entry.DeviceId : null, entry.DisplayName);
     }
 

@@ -99,7 +99,7 @@ internal sealed class HidDeviceChannel : IRequestSession {
                 bool hasVendorUsage = descriptor.DeviceItems.Any(q => q.Usages.GetAllValues().Contains(0xFF020002u));
                 bool hasInput = descriptor.InputReports.Any(q => q is { ReportID: 19, Length: AulaProtocol.ReportLength });
                 bool hasOutput = descriptor.OutputReports.Any(q => q is { ReportID: 19, Length: AulaProtocol.ReportLength });
-                EasyBluetooth.Services.Logger.A(
+                EasyBluetooth.Services.Logger.Info(
                     $"Aula HID 枚举：路径={device.DevicePath}，含0xFF02八字专用集合={hasVendorUsage}，ReportID={descriptor.ReportsUseID}，入口19/20={hasInput}，出口19/20={hasOutput}，InputLength={device.GetMaxInputReportLength()}，OutputLength={device.GetMaxOutputReportLength()}");
                 if (!AulaProtocol.IsValidHandshake(hasVendorUsage ? 0xFF02 : 0, hasVendorUsage ? 0x0002 : 0, descriptor.ReportsUseID, hasInput,
                         device.GetMaxInputReportLength(), hasOutput, device.GetMaxOutputReportLength())) {
@@ -109,7 +109,7 @@ internal sealed class HidDeviceChannel : IRequestSession {
                 // Only devices passing the handshake check get a factory that opens a channel.
                 candidates.Add(new HidCandidate(key, device.DevicePath, () => new HidDeviceChannel(device)));
             } catch (Exception ex) when (ex is not OperationCanceledException) {
-                EasyBluetooth.Services.Logger.a(
+                EasyBluetooth.Services.Logger.Warn(
                     $"Aula HID 枚举跳过：路径={device.DevicePath}，错误={ex.HResult:x}，信息={ex.Message}");
             }
         }

@@ -58,7 +58,7 @@ namespace App.Aula.HidTransport
         {
             cancellationToken.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
-            Logger.C(StringTable.CyN() + Convert.ToHexString(payload), StringTable.Cyn(), StringTable.Cym(), 44);
+            Logger.Warn(StringTable.CyN() + Convert.ToHexString(payload), StringTable.Cyn(), StringTable.Cym(), 44);
             _writer.WriteBytes(payload);
             await _writer.StoreAsync().AsTask(cancellationToken);
         }
@@ -70,7 +70,7 @@ namespace App.Aula.HidTransport
             uint count = await _reader.LoadAsync(512u).AsTask(cancellationToken);
             byte[] array = new byte[count];
             _reader.ReadBytes(array);
-            Logger.C(StringTable.CyM() + Convert.ToHexString(array), StringTable.bzm(), StringTable.Cym(), 54);
+            Logger.Warn(StringTable.CyM() + Convert.ToHexString(array), StringTable.bzm(), StringTable.Cym(), 54);
             return array;
         }
 

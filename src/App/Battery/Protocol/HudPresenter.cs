@@ -84,12 +84,12 @@ public sealed class HudPresenter : IDisposable
             // Closes any earlier overlay first so only one stays open.
             CloseWindow();
             hudWindow = new RazerCobraDpiHudWindow();
-            WindowDetacher.A(hudWindow, OnWindowClosed);
+            WindowDetacher.Attach(hudWindow, OnWindowClosed);
             hudWindow.ShowMessage(message, isError);
         }
         catch (Exception ex)
         {
-            Logger.a(StringTable.aRA() + ex.Message, StringTable.aRa(), StringTable.aRB(), 106);
+            Logger.Warn(StringTable.aRA() + ex.Message, StringTable.aRa(), StringTable.aRB(), 106);
         }
     }
 

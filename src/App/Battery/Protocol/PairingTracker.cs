@@ -654,7 +654,7 @@ internal sealed partial class PairingTracker
             message.AppendLiteral(StringTable.apZ());
             message.AppendFormatted(string.Join(StringTable.VY(), global::System.Linq.Enumerable.Select<PairingTracker.PairingSlot, string>(list.Slots, (PairingTracker.DelegateCache.DescribeSlotSelector ?? (PairingTracker.DelegateCache.DescribeSlotSelector = new global::System.Func<PairingTracker.PairingSlot, string>(PairingTracker.DelegateCache.Instance.DescribeSlot))))));
             message.AppendLiteral(StringTable.pc());
-            EasyBluetooth.Services.Logger.b(message.ToStringAndClear(), StringTable.apz(), StringTable.aQA(), 114);
+            EasyBluetooth.Services.Logger.Debug(message.ToStringAndClear(), StringTable.apz(), StringTable.aQA(), 114);
         }
     }
 
