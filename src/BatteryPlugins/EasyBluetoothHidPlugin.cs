@@ -76,7 +76,7 @@ namespace BatteryPlugins
                     CancellationToken(cancellationToken);
                     var hidDevices=DeviceList.Local.GetHidDevices()
                         .Where(static device=>Rainbow2Protocol.IsKnownDevice(device.VendorID,device.ProductID))
-                        .Where(DeviceScanner.IsUnsupportedDevice)
+                        .Where(DeviceScanner.IsUsbDevice)
                         .GroupBy(device=>DeviceScanner.ResolveDeviceKey(device,deviceGuids),StringComparer.OrdinalIgnoreCase).ToList();
                     // These are the keys seen in this pass. Profiles whose key is missing are
                     // removed at the end of the pass.

@@ -102,7 +102,7 @@ namespace BatteryPlugins
             return DeviceList.Local.GetHidDevices()
                 .Where(device => IsMonitorDevice(device))
                 .Where(device => !IsExcludedInterface(device))
-                .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                .Where(device => DeviceScanner.IsUsbDevice(device))
                 .GroupBy(device => ResolvePhysicalKey(device), StringComparer.OrdinalIgnoreCase)
                 .Where(group => IsUntrackedGroup(group))
                 .Where(group => !HasExcludedReceiver(group.ToList()))
@@ -537,7 +537,7 @@ namespace BatteryPlugins
                 .Where(device => !IsExcludedInterface(device))
                 .Where(device => _context == null
                                  || !DeviceBatteryRefresher.TryRefreshDevice(_context, DeviceScanner.ResolveDeviceKey(device, confirmedPhysicalKeys), device.VendorID, device.ProductID))
-                .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                .Where(device => DeviceScanner.IsUsbDevice(device))
                 .ToList();
 
             foreach (var device in devices)

@@ -53,7 +53,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             {
                 List<HidDevice> hidDevices = HidSharp.DeviceList.Local.GetHidDevices()
                     .Where(static device => device.VendorID == 13615)
-                    .Where(static device => DeviceScanner.IsUnsupportedDevice(device))
+                    .Where(static device => DeviceScanner.IsUsbDevice(device))
                     .ToList();
 
                 Dictionary<string, List<HidDevice>> groups = GroupDevices(hidDevices, guidsByKey);
@@ -244,7 +244,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             {
                 List<HidDevice> hidDevices = HidSharp.DeviceList.Local.GetHidDevices()
                     .Where(static device => device.VendorID == 13615)
-                    .Where(static device => DeviceScanner.IsUnsupportedDevice(device))
+                    .Where(static device => DeviceScanner.IsUsbDevice(device))
                     .ToList();
 
                 Dictionary<string, List<HidDevice>> groups = GroupDevices(hidDevices, guidsByKey);

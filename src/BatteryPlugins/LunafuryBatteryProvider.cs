@@ -130,7 +130,7 @@ public sealed class LunafuryBatteryProvider : IBatteryProvider
                 List<HidDevice> candidates = DeviceList.Local.GetHidDevices()
                     .Where((HidDevice d) => d.VendorID == 14142)
                     .Where((HidDevice d) => !ProtocolConstants.IsSupportedProduct(d.ProductID))
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .ToList();
                 // Interfaces are grouped per physical device and sorted by score, so group[0] is
                 // the best interface and gives the PID used for identity.
@@ -200,7 +200,7 @@ public sealed class LunafuryBatteryProvider : IBatteryProvider
             try
             {
                 List<HidDevice> candidates = DeviceList.Local.GetHidDevices().Where((HidDevice d) => d.VendorID == 14142).Where((HidDevice d) => !ProtocolConstants.IsSupportedProduct(d.ProductID))
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .ToList();
                 Dictionary<string, List<HidDevice>> groups = GroupByPhysicalDevice(candidates, guids);
                 RemoveIdentifiedDevices(groups, cancellationToken);

@@ -273,7 +273,7 @@ public sealed class PmoBatteryProvider : IBatteryProvider
         ThrowIfStopped(cancellationToken);
         var groups = DeviceList.Local.GetHidDevices()
             .Where(IsPmoDevice)
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, guids), StringComparer.OrdinalIgnoreCase);
         return groups.Select(group => CreateDevice(group, cancellationToken)).ToArray();
     }

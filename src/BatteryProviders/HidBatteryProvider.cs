@@ -212,7 +212,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         // to case.
         return DeviceList.Local.GetHidDevices()
             .Where(d => FrameCodec.IsHeaderValid(d.VendorID, d.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(
                 d => DeviceScanner.CombineKey(
                     PhysicalKeyBuilder.HashVendorId,

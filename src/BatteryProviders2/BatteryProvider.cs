@@ -171,7 +171,7 @@ internal sealed class BatteryProvider : IBatteryProvider
         return DeviceList.Local
             .GetHidDevices()
             .Where(device => SupportedDevices.IsSupported(device.VendorID, device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(
                 device => DeviceScanner.CombineKey(
                     "hid",

@@ -91,7 +91,7 @@ public sealed class DeviceBatteryProvider : IBatteryProvider {
             try {
                 List<HidDevice> detectedDevices = DeviceList.Local.GetHidDevices()
                     .Where(device => device.VendorID == VendorId)
-                    .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                    .Where(device => DeviceScanner.IsUsbDevice(device))
                     .ToList();
 
                 Dictionary<string, List<HidDevice>> detectedGroups = GroupCandidatesByResolvedDeviceId(
@@ -231,7 +231,7 @@ public sealed class DeviceBatteryProvider : IBatteryProvider {
             try {
                 List<HidDevice> detectedDevices = DeviceList.Local.GetHidDevices()
                     .Where(device => device.VendorID == VendorId)
-                    .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                    .Where(device => DeviceScanner.IsUsbDevice(device))
                     .ToList();
 
                 Dictionary<string, List<HidDevice>> detectedGroups = GroupCandidatesByResolvedDeviceId(

@@ -207,7 +207,7 @@ public sealed class FinalmouseBatteryProvider : IBatteryProvider
         return DeviceList.Local
             .GetHidDevices()
             .Where(device => device.VendorID == 13853)
-            .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+            .Where(device => DeviceScanner.IsUsbDevice(device))
             .GroupBy(device => DeviceScanner.CombineKey(StringTable.TL(), DeviceScanner.ResolveDeviceKey(device, physicalKeys)), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 group => group.Key,

@@ -60,7 +60,7 @@ public sealed class FractalBatteryProvider : IBatteryProvider
             // scans.
             List<HidDevice> fractalDevices = hidDevices.GetHidDevices()
                 .Where(static device => device.VendorID == FractalVendorId)
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, interfaceGuidCache), StringComparer.OrdinalIgnoreCase)
                 .Select(static group => group
                     .OrderByDescending(ScoreDevice)
@@ -144,7 +144,7 @@ public sealed class FractalBatteryProvider : IBatteryProvider
             // endpoint the scan picked.
             var hidDevicesById = DeviceList.Local.GetHidDevices()
                 .Where(static device => device.VendorID == FractalVendorId)
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(device => DeviceScanner.CombineKey("HID", DeviceScanner.ResolveDeviceKey(device, interfaceGuidCache)), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     static group => group.Key,

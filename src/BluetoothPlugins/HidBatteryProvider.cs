@@ -56,7 +56,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 // scanned GUIDs, matched case-insensitively like the dictionary.
                 var groups = HidSharp.DeviceList.Local.GetHidDevices()
                     .Where(static d => DeviceProtocol4.IsDeviceMatch(d.VendorID, d.ProductID))
-                    .Where(static m => DeviceScanner.IsUnsupportedDevice(m))
+                    .Where(static m => DeviceScanner.IsUsbDevice(m))
                     .GroupBy(m => DeviceScanner.ResolveDeviceKey(m, deviceGuids),
                         StringComparer.OrdinalIgnoreCase)
                     .ToList();

@@ -123,7 +123,7 @@ public sealed class MouseFeatureProvider : DeviceControlBase, IDeviceControlProv
                 // Only collections whose resolved key equals this device's key (case-insensitive,
                 // like the lock table) are handed to the transport.
                 var retainedDevices = DeviceList.Local.GetHidDevices(43174, 13139)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .Where(device => string.Equals(DeviceScanner.ResolveDeviceKey(device, hidByDeviceId), deviceKey, StringComparison.OrdinalIgnoreCase))
                     .ToList();
                 if (retainedDevices.Count == 0)

@@ -130,7 +130,7 @@ internal sealed class MouseBatteryWatcher : IDisposable
                     .Where(device =>
                         device.ProductID == ProductId &&
                         device.VendorID == VendorId &&
-                        DeviceScanner.IsUnsupportedDevice(device))
+                        DeviceScanner.IsUsbDevice(device))
                     .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, bluetoothDevicePaths), StringComparer.OrdinalIgnoreCase)
                     .ToList();
 

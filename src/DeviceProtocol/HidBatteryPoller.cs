@@ -87,7 +87,7 @@ namespace DeviceProtocol
             // count as one device and share one state.
             var devices = DeviceList.Local.GetHidDevices()
                 .Where(static device => DeviceMapping.IsBlocked(device.VendorID, device.ProductID))
-                .Where(static device => DeviceScanner.IsUnsupportedDevice(device))
+                .Where(static device => DeviceScanner.IsUsbDevice(device))
                 .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, roleIds), StringComparer.OrdinalIgnoreCase)
                 .ToList();
             // Any key in _deviceStates that is missing from this set is removed after the loop.

@@ -165,7 +165,7 @@ namespace DeviceProtocol3
         {
             ct.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
-            HidDevice[] hidDevices = DeviceList.Local.GetHidDevices().Where((HidDevice p0) => LogitechDevices.IsLogitechDevice(p0.VendorID, p0.ProductID)).Where((HidDevice p0) => DeviceScanner.IsUnsupportedDevice(p0)).ToArray();
+            HidDevice[] hidDevices = DeviceList.Local.GetHidDevices().Where((HidDevice p0) => LogitechDevices.IsLogitechDevice(p0.VendorID, p0.ProductID)).Where((HidDevice p0) => DeviceScanner.IsUsbDevice(p0)).ToArray();
             // The GUID scan is skipped when no devices are present, so an empty poll does no
             // scanning.
             var guidByPath = hidDevices.Length == 0 ? new Dictionary<string, Guid>() : await DeviceScanner.ScanGuidsAsync(ct);

@@ -89,7 +89,7 @@ namespace DeviceProtocol3
             ChannelReader.CheckCancellation(cancellationToken);
             var devices = DeviceList.Local.GetHidDevices()
                 .Select(hid => (Hid: hid, Model: ReportProtocol.FindDevice(hid.VendorID, hid.ProductID)))
-                .Where(item => item.Model is not null && DeviceScanner.IsUnsupportedDevice(item.Hid))
+                .Where(item => item.Model is not null && DeviceScanner.IsUsbDevice(item.Hid))
                 .ToArray();
             // Container ids are fetched only when a supported device exists, which avoids the
             // system scan on an empty result.

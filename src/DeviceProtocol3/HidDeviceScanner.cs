@@ -63,7 +63,7 @@ internal sealed class HidDeviceScanner : IDisposable
         // interfaces is handled as one candidate.
         var groups = DeviceList.Local.GetHidDevices()
             .Where(device => ReportValidator.IsMatchingDevice(device.VendorID, device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceGuids), StringComparer.OrdinalIgnoreCase)
             .ToList();
         var presentKeys = groups.Select(group => group.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -43,7 +43,7 @@ public sealed partial class FlydigiBatteryProvider : IBatteryProvider
             {
                 var groups = DeviceList.Local.GetHidDevices()
                     .Where(device => ReceiverProtocol.IsTargetDevice(device.VendorID, device.ProductID) || ReportParser.IsEligibleDevice(device.VendorID, device.ProductID))
-                    .Where(UsbCapture.DeviceScanner.IsUnsupportedDevice)
+                    .Where(UsbCapture.DeviceScanner.IsUsbDevice)
                     .GroupBy(device => UsbCapture.DeviceScanner.ResolveDeviceKey(device, guids), StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 // A refresh for one level (userIndex) keeps every tracker; only a full scan drops

@@ -51,7 +51,7 @@ public sealed class DarmoSharkBatteryProvider : IBatteryProvider
             var deviceGuids = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             await Task.Run(() => ProcessDevices(
                 context,
-                DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUnsupportedDevice),
+                DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUsbDevice),
                 device => DeviceScanner.ResolveDeviceKey(device, deviceGuids),
                 cachedPanelCharge,
                 cancellationToken), cancellationToken).ConfigureAwait(false);

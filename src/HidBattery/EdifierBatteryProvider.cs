@@ -233,7 +233,7 @@ public sealed partial class EdifierBatteryProvider : IBatteryProvider
         // stored in _cache.
         return DeviceList.Local.GetHidDevices()
             .Where(IsSupportedDevice)
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceIds), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 group => DeviceScanner.CombineKey(StringTable.so(), group.Key),

@@ -316,7 +316,7 @@ public sealed class EposBatteryProvider : IBatteryProvider
         {
             var devicePath = device.DevicePath ?? string.Empty;
 
-            if (!DeviceScanner.IsUnsupportedDevice(device))
+            if (!DeviceScanner.IsUsbDevice(device))
             {
                 Logger.Info(StringTable.CHS() + device.ProductID.ToString(StringTable.hW()) + StringTable.Wt() + devicePath);
                 continue;

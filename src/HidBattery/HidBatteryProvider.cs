@@ -1639,7 +1639,7 @@ namespace HidBattery
             return DeviceList.Local.GetHidDevices()
                 .Where(d => d.VendorID == 0x1D57)
                 .Where(d => DeluxProtocol.IsPrimaryProduct(d.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .Where(d => d.GetMaxInputReportLength() >= 5)
                 .GroupBy(d => DeviceScanner.ResolveDeviceKey(d, deviceIds), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
@@ -1659,7 +1659,7 @@ namespace HidBattery
         {
             return DeviceList.Local.GetHidDevices()
                 .Where(d => DeluxProtocol.IsLegacyProduct(d.VendorID, d.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(d => DeviceScanner.ResolveDeviceKey(d, deviceIds), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     g => DeviceScanner.CombineKey(StringTable.LegacyKeyPrefix(), g.Key),
@@ -1674,7 +1674,7 @@ namespace HidBattery
         {
             return DeviceList.Local.GetHidDevices()
                 .Where(d => DeluxProtocol.IsThirdProduct(d.VendorID, d.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(d => GetThirdDeviceKey(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     g => g.Key,
@@ -1689,7 +1689,7 @@ namespace HidBattery
         {
             return DeviceList.Local.GetHidDevices()
                 .Where(d => DeluxProtocol.IsVariantProduct(d.VendorID, d.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(d => DeviceScanner.ResolveDeviceKey(d, deviceIds), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     g => DeviceScanner.CombineKey(StringTable.VariantKeyPrefix(), g.Key),

@@ -260,7 +260,7 @@ namespace HidBattery
             IReadOnlyDictionary<string, Guid> bluetoothMap) =>
             DeviceList.Local.GetHidDevices()
                 .Where(device => device.VendorID == 6421 && DarmoSharkProtocol.IsSupportedProduct(device.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(device =>
                     DeviceScanner.CombineKey(StringTable.TF(), DeviceScanner.ResolveDeviceKey(device, bluetoothMap)),
                     StringComparer.OrdinalIgnoreCase)

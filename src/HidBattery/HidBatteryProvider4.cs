@@ -82,7 +82,7 @@ namespace HidBattery
             {
                 var devices = DeviceList.Local.GetHidDevices()
                     .Where(device => device.VendorID == VendorId)
-                    .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                    .Where(device => DeviceScanner.IsUsbDevice(device))
                     .ToList();
                 var groupedDevices = GroupDevices(devices, aliases);
                 Logger.Info($"Probing {groupedDevices.Count} logical Dareu candidate(s) across {devices.Count} HID interface(s) for VID 0x{VendorId:X4}.");
@@ -197,7 +197,7 @@ namespace HidBattery
             {
                 var devices = DeviceList.Local.GetHidDevices()
                     .Where(device => device.VendorID == VendorId)
-                    .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                    .Where(device => DeviceScanner.IsUsbDevice(device))
                     .ToList();
                 var groupedDevices = GroupDevices(devices, aliases);
 

@@ -52,7 +52,7 @@ public sealed class HidBatteryProvider5 : IBatteryProvider, IDisposable
         // Devices must pass both the unsupported-device filter and the catalog check before they
         // are wrapped together with their resolved key.
         return DeviceList.Local.GetHidDevices()
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .Where(device => DeviceCatalog2.IsKnown(device.ProductID, device.VendorID))
             .Select<HidDevice, IHidDevice>(device => new Y(device, DeviceScanner.ResolveDeviceKey(device, guids)))
             .ToArray();

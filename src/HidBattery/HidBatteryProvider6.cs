@@ -51,7 +51,7 @@ public sealed class HidBatteryProvider6 : IBatteryProvider
                 ThrowIfCancelled(cancellationToken);
                 var devices = DeviceList.Local.GetHidDevices()
                     .Where(device => KnownDevices.MatchesVendorProduct(device.VendorID, device.ProductID))
-                    .Where(UsbCapture.DeviceScanner.IsUnsupportedDevice)
+                    .Where(UsbCapture.DeviceScanner.IsUsbDevice)
                     .GroupBy(device => UsbCapture.DeviceScanner.ResolveDeviceKey(device, modelGuids), StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 // The set of active keys is taken before the loop, so every group seen in this

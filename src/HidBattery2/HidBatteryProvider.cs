@@ -1213,7 +1213,7 @@ namespace HidBattery2
             {
                 devices = DeviceList.Local.GetHidDevices(13623)
                     .Where(device => device.ProductID == 4158 || device.ProductID == 4176)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .OrderByDescending(device => ScoreDevice(device, StandardProfile))
                     .ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase)
                     .ToList();
@@ -1690,7 +1690,7 @@ namespace HidBattery2
                     : DeviceList.Local.GetHidDevices(13623, profile.ProductId);
 
                 devices = matches
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .OrderByDescending(device => ScoreDevice(device, profile))
                     .ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase)
                     .ToList();

@@ -78,7 +78,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 .Where(device => device.VendorID == VendorId)
                 .Where(device => !IsBatteryProtocol3Device(device))
                 .Where(device => IsTogarXInputPad(device))
-                .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                .Where(device => DeviceScanner.IsUsbDevice(device))
                 .ToList();
 
             // Several HID collections can share one physical device key. Only the highest-scoring
@@ -167,7 +167,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 .Where(device => device.VendorID == VendorId)
                 .Where(device => !IsBatteryProtocol3Device(device))
                 .Where(device => IsTogarXInputPad(device))
-                .Where(device => DeviceScanner.IsUnsupportedDevice(device))
+                .Where(device => DeviceScanner.IsUsbDevice(device))
                 .GroupBy(device => DeviceScanner.CombineKey(UsbConstants.XInput, DeviceScanner.ResolveDeviceKey(device, shareReportIds)), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.OrderByDescending(PriorityScore).ThenBy(device => device.ProductID).ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase).First(), StringComparer.OrdinalIgnoreCase);
 

@@ -59,7 +59,7 @@ public sealed class BatteryProvider3 : IBatteryProvider, IDisposable
         {
             var discoveries = DeviceList.Local.GetHidDevices()
                 .Where(static device => SteamControllerProtocol.IsExpectedDevice(device.VendorID, device.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .Where(static device => device.GetMaxInputReportLength() >= 15)
                 .Select(device => SteamControllerProtocol.TryParseEndpoint(device.DevicePath, out var slot)
                     ? new DeviceCandidate(device, DeviceScanner.ResolveDeviceKey(device, guidsByKey), slot)

@@ -64,7 +64,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 ThrowIfCancelled(input2);
                 var _Devices = DeviceList.Local.GetHidDevices()
                     .Where(_Device => WeikavProtocol.IsSupportedDevice(_Device.VendorID, _Device.ProductID))
-                    .Where(_Device => DeviceScanner.IsUnsupportedDevice(_Device))
+                    .Where(_Device => DeviceScanner.IsUsbDevice(_Device))
                     .GroupBy(_Device => DeviceScanner.ResolveDeviceKey(_Device, _DeviceGuids), StringComparer.OrdinalIgnoreCase)
                     .ToList();
 

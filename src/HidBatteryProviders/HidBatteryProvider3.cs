@@ -120,12 +120,12 @@ namespace HidBatteryProviders
         {
             try
             {
-                // Only interfaces with vendor ID 0x36A7 that DeviceScanner.IsUnsupportedDevice
+                // Only interfaces with vendor ID 0x36A7 that DeviceScanner.IsUsbDevice
                 // accepts are considered.
                 var protocolDevices =
                     HidSharp.DeviceList.Local.GetHidDevices()
                         .Where(device => device.VendorID == 0x36A7)
-                        .Where(DeviceScanner.IsUnsupportedDevice)
+                        .Where(DeviceScanner.IsUsbDevice)
                         .ToList();
 
                 var groups =
@@ -298,7 +298,7 @@ namespace HidBatteryProviders
                 var protocolDevices =
                     HidSharp.DeviceList.Local.GetHidDevices()
                         .Where(device => device.VendorID == 0x36A7)
-                        .Where(DeviceScanner.IsUnsupportedDevice)
+                        .Where(DeviceScanner.IsUsbDevice)
                         .ToList();
 
                 var groups =

@@ -251,12 +251,12 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
         return await Task.Run<IReadOnlyList<HidCandidate>>(() =>
         {
             ThrowIfCanceled(cancellationToken);
-            // Devices pass the catalog check and DeviceScanner.IsUnsupportedDevice, then are
+            // Devices pass the catalog check and DeviceScanner.IsUsbDevice, then are
             // grouped by physical key case-insensitively so several interfaces of one device form
             // one candidate.
             var groups = DeviceList.Local.GetHidDevices()
                 .Where(device => DeviceCatalog.IsSupported(device.VendorID, device.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceGuids), StringComparer.OrdinalIgnoreCase)
                 .ToArray();
             // Fingerprints of keys that vanished are dropped so a returning device logs its

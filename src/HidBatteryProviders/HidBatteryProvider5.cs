@@ -323,9 +323,8 @@ namespace HidBatteryProviders
             foreach (var device in HidSharp.DeviceList.Local.GetHidDevices().Where(device => device.VendorID == 0x054C))
             {
                 var devicePath = device.DevicePath ?? string.Empty;
-                // IsUnsupportedDevice returning false is what leads to the skip here. Follow the
-                // method's actual result, not its name.
-                if (!DeviceScanner.IsUnsupportedDevice(device))
+                // Interfaces that are not attached over USB (Bluetooth ones) are skipped here.
+                if (!DeviceScanner.IsUsbDevice(device))
                 {
                     Logger.Debug($"Skipping HID interface: product {device.ProductID:X4}, path {devicePath}");
                 }

@@ -60,7 +60,7 @@ namespace HidBatteryProviders
                 // semaphore stays held until that work finishes.
                 await Task.Run(() => ScanDevices(
                     context,
-                    DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUnsupportedDevice),
+                    DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUsbDevice),
                     device => DeviceScanner.ResolveDeviceKey(device, guids),
                     reportedValue,
                     cancellationToken), cancellationToken).ConfigureAwait(false);

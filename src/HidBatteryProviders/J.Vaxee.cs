@@ -52,7 +52,7 @@ namespace HidBatteryProviders
                 {
                     var hidDevices = DeviceList.Local.GetHidDevices()
                         .Where(d => d.VendorID == VendorId)
-                        .Where(DeviceScanner.IsUnsupportedDevice)
+                        .Where(DeviceScanner.IsUsbDevice)
                         .ToList();
 
                     var endpointGroups = BuildEndpointGroups(hidDevices, guidCache);
@@ -136,7 +136,7 @@ namespace HidBatteryProviders
                 {
                     var hidDevices = DeviceList.Local.GetHidDevices()
                         .Where(d => d.VendorID == VendorId)
-                        .Where(DeviceScanner.IsUnsupportedDevice)
+                        .Where(DeviceScanner.IsUsbDevice)
                         .ToList();
 
                     var endpointGroups = BuildEndpointGroups(hidDevices, guidCache);

@@ -484,7 +484,7 @@ public sealed class SteelSeriesBatteryProvider : IBatteryProvider
         // OrderCandidates.
         return HeadsetProtocol.SupportedProductIds
           .SelectMany(productId => HidSharp.DeviceList.Local.GetHidDevices(0x1038, productId))
-          .Where(DeviceScanner.IsUnsupportedDevice)
+          .Where(DeviceScanner.IsUsbDevice)
           .GroupBy(device => GetPhysicalGroupKey(device, physicalKeys), StringComparer.OrdinalIgnoreCase)
           .ToDictionary(
             g => g.Key,

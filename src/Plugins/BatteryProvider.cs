@@ -330,7 +330,7 @@ namespace Plugins
             // marker become candidates; other receiver interfaces are dropped.
             List<OmniCandidate> candidates = DeviceCatalog2.PrimaryProductIds
                 .SelectMany(pid => deviceList.GetHidDevices(VendorId, pid))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .Where(device => !string.IsNullOrWhiteSpace(device.DevicePath))
                 .GroupBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
@@ -672,9 +672,9 @@ namespace Plugins
 
         private static bool IsCandidate(HidDevice device, bool requireInputCapability)
         {
-            // Only devices that DeviceScanner.IsUnsupportedDevice accepts, with a non-blank path,
+            // Only devices that DeviceScanner.IsUsbDevice accepts, with a non-blank path,
             // qualify; requireInputCapability adds the interface path check.
-            if (!DeviceScanner.IsUnsupportedDevice(device))
+            if (!DeviceScanner.IsUsbDevice(device))
             {
                 return false;
             }

@@ -70,7 +70,7 @@ public sealed class BatteryProvider2 : IBatteryProvider
         {
             var devices = DeviceList.Local.GetHidDevices()
                 .Where(device => BurstProCommands.IsSupportedDevice(device.VendorID, device.ProductID))
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .OrderByDescending(CandidateScore)
                 .ThenBy(device => device.ProductID)
                 .ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase)

@@ -40,7 +40,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                 List<HidDevice> candidates = DeviceList.Local.GetHidDevices()
                     .Where(device => device.VendorID == 13652)
                     .Where(IsTargetProduct)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceGuids), StringComparer.OrdinalIgnoreCase)
                     .Select(group => group.OrderByDescending(ScoreDevice)
                         .ThenBy(device => device.ProductID)
@@ -127,7 +127,7 @@ public sealed class BatteryProvider3 : IBatteryProvider
                 Dictionary<string, HidDevice> present = (from device in DeviceList.Local.GetHidDevices()
                     where device.VendorID == 13652
                     where IsTargetProduct(device)
-                    where DeviceScanner.IsUnsupportedDevice(device)
+                    where DeviceScanner.IsUsbDevice(device)
                     select device).GroupBy(device => DeviceScanner.CombineKey(StringTable.tB(), DeviceScanner.ResolveDeviceKey(device, deviceGuids)), StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.OrderByDescending(ScoreDevice).ThenBy(device => device.ProductID).ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase).First(), StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, DeviceState> item in devices)
                 {

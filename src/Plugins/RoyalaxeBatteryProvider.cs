@@ -21,7 +21,7 @@ namespace Plugins {
             var profileGuids = await UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             void RefreshDevices() {
                 try {
-                    var devices = HidSharp.DeviceList.Local.GetHidDevices().Where(x => x.VendorID == 9639).Where(UsbCapture.DeviceScanner.IsUnsupportedDevice).ToList();
+                    var devices = HidSharp.DeviceList.Local.GetHidDevices().Where(x => x.VendorID == 9639).Where(UsbCapture.DeviceScanner.IsUsbDevice).ToList();
                     var groups = GroupDevices(devices, profileGuids);
                     EasyBluetooth.Services.Logger.Log(string.Concat(Localization.StringTable.GetString12791(), 9639.ToString(Localization.StringTable.GetString824()), Localization.StringTable.GetCachedString12636(), devices.Count, Localization.StringTable.GetCachedString12584(), groups.Count), Localization.StringTable.GetCachedString12551(), Localization.StringTable.GetString9869());
                     var knownKeys = new System.Collections.Generic.HashSet<string>(groups.Keys, System.StringComparer.OrdinalIgnoreCase);
@@ -80,7 +80,7 @@ namespace Plugins {
             var profileGuids = await UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             void RefreshKnownDevices() {
                 try {
-                    var devices = HidSharp.DeviceList.Local.GetHidDevices().Where(x => x.VendorID == 9639).Where(UsbCapture.DeviceScanner.IsUnsupportedDevice).ToList();
+                    var devices = HidSharp.DeviceList.Local.GetHidDevices().Where(x => x.VendorID == 9639).Where(UsbCapture.DeviceScanner.IsUsbDevice).ToList();
                     var groups = GroupDevices(devices, profileGuids);
                     // This loop walks only devices already tracked by a scan. New hardware found
                     // here is grouped but not added until the next StartScanAsync.

@@ -48,7 +48,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
             {
                 var groups = DeviceList.Local.GetHidDevices()
                     .Where(device => ProbeProtocol.IsSupportedDevice(device.VendorID, device.ProductID))
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceGuids), StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 var hashSet = groups.Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -50,7 +50,7 @@ public sealed class BatteryProvider : IBatteryProvider
             .Where(device => App.Devices.DeviceRegistry.IsSupportedProfile(
                 device.VendorID,
                 device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .Select<HidDevice, DeviceBase>(hidDevice => new HidDeviceConnection(
                 hidDevice,
                 DeviceScanner.ResolveDeviceKey(hidDevice, idMap)))

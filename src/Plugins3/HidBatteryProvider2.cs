@@ -88,7 +88,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 // Interfaces of one physical device share a key, so each group becomes one record.
                 var groups = DeviceList.Local.GetHidDevices()
                     .Where(device => LangtuProtocol.IsKnownIds(device.VendorID, device.ProductID))
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, savedIds), StringComparer.OrdinalIgnoreCase)
                     .ToList();
 

@@ -272,7 +272,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
     {
         return DeviceList.Local.GetHidDevices()
             .Where((HidDevice device) => device.VendorID == 13869)
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy((HidDevice device) => DeviceScanner.CombineKey(StringTable.tq(), DeviceScanner.ResolveDeviceKey(device, matchIds)), StringComparer.OrdinalIgnoreCase)
             .ToDictionary((IGrouping<string, HidDevice> group) => group.Key, (IGrouping<string, HidDevice> group) => group.OrderByDescending(ComputeDeviceScore).ThenBy((HidDevice device) => device.ProductID).ThenBy((HidDevice device) => device.DevicePath, StringComparer.OrdinalIgnoreCase).ToList(), StringComparer.OrdinalIgnoreCase);
     }

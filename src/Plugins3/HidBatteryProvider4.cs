@@ -1242,7 +1242,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider, IDisposable
     {
         return DeviceList.Local.GetHidDevices()
             .Where(IsIncottDevice)
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceGuids), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 group => group.Key,

@@ -57,7 +57,7 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
         // Each group is sorted by path, so the slot task tries interfaces in a stable order.
         return DeviceList.Local.GetHidDevices()
             .Where(device => device.VendorID == 12994 && (device.ProductID == 36 || device.ProductID == 39))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, physicalKeys), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.OrderBy(device => device.DevicePath).ToList(), StringComparer.OrdinalIgnoreCase);
     }
@@ -695,7 +695,7 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
         return DeviceList.Local.GetHidDevices()
             .Where(device => device.VendorID == InphicVendorId)
             .Where(device => !IsStableDt2(device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .Where(device => device.GetMaxInputReportLength() >= MinInputReportLength)
             .GroupBy(device => DeviceScanner.CombineKey(StringTable.tQ(), DeviceScanner.ResolveDeviceKey(device, physicalKeys)), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.OrderBy(device => device.ProductID).ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase).ToList(), StringComparer.OrdinalIgnoreCase);

@@ -106,7 +106,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
         // Collections of one unit that share a PID land in one group, and the match ignores case.
         var groups = devices
             .Where(static device =>
-                KnownDevices.IsVendorPid(device.VendorID, device.ProductID) && DeviceScanner.IsUnsupportedDevice(device)
+                KnownDevices.IsVendorPid(device.VendorID, device.ProductID) && DeviceScanner.IsUsbDevice(device)
             )
             .GroupBy(device => $"{physicalKeyFor(device)}:{device.ProductID:x4}", StringComparer.OrdinalIgnoreCase)
             .ToArray();

@@ -67,7 +67,7 @@ public sealed class ReceiverBatteryProvider : IBatteryProvider
             {
                 var hidDevices = HidSharp.DeviceList.Local.GetHidDevices()
                     .Where(candidate => candidate.VendorID == 0x17EF)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .ToList();
                 var interfacesByPhysicalKey = GroupInterfacesByPhysicalKey(hidDevices, pnpNames);
 
@@ -146,7 +146,7 @@ public sealed class ReceiverBatteryProvider : IBatteryProvider
             {
                 var hidDevices = HidSharp.DeviceList.Local.GetHidDevices()
                     .Where(candidate => candidate.VendorID == 0x17EF)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .ToList();
                 var interfacesByPhysicalKey = GroupInterfacesByPhysicalKey(hidDevices, pnpNames);
 

@@ -298,7 +298,7 @@ internal sealed class HidBatteryScanner
 		{
 			ThrowIfCancelled(cancellationToken);
 			Dictionary<string, Guid> containerIds = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			return await Task.Run(() => CollectBatteryNames(context, DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUnsupportedDevice), (HidDevice device) => DeviceScanner.ResolveDeviceKey(device, containerIds), levelHint, cancellationToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			return await Task.Run(() => CollectBatteryNames(context, DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUsbDevice), (HidDevice device) => DeviceScanner.ResolveDeviceKey(device, containerIds), levelHint, cancellationToken), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{

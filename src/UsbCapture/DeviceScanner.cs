@@ -92,7 +92,7 @@ public static class DeviceScanner
     /// over USB (wired or a 2.4G receiver), false for Bluetooth HID interfaces, which the Bluetooth
     /// providers read.
     /// </summary>
-    public static bool IsUnsupportedDevice(HidDevice device)
+    public static bool IsUsbDevice(HidDevice device)
     {
         var path = device?.DevicePath;
         if (string.IsNullOrEmpty(path))

@@ -72,7 +72,7 @@ public sealed class Agm535RBatteryProvider : IBatteryProvider
                 // is one receiver with several candidate interfaces.
                 var groups = DeviceList.Local.GetHidDevices()
                     .Where(device => DeviceIds.IsSupportedDevice(device.VendorID, device.ProductID))
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .GroupBy(
                         device => DeviceScanner.ResolveDeviceKey(
                             device,

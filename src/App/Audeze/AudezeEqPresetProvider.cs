@@ -131,7 +131,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
                 var hidDevice = DeviceList.Local
                     .GetHidDevices()
                     .Where(d => HeadsetCatalogProtocol.IsSupported(d.VendorID, d.ProductID))
-                    .Where(UsbCapture.DeviceScanner.IsUnsupportedDevice)
+                    .Where(UsbCapture.DeviceScanner.IsUsbDevice)
                     .Where(d => string.Equals(
                         deviceId,
                         UsbCapture.DeviceScanner.CombineKey("", UsbCapture.DeviceScanner.ResolveDeviceKey(d, cachedPaths)),

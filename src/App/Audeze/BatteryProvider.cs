@@ -76,7 +76,7 @@ namespace App.Audeze
                         // compare case-insensitively to match the cache.
                         var deviceGroups = DeviceList.Local.GetHidDevices()
                             .Where(static device => U.A(device.VendorID, device.ProductID))
-                            .Where(DeviceScanner.IsUnsupportedDevice)
+                            .Where(DeviceScanner.IsUsbDevice)
                             .GroupBy(
                                 device => DeviceScanner.CombineKey(StringTable.UF(), DeviceScanner.ResolveDeviceKey(device, guidsByPath)),
                                 StringComparer.OrdinalIgnoreCase)

@@ -69,7 +69,7 @@ namespace App.Aula {
                     // Reconcile.
                     var endpointGroups = DeviceList.Local.GetHidDevices()
                         .Where( d => KunPengProtocol.IsKnownDevice(d.VendorID, d.ProductID) )
-                        .Where(global::UsbCapture.DeviceScanner.IsUnsupportedDevice)
+                        .Where(global::UsbCapture.DeviceScanner.IsUsbDevice)
                         .GroupBy( d => new DeviceKey(
                             global::UsbCapture.DeviceScanner.ResolveDeviceKey(d, containerByPath),
                             (ushort)d.ProductID

@@ -42,7 +42,7 @@ internal sealed class DeviceScanner
             global::Core.PauseGate.ThrowIfDisallowed();
             var array = (from v in DeviceList.Local.GetHidDevices()
                     where BatteryProtocol2.TryGetModel(v.VendorID, v.ProductID, out _)
-                    where global::UsbCapture.DeviceScanner.IsUnsupportedDevice(v)
+                    where global::UsbCapture.DeviceScanner.IsUsbDevice(v)
                     select v)
                 .GroupBy(v => (Physical: global::UsbCapture.DeviceScanner.ResolveDeviceKey(v, devicePhysical), Pid: (ushort)v.ProductID))
                 .ToArray();

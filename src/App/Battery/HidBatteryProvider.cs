@@ -994,7 +994,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
     /// <summary>
     /// Keeps only the one vendor ID and drops four receiver PIDs listed by name here, then defers
-    /// the last check to DeviceScanner.IsUnsupportedDevice.
+    /// the last check to DeviceScanner.IsUsbDevice.
     /// </summary>
     private static bool IsTargetDevice(HidDevice device)
     {
@@ -1003,7 +1003,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
             && device.ProductID != ExcludedReceiverPid0734
             && device.ProductID != ExcludedReceiverPid0725
             && device.ProductID != ExcludedReceiverPid073D
-            && DeviceScanner.IsUnsupportedDevice(device);
+            && DeviceScanner.IsUsbDevice(device);
     }
 
     private static bool HasReportCapacity(HidDevice device)

@@ -214,7 +214,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
     {
         return DeviceList.Local.GetHidDevices()
             .Where(static device => VendorRules.A(device.VendorID, device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.CombineKey(StringTable.uF(), DeviceScanner.ResolveDeviceKey(device, deviceGuids)), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 static group => group.Key,

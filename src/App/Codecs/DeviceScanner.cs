@@ -31,7 +31,7 @@ internal static class DeviceScanner
         // Keeps only devices that the UsbCapture filter accepts and whose vendor and product IDs
         // are in either the legacy or the modern range of Protocol2.
         foreach (HidDevice device in from d in DeviceList.Local.GetHidDevices()
-                                     where global::UsbCapture.DeviceScanner.IsUnsupportedDevice(d)
+                                     where global::UsbCapture.DeviceScanner.IsUsbDevice(d)
                                      where Protocol2.IsLegacyDevice(d.VendorID, d.ProductID)
                                          || Protocol2.IsModernDevice(d.VendorID, d.ProductID)
                                      select d

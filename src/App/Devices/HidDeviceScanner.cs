@@ -28,7 +28,7 @@ internal static class HidDeviceScanner {
         var infos = new List<DeviceDescriptor>();
         var candidates = DeviceList.Local
             .GetHidDevices(vendorID: 0x0ECB)
-            .Where(DeviceScanner.IsUnsupportedDevice);
+            .Where(DeviceScanner.IsUsbDevice);
 
         foreach (var candidate in candidates) {
             // Runs once per candidate before any descriptor is read.

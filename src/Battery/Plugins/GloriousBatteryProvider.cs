@@ -54,7 +54,7 @@ namespace Battery.Plugins
                     List<HidDevice> hidDevices = (from d in DeviceList.Local.GetHidDevices()
                      where d.VendorID == VendorId
                      where IsSupportedPid((ushort)d.ProductID)
-                     where DeviceScanner.IsUnsupportedDevice(d)
+                     where DeviceScanner.IsUsbDevice(d)
                      select d).ToList();
                     Dictionary<string, List<HidDevice>> candidates = GroupPhysicalCandidates(hidDevices, guidsByKey);
                     Logger.Info($"[Glorious] 枚挙完了 vid=0x{VendorId:X4} HID={hidDevices.Count} 件, 物理デバイス={candidates.Count} 件.", "Refresh", SourceKey);
@@ -134,7 +134,7 @@ namespace Battery.Plugins
                     List<HidDevice> source = (from d in DeviceList.Local.GetHidDevices()
                      where d.VendorID == VendorId
                      where IsSupportedPid((ushort)d.ProductID)
-                     where DeviceScanner.IsUnsupportedDevice(d)
+                     where DeviceScanner.IsUsbDevice(d)
                      select d).ToList();
                     Dictionary<string, List<HidDevice>> candidates = GroupPhysicalCandidates(source, guidsByKey);
                     foreach (KeyValuePair<string, DeviceEntry> item in _devices)

@@ -108,7 +108,7 @@ internal sealed class HidBatteryProvider : IBatteryProvider
         */
         hidDevices = hidDevices.Where(x => HyperXProtocol.IsHyperXId(x.VendorID, x.ProductID));
 
-        hidDevices = hidDevices.Where(x => DeviceScanner.IsUnsupportedDevice(x));
+        hidDevices = hidDevices.Where(x => DeviceScanner.IsUsbDevice(x));
 
         /**
         <summary>Group devices by name.</summary>

@@ -63,7 +63,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             IEnumerable<HidDevice> candidates = DeviceList.Local.GetHidDevices()
                 .Where(device => device.VendorID == VendorId)
                 .Where(IsCandidate)
-                .Where(DeviceScanner.IsUnsupportedDevice);
+                .Where(DeviceScanner.IsUsbDevice);
 
             // Interfaces that resolve to the same key are collapsed into one device, which is then
             // chosen by SelectPreferredDevice. The resulting list is ordered so the probe limit
@@ -186,7 +186,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
             IEnumerable<HidDevice> candidates = DeviceList.Local.GetHidDevices()
                 .Where(device => device.VendorID == VendorId)
                 .Where(IsCandidate)
-                .Where(DeviceScanner.IsUnsupportedDevice);
+                .Where(DeviceScanner.IsUsbDevice);
 
             Dictionary<string, HidDevice> devices = candidates
                 .GroupBy(

@@ -59,7 +59,7 @@ namespace Battery.Plugins
             {
                 List<HidDevice> devices = DeviceList.Local.GetHidDevices()
                     .Where(d => d.VendorID == VendorId)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .ToList();
                 Dictionary<string, List<HidDevice>> groups = GroupDevices(devices, deviceGuids);
                 Logger.Info($"{StringTable.Cvd()}{VendorId.ToString(StringTable.hW())}{StringTable.GetCachedString12609()}{devices.Count}{StringTable.GetCachedString12610()}{groups.Count}", StringTable.GetCachedString12551(), StringTable.Cem(), 49);
@@ -126,7 +126,7 @@ namespace Battery.Plugins
             {
                 List<HidDevice> devices = DeviceList.Local.GetHidDevices()
                     .Where(d => d.VendorID == VendorId)
-                    .Where(DeviceScanner.IsUnsupportedDevice)
+                    .Where(DeviceScanner.IsUsbDevice)
                     .ToList();
                 Dictionary<string, List<HidDevice>> groups = GroupDevices(devices, deviceGuids);
 

@@ -62,7 +62,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
             {
                 var hidDevices = DeviceList.Local.GetHidDevices()
                     .Where(d => ProtocolFrames.IsExpectedIds(d.VendorID, d.ProductID) || DeviceLookup.IsKnownDevice(d.VendorID, d.ProductID))
-                    .Where(DeviceScanner.IsUnsupportedDevice);
+                    .Where(DeviceScanner.IsUsbDevice);
                 var pidCandidates = hidDevices
                     .Select(d => new DeviceTuple<HidDevice, string, string>(d, GetProductName(d), DeviceScanner.ResolveDeviceKey(d, instanceIds)))
                     .ToList();

@@ -29,9 +29,9 @@ public class DeviceKeyTests
     [Fact]
     public void ProvidersTakeUsbInterfacesAndLeaveBluetoothOnesToTheBluetoothProviders()
     {
-        Assert.True(DeviceScanner.IsUnsupportedDevice(new FakeHid(UsbCol1)));
-        Assert.False(DeviceScanner.IsUnsupportedDevice(new FakeHid(ClassicBt)));
-        Assert.False(DeviceScanner.IsUnsupportedDevice(new FakeHid(Ble)));
+        Assert.True(DeviceScanner.IsUsbDevice(new FakeHid(UsbCol1)));
+        Assert.False(DeviceScanner.IsUsbDevice(new FakeHid(ClassicBt)));
+        Assert.False(DeviceScanner.IsUsbDevice(new FakeHid(Ble)));
     }
 
     [Fact]

@@ -831,7 +831,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
     {
         return DeviceList.Local.GetHidDevices()
             .Where(device => AulaProtocol.IsSupportedDevice(device.VendorID, device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(device => DeviceScanner.CombineKey(GetModelKeyPrefix(device), DeviceScanner.ResolveDeviceKey(device, guidMap)), StringComparer.OrdinalIgnoreCase)
             .Where(group => !group.Any(device => Mk87ProDevice.IsMk87ProUsbId(device.VendorID, device.ProductID)
                 && DeviceLookup.FindDevices(device.VendorID, device.ProductID, GetProductName(device)).Count != 0))
@@ -853,7 +853,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
         {
             var identity = DeviceIdentityCatalog.Find(device.VendorID, device.ProductID);
 
-            if (identity is null || !DeviceScanner.IsUnsupportedDevice(device)
+            if (identity is null || !DeviceScanner.IsUsbDevice(device)
                 || identity.Family == ChannelKind.Busy && ProductCatalog.IsKnownProductCodeAndName(device.ProductID, GetProductName(device)))
             {
                 continue;
@@ -872,7 +872,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
         return DeviceList.Local.GetHidDevices()
             .Where(device => device.VendorID == 0x1D57)
             .Where(device => AulaProtocol.Dongle.IsProductId(device.ProductID))
-            .Where(DeviceScanner.IsUnsupportedDevice)
+            .Where(DeviceScanner.IsUsbDevice)
             .Where(device => device.GetMaxInputReportLength() >= 5)
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, guidMap), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(

@@ -87,7 +87,7 @@ public sealed class BatteryProvider : IBatteryProvider
         List<IGrouping<string, HidDevice>> accessoryGroups = DeviceList.Local.GetHidDevices()
             .Where(device =>
                 Ck721Device.IsCkDevice(device.VendorID, device.ProductID) &&
-                DeviceScanner.IsUnsupportedDevice(device))
+                DeviceScanner.IsUsbDevice(device))
             .GroupBy(
                 device => DeviceScanner.ResolveDeviceKey(device, legacyIdentities),
                 StringComparer.OrdinalIgnoreCase)

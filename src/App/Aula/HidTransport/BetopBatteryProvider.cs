@@ -261,7 +261,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
     private static List<HidDevice> DiscoverListedControllers()
         => DeviceList.Local.GetHidDevices()
             .Where(static d => d.VendorID == ReceiverVendorId && d.ProductID == ReceiverProductId)
-            .Where(UsbCapture.DeviceScanner.IsUnsupportedDevice)
+            .Where(UsbCapture.DeviceScanner.IsUsbDevice)
             .OrderByDescending(static d => d.GetMaxOutputReportLength() >= 8)
             .ThenBy(static d => d.DevicePath, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -269,7 +269,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
     private static List<HidDevice> DiscoverPresentControllers()
         => DeviceList.Local.GetHidDevices()
             .Where(static d => d.VendorID == ControllerVendorId && d.ProductID == ControllerProductId)
-            .Where(UsbCapture.DeviceScanner.IsUnsupportedDevice)
+            .Where(UsbCapture.DeviceScanner.IsUsbDevice)
             .ToList();
 
     private static Dictionary<string, List<HidDevice>> GroupByPhysicalKey(

@@ -59,7 +59,7 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
         // HID enumeration and report reads block, so they run on the thread pool rather than the
         // caller's thread.
         await Task.Run(() => ProcessDevices(context,
-            DeviceList.Local.GetHidDevices().Where(global::UsbCapture.DeviceScanner.IsUnsupportedDevice),
+            DeviceList.Local.GetHidDevices().Where(global::UsbCapture.DeviceScanner.IsUsbDevice),
             device => global::UsbCapture.DeviceScanner.ResolveDeviceKey(device, deviceIds),
             scanIntervalSeconds, cancellationToken), cancellationToken).ConfigureAwait(false);
     }

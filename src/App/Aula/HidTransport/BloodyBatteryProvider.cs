@@ -60,7 +60,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
     {
         ThrowIfCancellationRequested(cancellationToken);
         var groups = DeviceList.Local.GetHidDevices()
-            .Where(device => HeadsetProtocol.IsVendorId(device.VendorID) && DeviceScanner.IsUnsupportedDevice(device))
+            .Where(device => HeadsetProtocol.IsVendorId(device.VendorID) && DeviceScanner.IsUsbDevice(device))
             .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, containerIds), StringComparer.OrdinalIgnoreCase)
             .ToList();
         var seen = groups.Select(group => group.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);

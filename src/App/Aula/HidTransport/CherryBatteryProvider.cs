@@ -94,7 +94,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             // that key keeps exactly one interface per device, chosen by SelectPreferredDevice.
             var devices = DeviceList.Local.GetHidDevices()
                 .Where(device => device.VendorID == CherryVendorId)
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(
                     device => DeviceScanner.ResolveDeviceKey(device, instanceGuids),
                     StringComparer.OrdinalIgnoreCase)
@@ -219,7 +219,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         {
             var devices = DeviceList.Local.GetHidDevices()
                 .Where(device => device.VendorID == CherryVendorId)
-                .Where(DeviceScanner.IsUnsupportedDevice)
+                .Where(DeviceScanner.IsUsbDevice)
                 .GroupBy(
                     device => DeviceScanner.CombineKey(
                         CherryDeviceIdPrefix,

@@ -55,7 +55,7 @@ internal sealed class BatteryScanner {
 		// device are probed together as a single entry.
 		var list = DeviceProfiles.RazerBatteryProvider.EnumerateHidDevices()
 			.Where(device => BarracudaConstants.IsBarracuda(device.VendorID, device.ProductID))
-			.Where(DeviceScanner.IsUnsupportedDevice)
+			.Where(DeviceScanner.IsUsbDevice)
 			.Where(device => !string.IsNullOrWhiteSpace(device.DevicePath))
 			.GroupBy(device => DeviceScanner.ResolveDeviceKey(device, guidMap), StringComparer.OrdinalIgnoreCase)
 			.ToList();
