@@ -261,7 +261,7 @@ namespace EasyBluetooth
         {
             try
             {
-                if (deviceScanner == null)
+                if (lightingKeepAlive == null)
                 {
                     return;
                 }
@@ -286,7 +286,7 @@ namespace EasyBluetooth
                 // Uses the selected profile when its Id is present and falls back to the first
                 // one. A stale SelectedProfileId therefore still restores something.
                 var profile = state.Profiles.FirstOrDefault(p => p.Id == state.SelectedProfileId) ?? state.Profiles[0];
-                deviceScanner.ApplyProfile(profile);
+                lightingKeepAlive.ApplyProfile(profile);
                 Logger.Info($"{StringTable.ProfileAppliedPrefix()}{deviceKey}{StringTable.ProfileNameLabel()}{profile.Name}{StringTable.LightingEnabledLabel()}{profile.LightingEnabled}{StringTable.KeepStaticColorLabel()}{profile.KeepStaticColorAlive}");
             }
             catch (Exception ex)

@@ -457,7 +457,7 @@ namespace EasyBluetooth
                 // as a warning with only the exception message.
                 try
                 {
-                    deviceListService?.Dispose();
+                    batteryMonitor?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Battery_Monitor_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -467,7 +467,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    startupTaskRunner?.Dispose();
+                    unifiedApiServer?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Unified_Api_Server_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -477,7 +477,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    deviceWatcher?.Dispose();
+                    gameBarPipeHost?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Game_Bar_Pipe_Host_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -487,7 +487,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    bluetoothManager?.Dispose();
+                    osdStatusMonitor?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Osd_Status_Monitor_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -508,7 +508,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    backgroundTaskService?.Dispose();
+                    snapshotPoller?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Snapshot_Poller_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -516,11 +516,11 @@ namespace EasyBluetooth
                     Logger.Warning(Strings.Logger.Error_Disposing_Snapshot_Poller + ex.Message, LogCategory.Lifecycle);
                 }
 
-                // These two disposals share one try block. If hidService.Dispose throws, the
+                // These two disposals share one try block. If displayStateMonitor.Dispose throws, the
                 // LightingController is not disposed.
                 try
                 {
-                    hidService?.Dispose();
+                    displayStateMonitor?.Dispose();
                     Services.GetService<LightingController>()?.Dispose();
                 }
                 catch (Exception ex)
@@ -530,7 +530,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    deviceScanner?.Dispose();
+                    lightingKeepAlive?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Lighting_Keep_Alive_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -540,7 +540,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    captureService?.Dispose();
+                    hotkeyManager?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Hotkey_Manager_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)
@@ -550,7 +550,7 @@ namespace EasyBluetooth
 
                 try
                 {
-                    deviceMonitor?.Dispose();
+                    hudPresenter?.Dispose();
                     Logger.Info(Strings.Logger.On_Exit_Hud_Presenter_Disposed, LogCategory.Lifecycle);
                 }
                 catch (Exception ex)

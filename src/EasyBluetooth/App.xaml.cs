@@ -60,15 +60,15 @@ namespace EasyBluetooth
         private bool entitlementRefreshed;
         private bool eventsSubscribed;
         private bool launchedMinimized;
-        private BatteryMonitor? deviceListService;
-        private UnifiedApiServer? startupTaskRunner;
-        private OsdStatusMonitor? bluetoothManager;
-        private SnapshotPoller? backgroundTaskService;
-        private GameBarPipeHost? deviceWatcher;
-        private LightingKeepAlive? deviceScanner;
-        private HotkeyManager? captureService;
-        private HudPresenter? deviceMonitor;
-        private DisplayStateMonitor? hidService;
+        private BatteryMonitor? batteryMonitor;
+        private UnifiedApiServer? unifiedApiServer;
+        private OsdStatusMonitor? osdStatusMonitor;
+        private SnapshotPoller? snapshotPoller;
+        private GameBarPipeHost? gameBarPipeHost;
+        private LightingKeepAlive? lightingKeepAlive;
+        private HotkeyManager? hotkeyManager;
+        private HudPresenter? hudPresenter;
+        private DisplayStateMonitor? displayStateMonitor;
         private CancellationTokenSource? entitlementCancellation;
         private Task? entitlementTask;
         private CancellationTokenSource? devicesCancellation;
@@ -286,7 +286,7 @@ namespace EasyBluetooth
             {
                 // A failure here is logged and skipped, so the main window still comes up without
                 // the display monitor.
-                hidService = new DisplayStateMonitor(
+                displayStateMonitor = new DisplayStateMonitor(
                     WinRT.Interop.WindowNative.GetWindowHandle(mainAppWindow),
                     Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<LightingController>(this.Services));
             }
@@ -401,39 +401,39 @@ namespace EasyBluetooth
                 vm.ApplySavedDeviceOrder();
                 Logger.Log(StringTable.StringAt617(), StringTable.StringAt618(), StringTable.StringAt602(), 517);
 
-                deviceListService = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<BatteryMonitor>(this.Services);
+                batteryMonitor = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<BatteryMonitor>(this.Services);
                 Logger.Log(StringTable.StringAt619(), StringTable.StringAt618(), StringTable.StringAt602(), 520);
-                deviceListService.Start();
+                batteryMonitor.Start();
                 Logger.Log(StringTable.StringAt620(), StringTable.StringAt618(), StringTable.StringAt602(), 522);
                 Logger.Log(StringTable.StringAt621(), StringTable.StringAt618(), StringTable.StringAt602(), 523);
 
-                startupTaskRunner = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<UnifiedApiServer>(this.Services);
-                startupTaskRunner.ApplyConfiguration();
+                unifiedApiServer = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<UnifiedApiServer>(this.Services);
+                unifiedApiServer.ApplyConfiguration();
                 Logger.Log(StringTable.StringAt622(), StringTable.StringAt618(), StringTable.StringAt602(), 527);
 
-                deviceWatcher = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<GameBarPipeHost>(this.Services);
-                deviceWatcher.Start();
+                gameBarPipeHost = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<GameBarPipeHost>(this.Services);
+                gameBarPipeHost.Start();
                 Logger.Log(StringTable.StringAt623(), StringTable.StringAt618(), StringTable.StringAt602(), 531);
 
-                bluetoothManager = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<OsdStatusMonitor>(this.Services);
-                bluetoothManager.Start();
+                osdStatusMonitor = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<OsdStatusMonitor>(this.Services);
+                osdStatusMonitor.Start();
                 Logger.Log(StringTable.StringAt624(), StringTable.StringAt618(), StringTable.StringAt602(), 535);
 
                 Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<TrayController>(this.Services).Start2();
 
-                backgroundTaskService = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SnapshotPoller>(this.Services);
-                backgroundTaskService.Start();
+                snapshotPoller = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SnapshotPoller>(this.Services);
+                snapshotPoller.Start();
                 Logger.Log(StringTable.StringAt625(), StringTable.StringAt618(), StringTable.StringAt602(), 541);
 
-                deviceScanner = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<LightingKeepAlive>(this.Services);
-                deviceScanner.Start();
+                lightingKeepAlive = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<LightingKeepAlive>(this.Services);
+                lightingKeepAlive.Start();
                 Logger.Log(StringTable.StringAt626(), StringTable.StringAt618(), StringTable.StringAt602(), 545);
 
                 // HudPresenter is resolved but not started here; resolving it creates the
                 // singleton.
-                deviceMonitor = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HudPresenter>(this.Services);
-                captureService = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HotkeyManager>(this.Services);
-                captureService.Refresh();
+                hudPresenter = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HudPresenter>(this.Services);
+                hotkeyManager = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HotkeyManager>(this.Services);
+                hotkeyManager.Refresh();
                 Logger.Log(StringTable.StringAt627(), StringTable.StringAt618(), StringTable.StringAt602(), 550);
             }
             catch (Exception ex)
