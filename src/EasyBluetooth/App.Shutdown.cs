@@ -90,14 +90,14 @@ namespace EasyBluetooth
         /// Closed event from an older instance cannot null out a newer one. The same guard is used
         /// in each handler below.
         /// </summary>
-        private void OnSignInWindowClosed(Window sender, WindowEventArgs e)
+        private void OnLoginWindowClosed(Window sender, WindowEventArgs e)
         {
-            if (!ReferenceEquals(feedbackWindow2, sender))
+            if (!ReferenceEquals(loginWindow, sender))
             {
                 return;
             }
 
-            feedbackWindow2 = null;
+            loginWindow = null;
 
             // Closing this window while still signed out cancels the pending login, so the
             // purchase flow does not keep waiting for it.
@@ -107,24 +107,24 @@ namespace EasyBluetooth
             }
         }
 
-        private void OnLoginWindowClosed(Window sender, WindowEventArgs e)
+        private void OnPurchaseWindowClosed(Window sender, WindowEventArgs e)
         {
-            if (!ReferenceEquals(loginWindow, sender))
+            if (!ReferenceEquals(purchaseWindow, sender))
             {
                 return;
             }
 
-            loginWindow = null;
-            // The purchase view model is tied to the login window and is dropped with it. The next
-            // login window gets a fresh one.
+            purchaseWindow = null;
+            // The purchase view model is tied to the purchase window and is dropped with it. The next
+            // purchase window gets a fresh one.
             purchaseViewModel = null;
         }
 
-        private void OnDiagnosticsWindowClosed(Window sender, WindowEventArgs e)
+        private void OnMarketplaceWindowClosed(Window sender, WindowEventArgs e)
         {
-            if (ReferenceEquals(diagnosticsWindow, sender))
+            if (ReferenceEquals(marketplaceWindow, sender))
             {
-                diagnosticsWindow = null;
+                marketplaceWindow = null;
             }
         }
 
@@ -289,34 +289,34 @@ namespace EasyBluetooth
                     settingsWindow = null;
                 }
 
-                if (loginWindow != null)
+                if (purchaseWindow != null)
                 {
                     Logger.Info(Strings.Logger.On_Exit_Closing_Login_Window, LogCategory.Lifecycle);
                     try
                     {
-                        loginWindow.Close();
+                        purchaseWindow.Close();
                     }
                     catch (Exception ex)
                     {
                         Logger.Error(Strings.Logger.Error_Closing_Login_Window, ex, LogCategory.Lifecycle);
                     }
 
-                    loginWindow = null;
+                    purchaseWindow = null;
                 }
 
-                if (diagnosticsWindow != null)
+                if (marketplaceWindow != null)
                 {
                     Logger.Info(Strings.Logger.On_Exit_Closing_Diagnostics_Window, LogCategory.Lifecycle);
                     try
                     {
-                        diagnosticsWindow.Close();
+                        marketplaceWindow.Close();
                     }
                     catch (Exception ex)
                     {
                         Logger.Error(Strings.Logger.Error_Closing_Diagnostics_Window, ex, LogCategory.Lifecycle);
                     }
 
-                    diagnosticsWindow = null;
+                    marketplaceWindow = null;
                 }
 
                 if (unifiedApiSettingsWindow != null)
@@ -394,19 +394,19 @@ namespace EasyBluetooth
                     feedbackWindow = null;
                 }
 
-                if (feedbackWindow2 != null)
+                if (loginWindow != null)
                 {
                     Logger.Info(Strings.Logger.On_Exit_Closing_Secondary_Feedback_Window, LogCategory.Lifecycle);
                     try
                     {
-                        feedbackWindow2.Close();
+                        loginWindow.Close();
                     }
                     catch (Exception ex)
                     {
                         Logger.Error(Strings.Logger.Error_Closing_Secondary_Feedback_Window, ex, LogCategory.Lifecycle);
                     }
 
-                    feedbackWindow2 = null;
+                    loginWindow = null;
                 }
 
                 if (referralCenterWindow != null)

@@ -301,7 +301,7 @@ namespace EasyBluetooth
             {
                 // One login window is reused; an existing one only receives the new error message,
                 // and only when a message was supplied.
-                if (feedbackWindow2 == null)
+                if (loginWindow == null)
                 {
                     var viewModel = ActivatorUtilities.CreateInstance<LoginViewModel>(Services);
                     if (!string.IsNullOrWhiteSpace(suggestedMessage))
@@ -310,17 +310,17 @@ namespace EasyBluetooth
                     }
 
                     var window = new LoginWindow(viewModel);
-                    WindowDetacher.AttachToWindow(window, OnSignInWindowClosed);
-                    feedbackWindow2 = window;
+                    WindowDetacher.AttachToWindow(window, OnLoginWindowClosed);
+                    loginWindow = window;
                 }
-                else if (!string.IsNullOrWhiteSpace(suggestedMessage) && feedbackWindow2 is LoginWindow loginWindow)
+                else if (!string.IsNullOrWhiteSpace(suggestedMessage) && loginWindow is LoginWindow existingWindow)
                 {
-                    loginWindow.ViewModel.ShowError(suggestedMessage);
+                    existingWindow.ViewModel.ShowError(suggestedMessage);
                 }
 
                 // Activation runs for both new and reused windows so a repeat request brings the
                 // window to the front.
-                feedbackWindow2.Activate();
+                loginWindow.Activate();
             }
             catch (Exception ex)
             {
@@ -349,15 +349,15 @@ namespace EasyBluetooth
             {
                 // A new purchase window is initialised with the entry point directly; a reused one
                 // is steered by resolving the entry point to a server type or the comparison view.
-                if (loginWindow == null)
+                if (purchaseWindow == null)
                 {
                     var viewModel = ActivatorUtilities.CreateInstance<PurchaseViewModel>(Services);
                     purchaseViewModel = viewModel;
                     viewModel.Initialize(entryPoint);
                     var window = new PurchaseWindow(viewModel);
                     window.InitializeViewModel(viewModel);
-                    WindowDetacher.AttachToWindow(window, OnLoginWindowClosed);
-                    loginWindow = window;
+                    WindowDetacher.AttachToWindow(window, OnPurchaseWindowClosed);
+                    purchaseWindow = window;
                 }
                 else
                 {
@@ -375,7 +375,7 @@ namespace EasyBluetooth
                     }
                 }
 
-                loginWindow.Activate();
+                purchaseWindow.Activate();
                 Logger.LogInformation("開啟購買視窗", "OpenPurchaseWindow", "App.xaml.cs", 1621);
             }
             catch (Exception ex)
@@ -388,19 +388,19 @@ namespace EasyBluetooth
         {
             try
             {
-                if (diagnosticsWindow == null)
+                if (marketplaceWindow == null)
                 {
                     var window = new PluginMarketplaceWindow();
                     var viewModel = ActivatorUtilities.CreateInstance<PluginMarketplaceViewModel>(Services);
                     window.InitializeViewModel(viewModel);
-                    WindowDetacher.AttachToWindow(window, OnDiagnosticsWindowClosed);
-                    diagnosticsWindow = window;
+                    WindowDetacher.AttachToWindow(window, OnMarketplaceWindowClosed);
+                    marketplaceWindow = window;
                 }
 
-                diagnosticsWindow.Activate();
+                marketplaceWindow.Activate();
                 // The guide is attached after every activation, including when an existing window
                 // is reused.
-                PluginGuide.AttachMarketplace((PluginMarketplaceWindow)diagnosticsWindow);
+                PluginGuide.AttachMarketplace((PluginMarketplaceWindow)marketplaceWindow);
                 Logger.LogInformation("開啟插件市集視窗", "OpenPluginMarketplaceWindow", "App.xaml.cs", 1647);
             }
             catch (Exception ex)

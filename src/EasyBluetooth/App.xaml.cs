@@ -34,9 +34,9 @@ namespace EasyBluetooth
         private bool pluginGuideRequested;
         private static Microsoft.UI.Xaml.Window? mainWindow;
         private Microsoft.UI.Xaml.Window? mainAppWindow;
-        private Microsoft.UI.Xaml.Window? loginWindow;
+        private Microsoft.UI.Xaml.Window? purchaseWindow;
         private PurchaseViewModel? purchaseViewModel;
-        private Microsoft.UI.Xaml.Window? diagnosticsWindow;
+        private Microsoft.UI.Xaml.Window? marketplaceWindow;
         private EasyBluetooth.Views.DeviceControlWindow? deviceControlWindow;
         private EasyBluetooth.Views.UsbCaptureHelperWindow? usbCaptureHelperWindow;
         private EasyBluetooth.Views.BluetoothCaptureHelperWindow? bluetoothCaptureHelperWindow;
@@ -51,7 +51,7 @@ namespace EasyBluetooth
         private EasyBluetooth.Views.SettingsWindow? settingsWindow;
         private EasyBluetooth.Views.AboutWindow? aboutWindow;
         private Microsoft.UI.Xaml.Window? feedbackWindow;
-        private Microsoft.UI.Xaml.Window? feedbackWindow2;
+        private Microsoft.UI.Xaml.Window? loginWindow;
         private EasyBluetooth.Views.ReferralCenterWindow? referralCenterWindow;
         private bool servicesStarted;
         private bool deviceListLoaded;
