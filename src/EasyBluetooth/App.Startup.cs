@@ -161,7 +161,7 @@ public partial class App : Application
         bool canOpenPurchase = viewModel != null && viewModel.ReferralCenterVisibility == Visibility.Visible;
         ContentDialogResult result = await ShowShortDialogAsync(StringTable.bHB(), message, canOpenPurchase ? StringTable.bHb() : null, StringTable.BWx());
         if (result == ContentDialogResult.Primary)
-            OnPurchaseCompleted(null);
+            OpenReferralCenter(null);
     }
     /// <summary>
     /// Waits up to 5 seconds, checking every 100 ms, for the startup entitlement refresh. The

@@ -353,7 +353,7 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     public void OpenReferralCenter()
     {
-        App.Current.OnPurchaseCompleted(null);
+        App.Current.OpenReferralCenter(null);
     }
     [RelayCommand]
     public void OpenUpgradeMembership()

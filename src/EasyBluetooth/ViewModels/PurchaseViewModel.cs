@@ -1448,7 +1448,7 @@ namespace EasyBluetooth.ViewModels
                 App.Current.ShowLoginWindow(null);
                 return;
             }
-            App.Current.OnPurchaseCompleted(this);
+            App.Current.OpenReferralCenter(this);
         }
 
         public void ShowReferralUnavailable()
@@ -1484,7 +1484,7 @@ namespace EasyBluetooth.ViewModels
             if (_openReferralAfterLogin)
             {
                 _openReferralAfterLogin = false;
-                App.Current.OnPurchaseCompleted(this);
+                App.Current.OpenReferralCenter(this);
             }
         }
     }

@@ -382,7 +382,7 @@ namespace EasyBluetooth.Views
             => App.Current.OpenPurchase(PurchaseEntryPoint.GeneralComparison);
 
         private void ReferralCenterButton_Click(object sender, RoutedEventArgs e)
-            => App.Current.OnPurchaseCompleted(null);
+            => App.Current.OpenReferralCenter(null);
 
         private void UpdateReferralEntry()
         {
