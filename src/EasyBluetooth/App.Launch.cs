@@ -75,7 +75,7 @@ namespace EasyBluetooth
 
             if (global::App.Controls.AppSettings.EnableAutoUpdate)
             {
-                await this.HandleActivationAsync(false).ConfigureAwait(true);
+                await this.OfferUpdateAsync(false).ConfigureAwait(true);
             }
         }
 

@@ -25,7 +25,7 @@ public partial class App : Application
     /// Checks for an update and offers to install it. When interactive is false, a "no update"
     /// result shows no dialog, so a background check stays silent unless an update exists.
     /// </summary>
-    private async Task HandleActivationAsync(bool interactive)
+    private async Task OfferUpdateAsync(bool interactive)
     {
         // Every dialog needs the main window, so without it the method does nothing and shows no
         // error.
@@ -63,9 +63,9 @@ public partial class App : Application
                 updateService.ApplyUpdatesAndRestart(update);
         }
     }
-    public async Task LoadStateAsync()
+    public async Task CheckForUpdatesAsync()
     {
-        await HandleActivationAsync(true).ConfigureAwait(true);
+        await OfferUpdateAsync(true).ConfigureAwait(true);
     }
     /// <summary>
     /// All startup steps run while settingsLock is held, so a second call waits until the first has

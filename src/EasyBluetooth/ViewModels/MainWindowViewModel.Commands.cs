@@ -706,7 +706,7 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     public async Task CheckUpdatesAsync()
     {
-        await App.Current.LoadStateAsync();
+        await App.Current.CheckForUpdatesAsync();
     }
 
     [RelayCommand]
