@@ -108,7 +108,7 @@ public partial class App : Application
             Logger.Info(StringTable.bgY(), StringTable.bgV(), StringTable.StringAt602(), 358);
             SubscribeToServiceEvents();
             SubscribeNotifications();
-            bool isReady = await ConfirmExitAsync().ConfigureAwait(true);
+            bool isReady = await ShouldShowWindowAsync().ConfigureAwait(true);
             // The window is shown when isReady is true. Otherwise an explicit showOverride
             // decides, and when it is null the LaunchMinimized setting does. Example: showOverride
             // null with LaunchMinimized true gives false unless isReady is true.
