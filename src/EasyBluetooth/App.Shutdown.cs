@@ -47,7 +47,7 @@ namespace EasyBluetooth
             RunPostLoginAsync();
         }
 
-        private void StartStartupTask()
+        private void StartBatteryMonitor()
         {
             try
             {

@@ -231,7 +231,7 @@ namespace EasyBluetooth
             services.AddSingleton<CobraCommandService>();
             // LightingController and IdleMonitor come from factory delegates rather than
             // constructor injection.
-            services.AddSingleton<LightingController>(DelegateCache.Instance.CreateDeviceService);
+            services.AddSingleton<LightingController>(LightingControllerFactory.Instance.CreateLightingController);
             services.AddSingleton<DeviceSession>();
             services.AddSingleton<LightingKeepAlive>();
             services.AddSingleton<HudPresenter>();
@@ -367,7 +367,7 @@ namespace EasyBluetooth
                         AuthService.AuthStateChanged += RunPendingTasks;
                     }
 
-                    addonEntitlementService.StateChanged += StartStartupTask;
+                    addonEntitlementService.StateChanged += StartBatteryMonitor;
                 }
 
                 eventsSubscribed = true;
