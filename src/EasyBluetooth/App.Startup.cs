@@ -68,18 +68,18 @@ public partial class App : Application
         await OfferUpdateAsync(true).ConfigureAwait(true);
     }
     /// <summary>
-    /// All startup steps run while settingsLock is held, so a second call waits until the first has
+    /// All startup steps run while startupLock is held, so a second call waits until the first has
     /// finished and then takes the short path below.
     /// </summary>
     private async Task RunStartupAsync(bool? showOverride)
     {
-        await settingsLock.WaitAsync().ConfigureAwait(true);
+        await startupLock.WaitAsync().ConfigureAwait(true);
         try
         {
             // This flag is set only at the end of a full run. After that, later calls only log
             // and, when showOverride is true, bring the window forward. Null or false leaves the
             // window as it is.
-            if (pluginGuideAvailable)
+            if (startupCompleted)
             {
                 Logger.Info(StringTable.bgu() + (showOverride.HasValue ? showOverride.Value.ToString() : StringTable.StringAt677()), StringTable.bgV(), StringTable.StringAt602(), 326);
                 if (showOverride.GetValueOrDefault())
@@ -124,7 +124,7 @@ public partial class App : Application
             // Set only after services, the timer, deferred work and the update check have
             // finished. An exception before this point leaves it false, so the next call runs the
             // full path again.
-            pluginGuideAvailable = true;
+            startupCompleted = true;
             PluginGuide.StartPollingIfNeeded();
             RefreshDevices();
             Logger.Info($"{StringTable.bgy()}{flag}{StringTable.bgZ()}{AppSettings.LaunchMinimized}{StringTable.bgz()}{isReady}", StringTable.bgV(), StringTable.StringAt602(), 380);
@@ -133,7 +133,7 @@ public partial class App : Application
         finally
         {
             // Released in finally so a failed startup does not block later calls.
-            settingsLock.Release();
+            startupLock.Release();
         }
     }
     /// <summary>

@@ -56,7 +56,7 @@ namespace EasyBluetooth
         private bool servicesStarted;
         private bool deviceListLoaded;
         private bool telemetryStarted;
-        private bool pluginGuideAvailable;
+        private bool startupCompleted;
         private bool entitlementRefreshed;
         private bool eventsSubscribed;
         private bool launchedMinimized;
@@ -89,7 +89,7 @@ namespace EasyBluetooth
         /// </summary>
         internal bool CanOfferPluginGuide =>
             GuideSession.CanApplyChange(
-                pluginGuideAvailable,
+                startupCompleted,
                 userNoticeShown,
                 DialogGate.IsShowing,
                 launchedMinimized || AppSettings.LaunchMinimized,
@@ -121,7 +121,7 @@ namespace EasyBluetooth
         private readonly HashSet<string> handledDeviceIds = new(StringComparer.OrdinalIgnoreCase);
         private DateTimeOffset lastRefreshTime = DateTimeOffset.MinValue;
         private string appIdentifier = StringTable.StringAt599();
-        private readonly SemaphoreSlim settingsLock = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim startupLock = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim refreshLock = new SemaphoreSlim(1, 1);
 
         public App()
