@@ -179,9 +179,9 @@ namespace EasyBluetooth
 
             internal void OnDelayElapsed()
             {
-                // The split runs only if this job's source is still the app's startCancellation; a
+                // The split runs only if this job's source is still the app's splitCancellation; a
                 // newer scheduling replaces that reference and silently retires older jobs.
-                if (CancelSource.IsCancellationRequested || !ReferenceEquals(Owner.startCancellation, CancelSource))
+                if (CancelSource.IsCancellationRequested || !ReferenceEquals(Owner.splitCancellation, CancelSource))
                 {
                     return;
                 }

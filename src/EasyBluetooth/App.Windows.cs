@@ -770,7 +770,7 @@ namespace EasyBluetooth
                 return;
             }
 
-            ScheduleRestart(StringTable.StringAt706());
+            ScheduleSplit(StringTable.StringAt706());
         }
     }
 }

@@ -18,16 +18,16 @@ namespace EasyBluetooth
         /// within a 300 ms window runs SplitDevices. The old source is cancelled before it is
         /// disposed, so its waiting delay ends by cancellation and is not left hanging.
         /// </summary>
-        private void ScheduleRestart(string reason)
+        private void ScheduleSplit(string reason)
         {
             try
             {
-                startCancellation?.Cancel();
-                startCancellation?.Dispose();
-                startCancellation = new CancellationTokenSource();
+                splitCancellation?.Cancel();
+                splitCancellation?.Dispose();
+                splitCancellation = new CancellationTokenSource();
                 // Captured in a local so the delayed task checks its own source. If it read the
                 // field instead, it would see a newer source.
-                var source = startCancellation;
+                var source = splitCancellation;
                 _ = ((Func<Task>)(async () =>
                 {
                     try

@@ -47,7 +47,7 @@ namespace EasyBluetooth
         private int backgroundRequestCount;
         private bool devicesHooked;
         private bool isSplitting;
-        private CancellationTokenSource? startCancellation;
+        private CancellationTokenSource? splitCancellation;
         private EasyBluetooth.Views.SettingsWindow? settingsWindow;
         private EasyBluetooth.Views.AboutWindow? aboutWindow;
         private Microsoft.UI.Xaml.Window? feedbackWindow;
