@@ -362,8 +362,8 @@ namespace EasyBluetooth
         }
 
         /// <summary>
-        /// The A(true) call may fail, and that failure is ignored so Close still runs. The field is
-        /// cleared only after Close succeeds.
+        /// The PrepareForClose(true) call may fail, and that failure is ignored so Close still runs.
+        /// The field is cleared only after Close succeeds.
         /// </summary>
         private void CloseWidgetWindow()
         {
@@ -374,7 +374,7 @@ namespace EasyBluetooth
                     Logger.Info("CloseFreWindow start");
                     try
                     {
-                        widgetWindow.A(true);
+                        widgetWindow.PrepareForClose(true);
                     }
                     catch
                     {
@@ -643,7 +643,7 @@ namespace EasyBluetooth
                     Logger.Info("CloseFreWindow start");
                     try
                     {
-                        widgetWindow.A(true);
+                        widgetWindow.PrepareForClose(true);
                     }
                     catch
                     {

@@ -150,7 +150,7 @@ public sealed partial class DeviceControlWindow : Window
         // Saved size and position are restored before the state binder starts writing changes back
         // to settings.
         RestoreWindowState();
-        _windowStateManager = WindowStateBinder.A(this, "DeviceControlWindow",
+        _windowStateManager = WindowStateBinder.Attach(this, "DeviceControlWindow",
             w => AppSettings.DeviceControlWindowWidth = w,
             h => AppSettings.DeviceControlWindowHeight = h,
             x => AppSettings.DeviceControlWindowX = x,
