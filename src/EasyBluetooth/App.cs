@@ -82,7 +82,7 @@ namespace EasyBluetooth
                     select id).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 if (unsplitIds.Length != 0)
                 {
-                    StopWidgets((IEnumerable<string>)unsplitIds, reason);
+                    StopWidgets(unsplitIds, reason);
                 }
                 // Both lists are set to the same array, so every device split here also counts as
                 // auto-split. ReconcileSplitDevices later removes exactly those entries when

@@ -553,7 +553,7 @@ public sealed partial class SettingsWindow : Window
             var w = new UnifiedApiSettingsWindow();
             WindowDetacher.RegisterClosed(w, (closedWindow, _) =>
             {
-                if ((object)_unifiedApiSettingsWindow == closedWindow) _unifiedApiSettingsWindow = null;
+                if (_unifiedApiSettingsWindow == closedWindow) _unifiedApiSettingsWindow = null;
             });
             _unifiedApiSettingsWindow = w;
         }
@@ -573,7 +573,7 @@ public sealed partial class SettingsWindow : Window
             var w = new UsbCaptureHelperWindow();
             WindowDetacher.RegisterClosed(w, (closedWindow, _) =>
             {
-                if ((object)_usbCaptureHelperWindow == closedWindow) _usbCaptureHelperWindow = null;
+                if (_usbCaptureHelperWindow == closedWindow) _usbCaptureHelperWindow = null;
             });
             _usbCaptureHelperWindow = w;
         }
