@@ -406,8 +406,7 @@ namespace EasyBluetooth.Views
                 picker.FileTypeFilter.Add(".jpeg");
                 picker.FileTypeFilter.Add(".ico");
 
-                var file = await picker.PickSingleFileAsync();
-                return file;
+                return await picker.PickSingleFileAsync();
             }
             catch (Exception ex)
             {

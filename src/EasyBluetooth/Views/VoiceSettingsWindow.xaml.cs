@@ -1294,8 +1294,7 @@ public partial class VoiceSettingsWindow : Window
             });
         });
 
-        bool result = await tcs.Task;
-        return result;
+        return await tcs.Task;
     }
     
     private void LowBatteryCheckBox_Checked(object sender, RoutedEventArgs e)
