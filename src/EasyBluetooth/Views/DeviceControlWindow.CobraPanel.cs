@@ -109,12 +109,12 @@ public sealed partial class DeviceControlWindow : Window
         // Six DPI rows always exist; UpdateCobraDpiRows decides how many of them are shown. The
         // arrays are indexed by stage minus one, and each delete button's Tag holds the 1-based
         // stage number.
-        _cobraDpiRows = new StackPanel[6];
-        _cobraDpiXBoxes = new NumberBox[6];
-        _cobraDpiYBoxes = new NumberBox[6];
-        _cobraDpiDeleteButtons = new Button[6];
+        _cobraDpiRows = new StackPanel[CobraMaxDpiStageCount];
+        _cobraDpiXBoxes = new NumberBox[CobraMaxDpiStageCount];
+        _cobraDpiYBoxes = new NumberBox[CobraMaxDpiStageCount];
+        _cobraDpiDeleteButtons = new Button[CobraMaxDpiStageCount];
 
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < CobraMaxDpiStageCount; index++)
         {
             var row = new StackPanel
             {
@@ -414,7 +414,7 @@ public sealed partial class DeviceControlWindow : Window
     {
         // Clamped to the 1 to 6 range the DPI rows support. For example, 0 gives a single "stage
         // 1" option and 9 gives six options.
-        stageCount = Math.Clamp(stageCount, 1, 6);
+        stageCount = Math.Clamp(stageCount, CobraMinDpiStageCount, CobraMaxDpiStageCount);
         return Enumerable.Range(1, stageCount)
             .Select(i => new OptionItem(FormatCobraCurrentStageLabel(i), i))
             .ToList();

@@ -27,7 +27,7 @@ public sealed partial class DeviceControlWindow
             return config;
         }
 
-        int stageCount = Math.Clamp(source.Stages.Count, 1, 6);
+        int stageCount = Math.Clamp(source.Stages.Count, CobraMinDpiStageCount, CobraMaxDpiStageCount);
         List<DpiStage2> normalizedStages = new(stageCount);
         for (int i = 0; i < stageCount; i++)
         {
@@ -83,12 +83,12 @@ public sealed partial class DeviceControlWindow
         try
         {
             profile.DpiConfig = NormalizeCobraDpiConfig(profile.DpiConfig);
-            int stageCount = Math.Clamp(profile.DpiConfig.Stages.Count, 1, 6);
+            int stageCount = Math.Clamp(profile.DpiConfig.Stages.Count, CobraMinDpiStageCount, CobraMaxDpiStageCount);
             int currentStage = Math.Clamp(profile.DpiConfig.CurrentStage, 1, stageCount);
 
             UpdateCobraDpiRows(stageCount, currentStage);
             SelectOptionByValue(_cobraCurrentStageComboBox, currentStage);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CobraMaxDpiStageCount; i++)
             {
                 DpiStage2 stage = i < profile.DpiConfig.Stages.Count
                     ? profile.DpiConfig.Stages[i]
@@ -132,7 +132,7 @@ public sealed partial class DeviceControlWindow
         profile = _cobraSelectedProfile?.Clone() ?? DeviceProfile2.Create();
         error = string.Empty;
 
-        int dpiStageCount = Math.Clamp(_cobraActiveDpiStageCount, 1, 6);
+        int dpiStageCount = Math.Clamp(_cobraActiveDpiStageCount, CobraMinDpiStageCount, CobraMaxDpiStageCount);
         int currentStage = GetSelectedOptionValue(_cobraCurrentStageComboBox, 1);
         if (currentStage < 1 || currentStage > dpiStageCount)
         {
@@ -229,7 +229,7 @@ public sealed partial class DeviceControlWindow
 
     private void UpdateCobraDpiRows(int stageCount, int currentStage)
     {
-        _cobraActiveDpiStageCount = Math.Clamp(stageCount, 1, 6);
+        _cobraActiveDpiStageCount = Math.Clamp(stageCount, CobraMinDpiStageCount, CobraMaxDpiStageCount);
         currentStage = Math.Clamp(currentStage, 1, _cobraActiveDpiStageCount);
 
         for (int i = 0; i < _cobraDpiRows.Length; i++)
@@ -257,18 +257,18 @@ public sealed partial class DeviceControlWindow
     {
         if (_cobraAddDpiStageButton != null)
         {
-            _cobraAddDpiStageButton.IsEnabled = !_cobraBusy && _cobraActiveDpiStageCount < 6;
+            _cobraAddDpiStageButton.IsEnabled = !_cobraBusy && _cobraActiveDpiStageCount < CobraMaxDpiStageCount;
         }
 
         for (int i = 0; i < _cobraDpiDeleteButtons.Length; i++)
         {
-            _cobraDpiDeleteButtons[i].IsEnabled = !_cobraBusy && _cobraActiveDpiStageCount > 1;
+            _cobraDpiDeleteButtons[i].IsEnabled = !_cobraBusy && _cobraActiveDpiStageCount > CobraMinDpiStageCount;
         }
     }
 
     private void CobraAddDpiStageButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_cobraActiveDpiStageCount >= 6)
+        if (_cobraActiveDpiStageCount >= CobraMaxDpiStageCount)
         {
             SetCobraStatus(L("最多支持 6 个 DPI 档位。"));
             return;
@@ -286,7 +286,7 @@ public sealed partial class DeviceControlWindow
 
     private void CobraDeleteDpiStageButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_cobraActiveDpiStageCount <= 1)
+        if (_cobraActiveDpiStageCount <= CobraMinDpiStageCount)
         {
             SetCobraStatus(L("至少需要保留一个 DPI 档位。"));
             return;
