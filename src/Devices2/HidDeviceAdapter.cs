@@ -10,7 +10,7 @@ namespace Devices2;
 /// IHidDevice over a HidSharp device: its reports from the report descriptor and one stream,
 /// opened on first use and reopened after Close.
 /// </summary>
-internal sealed class Y(HidDevice device, string physicalKey) : IHidDevice
+internal sealed class HidDeviceAdapter(HidDevice device, string physicalKey) : IHidDevice
 {
     private HidStream? _stream;
     private IReadOnlyList<HidReport>? _reports;

@@ -54,7 +54,7 @@ public sealed class HidBatteryProvider5 : IBatteryProvider, IDisposable
         return DeviceList.Local.GetHidDevices()
             .Where(DeviceScanner.IsUsbDevice)
             .Where(device => DeviceCatalog2.IsKnown(device.ProductID, device.VendorID))
-            .Select<HidDevice, IHidDevice>(device => new Y(device, DeviceScanner.ResolveDeviceKey(device, guids)))
+            .Select<HidDevice, IHidDevice>(device => new HidDeviceAdapter(device, DeviceScanner.ResolveDeviceKey(device, guids)))
             .ToArray();
     }
 }
