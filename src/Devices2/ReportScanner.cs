@@ -144,17 +144,17 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
 
     private void ReadReceiverSlots(
         IHidDevice root,
-        ReportExchange t,
+        ReportExchange exchange,
         ScanBudget budget,
         CancellationToken cancel,
         ReadingBatch result)
     {
-        uint? connected = ReadValue(root, t, 0, 54, budget, cancel);
+        uint? connected = ReadValue(root, exchange, 0, 54, budget, cancel);
         if (!connected.HasValue)
             return;
 
         result.ConnectedSlots = connected.Value;
-        int maxSlots = t.BragiHeaderLength == 2 ? 7 : 31;
+        int maxSlots = exchange.BragiHeaderLength == 2 ? 7 : 31;
         for (byte slot = 1; slot <= maxSlots && budget.Remaining > 0; slot++)
         {
             // Bit n of the mask marks slot n. Bit 0 is never tested here because slot 0 is the
@@ -163,7 +163,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
             bool present = ((int)connected.Value & (1 << slot)) != 0;
             if (!present) continue;
 
-            uint? vendor = ReadValue(root, t, slot, 17, budget, cancel);
+            uint? vendor = ReadValue(root, exchange, slot, 17, budget, cancel);
             // If any read gets no answer, the remaining slots are skipped rather than each waiting
             // out the budget. Readings collected so far are kept.
             if (!vendor.HasValue) break;
@@ -175,7 +175,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
                 continue;
             }
 
-            uint? productId = ReadValue(root, t, slot, 18, budget, cancel);
+            uint? productId = ReadValue(root, exchange, slot, 18, budget, cancel);
             if (!productId.HasValue) break;
 
             var model = DeviceCatalog2.IsAllowedProduct(
@@ -191,7 +191,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
             if (model is not null)
                 ReadSlot(
                     root,
-                    t,
+                    exchange,
                     slot,
                     model,
                     budget,
@@ -202,14 +202,14 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
 
     private void ReadSlot(
         IHidDevice root,
-        ReportExchange t,
+        ReportExchange exchange,
         byte receiver,
         DeviceDefinition? model,
         ScanBudget budget,
         CancellationToken cancel,
         ReadingBatch result)
     {
-        uint? status = ReadValue(root, t, receiver, 15, budget, cancel);
+        uint? status = ReadValue(root, exchange, receiver, 15, budget, cancel);
         // Status is in tenths of a percent, so anything over 1000 is rejected. For example, 875
         // becomes 87 percent after integer division.
         if (!status.HasValue || status.Value > 1000) return;
@@ -220,7 +220,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
         // A failed flag read only loses the charging state. The battery reading is still stored.
         try
         {
-            flags = ReadValue(root, t, receiver, 16, budget, cancel);
+            flags = ReadValue(root, exchange, receiver, 16, budget, cancel);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -243,13 +243,13 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
 
     private uint? ReadValue(
         IHidDevice root,
-        ReportExchange t,
+        ReportExchange exchange,
         byte receiver,
         byte messageId,
         ScanBudget budget,
         CancellationToken cancel)
     {
-        int headerLength = t.BragiHeaderLength;
+        int headerLength = exchange.BragiHeaderLength;
         var payload = new byte[headerLength + 2];
         // With a 2-byte header the slot is packed into the first byte as 0x08 | receiver, and no
         // separate slot byte is sent. For example, slot 3 and message 15 give [0x0B, 0x02, 15, 0].
@@ -259,10 +259,10 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
         payload[headerLength - 1] = 0x02;
         payload[headerLength] = messageId;
 
-        var req = t.BuildSendReport(payload);
+        var req = exchange.BuildSendReport(payload);
         var data = Exchange(
             root,
-            t,
+            exchange,
             req,
             budget,
             cancel,
@@ -303,7 +303,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
 
     private byte[]? Exchange(
         IHidDevice root,
-        ReportExchange t,
+        ReportExchange exchange,
         byte[] req,
         ScanBudget budget,
         CancellationToken cancel,
@@ -311,10 +311,10 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
     {
         CheckCancellation(cancel);
         if (budget.Remaining == 0) return null;
-        string kind = t.Feature ? "feature" : "input";
+        string kind = exchange.Feature ? "feature" : "input";
         Logger.LogDebug($"BatteryPoller: {root.PhysicalKey} at {root.Path} pid=0x{root.ProductId:X4} {kind} n={req.Length} {Convert.ToHexString(req)}");
 
-        if (t.Feature)
+        if (exchange.Feature)
             root.SendFeatureReport(req);
         else
             root.SendOutputReport(req);
@@ -324,12 +324,12 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
         while (budget.Remaining > 0)
         {
             cancel.ThrowIfCancellationRequested();
-            var buf = new byte[t.Receive.Length];
+            var buf = new byte[exchange.Receive.Length];
             int n;
-            if (t.Feature)
+            if (exchange.Feature)
             {
                 CheckCancellation(cancel);
-                buf[0] = t.Receive.Id;
+                buf[0] = exchange.Receive.Id;
                 root.SendRequest(buf);
                 n = buf.Length;
             }
@@ -340,15 +340,15 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
 
             // A read count of 0 or one larger than the buffer is treated as no data, which keeps
             // the span slice in range.
-            int length = n > 0 && n <= buf.Length ? t.GetReceiveLength(buf.AsSpan(0, n)) : 0;
+            int length = n > 0 && n <= buf.Length ? exchange.GetReceiveLength(buf.AsSpan(0, n)) : 0;
             if (length > 0)
             {
                 // Payloads are copied out after ReceiveOffset, so accept and callers never see the
                 // report ID prefix.
-                var payload = buf.AsSpan(t.ReceiveOffset, length).ToArray();
+                var payload = buf.AsSpan(exchange.ReceiveOffset, length).ToArray();
                 if (accept(payload))
                 {
-                    Logger.LogDebug($"BatteryPoller: rx {root.Path} n={n} off={t.ReceiveOffset} {Convert.ToHexString(buf.AsSpan(0, t.ReceiveOffset + length))}");
+                    Logger.LogDebug($"BatteryPoller: rx {root.Path} n={n} off={exchange.ReceiveOffset} {Convert.ToHexString(buf.AsSpan(0, exchange.ReceiveOffset + length))}");
                     return payload;
                 }
             }
@@ -358,7 +358,7 @@ internal sealed class ReportScanner(TimeProvider? clock = null)
 
             // A feature request returns one report per call, so there is a single attempt and no
             // retry loop.
-            if (t.Feature)
+            if (exchange.Feature)
                 return null;
         }
 
