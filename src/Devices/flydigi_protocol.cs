@@ -101,11 +101,11 @@ namespace Devices
 					try
 					{
 						var report = readers[index].Read(checked((int)Math.Min(20, remaining)));
-						bool ok = ReceiverProtocol.TryParseReport(report, readers[index].UsesIds, out int read, out bool rd, out byte encoded, out string error);
-						onReply(index, report, read, rd, encoded, error);
+						bool ok = ReceiverProtocol.TryParseReport(report, readers[index].UsesIds, out int reportPercent, out bool reportCharging, out byte encoded, out string error);
+						onReply(index, report, reportPercent, reportCharging, encoded, error);
 						// A malformed reply does not fault the reader. Polling continues.
 						if (!ok) continue;
-						readerIndex = index; percent = read; charging = rd;
+						readerIndex = index; percent = reportPercent; charging = reportCharging;
 						return true;
 					}
 					catch (TimeoutException) { continue; }
