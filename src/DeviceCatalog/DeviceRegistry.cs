@@ -308,7 +308,7 @@ namespace DeviceCatalog
             {
                 // The filter applies only to wired ids. Receiver vendors further down are added
                 // unconditionally.
-                if (!ProductFilter.e(device.VendorId, device.WiredPid))
+                if (!ProductFilter.HasNoWiredId(device.VendorId, device.WiredPid))
                 {
                     vendorIds.Add(device.VendorId);
                 }

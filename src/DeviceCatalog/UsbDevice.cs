@@ -26,6 +26,6 @@ namespace DeviceCatalog
         /// True for an entry without a wired id (product id 0), whose vendor comes in only
         /// through its receivers.
         /// </summary>
-        public static bool e(ushort vendorId, ushort productId) => productId == 0;
+        public static bool HasNoWiredId(ushort vendorId, ushort productId) => productId == 0;
     }
 }
