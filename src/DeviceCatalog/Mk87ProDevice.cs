@@ -101,7 +101,7 @@ internal static class Mk87ProDevice
     /// <param name="vendorId">USB VendorID.</param>
     /// <param name="productId">USB ProductID.</param>
     public static bool IsMk87ProUsbId(int vendorId, int productId)
-        => vendorId == 0x0C45 && productId == 0xFEFC;
+        => vendorId == VendorId && productId == ProductId;
 
     /// <summary>Returns true when the decoded frame carries the MK87 Pro identity.</summary>
     public static bool HasEmbeddedIdentity(System.ReadOnlySpan<byte> frame)
@@ -140,13 +140,13 @@ internal static class Mk87ProDevice
     /// <param name="vendorId">USB VendorID.</param>
     /// <param name="productId">USB ProductID.</param>
     public static bool IsAltDevice(int vendorId, int productId)
-        => vendorId == 0x3151 && productId == 0x402D;
+        => vendorId == AltVendorId && productId == AltProductId;
 
     /// <summary>Returns true for the pairing receiver VID/PID.</summary>
     /// <param name="vendorId">USB VendorID.</param>
     /// <param name="productId">USB ProductID.</param>
     public static bool IsPairDevice(int vendorId, int productId)
-        => vendorId == 0x7768 && productId == 0x6426;
+        => vendorId == PairVendorId && productId == PairProductId;
 
     /// <summary>Query header prefix.</summary>
     public static System.ReadOnlySpan<byte> QueryPrefix => new byte[] { 0x0C, 0x01, 0x20, 0x00 };
@@ -177,9 +177,7 @@ internal static class Mk87ProDevice
     /// <param name="idx">Index byte written at offset 4.</param>
     public static byte[] BuildCommand(byte idx)
     {
-        // Uses the literal 33 rather than ReportSize; both must change together if the report size
-        // changes.
-        var buffer = new byte[33];
+        var buffer = new byte[ReportSize];
         // Bytes 0..3 receive the prefix, so the report ID 0x0C lands at byte 0 and the index lands
         // right after the header.
         QueryPrefix.CopyTo(buffer);
@@ -199,9 +197,9 @@ internal static class Mk87ProDevice
     /// <summary>Builds an empty 33-byte report carrying only the report ID.</summary>
     public static byte[] BuildBlankReport()
     {
-        var buffer = new byte[33];
+        var buffer = new byte[ReportSize];
         // Byte 0 carries the same report ID as QueryPrefix; every other byte stays zero.
-        buffer[0] = 0x0C;
+        buffer[0] = ReportId;
         return buffer;
     }
 
@@ -211,15 +209,14 @@ internal static class Mk87ProDevice
     {
         // Maps any non-negative counter into 1..10, for example 0 gives 1, 9 gives 10 and 10 wraps
         // to 1. A negative counter gives values of 1 or less, and -10 gives 1 again.
-        const int ACount = 10;
-        return (byte)(0x01 + (value % ACount));
+        return (byte)(MinCycleValue + (value % CycleLength));
     }
 
     /// <summary>Returns true for the 2.4 GHz dongle VID/PID.</summary>
     /// <param name="vendorId">USB VendorID.</param>
     /// <param name="productId">USB ProductID.</param>
     public static bool IsDongleDevice(int vendorId, int productId)
-        => vendorId == 0x248A && productId == 0x5B2F;
+        => vendorId == DongleVendorId && productId == DongleProductId;
 
     /// <summary>Returns true when the supplied response bytes form a structurally
     /// valid battery response.</summary>
