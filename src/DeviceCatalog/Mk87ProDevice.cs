@@ -245,7 +245,7 @@ internal static class Mk87ProDevice
 
         // The charging byte sits at 0x13 (19), so at least 20 bytes are needed even with a zero
         // shift. This also keeps null out of the loop below.
-        if (buffer == null || buffer.Length <= 0x13)
+        if (buffer == null || buffer.Length <= ResponseLengthRequired)
         {
             // The literal 20 is the minimum length shown to the user; it matches 0x13 + 1.
             validationError = $"{StringTable.GetResponseTooShortText()}{20}{StringTable.GetReceivedLengthText()}{buffer?.Length ?? 0}";
@@ -257,7 +257,7 @@ internal static class Mk87ProDevice
         {
             // With a shift of 1 the charging byte moves to offset 20, so the buffer needs 21
             // bytes. A 20-byte buffer tries only shift 0.
-            if (buffer.Length > shift + 0x13)
+            if (buffer.Length > shift + ResponseLengthRequired)
             {
                 // The shift-0 match is tried first and wins. A buffer that matches at both offsets
                 // is always parsed at shift 0.
@@ -269,7 +269,7 @@ internal static class Mk87ProDevice
                             .SequenceEqual(ResponseHeaderSuffix))
                     {
                         // Battery level must be 0-100, charging state 0 or 1
-                        var candidatePct = buffer[shift + 0x12];
+                        var candidatePct = buffer[shift + ResponseLevelOffset];
                         // The value is a byte, so it can never be below 0 and that test never
                         // fires. Any value from 0 to 100 is accepted.
                         if (candidatePct < 0 || candidatePct > 100)
@@ -281,7 +281,7 @@ internal static class Mk87ProDevice
 
                         // This is read only after the level check passes, so an out-of-range level
                         // is reported even when the charging byte is bad too.
-                        var candidateCharging = buffer[shift + 0x13];
+                        var candidateCharging = buffer[shift + ResponseLengthRequired];
                         // Only 0 and 1 pass. Any other value fails the whole parse instead of
                         // being read as charging.
                         if (candidateCharging != 0x00 && candidateCharging != 0x01)
@@ -293,12 +293,12 @@ internal static class Mk87ProDevice
 
                         // The model signature is checked only after the level and charging checks
                         // pass, so a bad level or charging byte is reported first.
-                        if (buffer.AsSpan(shift + 8, Aj159PModelSignature.Length)
+                        if (buffer.AsSpan(shift + ModelOffset, Aj159PModelSignature.Length)
                                 .SequenceEqual(Aj159PModelSignature))
                         {
                             knownModel = ModelKind.Aj159P;
                         }
-                        else if (buffer.AsSpan(shift + 8, DeluxM800ProModelSignature.Length)
+                        else if (buffer.AsSpan(shift + ModelOffset, DeluxM800ProModelSignature.Length)
                                      .SequenceEqual(DeluxM800ProModelSignature))
                         {
                             knownModel = ModelKind.DeluxM800Pro;
