@@ -68,7 +68,7 @@ namespace Devices2
         /// </summary>
         public static string ReadDeviceInfo()
         {
-            return BatteryTextFormatter.FormatDeviceStatus(Localization.StringTable.K100DisplayName(), 6940, 7132);
+            return BatteryTextFormatter.FormatDeviceStatus(Localization.StringTable.K100DisplayName(), VendorId, WiredProductId);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Devices2
         /// </summary>
         public static byte[] BuildBatteryRequest(Transport transport, int length)
         {
-            return BuildRequest(transport, 15, length);
+            return BuildRequest(transport, BatteryCommand, length);
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Devices2
         /// </summary>
         public static byte[] BuildStatusRequest(Transport transport, int length)
         {
-            return BuildRequest(transport, 16, length);
+            return BuildRequest(transport, StatusCommand, length);
         }
 
         /// <summary>
@@ -107,9 +107,9 @@ namespace Devices2
             }
             // Low byte first. For example bytes E8 03 give 1000, which is 100 percent.
             ushort raw = (ushort)(data[offset + 3] | (data[offset + 4] << 8));
-            if (raw > 1000)
+            if (raw > MaxRawValue)
             {
-                error = Localization.StringTable.BatteryValueOutOfRange() + 1000 + Localization.StringTable.ReceivedSeparator() + raw + Localization.StringTable.OffsetSuffix() + offset;
+                error = Localization.StringTable.BatteryValueOutOfRange() + MaxRawValue + Localization.StringTable.ReceivedSeparator() + raw + Localization.StringTable.OffsetSuffix() + offset;
                 return false;
             }
             // Integer division truncates, so raw 875 reports 87 percent; the raw value is kept for
@@ -139,12 +139,12 @@ namespace Devices2
             // Only the low byte is checked, so a value like 0x0101 passes as state 1 while State
             // still holds the full 0x0101.
             byte stateCode = (byte)raw;
-            if (stateCode > 3)
+            if (stateCode > StateCharged)
             {
                 error = Localization.StringTable.UnknownChargingState() + raw.ToString(Localization.StringTable.StateFormat()) + Localization.StringTable.OffsetSuffix() + offset;
                 return false;
             }
-            bool isCharging = stateCode == 1 || stateCode == 3;
+            bool isCharging = stateCode == StateCharging || stateCode == StateCharged;
             state = new ChargingState2(isCharging, raw);
             error = string.Empty;
             return true;
@@ -159,9 +159,9 @@ namespace Devices2
         {
             int size = Math.Max(5, length);
             byte[] array = new byte[size];
-            array[0] = 2;
+            array[0] = StartMarker;
             array[1] = transport.RequestRoute;
-            array[2] = 2;
+            array[2] = ReportMarker;
             array[3] = command;
             return array;
         }
@@ -204,9 +204,9 @@ namespace Devices2
             return BitConverter.ToString(data.ToArray()).Replace('-', ' ');
         }
 
-        private static readonly Transport wirelessTransport = new Transport(Localization.StringTable.WirelessTransportName(), 9, 1);
+        private static readonly Transport wirelessTransport = new Transport(Localization.StringTable.WirelessTransportName(), WirelessRequestRoute, WirelessResponseRoute);
 
-        private static readonly Transport wiredTransport = new Transport(Localization.StringTable.WiredTransportName(), 8, 0);
+        private static readonly Transport wiredTransport = new Transport(Localization.StringTable.WiredTransportName(), WiredRequestRoute, WiredResponseRoute);
     }
     /// <summary>
     /// Pairs a transport name with the route byte written into requests and the one expected at the
