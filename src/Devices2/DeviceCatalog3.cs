@@ -274,7 +274,7 @@ internal static class DeviceCatalog3
         var packet = new byte[length];
         // Product 20993 gets a leading zero byte before the command, so the bytes land at 1..3
         // instead of 0..2.
-        var start = productId == 20993 ? 1 : 0;
+        var start = productId == SecondaryProductId ? 1 : 0;
         packet[start] = 129;
         packet[start + 1] = 4;
         packet[start + 2] = 10;
@@ -283,12 +283,12 @@ internal static class DeviceCatalog3
 
     public static int GetPacketLength(int productId)
     {
-        if (productId != 20993)
+        if (productId != SecondaryProductId)
         {
-            return 64;
+            return ReportSize;
         }
 
-        return 33;
+        return CompactReportSize;
     }
 
     /// <summary>
@@ -354,7 +354,7 @@ internal static class DeviceCatalog3
     /// </summary>
     internal static bool IsUnsupportedProduct(int productId)
     {
-        if (productId is not 8238 and not 20993 && Products.ContainsKey(productId))
+        if (productId is not PrimaryProductId and not SecondaryProductId && Products.ContainsKey(productId))
         {
             return false;
         }
@@ -374,7 +374,7 @@ internal static class DeviceCatalog3
     internal static bool MatchesDescriptor(ReportDescriptor descriptor, ProbeKind kind, out int offset)
     {
         offset = ((!descriptor.ReportsUseID) ? 1 : 0);
-        var reportLength = 64 + offset;
+        var reportLength = ReportSize + offset;
         var outputReportId = ((offset == 0) ? 129 : 0);
         var inputReportId = ((offset == 0) ? 2 : 0);
         var usesNoReportId = offset == 1;
@@ -439,7 +439,7 @@ internal static class DeviceCatalog3
             return command;
         }
 
-        command = new byte[64 + offset];
+        command = new byte[ReportSize + offset];
         ReadOnlySpan<byte> prefix;
         switch (kind)
         {
@@ -486,7 +486,7 @@ internal static class DeviceCatalog3
         charging = false;
         // Requires exactly 64 + offset bytes with a zero lead byte when offset is 1; this bounds
         // every payload index read below (highest is 23, within 64).
-        if (response.Length != 64 + offset || (offset == 1 && response[0] != 0))
+        if (response.Length != ReportSize + offset || (offset == 1 && response[0] != 0))
         {
             return false;
         }
