@@ -40,7 +40,7 @@ internal static class ProtocolFrames
         string.Equals(hidSharpProductString?.Trim(), StringTable.ModelNameText(), StringComparison.OrdinalIgnoreCase);
 
     public static bool IsExpectedIds(int usbVendorId, int usbProductId) =>
-        usbVendorId == 0x05ac && usbProductId == 0x024f;
+        usbVendorId == ExpectedVendorId && usbProductId == ExpectedProductId;
 
     /// <summary>
     /// A separate id pair from the expected one; nothing here treats it as the known model.
@@ -159,8 +159,8 @@ internal static class ProtocolFrames
         }
 
         // Low byte first, so bytes AC 05 at offset 7 read as 0x05AC.
-        var vendorId = (ushort)(frame[7] | frame[8] << 8);
-        var productId = (ushort)(frame[9] | frame[10] << 8);
+        var vendorId = (ushort)(frame[VendorOffset] | frame[VendorOffset + 1] << 8);
+        var productId = (ushort)(frame[ProductOffset] | frame[ProductOffset + 1] << 8);
         if (vendorId != ExpectedVendorId || productId != ExpectedProductId)
         {
             error = $"{StringTable.IdsMismatch()}{ExpectedVendorId.ToString(StringTable.HexWordFormat())}{StringTable.IdSeparator()}{ExpectedProductId.ToString(StringTable.HexWordFormat())}{StringTable.ExpectedActualSeparator()}{vendorId.ToString(StringTable.HexWordFormat())}{StringTable.IdSeparator()}{productId.ToString(StringTable.HexWordFormat())}";
