@@ -77,7 +77,7 @@ internal static class BatteryReader
 
             // A single 800 ms budget covers all interfaces together, read in turns of at most 40
             // ms each.
-            long deadline = now() + 800;
+            long deadline = now() + ReadRoundLimitMilliseconds;
             HashSet<HidStream> failedStreams = [];
             // Streams that throw are excluded; timeouts are not failures, so the loop ends only on
             // the deadline, a valid answer or every stream having thrown.
