@@ -89,12 +89,12 @@ namespace DeviceCatalog
 
         private DeviceRegistration BuildRegistration(DeviceSpec spec)
         {
-            string text = Model;
+            string modelName = Model;
             // A Rongyuan entry with no product identity and no sharing is specific enough to name
             // the device before any reading arrives.
-            if (text == null && spec.UsesRongyuanFeature && spec.ProductIdentity == 0L && !spec.Shared)
+            if (modelName == null && spec.UsesRongyuanFeature && spec.ProductIdentity == 0L && !spec.Shared)
             {
-                text = spec.Name;
+                modelName = spec.Name;
             }
             return new DeviceRegistration
             {
@@ -108,9 +108,9 @@ namespace DeviceCatalog
                 MatchType = (spec.Shared ? MatchKind.Shared : MatchKind.Exact),
                 AllowVidPidFallback = false,
                 PromoteHistoricalIdentity = false,
-                ModelKey = ((text != null) ? EndpointCatalog.NormalizeName(text) : null),
-                CandidateDeviceId = ((text != null) ? (DeviceId ?? BuildDeviceId(spec, text)) : null),
-                CandidateDisplayName = text
+                ModelKey = ((modelName != null) ? EndpointCatalog.NormalizeName(modelName) : null),
+                CandidateDeviceId = ((modelName != null) ? (DeviceId ?? BuildDeviceId(spec, modelName)) : null),
+                CandidateDisplayName = modelName
             };
         }
 

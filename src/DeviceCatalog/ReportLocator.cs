@@ -132,30 +132,30 @@ namespace DeviceCatalog
 		/// </summary>
 		internal static byte[] BuildPacket(int length, params byte[] prefix)
 		{
-			byte[] array = new byte[length];
-			prefix.CopyTo(array, 0);
-			return array;
+			byte[] packet = new byte[length];
+			prefix.CopyTo(packet, 0);
+			return packet;
 		}
 
 		internal static byte[] BuildChecksummedPacket(int length, int checksumBase, params byte[] prefix)
 		{
-			byte[] array = BuildPacket(length, prefix);
+			byte[] packet = BuildPacket(length, prefix);
 			// The last byte makes the sum of the prefix and checksum bytes equal checksumBase mod
 			// 256; e.g. base 0 and prefix {1, 2} give 253. Length must exceed the prefix, or the
 			// checksum overwrites its last byte.
-			array[^1] = (byte)(checksumBase - SumBytes(prefix));
-			return array;
+			packet[^1] = (byte)(checksumBase - SumBytes(prefix));
+			return packet;
 		}
 
 		internal static int SumBytes(ReadOnlySpan<byte> data)
 		{
-			int num = 0;
+			int sum = 0;
 			foreach (byte b in data)
 			{
-				num += b;
+				sum += b;
 			}
 			// Masking keeps the sum modulo 256, so any prefix length is fine for checksums.
-			return num & 0xFF;
+			return sum & 0xFF;
 		}
 
 		internal static byte[] BuildCommand(byte command, byte argument = 0)

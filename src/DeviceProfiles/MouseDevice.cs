@@ -44,10 +44,10 @@ public sealed class MouseDevice
             throw new ArgumentOutOfRangeException(StringTable.aLD());
         }
 
-        byte[] array = new byte[38];
-        array[0] = 1;
-        array[1] = (byte)dpiSettings.CurrentStage;
-        array[2] = 5;
+        byte[] payload = new byte[38];
+        payload[0] = 1;
+        payload[1] = (byte)dpiSettings.CurrentStage;
+        payload[2] = 5;
         for (int i = 0; i < 5; i++)
         {
             DpiStage2 stage = dpiSettings.Stages[i] ?? throw new ArgumentException(StringTable.aLd(), StringTable.aLD());
@@ -60,13 +60,13 @@ public sealed class MouseDevice
             // Each stage takes a 7-byte slot after the 3-byte header: index, horizontal DPI,
             // vertical DPI, two bytes unused. Stage 4 starts at 3 + 4*7 = 31 and ends at 37, the
             // last byte of the 38-byte payload.
-            int num = 3 + i * 7;
-            array[num] = (byte)i;
-            ReportFrame.WriteUInt16BigEndian(array.AsSpan(num + 1), (ushort)stage.HorizontalDpi);
-            ReportFrame.WriteUInt16BigEndian(array.AsSpan(num + 3), (ushort)stage.VerticalDpi);
+            int offset = 3 + i * 7;
+            payload[offset] = (byte)i;
+            ReportFrame.WriteUInt16BigEndian(payload.AsSpan(offset + 1), (ushort)stage.HorizontalDpi);
+            ReportFrame.WriteUInt16BigEndian(payload.AsSpan(offset + 3), (ushort)stage.VerticalDpi);
         }
 
-        return SendAsync(4, 6, array, cancellationToken);
+        return SendAsync(4, 6, payload, cancellationToken);
     }
 
     public Task SetPollingRateAsync(PollingRate2 pollingRate, CancellationToken cancellationToken = default(CancellationToken))
@@ -110,11 +110,11 @@ public sealed class MouseDevice
 
         // The device takes seconds as a big-endian 16-bit value; 15 minutes is 900 seconds, sent
         // as 0x03 0x84.
-        int num = minutes * 60;
+        int seconds = minutes * 60;
         return SendAsync(7, 3, new byte[2]
         {
-            (byte)(num >> 8),
-            (byte)num
+            (byte)(seconds >> 8),
+            (byte)seconds
         }, cancellationToken);
     }
 
@@ -142,38 +142,38 @@ public sealed class MouseDevice
     private async Task SendWithResponseAsync(byte commandClass, byte subCommand, byte[] payload, CancellationToken cancellationToken)
     {
         byte sequence = NextSequence();
-        byte[] array = ReportFrame.BuildFrame(commandClass, subCommand, payload);
+        byte[] frame = ReportFrame.BuildFrame(commandClass, subCommand, payload);
         // The sequence goes in after BuildFrame and before Seal so that the checksum covers it.
-        array[1] = sequence;
-        ReportFrame.Seal(array);
-        await _transport.WriteAsync(array, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        frame[1] = sequence;
+        ReportFrame.Seal(frame);
+        await _transport.WriteAsync(frame, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // Polls at most 12 times, 12 ms apart, so about 144 ms plus read time before a timeout.
         for (int i = 0; i < 12; i++)
         {
             await Task.Delay(ResponseDelay, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            byte[] array2 = await _transport.ReadAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            byte[] reply = await _transport.ReadAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // Replies that are short or belong to another sequence or command are skipped, not
             // treated as errors.
-            if (array2.Length != 90 || array2[1] != sequence || array2[6] != commandClass || array2[7] != subCommand)
+            if (reply.Length != 90 || reply[1] != sequence || reply[6] != commandClass || reply[7] != subCommand)
             {
                 continue;
             }
 
             // A matching reply with a bad checksum fails at once instead of polling again.
-            if (!ReportFrame.VerifyChecksum(array2))
+            if (!ReportFrame.VerifyChecksum(reply))
             {
                 throw new InvalidOperationException(StringTable.btg());
             }
 
             // Status 1 keeps polling, 2 means success, and any other status throws.
-            switch (array2[0])
+            switch (reply[0])
             {
                 case 1:
                     break;
                 case 2:
                     return;
                 default:
-                    throw new InvalidOperationException($"{StringTable.btH()}{array2[0].ToString(StringTable.aBN())}{StringTable.Lk()}");
+                    throw new InvalidOperationException($"{StringTable.btH()}{reply[0].ToString(StringTable.aBN())}{StringTable.Lk()}");
             }
         }
 

@@ -332,19 +332,19 @@ internal static partial class DeviceModels
 
 	private static void OnDeviceAdded(object sender, D4XDevice device)
 	{
-		List<string> list = new List<string>();
+		List<string> log = new List<string>();
 		// A scratch result map; only candidates end up in it, which drives the log below.
-		Dictionary<string, DeviceIdentity2> dictionary = new Dictionary<string, DeviceIdentity2>(StringComparer.OrdinalIgnoreCase);
-		RegisterDeviceWithLog(device, StringTable.BEY(), dictionary, list);
-		foreach (DeviceIdentity2 value in dictionary.Values)
+		Dictionary<string, DeviceIdentity2> found = new Dictionary<string, DeviceIdentity2>(StringComparer.OrdinalIgnoreCase);
+		RegisterDeviceWithLog(device, StringTable.BEY(), found, log);
+		foreach (DeviceIdentity2 value in found.Values)
 		{
 			Logger.Info($"{StringTable.BEy()}{value.VendorId.ToString(StringTable.hW())}{StringTable.aWE()}{value.ProductId.ToString(StringTable.hW())}{StringTable.BEW()}{value.InstanceId}{StringTable.BEZ()}{value.IsWireless}");
 		}
 		// When nothing registered, only the first log line is written and only with verbose
 		// tracing.
-		if (dictionary.Count == 0 && list.Count > 0 && VerboseProtocolLogs)
+		if (found.Count == 0 && log.Count > 0 && VerboseProtocolLogs)
 		{
-			Logger.Info(StringTable.BeA() + list[0]);
+			Logger.Info(StringTable.BeA() + log[0]);
 		}
 	}
 

@@ -158,12 +158,12 @@ namespace Devices2
         private static byte[] BuildRequest(Transport transport, byte command, int length)
         {
             int size = Math.Max(5, length);
-            byte[] array = new byte[size];
-            array[0] = StartMarker;
-            array[1] = transport.RequestRoute;
-            array[2] = ReportMarker;
-            array[3] = command;
-            return array;
+            byte[] frame = new byte[size];
+            frame[0] = StartMarker;
+            frame[1] = transport.RequestRoute;
+            frame[2] = ReportMarker;
+            frame[3] = command;
+            return frame;
         }
 
         /// <summary>
