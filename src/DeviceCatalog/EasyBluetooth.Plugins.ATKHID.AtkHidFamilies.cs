@@ -15,9 +15,7 @@ namespace DeviceCatalog
             {
                 if (Name.Length != 0 && Vid != 12815)
                 {
-                    ushort num = Vid;
-                    ushort num2 = Pid;
-                    return num == 43173 && num2 == 8789;
+                    return Vid == 43173 && Pid == 8789;
                 }
                 return true;
             }

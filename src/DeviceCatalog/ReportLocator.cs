@@ -180,8 +180,7 @@ namespace DeviceCatalog
 			// Offsets are relative to the report-ID byte stripped at index 0. A reply is rejected
 			// unless its status byte at span[6] holds the accepted values and the flag byte
 			// (span[4], or span[3] when extended) is not 1.
-			bool flag = ((!extended) ? ((span[6] != 2 && span[6] != 3) || span[4] == 1) : ((span[6] != 1 && span[6] != 3) || span[3] == 1));
-			if (flag)
+			if ((!extended) ? ((span[6] != 2 && span[6] != 3) || span[4] == 1) : ((span[6] != 1 && span[6] != 3) || span[3] == 1))
 			{
 				return false;
 			}
