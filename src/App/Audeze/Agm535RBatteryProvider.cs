@@ -31,20 +31,20 @@ public sealed class Agm535RBatteryProvider : IBatteryProvider
         IBatteryProviderContext context,
         CancellationToken cancellationToken)
     {
-        return QueryAndSetBatteryAsync(context, selectedIndex: null, cancellationToken);
+        return QueryAndSetBatteryAsync(context, roundId: null, cancellationToken);
     }
 
     public Task ReportValueAsync(
         IBatteryProviderContext context,
-        int selectedIndex,
+        int roundId,
         CancellationToken cancellationToken)
     {
-        return QueryAndSetBatteryAsync(context, selectedIndex, cancellationToken);
+        return QueryAndSetBatteryAsync(context, roundId, cancellationToken);
     }
 
     private async Task QueryAndSetBatteryAsync(
         IBatteryProviderContext context,
-        int? selectedIndex,
+        int? roundId,
         CancellationToken cancellationToken)
     {
         // Checked before waiting on the gate so a cancelled or paused caller does not queue behind
@@ -105,16 +105,16 @@ public sealed class Agm535RBatteryProvider : IBatteryProvider
 
                     tracked.Refresh(context);
 
-                    // With a selected index the value is pushed to the context; if TryUpdateLevel
+                    // With a round id the value is pushed to the context; if TryUpdateLevel
                     // succeeds the HID query is skipped for this receiver.
-                    if (selectedIndex.HasValue)
+                    if (roundId.HasValue)
                     {
-                        if (context.TryUpdateLevel(tracked.DeviceId, selectedIndex.Value))
+                        if (context.TryUpdateLevel(tracked.DeviceId, roundId.Value))
                         {
                             continue;
                         }
 
-                        context.NotifyBatteryLevel(tracked.DeviceId, selectedIndex.Value);
+                        context.NotifyBatteryLevel(tracked.DeviceId, roundId.Value);
                     }
 
                     var attempts = new List<DeviceStream>();

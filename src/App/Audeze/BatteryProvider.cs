@@ -50,12 +50,12 @@ namespace App.Audeze
         /// <summary>
         /// Discovers Audeze USB devices and passes the given value on to the context for each device.
         /// </summary>
-        public Task ReportValueAsync(IBatteryProviderContext context, int forceRepresentativeDeviceKey, CancellationToken cancellationToken)
+        public Task ReportValueAsync(IBatteryProviderContext context, int roundId, CancellationToken cancellationToken)
         {
-            return DiscoverAndRead(context, forceRepresentativeDeviceKey, cancellationToken);
+            return DiscoverAndRead(context, roundId, cancellationToken);
         }
 
-        private async Task DiscoverAndRead(IBatteryProviderContext context, int? forceRepresentativeDeviceKey, CancellationToken cancellationToken)
+        private async Task DiscoverAndRead(IBatteryProviderContext context, int? roundId, CancellationToken cancellationToken)
         {
             // Only one scan runs at a time. This protects the path cache, which is a plain
             // Dictionary, and keeps two scans from probing the same headset at once.
@@ -114,18 +114,18 @@ namespace App.Audeze
                                     null);
                             }
 
-                            // With a forced value, the context is updated directly. If it accepts
+                            // With a round id, the context is updated directly. If it accepts
                             // the update, the HID probe is skipped for this device; otherwise the
                             // value is passed on as a battery notification and the probe still
                             // runs.
-                            if (forceRepresentativeDeviceKey.HasValue)
+                            if (roundId.HasValue)
                             {
-                                if (context.TryUpdateLevel(stableDeviceKey, forceRepresentativeDeviceKey.Value))
+                                if (context.TryUpdateLevel(stableDeviceKey, roundId.Value))
                                 {
                                     continue;
                                 }
 
-                                context.NotifyBatteryLevel(stableDeviceKey, forceRepresentativeDeviceKey.Value);
+                                context.NotifyBatteryLevel(stableDeviceKey, roundId.Value);
                             }
 
                             // The per-device lock keeps this probe from overlapping other work on

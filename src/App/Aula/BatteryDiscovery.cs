@@ -48,7 +48,7 @@ namespace App.Aula {
         /// </summary>
         public async Task RefreshDeviceIdsAsync(
             IBatteryProviderContext context,
-            int? probeUntilTick,
+            int? roundId,
             CancellationToken cancellationToken
         ) {
             ThrowIfCancellationRequestedSafe(cancellationToken);
@@ -92,11 +92,11 @@ namespace App.Aula {
                             RestoreSnapshot(logicalDevice);
                         }
 
-                        // With no deadline the scan only reconciles. A device is also skipped when
+                        // With no round id the scan only reconciles. A device is also skipped when
                         // the context accepts a level update for it without a new probe.
-                        if (!probeUntilTick.HasValue || context.TryUpdateLevel(
+                        if (!roundId.HasValue || context.TryUpdateLevel(
                                 logicalDevice.Id,
-                                probeUntilTick.Value
+                                roundId.Value
                             )) {
                             continue;
                         }
@@ -125,11 +125,11 @@ namespace App.Aula {
                             ThrowIfCancellationRequestedSafe(cancellationToken);
                             logicalDevice.ReportOffline(context);
                         }
-                        // probeUntilTick always has a value here, because the continue above
+                        // roundId always has a value here, because the continue above
                         // handles the null case.
                         context.NotifyBatteryLevel(
                             logicalDevice.Id,
-                            probeUntilTick.Value
+                            roundId.Value
                         );
                     }
                 }, cancellationToken).ConfigureAwait(false);

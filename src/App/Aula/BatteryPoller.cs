@@ -20,7 +20,7 @@ sealed class BatteryPoller : IDisposable
     private bool _disposed;
 
     public void PollDevices(IBatteryProviderContext context, Func<IReadOnlyList<HidCandidate>> provider,
-        int? readLimit, CancellationToken cancellationToken)
+        int? roundId, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         PauseGate.ThrowIfDisallowed();
@@ -45,7 +45,7 @@ sealed class BatteryPoller : IDisposable
                 state.Refresh(context, false);
                 // When the context accepts a cached level, the device is only refreshed and no
                 // channel is opened.
-                if (readLimit.HasValue && context.TryUpdateLevel(state.DeviceId, readLimit.Value))
+                if (roundId.HasValue && context.TryUpdateLevel(state.DeviceId, roundId.Value))
                 {
                     state.Refresh(context, true);
                 }
@@ -60,7 +60,7 @@ sealed class BatteryPoller : IDisposable
                         // With nothing openable, an empty reading is still applied so the device
                         // is shown as unreadable rather than left stale.
                         state.ApplyReading(context, new BatteryReport2(false, null, null, false));
-                        if (readLimit.HasValue) context.NotifyBatteryLevel(state.DeviceId, readLimit.Value);
+                        if (roundId.HasValue) context.NotifyBatteryLevel(state.DeviceId, roundId.Value);
                         continue;
                     }
 
@@ -108,7 +108,7 @@ sealed class BatteryPoller : IDisposable
                         state.ApplyReading(context, new BatteryReport2(false, null, null, false));
                     }
 
-                    if (readLimit.HasValue) context.NotifyBatteryLevel(state.DeviceId, readLimit.Value);
+                    if (roundId.HasValue) context.NotifyBatteryLevel(state.DeviceId, roundId.Value);
                 }
             }
 

@@ -29,7 +29,7 @@ internal sealed class DeviceScanner
         }
     }
 
-    public async Task ScanAsync(IBatteryProviderContext context, int? index, CancellationToken cancellationToken)
+    public async Task ScanAsync(IBatteryProviderContext context, int? roundId, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         global::Core.PauseGate.ThrowIfDisallowed();
@@ -67,9 +67,9 @@ internal sealed class DeviceScanner
                 }
 
                 betopDevice.RegisterAndMatch(context);
-                // With no index, the pass only registers devices; if the context can update the
+                // With no round id, the pass only registers devices; if the context can update the
                 // level itself, no HID traffic is sent.
-                if (!index.HasValue || context.TryUpdateLevel(betopDevice.Id, index.Value))
+                if (!roundId.HasValue || context.TryUpdateLevel(betopDevice.Id, roundId.Value))
                 {
                     continue;
                 }
@@ -102,8 +102,8 @@ internal sealed class DeviceScanner
                     betopDevice.ReportUnavailable(context);
                 }
 
-                // index is known to be non-null here, because the null case continued above.
-                context.NotifyBatteryLevel(betopDevice.Id, index.Value);
+                // roundId is known to be non-null here, because the null case continued above.
+                context.NotifyBatteryLevel(betopDevice.Id, roundId.Value);
             }
 
             // Keys not seen in this pass are removed from the context and the cache; the keys are

@@ -78,7 +78,7 @@ internal sealed class DeviceBatteryRefresher
 		return DeviceCatalog3.IsSupported(vendorId, productId) && TryRefreshTracked(context, BuildKeyFromIds(physicalKey, vendorId, productId));
 	}
 
-	internal async Task RefreshAsync(IBatteryProviderContext context, int? id, CancellationToken ct)
+	internal async Task RefreshAsync(IBatteryProviderContext context, int? roundId, CancellationToken ct)
 	{
 		ThrowIfStopped(ct);
 		// One refresh at a time; the semaphore guards the cache, which is a plain dictionary.
@@ -106,7 +106,7 @@ internal sealed class DeviceBatteryRefresher
 				string resolvedName;
 				// When the host supplies a level, it is applied first and the device probe is
 				// skipped for this group.
-				if (id.HasValue && context.TryUpdateLevel(state.DeviceId, id.Value))
+				if (roundId.HasValue && context.TryUpdateLevel(state.DeviceId, roundId.Value))
 				{
 					if (context.TryResolveDevice(StringTable.BcT(), group.Key, StringTable.PZ(), out resolvedId, out resolvedName))
 					{
@@ -190,9 +190,9 @@ internal sealed class DeviceBatteryRefresher
 					{
 						DeviceScope.Track(group.Key);
 					}
-					if (id.HasValue)
+					if (roundId.HasValue)
 					{
-						context.NotifyBatteryLevel(state.DeviceId, id.Value);
+						context.NotifyBatteryLevel(state.DeviceId, roundId.Value);
 					}
 				}
 			}

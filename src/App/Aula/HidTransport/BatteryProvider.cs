@@ -40,9 +40,9 @@ public sealed class BatteryProvider : IBatteryProvider
         return RefreshAsync(context, null, cancellationToken);
     }
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int intervalMs, CancellationToken cancellationToken)
+    public Task ReportValueAsync(IBatteryProviderContext context, int roundId, CancellationToken cancellationToken)
     {
-        return RefreshAsync(context, intervalMs, cancellationToken);
+        return RefreshAsync(context, roundId, cancellationToken);
     }
 
     private static void ThrowIfCancellationRequested(CancellationToken cancellationToken)
@@ -52,10 +52,10 @@ public sealed class BatteryProvider : IBatteryProvider
     }
 
     /// <summary>
-    /// A null interval means a scan that always queries the hardware. A value means a poll, which
+    /// A null round id means a scan that always queries the hardware. A value means a poll, which
     /// may be answered from the context's cached level.
     /// </summary>
-    private async Task RefreshAsync(IBatteryProviderContext context, int? intervalMs, CancellationToken cancellationToken)
+    private async Task RefreshAsync(IBatteryProviderContext context, int? roundId, CancellationToken cancellationToken)
     {
         // The check runs before waiting, so a cancelled or paused caller does not queue on the
         // lock. It runs again after the wait, because the state may have changed while blocked.
@@ -67,7 +67,7 @@ public sealed class BatteryProvider : IBatteryProvider
             Dictionary<string, Guid> legacyIdentities = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             // HID enumeration and reads are synchronous and can block for seconds, so they run on
             // the thread pool while the lock is still held.
-            await Task.Run(() => RefreshOnce(context, cancellationToken, legacyIdentities, intervalMs), cancellationToken).ConfigureAwait(false);
+            await Task.Run(() => RefreshOnce(context, cancellationToken, legacyIdentities, roundId), cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -79,7 +79,7 @@ public sealed class BatteryProvider : IBatteryProvider
         IBatteryProviderContext context,
         CancellationToken cancellationToken,
         Dictionary<string, Guid> legacyIdentities,
-        int? intervalMs)
+        int? roundId)
     {
         ThrowIfCancellationRequested(cancellationToken);
         // Every HID interface of one keyboard resolves to the same key. Grouping gathers them so
@@ -122,7 +122,7 @@ public sealed class BatteryProvider : IBatteryProvider
 
             // During a poll, a true result from TryUpdateLevel skips the hardware query for this
             // keyboard. Registration above still happens on every pass.
-            if (intervalMs.HasValue && context.TryUpdateLevel(entry.Id, intervalMs.Value))
+            if (roundId.HasValue && context.TryUpdateLevel(entry.Id, roundId.Value))
             {
                 continue;
             }
@@ -180,9 +180,9 @@ public sealed class BatteryProvider : IBatteryProvider
                 }
             }
 
-            if (intervalMs.HasValue && entry.Verified)
+            if (roundId.HasValue && entry.Verified)
             {
-                context.NotifyBatteryLevel(entry.Id, intervalMs.Value);
+                context.NotifyBatteryLevel(entry.Id, roundId.Value);
             }
         }
 

@@ -30,21 +30,21 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
         await ScanAsync(context, null, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task ReportValueAsync(IBatteryProviderContext context, int scanIntervalSeconds,
-        CancellationToken cancellationToken)       //  Starts BitDo battery enumeration with staleness window.
+    public async Task ReportValueAsync(IBatteryProviderContext context, int roundId,
+        CancellationToken cancellationToken)       //  Starts BitDo battery enumeration for a round.
     {
-        await ScanAsync(context, scanIntervalSeconds, cancellationToken).ConfigureAwait(false);
+        await ScanAsync(context, roundId, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task ScanAsync(IBatteryProviderContext context, int? scanIntervalSeconds,
+    private async Task ScanAsync(IBatteryProviderContext context, int? roundId,
         CancellationToken cancellationToken)       //  Prevents overlapping scans.
     {
-        // Both public entry points share this lock, so an interval scan and a start scan never
+        // Both public entry points share this lock, so a round scan and a start scan never
         // mutate _devices at the same time.
         await _scanLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            await ScanUnlockedAsync(context, scanIntervalSeconds, cancellationToken).ConfigureAwait(false);
+            await ScanUnlockedAsync(context, roundId, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -52,7 +52,7 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
         }
     }
 
-    private async Task ScanUnlockedAsync(IBatteryProviderContext context, int? scanIntervalSeconds,
+    private async Task ScanUnlockedAsync(IBatteryProviderContext context, int? roundId,
         CancellationToken cancellationToken)       //  Resolves interface keys, then processes HID devices off the caller thread.
     {
         var deviceIds = await global::UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
@@ -61,13 +61,13 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
         await Task.Run(() => ProcessDevices(context,
             DeviceList.Local.GetHidDevices().Where(global::UsbCapture.DeviceScanner.IsUsbDevice),
             device => global::UsbCapture.DeviceScanner.ResolveDeviceKey(device, deviceIds),
-            scanIntervalSeconds, cancellationToken), cancellationToken).ConfigureAwait(false);
+            roundId, cancellationToken), cancellationToken).ConfigureAwait(false);
     }
 
     internal static bool MatchesDeviceName(string value) => value.Contains("&usb_", StringComparison.Ordinal);
 
     internal void ProcessDevices(IBatteryProviderContext context, IEnumerable<HidDevice> devices,
-        Func<HidDevice, string> keySelector, int? scanIntervalSeconds,								//	Manages visible BitDo HID handles.
+        Func<HidDevice, string> keySelector, int? roundId,								//	Manages visible BitDo HID handles.
         CancellationToken cancellationToken)												//	Carries enumeration cancellation.
     {
 		var groups = devices
@@ -98,9 +98,9 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
 			// Registration happens before any battery read, so the controller appears in the tray
 			// even when no interface yields a usable report.
 			RegisterDevice(context, physicalKey, initialProductId, entry);													//	Keeps tray inventory independent of battery readability.
-			// When the context reports the device as still fresh within the interval, the HID read
+			// When the context accepts the round id for the device, the HID read
 			// is skipped entirely; StartScanAsync passes null and so always reads.
-			if (scanIntervalSeconds.HasValue && context.TryUpdateLevel(entry.DeviceId, scanIntervalSeconds.Value)) continue;				//	Skips BitDo devices still within configured scan interval.
+			if (roundId.HasValue && context.TryUpdateLevel(entry.DeviceId, roundId.Value)) continue;				//	Skips BitDo devices the context already updated for this round.
 			HidDevice? selected;																//	Stores selected HID interface.
 			int battery;															//	Stores battery percentage.
 			bool isGeneric;															//	Tracks selected product support.
@@ -116,8 +116,8 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
 				{
 					global::Core.BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, entry.DisplayName, entry.DeviceId,
 						DeviceSource.BitDo, Strings.UnknownBitDoModel);
-					if (scanIntervalSeconds.HasValue) context.NotifyBatteryLevel(entry.DeviceId,
-						scanIntervalSeconds.Value);													//	Records the BitDo scan time.
+					if (roundId.HasValue) context.NotifyBatteryLevel(entry.DeviceId,
+						roundId.Value);													//	Records the BitDo round.
 				}
 				continue;
 			}
@@ -143,8 +143,8 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
                     ConfirmedDeviceId = entry.DeviceId});										//	Promotes battery-confirmed HID identity.
 			context.UpsertDevice(entry.DisplayName, entry.DeviceId, battery, Strings.UnknownBitDoModel,			//	Canonical BitDo battery status.
 				DeviceSource.BitDo, false, false, false, false, false, null);														//	Keeps BitDo precedence over native sources.
-			if (scanIntervalSeconds.HasValue) context.NotifyBatteryLevel(entry.DeviceId,										//	BitDo
-				scanIntervalSeconds.Value);														//	Records successful BitDo scan time.
+			if (roundId.HasValue) context.NotifyBatteryLevel(entry.DeviceId,										//	BitDo
+				roundId.Value);														//	Records the round of the BitDo reading.
             Logger.Info($"8BitDo battery updated: {entry.DisplayName}, PID={productId:x4}, Battery={battery}%, PhysicalKey={physicalKey}",
 				Strings.Core, Strings.PhysicalKeyFound, 116);								//	Reports selected BitDo HID interface.
 		}
@@ -153,7 +153,7 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
 		cancellationToken.ThrowIfCancellationRequested();													//	Prevents false removals after cancellation.
 
         global::Core.PauseGate.ThrowIfDisallowed();                                            //  Honors the pause gate.
-		// activeKeys holds every group seen this pass, including ones skipped by the interval
+		// activeKeys holds every group seen this pass, including ones skipped by the round
 		// check or with no readable battery, so only vanished devices are removed.
 		RemoveStaleDevices(context, activeKeys);								//	Removes only disappeared BitDo-owned devices.
     }

@@ -31,8 +31,8 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
     public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)
         => RefreshAsync(context, null, cancellationToken);
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int intervalMs, CancellationToken cancellationToken)
-        => RefreshAsync(context, intervalMs, cancellationToken);
+    public Task ReportValueAsync(IBatteryProviderContext context, int roundId, CancellationToken cancellationToken)
+        => RefreshAsync(context, roundId, cancellationToken);
 
     private static void ThrowIfCancellationRequested(CancellationToken cancellationToken)
     {
@@ -40,7 +40,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
         PauseGate.ThrowIfDisallowed();
     }
 
-    private async Task RefreshAsync(IBatteryProviderContext context, int? intervalMs, CancellationToken cancellationToken)
+    private async Task RefreshAsync(IBatteryProviderContext context, int? roundId, CancellationToken cancellationToken)
     {
         ThrowIfCancellationRequested(cancellationToken);
         await _refreshLock.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -48,7 +48,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
         {
             ThrowIfCancellationRequested(cancellationToken);
             Dictionary<string, Guid> containerIds = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
-            await Task.Run(() => RefreshOnce(context, containerIds, intervalMs, cancellationToken), cancellationToken).ConfigureAwait(false);
+            await Task.Run(() => RefreshOnce(context, containerIds, roundId, cancellationToken), cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -56,7 +56,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
         }
     }
 
-    private void RefreshOnce(IBatteryProviderContext context, Dictionary<string, Guid> containerIds, int? intervalMs, CancellationToken cancellationToken)
+    private void RefreshOnce(IBatteryProviderContext context, Dictionary<string, Guid> containerIds, int? roundId, CancellationToken cancellationToken)
     {
         ThrowIfCancellationRequested(cancellationToken);
         var groups = DeviceList.Local.GetHidDevices()
@@ -87,7 +87,7 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
                 CandidateDeviceId = entry.Id,
             });
 
-            if (intervalMs.HasValue && context.TryUpdateLevel(entry.Id, intervalMs.Value))
+            if (roundId.HasValue && context.TryUpdateLevel(entry.Id, roundId.Value))
             {
                 continue;
             }
@@ -113,9 +113,9 @@ public sealed class BloodyBatteryProvider : IBatteryProvider
                 BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, displayName, entry.Id, DeviceSource.Bloody, "Discharging");
             }
 
-            if (intervalMs.HasValue && entry.Verified)
+            if (roundId.HasValue && entry.Verified)
             {
-                context.NotifyBatteryLevel(entry.Id, intervalMs.Value);
+                context.NotifyBatteryLevel(entry.Id, roundId.Value);
             }
         }
 

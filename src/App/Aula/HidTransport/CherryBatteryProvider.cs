@@ -51,11 +51,11 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         await Task.Run(() => ScanDevices(context, instanceGuids, cancellationToken), cancellationToken);
     }
 
-    public async Task ReportValueAsync(IBatteryProviderContext context, int pollIntervalMs, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int roundId, CancellationToken cancellationToken)
     {
         _context = context;
         var instanceGuids = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
-        await Task.Run(() => PollDevices(context, instanceGuids, pollIntervalMs, cancellationToken), cancellationToken);
+        await Task.Run(() => PollDevices(context, instanceGuids, roundId, cancellationToken), cancellationToken);
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     private void PollDevices(
         IBatteryProviderContext context,
         Dictionary<string, Guid> instanceGuids,
-        int pollIntervalMs,
+        int roundId,
         CancellationToken cancellationToken)
     {
         try
@@ -238,7 +238,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                 var cherryContext = kvp.Value;
                 // Every stored device is notified on each poll, including unverified and unplugged
                 // ones, before the skip check below.
-                context.NotifyBatteryLevel(cherryContext.DeviceId, pollIntervalMs);
+                context.NotifyBatteryLevel(cherryContext.DeviceId, roundId);
 
                 // Unverified devices and devices absent from this enumeration are skipped here.
                 // Absent ones are dropped by RemoveUnavailableCherryDevices after the loop.
