@@ -60,7 +60,7 @@ public sealed class Agm535RBatteryProvider : IBatteryProvider
             cancellationToken.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
 
-            var activeByDeviceId = await DeviceScanner.ScanGuidsAsync(cancellationToken)
+            var containerByPath = await DeviceScanner.ScanGuidsAsync(cancellationToken)
                 .ConfigureAwait(false);
 
             await Task.Run(() =>
@@ -76,7 +76,7 @@ public sealed class Agm535RBatteryProvider : IBatteryProvider
                     .GroupBy(
                         device => DeviceScanner.ResolveDeviceKey(
                             device,
-                            activeByDeviceId),
+                            containerByPath),
                         StringComparer.OrdinalIgnoreCase)
                     .ToList();
 

@@ -122,7 +122,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
             using var devicePipeline = await DeviceLocks.AcquireAsync(
                 deviceId,
                 cancellationToken).ConfigureAwait(false);
-            var cachedPaths = await UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
+            var containerByPath = await UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
 
             // HID enumeration, opening and the write run on a pool thread; the token only stops
             // the task if it has not started yet, so the loop below checks it itself.
@@ -134,7 +134,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
                     .Where(UsbCapture.DeviceScanner.IsUsbDevice)
                     .Where(d => string.Equals(
                         deviceId,
-                        UsbCapture.DeviceScanner.CombineKey("", UsbCapture.DeviceScanner.ResolveDeviceKey(d, cachedPaths)),
+                        UsbCapture.DeviceScanner.CombineKey("", UsbCapture.DeviceScanner.ResolveDeviceKey(d, containerByPath)),
                         StringComparison.OrdinalIgnoreCase))
                     .Where(d => HeadsetCatalogProtocol.HasDeviceInterfaceMarker(d.DevicePath, d.GetMaxInputReportLength(), d.GetMaxOutputReportLength()))
                     .OrderBy(d => d.DevicePath, StringComparer.OrdinalIgnoreCase)

@@ -35,7 +35,7 @@ internal sealed class DeviceScanner
         global::Core.PauseGate.ThrowIfDisallowed();
         // Physical GUIDs are resolved once per scan and used to group HID interfaces that belong
         // to the same physical connection.
-        Dictionary<string, Guid> devicePhysical = await global::UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        Dictionary<string, Guid> containerByPath = await global::UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         await Task.Run(delegate
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -44,7 +44,7 @@ internal sealed class DeviceScanner
                     where BatteryProtocol2.TryGetModel(v.VendorID, v.ProductID, out _)
                     where global::UsbCapture.DeviceScanner.IsUsbDevice(v)
                     select v)
-                .GroupBy(v => (Physical: global::UsbCapture.DeviceScanner.ResolveDeviceKey(v, devicePhysical), Pid: (ushort)v.ProductID))
+                .GroupBy(v => (Physical: global::UsbCapture.DeviceScanner.ResolveDeviceKey(v, containerByPath), Pid: (ushort)v.ProductID))
                 .ToArray();
             HashSet<string> currentKeys = new(StringComparer.OrdinalIgnoreCase);
             var array2 = array;

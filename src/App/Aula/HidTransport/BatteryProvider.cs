@@ -64,10 +64,10 @@ public sealed class BatteryProvider : IBatteryProvider
         try
         {
             ThrowIfCancellationRequested(cancellationToken);
-            Dictionary<string, Guid> legacyIdentities = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
+            Dictionary<string, Guid> containerByPath = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             // HID enumeration and reads are synchronous and can block for seconds, so they run on
             // the thread pool while the lock is still held.
-            await Task.Run(() => RefreshOnce(context, cancellationToken, legacyIdentities, roundId), cancellationToken).ConfigureAwait(false);
+            await Task.Run(() => RefreshOnce(context, cancellationToken, containerByPath, roundId), cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -78,7 +78,7 @@ public sealed class BatteryProvider : IBatteryProvider
     private void RefreshOnce(
         IBatteryProviderContext context,
         CancellationToken cancellationToken,
-        Dictionary<string, Guid> legacyIdentities,
+        Dictionary<string, Guid> containerByPath,
         int? roundId)
     {
         ThrowIfCancellationRequested(cancellationToken);
@@ -89,7 +89,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 Ck721Device.IsCkDevice(device.VendorID, device.ProductID) &&
                 DeviceScanner.IsUsbDevice(device))
             .GroupBy(
-                device => DeviceScanner.ResolveDeviceKey(device, legacyIdentities),
+                device => DeviceScanner.ResolveDeviceKey(device, containerByPath),
                 StringComparer.OrdinalIgnoreCase)
             .ToList();
         HashSet<string> observedPhysicalKeys = accessoryGroups.Select(group => group.Key)

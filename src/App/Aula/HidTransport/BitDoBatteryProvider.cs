@@ -55,12 +55,12 @@ public sealed class BitDoBatteryProvider : IBatteryProvider
     private async Task ScanUnlockedAsync(IBatteryProviderContext context, int? roundId,
         CancellationToken cancellationToken)       //  Resolves interface keys, then processes HID devices off the caller thread.
     {
-        var deviceIds = await global::UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
+        var containerByPath = await global::UsbCapture.DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
         // HID enumeration and report reads block, so they run on the thread pool rather than the
         // caller's thread.
         await Task.Run(() => ProcessDevices(context,
             DeviceList.Local.GetHidDevices().Where(global::UsbCapture.DeviceScanner.IsUsbDevice),
-            device => global::UsbCapture.DeviceScanner.ResolveDeviceKey(device, deviceIds),
+            device => global::UsbCapture.DeviceScanner.ResolveDeviceKey(device, containerByPath),
             roundId, cancellationToken), cancellationToken).ConfigureAwait(false);
     }
 
