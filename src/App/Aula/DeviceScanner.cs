@@ -24,8 +24,7 @@ internal sealed class DeviceScanner
     {
         get
         {
-            string[] array = devices.Values.Select(static value => value.Id).ToArray();
-            return array;
+            return devices.Values.Select(static value => value.Id).ToArray();
         }
     }
 
@@ -40,15 +39,14 @@ internal sealed class DeviceScanner
         {
             cancellationToken.ThrowIfCancellationRequested();
             global::Core.PauseGate.ThrowIfDisallowed();
-            var array = (from v in DeviceList.Local.GetHidDevices()
+            var connectionGroups = (from v in DeviceList.Local.GetHidDevices()
                     where BatteryProtocol2.TryGetModel(v.VendorID, v.ProductID, out _)
                     where global::UsbCapture.DeviceScanner.IsUsbDevice(v)
                     select v)
                 .GroupBy(v => (Physical: global::UsbCapture.DeviceScanner.ResolveDeviceKey(v, containerByPath), Pid: (ushort)v.ProductID))
                 .ToArray();
             HashSet<string> currentKeys = new(StringComparer.OrdinalIgnoreCase);
-            var array2 = array;
-            foreach (var connectionGroup in array2)
+            foreach (var connectionGroup in connectionGroups)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 global::Core.PauseGate.ThrowIfDisallowed();
@@ -59,11 +57,11 @@ internal sealed class DeviceScanner
 
                 // The key joins the physical key and the formatted product id, so a device and its
                 // receiver on the same connection stay separate entries.
-                string text = connectionGroup.Key.Physical + StringTable.VN() + connectionGroup.Key.Pid.ToString(StringTable.hW());
-                currentKeys.Add(text);
-                if (!devices.TryGetValue(text, out BatteryDevice2 betopDevice))
+                string deviceKey = connectionGroup.Key.Physical + StringTable.VN() + connectionGroup.Key.Pid.ToString(StringTable.hW());
+                currentKeys.Add(deviceKey);
+                if (!devices.TryGetValue(deviceKey, out BatteryDevice2 betopDevice))
                 {
-                    devices[text] = betopDevice = new BatteryDevice2(connectionGroup.Key.Physical, connectionGroup.Key.Pid, model);
+                    devices[deviceKey] = betopDevice = new BatteryDevice2(connectionGroup.Key.Physical, connectionGroup.Key.Pid, model);
                 }
 
                 betopDevice.RegisterAndMatch(context);
@@ -74,20 +72,20 @@ internal sealed class DeviceScanner
                     continue;
                 }
 
-                List<HidDevice> list = connectionGroup.ToList();
+                List<HidDevice> interfaces = connectionGroup.ToList();
                 int batteryLevel;
                 bool found;
                 if (model.Passive)
                 {
-                    found = TryReadPassiveBattery(list, model, cancellationToken, out batteryLevel);
+                    found = TryReadPassiveBattery(interfaces, model, cancellationToken, out batteryLevel);
                 }
                 else if (model.AsuraDirect)
                 {
-                    found = TryReadDirectBattery(list, model, cancellationToken, out batteryLevel);
+                    found = TryReadDirectBattery(interfaces, model, cancellationToken, out batteryLevel);
                 }
                 else
                 {
-                    found = BatteryDiscovery.TryConnectDevices(list, betopDevice.Physical, betopDevice.Id, false, cancellationToken, out batteryLevel);
+                    found = BatteryDiscovery.TryConnectDevices(interfaces, betopDevice.Physical, betopDevice.Id, false, cancellationToken, out batteryLevel);
                 }
                 if (found)
                 {
@@ -108,10 +106,10 @@ internal sealed class DeviceScanner
 
             // Keys not seen in this pass are removed from the context and the cache; the keys are
             // copied first so the dictionary is not changed while it is enumerated.
-            string[] array3 = devices.Keys.Where((string key) => !currentKeys.Contains(key)).ToArray();
-            for (int i = 0; i < array3.Length; i++)
+            string[] staleKeys = devices.Keys.Where((string key) => !currentKeys.Contains(key)).ToArray();
+            for (int i = 0; i < staleKeys.Length; i++)
             {
-                string key = array3[i];
+                string key = staleKeys[i];
                 context.RemoveDevice(devices[key].Id);
                 devices.Remove(key);
             }
@@ -146,19 +144,19 @@ internal sealed class DeviceScanner
                 byte[] buffer = new byte[maxInputReportLength];
                 // All candidates share a 3 second budget, and each one listens for at most 500 ms
                 // of it.
-                int val = (int)Math.Max(0L, 3000 - stopwatch.ElapsedMilliseconds);
-                if (val == 0)
+                int remaining = (int)Math.Max(0L, 3000 - stopwatch.ElapsedMilliseconds);
+                if (remaining == 0)
                 {
                     return false;
                 }
 
-                long num = stopwatch.ElapsedMilliseconds + Math.Min(val, 500);
-                while (stopwatch.ElapsedMilliseconds < num)
+                long windowEnd = stopwatch.ElapsedMilliseconds + Math.Min(remaining, 500);
+                while (stopwatch.ElapsedMilliseconds < windowEnd)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each read waits 1 to 100 ms, so cancellation is checked often and the window
                     // end is not overrun.
-                    hidStream.ReadTimeout = (int)Math.Max(1L, Math.Min(100L, num - stopwatch.ElapsedMilliseconds));
+                    hidStream.ReadTimeout = (int)Math.Max(1L, Math.Min(100L, windowEnd - stopwatch.ElapsedMilliseconds));
                     try
                     {
                         int count = hidStream.Read(buffer, 0, buffer.Length);
@@ -172,9 +170,9 @@ internal sealed class DeviceScanner
                     }
                 }
             }
-            catch (Exception ex2) when (ex2 is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.Warn(StringTable.Blq() + ex2.Message, StringTable.BlR(), StringTable.Blr());
+                Logger.Warn(StringTable.Blq() + ex.Message, StringTable.BlR(), StringTable.Blr());
             }
         }
 
@@ -215,13 +213,13 @@ internal sealed class DeviceScanner
                 hidStream.Write(BatteryProtocol2.CreateBatteryQuery());
                 byte[] buffer = new byte[maxInputReportLength];
                 // Give each candidate its own share of the deadline so a dead one cannot starve the others.
-                long num = 3000L * (i + 1) / candidates.Count;
-                while (stopwatch.ElapsedMilliseconds < num)
+                long windowEnd = 3000L * (i + 1) / candidates.Count;
+                while (stopwatch.ElapsedMilliseconds < windowEnd)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each read waits 1 to 250 ms, clamped to the time left in this candidate's
                     // window.
-                    hidStream.ReadTimeout = (int)Math.Max(1L, Math.Min(250L, num - stopwatch.ElapsedMilliseconds));
+                    hidStream.ReadTimeout = (int)Math.Max(1L, Math.Min(250L, windowEnd - stopwatch.ElapsedMilliseconds));
                     try
                     {
                         int count = hidStream.Read(buffer, 0, buffer.Length);
@@ -235,9 +233,9 @@ internal sealed class DeviceScanner
                     }
                 }
             }
-            catch (Exception ex2) when (ex2 is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                Logger.Warn(StringTable.BlS() + ex2.Message, StringTable.Bls(), StringTable.Blr());
+                Logger.Warn(StringTable.BlS() + ex.Message, StringTable.Bls(), StringTable.Blr());
             }
         }
 
