@@ -61,14 +61,14 @@ internal static class DeviceScanner
                 uint usage = isLegacy ? 0xFFFF0002u : 0xFF020002u;
                 bool hasUsage = reportDescriptor.DeviceItems.Any((DeviceItem di) => di.Usages.GetAllValues().Contains(usage));
                 // Defaults used for legacy devices, which exchange through feature reports and
-                // never set a report ID, mapping policy or length here.
+                // never set a report ID, input report ID or length here.
                 byte reportID = 0;
-                byte reportMappingPolicy = 0;
+                byte inputReportID = 0;
                 int maxReportLength = 64;
                 bool isSupported;
                 // Legacy support depends on the feature reports; modern support depends on the
-                // output and input reports, which also yield the report ID, length and mapping
-                // policy.
+                // output and input reports, which also yield the report ID, length and input
+                // report ID.
                 if (isLegacy)
                 {
                     isSupported = ReportParser.HasPairingReport(
@@ -89,7 +89,7 @@ internal static class DeviceScanner
                         reportDescriptor.InputReports.Select((d) => (d.ReportID, d.Length)).ToArray(),
                         out reportID,
                         out maxReportLength,
-                        out reportMappingPolicy
+                        out inputReportID
                     );
                 }
                 Logger.Log(
@@ -102,7 +102,7 @@ internal static class DeviceScanner
                     + $"{StringTable.LogOutputLengthLabel()}{device.GetMaxOutputReportLength()}"
                     + $"{StringTable.LogFeatureLengthLabel()}{device.GetMaxFeatureReportLength()}"
                     + $"{StringTable.LogReportsUseIdLabel()}{reportDescriptor.ReportsUseID}"
-                    + $"{StringTable.LogPolicyLabel()}{reportMappingPolicy.ToString(StringTable.ByteHexFormat())}"
+                    + $"{StringTable.LogPolicyLabel()}{inputReportID.ToString(StringTable.ByteHexFormat())}"
                     + $"{StringTable.LogReportIdLabel()}{reportID.ToString(StringTable.ByteHexFormat())}"
                     + $"{StringTable.LogMaxLengthLabel()}{maxReportLength}"
                     + $"{StringTable.LogSupportedLabel()}{isSupported}",
@@ -120,7 +120,7 @@ internal static class DeviceScanner
                     isLegacy,
                     reportID,
                     maxReportLength,
-                    reportMappingPolicy,
+                    inputReportID,
                     delegate
                     {
                         // Checks the cancellation token captured at scan time, not one supplied
