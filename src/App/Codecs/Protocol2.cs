@@ -60,15 +60,15 @@ namespace App.Codecs {
                 sb.Append('}');
                 return sb.ToString();
             }
-            private bool PrintMembers(System.Text.StringBuilder r) {
+            private bool PrintMembers(System.Text.StringBuilder builder) {
                 // Guards against stack exhaustion when printing deeply nested members.
                 System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
-                r.Append(StringTable.aaZ());
-                r.Append(this.Id.ToString());
-                r.Append(StringTable.vE());
-                r.Append(this.Name);
-                r.Append(StringTable.Bcv());
-                r.Append(this.Keyboard.ToString());
+                builder.Append(StringTable.aaZ());
+                builder.Append(this.Id.ToString());
+                builder.Append(StringTable.vE());
+                builder.Append(this.Name);
+                builder.Append(StringTable.Bcv());
+                builder.Append(this.Keyboard.ToString());
                 return true;
             }
             public static bool operator !=(DeviceInfo? left, DeviceInfo? right) => !(left == right);
@@ -166,23 +166,23 @@ namespace App.Codecs {
                 sb.Append('}');
                 return sb.ToString();
             }
-            private bool PrintMembers(System.Text.StringBuilder r) {
-                r.Append(StringTable.Cdy());
-                r.Append(this.Roles.ToString());
-                r.Append(StringTable.bnr());
-                r.Append(this.KeyboardOffline.ToString());
-                r.Append(StringTable.bnS());
-                r.Append(this.MouseOffline.ToString());
-                r.Append(StringTable.CdZ());
-                r.Append(this.KeyboardBattery.ToString());
-                r.Append(StringTable.bnR());
-                r.Append(this.MouseBattery.ToString());
-                r.Append(StringTable.bns());
-                r.Append(this.CanRead.ToString());
-                r.Append(StringTable.bnT());
-                r.Append(this.CanSend.ToString());
-                r.Append(StringTable.bnt());
-                r.Append(this.Boot.ToString());
+            private bool PrintMembers(System.Text.StringBuilder builder) {
+                builder.Append(StringTable.Cdy());
+                builder.Append(this.Roles.ToString());
+                builder.Append(StringTable.bnr());
+                builder.Append(this.KeyboardOffline.ToString());
+                builder.Append(StringTable.bnS());
+                builder.Append(this.MouseOffline.ToString());
+                builder.Append(StringTable.CdZ());
+                builder.Append(this.KeyboardBattery.ToString());
+                builder.Append(StringTable.bnR());
+                builder.Append(this.MouseBattery.ToString());
+                builder.Append(StringTable.bns());
+                builder.Append(this.CanRead.ToString());
+                builder.Append(StringTable.bnT());
+                builder.Append(this.CanSend.ToString());
+                builder.Append(StringTable.bnt());
+                builder.Append(this.Boot.ToString());
                 return true;
             }
             public static bool operator !=(DeviceStatus left, DeviceStatus right) => !(left == right);
@@ -246,15 +246,15 @@ namespace App.Codecs {
                 sb.Append('}');
                 return sb.ToString();
             }
-            private bool PrintMembers(System.Text.StringBuilder r) {
-                r.Append(StringTable.aHG());
-                r.Append(this.Pid.ToString());
-                r.Append(StringTable.yI());
-                r.Append(this.Battery.ToString());
-                r.Append(StringTable.ajV());
-                r.Append(this.Mode.ToString());
-                r.Append(StringTable.Cbd());
-                r.Append(this.Charge.ToString());
+            private bool PrintMembers(System.Text.StringBuilder builder) {
+                builder.Append(StringTable.aHG());
+                builder.Append(this.Pid.ToString());
+                builder.Append(StringTable.yI());
+                builder.Append(this.Battery.ToString());
+                builder.Append(StringTable.ajV());
+                builder.Append(this.Mode.ToString());
+                builder.Append(StringTable.Cbd());
+                builder.Append(this.Charge.ToString());
                 return true;
             }
             public static bool operator !=(BatteryReading left, BatteryReading right) => !(left == right);
@@ -272,8 +272,8 @@ namespace App.Codecs {
         /// <summary>
         /// The wildcard product id 36863 accepts the vendor without naming a model.
         /// </summary>
-        internal static bool IsModernDevice(int r, int s) => r == 6700 && (s == 36863 || KnownNames.ContainsKey((ushort)s));
-        internal static bool IsLegacyDevice(int r, int s) => r == 12625 && LegacyDeviceIds.Contains(s);
+        internal static bool IsModernDevice(int vendorId, int productId) => vendorId == 6700 && (productId == 36863 || KnownNames.ContainsKey((ushort)productId));
+        internal static bool IsLegacyDevice(int vendorId, int productId) => vendorId == 12625 && LegacyDeviceIds.Contains(productId);
         private static readonly HashSet<int> LegacyDeviceIds = new HashSet<int>(){16401, 16404, 16407, 16417, 16423, 16440, 20486, 20488, 20512, 20518, 20523, 20529, 20535, 20541, 20543, 20544, 20546, 20555, 20558, 20560, 20562, 20570};
         /// <summary>
         /// Expects the 64-byte reply with the report id already stripped, so Response[0] is the
@@ -317,14 +317,14 @@ namespace App.Codecs {
                 throw new ArgumentOutOfRangeException(StringTable.BbL());
             }
             // Bytes after the header stay zero.
-            var r = new byte[Length + 1];
-            r[0] = Id;
-            r[1] = 170;
-            r[2] = 85;
-            r[3] = 204;
-            r[4] = 51;
-            r[5] = 14;
-            return r;
+            var packet = new byte[Length + 1];
+            packet[0] = Id;
+            packet[1] = 170;
+            packet[2] = 85;
+            packet[3] = 204;
+            packet[4] = 51;
+            packet[5] = 14;
+            return packet;
         }
         /// <summary>
         /// Frame starts after the report id; its first five bytes must match the header BuildPacket
