@@ -90,7 +90,7 @@ internal sealed class ControllerModel(
     {
         System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
         builder.Append(Localization.StringTable.aQB());
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(Localization.StringTable.BLw());
         builder.Append(DevicePid.ToString());
         builder.Append(Localization.StringTable.aOm());
@@ -139,7 +139,7 @@ internal sealed class ControllerModel(
 
     public bool Equals(ControllerModel? other)
     {
-        return (object?)this == other || ((object?)other is not null && EqualityContract == other.EqualityContract &&
+        return (object?)this == other || (other is not null && EqualityContract == other.EqualityContract &&
                                           System.Collections.Generic.EqualityComparer<string>.Default.Equals(name, other.name) &&
                                           System.Collections.Generic.EqualityComparer<ushort>.Default.Equals(devicePid, other.devicePid) &&
                                           System.Collections.Generic.EqualityComparer<ushort>.Default.Equals(receiverPid, other.receiverPid) &&

@@ -179,13 +179,13 @@ internal static class DeviceScanner
 
         internal HidTransport2(HidDevice device)
         {
-            devicePath = ((Device)device).DevicePath;
+            devicePath = device.DevicePath;
             // At least one byte, so a device that reports no input length still yields a valid
             // buffer.
             inputBuffer = new byte[Math.Max(1, device.GetMaxInputReportLength())];
             stream = device.Open();
-            ((System.IO.Stream)stream).ReadTimeout = 200;
-            ((System.IO.Stream)stream).WriteTimeout = 500;
+            stream.ReadTimeout = 200;
+            stream.WriteTimeout = 500;
         }
 
         public void WriteChunk(byte[] data)
@@ -230,7 +230,7 @@ internal static class DeviceScanner
             message.AppendLiteral(StringTable.LogDataLabel());
             message.AppendFormatted(Convert.ToHexString(data));
             Logger.Log(message.ToStringAndClear(), StringTable.AppendChunkMemberName(), StringTable.SourceFilePath(), 87);
-            ((System.IO.Stream)stream).Write(data, 0, data.Length);
+            stream.Write(data, 0, data.Length);
         }
 
         /// <summary>
@@ -239,9 +239,9 @@ internal static class DeviceScanner
         /// </summary>
         public byte[] ReadChunk(int timeout)
         {
-            ((System.IO.Stream)stream).ReadTimeout = timeout;
+            stream.ReadTimeout = timeout;
 
-            int bytesRead = ((System.IO.Stream)stream).Read(inputBuffer, 0, inputBuffer.Length);
+            int bytesRead = stream.Read(inputBuffer, 0, inputBuffer.Length);
             // Copies out only the bytes read, because inputBuffer is reused on every call.
             byte[] data = MemoryExtensions.AsSpan(inputBuffer, 0, bytesRead).ToArray();
             // Input data is written in hex to the log only when bytes 1 to 5 match this fixed
@@ -257,7 +257,7 @@ internal static class DeviceScanner
         /// </summary>
         public void Dispose()
         {
-            ((System.IO.Stream)stream).Dispose();
+            stream.Dispose();
         }
     }
 }

@@ -203,9 +203,9 @@ namespace App.Codecs
     {
         internal static bool IsKnownDevice(int vendorId, int productId) => vendorId == 14126 && productId is 4204 or 4325;
 
-        internal static byte[] BuildStatusRequest(byte reportId) => BuildRequest(reportId, (byte)0x87, (byte)0x00, (byte)0x00);
+        internal static byte[] BuildStatusRequest(byte reportId) => BuildRequest(reportId, 0x87, 0x00, 0x00);
 
-        internal static byte[] BuildConfigRequest(byte reportId) => BuildRequest(reportId, (byte)0x82, (byte)0x01, (byte)0x06);
+        internal static byte[] BuildConfigRequest(byte reportId) => BuildRequest(reportId, 0x82, 0x01, 0x06);
 
         private static byte[] BuildRequest(byte reportId, byte command, byte argument, byte selector)
         {

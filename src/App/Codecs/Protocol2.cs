@@ -10,7 +10,7 @@ namespace App.Codecs {
         /// Built on every access, so callers get a fresh array; a name shared by several entries
         /// appears once.
         /// </summary>
-        internal static string[] SupportedNames => ((IEnumerable<DeviceInfo>)KnownDevices.Values).Select(r => r.Name).Concat((IEnumerable<string>)KnownNames.Values).Distinct().ToArray();
+        internal static string[] SupportedNames => KnownDevices.Values.Select(r => r.Name).Concat(KnownNames.Values).Distinct().ToArray();
         /// <summary>
         /// Keyed by the identity the receiver reports; several ids map to the same display name,
         /// and the flag marks keyboards as opposed to mice.
@@ -20,7 +20,7 @@ namespace App.Codecs {
         /// Product ids accepted in battery reports and by IsModernDevice; membership here is the
         /// only check a report's product id must pass.
         /// </summary>
-        internal static readonly IReadOnlyDictionary<ushort, string> KnownNames = new Dictionary<ushort, string>(){{(ushort)41248, StringTable.Bbr()}, {(ushort)41253, StringTable.BbS()}, {(ushort)40997, StringTable.Bbs()}, {(ushort)41254, StringTable.BbT()}, {(ushort)41257, StringTable.Bbt()}};
+        internal static readonly IReadOnlyDictionary<ushort, string> KnownNames = new Dictionary<ushort, string>(){{41248, StringTable.Bbr()}, {41253, StringTable.BbS()}, {40997, StringTable.Bbs()}, {41254, StringTable.BbT()}, {41257, StringTable.Bbt()}};
         /// <summary>
         /// Value-equality record of a model: two instances are equal when id, name and kind all
         /// match.
