@@ -54,10 +54,10 @@ namespace App.Codecs {
             if (this.Expired) {
                 throw new TimeoutException(StringTable.BbU());
             }
-            byte[] r = channel.Finish();
+            byte[] reply = channel.Finish();
             // Replies that are not 65 bytes with report id 0 become empty, which TryParseStatus
             // then rejects.
-            return r.Length != 65 || r[0] != 0 ? Array.Empty<byte>() : r.AsSpan(1).ToArray();
+            return reply.Length != 65 || reply[0] != 0 ? Array.Empty<byte>() : reply.AsSpan(1).ToArray();
         }
         /// <summary>
         /// Short pauses before and after the status command give the receiver time to answer.
@@ -74,17 +74,17 @@ namespace App.Codecs {
         /// </summary>
         internal uint? FindReceiverId(bool Keyboard) {
             for (int attempt = 0; attempt < 3 && !this.Expired; attempt++) {
-                var e = false;
+                var sendReady = false;
                 for (int read = 0; read < 5 && !this.Expired; read++) {
                     this.Sleep(100);
                     if (this.TryGetStatus(out var State) && State.IsUsable(Keyboard) && State.CanSend) {
-                        e = true;
+                        sendReady = true;
                         break;
                     }
                 }
                 // Returns at once if no send-ready status arrived in five polls, without trying
                 // the remaining rounds.
-                if (!e) {
+                if (!sendReady) {
                     return default;
                 }
                 this.Sleep(10);
@@ -120,17 +120,17 @@ namespace App.Codecs {
             channel.AppendChunk(Protocol2.BuildPacket(Command, Length));
             while (!this.Expired) {
                 token.ThrowIfCancellationRequested();
-                byte[] r;
+                byte[] reply;
                 try {
                     // Each read waits at most 200 ms so cancellation and expiry are checked
                     // between reads.
-                    r = channel.ReadChunk(Math.Min(200, Math.Max(1, 3000 - (int)elapsed())));
+                    reply = channel.ReadChunk(Math.Min(200, Math.Max(1, 3000 - (int)elapsed())));
                 } catch (TimeoutException) {
                     // A read timeout is not fatal; the loop retries until the shared budget is
                     // spent.
                     continue;
                 }
-                if (r.Length >= 1 && r[0] == Response && Protocol2.TryParseReading(r.AsSpan(1), TargetPid, out Packet)) {
+                if (reply.Length >= 1 && reply[0] == Response && Protocol2.TryParseReading(reply.AsSpan(1), TargetPid, out Packet)) {
                     return true;
                 }
             }
