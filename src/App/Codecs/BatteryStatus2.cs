@@ -41,12 +41,12 @@ internal sealed class BatteryReader
         // time the earlier ones left.
         long deadline = _clockMs() + 3000;
         byte[]? idReply = Exchange(33, transport, notifyWatchdog, deadline, cancellationToken);
-        if(idReply == null || !PacketCodec.TryParseResponse(idReply, 33, out uint unitId, out ushort productId))
+        if(idReply == null || !PacketCodec.TryParseResponse(idReply, 33, out uint firmwareId, out ushort productId))
             return default;
 
         if(_wired)
         {
-            DeviceModel2? wiredModel = DeviceRegistry.FindCloudByFirmware(unitId, productId);
+            DeviceModel2? wiredModel = DeviceRegistry.FindCloudByFirmware(firmwareId, productId);
             if(wiredModel is null) return default;
             byte[]? lastSpeed = Exchange(32, transport, notifyWatchdog, deadline, cancellationToken);
             // A missing reply reads as unit id 0; bytes 28..32 are taken from a reply that
@@ -57,7 +57,7 @@ internal sealed class BatteryReader
             return new BatteryStatus2(wiredModel, lastSpeederId, -1, null, true);
         }
 
-        if(!DeviceRegistry.IsCloudFirmwareVersion(unitId, productId))
+        if(!DeviceRegistry.IsCloudFirmwareVersion(firmwareId, productId))
             return default;
 
         byte[]? status = Exchange(32, transport, notifyWatchdog, deadline, cancellationToken);

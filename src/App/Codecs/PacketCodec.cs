@@ -52,13 +52,13 @@ internal static class PacketCodec
         => report.Length == ReportLength && report[0] == 14 && report[1] == command;
 
     /// <summary>Reads the two big-endian values at [14..18) and [18..20) of a matched reply.</summary>
-    public static bool TryParseResponse(System.ReadOnlySpan<byte> report, byte command, out uint timeMs, out ushort deviceId)
+    public static bool TryParseResponse(System.ReadOnlySpan<byte> report, byte command, out uint firmwareId, out ushort productId)
     {
         // Outputs are zeroed first so a rejected report never leaves partial values behind.
-        timeMs = 0; deviceId = 0;
+        firmwareId = 0; productId = 0;
         if(!IsResponseTo(report, command)) return false;
-        timeMs    = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(report.Slice(14, 4));
-        deviceId  = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(report.Slice(18, 2));
+        firmwareId = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(report.Slice(14, 4));
+        productId  = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(report.Slice(18, 2));
         return true;
     }
 
