@@ -28,10 +28,10 @@ internal sealed class DeviceConnector
 
     internal DeviceStatus Connect(IReadOnlyList<DeviceDescriptor> candidates, CancellationToken cancellationToken)
     {
-        var deadline = _time.GetTimestamp();
+        var started = _time.GetTimestamp();
         // Budget left out of the shared three seconds, clamped to 0..3000 so a clock jump or
         // overrun never yields a negative or oversized timeout.
-        int RemainingMilliseconds() => (int)Math.Clamp(TransportBudgetMilliseconds - _time.GetElapsedTime(deadline).TotalMilliseconds, 0, TransportBudgetMilliseconds);
+        int RemainingMilliseconds() => (int)Math.Clamp(TransportBudgetMilliseconds - _time.GetElapsedTime(started).TotalMilliseconds, 0, TransportBudgetMilliseconds);
         DeviceStatus sample = new(default, new Dictionary<string, BatteryLevel>(), default);
         // The cache key combines the first candidate's physical key with its product id, so every
         // path of one headset shares a single remembered entry.
