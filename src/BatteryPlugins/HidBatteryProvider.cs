@@ -536,7 +536,7 @@ namespace BatteryPlugins
                 .Where(device => !KnownDevices.IsKnownDevice(device.VendorID, device.ProductID))
                 .Where(device => !IsExcludedInterface(device))
                 .Where(device => _context == null
-                                 || !DeviceBatteryRefresher.TryRefreshDevice(_context, DeviceScanner.ResolveDeviceKey(device, confirmedPhysicalKeys), device.VendorID, device.ProductID))
+                                 || !DeviceBatteryRefresher.IsTrackedDevice(_context, DeviceScanner.ResolveDeviceKey(device, confirmedPhysicalKeys), device.VendorID, device.ProductID))
                 .Where(device => DeviceScanner.IsUsbDevice(device))
                 .ToList();
 
@@ -2411,7 +2411,7 @@ namespace BatteryPlugins
         private bool IsUntrackedGroup(IGrouping<string, HidDevice> group)
         {
             return _context == null
-                   || !group.Any(device => DeviceBatteryRefresher.TryRefreshDevice(_context, group.Key, device.VendorID, device.ProductID));
+                   || !group.Any(device => DeviceBatteryRefresher.IsTrackedDevice(_context, group.Key, device.VendorID, device.ProductID));
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ internal sealed class DeviceBatteryRefresher
 		return $"{physicalKey}{StringTable.Vm()}{vendorId.ToString(StringTable.hW())}{StringTable.VN()}{productId.ToString(StringTable.hW())}";
 	}
 
-	internal static bool TryRefreshTracked(IBatteryProviderContext context, string physicalKey)
+	internal static bool IsTrackedAndResolved(IBatteryProviderContext context, string physicalKey)
 	{
 		if (DeviceScope.IsTracked(physicalKey) && context.TryResolveDevice(StringTable.BcT(), physicalKey, StringTable.PZ(), out var _, out var _))
 		{
@@ -73,9 +73,9 @@ internal sealed class DeviceBatteryRefresher
 		return false;
 	}
 
-	internal static bool TryRefreshDevice(IBatteryProviderContext context, string physicalKey, int vendorId, int productId)
+	internal static bool IsTrackedDevice(IBatteryProviderContext context, string physicalKey, int vendorId, int productId)
 	{
-		return DeviceCatalog3.IsSupported(vendorId, productId) && TryRefreshTracked(context, BuildKeyFromIds(physicalKey, vendorId, productId));
+		return DeviceCatalog3.IsSupported(vendorId, productId) && IsTrackedAndResolved(context, BuildKeyFromIds(physicalKey, vendorId, productId));
 	}
 
 	internal async Task RefreshAsync(IBatteryProviderContext context, int? roundId, CancellationToken ct)
