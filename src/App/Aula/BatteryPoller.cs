@@ -86,7 +86,7 @@ sealed class BatteryPoller : IDisposable
                             {
                                 // Only 20-byte packets starting 19 with 5 or 74 in the second byte
                                 // are logged, keeping other traffic out of the debug log.
-                                if (bytes.Length == 20 && bytes[0] == 19 &&
+                                if (bytes.Length == AulaProtocol.ReportLength && bytes[0] == AulaProtocol.ReportId &&
                                     bytes[1] is 5 or 74)
                                     Logger.Debug($"Device {attemptId} HID received [{bytes.Length}]: {Convert.ToHexString(bytes)}");
                             }, model => state.AssignModel(context, model));

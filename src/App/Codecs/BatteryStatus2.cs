@@ -127,13 +127,13 @@ internal sealed class BatteryReader
 internal sealed record DeviceInfo(string PhysicalKey, ushort VendorId, ushort ProductId)
 {
     /// <summary>True iff the vendor id is the cloud module's.</summary>
-    public bool IsCloud => VendorId == 12994;
+    public bool IsCloud => VendorId == PacketCodec.CloudVendorId;
 
     /// <summary>
     /// On the cloud vendor only product 36 is wired; on other vendors every product except 64096
     /// and 64101 counts as wired.
     /// </summary>
-    public bool IsWired => IsCloud ? ProductId == 36 : (ProductId != 64096) && (ProductId != 64101);
+    public bool IsWired => IsCloud ? ProductId == PacketCodec.WiredProductId : (ProductId != 64096) && (ProductId != 64101);
 
     public string Role => IsCloud ? "wireless" : "wired";
 

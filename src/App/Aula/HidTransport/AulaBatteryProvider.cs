@@ -105,7 +105,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
                 batteryPoller.PollDevices(
                     context,
                     () => HidDeviceChannel.FindDevices(guidMap)
-                        .Where(candidate => !DeviceBatteryRefresher.IsTrackedDevice(context, candidate.PhysicalKey, 0x3554, 0xFA09))
+                        .Where(candidate => !DeviceBatteryRefresher.IsTrackedDevice(context, candidate.PhysicalKey, AulaProtocol.VendorId, AulaProtocol.ProductId))
                         .ToArray(),
                     null,
                     cancellationToken);
@@ -149,7 +149,7 @@ public sealed class AulaBatteryProvider : IBatteryProvider, IDisposable
                 batteryPoller.PollDevices(
                     context,
                     () => HidDeviceChannel.FindDevices(guidMap)
-                        .Where(candidate => !DeviceBatteryRefresher.IsTrackedDevice(context, candidate.PhysicalKey, 0x3554, 0xFA09))
+                        .Where(candidate => !DeviceBatteryRefresher.IsTrackedDevice(context, candidate.PhysicalKey, AulaProtocol.VendorId, AulaProtocol.ProductId))
                         .ToArray(),
                     roundId,
                     cancellationToken);

@@ -97,8 +97,8 @@ internal sealed class HidDeviceChannel : IRequestSession {
             try {
                 HidSharp.Reports.ReportDescriptor descriptor = device.GetReportDescriptor();
                 bool hasVendorUsage = descriptor.DeviceItems.Any(q => q.Usages.GetAllValues().Contains(0xFF020002u));
-                bool hasInput = descriptor.InputReports.Any(q => q is { ReportID: 19, Length: AulaProtocol.ReportLength });
-                bool hasOutput = descriptor.OutputReports.Any(q => q is { ReportID: 19, Length: AulaProtocol.ReportLength });
+                bool hasInput = descriptor.InputReports.Any(q => q is { ReportID: AulaProtocol.ReportId, Length: AulaProtocol.ReportLength });
+                bool hasOutput = descriptor.OutputReports.Any(q => q is { ReportID: AulaProtocol.ReportId, Length: AulaProtocol.ReportLength });
                 EasyBluetooth.Services.Logger.Info(
                     $"Aula HID 枚举：路径={device.DevicePath}，含0xFF02八字专用集合={hasVendorUsage}，ReportID={descriptor.ReportsUseID}，入口19/20={hasInput}，出口19/20={hasOutput}，InputLength={device.GetMaxInputReportLength()}，OutputLength={device.GetMaxOutputReportLength()}");
                 if (!AulaProtocol.IsValidHandshake(hasVendorUsage ? 0xFF02 : 0, hasVendorUsage ? 0x0002 : 0, descriptor.ReportsUseID, hasInput,
