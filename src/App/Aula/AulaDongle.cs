@@ -167,9 +167,9 @@ internal sealed class BatteryReader
     {
         // At most 5 rounds of wait 50 ms, marker, wait 80 ms, then poll. Stops early once too
         // little time remains for a wait.
-        for (var attempt = 0; attempt < 5 && Send(50) && Send(BatteryMarker) && Send(80); attempt++)
+        for (var attempt = 0; attempt < 5 && Wait(50) && Send(BatteryMarker) && Wait(80); attempt++)
         {
-            var response = _channel.SendByte(6);
+            var response = _channel.ReadFeature(6);
             _token.ThrowIfCancellationRequested();
             if (Remaining == 0) break;
             if (response.Length >= 12 && response[3] == 0x81 && response[5] == 0
@@ -223,7 +223,7 @@ internal sealed class BatteryReader
         return null;
     }
 
-    private bool Send(int delay)
+    private bool Wait(int delay)
     {
         _token.ThrowIfCancellationRequested();
         if (Remaining <= delay) return false;

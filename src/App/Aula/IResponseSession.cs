@@ -15,5 +15,5 @@ internal interface IResponseSession : IDisposable
 
     byte[]? ReceiveChunk(int length);
 
-    byte[]? SendByte(byte value);
+    byte[]? ReadFeature(byte reportId);
 }

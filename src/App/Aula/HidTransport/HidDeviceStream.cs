@@ -110,7 +110,7 @@ sealed class HidDeviceStream : IResponseSession, IDisposable
         }
     }
 
-    public byte[] SendByte(byte reportId)
+    public byte[] ReadFeature(byte reportId)
     {
         var buffer = new byte[_requestLength];
         // The report ID goes in the first byte so GetFeature asks for that report.
