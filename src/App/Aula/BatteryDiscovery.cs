@@ -22,7 +22,7 @@ namespace App.Aula {
     /// </summary>
     internal sealed class BatteryDiscovery {
         private readonly SemaphoreSlim systemScanLock = new(1, 1);
-        private readonly DeviceRegistry inventoryParser = new(
+        private readonly DeviceRegistry mappingRegistry = new(
             AppSettings.BetopKunpeng70AliasesJson,
             aliasesJson => AppSettings.BetopKunpeng70AliasesJson = aliasesJson
         );
@@ -76,7 +76,7 @@ namespace App.Aula {
                         ) )
                         .ToDictionary( g => g.Key, g => g.ToList() );
 
-                    IReadOnlyList<BatteryDevice> logicalDevices = inventoryParser.Reconcile(
+                    IReadOnlyList<BatteryDevice> logicalDevices = mappingRegistry.Reconcile(
                         [.. endpointGroups.Keys],
                         context
                     );
@@ -89,7 +89,7 @@ namespace App.Aula {
                         // Verified or historical devices have their mapping saved again before the
                         // probe.
                         if (logicalDevice.Verified || logicalDevice.Historical) {
-                            RestoreSnapshot(logicalDevice);
+                            SaveMapping(logicalDevice);
                         }
 
                         // With no round id the scan only reconciles. A device is also skipped when
@@ -117,7 +117,7 @@ namespace App.Aula {
 
                         if (success) {
                             logicalDevice.ReportBattery(context, percent);
-                            RestoreSnapshot(logicalDevice);
+                            SaveMapping(logicalDevice);
                         }
                         // The cancellation check comes before ReportOffline, so a cancelled probe
                         // does not mark the device offline.
@@ -143,9 +143,9 @@ namespace App.Aula {
         /// <summary>
         /// A failure to persist a mapping is logged and not allowed to abort the scan loop.
         /// </summary>
-        private void RestoreSnapshot(BatteryDevice device) {
+        private void SaveMapping(BatteryDevice device) {
             try {
-                inventoryParser.PersistMapping(device);
+                mappingRegistry.PersistMapping(device);
             } catch (Exception ex) when (ex is not OperationCanceledException) {
                 Logger.Warning("[BATTERY_DEBUG][PERSIST_FAILED] " + ex.Message);
             }
