@@ -47,40 +47,40 @@ internal sealed class DeviceRegistry
         IBatteryProviderContext context)
     {
         var endpoints = endpointEntries.Distinct().ToList();
-        var producibles = endpoints
+        var idleKeys = endpoints
             .Where(e => e.ProductId == KunPengProtocol.ProductIdIdle)
             .Select(e => e.PhysicalKey)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var charges = endpoints
+        var chargingKeys = endpoints
             .Where(e => e.ProductId == KunPengProtocol.ProductIdCharging)
             .Select(e => e.PhysicalKey)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        if (producibles.Count == 1 && charges.Count == 1)
+        if (idleKeys.Count == 1 && chargingKeys.Count == 1)
         {
-            var lowLatencyKey = Resolve(producibles[0]);
-            var chargingKey = Resolve(charges[0]);
+            var idleKey = Resolve(idleKeys[0]);
+            var chargingKey = Resolve(chargingKeys[0]);
 
             // If both keys already hold mappings yet resolve to different canonicals, no merge is
             // made, so a settled split is never overwritten.
-            var readIsUndifferentiated = _mappings.ContainsKey(producibles[0])
-                && _mappings.ContainsKey(charges[0]);
-            if (!lowLatencyKey.Equals(chargingKey, StringComparison.OrdinalIgnoreCase)
-                && !readIsUndifferentiated)
+            var bothMapped = _mappings.ContainsKey(idleKeys[0])
+                && _mappings.ContainsKey(chargingKeys[0]);
+            if (!idleKey.Equals(chargingKey, StringComparison.OrdinalIgnoreCase)
+                && !bothMapped)
             {
                 // The idle-mode canonical wins when it is already paired or mapped, or when the
                 // charging canonical is neither; otherwise the charging canonical is kept.
-                var winningCanonical = _pairings.ContainsKey(lowLatencyKey)
-                    || _mappings.ContainsKey(producibles[0])
+                var winningCanonical = _pairings.ContainsKey(idleKey)
+                    || _mappings.ContainsKey(idleKeys[0])
                     || (!_pairings.ContainsKey(chargingKey)
-                        && !_mappings.ContainsKey(charges[0]))
-                    ? lowLatencyKey
+                        && !_mappings.ContainsKey(chargingKeys[0]))
+                    ? idleKey
                     : chargingKey;
-                var displacedCanonical = winningCanonical.Equals(lowLatencyKey, StringComparison.OrdinalIgnoreCase)
+                var displacedCanonical = winningCanonical.Equals(idleKey, StringComparison.OrdinalIgnoreCase)
                     ? chargingKey
-                    : lowLatencyKey;
+                    : idleKey;
                 // Every key that pointed at the losing canonical is redirected, so no mapping is
                 // left aimed at a record that is about to be removed.
                 var mappedDisplaced = _mappings
@@ -90,7 +90,7 @@ internal sealed class DeviceRegistry
                 foreach (var key in mappedDisplaced)
                     _mappings[key] = winningCanonical;
 
-                _mappings[producibles[0]] = _mappings[charges[0]] = winningCanonical;
+                _mappings[idleKeys[0]] = _mappings[chargingKeys[0]] = winningCanonical;
 
                 // The host is told to move the removed record's id onto the survivor. When the
                 // survivor is not paired yet, the id it will get is built from the prefix and its
