@@ -26,21 +26,21 @@ public sealed class BetopBatteryProvider : IBatteryProvider
     private const ushort ControllerProductId = 0x507F;
     private const int AttemptCount = 2;
 
-    private readonly ControllerPresenceSource _controller;
+    private readonly ControllerPresenceSource _controllerPresence;
 
     public BetopBatteryProvider()
         : this(new ControllerPresence())
     {
     }
 
-    private readonly BatteryDiscovery _controllerPresence = new();
-    private readonly DeviceScanner    _receiverPresence = new();
+    private readonly BatteryDiscovery _kunPengDiscovery = new();
+    private readonly DeviceScanner    _receiverScanner = new();
     private readonly SemaphoreSlim     _pollGate  = new(1, 1);
     private readonly ConcurrentDictionary<string, DeviceState> _devices = new(StringComparer.OrdinalIgnoreCase);
 
     internal BetopBatteryProvider(ControllerPresenceSource controllerPresence)
     {
-        _controller = controllerPresence ?? throw new ArgumentNullException(nameof(controllerPresence));
+        _controllerPresence = controllerPresence ?? throw new ArgumentNullException(nameof(controllerPresence));
     }
 
     private static bool VerboseProtocolLogs => AppSettings.EnableVerboseTrace;
@@ -90,11 +90,11 @@ public sealed class BetopBatteryProvider : IBatteryProvider
         int? roundId,
         CancellationToken ct)
     {
-        await _controllerPresence.RefreshDeviceIdsAsync(context, roundId, ct).ConfigureAwait(false);
+        await _kunPengDiscovery.RefreshDeviceIdsAsync(context, roundId, ct).ConfigureAwait(false);
 
         try
         {
-            await _receiverPresence.ScanAsync(context, roundId, ct).ConfigureAwait(false);
+            await _receiverScanner.ScanAsync(context, roundId, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -131,7 +131,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
         {
             // Receiver devices must be listed before grouping; the present-controller list is used
             // only for presence and logging here.
-            var devices    = DiscoverListedControllers();
+            var devices    = DiscoverReceivers();
             controllers   = DiscoverPresentControllers();
             groups         = GroupByPhysicalKey(devices, serials);
 
@@ -255,10 +255,10 @@ public sealed class BetopBatteryProvider : IBatteryProvider
             groups.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase),
             controllers.Count > 0,
             context,
-            _controller.GetScanOptions(ct));
+            _controllerPresence.GetScanOptions(ct));
     }
 
-    private static List<HidDevice> DiscoverListedControllers()
+    private static List<HidDevice> DiscoverReceivers()
         => DeviceList.Local.GetHidDevices()
             .Where(static d => d.VendorID == ReceiverVendorId && d.ProductID == ReceiverProductId)
             .Where(UsbCapture.DeviceScanner.IsUsbDevice)
@@ -289,14 +289,14 @@ public sealed class BetopBatteryProvider : IBatteryProvider
                     .ToList(),
                 StringComparer.OrdinalIgnoreCase);
 
-    private static bool ProbeControllers(IReadOnlyList<HidDevice> candidates, DeviceState preferredDevice, CancellationToken ct, out BatteryReading result)
+    private static bool ProbeControllers(IReadOnlyList<HidDevice> candidates, DeviceState deviceState, CancellationToken ct, out BatteryReading result)
     {
         result = default;
         // A device matching the path that last produced a reading gets 1,000 extra points, which
         // outweighs the largest DeviceScore. For example, 120 + 120 + 20 + 64 + 64 = 388, so a
         // remembered path always comes first.
         var orderedCandidates = candidates
-            .OrderByDescending(device => DeviceScore(device) + DevicePathScore(device, preferredDevice.PreferredDevicePath))
+            .OrderByDescending(device => DeviceScore(device) + DevicePathScore(device, deviceState.PreferredDevicePath))
             .ThenByDescending(static d => ProtocolConstants.IsKnownProductId(d.ProductID))
             .ThenBy(static d => d.ProductID)
             .ThenBy(static d => d.DevicePath, StringComparer.OrdinalIgnoreCase);
@@ -305,11 +305,11 @@ public sealed class BetopBatteryProvider : IBatteryProvider
         {
             ct.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
-            if (ProbeDevice(device, preferredDevice, ct, out result))
+            if (ProbeDevice(device, deviceState, ct, out result))
             {
-                preferredDevice.PreferredDevicePath = device.DevicePath ?? string.Empty;
-                preferredDevice.ProductId = (ushort)device.ProductID;
-                preferredDevice.DisplayName = ProductName(device.ProductID);
+                deviceState.PreferredDevicePath = device.DevicePath ?? string.Empty;
+                deviceState.ProductId = (ushort)device.ProductID;
+                deviceState.DisplayName = ProductName(device.ProductID);
                 return true;
             }
         }
@@ -317,7 +317,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
         return false;
     }
 
-    private static bool TryReadDeviceBattery(IReadOnlyList<HidDevice> candidates, DeviceState preferredDevice, string roundLabel, CancellationToken ct, out BatteryReading result)
+    private static bool TryReadDeviceBattery(IReadOnlyList<HidDevice> candidates, DeviceState deviceState, string roundLabel, CancellationToken ct, out BatteryReading result)
     {
         result = default;
         var controllers = DiscoverPresentControllers();
@@ -360,7 +360,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
 
         // Probing targets the controller's own interfaces, not the receiver-side candidates, which
         // are used only to trigger activation.
-        return ProbeControllers(controllers, preferredDevice, ct, out result);
+        return ProbeControllers(controllers, deviceState, ct, out result);
     }
 
     private static bool SendActivation(IReadOnlyList<HidDevice> candidates, string roundLabel, CancellationToken ct)
@@ -374,7 +374,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
         return sent;
     }
 
-    private static bool ProbeDevice(HidDevice device, DeviceState preferredDevice, CancellationToken ct, out BatteryReading result)
+    private static bool ProbeDevice(HidDevice device, DeviceState deviceState, CancellationToken ct, out BatteryReading result)
     {
         result = default;
         var attemptId = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -412,7 +412,7 @@ public sealed class BetopBatteryProvider : IBatteryProvider
                     }
 
                     stream.Write(frame);
-                    if (TryReadBatteryFrame(stream, inReport, preferredDevice, attemptId, devicePath, ct, out result))
+                    if (TryReadBatteryFrame(stream, inReport, deviceState, attemptId, devicePath, ct, out result))
                     {
                         return true;
                     }
@@ -607,8 +607,8 @@ public sealed class BetopBatteryProvider : IBatteryProvider
             var desired = _devices.Values
                 .Where(static d => d.IsVerified)
                 .Select(static d => d.DeviceId)
-                .Concat(_controllerPresence.PresentDeviceIds)
-                .Concat(_receiverPresence.PresentDeviceIds)
+                .Concat(_kunPengDiscovery.PresentDeviceIds)
+                .Concat(_receiverScanner.PresentDeviceIds)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // The refresh blocks synchronously because this runs on the pool thread started by
             // PollCoreAsync.
