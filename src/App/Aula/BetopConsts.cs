@@ -68,9 +68,9 @@ internal static class ProbePoller
     /// </summary>
     public static bool TryPollWithDeadline(
         IReadOnlyList<Action> attempts,
-        IReadOnlyList<Func<int, byte[]>> durableReads,
+        IReadOnlyList<Func<int, byte[]>> reads,
         Func<long> getTick,
-        Action waitRepeatDelay,
+        Action throwIfStopped,
         CancellationToken cancellationToken,
         Action<bool, int, Exception> onFailure,
         Action<int, byte[], int> onReport,
@@ -78,13 +78,13 @@ internal static class ProbePoller
     {
         percentage = -1;
         // With no endpoints to read nothing could answer, so no attempt is sent.
-        if (durableReads.Count == 0) return false;
+        if (reads.Count == 0) return false;
 
         var probeStart = getTick();
         for (var i = 0; i < attempts.Count; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            waitRepeatDelay();
+            throwIfStopped();
             if (getTick() - probeStart >= KunPengProtocol.TimeoutMs)
                 return false;
 
@@ -102,11 +102,11 @@ internal static class ProbePoller
             // attempts and TimeoutMs 3000, attempt 0 reads until start+1000 and attempt 1 until
             // start+2000.
             var attemptEnd = probeStart + (long)KunPengProtocol.TimeoutMs * (i + 1) / attempts.Count;
-            var remaining = new HashSet<int>();
+            var failed = new HashSet<int>();
 
-            while (remaining.Count < durableReads.Count)
+            while (failed.Count < reads.Count)
             {
-                for (var endpoint = 0; endpoint < durableReads.Count; endpoint++)
+                for (var endpoint = 0; endpoint < reads.Count; endpoint++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each read waits at most 20 ms, so all endpoints are polled in turn rather
@@ -115,11 +115,11 @@ internal static class ProbePoller
                     if (endpointTimeout == 0) break;
                     // Endpoints that threw a non-timeout error are skipped for the rest of this
                     // attempt. When all of them have failed, the loop ends early.
-                    if (remaining.Contains(endpoint)) continue;
+                    if (failed.Contains(endpoint)) continue;
 
                     try
                     {
-                        var report = durableReads[endpoint](
+                        var report = reads[endpoint](
                             Math.Min(20, endpointTimeout));
                         var matched = KunPengProtocol.TryParseBattery(report, out var value);
                         // Every report is passed to onReport, including ones that do not parse; a
@@ -136,7 +136,7 @@ internal static class ProbePoller
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        remaining.Add(endpoint);
+                        failed.Add(endpoint);
                         onFailure(false, endpoint, ex);
                     }
                 }
