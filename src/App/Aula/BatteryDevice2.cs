@@ -64,9 +64,9 @@ internal sealed class BatteryDevice2
         context.RegisterDevice(CreateRegistration());
         // Matching is tried only before the first successful report, and only when the resolved
         // display name equals this model's name, so a confirmed Id is never changed later.
-        if (!hasReported && context.TryResolveDevice(StringTable.aeQ(), Physical, Role, out string text, out string text2) && text2 == controllerModel.Name)
+        if (!hasReported && context.TryResolveDevice(StringTable.aeQ(), Physical, Role, out string resolvedId, out string resolvedName) && resolvedName == controllerModel.Name)
         {
-            Id = text;
+            Id = resolvedId;
             isMatched = true;
             // The device is registered again so that the candidate carries the adopted id.
             context.RegisterDevice(CreateRegistration());

@@ -79,13 +79,13 @@ internal static class BatteryProtocol2
 
         // The low three bits give a level index; 0 to 4 map to 0, 50, 80, 100 and 100 percent, and
         // 5 to 7 are rejected. For example, byte 0x13 gives index 3, which is 100.
-        int num = bufferSpan[1] & 7;
-        if (num > 4)
+        int levelIndex = bufferSpan[1] & 7;
+        if (levelIndex > 4)
         {
             return false;
         }
 
-        batteryLevel = new[] { 0, 50, 80, 100, 100 }[num];
+        batteryLevel = new[] { 0, 50, 80, 100, 100 }[levelIndex];
         return true;
     }
 
@@ -94,10 +94,10 @@ internal static class BatteryProtocol2
     /// </summary>
     public static byte[] CreateBatteryQuery()
     {
-        byte[] array = new byte[64];
-        array[0] = 2;
-        array[3] = 16;
-        return array;
+        byte[] query = new byte[64];
+        query[0] = 2;
+        query[3] = 16;
+        return query;
     }
 
     /// <summary>

@@ -68,10 +68,10 @@ namespace App.Aula.HidTransport
             // With Partial, the load completes once any data arrives, so the returned array holds
             // between 1 and 512 bytes.
             uint count = await _reader.LoadAsync(512u).AsTask(cancellationToken);
-            byte[] array = new byte[count];
-            _reader.ReadBytes(array);
-            Logger.Warn(StringTable.CyM() + Convert.ToHexString(array), StringTable.bzm(), StringTable.Cym(), 54);
-            return array;
+            byte[] data = new byte[count];
+            _reader.ReadBytes(data);
+            Logger.Warn(StringTable.CyM() + Convert.ToHexString(data), StringTable.bzm(), StringTable.Cym(), 54);
+            return data;
         }
 
         public void Dispose()
