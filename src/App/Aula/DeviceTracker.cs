@@ -89,7 +89,7 @@ internal sealed class DeviceTracker(string physicalKey) {
                     ConfirmedDeviceId = DeviceId,
                 });
                 this.Refresh(context, true);
-                context.UpsertDevice(Model.DisplayName, DeviceId, reading.Percent.Value, PluginMetadata.PluginValidForSeconds,
+                context.UpsertDevice(Model.DisplayName, DeviceId, reading.Percent.Value, PluginMetadata.StatusText,
                     DeviceSource.Aula, false, false, false, reading.Charging, false, null);
                 return;
             }
@@ -98,7 +98,7 @@ internal sealed class DeviceTracker(string physicalKey) {
         // battery level.
         if (Model != null) {
             this.Refresh(context, true);
-            BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, Model.DisplayName, DeviceId, DeviceSource.Aula, PluginMetadata.PluginValidForSeconds);
+            BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, Model.DisplayName, DeviceId, DeviceSource.Aula, PluginMetadata.StatusText);
         }
     }
 }

@@ -14,5 +14,5 @@ internal static class PluginMetadata
 
     public static string RoleKey => StringTable.DefaultRoleKey();
 
-    public static string PluginValidForSeconds => StringTable.StatusNormal();
+    public static string StatusText => StringTable.StatusNormal();
 }
