@@ -77,30 +77,30 @@ internal static class ProtocolConstants
     /// A rumble frame is exactly eight bytes: 00 08 00, left motor, right motor, then three zero
     /// bytes. Any other length or header is rejected with the raw bytes in the error text.
     /// </summary>
-    public static bool TryParseRumble(ReadOnlySpan<byte> responseBytes, out VibrationState reading, out string error)
+    public static bool TryParseRumble(ReadOnlySpan<byte> frame, out VibrationState vibration, out string error)
     {
-        reading = default;
+        vibration = default;
         error = string.Empty;
 
-        if (responseBytes.Length != PacketLength)
+        if (frame.Length != PacketLength)
         {
-            error = $"电量响应头长度不正确，期望 {PacketLength} 字节，实际 {responseBytes.Length}";
+            error = $"电量响应头长度不正确，期望 {PacketLength} 字节，实际 {frame.Length}";
             return false;
         }
 
-        if (responseBytes[0] != 0x00 || responseBytes[1] != 0x08 || responseBytes[2] != 0x00 || responseBytes[5] != 0x00 || responseBytes[6] != 0x00 || responseBytes[7] != 0x00)
+        if (frame[0] != 0x00 || frame[1] != 0x08 || frame[2] != 0x00 || frame[5] != 0x00 || frame[6] != 0x00 || frame[7] != 0x00)
         {
-            error = "电量响应数据头不符合已知 BETOP Asura 2 Pro+ 格式。原始数据：" + FormatBytes(responseBytes);
+            error = "电量响应数据头不符合已知 BETOP Asura 2 Pro+ 格式。原始数据：" + FormatBytes(frame);
             return false;
         }
 
         // Raw motor bytes are scaled to 0..1 for GamepadVibration; for example 0x80 gives 128 /
         // 255 ≈ 0.502 and 0xFF gives 1.0.
-        reading = new VibrationState(
-            responseBytes[3],
-            responseBytes[4],
-            responseBytes[3] / 255d,
-            responseBytes[4] / 255d);
+        vibration = new VibrationState(
+            frame[3],
+            frame[4],
+            frame[3] / 255d,
+            frame[4] / 255d);
         return true;
     }
 

@@ -69,7 +69,7 @@ internal static class RumbleController
                 var report = reports[reportIndex];
                 // A bad frame part-way through stops the sequence, and the finally resets any
                 // vibration already applied.
-                if (!ProtocolConstants.TryParseRumble(report, out var attempt, out var validationError))
+                if (!ProtocolConstants.TryParseRumble(report, out var vibration, out var validationError))
                 {
                     Logger.Error(
                         $"振动请求：设备 {deviceName} 第 {reportIndex + 1}/{reports.Count} 帧校验失败：{validationError}");
@@ -78,14 +78,14 @@ internal static class RumbleController
 
                 gamepad.Vibration = new GamepadVibration
                 {
-                    LeftMotor = attempt.LeftMotor,
-                    RightMotor = attempt.RightMotor
+                    LeftMotor = vibration.LeftMotor,
+                    RightMotor = vibration.RightMotor
                 };
 
                 if (AppSettings.EnableVerboseTrace)
                 {
                     Logger.Error(
-                        $"振动请求：设备 {deviceName} 第 {reportIndex + 1}/{reports.Count} 帧已应用，左机 0x{attempt.LeftMotorRaw:X2}, 右机 0x{attempt.RightMotorRaw:X2}");
+                        $"振动请求：设备 {deviceName} 第 {reportIndex + 1}/{reports.Count} 帧已应用，左机 0x{vibration.LeftMotorRaw:X2}, 右机 0x{vibration.RightMotorRaw:X2}");
                 }
 
                 if (reportIndex < reports.Count - 1)
