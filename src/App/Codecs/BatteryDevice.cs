@@ -70,7 +70,7 @@ internal sealed class BatteryDevice
     // Registers the receiver as a candidate and adopts the routed device id once one resolves.
     public void PublishDevice(IBatteryProviderContext context)
     {
-        DeviceRegistration cache = new()
+        DeviceRegistration registration = new()
         {
             PluginId = StringTable.aEq(),
             Source = DeviceSource.HyperX,
@@ -85,7 +85,7 @@ internal sealed class BatteryDevice
             CandidateDeviceId = Verified ? Id : null
         };
 
-        context.RegisterDevice(cache);
+        context.RegisterDevice(registration);
         // Route resolution only runs before the first reading; once verified, the id stays fixed.
         if (!Verified && context.TryResolveDevice(StringTable.aEq(), physicalKey, StringTable.PZ(), out string? route, out string? model) &&
             !string.IsNullOrWhiteSpace(route) && model == StringTable.td())
@@ -94,7 +94,7 @@ internal sealed class BatteryDevice
         }
         // Registers a second time so the candidate carries the routed id adopted above; the first
         // call sends null while unverified.
-        context.RegisterDevice(cache with { CandidateDeviceId = Id });
+        context.RegisterDevice(registration with { CandidateDeviceId = Id });
     }
 
     // Reports a reading for the current device and marks it verified.
