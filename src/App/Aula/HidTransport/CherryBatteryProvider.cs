@@ -308,7 +308,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         reading = default;
         // This short tag is added to every log line of one read, so the lines of concurrent or
         // repeated reads can be told apart.
-        var readRandomizer = Guid.NewGuid().ToString(Lang.Capacity).Substring(0, 8);
+        var readTag = Guid.NewGuid().ToString(Lang.Capacity).Substring(0, 8);
 
         try
         {
@@ -321,9 +321,9 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             // so a device that answered before is usually answered by the first attempt.
             var protocols = BatteryCommands.GetCommandOrder(device.ProductID, cherryContext.LastSuccessfulProtocolKind);
 
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {cherryContext.DisplayName} Raw Read/Write 候选打开设备成功 PID={device.ProductID:X4}, DevicePath={cherryContext.DevicePath}");
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] HID 报告长度 Input={device.GetMaxInputReportLength()}, Output={device.GetMaxOutputReportLength()}, Feature={device.GetMaxFeatureReportLength()}");
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] 协议选择 LastSuccessfulProtocolKind={cherryContext.LastSuccessfulProtocolKind?.ToString() ?? Lang.ProviderUnknown}, Candidates={FormatProtocols(protocols)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {cherryContext.DisplayName} Raw Read/Write 候选打开设备成功 PID={device.ProductID:X4}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] HID 报告长度 Input={device.GetMaxInputReportLength()}, Output={device.GetMaxOutputReportLength()}, Feature={device.GetMaxFeatureReportLength()}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] 协议选择 LastSuccessfulProtocolKind={cherryContext.LastSuccessfulProtocolKind?.ToString() ?? Lang.ProviderUnknown}, Candidates={FormatProtocols(protocols)}");
 
             for (var i = 0; i < protocols.Count; i++)
             {
@@ -335,16 +335,16 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                 if (i > 0)
                 {
                     var previousProtocol = protocols[i - 1];
-                    Logger.Log($"{CherryLogPrefix}[{readRandomizer}] 协议失败后重试，等待 {200}ms 再切换下一个 protocol，Previous={previousProtocol.Name}，Next={protocol.Name}");
+                    Logger.Log($"{CherryLogPrefix}[{readTag}] 协议失败后重试，等待 {200}ms 再切换下一个 protocol，Previous={previousProtocol.Name}，Next={protocol.Name}");
                     Thread.Sleep(200);
                 }
 
-                Logger.Log($"{CherryLogPrefix}[{readRandomizer}] 尝试 {protocol.Name}，LastSuccess={isLastSuccessfulProtocol}，AttemptIndex={i + 1}/{protocols.Count}");
+                Logger.Log($"{CherryLogPrefix}[{readTag}] 尝试 {protocol.Name}，LastSuccess={isLastSuccessfulProtocol}，AttemptIndex={i + 1}/{protocols.Count}");
 
                 if (!TrySendAndReadBatteryByProtocol(
                         device,
                         stream,
-                        readRandomizer,
+                        readTag,
                         cherryContext,
                         protocol,
                         out var protocolReading))
@@ -356,17 +356,17 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                 // in place, so the next attempt still starts from the last protocol that worked.
                 var protocolChanged = cherryContext.LastSuccessfulProtocolKind != protocol.Kind;
                 cherryContext.LastSuccessfulProtocolKind = protocol.Kind;
-                Logger.Log($"{CherryLogPrefix}[{readRandomizer}] 记录成功 protocol={protocol.Name}，保存供下次优先使用，ProtocolChanged={protocolChanged}");
+                Logger.Log($"{CherryLogPrefix}[{readTag}] 记录成功 protocol={protocol.Name}，保存供下次优先使用，ProtocolChanged={protocolChanged}");
                 reading = protocolReading;
                 return true;
             }
 
-            Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] 候选 Raw Read/Write protocol 都无合法电量，DevicePath={cherryContext.DevicePath}, Protocols={FormatProtocols(protocols)}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] 候选 Raw Read/Write protocol 都无合法电量，DevicePath={cherryContext.DevicePath}, Protocols={FormatProtocols(protocols)}");
             return false;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] Raw Read/Write 候选读取失败 PID={device.ProductID:X4}, DevicePath={cherryContext.DevicePath}, Message={ex.Message}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] Raw Read/Write 候选读取失败 PID={device.ProductID:X4}, DevicePath={cherryContext.DevicePath}, Message={ex.Message}");
             return false;
         }
     }
@@ -377,7 +377,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     private static bool TrySendAndReadBatteryByProtocol(
         HidDevice device,
         HidStream stream,
-        string readRandomizer,
+        string readTag,
         DeviceState cherryContext,
         BatteryCommands.ProbeCommand protocol,
         out BatteryReading reading)
@@ -389,7 +389,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         if (device.GetMaxOutputReportLength() >= 64 && device.GetMaxInputReportLength() > 0)
         {
             var outputCommandBuffer = BatteryCommands.BuildQuery(protocol, device.GetMaxOutputReportLength());
-            if (TrySendAndReadBatteryBySetReport(device, stream, readRandomizer, cherryContext, protocol,
+            if (TrySendAndReadBatteryBySetReport(device, stream, readTag, cherryContext, protocol,
                     Lang.CherryRawReadWriteOutputShort, outputCommandBuffer,
                     s => s.Write(outputCommandBuffer), out reading))
             {
@@ -408,7 +408,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             // only the GetFeature variant is tried.
             if (device.GetMaxInputReportLength() > 0)
             {
-                if (TrySendAndReadBatteryBySetReport(device, stream, readRandomizer, cherryContext, protocol,
+                if (TrySendAndReadBatteryBySetReport(device, stream, readTag, cherryContext, protocol,
                         Lang.CherryRawReadWriteSetFeature, featureCommandBuffer,
                         s => s.SetFeature(featureCommandBuffer), out reading))
                 {
@@ -419,7 +419,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             if (TrySendAndReadBatteryByGetReport(
                     device,
                     stream,
-                    readRandomizer,
+                    readTag,
                     cherryContext,
                     protocol,
                     featureCommandBuffer,
@@ -429,7 +429,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             }
         }
 
-        Logger.Log($"{CherryLogPrefix}[{readRandomizer}] protocol 没有可用输出通道或读取通道失败，Protocol={protocol.Name}, DevicePath={cherryContext.DevicePath}");
+        Logger.Log($"{CherryLogPrefix}[{readTag}] protocol 没有可用输出通道或读取通道失败，Protocol={protocol.Name}, DevicePath={cherryContext.DevicePath}");
         return false;
     }
 
@@ -439,7 +439,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     private static bool TrySendAndReadBatteryBySetReport(
         HidDevice device,
         HidStream stream,
-        string readRandomizer,
+        string readTag,
         DeviceState cherryContext,
         BatteryCommands.ProbeCommand protocol,
         string method,
@@ -451,9 +451,9 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
         try
         {
-            SendPreludeIfDeclared(device, stream, readRandomizer, cherryContext, protocol, method);
+            SendPreludeIfDeclared(device, stream, readTag, cherryContext, protocol, method);
 
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 发送主命令，Length={commandBuffer.Length}, Bytes={FormatBytes(commandBuffer)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 发送主命令，Length={commandBuffer.Length}, Bytes={FormatBytes(commandBuffer)}");
             sendCommand(stream);
 
             // The buffer is at least 64 bytes even when the descriptor reports a smaller input
@@ -466,26 +466,26 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             // is tried.
             if (responseLength <= 0)
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 主命令响应为空 ResponseLength={responseLength}, DevicePath={cherryContext.DevicePath}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 主命令响应为空 ResponseLength={responseLength}, DevicePath={cherryContext.DevicePath}");
                 return false;
             }
 
             var fullResponse = responseBuffer.Take(responseLength).ToArray();
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} Input Report 完整响应，Length={responseLength}, Bytes={FormatBytes(fullResponse)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Input Report 完整响应，Length={responseLength}, Bytes={FormatBytes(fullResponse)}");
 
             if (!TryParseBatteryResponse(fullResponse, protocol, out var parsedReading, out var responseOffset, out var failureReason))
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 主命令响应未通过 ResponseHeader/Ack 验证，Reason={failureReason}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 主命令响应未通过 ResponseHeader/Ack 验证，Reason={failureReason}");
                 return false;
             }
 
             reading = parsedReading;
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={cherryContext.DevicePath}");
             return true;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 主命令失败，Message={ex.Message}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 主命令失败，Message={ex.Message}");
             return false;
         }
     }
@@ -496,7 +496,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     private static bool TrySendAndReadBatteryByGetReport(
         HidDevice device,
         HidStream stream,
-        string readRandomizer,
+        string readTag,
         DeviceState cherryContext,
         BatteryCommands.ProbeCommand protocol,
         byte[] commandBuffer,
@@ -506,9 +506,9 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
         try
         {
-            SendPreludeIfDeclared(device, stream, readRandomizer, cherryContext, protocol, Lang.CherryRawReadWriteGetFeature);
+            SendPreludeIfDeclared(device, stream, readTag, cherryContext, protocol, Lang.CherryRawReadWriteGetFeature);
 
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} GetFeature 发送主命令，Length={commandBuffer.Length}, Bytes={FormatBytes(commandBuffer)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 发送主命令，Length={commandBuffer.Length}, Bytes={FormatBytes(commandBuffer)}");
             stream.SetFeature(commandBuffer);
 
             var maxFeatureReportLength = Math.Max(device.GetMaxFeatureReportLength(), 64);
@@ -519,20 +519,20 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             Array.Copy(commandBuffer, responseBuffer, Math.Min(commandBuffer.Length, responseBuffer.Length));
             stream.GetFeature(responseBuffer);
 
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} GetFeature 完整响应，Length={responseBuffer.Length}, Bytes={FormatBytes(responseBuffer)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 完整响应，Length={responseBuffer.Length}, Bytes={FormatBytes(responseBuffer)}");
             if (!TryParseBatteryResponse(responseBuffer, protocol, out var parsedReading, out var responseOffset, out var failureReason))
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} GetFeature 响应未通过 ResponseHeader/Ack 验证，Reason={failureReason}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 响应未通过 ResponseHeader/Ack 验证，Reason={failureReason}");
                 return false;
             }
 
             reading = parsedReading;
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} GetFeature 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={cherryContext.DevicePath}");
             return true;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} GetFeature 失败，Message={ex.Message}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 失败，Message={ex.Message}");
             return false;
         }
     }
@@ -544,7 +544,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     private static void SendPreludeIfDeclared(
         HidDevice device,
         HidStream stream,
-        string readRandomizer,
+        string readTag,
         DeviceState cherryContext,
         BatteryCommands.ProbeCommand protocol,
         string method)
@@ -559,7 +559,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         // uses. Without a 64-byte output report it is skipped and the main command still runs.
         if (maxOutputReportLength < 64)
         {
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 无法激活（OutputReportLength={maxOutputReportLength}），后续主命令可能失败, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 无法激活（OutputReportLength={maxOutputReportLength}），后续主命令可能失败, DevicePath={cherryContext.DevicePath}");
             return;
         }
 
@@ -572,13 +572,13 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         var originalReadTimeout = stream.ReadTimeout;
         try
         {
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 发送 Prelude Command，Length={preludeBuffer.Length}, Bytes={FormatBytes(preludeBuffer)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 发送 Prelude Command，Length={preludeBuffer.Length}, Bytes={FormatBytes(preludeBuffer)}");
             stream.Write(preludeBuffer);
 
             var maxInputReportLength = device.GetMaxInputReportLength();
             if (maxInputReportLength <= 0)
             {
-                Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} 设备不支持 Input Report，跳过 Prelude 响应读取, DevicePath={cherryContext.DevicePath}");
+                Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 设备不支持 Input Report，跳过 Prelude 响应读取, DevicePath={cherryContext.DevicePath}");
                 return;
             }
 
@@ -589,26 +589,26 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
             if (responseLength <= 0)
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} Prelude 响应为空 ResponseLength={responseLength}, DevicePath={cherryContext.DevicePath}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应为空 ResponseLength={responseLength}, DevicePath={cherryContext.DevicePath}");
                 return;
             }
 
             var fullResponse = responseBuffer.Take(responseLength).ToArray();
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} Prelude 响应，Length={responseLength}, Bytes={FormatBytes(fullResponse)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应，Length={responseLength}, Bytes={FormatBytes(fullResponse)}");
 
             // A failed prelude check only logs. The caller goes on to send the main command either
             // way.
             if (!TryFindCommandResponse(fullResponse, preludeCommand, out var responseOffset, out var failureReason))
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} Prelude 响应未通过 ResponseHeader/Ack 验证，Reason={failureReason}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应未通过 ResponseHeader/Ack 验证，Reason={failureReason}");
                 return;
             }
 
-            Logger.Log($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} Prelude 响应验证成功，ResponseOffset={responseOffset}, AckValue=0x{preludeCommand.AckValue:X2}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应验证成功，ResponseOffset={responseOffset}, AckValue=0x{preludeCommand.AckValue:X2}, DevicePath={cherryContext.DevicePath}");
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} {method} Prelude 发送失败, Message={ex.Message}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 发送失败, Message={ex.Message}");
         }
         finally
         {
@@ -618,7 +618,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             }
             catch (Exception timeoutEx) when (timeoutEx is not PauseBlockedException)
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readRandomizer}] {protocol.Name} Prelude 超时恢复失败, Message={timeoutEx.Message}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} Prelude 超时恢复失败, Message={timeoutEx.Message}");
             }
         }
     }
