@@ -30,19 +30,19 @@ internal static class DeviceDatabase
     /// with the same Family and the same name after NormalizeName. Returns null for a null input or
     /// for a key with no descriptor.
     /// </summary>
-    internal static string? FindKey(string? displayName)
+    internal static string? FindKey(string? key)
     {
         // Returns early so a null key never reaches the descriptor search.
-        if (displayName == null) return null;
-        var prod = FindDescriptor(displayName);
+        if (key == null) return null;
+        var descriptor = FindDescriptor(key);
         // An unknown key yields null rather than an exception.
-        if (prod == null) return null;
+        if (descriptor == null) return null;
         // The lookup always finds at least the descriptor matched just above, so First cannot
         // throw here. The first match in Descriptors order wins, so the returned key is that of
         // the earliest-listed descriptor sharing this family and normalized name, which may differ
         // from the key passed in. Reordering the Descriptors array changes which key is reported
         // as shared.
-        return Descriptors.First(p => p.Family == prod.Family && NormalizeName(p.Name) == NormalizeName(prod.Name)).Key;
+        return Descriptors.First(p => p.Family == descriptor.Family && NormalizeName(p.Name) == NormalizeName(descriptor.Name)).Key;
     }
 
     /// <summary>
@@ -553,13 +553,13 @@ internal static class DeviceDatabase
     /// Used by FindKey so that names differing only in spacing or letter case are treated as the
     /// same model.
     /// </summary>
-    internal static string NormalizeName(string s)
+    internal static string NormalizeName(string name)
     {
         // Removes every whitespace character, not only leading and trailing ones, then upper-cases
         // with invariant culture so results do not depend on the user's locale. For example, " Ab
         // c" and "AB C" both become "ABC". Throws on a null argument; callers pass Name values
         // from Descriptors.
-        return string.Concat(s.Where(c => !char.IsWhiteSpace(c))).ToUpperInvariant();
+        return string.Concat(name.Where(c => !char.IsWhiteSpace(c))).ToUpperInvariant();
     }
 }
 
