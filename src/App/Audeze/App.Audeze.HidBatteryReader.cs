@@ -157,8 +157,7 @@ namespace App.Audeze
                         break;
                     }
                     using HidStream hidStream = item.Open();
-                    string devicePath = item.DevicePath;
-                    HidBatteryReader reader = new HidBatteryReader(hidStream, layout, elapsedMs, token, devicePath ?? StringTable.UnknownPath());
+                    HidBatteryReader reader = new HidBatteryReader(hidStream, layout, elapsedMs, token, item.DevicePath ?? StringTable.UnknownPath());
                     DeviceBatteryStatus status = DeviceIdentifier.Identify(spec, reader);
                     token.ThrowIfCancellationRequested();
                     if (status.Model != null && status.Percent.HasValue)

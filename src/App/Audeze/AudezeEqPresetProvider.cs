@@ -126,7 +126,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
 
             // HID enumeration, opening and the write run on a pool thread; the token only stops
             // the task if it has not started yet, so the loop below checks it itself.
-            var action = await Task.Run(async () =>
+            return await Task.Run(async () =>
             {
                 var hidDevice = DeviceList.Local
                     .GetHidDevices()
@@ -187,8 +187,6 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
                     };
                 }
             }, cancellationToken).ConfigureAwait(false);
-
-            return action;
         }
         catch (OperationCanceledException)
         {
