@@ -128,7 +128,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
             // the task if it has not started yet, so the loop below checks it itself.
             return await Task.Run(async () =>
             {
-                var hidDevice = DeviceList.Local
+                var hidDevices = DeviceList.Local
                     .GetHidDevices()
                     .Where(d => HeadsetCatalogProtocol.IsSupported(d.VendorID, d.ProductID))
                     .Where(UsbCapture.DeviceScanner.IsUsbDevice)
@@ -140,7 +140,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
                     .OrderBy(d => d.DevicePath, StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-                if (hidDevice.Count == 0)
+                if (hidDevices.Count == 0)
                 {
                     return DpiControlResult.CreateFailure(AppSettingsViewModel.GetString("DeviceControlActionFailed"));
                 }
@@ -148,7 +148,7 @@ public sealed class AudezeEqPresetProvider : DeviceControlBase, IDeviceControlPr
                 HidSharpDevice? hid = null;
                 // Takes the first candidate that opens; a failure to open one is logged and the
                 // next is tried, and only the first successful handle is used.
-                foreach (var candidate in hidDevice)
+                foreach (var candidate in hidDevices)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
