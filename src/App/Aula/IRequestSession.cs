@@ -17,5 +17,5 @@ internal interface IRequestSession : IDisposable
     /// <summary>
     /// Returns null when no data arrives, including when the token is cancelled.
     /// </summary>
-    byte[]? Receive(int length, CancellationToken cancellationToken);
+    byte[]? Receive(int timeoutMs, CancellationToken cancellationToken);
 }

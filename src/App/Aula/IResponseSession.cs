@@ -11,9 +11,9 @@ internal interface IResponseSession : IDisposable
 {
     int RequestLength { get; }
 
-    void SendChunk(byte[] data, int length);
+    void SendChunk(byte[] data, int timeout);
 
-    byte[]? ReceiveChunk(int length);
+    byte[]? ReceiveChunk(int timeout);
 
     byte[]? ReadFeature(byte reportId);
 }

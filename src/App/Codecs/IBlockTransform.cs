@@ -11,5 +11,5 @@ internal interface IBlockTransform : IDisposable
 
     byte[] TransformBlock(byte value, int length);
 
-    byte[] ReadBlock(int length);
+    byte[] ReadBlock(int timeout);
 }

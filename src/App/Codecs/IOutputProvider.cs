@@ -7,5 +7,5 @@ internal interface IOutputProvider
 {
     int OutputLength { get; }
     void Process(byte[] data);
-    byte[] Produce(int length);
+    byte[] Produce(int timeout);
 }

@@ -13,5 +13,5 @@ internal interface IStreamTransform : IDisposable
 
     void AppendChunk(byte[] data);
 
-    byte[] ReadChunk(int length);
+    byte[] ReadChunk(int timeout);
 }
