@@ -273,12 +273,12 @@ namespace App.Aula {
                             $"[BATTERY_DEBUG][IO_FAILED] BatteryAttemptId={batteryAttemptId} Operation={(isSend ? "send" : "read")} Endpoint={(isSend ? queryEndpoints[index].DevicePath : candidates[index].Device.DevicePath)} NativeError={win32Exception?.NativeErrorCode ?? exception.HResult} Message={exception.Message}"
                         );
                     },
-                    (index, packet, praceSkipCount) => {
+                    (index, packet, percent) => {
                         // Only packets that start with 0x02 0x15 are logged in full. Any other
                         // payload is shown as "ignored".
                         bool isBatteryReport = packet.Length >= 2 && packet[0] == 0x02 && packet[1] == 0x15;
                         Logger.Info(
-                            $"[BATTERY_DEBUG][READ] BatteryAttemptId={batteryAttemptId} ReadEndpoint={candidates[index].Device.DevicePath} Length={packet.Length} Payload={(isBatteryReport ? Convert.ToHexString(packet) : "ignored")} ReportId={(isBatteryReport && packet.Length > 2 ? packet[2].ToString("X2") : "--")} PracePollSkips={praceSkipCount} PreservePowerProfile={isCharging}"
+                            $"[BATTERY_DEBUG][READ] BatteryAttemptId={batteryAttemptId} ReadEndpoint={candidates[index].Device.DevicePath} Length={packet.Length} Payload={(isBatteryReport ? Convert.ToHexString(packet) : "ignored")} ReportId={(isBatteryReport && packet.Length > 2 ? packet[2].ToString("X2") : "--")} PracePollSkips={percent} PreservePowerProfile={isCharging}"
                         );
                     },
                     out batteryPercent
