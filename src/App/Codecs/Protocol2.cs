@@ -306,7 +306,7 @@ namespace App.Codecs {
             }
             return msg;
         }
-        internal static bool TryParseValue(ReadOnlySpan<byte> Frame, out uint Pid) => global::BatteryProtocol.BatteryReportReader.TryReadDeviceId(Frame, out Pid);
+        internal static bool TryParseDeviceId(ReadOnlySpan<byte> Frame, out uint DeviceId) => global::BatteryProtocol.BatteryReportReader.TryReadDeviceId(Frame, out DeviceId);
         /// <summary>
         /// Length counts payload bytes only; one more byte is added for the report id, so 64 gives
         /// a 65-byte buffer.

@@ -97,8 +97,8 @@ namespace App.Codecs {
                         this.Sleep(10);
                         this.SendCommand(252);
                         this.Sleep(10);
-                        if (Protocol2.TryParseValue(this.ReadResponse(), out uint Pid)) {
-                            return Pid;
+                        if (Protocol2.TryParseDeviceId(this.ReadResponse(), out uint deviceId)) {
+                            return deviceId;
                         }
                     }
                 }
