@@ -20,14 +20,14 @@ internal static class BatteryReportParser
     /// <param name="length">Bytes available in the report.</param>
     /// <param name="productId">Product id of the receiver.</param>
     /// <param name="battery">Output battery reading when parse succeeds.</param>
-    /// <param name="consumed">Offset of the matched frame, or -1.</param>
-    /// <param name="protocol">Diagnostic text for rejected data.</param>
+    /// <param name="offset">Offset of the matched frame, or -1.</param>
+    /// <param name="error">Diagnostic text for rejected data.</param>
     /// <returns>True if a frame with a valid percentage was extracted, false otherwise.</returns>
-    public static bool TryParseReport(byte[] report, int length, int productId, out BatteryReading battery, out int consumed, out string protocol)
+    public static bool TryParseReport(byte[] report, int length, int productId, out BatteryReading battery, out int offset, out string error)
     {
         // TryParseCore can return true with Percent -1 for a rejected value; this check turns that
         // into false.
-        return TryParseCore(report, length, productId, out battery, out consumed, out protocol) && battery.Percent >= 0;
+        return TryParseCore(report, length, productId, out battery, out offset, out error) && battery.Percent >= 0;
     }
 
     /// <summary>
@@ -37,20 +37,20 @@ internal static class BatteryReportParser
     /// <param name="length">Bytes available in the report.</param>
     /// <param name="productId">Product id of the receiver.</param>
     /// <param name="battery">Output battery reading; Percent is -1 when the value was rejected.</param>
-    /// <param name="consumed">Offset of the matched frame, or -1.</param>
-    /// <param name="protocol">Diagnostic text for rejected data.</param>
+    /// <param name="offset">Offset of the matched frame, or -1.</param>
+    /// <param name="error">Diagnostic text for rejected data.</param>
     /// <returns>True if a frame of a known model was found, false otherwise.</returns>
-    public static bool TryParseCore(byte[] report, int length, int productId, out BatteryReading battery, out int consumed, out string protocol)
+    public static bool TryParseCore(byte[] report, int length, int productId, out BatteryReading battery, out int offset, out string error)
     {
         battery = default;
-        consumed = -1;
-        protocol = string.Empty;
+        offset = -1;
+        error = string.Empty;
 
         // Five bytes are the minimum frame: marker 3, model code, event code, role byte and
         // percent.
         if (report == null || length < 5 || length > report.Length)
         {
-            protocol = $"INPHIC invalid length {length}";
+            error = $"INPHIC invalid length {length}";
             return false;
         }
 
@@ -79,7 +79,7 @@ internal static class BatteryReportParser
             int percent = report[index + 4];
             if (percent > 100)
             {
-                protocol = $"INPHIC discarded={percent} at offset {index}";
+                error = $"INPHIC discarded={percent} at offset {index}";
                 percent = -1;
             }
 
@@ -100,7 +100,7 @@ internal static class BatteryReportParser
             // HasChargingState is false when the role byte was invalid, so the charging flag
             // should not be relied on.
             battery = new BatteryReading(percent, charging, model.DisplayName, model, validRoleByte);
-            consumed = index;
+            offset = index;
             return true;
         }
 
