@@ -106,7 +106,7 @@ namespace App.Aula {
                         List<HidDevice> endpoints = [.. logicalDevice.Endpoints
                             .OrderByDescending( endpoint => endpoint.ProductId == 0x512F )
                             .SelectMany( endpoint => endpointGroups[endpoint] )];
-                        bool success = TryConnectDevices(
+                        bool success = TryQueryBattery(
                             endpoints,
                             logicalDevice.PhysicalKey,
                             logicalDevice.Id,
@@ -157,7 +157,7 @@ namespace App.Aula {
         /// batteryPercent set only when a reply arrives within the deadline. Otherwise
         /// batteryPercent stays -1.
         /// </summary>
-        internal static bool TryConnectDevices(
+        internal static bool TryQueryBattery(
             List<HidDevice> endpoints,
             string deviceKey,
             string batteryDeviceId,

@@ -85,7 +85,7 @@ internal sealed class DeviceScanner
                 }
                 else
                 {
-                    found = BatteryDiscovery.TryConnectDevices(interfaces, betopDevice.Physical, betopDevice.Id, false, cancellationToken, out batteryLevel);
+                    found = BatteryDiscovery.TryQueryBattery(interfaces, betopDevice.Physical, betopDevice.Id, false, cancellationToken, out batteryLevel);
                 }
                 if (found)
                 {
