@@ -226,7 +226,7 @@ public sealed class BatteryProvider : IBatteryProvider
     /// disposed before returning.
     /// </summary>
     private static bool TryQueryBattery(
-        List<HidDevice> inputDevices,
+        List<HidDevice> interfaces,
         DeviceState entry,
         CancellationToken cancellationToken,
         out int batteryLevel,
@@ -242,7 +242,7 @@ public sealed class BatteryProvider : IBatteryProvider
         {
             // OrderByDescending on a bool puts the path that matched last time first. For example,
             // with paths A, B, C and a stored B, the order is B, A, C.
-            foreach (HidDevice inputDevice in inputDevices.OrderByDescending(
+            foreach (HidDevice inputDevice in interfaces.OrderByDescending(
                 device => string.Equals(
                     device.DevicePath,
                     entry.InputPath,
@@ -285,7 +285,7 @@ public sealed class BatteryProvider : IBatteryProvider
                 return false;
             }
 
-            IEnumerable<HidDevice> outputDevices = inputDevices
+            IEnumerable<HidDevice> outputDevices = interfaces
                 .Where(device => device.GetMaxOutputReportLength() >= 33)
                 .OrderByDescending(device => string.Equals(
                     device.DevicePath,
