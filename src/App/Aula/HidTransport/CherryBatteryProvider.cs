@@ -38,7 +38,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     /// <summary>
     /// 按设备 ID 保存樱葩设备状态。
     /// </summary>
-    private readonly ConcurrentDictionary<string, DeviceState> _cherryDeviceContexts =
+    private readonly ConcurrentDictionary<string, DeviceState> _cherryDevices =
         new(StringComparer.OrdinalIgnoreCase);
     private IBatteryProviderContext? _context;
 
@@ -65,18 +65,18 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     {
         // Enumerating a ConcurrentDictionary while removing from it is allowed. TryRemove guards
         // against another pass having removed the same key first.
-        foreach (var kvp in _cherryDeviceContexts)
+        foreach (var kvp in _cherryDevices)
         {
             if (availableDeviceIds.Contains(kvp.Key) ||
-                !_cherryDeviceContexts.TryRemove(kvp.Key, out var context))
+                !_cherryDevices.TryRemove(kvp.Key, out var removed))
             {
                 continue;
             }
 
-            Logger.Log($"{CherryLogPrefix}设备已移除：{context.DisplayName}");
+            Logger.Log($"{CherryLogPrefix}设备已移除：{removed.DisplayName}");
             // The entry is removed from the list only when this call actually took it out of the
             // dictionary, so a device is never removed twice.
-            _context?.RemoveDevice(context.DeviceId);
+            _context?.RemoveDevice(removed.DeviceId);
         }
     }
 
@@ -121,24 +121,24 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
                 // The state object persists across scans, so IsVerified, UiReported and the
                 // learned protocol survive. Only the path, name and product ID are refreshed here.
-                var cachedContext = _cherryDeviceContexts.GetOrAdd(deviceId, _ => new DeviceState(deviceId));
-                cachedContext.DevicePath = device.DevicePath ?? string.Empty;
-                cachedContext.DisplayName = GetHidDeviceName(device);
-                cachedContext.ProductId = (ushort)device.ProductID;
+                var deviceState = _cherryDevices.GetOrAdd(deviceId, _ => new DeviceState(deviceId));
+                deviceState.DevicePath = device.DevicePath ?? string.Empty;
+                deviceState.DisplayName = GetHidDeviceName(device);
+                deviceState.ProductId = (ushort)device.ProductID;
 
-                Logger.Log($"{CherryLogPrefix}发现候选设备 {cachedContext.DisplayName} (VID={device.VendorID:X4}, PID={device.ProductID:X4}, DevicePath={cachedContext.DevicePath})");
+                Logger.Log($"{CherryLogPrefix}发现候选设备 {deviceState.DisplayName} (VID={device.VendorID:X4}, PID={device.ProductID:X4}, DevicePath={deviceState.DevicePath})");
                 Logger.Log($"{CherryLogPrefix}HID 报告长度 Input={device.GetMaxInputReportLength()}, Output={device.GetMaxOutputReportLength()}, Feature={device.GetMaxFeatureReportLength()}");
 
                 // A verified device is not re-read during a scan, because polling handles its
                 // refreshes. The scan only makes sure it appears once in the list.
-                if (cachedContext.IsVerified)
+                if (deviceState.IsVerified)
                 {
-                    if (!cachedContext.UiReported)
+                    if (!deviceState.UiReported)
                     {
                         // A level of -1 adds the device with an unknown level.
                         context.UpsertDevice(
-                            cachedContext.DisplayName,
-                            cachedContext.DeviceId,
+                            deviceState.DisplayName,
+                            deviceState.DeviceId,
                             -1,
                             Lang.DeviceStatusNormal,
                             DeviceSource.Cherry,
@@ -148,7 +148,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                             false,
                             false,
                             null);
-                        cachedContext.UiReported = true;
+                        deviceState.UiReported = true;
                     }
 
                     continue;
@@ -156,13 +156,13 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
                 // A failed read leaves the device unverified, so the next scan tries again.
                 // Polling skips it until then.
-                if (!TryReadBattery(device, cachedContext, out var reading))
+                if (!TryReadBattery(device, deviceState, out var reading))
                 {
-                    if (!cachedContext.UiReported)
+                    if (!deviceState.UiReported)
                     {
                         context.UpsertDevice(
-                            cachedContext.DisplayName,
-                            cachedContext.DeviceId,
+                            deviceState.DisplayName,
+                            deviceState.DeviceId,
                             -1,
                             Lang.DeviceStatusNormal,
                             DeviceSource.Cherry,
@@ -172,7 +172,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                             false,
                             false,
                             null);
-                        cachedContext.UiReported = true;
+                        deviceState.UiReported = true;
                     }
 
                     continue;
@@ -180,11 +180,11 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
                 // Verification is set only after a successful read, and that read immediately
                 // publishes the real percentage.
-                cachedContext.IsVerified = true;
-                cachedContext.UiReported = true;
+                deviceState.IsVerified = true;
+                deviceState.UiReported = true;
                 context.UpsertDevice(
-                    cachedContext.DisplayName,
-                    cachedContext.DeviceId,
+                    deviceState.DisplayName,
+                    deviceState.DeviceId,
                     reading.Percent,
                     reading.IsCharging ? Lang.DeviceStatusCharging : Lang.DeviceStatusNormal,
                     DeviceSource.Cherry,
@@ -194,7 +194,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                     reading.IsCharging,
                     false,
                     null);
-                Logger.Log($"{CherryLogPrefix}{cachedContext.DisplayName} 电量读取成功, Percent={reading.Percent}, IsCharging={reading.IsCharging}, Protocol={cachedContext.LastSuccessfulProtocolKind?.ToString() ?? Lang.ProviderUnknown}");
+                Logger.Log($"{CherryLogPrefix}{deviceState.DisplayName} 电量读取成功, Percent={reading.Percent}, IsCharging={reading.IsCharging}, Protocol={deviceState.LastSuccessfulProtocolKind?.ToString() ?? Lang.ProviderUnknown}");
             }
 
             RemoveUnavailableCherryDevices(availableDeviceIds);
@@ -230,42 +230,42 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                     group => SelectPreferredDevice(group),
                     StringComparer.OrdinalIgnoreCase);
 
-            foreach (var kvp in _cherryDeviceContexts)
+            foreach (var kvp in _cherryDevices)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 PauseGate.ThrowIfDisallowed();
 
-                var cherryContext = kvp.Value;
+                var deviceState = kvp.Value;
                 // Every stored device is notified on each poll, including unverified and unplugged
                 // ones, before the skip check below.
-                context.NotifyBatteryLevel(cherryContext.DeviceId, roundId);
+                context.NotifyBatteryLevel(deviceState.DeviceId, roundId);
 
                 // Unverified devices and devices absent from this enumeration are skipped here.
                 // Absent ones are dropped by RemoveUnavailableCherryDevices after the loop.
-                if (!cherryContext.IsVerified || !devices.TryGetValue(cherryContext.DeviceId, out var device))
+                if (!deviceState.IsVerified || !devices.TryGetValue(deviceState.DeviceId, out var device))
                 {
                     continue;
                 }
 
-                cherryContext.DevicePath = device.DevicePath ?? string.Empty;
+                deviceState.DevicePath = device.DevicePath ?? string.Empty;
 
-                if (!TryReadBattery(device, cherryContext, out var reading))
+                if (!TryReadBattery(device, deviceState, out var reading))
                 {
-                    Logger.Log($"{CherryLogPrefix}{cherryContext.DisplayName} 电量状态不可用，DeviceId={cherryContext.DeviceId}");
+                    Logger.Log($"{CherryLogPrefix}{deviceState.DisplayName} 电量状态不可用，DeviceId={deviceState.DeviceId}");
                     // A failed poll publishes a flagged update but keeps the device verified, so
                     // it is retried on the next poll.
                     BatteryStatusPublisher.PublishBatteryUpdateFlagged(
                         context,
-                        cherryContext.DisplayName,
-                        cherryContext.DeviceId,
+                        deviceState.DisplayName,
+                        deviceState.DeviceId,
                         DeviceSource.Cherry,
                         Lang.DeviceStatusNormal);
                     continue;
                 }
 
                 context.UpsertDevice(
-                    cherryContext.DisplayName,
-                    cherryContext.DeviceId,
+                    deviceState.DisplayName,
+                    deviceState.DeviceId,
                     reading.Percent,
                     reading.IsCharging ? Lang.DeviceStatusCharging : Lang.DeviceStatusNormal,
                     DeviceSource.Cherry,
@@ -302,7 +302,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
     /// </summary>
     private static bool TryReadBattery(
         HidDevice device,
-        DeviceState cherryContext,
+        DeviceState deviceState,
         out BatteryReading reading)
     {
         reading = default;
@@ -319,16 +319,16 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
             // When LastSuccessfulProtocolKind is set, the candidate order takes it into account,
             // so a device that answered before is usually answered by the first attempt.
-            var protocols = BatteryCommands.GetCommandOrder(device.ProductID, cherryContext.LastSuccessfulProtocolKind);
+            var protocols = BatteryCommands.GetCommandOrder(device.ProductID, deviceState.LastSuccessfulProtocolKind);
 
-            Logger.Log($"{CherryLogPrefix}[{readTag}] {cherryContext.DisplayName} Raw Read/Write 候选打开设备成功 PID={device.ProductID:X4}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {deviceState.DisplayName} Raw Read/Write 候选打开设备成功 PID={device.ProductID:X4}, DevicePath={deviceState.DevicePath}");
             Logger.Log($"{CherryLogPrefix}[{readTag}] HID 报告长度 Input={device.GetMaxInputReportLength()}, Output={device.GetMaxOutputReportLength()}, Feature={device.GetMaxFeatureReportLength()}");
-            Logger.Log($"{CherryLogPrefix}[{readTag}] 协议选择 LastSuccessfulProtocolKind={cherryContext.LastSuccessfulProtocolKind?.ToString() ?? Lang.ProviderUnknown}, Candidates={FormatProtocols(protocols)}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] 协议选择 LastSuccessfulProtocolKind={deviceState.LastSuccessfulProtocolKind?.ToString() ?? Lang.ProviderUnknown}, Candidates={FormatProtocols(protocols)}");
 
             for (var i = 0; i < protocols.Count; i++)
             {
                 var protocol = protocols[i];
-                var isLastSuccessfulProtocol = cherryContext.LastSuccessfulProtocolKind == protocol.Kind;
+                var isLastSuccessfulProtocol = deviceState.LastSuccessfulProtocolKind == protocol.Kind;
                 // The 200 ms pause before every attempt after the first gives the device time to
                 // settle after a failed protocol. Five candidates can therefore add up to 800 ms
                 // of sleeping on top of the read timeouts.
@@ -345,7 +345,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                         device,
                         stream,
                         readTag,
-                        cherryContext,
+                        deviceState,
                         protocol,
                         out var protocolReading))
                 {
@@ -354,19 +354,19 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
                 // The kind is recorded only on success. A failed refresh leaves the previous kind
                 // in place, so the next attempt still starts from the last protocol that worked.
-                var protocolChanged = cherryContext.LastSuccessfulProtocolKind != protocol.Kind;
-                cherryContext.LastSuccessfulProtocolKind = protocol.Kind;
+                var protocolChanged = deviceState.LastSuccessfulProtocolKind != protocol.Kind;
+                deviceState.LastSuccessfulProtocolKind = protocol.Kind;
                 Logger.Log($"{CherryLogPrefix}[{readTag}] 记录成功 protocol={protocol.Name}，保存供下次优先使用，ProtocolChanged={protocolChanged}");
                 reading = protocolReading;
                 return true;
             }
 
-            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] 候选 Raw Read/Write protocol 都无合法电量，DevicePath={cherryContext.DevicePath}, Protocols={FormatProtocols(protocols)}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] 候选 Raw Read/Write protocol 都无合法电量，DevicePath={deviceState.DevicePath}, Protocols={FormatProtocols(protocols)}");
             return false;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
-            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] Raw Read/Write 候选读取失败 PID={device.ProductID:X4}, DevicePath={cherryContext.DevicePath}, Message={ex.Message}");
+            Logger.LogWarning($"{CherryLogPrefix}[{readTag}] Raw Read/Write 候选读取失败 PID={device.ProductID:X4}, DevicePath={deviceState.DevicePath}, Message={ex.Message}");
             return false;
         }
     }
@@ -378,7 +378,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         HidDevice device,
         HidStream stream,
         string readTag,
-        DeviceState cherryContext,
+        DeviceState deviceState,
         BatteryCommands.ProbeCommand protocol,
         out BatteryReading reading)
     {
@@ -389,7 +389,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         if (device.GetMaxOutputReportLength() >= 64 && device.GetMaxInputReportLength() > 0)
         {
             var outputCommandBuffer = BatteryCommands.BuildQuery(protocol, device.GetMaxOutputReportLength());
-            if (TrySendAndReadBatteryBySetReport(device, stream, readTag, cherryContext, protocol,
+            if (TrySendAndReadBatteryBySetReport(device, stream, readTag, deviceState, protocol,
                     Lang.CherryRawReadWriteOutputShort, outputCommandBuffer,
                     s => s.Write(outputCommandBuffer), out reading))
             {
@@ -408,7 +408,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             // only the GetFeature variant is tried.
             if (device.GetMaxInputReportLength() > 0)
             {
-                if (TrySendAndReadBatteryBySetReport(device, stream, readTag, cherryContext, protocol,
+                if (TrySendAndReadBatteryBySetReport(device, stream, readTag, deviceState, protocol,
                         Lang.CherryRawReadWriteSetFeature, featureCommandBuffer,
                         s => s.SetFeature(featureCommandBuffer), out reading))
                 {
@@ -420,7 +420,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                     device,
                     stream,
                     readTag,
-                    cherryContext,
+                    deviceState,
                     protocol,
                     featureCommandBuffer,
                     out reading))
@@ -429,7 +429,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             }
         }
 
-        Logger.Log($"{CherryLogPrefix}[{readTag}] protocol 没有可用输出通道或读取通道失败，Protocol={protocol.Name}, DevicePath={cherryContext.DevicePath}");
+        Logger.Log($"{CherryLogPrefix}[{readTag}] protocol 没有可用输出通道或读取通道失败，Protocol={protocol.Name}, DevicePath={deviceState.DevicePath}");
         return false;
     }
 
@@ -440,7 +440,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         HidDevice device,
         HidStream stream,
         string readTag,
-        DeviceState cherryContext,
+        DeviceState deviceState,
         BatteryCommands.ProbeCommand protocol,
         string method,
         byte[] commandBuffer,
@@ -451,7 +451,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
         try
         {
-            SendPreludeIfDeclared(device, stream, readTag, cherryContext, protocol, method);
+            SendPreludeIfDeclared(device, stream, readTag, deviceState, protocol, method);
 
             Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 发送主命令，Length={commandBuffer.Length}, Bytes={FormatBytes(commandBuffer)}");
             sendCommand(stream);
@@ -466,7 +466,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             // is tried.
             if (responseLength <= 0)
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 主命令响应为空 ResponseLength={responseLength}, DevicePath={cherryContext.DevicePath}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 主命令响应为空 ResponseLength={responseLength}, DevicePath={deviceState.DevicePath}");
                 return false;
             }
 
@@ -480,7 +480,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             }
 
             reading = parsedReading;
-            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={deviceState.DevicePath}");
             return true;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
@@ -497,7 +497,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         HidDevice device,
         HidStream stream,
         string readTag,
-        DeviceState cherryContext,
+        DeviceState deviceState,
         BatteryCommands.ProbeCommand protocol,
         byte[] commandBuffer,
         out BatteryReading reading)
@@ -506,7 +506,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
         try
         {
-            SendPreludeIfDeclared(device, stream, readTag, cherryContext, protocol, Lang.CherryRawReadWriteGetFeature);
+            SendPreludeIfDeclared(device, stream, readTag, deviceState, protocol, Lang.CherryRawReadWriteGetFeature);
 
             Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 发送主命令，Length={commandBuffer.Length}, Bytes={FormatBytes(commandBuffer)}");
             stream.SetFeature(commandBuffer);
@@ -527,7 +527,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             }
 
             reading = parsedReading;
-            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} GetFeature 电量解析结果 ResponseOffset={responseOffset}, Percent={parsedReading.Percent}, IsCharging={parsedReading.IsCharging}, DevicePath={deviceState.DevicePath}");
             return true;
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
@@ -545,7 +545,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         HidDevice device,
         HidStream stream,
         string readTag,
-        DeviceState cherryContext,
+        DeviceState deviceState,
         BatteryCommands.ProbeCommand protocol,
         string method)
     {
@@ -559,7 +559,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
         // uses. Without a 64-byte output report it is skipped and the main command still runs.
         if (maxOutputReportLength < 64)
         {
-            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 无法激活（OutputReportLength={maxOutputReportLength}），后续主命令可能失败, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 无法激活（OutputReportLength={maxOutputReportLength}），后续主命令可能失败, DevicePath={deviceState.DevicePath}");
             return;
         }
 
@@ -578,7 +578,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
             var maxInputReportLength = device.GetMaxInputReportLength();
             if (maxInputReportLength <= 0)
             {
-                Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 设备不支持 Input Report，跳过 Prelude 响应读取, DevicePath={cherryContext.DevicePath}");
+                Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} 设备不支持 Input Report，跳过 Prelude 响应读取, DevicePath={deviceState.DevicePath}");
                 return;
             }
 
@@ -589,7 +589,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
 
             if (responseLength <= 0)
             {
-                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应为空 ResponseLength={responseLength}, DevicePath={cherryContext.DevicePath}");
+                Logger.LogWarning($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应为空 ResponseLength={responseLength}, DevicePath={deviceState.DevicePath}");
                 return;
             }
 
@@ -604,7 +604,7 @@ public sealed class CherryBatteryProvider : IBatteryProvider
                 return;
             }
 
-            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应验证成功，ResponseOffset={responseOffset}, AckValue=0x{preludeCommand.AckValue:X2}, DevicePath={cherryContext.DevicePath}");
+            Logger.Log($"{CherryLogPrefix}[{readTag}] {protocol.Name} {method} Prelude 响应验证成功，ResponseOffset={responseOffset}, AckValue=0x{preludeCommand.AckValue:X2}, DevicePath={deviceState.DevicePath}");
         }
         catch (Exception ex) when (ex is not PauseBlockedException)
         {
