@@ -4,7 +4,7 @@ public static class AvailabilityChecks {
     /// <summary>
     /// Reports whether the given state is the warning state.
     /// </summary>
-    public static bool IsReady(EventKind kind) {
+    public static bool IsWarning(EventKind kind) {
         // True only for Warn; Ok and every other state give false.
         return kind == EventKind.Warn;
     }

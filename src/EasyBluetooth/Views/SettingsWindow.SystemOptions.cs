@@ -228,7 +228,7 @@ public sealed partial class SettingsWindow
         // when availability reports a problem.
         var showStatusControl = AlertSwitch.IsOn && (useToast || _notificationAvailability != EventKind.Ok);
 
-        WindowsAlertMode.IsEnabled = !AvailabilityChecks.IsReady(_notificationAvailability);
+        WindowsAlertMode.IsEnabled = !AvailabilityChecks.IsWarning(_notificationAvailability);
         AlertModeCombo.IsEnabled = AlertSwitch.IsOn && !_isNotificationActionBusy;
         // Setting SelectedItem raises SelectionChanged. The flag makes that handler ignore it, and
         // finally clears the flag even if the assignment throws.
