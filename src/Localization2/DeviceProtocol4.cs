@@ -32,10 +32,10 @@ namespace Localization2
 
 		public static byte[] BuildInitReport()
 		{
-			byte[] array = new byte[64];
-			ReadOnlySpan<byte> readOnlySpan = new byte[8] { 85, 14, 1, 11, 48, 1, 1, 1 };
-			readOnlySpan.CopyTo(array);
-			return array;
+			byte[] report = new byte[64];
+			ReadOnlySpan<byte> header = new byte[8] { 85, 14, 1, 11, 48, 1, 1, 1 };
+			header.CopyTo(report);
+			return report;
 		}
 
 		/// <summary>
@@ -57,10 +57,10 @@ namespace Localization2
 		{
 			string error;
 			byte[] result;
-			ReadOnlySpan<byte> readOnlySpan;
-			int num;
-			int num2;
-			if (!TryParseState(baseFeatureReport, out num, out num2, out error))
+			ReadOnlySpan<byte> header;
+			int currentDpi;
+			int currentPollingRate;
+			if (!TryParseState(baseFeatureReport, out currentDpi, out currentPollingRate, out error))
 			{
 				throw new ArgumentException(error, "baseFeatureReport");
 			}
@@ -73,8 +73,8 @@ namespace Localization2
 			// The copy keeps the device's DPI table and other fields, and only the header and the
 			// changed setting are rewritten.
 			result = (byte[])baseFeatureReport.Clone();
-			readOnlySpan = new byte[5] { 85, 15, 1, 10, 47 };
-			readOnlySpan.CopyTo(result);
+			header = new byte[5] { 85, 15, 1, 10, 47 };
+			header.CopyTo(result);
 			if (setting == SessionKind.Write)
 			{
 				// Byte 10 encodes polling rate as 1 for 125 and 2 for 250, matching TryParseState.
@@ -84,25 +84,25 @@ namespace Localization2
 			{
 				// Bytes 13 to 24 hold six little-endian DPI slots, and byte 12 is the one-based
 				// active slot.
-				ushort[] array = new ushort[6];
-				for (int i = 0; i < array.Length; i++)
+				ushort[] dpiSlots = new ushort[6];
+				for (int i = 0; i < dpiSlots.Length; i++)
 				{
-					int num3 = 13 + 2 * i;
-					array[i] = (ushort)(result[num3] | (result[num3 + 1] << 8));
+					int offset = 13 + 2 * i;
+					dpiSlots[i] = (ushort)(result[offset] | (result[offset + 1] << 8));
 				}
 				// The active slot's value is replaced and the table re-sorted, so the active index
 				// must be looked up again afterwards. For example, slots 400,800,1600,... with
 				// slot 3 active set to 200 become 200,400,800,... with slot 1 active.
-				array[result[12] - 1] = (ushort)percent;
-				Array.Sort(array);
+				dpiSlots[result[12] - 1] = (ushort)percent;
+				Array.Sort(dpiSlots);
 				// If the new value duplicates another slot, IndexOf picks the first match, so the
 				// chosen slot may differ from the original one.
-				result[12] = (byte)(Array.IndexOf(array, (ushort)percent) + 1);
-				for (int j = 0; j < array.Length; j++)
+				result[12] = (byte)(Array.IndexOf(dpiSlots, (ushort)percent) + 1);
+				for (int j = 0; j < dpiSlots.Length; j++)
 				{
-					int num4 = 13 + 2 * j;
-					result[num4] = (byte)array[j];
-					result[num4 + 1] = (byte)(array[j] >> 8);
+					int offset = 13 + 2 * j;
+					result[offset] = (byte)dpiSlots[j];
+					result[offset + 1] = (byte)(dpiSlots[j] >> 8);
 				}
 			}
 			return result;
@@ -114,11 +114,11 @@ namespace Localization2
 			{
 				throw new ArgumentOutOfRangeException("percent");
 			}
-			byte[] array = new byte[64];
-			ReadOnlySpan<byte> readOnlySpan = new byte[5] { 85, 33, 1, 0, 3 };
-			readOnlySpan.CopyTo(array);
-			array[10] = (byte)percent;
-			return array;
+			byte[] report = new byte[64];
+			ReadOnlySpan<byte> header = new byte[5] { 85, 33, 1, 0, 3 };
+			header.CopyTo(report);
+			report[10] = (byte)percent;
+			return report;
 		}
 
 		public static byte[] PadReport(byte[] reportWithoutReportId, bool usesIds)
@@ -133,47 +133,47 @@ namespace Localization2
 				// are sent unchanged.
 				return (byte[])reportWithoutReportId.Clone();
 			}
-			byte[] array = new byte[65];
-			reportWithoutReportId.CopyTo(array, 1);
-			return array;
+			byte[] padded = new byte[65];
+			reportWithoutReportId.CopyTo(padded, 1);
+			return padded;
 		}
 
 		public static bool TryValidateResponse(ReadOnlySpan<byte> report, bool usesIds, byte flowType, out byte[] reportWithoutReportId, out string error)
 		{
 			reportWithoutReportId = Array.Empty<byte>();
-			int num = (usesIds ? 0 : 1);
-			if (report.Length != 64 + num || (!usesIds && report[0] != 0))
+			int bodyOffset = (usesIds ? 0 : 1);
+			if (report.Length != 64 + bodyOffset || (!usesIds && report[0] != 0))
 			{
 				error = "The response has an unexpected HID report shape.";
 				return false;
 			}
-			ReadOnlySpan<byte> readOnlySpan = report.Slice(num, 64);
+			ReadOnlySpan<byte> body = report.Slice(bodyOffset, 64);
 			// Responses start with 170, echo the flow type in byte 1 and carry 56 in byte 4; byte
 			// 2 is 1 except for flow 250, where it is 0.
-			if ((flowType != 14 && flowType != 15 && flowType != 33 && flowType != 250) || readOnlySpan[0] != 170 || readOnlySpan[1] != flowType || readOnlySpan[4] != 56 || readOnlySpan[2] != ((flowType != 250) ? 1 : 0))
+			if ((flowType != 14 && flowType != 15 && flowType != 33 && flowType != 250) || body[0] != 170 || body[1] != flowType || body[4] != 56 || body[2] != ((flowType != 250) ? 1 : 0))
 			{
 				error = "The response header or flow type is wrong.";
 				return false;
 			}
 			// Flows 14 and 15 fill bytes 5 to 7 with 1; the other flows require zeros.
-			byte b = (byte)((flowType == 14 || flowType == 15) ? 1 : 0);
-			if (readOnlySpan[5] != b || readOnlySpan[6] != b || readOnlySpan[7] != b)
+			byte padding = (byte)((flowType == 14 || flowType == 15) ? 1 : 0);
+			if (body[5] != padding || body[6] != padding || body[7] != padding)
 			{
 				error = "The response has non-zero padding bytes.";
 				return false;
 			}
 			// The checksum is the low byte of the sum of bytes 4 to 63, stored in byte 3.
-			int num2 = 0;
+			int sum = 0;
 			for (int i = 4; i < 64; i++)
 			{
-				num2 += readOnlySpan[i];
+				sum += body[i];
 			}
-			if (readOnlySpan[3] != (num2 & 0xFF))
+			if (body[3] != (sum & 0xFF))
 			{
 				error = "The response checksum failed.";
 				return false;
 			}
-			reportWithoutReportId = readOnlySpan.ToArray();
+			reportWithoutReportId = body.ToArray();
 			error = string.Empty;
 			return true;
 		}
@@ -194,8 +194,8 @@ namespace Localization2
 				return false;
 			}
 			// Slot n (1 to 6) sits at offset 13 + 2*(n-1), so slot 6 ends at byte 24.
-			int num = 13 + 2 * (reportWithoutReportId[12] - 1);
-			dpi = reportWithoutReportId[num] | (reportWithoutReportId[num + 1] << 8);
+			int slotOffset = 13 + 2 * (reportWithoutReportId[12] - 1);
+			dpi = reportWithoutReportId[slotOffset] | (reportWithoutReportId[slotOffset + 1] << 8);
 			pollingRate = (reportWithoutReportId[10] == 1) ? 125 : 250;
 			if (dpi == 0)
 			{
@@ -235,19 +235,19 @@ namespace Localization2
 
 		public static byte[] BuildQueryReport(bool usesIds)
 		{
-			int num = (usesIds ? 0 : 1);
-			byte[] array = new byte[64 + num];
-			ReadOnlySpan<byte> readOnlySpan = new byte[8] { 85, 48, 1, 11, 46, 1, 1, 1 };
-			readOnlySpan.CopyTo(array.AsSpan(num));
-			return array;
+			int bodyOffset = (usesIds ? 0 : 1);
+			byte[] report = new byte[64 + bodyOffset];
+			ReadOnlySpan<byte> header = new byte[8] { 85, 48, 1, 11, 46, 1, 1, 1 };
+			header.CopyTo(report.AsSpan(bodyOffset));
+			return report;
 		}
 
 		public static bool HasReportHeader(ReadOnlySpan<byte> report, bool usesIds)
 		{
-			int num = (usesIds ? 0 : 1);
-			if (report.Length >= num + 2 && (usesIds || report[0] == 0) && report[num] == 170)
+			int bodyOffset = (usesIds ? 0 : 1);
+			if (report.Length >= bodyOffset + 2 && (usesIds || report[0] == 0) && report[bodyOffset] == 170)
 			{
-				return report[num + 1] == 48;
+				return report[bodyOffset + 1] == 48;
 			}
 			return false;
 		}
@@ -266,29 +266,29 @@ namespace Localization2
 				error = "The response does not acknowledge the lighting read command.";
 				return false;
 			}
-			ReadOnlySpan<byte> readOnlySpan = report.Slice(reportOffset, 64);
-			if (readOnlySpan[2] != 1 || readOnlySpan[4] != 56 || readOnlySpan[5] != 1 || readOnlySpan[6] != 1 || readOnlySpan[7] != 1)
+			ReadOnlySpan<byte> body = report.Slice(reportOffset, 64);
+			if (body[2] != 1 || body[4] != 56 || body[5] != 1 || body[6] != 1 || body[7] != 1)
 			{
 				error = "The lighting response header or padding is not the expected read response.";
 				return false;
 			}
-			int num = 0;
+			int sum = 0;
 			for (int i = 4; i < 64; i++)
 			{
-				num += readOnlySpan[i];
+				sum += body[i];
 			}
-			if (readOnlySpan[3] != (num & 0xFF))
+			if (body[3] != (sum & 0xFF))
 			{
-				error = $"The lighting response checksum failed. Calculated 0x{num & 0xFF:X2}, response was 0x{readOnlySpan[3]:X2}.";
+				error = $"The lighting response checksum failed. Calculated 0x{sum & 0xFF:X2}, response was 0x{body[3]:X2}.";
 				return false;
 			}
 			// Byte 8 is a brightness percentage, so values above 100 are rejected.
-			if (readOnlySpan[8] > 100)
+			if (body[8] > 100)
 			{
-				error = $"The device reported lighting brightness {readOnlySpan[8]}, which is out of range.";
+				error = $"The device reported lighting brightness {body[8]}, which is out of range.";
 				return false;
 			}
-			percent = readOnlySpan[8];
+			percent = body[8];
 			error = string.Empty;
 			return true;
 		}
