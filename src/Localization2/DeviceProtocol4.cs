@@ -32,8 +32,8 @@ namespace Localization2
 
 		public static byte[] BuildInitReport()
 		{
-			byte[] report = new byte[64];
-			ReadOnlySpan<byte> header = new byte[8] { 85, 14, 1, 11, 48, 1, 1, 1 };
+			byte[] report = new byte[ReportLength];
+			ReadOnlySpan<byte> header = new byte[InitPacketLength] { 85, 14, 1, 11, 48, 1, 1, 1 };
 			header.CopyTo(report);
 			return report;
 		}
@@ -114,7 +114,7 @@ namespace Localization2
 			{
 				throw new ArgumentOutOfRangeException("percent");
 			}
-			byte[] report = new byte[64];
+			byte[] report = new byte[ReportLength];
 			ReadOnlySpan<byte> header = new byte[5] { 85, 33, 1, 0, 3 };
 			header.CopyTo(report);
 			report[10] = (byte)percent;
@@ -123,7 +123,7 @@ namespace Localization2
 
 		public static byte[] PadReport(byte[] reportWithoutReportId, bool usesIds)
 		{
-			if (reportWithoutReportId.Length != 64)
+			if (reportWithoutReportId.Length != ReportLength)
 			{
 				throw new ArgumentException("The device report must contain 64 bytes.", "reportWithoutReportId");
 			}
@@ -142,12 +142,12 @@ namespace Localization2
 		{
 			reportWithoutReportId = Array.Empty<byte>();
 			int bodyOffset = (usesIds ? 0 : 1);
-			if (report.Length != 64 + bodyOffset || (!usesIds && report[0] != 0))
+			if (report.Length != ReportLength + bodyOffset || (!usesIds && report[0] != 0))
 			{
 				error = "The response has an unexpected HID report shape.";
 				return false;
 			}
-			ReadOnlySpan<byte> body = report.Slice(bodyOffset, 64);
+			ReadOnlySpan<byte> body = report.Slice(bodyOffset, ReportLength);
 			// Responses start with 170, echo the flow type in byte 1 and carry 56 in byte 4; byte
 			// 2 is 1 except for flow 250, where it is 0.
 			if ((flowType != 14 && flowType != 15 && flowType != 33 && flowType != 250) || body[0] != 170 || body[1] != flowType || body[4] != 56 || body[2] != ((flowType != 250) ? 1 : 0))
@@ -164,7 +164,7 @@ namespace Localization2
 			}
 			// The checksum is the low byte of the sum of bytes 4 to 63, stored in byte 3.
 			int sum = 0;
-			for (int i = 4; i < 64; i++)
+			for (int i = 4; i < ReportLength; i++)
 			{
 				sum += body[i];
 			}
@@ -183,7 +183,7 @@ namespace Localization2
 			dpi = (pollingRate = -1);
 			// The buffer is checked as if it already had report IDs, since callers pass the
 			// 64-byte body.
-			if (reportWithoutReportId.Length != 64 || (reportWithoutReportId[1] != 14 && reportWithoutReportId[1] != 15) || !TryValidateResponse(reportWithoutReportId, usesIds: true, reportWithoutReportId[1], out var _, out error))
+			if (reportWithoutReportId.Length != ReportLength || (reportWithoutReportId[1] != 14 && reportWithoutReportId[1] != 15) || !TryValidateResponse(reportWithoutReportId, usesIds: true, reportWithoutReportId[1], out var _, out error))
 			{
 				error = "The response is not a valid DPI read.";
 				return false;
@@ -208,7 +208,7 @@ namespace Localization2
 
 		public static bool StatesMatch(byte[] reportWithoutReportId, byte[] expectedPayloadWithoutReportId, SessionKind setting)
 		{
-			if (!TryParseState(reportWithoutReportId, out var _, out var _, out var _) || expectedPayloadWithoutReportId.Length != 64)
+			if (!TryParseState(reportWithoutReportId, out var _, out var _, out var _) || expectedPayloadWithoutReportId.Length != ReportLength)
 			{
 				return false;
 			}
@@ -219,7 +219,7 @@ namespace Localization2
 
 		public static bool IsDeviceMatch(int vendorId, int productId)
 		{
-			return vendorId == 43174 && productId == 13139;
+			return vendorId == VendorId && productId == ProductId;
 		}
 
 		public static bool IsValidAckReport(bool featureTransport, int reportId, int reportLengthWithId, bool reportHasId)
@@ -236,7 +236,7 @@ namespace Localization2
 		public static byte[] BuildQueryReport(bool usesIds)
 		{
 			int bodyOffset = (usesIds ? 0 : 1);
-			byte[] report = new byte[64 + bodyOffset];
+			byte[] report = new byte[ReportLength + bodyOffset];
 			ReadOnlySpan<byte> header = new byte[8] { 85, 48, 1, 11, 46, 1, 1, 1 };
 			header.CopyTo(report.AsSpan(bodyOffset));
 			return report;
@@ -256,9 +256,9 @@ namespace Localization2
 		{
 			percent = -1;
 			reportOffset = (usesIds ? 0 : 1);
-			if (report.Length != 64 + reportOffset)
+			if (report.Length != ReportLength + reportOffset)
 			{
-				error = $"A lighting response should contain {64 + reportOffset} bytes, but the HID layer returned {report.Length}.";
+				error = $"A lighting response should contain {ReportLength + reportOffset} bytes, but the HID layer returned {report.Length}.";
 				return false;
 			}
 			if (!HasReportHeader(report, usesIds))
@@ -266,14 +266,14 @@ namespace Localization2
 				error = "The response does not acknowledge the lighting read command.";
 				return false;
 			}
-			ReadOnlySpan<byte> body = report.Slice(reportOffset, 64);
+			ReadOnlySpan<byte> body = report.Slice(reportOffset, ReportLength);
 			if (body[2] != 1 || body[4] != 56 || body[5] != 1 || body[6] != 1 || body[7] != 1)
 			{
 				error = "The lighting response header or padding is not the expected read response.";
 				return false;
 			}
 			int sum = 0;
-			for (int i = 4; i < 64; i++)
+			for (int i = 4; i < ReportLength; i++)
 			{
 				sum += body[i];
 			}
