@@ -38,33 +38,33 @@ namespace Localization2
 			{
 				return false;
 			}
-			long num = getCurrentTimeMs();
-			HashSet<int> hashSet = new HashSet<int>();
+			long writtenAtMs = getCurrentTimeMs();
+			HashSet<int> droppedReaders = new HashSet<int>();
 			// A reader that throws anything other than a timeout is dropped; when all are dropped
 			// the probe fails.
-			while (hashSet.Count < reads.Count)
+			while (droppedReaders.Count < reads.Count)
 			{
 				for (int j = 0; j < reads.Count; j++)
 				{
 					ct.ThrowIfCancellationRequested();
 					// The remaining time is measured from after the write, and each read waits at
 					// most 20 ms so every reader gets a turn.
-					int num2 = (int)Math.Max(0L, 3000 - (getCurrentTimeMs() - num));
-					if (num2 == 0)
+					int remainingMs = (int)Math.Max(0L, 3000 - (getCurrentTimeMs() - writtenAtMs));
+					if (remainingMs == 0)
 					{
 						return false;
 					}
-					if (hashSet.Contains(j))
+					if (droppedReaders.Contains(j))
 					{
 						continue;
 					}
 					try
 					{
 						ReaderDescriptor reader = reads[j];
-						byte[] array = reader.Read(Math.Min(20, num2));
+						byte[] response = reader.Read(Math.Min(20, remainingMs));
 						reader = reads[j];
-						bool parsed = DeviceProtocol4.TryParseStatus(array, reader.UsesIds, out var percent, out var reportOffset, out var error);
-						handleResponse(j, array, percent, reportOffset, error);
+						bool parsed = DeviceProtocol4.TryParseStatus(response, reader.UsesIds, out var percent, out var reportOffset, out var error);
+						handleResponse(j, response, percent, reportOffset, error);
 						if (parsed)
 						{
 							successfulReadIndex = j;
@@ -79,7 +79,7 @@ namespace Localization2
 					}
 					catch (Exception exception2) when (!(exception2 is OperationCanceledException))
 					{
-						hashSet.Add(j);
+						droppedReaders.Add(j);
 						handleException(arg1: false, j, exception2);
 					}
 				}
