@@ -10,10 +10,10 @@ namespace Localization2
 		/// Writes are tried in order until one succeeds, then reads are polled in turns until one
 		/// returns a parsable status or the 3000 ms budget runs out.
 		/// </summary>
-		public static bool ProbeDevices(IReadOnlyList<Action> writes, IReadOnlyList<ReaderDescriptor> reads, Func<long> getCurrentTimeMs, Action beforeWrite, CancellationToken ct, Action<bool, int, Exception> handleException, Action<int, byte[], int, int, string> handleResponse, out int successfulWriteIndex, out int successfulReadIndex, out int flowType)
+		public static bool ProbeDevices(IReadOnlyList<Action> writes, IReadOnlyList<ReaderDescriptor> reads, Func<long> getCurrentTimeMs, Action beforeWrite, CancellationToken ct, Action<bool, int, Exception> handleException, Action<int, byte[], int, int, string> handleResponse, out int successfulWriteIndex, out int successfulReadIndex, out int level)
 		{
 			successfulWriteIndex = (successfulReadIndex = -1);
-			flowType = -1;
+			level = -1;
 			// Without readers no response could ever be seen, so nothing is written.
 			if (reads.Count == 0)
 			{
@@ -68,9 +68,9 @@ namespace Localization2
 						if (parsed)
 						{
 							successfulReadIndex = j;
-							// The out value named flowType receives the parsed brightness
+							// The out value level receives the parsed brightness
 							// percentage.
-							flowType = percent;
+							level = percent;
 							return true;
 						}
 					}
