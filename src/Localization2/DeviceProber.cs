@@ -49,7 +49,7 @@ namespace Localization2
 					ct.ThrowIfCancellationRequested();
 					// The remaining time is measured from after the write, and each read waits at
 					// most 20 ms so every reader gets a turn.
-					int remainingMs = (int)Math.Max(0L, 3000 - (getCurrentTimeMs() - writtenAtMs));
+					int remainingMs = (int)Math.Max(0L, DeviceProtocol4.ResponseTimeoutMs - (getCurrentTimeMs() - writtenAtMs));
 					if (remainingMs == 0)
 					{
 						return false;
