@@ -214,7 +214,7 @@ public sealed class UnifiedApiServer : IDisposable
         }
     }
 
-    public void Stop2()
+    public void Stop()
     {
         lock (_gate)
         {
@@ -483,6 +483,6 @@ public sealed class UnifiedApiServer : IDisposable
 
     public void Dispose()
     {
-        Stop2();
+        Stop();
     }
 }
