@@ -3,7 +3,7 @@ using System;
 namespace UsbCapture;
 
 /// <summary>
-/// Reads the fixed-layout battery status statusRecord; only its first 11 bytes are examined.
+/// Reads the fixed-layout battery status record; only its first 11 bytes are examined.
 /// </summary>
 internal static class PacketParser
 {
