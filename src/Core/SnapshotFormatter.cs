@@ -28,7 +28,7 @@ public sealed class BluetoothDeviceInfo
 public static class SnapshotFormatter
 {
     /// <summary>The RTSS on-screen text: one line a device; empty when there is none.</summary>
-    public static string a(IReadOnlyList<BluetoothDeviceInfo> devices)
+    public static string FormatOnScreenText(IReadOnlyList<BluetoothDeviceInfo> devices)
         => string.Join("\n", devices.Select(device => device.DisplayName + " " + FormatValue(device)));
 
     /// <summary>"85%" (with "+" while charging), else the device's status text.</summary>

@@ -563,7 +563,7 @@ namespace App.Taskbar
 
         private void UpdateOverlay()
         {
-            string textToWrite = SnapshotFormatter.a(snapshotProvider.GetDevices());
+            string textToWrite = SnapshotFormatter.FormatOnScreenText(snapshotProvider.GetDevices());
             // Writes only when the text changed or the last write did not succeed, so a steady
             // device list costs no shared-memory write every two seconds.
             bool flag = !lastPublished || !string.Equals(textToWrite, lastText, StringComparison.Ordinal);

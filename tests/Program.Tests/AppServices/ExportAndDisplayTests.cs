@@ -47,9 +47,9 @@ public class ExportAndDisplayTests
             .Select(i => new BluetoothDeviceInfo { Name = i == 4 ? " " : "Dev" + i, RenamedName = i == 1 ? "Mine " + StringTable.ph() : null, Battery = i == 2 ? null : 50 + i, IsCharging = i == 3, Status = "off" })
             .ToList();
 
-        Assert.Equal($"Mine {StringTable.ph()} 51%\nDev2 off", string.Join("\n", SnapshotFormatter.a(devices).Split('\n').Take(2)));
-        Assert.Contains("Dev3 53%+", SnapshotFormatter.a(devices));
-        Assert.Equal(string.Empty, SnapshotFormatter.a([]));
+        Assert.Equal($"Mine {StringTable.ph()} 51%\nDev2 off", string.Join("\n", SnapshotFormatter.FormatOnScreenText(devices).Split('\n').Take(2)));
+        Assert.Contains("Dev3 53%+", SnapshotFormatter.FormatOnScreenText(devices));
+        Assert.Equal(string.Empty, SnapshotFormatter.FormatOnScreenText([]));
 
         // AIDA64_SensorValues, as SensorSharedMemory.WriteSensors builds it.
         string sensors = DeviceReport.BuildDeviceSummary(devices, 10);
