@@ -25,7 +25,7 @@ namespace Localization2
                     cancellationToken.ThrowIfCancellationRequested();
                     // The window is 3000 clock units from the first call. For example, 2990 units
                     // elapsed leaves 10, so the read below waits min(20, 10) = 10.
-                    int remaining = (int)Math.Max(0L, 3000L - (clock() - start));
+                    int remaining = (int)Math.Max(0L, DeviceProtocol4.ResponseTimeoutMs - (clock() - start));
                     if (remaining == 0)
                     {
                         return null;
