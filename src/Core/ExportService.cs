@@ -12,27 +12,27 @@ public sealed partial class ProfileStorage
     /// A missing, unreadable or null-deserializing file gives a fresh empty state; only
     /// cancellation reaches the caller.
     /// </summary>
-    public async Task<ProfileState<T0, T1>> LoadAsync<T0, T1>(
+    public async Task<ProfileState<TProfile, TState>> LoadAsync<TProfile, TState>(
         string deviceAddress,
         string profileId,
         CancellationToken cancellationToken = default)
-        where T0 : class
-        where T1 : class
+        where TProfile : class
+        where TState : class
     {
         var filePath = GetStoreFilePath(deviceAddress, profileId);
         if (!File.Exists(filePath))
         {
-            return new ProfileState<T0, T1>();
+            return new ProfileState<TProfile, TState>();
         }
 
         try
         {
             await using var input = File.OpenRead(filePath);
-            return await JsonSerializer.DeserializeAsync<ProfileState<T0, T1>>(
+            return await JsonSerializer.DeserializeAsync<ProfileState<TProfile, TState>>(
                        input,
                        SerializerOptionsValue,
                        cancellationToken)
-                   .ConfigureAwait(false) ?? new ProfileState<T0, T1>();
+                   .ConfigureAwait(false) ?? new ProfileState<TProfile, TState>();
         }
         catch (OperationCanceledException)
         {
@@ -42,17 +42,17 @@ public sealed partial class ProfileStorage
         {
             Logger.LogWarning(
                 $"WaveAudioSessionService failed to load store. StorePath={filePath}, Error={ex.Message}");
-            return new ProfileState<T0, T1>();
+            return new ProfileState<TProfile, TState>();
         }
     }
 
-    public async Task SaveAsync<T0, T1>(
+    public async Task SaveAsync<TProfile, TState>(
         string deviceAddress,
         string profileId,
-        ProfileState<T0, T1> stateToSave,
+        ProfileState<TProfile, TState> stateToSave,
         CancellationToken cancellationToken = default)
-        where T0 : class
-        where T1 : class
+        where TProfile : class
+        where TState : class
     {
         if (stateToSave == null)
         {
@@ -149,12 +149,12 @@ public sealed partial class ProfileStorage
 /// Persisted per device and profile; the defaults let an empty store deserialize as no selection
 /// and no profiles.
 /// </summary>
-public sealed class ProfileState<T0, T1>
-    where T0 : class
-    where T1 : class
+public sealed class ProfileState<TProfile, TState>
+    where TProfile : class
+    where TState : class
 {
     public string SelectedProfileId { get; set; } = string.Empty;
     public int? LastNonZeroBrightnessPercent { get; set; }
-    public T1? LastKnownState { get; set; }
-    public List<T0> Profiles { get; set; } = [];
+    public TState? LastKnownState { get; set; }
+    public List<TProfile> Profiles { get; set; } = [];
 }
