@@ -68,12 +68,12 @@ namespace Localization2
             }
             // The whole block is rewritten each time, so text left from a longer earlier write
             // cannot remain.
-            byte[] array = new byte[262144];
+            byte[] block = new byte[262144];
             byte[] bytes = Encoding.Default.GetBytes(text);
             // Copies at most 262143 bytes, which keeps the last byte zero as a terminator.
-            int num = Math.Min(bytes.Length, 262143);
-            Array.Copy(bytes, array, num);
-            _accessor.WriteArray(0L, array, 0, array.Length);
+            int length = Math.Min(bytes.Length, 262143);
+            Array.Copy(bytes, block, length);
+            _accessor.WriteArray(0L, block, 0, block.Length);
             _accessor.Flush();
         }
 
