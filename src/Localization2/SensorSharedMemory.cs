@@ -56,8 +56,8 @@ namespace Localization2
             // Drops any half-open state before reopening, so a mapping and view are never left
             // unpaired.
             ReleaseMapping();
-            _mapping = MemoryMappedFile.CreateOrOpen(StringTable.vL(), 262144L, MemoryMappedFileAccess.ReadWrite);
-            _accessor = _mapping.CreateViewAccessor(0L, 262144L, MemoryMappedFileAccess.Write);
+            _mapping = MemoryMappedFile.CreateOrOpen(StringTable.vL(), MappingSize, MemoryMappedFileAccess.ReadWrite);
+            _accessor = _mapping.CreateViewAccessor(0L, MappingSize, MemoryMappedFileAccess.Write);
         }
 
         private void WriteString(string text)
@@ -68,7 +68,7 @@ namespace Localization2
             }
             // The whole block is rewritten each time, so text left from a longer earlier write
             // cannot remain.
-            byte[] block = new byte[262144];
+            byte[] block = new byte[MappingSize];
             byte[] bytes = Encoding.Default.GetBytes(text);
             // Copies at most 262143 bytes, which keeps the last byte zero as a terminator.
             int length = Math.Min(bytes.Length, 262143);
