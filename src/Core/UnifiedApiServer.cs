@@ -412,23 +412,20 @@ public sealed class UnifiedApiServer : IDisposable
         var isLoopbackMode = string.Equals(AppSettings.UnifiedApiBindMode, "loopback", StringComparison.OrdinalIgnoreCase);
         if (isLoopbackMode)
         {
-            var prefix = new[] { $"http://127.0.0.1:{port}/" };
-            return prefix;
+            return new[] { $"http://127.0.0.1:{port}/" };
         }
 
         if (_verifiedLoopbackFallbackPort.HasValue && _verifiedLoopbackFallbackPort.Value == port)
         {
-            var fallback = new[]
+            return new[]
             {
                 $"http://127.0.0.1:{port}/"
             };
-            return fallback;
         }
 
         // Both the * and + wildcard forms are registered. This is the form ContainsLanPrefix
         // detects to decide whether to probe.
-        var primary = new[] { $"http://*:{port}/", $"http://+:{port}/" };
-        return primary;
+        return new[] { $"http://*:{port}/", $"http://+:{port}/" };
     }
 
     /// <summary>
