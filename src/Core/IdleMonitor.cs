@@ -91,7 +91,7 @@ public sealed class IdleMonitor
                         // of at least ten minutes pauses.
                         paused = idle >= (uint)(NormalizeInterval(settings.minutes) * 60000);
                     }
-                    else if (Should(ref LastIdleInputLog))
+                    else if (IsLogDue(ref LastIdleInputLog))
                     {
                         Diagnostic(StringTable.InputIdleSignalUnavailable());
                     }
@@ -128,7 +128,7 @@ public sealed class IdleMonitor
 
         lock (StateLock)
         {
-            if (Should(ref LastInactiveBlockLog))
+            if (IsLogDue(ref LastInactiveBlockLog))
             {
                 Diagnostic(StringTable.BatteryBlockedDuringInactivity() + operation);
             }
@@ -141,7 +141,7 @@ public sealed class IdleMonitor
     /// Rate limiter: true at most once per 60000 ms for the given timestamp slot, which it updates
     /// when returning true.
     /// </summary>
-    private static bool Should(ref long last)
+    private static bool IsLogDue(ref long last)
     {
         long now = Environment.TickCount64;
         if (last != long.MinValue && now - last < 60000)
