@@ -45,7 +45,7 @@ public sealed class BatteryEstimator
         }
 
         // Finds the newest unbroken discharge run ending at the latest sample.
-        DischargeWindow segment = ContinuousDhcpLease(samples);
+        DischargeWindow segment = FindLatestDischargeRun(samples);
         if (segment == null)
         {
             return BatteryEstimate.Unavailable(StringTable.BatteryNoDischargeSegment(), samples.Count);
@@ -165,7 +165,7 @@ public sealed class BatteryEstimator
         return 0;
     }
 
-    private static DischargeWindow ContinuousDhcpLease(IReadOnlyList<BatteryHistorySample> input)
+    private static DischargeWindow FindLatestDischargeRun(IReadOnlyList<BatteryHistorySample> input)
     {
         if (input.Count < 2)
         {
