@@ -6,9 +6,10 @@ using EasyBluetooth.Models;
 namespace Core
 {
     /// <summary>
-    /// Progress callback. Returning false lets the caller stop the operation.
+    /// Asks whether to trim a file over the duration or size limit. Returning false lets the
+    /// caller stop the operation.
     /// </summary>
-    public delegate Task<bool> BatteryProbeDelegate(string stage, double progress, double duration, long processedBytes, long totalBytes);
+    public delegate Task<bool> BatteryProbeDelegate(string reason, double duration, double maxDuration, long size, long maxSize);
     public interface IPortReader
     {
         /// <summary>
