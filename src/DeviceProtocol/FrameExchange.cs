@@ -7,7 +7,7 @@ internal static class FrameExchange
     /// <summary>
     /// Returns null when no response code was read before a timeout or mismatch.
     /// </summary>
-    public static async Task<j?> ExchangeAsync(bool extended, Func<CancellationToken, Task<byte[]>> receiveAsync, Action<byte[]> onPacket,
+    public static async Task<ExchangeResult?> ExchangeAsync(bool extended, Func<CancellationToken, Task<byte[]>> receiveAsync, Action<byte[]> onPacket,
         Action onStep, CancellationToken outerToken, int timeoutMs = 3000, Action<byte[]>? rejected = null) {
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(outerToken);
         linkedCts.CancelAfter(timeoutMs);
@@ -16,7 +16,7 @@ internal static class FrameExchange
         ushort? responseCode = null;
         Task<byte[]>? pendingReceive = null;
 
-        j? BuildResult() => responseCode is null ? null : new j((ResultCode) responseCode.Value, null, 0);
+        ExchangeResult? BuildResult() => responseCode is null ? null : new ExchangeResult((ResultCode) responseCode.Value, null, 0);
 
         async Task<byte[]> SendCommandAsync(byte command, int variant = 0, int? timeout = null) {
             using var commandCts = CancellationTokenSource.CreateLinkedTokenSource(linkedCts.Token);
@@ -25,7 +25,7 @@ internal static class FrameExchange
             commandCts.Token.ThrowIfCancellationRequested();
 
             onStep();
-            byte[] request = J.A(extended, command, variant);
+            byte[] request = ExchangeFrames.BuildRequest(extended, command, variant);
 
             // Reuses a receive left over from an earlier command so that two reads never run on
             // the channel at once; the receive is started before the request goes out so the reply
@@ -98,7 +98,7 @@ internal static class FrameExchange
 
                 if (probe is not null)
                 {
-                    responseCode = J.A(probe, 10, 12);
+                    responseCode = ExchangeFrames.ReadResponseCode(probe, 10, 12);
 
                     if (probe[14] is not 0x04)
                     {
@@ -113,14 +113,14 @@ internal static class FrameExchange
 
             // For extended devices the probe's code comes first; the status frame is read only
             // when the probe gave nothing.
-            if (extended && responseCode is null) responseCode = J.A(status, 10, 12);
+            if (extended && responseCode is null) responseCode = ExchangeFrames.ReadResponseCode(status, 10, 12);
 
             if (responseCode == 0) return BuildResult();
 
             if (!extended || responseCode is null)
             {
                 byte[] info = await SendCommandAsync(18, extended ? 24 : 56).ConfigureAwait(false);
-                responseCode = J.A(info, 11, 13);
+                responseCode = ExchangeFrames.ReadResponseCode(info, 11, 13);
 
                 if (responseCode != 12518) return BuildResult();
             }
@@ -130,7 +130,7 @@ internal static class FrameExchange
             // is passed through unchanged.
             if (battery[9] is > 100) rejected?.Invoke(battery);
 
-            return new j((ResultCode) responseCode.Value, battery[9] is > 100 ? null : battery[9], battery[10]);
+            return new ExchangeResult((ResultCode) responseCode.Value, battery[9] is > 100 ? null : battery[9], battery[10]);
         }
         catch (PauseBlockedException)
         {
@@ -160,7 +160,7 @@ internal static class FrameExchange
 
             if (sawReset)
             {
-                try { onPacket(J.A(extended, 17, 0)); }
+                try { onPacket(ExchangeFrames.BuildRequest(extended, 17, 0)); }
                 catch (Exception ex) when (ex is IOException or TimeoutException or ObjectDisposedException) { }
             }
         }
