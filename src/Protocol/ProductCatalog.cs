@@ -99,13 +99,13 @@ namespace Protocol
         internal static IEnumerable<BatteryReports.BatteryStatus2> EnumerateBatteryReports(ReportDescriptor descriptor, string path, int vendorId, int productId, string productName, Func<BatteryReports.IReportChannel> open)
             => [];
 
-        internal static BatteryProtocol2.BatteryStatus2 QueryBatteryLevel(PhysicalDevice ddi, int maxMsgLen, ITimeSource sw, long ms, CancellationToken ct, Func<byte> rw)
+        internal static BatteryProtocol2.BatteryStatus2 QueryBatteryLevel(PhysicalDevice ddi, int maxMsgLen, ITimeSource sw, long deadline, CancellationToken ct, Func<byte> nextRequestCount)
         {
             ct.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
             // Each stage checks the deadline again so the call stops once the time budget is
             // spent.
-            if (sw.Milliseconds >= ms) return default;
+            if (sw.Milliseconds >= deadline) return default;
             // The cached state is cleared before a new exchange so an older reply is not read
             // back.
             ddi.ClearCache();
@@ -113,20 +113,20 @@ namespace Protocol
             var isG5Device = ddi.ProductId is 16528 or 16529;
             // Every wait is clamped to what is left of the budget, never below zero. For example,
             // 20 ms left caps a 50 ms pause at 20.
-            sw.Delay((int)Math.Min(isG5Device ? 30 : 50, Math.Max(0, ms - sw.Milliseconds)), ct);
+            sw.Delay((int)Math.Min(isG5Device ? 30 : 50, Math.Max(0, deadline - sw.Milliseconds)), ct);
             ct.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
-            if (sw.Milliseconds >= ms) return default;
+            if (sw.Milliseconds >= deadline) return default;
 
             var req = new byte[maxMsgLen];
             req[0] = 6; req[3] = 0x81;
             // Only product IDs 16528 and 16529 take the extra byte from the callback at offset 4.
-            if (isG5Device) req[4] = rw();
+            if (isG5Device) req[4] = nextRequestCount();
             req[8] = 3;
             Logger.Log($"[HID] Going to ask {ddi.Path} for feature report of length {maxMsgLen}, content: {Convert.ToHexString(req)}");
             ddi.SendFeatureReport(req);
-            sw.Delay((int)Math.Min(80, Math.Max(0, ms - sw.Milliseconds)), ct);
-            if (sw.Milliseconds >= ms) return default;
+            sw.Delay((int)Math.Min(80, Math.Max(0, deadline - sw.Milliseconds)), ct);
+            if (sw.Milliseconds >= deadline) return default;
 
             var res = new byte[maxMsgLen];
             res[0] = 6;
@@ -134,9 +134,9 @@ namespace Protocol
             // The reply counts only if it still carries report ID 6, echoes the 0x81 command byte
             // at offset 3 and has a zero status at offset 5; otherwise the caller sees the default
             // status.
-            if (sw.Milliseconds >= ms || res[0] != 6 || res[3] != 0x81 || res[5] != 0) return default;
+            if (sw.Milliseconds >= deadline || res[0] != 6 || res[3] != 0x81 || res[5] != 0) return default;
 
-            var watchdog = res[10] & 0x7F;
+            var level = res[10] & 0x7F;
             // For those two product IDs, a zero at byte 8 is refused as a reply.
             if (isG5Device && res[8] == 0) return default;
             BatteryProtocol2.PowerModel model = isG5Device
@@ -147,7 +147,7 @@ namespace Protocol
             // The low seven bits of byte 10 are the level and the top bit is the charging flag, so
             // 0x85 means 5 percent and charging. The level is kept only when byte 9 is 1 and the
             // value is at most 100.
-            return new(model, res[9] is 1 && watchdog <= 100 ? watchdog : null, (res[10] & 128) is not 0, false);
+            return new(model, res[9] is 1 && level <= 100 ? level : null, (res[10] & 128) is not 0, false);
         }
 
         private static BatteryProtocol2.PowerModel GetFreqModel(int productId, string? path)
