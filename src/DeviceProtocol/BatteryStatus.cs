@@ -286,15 +286,15 @@ namespace DeviceProtocol
         internal static bool TryParse(ReportSpec profile, ReadOnlySpan<byte> report, out BatteryStatus state)
         {
             state = default(BatteryStatus);
-            byte[] array = null;
+            byte[] padded = null;
             // With report ID 0, a reply exactly one byte short is taken as missing its ID byte. It
             // is copied to index 1 of a fresh buffer, leaving byte 0 as 0, so the offsets below
             // still hold. Example: a 64-byte reply for a 65-byte profile becomes 65 bytes.
             if (profile.ReportId == 0 && report.Length == profile.Length - 1)
             {
-                array = new byte[profile.Length];
-                report.CopyTo(array.AsSpan(1));
-                report = array;
+                padded = new byte[profile.Length];
+                report.CopyTo(padded.AsSpan(1));
+                report = padded;
             }
             // After any padding, the reply must match the profile's length and report ID and echo
             // its command byte, or it is rejected.

@@ -137,10 +137,10 @@ namespace DeviceProtocol
         /// </summary>
         internal byte[] BuildReport()
         {
-            byte[] array = new byte[Length];
-            array[0] = ReportId;
-            array[1] = Command;
-            return array;
+            byte[] report = new byte[Length];
+            report[0] = ReportId;
+            report[1] = Command;
+            return report;
         }
         /// <summary>
         /// Folds paired PIDs onto one identity: 5193 reports as 5190, and 5195 reports as 5182. The

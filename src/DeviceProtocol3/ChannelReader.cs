@@ -294,8 +294,8 @@ namespace DeviceProtocol3
 				{
 					// Takes a snapshot, because channels that fail are removed from the list
 					// inside this loop.
-					DeviceChannel[] array = context.channels.ToArray();
-					foreach (DeviceChannel reader in array)
+					DeviceChannel[] snapshot = context.channels.ToArray();
+					foreach (DeviceChannel reader in snapshot)
 					{
 						context.cancel.ThrowIfCancellationRequested();
 						int remaining = (int)(until - context.Clock());
@@ -527,12 +527,12 @@ namespace DeviceProtocol3
 				Send(BuildFrame(128, new byte[7] { 80, 65, 14, 3, 2, 225, 1 }), 120);
 				Send(BuildFrame(128, new byte[6] { 80, 65, 14, 4, 1, 224 }), 120);
 				// Only a reply that contains a plausible millivolt value ends this wait.
-				byte[] array = exchange(BuildFrame(128, new byte[7] { 80, 65, 6, 5, 1, 0, 49 }), 250, response => ParseMillivolts(response) > 0);
-				if (array == null)
+				byte[] reply = exchange(BuildFrame(128, new byte[7] { 80, 65, 6, 5, 1, 0, 49 }), 250, response => ParseMillivolts(response) > 0);
+				if (reply == null)
 				{
 					return null;
 				}
-				int millivolts = ParseMillivolts(array);
+				int millivolts = ParseMillivolts(reply);
 				// The state is always reported as Discharging.
 				return new BatteryInfo(new BatteryReading2(ToPercent(millivolts), BatteryState.Discharging, millivolts, true), null);
 			}
@@ -589,10 +589,10 @@ namespace DeviceProtocol3
 				Span<byte> span = response.AsSpan(offset, 8);
 				if (span[0] == 0 && span[1] == 7 && span[2] == 0 && span[3] == 6 && span[5] == 0)
 				{
-					int num = span[6] | (span[7] << 8);
-					if (num >= 2500 && num <= 4500)
+					int millivolts = span[6] | (span[7] << 8);
+					if (millivolts >= 2500 && millivolts <= 4500)
 					{
-						return num;
+						return millivolts;
 					}
 				}
 			}

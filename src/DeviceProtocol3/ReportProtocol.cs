@@ -183,14 +183,14 @@ internal static class ReportProtocol
     {
         // Model ids are big-endian pairs at offsets 7-8, 9-10 and 11-12. The loop stops early when
         // a pair would run past the end of a short info block.
-        for (int num = 7; num <= 11; num += 2)
+        for (int offset = 7; offset <= 11; offset += 2)
         {
-            if (num + 1 >= info.Length)
+            if (offset + 1 >= info.Length)
             {
                 break;
             }
-            int num2 = (info[num] << 8) | info[num + 1];
-            if (num2 == modelId || num2 == alternateModelId)
+            int candidate = (info[offset] << 8) | info[offset + 1];
+            if (candidate == modelId || candidate == alternateModelId)
             {
                 return true;
             }
