@@ -113,7 +113,7 @@ internal static class BatteryReader
         Func<long> readTimestamp,
         CancellationToken cancellationToken)
     {
-        ((System.IO.Stream)stream).ReadTimeout = 1;
+        stream.ReadTimeout = 1;
         // A 1 ms read timeout turns each read into a poll; the first timeout means the queue is
         // empty. At most 16 reports are drained.
         for (int i = 0; i < ProbeRetryAttempts && readTimestamp() < timeoutTimestamp; i++)
@@ -246,7 +246,7 @@ internal static class BatteryReader
             return null;
         }
 
-        ((System.IO.Stream)handle.Stream).WriteTimeout = (int)writeTimeout;
+        handle.Stream.WriteTimeout = (int)writeTimeout;
         CheckCancelAndYield(context.Cancel);
         // Cancellation or the pause gate may have held this thread, so the deadline is checked
         // again before writing.

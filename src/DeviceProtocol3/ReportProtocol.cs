@@ -160,7 +160,7 @@ internal static class ReportProtocol
         {
             serial = await SendCommandAsync(exchange, infoIndex, 2, 0, 0, 11);
         }
-        string identifier = IdentifierFormatter.FormatIdentifier((ReadOnlySpan<byte>)info, (ReadOnlySpan<byte>)serial);
+        string identifier = IdentifierFormatter.FormatIdentifier(info, serial);
         // Only this product records its identifier in the shared cache.
         if (pid == 49293)
         {
@@ -175,7 +175,7 @@ internal static class ReportProtocol
         // Feature 4100 is read with function 1 and its result is parsed by a different routine
         // from the other feature.
         byte[]? battery = await SendCommandAsync(exchange, batteryIndex, (feature == 4100) ? 1 : 0, 0, 0, 3);
-        BatteryReading2? reading = ((feature == 4100) ? BatteryStatusService.ParseUnifiedBatteryStatus((ReadOnlySpan<byte>)battery, (byte)2) : ReadingCalculator.CalculateFromFrame(pid, feature, (ReadOnlySpan<byte>)battery, cache));
+        BatteryReading2? reading = ((feature == 4100) ? BatteryStatusService.ParseUnifiedBatteryStatus(battery, 2) : ReadingCalculator.CalculateFromFrame(pid, feature, battery, cache));
         return (reading.HasValue ? new BatteryInfo(reading.Value, identifier) : default(BatteryInfo?));
     }
 
@@ -210,7 +210,7 @@ internal static class ReportProtocol
             {
                 // A reply whose bytes 1 to 6 equal the request's is treated as the request itself
                 // coming back, not an answer, and is skipped.
-                if (reply.Length < 7 || !System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan<byte>(reply, 1, 6), (ReadOnlySpan<byte>)System.MemoryExtensions.AsSpan<byte>(request, 1, 6)))
+                if (reply.Length < 7 || !System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan<byte>(reply, 1, 6), System.MemoryExtensions.AsSpan<byte>(request, 1, 6)))
                 {
                     // The first branch is a normal answer for this feature and function that is
                     // long enough for extraLength payload bytes. The second is an error answer:
@@ -232,7 +232,7 @@ internal static class ReportProtocol
         // The reply is accepted either when its first four bytes echo the request and the rest is
         // a valid frame, or when it is the five-byte error form; the error form has 255 at index 2
         // and yields null below.
-        byte[] response = await exchange(request, (byte[] reply) => reply.Length >= 7 && (System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan<byte>(reply, 0, 4), (ReadOnlySpan<byte>)System.MemoryExtensions.AsSpan<byte>(request, 0, 4)) && ReadingCalculator.IsValidFrame(System.MemoryExtensions.AsSpan<byte>(reply, 4)) || System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan<byte>(reply, 0, 5), (ReadOnlySpan<byte>)new byte[5] { 17, byte.MaxValue, byte.MaxValue, 7, 1 })));
+        byte[] response = await exchange(request, (byte[] reply) => reply.Length >= 7 && (System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan<byte>(reply, 0, 4), System.MemoryExtensions.AsSpan<byte>(request, 0, 4)) && ReadingCalculator.IsValidFrame(System.MemoryExtensions.AsSpan<byte>(reply, 4)) || System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan<byte>(reply, 0, 5), new byte[5] { 17, byte.MaxValue, byte.MaxValue, 7, 1 })));
         if (response != null && response[2] != byte.MaxValue)
         {
             return ReadingCalculator.CalculateFromFrame(pid, 7968, System.MemoryExtensions.AsSpan<byte>(response, 4), cache);
@@ -270,7 +270,7 @@ internal static class ReportProtocol
             return null;
         }
         byte[]? status = await ExchangeFrame(index[0], Array.Empty<byte>(), 3);
-        return UnreadReports.ParseLongReportStatus((ReadOnlySpan<byte>)status);
+        return UnreadReports.ParseLongReportStatus(status);
     }
 
     private static async System.Threading.Tasks.Task<System.Nullable<BatteryReading2>> ReadKindAsync(System.Func<byte[], System.Func<byte[], bool>, System.Threading.Tasks.Task<byte[]>> exchange)
@@ -292,7 +292,7 @@ internal static class ReportProtocol
         byte[] header = new byte[4] { 39, 43, 0, 11 };
         // The request is sent with report id 36 but the reply is expected to start with 39. This
         // matches the profile's differing input and output ids. Levels above 100 are rejected.
-        byte[] response = await exchange(CreateFrame(67, 36, 43, 0), (byte[] reply) => reply.Length >= 15 && System.MemoryExtensions.StartsWith<byte>(System.MemoryExtensions.AsSpan<byte>(reply), (ReadOnlySpan<byte>)header) && !(reply[14] > 100));
+        byte[] response = await exchange(CreateFrame(67, 36, 43, 0), (byte[] reply) => reply.Length >= 15 && System.MemoryExtensions.StartsWith<byte>(System.MemoryExtensions.AsSpan<byte>(reply), header) && !(reply[14] > 100));
         if (response != null)
         {
             return new BatteryReading2((double)response[14], BatteryState.Unknown, -1, false);

@@ -55,7 +55,7 @@ internal static class PacketFormat
         // Bytes after the prefix stay zero.
         var size = Math.Max(MinFrameLength, frameLength);
         var frame = new byte[size];
-        QueryPrefix.CopyTo(((Span<byte>)frame));
+        QueryPrefix.CopyTo(frame);
         return frame;
     }
 
