@@ -11,17 +11,17 @@ internal static class FrameCodec2
     {
         public const int StatusCommand = 9370;
         public const ushort ResponseCommand = 0x5C2F;
-        public const int DefaultResponseSize = (int)32;
-        public const int ResponseSizeAlt = (int)32;
-        public const int HeaderLengthShort = (int)13;
-        public const int HeaderLengthLong = (int)14;
-        public const int ResponseSizeMinus = (int)31;
-        public const int ResponseSizeMax = (int)32;
-        public const int HeaderLength = (int)12;
-        public const byte ZeroByte = (byte)0;
-        public const byte ResponseTag = (byte)0x10;
-        public const byte ResponseFlagClear = (byte)0;
-        public const byte ResponseFlagSet = (byte)1;
+        public const int DefaultResponseSize = 32;
+        public const int ResponseSizeAlt = 32;
+        public const int HeaderLengthShort = 13;
+        public const int HeaderLengthLong = 14;
+        public const int ResponseSizeMinus = 31;
+        public const int ResponseSizeMax = 32;
+        public const int HeaderLength = 12;
+        public const byte ZeroByte = 0;
+        public const byte ResponseTag = 0x10;
+        public const byte ResponseFlagClear = 0;
+        public const byte ResponseFlagSet = 1;
 
         public static ReadOnlySpan<byte> ResponseHeader => new byte[] { ResponseTag, ZeroByte, ResponseFlagSet };
 
@@ -42,11 +42,11 @@ internal static class FrameCodec2
     {
         public const int ChargingCommand = 14154;
         public const ushort ChargingSubcode = 0xA272;
-        public const int ChargingIndexFirst = (int)1;
-        public const int ChargingIndexSix = (int)6;
-        public const int ChargingIndexFourth = (int)4;
-        public const byte ChargingFlagSet = (byte)1;
-        public const byte ChargingFlagOn = (byte)1;
+        public const int ChargingIndexFirst = 1;
+        public const int ChargingIndexSix = 6;
+        public const int ChargingIndexFourth = 4;
+        public const byte ChargingFlagSet = 1;
+        public const byte ChargingFlagOn = 1;
 
         public static bool TryParse(byte[] data, out BatteryStatus2 status, out int offset, out string error) => FrameCodec2.TryParse(data, true, out status, out offset, out error);
     }
@@ -64,10 +64,10 @@ internal static class FrameCodec2
     public const int FrameTypeRequest = 2;
     public const int FrameTypeReply = 3;
 
-    public const int PayloadIndex = (int)6;
-    public const byte FrameMarker = (byte)0xf7;
-    public const byte FlagSet = (byte)1;
-    public const byte FlagClear = (byte)2;
+    public const int PayloadIndex = 6;
+    public const byte FrameMarker = 0xf7;
+    public const byte FlagSet = 1;
+    public const byte FlagClear = 2;
 
     public static bool IsKnownCommand(int command)
     {
