@@ -66,13 +66,13 @@ public static class ScyroxV6Protocol
     public static string ValidateFrame(ReadOnlySpan<byte> raw, int offset)
     {
         // Frames shorter than 17 bytes from the offset are reported as empty without summing.
-        if (raw.Length < offset + 17)
+        if (raw.Length < offset + PacketLength)
         {
             return StringTable.ScyroxV6BatteryStatusEmpty();
         }
 
         var checksum = 0;
-        for (var i = 0; i < 17; i++)
+        for (var i = 0; i < PacketLength; i++)
         {
             checksum += raw[offset + i];
         }

@@ -56,7 +56,7 @@ namespace DeviceProtocol
             // There must be exactly one report, with id 0 and length 0x101, whose data items add
             // up to 0x800 bits.
             return enumerator.MoveNext() && enumerator.Current is { ReportID: 0, Length: ReportLength } report && !enumerator.MoveNext() &&
-                report.DataItems.Sum(item => item.TotalBits) == 0x800;
+                report.DataItems.Sum(item => item.TotalBits) == ReportBits;
         }
 
         public static byte[] BuildStatusRequest(byte command)

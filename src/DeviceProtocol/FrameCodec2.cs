@@ -71,26 +71,26 @@ internal static class FrameCodec2
 
     public static bool IsKnownCommand(int command)
     {
-        return command == 12625 || command == 9370 || command == 14154;
+        return command == PrimaryCommand || command == ResponseBuilder.StatusCommand || command == ChargingParser.ChargingCommand;
     }
 
     public static bool IsKnownCommand(int command, int subcode)
     {
         // Unlike the single-argument overload, the third command is only accepted when the mapping
         // check says so for its subcode.
-        return command == 12625 || command == 9370 || DeviceMapping.IsBlocked(command, subcode);
+        return command == PrimaryCommand || command == ResponseBuilder.StatusCommand || DeviceMapping.IsBlocked(command, subcode);
     }
 
     public static bool IsAcknowledgeCode(int code)
     {
         switch (code)
         {
-        case 16429:
-        case 20487:
-        case 16426:
-        case 20565:
-        case 20536:
-        case 20549:
+        case AckCodeA:
+        case AckCodeB:
+        case AckCodeC:
+        case AckCodeD:
+        case AckCodeE:
+        case AckCodeF:
             return true;
         default:
             return false;
@@ -100,19 +100,19 @@ internal static class FrameCodec2
     public static bool IsAcknowledgeCode(int command, int code)
     {
         // Acknowledge codes count only when paired with the primary command.
-        return command == 12625 && IsAcknowledgeCode(code);
+        return command == PrimaryCommand && IsAcknowledgeCode(code);
     }
 
     public static bool IsStatusCommand(int command)
     {
-        return command == 9370;
+        return command == ResponseBuilder.StatusCommand;
     }
 
     public static bool IsStatusCommand(int command, int subcode)
     {
         // True only for the charging command together with its charging subcode, not for the
         // status command.
-        return command == 14154 && subcode == 41586;
+        return command == ChargingParser.ChargingCommand && subcode == ChargingParser.ChargingSubcode;
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal static class FrameCodec2
 
         // The error shows the expected marker bytes and, as hex, at most the first eight bytes of
         // the buffer, e.g. "F7 00 32".
-        error = $"{StringTable.aFD()}{((byte)1).ToString(StringTable.aBN())}{StringTable.aFd()}{((byte)2).ToString(StringTable.aBN())}{StringTable.aFE()}{ToHex(data.Take(Math.Min(data.Length, 8)).ToArray())}";
+        error = $"{StringTable.aFD()}{FlagSet.ToString(StringTable.aBN())}{StringTable.aFd()}{FlagClear.ToString(StringTable.aBN())}{StringTable.aFE()}{ToHex(data.Take(Math.Min(data.Length, 8)).ToArray())}";
         return false;
     }
 

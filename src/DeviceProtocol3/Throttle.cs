@@ -211,14 +211,14 @@ internal static class LogitechDevices
 
     public static bool IsLogitechDevice(int vendorId, int productId)
     {
-        return vendorId == 1133 && productId == 50511;
+        return vendorId == LogitechVendorId && productId == LogitechProductId;
     }
 
     public static bool IsMatchingProduct(ushort productId, string productName, bool isWired)
     {
         // The name is trimmed and compared ignoring case, and only a wired connection counts as a
         // match.
-        return productId == 50511 && isWired && string.Equals(productName.Trim(), "PRO X3 SUPERSTRIKE", StringComparison.OrdinalIgnoreCase);
+        return productId == LogitechProductId && isWired && string.Equals(productName.Trim(), SuperstrikeName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -52,7 +52,7 @@ internal static class DeviceCatalog2
         vendorId == VendorId && productId is 12518 || FindModel(vendorId, productId) is not null;
 
     public static bool MatchesReceiver(int vendorId, int productId) =>
-        vendorId == VendorId && (productId is 12290 || FindModel(vendorId, productId) is not null);
+        vendorId == VendorId && (productId is ReceiverPid || FindModel(vendorId, productId) is not null);
 
     /// <summary>
     /// Lengths include the leading report-id byte, which is always zero because descriptors that
