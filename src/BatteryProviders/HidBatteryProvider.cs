@@ -211,7 +211,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
         // Several HID collections of one receiver thus land in one group, compared without regard
         // to case.
         return DeviceList.Local.GetHidDevices()
-            .Where(d => FrameCodec.IsHeaderValid(d.VendorID, d.ProductID))
+            .Where(d => FrameCodec.IsSupportedDevice(d.VendorID, d.ProductID))
             .Where(DeviceScanner.IsUsbDevice)
             .GroupBy(
                 d => DeviceScanner.CombineKey(

@@ -5,8 +5,8 @@ namespace DeviceProtocol
 {
     internal static class FrameCodec
     {
-        public const int HeaderA = 0x3151;
-        public const ushort HeaderB = 0x5045;
+        public const int VendorId = 0x3151;
+        public const ushort ProductId = 0x5045;
         public const string DeviceName = "XINMENG zero3";
         public const string VendorKey = "xinmeng";
         public const string ModelKey = "xinmeng-zero3";
@@ -25,7 +25,7 @@ namespace DeviceProtocol
         public const int DefaultTimeoutMs = 3000;
         public const int RetryDelayMs = 50;
 
-        public static bool IsHeaderValid(int vendorId, int productId) => vendorId == 0x3151 && productId == 0x5045;
+        public static bool IsSupportedDevice(int vendorId, int productId) => vendorId == 0x3151 && productId == 0x5045;
 
         public static byte[] BuildCommand(int length)
         {
