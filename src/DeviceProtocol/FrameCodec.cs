@@ -25,7 +25,7 @@ namespace DeviceProtocol
         public const int DefaultTimeoutMs = 3000;
         public const int RetryDelayMs = 50;
 
-        public static bool IsSupportedDevice(int vendorId, int productId) => vendorId == 0x3151 && productId == 0x5045;
+        public static bool IsSupportedDevice(int vendorId, int productId) => vendorId == VendorId && productId == ProductId;
 
         public static byte[] BuildCommand(int length)
         {
