@@ -34,9 +34,9 @@ internal static class DeviceMapping
         };
     }
 
-    internal static bool IsBlocked(int vendorId, int productId)
+    internal static bool IsSupportedDevice(int vendorId, int productId)
     {
-        // Vendor 0x374A is blocked only for the listed products; vendor 0x3151 is blocked for
+        // Vendor 0x374A is taken only for the listed products; vendor 0x3151 is taken for
         // every product that FrameCodec2 does not accept as an acknowledge code.
         return vendorId == 0x374A && DjkKeyboardProducts.Contains(productId) ||
                vendorId == 0x3151 && !FrameCodec2.IsAcknowledgeCode(productId);

@@ -78,7 +78,7 @@ internal static class FrameCodec2
     {
         // Unlike the single-argument overload, the third command is only accepted when the mapping
         // check says so for its subcode.
-        return command == PrimaryCommand || command == ResponseBuilder.StatusCommand || DeviceMapping.IsBlocked(command, subcode);
+        return command == PrimaryCommand || command == ResponseBuilder.StatusCommand || DeviceMapping.IsSupportedDevice(command, subcode);
     }
 
     public static bool IsAcknowledgeCode(int code)

@@ -86,7 +86,7 @@ namespace DeviceProtocol
             // Interfaces are grouped by physical key, so several HID interfaces of one receiver
             // count as one device and share one state.
             var devices = DeviceList.Local.GetHidDevices()
-                .Where(static device => DeviceMapping.IsBlocked(device.VendorID, device.ProductID))
+                .Where(static device => DeviceMapping.IsSupportedDevice(device.VendorID, device.ProductID))
                 .Where(static device => DeviceScanner.IsUsbDevice(device))
                 .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, roleIds), StringComparer.OrdinalIgnoreCase)
                 .ToList();
