@@ -149,9 +149,9 @@ internal static class DeviceProtocol4
     public const byte ModeOneB = 1;
 
     /// <summary>
-    /// Despite the name these values are compared against the vendor ID in IsKnownDevice.
+    /// These values are compared against the vendor ID in IsKnownDevice.
     /// </summary>
-    public static readonly int[] KnownProductIds = { 16868, 13652, 10525, 21075, 14391, 9610, 43173 };
+    public static readonly int[] KnownVendorIds = { 16868, 13652, 10525, 21075, 14391, 9610, 43173 };
 
     /// <summary>
     /// Any device from a listed vendor counts as known regardless of product, plus one extra
@@ -159,7 +159,7 @@ internal static class DeviceProtocol4
     /// </summary>
     public static bool IsKnownDevice(int vendorId, int productId)
     {
-        return Array.IndexOf(KnownProductIds, vendorId) >= 0 || vendorId == 1452 && productId == 591;
+        return Array.IndexOf(KnownVendorIds, vendorId) >= 0 || vendorId == 1452 && productId == 591;
     }
 
     /// <summary>
