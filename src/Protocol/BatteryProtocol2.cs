@@ -120,17 +120,17 @@ internal static class BatteryProtocol2
     internal const string ModelX75Pro = "EWEADN X75 Pro";
     internal const string ModelX75ProScreen = "EWEADN X75 Pro Screen";
     internal const string ModelDk108 = "EWEADN DK108";
-    internal static bool MatchesCommandPair(int vendorId, int productId)
+    internal static bool MatchesDeviceIds(int vendorId, int productId)
     {
         // Product IDs 65273, 65274, 65276 and 65278 are the receivers 0xFEF9, 0xFEFA, 0xFEFC and
         // 0xFEFE that ParseHfdReport handles.
         return vendorId == 3141 && productId is 32946 or 65273 or 65274 or 65276 or 65278;
     }
 
-    internal static bool MatchesAltCommandPair(int vendorId, int productId)
+    internal static bool MatchesAltDeviceIds(int vendorId, int productId)
         => vendorId == 1452 && productId == 591;
-    internal static bool IsKnownCommand(int vendorId, int productId)
-        => MatchesCommandPair(vendorId, productId) || MatchesAltCommandPair(vendorId, productId);
+    internal static bool IsKnownDevice(int vendorId, int productId)
+        => MatchesDeviceIds(vendorId, productId) || MatchesAltDeviceIds(vendorId, productId);
 
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Code Smell", "S3776:Cognitive Complexity of methods should not be too high. Read the \"Cognitive Complexity\" topic for more information.", Justification = "Clearer as is.")]
     internal static global::System.Collections.Generic.IEnumerable<OutputRequest> EnumerateOutputReports(

@@ -39,7 +39,7 @@ internal sealed class HidBatteryScanner
 		// Devices are grouped by the same tuple as the tracker key, so each group shares one
 		// tracker and one probe.
 		Dictionary<(string, int, int), HidDevice[]> devicesByKey = devices
-			.Where((HidDevice device) => BatteryProtocol2.IsKnownCommand(device.VendorID, device.ProductID) || ProbeDevices.LookupReportKind(device.VendorID, device.ProductID).HasValue || ProductCatalog.IsKnownProductCode(device.VendorID, device.ProductID) || Eweadn.IsSupported(device.VendorID, device.ProductID))
+			.Where((HidDevice device) => BatteryProtocol2.IsKnownDevice(device.VendorID, device.ProductID) || ProbeDevices.LookupReportKind(device.VendorID, device.ProductID).HasValue || ProductCatalog.IsKnownProductCode(device.VendorID, device.ProductID) || Eweadn.IsSupported(device.VendorID, device.ProductID))
 			.GroupBy((HidDevice device) => (productNameSelector(device), device.VendorID, device.ProductID))
 			.ToDictionary((IGrouping<(string, int, int), HidDevice> group) => group.Key, (IGrouping<(string, int, int), HidDevice> group) => group.ToArray());
 		foreach (KeyValuePair<(string, int, int), HidDevice[]> entry in devicesByKey)
@@ -85,7 +85,7 @@ internal sealed class HidBatteryScanner
 			}
 			else
 			{
-				bool preferTransportOrder = BatteryProtocol2.MatchesCommandPair(key.VendorId, key.ProductId);
+				bool preferTransportOrder = BatteryProtocol2.MatchesDeviceIds(key.VendorId, key.ProductId);
 				BatteryReports.BatteryStatus2[] statuses = group.SelectMany((HidDevice device) => ReadBatteries(device, preferTransportOrder, cancellationToken)).ToArray();
 				// The statuses are built before this check, so the descriptor reads still run on
 				// every scan. Only the query itself waits for the back-off set below.
@@ -94,7 +94,7 @@ internal sealed class HidBatteryScanner
 					continue;
 				}
 				string logPrefix = $"Querying ({key.VendorId:X4}:{key.ProductId:X4}) {key.Name}";
-				bool isSlowDevice = BatteryProtocol2.MatchesAltCommandPair(key.VendorId, key.ProductId);
+				bool isSlowDevice = BatteryProtocol2.MatchesAltDeviceIds(key.VendorId, key.ProductId);
 				// Devices matching the alt command pair get a 9000 ms budget. All others get 3000
 				// ms.
 				BatteryReports.DeviceReport report = BatteryReports.RunProbe(statuses, tracker.PreferredPath, isSlowDevice ? 9000 : 3000, () => Environment.TickCount64, () => ThrowIfCancelled(cancellationToken), cancellationToken, delegate(string message)
@@ -206,7 +206,7 @@ internal sealed class HidBatteryScanner
 			int maxInputLength = device.GetMaxInputReportLength();
 			// Devices that are neither a vendor scan nor an alt-pair match take the product
 			// catalog path and never reach the output request builder.
-			if (!isVendorScan && !BatteryProtocol2.MatchesAltCommandPair(device.VendorID, device.ProductID))
+			if (!isVendorScan && !BatteryProtocol2.MatchesAltDeviceIds(device.VendorID, device.ProductID))
 			{
 				return ProductCatalog.EnumerateBatteryReports(reportDescriptor, devicePath, device.VendorID, device.ProductID, GetProductName(device), () => new HidStreamAdapter(device.Open(), maxInputLength)).ToArray();
 			}
