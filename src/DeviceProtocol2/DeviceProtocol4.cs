@@ -159,7 +159,7 @@ internal static class DeviceProtocol4
     /// </summary>
     public static bool IsKnownDevice(int vendorId, int productId)
     {
-        return Array.IndexOf(KnownVendorIds, vendorId) >= 0 || vendorId == 1452 && productId == 591;
+        return Array.IndexOf(KnownVendorIds, vendorId) >= 0 || vendorId == K99V1Vendor && productId == K99V1Product;
     }
 
     /// <summary>
@@ -183,17 +183,17 @@ internal static class DeviceProtocol4
 
     public static bool IsK99V1(int vendorId, int productId)
     {
-        return vendorId == 1452 && productId == 591;
+        return vendorId == K99V1Vendor && productId == K99V1Product;
     }
 
     public static bool IsK7V2Ultra(int vendorId, int productId)
     {
-        return vendorId == 14391 && productId == 4120;
+        return vendorId == K7V2Vendor && productId == K7V2UltraProduct;
     }
 
     public static bool IsG98V3(int vendorId, int productId)
     {
-        return vendorId == 14391 && productId == 4117;
+        return vendorId == G98Vendor && productId == G98Product;
     }
 
     public static bool IsK7OrG98(int vendorId, int productId)
@@ -326,7 +326,7 @@ internal static class DeviceProtocol4
 
     public static bool IsTypeDevice(int vendorId, int productId)
     {
-        return vendorId == 43173 && productId == 8789;
+        return vendorId == TypeVendor && productId == TypeProduct;
     }
 
     public static bool IsPlainDevice(int vendorId, int productId)
