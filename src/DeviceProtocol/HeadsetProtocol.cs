@@ -381,10 +381,10 @@ internal static class HeadsetProtocol
     }
 
     /// <summary>
-    /// Needs to be kept in step with the cases in GetReportForProduct; 4837 and 4832 are listed
-    /// here but take the default query there.
+    /// Needs to be kept in step with the cases in GetReportForProduct; ProductIdBaseStation and
+    /// ProductIdChargeStation are listed here but take the default query there.
     /// </summary>
-    public static readonly int[] SupportedProductIds = { 4802, 8848, 4837, 4832, 8865, 8718, 4781, 6216, 8970, 8972 };
+    public static readonly int[] SupportedProductIds = { WiredHeadsetProductId, WirelessHeadsetProductId, ProductIdBaseStation, ProductIdChargeStation, WirelessProductIdOne, WirelessProductIdTwo, ProductIdDongle, ProductIdLegacy, ProductIdSidetoneA, ProductIdSidetoneB };
     public static readonly byte[] DefaultReport = BuildDefaultQuery();
     public static readonly byte[] WirelessQueryReport = BuildShortStatusQuery();
     public static readonly byte[] BatteryQueryReport = BuildBatteryQuery();
