@@ -284,29 +284,29 @@ internal static class KnownDevices
     /// The model's own pid comes first and is noised, followed by the shared receiver IDs.
     /// TrueProductId is set to pid so family-and-ID lookups can pick the model out.
     /// </summary>
-    private static DeviceProfile PrimaryProfile(string n, int pid, int[] rids) =>
-        CreateProfile(n, DeviceFamily.A, ConnectionKind.A, rids.Select(static i => Identity(0x3837, i))
+    private static DeviceProfile PrimaryProfile(string name, int pid, int[] receiverIds) =>
+        CreateProfile(name, DeviceFamily.A, ConnectionKind.A, receiverIds.Select(static i => Identity(0x3837, i))
             .Prepend(Identity(0x3837, pid, true)).ToArray()) with
         {
             TrueProductId = (ushort)pid
         };
 
     /// <summary>
-    /// rt becomes TrueProductId. For family a it is the only product ID that
+    /// trueProductId becomes TrueProductId. For family a it is the only product ID that
     /// FindDeviceByFamilyAndId compares.
     /// </summary>
-    private static DeviceProfile VendorProfile(string n, DeviceIdentity2[] ids, string[]? aliases, int rt) =>
-        CreateProfile(n, DeviceFamily.a, ConnectionKind.A, ids, aliases) with
+    private static DeviceProfile VendorProfile(string name, DeviceIdentity2[] ids, string[]? aliases, int trueProductId) =>
+        CreateProfile(name, DeviceFamily.a, ConnectionKind.A, ids, aliases) with
         {
-            TrueProductId = (ushort)rt
+            TrueProductId = (ushort)trueProductId
         };
 
     /// <summary>
     /// Every dongle gets 0x41E4:0x2001 prepended, not noised, so that pair matches all dongles at
     /// once and needs a name to narrow it. The report ID is 6 or 9 in the table.
     /// </summary>
-    private static DeviceProfile DongleProfile(string n, string token, byte reportId, DeviceIdentity2[] ids, string[] aliases) =>
-        CreateProfile(n, DeviceFamily.Dongle, ConnectionKind.a, ids.Prepend(Identity(0x41E4, 0x2001)).ToArray(), aliases) with
+    private static DeviceProfile DongleProfile(string name, string token, byte reportId, DeviceIdentity2[] ids, string[] aliases) =>
+        CreateProfile(name, DeviceFamily.Dongle, ConnectionKind.a, ids.Prepend(Identity(0x41E4, 0x2001)).ToArray(), aliases) with
         {
             Token = token, UsbReportId = reportId
         };
@@ -315,28 +315,29 @@ internal static class KnownDevices
     /// Each receiver carries its own noised pid plus the shared 0x3837:0x1015 pair, which is also
     /// the secondary-device pair.
     /// </summary>
-    private static DeviceProfile ReceiverProfile(string n, int pid) =>
-        CreateProfile(n, DeviceFamily.c, ConnectionKind.a, [Identity(0x3837, pid, true), Identity(0x3837, 0x1015)]) with
+    private static DeviceProfile ReceiverProfile(string name, int pid) =>
+        CreateProfile(name, DeviceFamily.c, ConnectionKind.a, [Identity(0x3837, pid, true), Identity(0x3837, 0x1015)]) with
         {
             TrueProductId = (ushort)pid
         };
 
     /// <summary>
     /// Headsets always require a name, since the same ID pair is shared by several entries
-    /// (0x291D:0x385D appears three times). f, when given, is kept as MinimumReceiverFirmware.
+    /// (0x291D:0x385D appears three times). minimumFirmware, when given, is kept as
+    /// MinimumReceiverFirmware.
     /// </summary>
-    private static DeviceProfile HeadsetProfile(string n, int vid, int pid, int? f = null) =>
-        CreateProfile(n, DeviceFamily.E, ConnectionKind.B, [Identity(vid, pid)], null, true, true) with
+    private static DeviceProfile HeadsetProfile(string name, int vid, int pid, int? minimumFirmware = null) =>
+        CreateProfile(name, DeviceFamily.E, ConnectionKind.B, [Identity(vid, pid)], null, true, true) with
         {
-            NumberedHeadset65 = true, MinimumReceiverFirmware = f
+            NumberedHeadset65 = true, MinimumReceiverFirmware = minimumFirmware
         };
 
     /// <summary>
     /// Each glow entry has its own noised pid plus the shared 0x3837:0x3033 pair. glw is stored as
     /// GlwType (130 to 133 in the table).
     /// </summary>
-    private static DeviceProfile GlowProfile(string n, int pid, int glw) =>
-        CreateProfile(n, DeviceFamily.C, ConnectionKind.a, [Identity(0x3837, pid, true), Identity(0x3837, 0x3033)]) with
+    private static DeviceProfile GlowProfile(string name, int pid, int glw) =>
+        CreateProfile(name, DeviceFamily.C, ConnectionKind.a, [Identity(0x3837, pid, true), Identity(0x3837, 0x3033)]) with
         {
             GlwType = glw
         };
