@@ -91,7 +91,7 @@ namespace DeviceProtocol3
             {
                 global::EasyBluetooth.Services.Logger.Warn(StringTable.axc() + ex.Message, StringTable.axD(), StringTable.axa());
             }
-            var enumeration = HidApi.Enumerate(1133, 0);
+            var enumeration = HidApi.Enumerate(LogitechDevices.LogitechVendorId, 0);
             if (enumeration == null)
             {
                 global::EasyBluetooth.Services.Logger.Warn(StringTable.axd(), StringTable.axD(), StringTable.axa());
@@ -141,7 +141,7 @@ namespace DeviceProtocol3
             var dictionary = new Dictionary<string, (int, int)>(StringComparer.OrdinalIgnoreCase);
             unsafe
             {
-                var enumeration = HidApi.Enumerate(1133, 50511);
+                var enumeration = HidApi.Enumerate(LogitechDevices.LogitechVendorId, LogitechDevices.LogitechProductId);
                 try
                 {
                     for (var entry = enumeration; entry != null; entry = entry->next)
@@ -300,7 +300,7 @@ namespace DeviceProtocol3
                         var session = new ReceiverSession(_retryTime, _pollPeriod, _disabledDevices);
                         session.SetContainer(guidByPath.GetValueOrDefault(pair.Output.Path), pair.Output.Path);
                         session.SetPhysicalKey(group.Key);
-                        session.SetProductId((ushort)50511);
+                        session.SetProductId(LogitechDevices.LogitechProductId);
                         session.Gpw5Cancellation = ct;
                         _receivers[group.Key] = new KeyBinding(group.Key, session, pair.Signature);
                         // The flag is set before the handles are passed, so a throw from the bind

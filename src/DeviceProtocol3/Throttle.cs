@@ -118,13 +118,13 @@ internal sealed class LogitechBatteryDevice
             PluginId = pluginId,
             Source = DeviceSource.Logitech,
             PhysicalKey = PhysicalKey,
-            VendorId = 1133,
-            ProductId = 50511,
-            RouteKey = "logitech-gpw5-ultra",
+            VendorId = LogitechDevices.LogitechVendorId,
+            ProductId = LogitechDevices.LogitechProductId,
+            RouteKey = LogitechDevices.DeviceKey,
             RoleKey = "active",
             MatchType = MatchKind.Likely,
             ShowUnknownReceiver = true,
-            CandidateDisplayName = "Logitech GPW5 Ultra",
+            CandidateDisplayName = LogitechDevices.DisplayName,
             CandidateDeviceId = "logitech:gpw5-ultra:" + PhysicalKey
         });
     }
@@ -137,12 +137,12 @@ internal sealed class LogitechBatteryDevice
             PluginId = pluginId,
             Source = DeviceSource.Logitech,
             PhysicalKey = PhysicalKey,
-            VendorId = 1133,
-            ProductId = 50511,
-            RouteKey = "logitech-gpw5-ultra",
+            VendorId = LogitechDevices.LogitechVendorId,
+            ProductId = LogitechDevices.LogitechProductId,
+            RouteKey = LogitechDevices.DeviceKey,
             RoleKey = "active",
-            ModelKey = "logitech-gpw5-ultra",
-            DisplayName = "Logitech GPW5 Ultra",
+            ModelKey = LogitechDevices.DeviceKey,
+            DisplayName = LogitechDevices.DisplayName,
             ConfirmedDeviceId = deviceId,
             AssociationMembers = linkedCable == null
                 ? Array.Empty<string>()
