@@ -304,7 +304,7 @@ namespace DeviceProtocol3
                         session.Gpw5Cancellation = ct;
                         _receivers[group.Key] = new KeyBinding(group.Key, session, pair.Signature);
                         // The flag is set before the handles are passed, so a throw from the bind
-                        // or from B() leaves handle cleanup to the session's Dispose in the catch
+                        // or from BindAsync() leaves handle cleanup to the session's Dispose in the catch
                         // below instead of closing them twice.
                         handedOver = true;
                         session.BindReceiver((nint)outputHandle, (nint)inputHandle, pair.Output.InputShort, pair.Input.InputShort);
