@@ -83,7 +83,7 @@ internal static class EndpointRegistry
     /// </summary>
     private static Dictionary<ushort, EndpointInfo> BuildRegistry()
     {
-        var d = new Dictionary<ushort, EndpointInfo>();
+        var registry = new Dictionary<ushort, EndpointInfo>();
 
         Pair(StringTable.aSP(), ReadBatteryStateMachine.a, 5194, 17994);
         Pair(StringTable.aSp(), ReadBatteryStateMachine.a, 5152, 17952);
@@ -213,7 +213,7 @@ internal static class EndpointRegistry
         // are added.
         Pair(StringTable.aTW(), ReadBatteryStateMachine.e, 16507, 16506);
 
-        return d;
+        return registry;
 
         void Pair(string model, ReadBatteryStateMachine family, ushort activePid, ushort usbPid)
         {
@@ -222,10 +222,10 @@ internal static class EndpointRegistry
             var label = StringTable.aTw() + model;
 
             if (activePid != 0)
-                d.Add(activePid, new EndpointInfo(activePid, usbPid, label, family, false));
+                registry.Add(activePid, new EndpointInfo(activePid, usbPid, label, family, false));
 
             if (usbPid != 0)
-                d.Add(usbPid, new EndpointInfo(usbPid, usbPid, label, family, true));
+                registry.Add(usbPid, new EndpointInfo(usbPid, usbPid, label, family, true));
         }
     }
 }
