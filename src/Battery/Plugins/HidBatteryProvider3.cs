@@ -204,7 +204,7 @@ namespace Battery.Plugins
         private void ApplyReading(string key, DeviceState state, IReadOnlyList<HidDevice> devices, BatteryReading reading)
         {
             state.ProductId = reading.ProductId;
-            state.CanonicalProductId = ProductRegistry.A(reading.ProductId, state.CanonicalProductId);
+            state.CanonicalProductId = ProductRegistry.GetCanonicalProductId(reading.ProductId, state.CanonicalProductId);
             ApplyCanonicalDeviceId(state);
             MergeDuplicate(key, state, reading.ProductId);
             state.IsVerified = true;
@@ -299,7 +299,7 @@ namespace Battery.Plugins
             ushort productId = (ushort)device.ProductID;
             // Products the registry marks as receivers use a separate request/response protocol;
             // all others are probed directly over feature or input/output reports.
-            if (ProductRegistry.A((int)productId))
+            if (ProductRegistry.IsReceiverProduct((int)productId))
             {
                 return TryReadReceiver(device, state, productId, out reading);
             }
@@ -332,7 +332,7 @@ namespace Battery.Plugins
                 // pipe instead.
                 if (device.GetMaxFeatureReportLength() >= 64)
                 {
-                    byte[] featureReport = ProductRegistry.eme.A(device.GetMaxFeatureReportLength());
+                    byte[] featureReport = ProductRegistry.DirectProtocol.BuildRequest(device.GetMaxFeatureReportLength());
                     if (TryFeatureProbe(device, stream, probeId, state, productId, featureReport, out reading))
                     {
                         return true;
@@ -348,7 +348,7 @@ namespace Battery.Plugins
                 // reports; needs 64-byte output and some input.
                 if (device.GetMaxOutputReportLength() >= 64 && device.GetMaxInputReportLength() > 0)
                 {
-                    byte[] outputReport = ProductRegistry.eme.A(device.GetMaxOutputReportLength());
+                    byte[] outputReport = ProductRegistry.DirectProtocol.BuildRequest(device.GetMaxOutputReportLength());
                     if (TryInputProbe(device, stream, probeId, state, productId, StringTable.BJj(), outputReport, s => s.Write(outputReport), out reading))
                     {
                         return true;
@@ -399,14 +399,14 @@ namespace Battery.Plugins
 
                 using HidStream stream = device.Open();
                 stream.ReadTimeout = ReadTimeoutMs;
-                byte[] request = ProductRegistry.a.A();
+                byte[] request = ProductRegistry.ReceiverProtocol.BuildRequest();
                 Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.Ceq()}{((ushort)520).ToString(StringTable.hW())}{StringTable.bmb()}{((byte)2).ToString(StringTable.aBN())}{StringTable.aWO()}{((byte)8).ToString(StringTable.aBN())}{StringTable.aGa()}{request.Length}{StringTable.aFs()}{ToHex(request)}{StringTable.Wt()}{devicePath}", StringTable.CeP(), StringTable.Cem(), 390);
 
                 // The request is written through a separate handle opened on the same path, while
                 // replies are read from the HidStream opened above.
-                using (SafeFileHandle handle = FileIo.A(devicePath))
+                using (SafeFileHandle handle = FileIo.Open(devicePath))
                 {
-                    FileIo.A(handle, request);
+                    FileIo.Write(handle, request);
                 }
 
                 // Buffer is at least 17 bytes even if the interface reports a smaller input
@@ -477,7 +477,7 @@ namespace Battery.Plugins
                     attempt++;
                     // A fresh buffer each attempt, sized from the device's feature length, so a
                     // stale reply from an earlier attempt is never reparsed.
-                    byte[] buffer = ProductRegistry.eme.a(device.GetMaxFeatureReportLength());
+                    byte[] buffer = ProductRegistry.DirectProtocol.CreateResponseBuffer(device.GetMaxFeatureReportLength());
                     stream.GetFeature(buffer);
                     Logger.Info($"{StringTable.Cen()}{probeId}{StringTable.bNn()}{attempt}{StringTable.afp()}{buffer.Length}{StringTable.aFs()}{ToHex(buffer)}", StringTable.bNN(), StringTable.Cem(), 465);
                     if (TryParseBatteryReport(buffer, productId, out reading, out int offset, out string reason))
@@ -616,7 +616,7 @@ namespace Battery.Plugins
                 return false;
             }
 
-            ReadOnlySpan<byte> header = ProductRegistry.a.ResponseHeader;
+            ReadOnlySpan<byte> header = ProductRegistry.ReceiverProtocol.ResponseHeader;
             // Only the first two bytes of the expected header are compared, even when the header
             // is longer.
             if (response[0] != header[0] || response[1] != header[1])
@@ -655,7 +655,7 @@ namespace Battery.Plugins
 
         private static int ComputeProbeScore(HidDevice device)
         {
-            if (!ProductRegistry.A(device.ProductID))
+            if (!ProductRegistry.IsReceiverProduct(device.ProductID))
             {
                 return ScoreDirectDevice(device);
             }
@@ -801,7 +801,7 @@ namespace Battery.Plugins
 
             ushort productId = (ushort)devices[0].ProductID;
             state.ProductId = productId;
-            ushort canonicalProductId = ProductRegistry.A(productId, state.CanonicalProductId);
+            ushort canonicalProductId = ProductRegistry.GetCanonicalProductId(productId, state.CanonicalProductId);
             if (canonicalProductId != 0)
             {
                 state.CanonicalProductId = canonicalProductId;
