@@ -39,23 +39,23 @@ public sealed class BatteryProvider2 : IBatteryProvider
 
     public async Task ReportValueAsync(
         IBatteryProviderContext context,
-        int productId,
+        int batteryRound,
         CancellationToken cancellationToken)
     {
         _activeContext = context;
-        await ScanAsync(context, productId, cancellationToken).ConfigureAwait(false);
+        await ScanAsync(context, batteryRound, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task ScanAsync(
         IBatteryProviderContext context,
-        int? productId,
+        int? batteryRound,
         CancellationToken cancellationToken)
     {
         // The GUID map is gathered before the blocking HID work, which then runs on a pool thread
         // so the caller is not held by the delays.
         var guidMap = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
         await Task.Run(
-                () => ScanAndReport(context, guidMap, productId, cancellationToken),
+                () => ScanAndReport(context, guidMap, batteryRound, cancellationToken),
                 cancellationToken)
             .ConfigureAwait(false);
     }
@@ -63,7 +63,7 @@ public sealed class BatteryProvider2 : IBatteryProvider
     private void ScanAndReport(
         IBatteryProviderContext context,
         Dictionary<string, Guid> guidMap,
-        int? requestedProductId,
+        int? batteryRound,
         CancellationToken cancellationToken)
     {
         try
@@ -98,9 +98,9 @@ public sealed class BatteryProvider2 : IBatteryProvider
             }
 
             var state = _candidates.GetOrAdd(deviceId, _ => new DeviceState(deviceId));
-            if (requestedProductId.HasValue)
+            if (batteryRound.HasValue)
             {
-                context.NotifyBatteryLevel(state.DeviceId, requestedProductId.Value);
+                context.NotifyBatteryLevel(state.DeviceId, batteryRound.Value);
             }
 
             Logger.Debug($"HID devices found for battery scan count={devices.Count}");
