@@ -54,12 +54,12 @@ namespace BatteryPlugins
         private readonly SemaphoreSlim _scanLock = new SemaphoreSlim(1,1);
         private readonly Dictionary<string, DeviceBinding> _deviceProfiles = new Dictionary<string, DeviceBinding>(StringComparer.OrdinalIgnoreCase);
         public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)=>ScanAndFetchBatteryAsync(context, default, cancellationToken);
-        public Task ReportValueAsync(IBatteryProviderContext context, int timeoutMs, CancellationToken cancellationToken)=>ScanAndFetchBatteryAsync(context, new int?(timeoutMs), cancellationToken);
+        public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)=>ScanAndFetchBatteryAsync(context, new int?(batteryRound), cancellationToken);
         /// <summary>
-        /// A null timeoutMs means a plain scan. A value means a report request, and that value is
+        /// A null batteryRound means a plain scan. A value means a report request, and that value is
         /// passed to the host after each device that gets refreshed.
         /// </summary>
-        private async Task ScanAndFetchBatteryAsync(IBatteryProviderContext context, int? timeoutMs, CancellationToken cancellationToken)
+        private async Task ScanAndFetchBatteryAsync(IBatteryProviderContext context, int? batteryRound, CancellationToken cancellationToken)
         {
             CancellationToken(cancellationToken);
             // Scans are serialized because _deviceProfiles is a plain Dictionary shared by both
@@ -94,7 +94,7 @@ namespace BatteryPlugins
                         // Each device is registered with the context on every pass, even when
                         // ShouldRefresh skips the query.
                         deviceProfile.RegisterCandidate(context);
-                        if (!deviceProfile.ShouldRefresh(context, timeoutMs)) 
+                        if (!deviceProfile.ShouldRefresh(context, batteryRound)) 
                             continue;
                         CancellationToken(cancellationToken);
                         if (TryRefreshDevice(hidDeviceGroup.ToList(), deviceProfile, cancellationToken, out var measuredBattery))
@@ -107,9 +107,9 @@ namespace BatteryPlugins
                             deviceProfile.MarkUnavailable(context);
                         }
                         // On a plain scan the device is not reported to the host here.
-                        if (timeoutMs.HasValue)
+                        if (batteryRound.HasValue)
                         {
-                            context.NotifyBatteryLevel(deviceProfile.Id,timeoutMs.Value);
+                            context.NotifyBatteryLevel(deviceProfile.Id,batteryRound.Value);
                         }
                     }
                     // The check runs again before removal so a cancelled pass does not drop

@@ -191,7 +191,7 @@ public sealed class LunafuryBatteryProvider : IBatteryProvider
     }
 
     /// <inheritdoc />
-    public async Task ReportValueAsync(IBatteryProviderContext context, int slotIndex, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         currentContext = context;
         Dictionary<string, Guid> guids = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
@@ -213,7 +213,7 @@ public sealed class LunafuryBatteryProvider : IBatteryProvider
                     DeviceState state = item.Value;
                     // The slot is reported for every known device, including ones whose read is
                     // about to fail.
-                    context.NotifyBatteryLevel(state.DeviceId, slotIndex);
+                    context.NotifyBatteryLevel(state.DeviceId, batteryRound);
                     if (groups.TryGetValue(item.Key, out var group))
                     {
                         UpdatePidsFromDevices(state, group);

@@ -44,13 +44,13 @@ public sealed class PmoBatteryProvider : IBatteryProvider
     public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)
         => RefreshAsync(context, null, cancellationToken);
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int threshold, CancellationToken cancellationToken)
-        => RefreshAsync(context, threshold, cancellationToken);
+    public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
+        => RefreshAsync(context, batteryRound, cancellationToken);
 
-    private async Task RefreshAsync(IBatteryProviderContext context, int? threshold, CancellationToken cancellationToken)
+    private async Task RefreshAsync(IBatteryProviderContext context, int? batteryRound, CancellationToken cancellationToken)
     {
         ThrowIfStopped(cancellationToken);
-        // Scans and threshold reports run one at a time, because both change _lastDiscovered and
+        // Scans and battery-round reports run one at a time, because both change _lastDiscovered and
         // the registry.
         await _refreshGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -79,7 +79,7 @@ public sealed class PmoBatteryProvider : IBatteryProvider
                 if (record.IsReceiver != receiver)
                 {
                     record.IsReceiver = receiver;
-                    // A role change voids the pending refresh, so the next threshold pass queries
+                    // A role change voids the pending refresh, so the next battery round queries
                     // the device again instead of reusing a reading taken under the old role.
                     record.NeedsRefresh = false;
                 }
@@ -100,11 +100,11 @@ public sealed class PmoBatteryProvider : IBatteryProvider
                 }
                 // A receiver the HID provider already covers is only kept here while it returns a
                 // battery value; see the removal below.
-                var knownReceiver = receiver && HidBatteryProvider.IsKnownDevice(context, scannedDevice.Key, threshold);
-                // On a threshold pass, a device already read during the last scan, or one the host
+                var knownReceiver = receiver && HidBatteryProvider.IsKnownDevice(context, scannedDevice.Key, batteryRound);
+                // In a battery round, a device already read during the last scan, or one the host
                 // accepts as updated, is not queried again. It is marked stale instead, so the
                 // pass stays cheap.
-                if (!knownReceiver && threshold.HasValue && (record.NeedsRefresh || context.TryUpdateLevel(record.RouteKey, threshold.Value)))
+                if (!knownReceiver && batteryRound.HasValue && (record.NeedsRefresh || context.TryUpdateLevel(record.RouteKey, batteryRound.Value)))
                 {
                     record.NeedsRefresh = false;
                     staleKeys.Add(scannedDevice.Key);
@@ -154,9 +154,9 @@ public sealed class PmoBatteryProvider : IBatteryProvider
                         record.Charging = value.Charging;
                     }
                 }
-                // After a full scan every device is marked, so the next threshold pass can skip
+                // After a full scan every device is marked, so the next battery round can skip
                 // re-querying it.
-                if (!threshold.HasValue)
+                if (!batteryRound.HasValue)
                     record.NeedsRefresh = true;
             }
 
@@ -238,8 +238,8 @@ public sealed class PmoBatteryProvider : IBatteryProvider
                     context.UpsertDevice(ModelLookup.GetModelName(VendorId, latest.ProductId), group.Key, latest.Battery.GetValueOrDefault(-1), StringTable.PmoDeviceKind(), DeviceSource.Pmo,
                         false, true, false, latest.Charging == 1, true, latest.BatteryUpdated);
                 }
-                if (threshold.HasValue)
-                    context.NotifyBatteryLevel(group.Key, threshold.Value);
+                if (batteryRound.HasValue)
+                    context.NotifyBatteryLevel(group.Key, batteryRound.Value);
             }
 
             // Stale host entries are removed in two sets: old route keys no longer used as group

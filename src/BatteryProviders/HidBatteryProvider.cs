@@ -61,11 +61,11 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
     public async Task ReportValueAsync(
         IBatteryProviderContext context,
-        int preferredId,
+        int batteryRound,
         CancellationToken cancellationToken)
     {
         _context = context;
-        await ScanAsync(context, preferredId, cancellationToken).ConfigureAwait(false);
+        await ScanAsync(context, batteryRound, cancellationToken).ConfigureAwait(false);
     }
 
     #region Scan
@@ -73,7 +73,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
     /// <summary>Performs one discovery pass and writes the initial battery query.</summary>
     private async Task ScanAsync(
         IBatteryProviderContext context,
-        int? preferredId,
+        int? batteryRound,
         CancellationToken cancellationToken)
     {
         var pathToGuid = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
@@ -126,8 +126,8 @@ public sealed class HidBatteryProvider : IBatteryProvider
                         _ => new DeviceEntry(physicalHwid));
                     // When a preferred id is given, it is reported as the level before any query
                     // is made for this pass.
-                    if (preferredId.HasValue)
-                        context.NotifyBatteryLevel(entry.DeviceId, preferredId.Value);
+                    if (batteryRound.HasValue)
+                        context.NotifyBatteryLevel(entry.DeviceId, batteryRound.Value);
 
                     foreach (var dev in candidates)
                     {

@@ -45,7 +45,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 		return Task.CompletedTask;
 	}
 
-	public async Task ReportValueAsync(IBatteryProviderContext context, int slot, CancellationToken token)
+	public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken token)
 	{
 		if (_disposed)
 			return;
@@ -56,7 +56,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 		{
 			try
 			{
-				var discovery = await DiscoverDevicesAsync(context, slot, knownDevices, token);
+				var discovery = await DiscoverDevicesAsync(context, batteryRound, knownDevices, token);
 				// Set here only when discovery reported a controller, since that path ends the cycle;
 				// the other paths set it once their scan pass has finished.
 				refreshSource = discovery.DeviceConnected;
@@ -73,7 +73,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 					// sets are filled; the other branches pass empty sets, so ShouldSkipController
 					// can only skip on the gaming-only prefix there if pairedIds is empty... in
 					// fact with both sets empty it never skips.
-					ScanXboxRawGameControllersSync(context, slot, knownDevices, pairedIds, excludedIds, token);
+					ScanXboxRawGameControllersSync(context, batteryRound, knownDevices, pairedIds, excludedIds, token);
 					refreshSource = true;
 				}
 				else if (discovery.CandidatePresent)
@@ -83,14 +83,14 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 					var excludedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 					// Empty sets mean no controller is filtered as superseded by a Bluetooth
 					// session; only claimed ids are removed.
-					refreshSource = await WaitForScanAsync(context, slot, knownDevices, pairedIds, excludedIds, token);
+					refreshSource = await WaitForScanAsync(context, batteryRound, knownDevices, pairedIds, excludedIds, token);
 				}
 				else
 				{
 					Logger.Debug("[Xbox] No Xbox devices detected, skipping Bluetooth enrichment");
 					var pairedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 					var excludedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-					refreshSource = await WaitForScanAsync(context, slot, knownDevices, pairedIds, excludedIds, token);
+					refreshSource = await WaitForScanAsync(context, batteryRound, knownDevices, pairedIds, excludedIds, token);
 				}
 			}
 			catch (OperationCanceledException ex) when (!(ex is PauseBlockedException))
@@ -114,7 +114,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 
 	private static async Task<(bool DeviceConnected, bool CandidatePresent)> DiscoverDevicesAsync(
 		IBatteryProviderContext context,
-		int slot,
+		int batteryRound,
 		ISet<string> knownDevices,
 		CancellationToken token)
 	{
@@ -177,7 +177,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 					false,
 					null
 				);
-				context.NotifyBatteryLevel(stableId, slot);
+				context.NotifyBatteryLevel(stableId, batteryRound);
 				foundAny = true;
 
 				Logger.Debug($"[Xbox] [{deviceName}] via {sourceName} - Battery: {batteryLevel}%, Id: {stableId}");
@@ -192,7 +192,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 
 	private async Task<bool> WaitForScanAsync(
 		IBatteryProviderContext context,
-		int slot,
+		int batteryRound,
 		ISet<string> knownDevices,
 		IReadOnlySet<string> pairedIds,
 		IReadOnlySet<string> excludedIds,
@@ -212,7 +212,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 		{
 			try
 			{
-				ScanXboxRawGameControllersSync(context, slot, knownDevices, pairedIds, excludedIds, token);
+				ScanXboxRawGameControllersSync(context, batteryRound, knownDevices, pairedIds, excludedIds, token);
 				scanCompleted = true;
 			}
 			catch (OperationCanceledException ex) when (!(ex is PauseBlockedException) && token.IsCancellationRequested)
@@ -246,7 +246,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 
 	private static void ScanXboxRawGameControllersSync(
 		IBatteryProviderContext context,
-		int slot,
+		int batteryRound,
 		ISet<string> knownDevices,
 		IReadOnlySet<string> pairedIds,
 		IReadOnlySet<string> excludedIds,
@@ -318,7 +318,7 @@ public sealed class XboxBatteryProvider : IBatteryProvider, IDisposable
 					false,
 					null
 				);
-				context.NotifyBatteryLevel(stableId, slot);
+				context.NotifyBatteryLevel(stableId, batteryRound);
 			}
 		}
 

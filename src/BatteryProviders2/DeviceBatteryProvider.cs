@@ -221,7 +221,7 @@ public sealed class DeviceBatteryProvider : IBatteryProvider {
     /// 周期读取已登记设备的电量
     /// </summary>
     /// <returns></returns>
-    public async Task ReportValueAsync(IBatteryProviderContext context, int pairSettingValue, CancellationToken cancellationToken) {
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken) {
         DevicesMonitor = context;
 
         #region 更新已打开的设备状态
@@ -245,7 +245,7 @@ public sealed class DeviceBatteryProvider : IBatteryProvider {
                     DeviceState deviceState = pair.Value;
                     // NotifyBatteryLevel is called for every tracked device before checking
                     // whether it is still present.
-                    context.NotifyBatteryLevel(deviceState.DeviceId, pairSettingValue);
+                    context.NotifyBatteryLevel(deviceState.DeviceId, batteryRound);
 
                     // A device that is tracked but missing from this enumeration is skipped here,
                     // and the prune below then removes it.

@@ -37,11 +37,11 @@ public sealed class FractalBatteryProvider : IBatteryProvider
     }
 
     /// <inheritdoc />
-    public async Task ReportValueAsync(IBatteryProviderContext context, int watcherGeneration, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         _context = context;
         Dictionary<string, Guid> interfaceGuidCache = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
-        await Task.Run(() => QueryKnownDevices(interfaceGuidCache, context, watcherGeneration, cancellationToken), cancellationToken);
+        await Task.Run(() => QueryKnownDevices(interfaceGuidCache, context, batteryRound, cancellationToken), cancellationToken);
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ public sealed class FractalBatteryProvider : IBatteryProvider
     /// </summary>
     /// <param name="interfaceGuidCache">Device interface class cache.</param>
     /// <param name="context">Downstream provider context.</param>
-    /// <param name="watcherGeneration">Source-specific watcher generation.</param>
+    /// <param name="batteryRound">Battery round from the monitor.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    private void QueryKnownDevices(Dictionary<string, Guid> interfaceGuidCache, IBatteryProviderContext context, int watcherGeneration, CancellationToken cancellationToken)
+    private void QueryKnownDevices(Dictionary<string, Guid> interfaceGuidCache, IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         try
         {
@@ -160,7 +160,7 @@ public sealed class FractalBatteryProvider : IBatteryProvider
                 cancellationToken.ThrowIfCancellationRequested();
                 PauseGate.ThrowIfDisallowed();
                 DeviceState state = pair.Value;
-                context.NotifyBatteryLevel(state.DeviceId, watcherGeneration);
+                context.NotifyBatteryLevel(state.DeviceId, batteryRound);
                 // Every cached device is notified for this generation first, even those skipped
                 // below; only devices verified by a full scan and still present are queried.
                 if (!state.IsVerified || !hidDevicesById.TryGetValue(state.DeviceId, out HidDevice? device))

@@ -35,10 +35,10 @@ public sealed class DarmoSharkBatteryProvider : IBatteryProvider
     public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)
         => RefreshAsync(context, null, cancellationToken);
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int cachedPanelCharge, CancellationToken cancellationToken)
-        => RefreshAsync(context, cachedPanelCharge, cancellationToken);
+    public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
+        => RefreshAsync(context, batteryRound, cancellationToken);
 
-    private async Task RefreshAsync(IBatteryProviderContext context, int? cachedPanelCharge, CancellationToken cancellationToken)
+    private async Task RefreshAsync(IBatteryProviderContext context, int? batteryRound, CancellationToken cancellationToken)
     {
         BatteryReader.ThrowIfCancelledAndPoll(cancellationToken);
         // The gate lets only one scan or report pass run at a time, so _instances is never changed
@@ -53,7 +53,7 @@ public sealed class DarmoSharkBatteryProvider : IBatteryProvider
                 context,
                 DeviceList.Local.GetHidDevices().Where(DeviceScanner.IsUsbDevice),
                 device => DeviceScanner.ResolveDeviceKey(device, deviceGuids),
-                cachedPanelCharge,
+                batteryRound,
                 cancellationToken), cancellationToken).ConfigureAwait(false);
         }
         finally
@@ -66,7 +66,7 @@ public sealed class DarmoSharkBatteryProvider : IBatteryProvider
         IBatteryProviderContext context,
         IEnumerable<HidDevice> candidates,
         Func<HidDevice, string> keyOf,
-        int? cachedPanelCharge,
+        int? batteryRound,
         CancellationToken cancellationToken)
     {
         BatteryReader.ThrowIfCancelledAndPoll(cancellationToken);
@@ -99,7 +99,7 @@ public sealed class DarmoSharkBatteryProvider : IBatteryProvider
             // A battery read only happens on a report pass, and only when the host cannot apply
             // the cached level itself. A scan pass, where the level is null, only registers
             // devices.
-            if (cachedPanelCharge is { } level && !context.TryUpdateLevel(state.Id, level))
+            if (batteryRound is { } level && !context.TryUpdateLevel(state.Id, level))
             {
                 var reading = BatteryReader.ReadBatteryStatus(parents, state.Id, state.AdvancePollCounter(), _clock, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();

@@ -40,11 +40,11 @@ public sealed partial class EdifierBatteryProvider : IBatteryProvider
         await Task.Run(() => RunRefreshJob(context, deviceIds, cancellationToken), cancellationToken);
     }
 
-    public async Task ReportValueAsync(IBatteryProviderContext context, int refreshOption, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         _context = context;
         var deviceIds = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
-        await Task.Run(() => RunRefresh(context, deviceIds, refreshOption, cancellationToken), cancellationToken);
+        await Task.Run(() => RunRefresh(context, deviceIds, batteryRound, cancellationToken), cancellationToken);
     }
 
     private void RunRefreshJob(
@@ -148,7 +148,7 @@ public sealed partial class EdifierBatteryProvider : IBatteryProvider
     private void RunRefresh(
         IBatteryProviderContext context,
         Dictionary<string, Guid> deviceIds,
-        int refreshOption,
+        int batteryRound,
         CancellationToken cancellationToken)
     {
         try
@@ -162,7 +162,7 @@ public sealed partial class EdifierBatteryProvider : IBatteryProvider
                 PauseGate.ThrowIfDisallowed();
 
                 var cached = pair.Value;
-                context.NotifyBatteryLevel(cached.DeviceId, refreshOption);
+                context.NotifyBatteryLevel(cached.DeviceId, batteryRound);
 
                 // A verified device that is no longer enumerated is skipped here and then removed
                 // by the prune below.

@@ -64,11 +64,11 @@ namespace HidBattery
             await Task.Run(() => ScanDevices(context, aliases, ct), ct).ConfigureAwait(false);
         }
 
-        public async Task ReportValueAsync(IBatteryProviderContext context, int sleepingScanThreshold, CancellationToken ct)
+        public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken ct)
         {
             _context = context;
             var aliases = await DeviceScanner.ScanGuidsAsync(ct).ConfigureAwait(false);
-            await Task.Run(() => RefreshDevices(context, aliases, sleepingScanThreshold, ct), ct).ConfigureAwait(false);
+            await Task.Run(() => RefreshDevices(context, aliases, batteryRound, ct), ct).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace HidBattery
         /// Periodic refresh: re-polls only verified devices that are still enumerated, flags those
         /// that fail to answer, then removes the ones that disappeared.
         /// </summary>
-        private void RefreshDevices(IBatteryProviderContext context, IReadOnlyDictionary<string, Guid> aliases, int sleepingScanThreshold, CancellationToken ct)
+        private void RefreshDevices(IBatteryProviderContext context, IReadOnlyDictionary<string, Guid> aliases, int batteryRound, CancellationToken ct)
         {
             try
             {
@@ -210,7 +210,7 @@ namespace HidBattery
                     var knownDevice = entry.Value;
                     // The notify call runs for every known device, verified or not, and before the
                     // poll is attempted.
-                    context.NotifyBatteryLevel(knownDevice.DeviceId, sleepingScanThreshold);
+                    context.NotifyBatteryLevel(knownDevice.DeviceId, batteryRound);
 
                     // Unverified devices are left alone here; they only get polled by ScanDevices.
                     if (knownDevice.IsVerified && groupedDevices.TryGetValue(entry.Key, out var groupedCandidates))

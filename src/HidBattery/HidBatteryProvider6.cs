@@ -27,12 +27,12 @@ public sealed class HidBatteryProvider6 : IBatteryProvider
     public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)
         => RefreshAsync(context, null, cancellationToken);
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int targetKnownDeviceId, CancellationToken cancellationToken)
-        => RefreshAsync(context, targetKnownDeviceId, cancellationToken);
+    public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
+        => RefreshAsync(context, batteryRound, cancellationToken);
 
     private async Task RefreshAsync(
         IBatteryProviderContext context,
-        int? targetKnownDeviceId,
+        int? batteryRound,
         CancellationToken cancellationToken)
     {
         ThrowIfCancelled(cancellationToken);
@@ -76,8 +76,8 @@ public sealed class HidBatteryProvider6 : IBatteryProvider
                     // When the context can already answer for the requested device, the loop skips
                     // HID I/O for this group. It also skips the notification at the end of the
                     // loop.
-                    if (targetKnownDeviceId.HasValue
-                        && context.TryUpdateLevel(controller.Id, targetKnownDeviceId.Value))
+                    if (batteryRound.HasValue
+                        && context.TryUpdateLevel(controller.Id, batteryRound.Value))
                     {
                         continue;
                     }
@@ -100,7 +100,7 @@ public sealed class HidBatteryProvider6 : IBatteryProvider
                         await DiscoveryWorkflow.DiscoverAsync(
                             context,
                             controller,
-                            !targetKnownDeviceId.HasValue,
+                            !batteryRound.HasValue,
                             () => GetProductName(candidate, cancellationToken),
                             (model, token) => ReadBatteryAsync(candidate, deviceGroup.Key, model, token),
                             () => ThrowIfCancelled(cancellationToken),
@@ -108,8 +108,8 @@ public sealed class HidBatteryProvider6 : IBatteryProvider
                             cancellationToken).ConfigureAwait(false);
                     }
 
-                    if (targetKnownDeviceId.HasValue)
-                        context.NotifyBatteryLevel(controller.Id, targetKnownDeviceId.Value);
+                    if (batteryRound.HasValue)
+                        context.NotifyBatteryLevel(controller.Id, batteryRound.Value);
                 }
 
                 ThrowIfCancelled(cancellationToken);

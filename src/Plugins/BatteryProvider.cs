@@ -40,14 +40,14 @@ namespace Plugins
         }
 
         /// <inheritdoc />
-        public async Task ReportValueAsync(IBatteryProviderContext context, int attempt, CancellationToken cancellationToken)
+        public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
         {
             // 保存 context 用于设备移除时通知
             _currentContext = context;
 
             Dictionary<string, Guid> deviceHandles = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             await Task.Run(
-                () => RunScanAndPublish(context, deviceHandles, attempt, cancellationToken),
+                () => RunScanAndPublish(context, deviceHandles, batteryRound, cancellationToken),
                 cancellationToken).ConfigureAwait(false);
         }
 
@@ -132,7 +132,7 @@ namespace Plugins
         private void RunScanAndPublish(
             IBatteryProviderContext context,
             Dictionary<string, Guid> deviceHandles,
-            int attempt,
+            int batteryRound,
             CancellationToken cancellationToken)
         {
             try
@@ -152,9 +152,9 @@ namespace Plugins
                     {
                         if (HasProtocolValue(device, result))
                         {
-                            // The host is told which attempt produced a value before the value
+                            // The host is told which battery round produced a value before the value
                             // itself is applied.
-                            context.NotifyBatteryLevel(device.DeviceId, attempt);
+                            context.NotifyBatteryLevel(device.DeviceId, batteryRound);
                             PublishBatteryResult(context, device, result);
                             device.UiReported = true;
                         }
@@ -165,7 +165,7 @@ namespace Plugins
                     }
                     else if (IsAvailableNow(device))
                     {
-                        context.NotifyBatteryLevel(device.DeviceId, attempt);
+                        context.NotifyBatteryLevel(device.DeviceId, batteryRound);
                         PublishUnavailable(context, device);
                         device.UiReported = true;
                     }

@@ -23,9 +23,9 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
 
     public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken) => RunAsync(context, 0, cancellationToken);
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int notifyThreshold, CancellationToken cancellationToken) => RunAsync(context, notifyThreshold, cancellationToken);
+    public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken) => RunAsync(context, batteryRound, cancellationToken);
 
-    private async Task RunAsync(IBatteryProviderContext context, int notifyThreshold, CancellationToken cancellationToken)
+    private async Task RunAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         // Linking to the dispose token lets Dispose abort a scan waiting on the gate or inside the
         // scan body.
@@ -74,7 +74,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
                     }
 
                     orAdd.Context = context;
-                    orAdd.NotifyThreshold = notifyThreshold;
+                    orAdd.BatteryRound = batteryRound;
                     lock (orAdd.SyncRoot)
                     {
                         orAdd.Sampler.ProductId = (ushort)list2[0].ProductID;
@@ -175,7 +175,7 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
         public readonly DeviceRecord2 Sampler;
         public readonly SessionRegistry.SessionHandle Session;
         public IBatteryProviderContext Context;
-        public int NotifyThreshold;
+        public int BatteryRound;
         private CancellationTokenSource _readCts;
         private Task _readTask;
         private bool _disposed;
@@ -349,11 +349,11 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
                                                 // handler below both compare against it.
                                                 lastDevicePath = device.DevicePath;
                                                 Logger.Info(string.Concat(CachedString13647(), _key, Wt(), device.DevicePath, alC(), device.ProductID.ToString(hW()), aGa(), num.ToString(), BsV(), buffer[1].ToString(aBN()), aFs(), Convert.ToHexString(buffer.AsSpan(0, num))), CachedString13645(), CachedString13646(), 170);
-                                                // A threshold of zero, as used by StartScanAsync,
+                                                // A round of zero, as used by StartScanAsync,
                                                 // records samples without notifying.
-                                                if (NotifyThreshold > 0)
+                                                if (BatteryRound > 0)
                                                 {
-                                                    Context.NotifyBatteryLevel(Sampler.Id, NotifyThreshold);
+                                                    Context.NotifyBatteryLevel(Sampler.Id, BatteryRound);
                                                 }
                                             }
                                         }

@@ -13,7 +13,7 @@ public sealed class BatteryProvider : IBatteryProvider
     private readonly BatteryScanner _scanner = new(DiscoverAsync, null);
 
     /// <summary>
-    /// Scanning runs on the thread pool; a null device id means a full scan.
+    /// Scanning runs on the thread pool; a null battery round means a full scan.
     /// </summary>
     public Task StartScanAsync(
         IBatteryProviderContext context,
@@ -24,11 +24,11 @@ public sealed class BatteryProvider : IBatteryProvider
 
     public Task ReportValueAsync(
         IBatteryProviderContext context,
-        int deviceId,
+        int batteryRound,
         CancellationToken token)
     {
-        // Same scan narrowed to one device id for an on-demand report.
-        return Task.Run(() => _scanner.ScanAsync(context, deviceId, token), token);
+        // Same scan, given the battery round, for an on-demand report.
+        return Task.Run(() => _scanner.ScanAsync(context, batteryRound, token), token);
     }
 
     private static async Task<IReadOnlyList<DeviceBase>> DiscoverAsync(

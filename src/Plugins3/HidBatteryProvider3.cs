@@ -200,7 +200,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
         }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
-    public async Task ReportValueAsync(IBatteryProviderContext context, int intervalMs, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         currentContext = context;
         Dictionary<string, Guid> guidsByDeviceId = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -216,7 +216,7 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     DeviceState value = item.Value;
                     // The context is notified for every cached device, even unverified or missing
                     // ones, before the skip check.
-                    context.NotifyBatteryLevel(value.DeviceId, intervalMs);
+                    context.NotifyBatteryLevel(value.DeviceId, batteryRound);
                     // Unverified devices and devices absent from this enumeration are skipped
                     // here. Absent ones are then dropped by RemoveStaleDevices below.
                     if (!value.IsVerified || !dictionary.TryGetValue(item.Key, out List<HidDevice>? value2))

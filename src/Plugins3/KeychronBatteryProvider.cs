@@ -47,17 +47,17 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
     {
         // A null interval means a full scan. Saved associations are marked present but never
         // probed, and no cached level is reused.
-        return PollAsync(context, cachedIntervalMilliseconds: null, ct);
+        return PollAsync(context, batteryRound: null, ct);
     }
 
-    public Task ReportValueAsync(IBatteryProviderContext context, int cachedIntervalMilliseconds, CancellationToken ct)
+    public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken ct)
     {
-        return PollAsync(context, (int?)cachedIntervalMilliseconds, ct);
+        return PollAsync(context, (int?)batteryRound, ct);
     }
 
     private async Task PollAsync(
         IBatteryProviderContext context,
-        int? cachedIntervalMilliseconds,
+        int? batteryRound,
         CancellationToken ct
     )
     {
@@ -81,7 +81,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
                     context,
                     hidDevices,
                     device => DeviceScanner.ResolveDeviceKey(device, instanceIdentities),
-                    cachedIntervalMilliseconds,
+                    batteryRound,
                     ct
                 ),
                 ct
@@ -97,7 +97,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
         IBatteryProviderContext context,
         IEnumerable<HidDevice> devices,
         Func<HidDevice, string> physicalKeyFor,
-        int? cachedIntervalMilliseconds,
+        int? batteryRound,
         CancellationToken ct
     )
     {
@@ -151,7 +151,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
                     DeviceRole.Keyboard,
                     keyboardInterfaces,
                     presentDeviceIds,
-                    cachedIntervalMilliseconds,
+                    batteryRound,
                     ct
                 );
             }
@@ -168,7 +168,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
                     DeviceRole.Trackball,
                     trackballInterfaces,
                     presentDeviceIds,
-                    cachedIntervalMilliseconds,
+                    batteryRound,
                     ct
                 );
             }
@@ -187,7 +187,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
         string roleKey,
         List<InterfaceInfo> interfaces,
         HashSet<string> presentDeviceIds,
-        int? cachedIntervalMilliseconds,
+        int? batteryRound,
         CancellationToken ct
     )
     {
@@ -229,9 +229,9 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
 
         // A cached report can skip probing only when a saved device accepts the reused level. A
         // full scan always returns here.
-        if (cachedIntervalMilliseconds is not int intervalMilliseconds
+        if (batteryRound is not int round
             || (hasSavedAssociation
-                && context.TryUpdateLevel(trustedCandidateId!, intervalMilliseconds))
+                && context.TryUpdateLevel(trustedCandidateId!, round))
         )
         {
             if (hasSavedAssociation)
@@ -313,7 +313,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
                 false,
                 null
             );
-            context.NotifyBatteryLevel(currentModelKey, intervalMilliseconds);
+            context.NotifyBatteryLevel(currentModelKey, round);
             return;
         }
 
@@ -329,7 +329,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
                 DeviceSource.Keychron,
                 DeviceInfo.FormatPhysicalName(roleKey)
             );
-            context.NotifyBatteryLevel(trustedCandidateId!, intervalMilliseconds);
+            context.NotifyBatteryLevel(trustedCandidateId!, round);
         }
     }
 }

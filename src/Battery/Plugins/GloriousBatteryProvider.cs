@@ -123,7 +123,7 @@ namespace Battery.Plugins
         /// Periodic refresh: only entries that are already known are re-read; new physical devices
         /// are left for StartScanAsync.
         /// </summary>
-        public async Task ReportValueAsync(IBatteryProviderContext context, int interval, CancellationToken cancellationToken)
+        public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
         {
             _context = context;
             Dictionary<string, Guid> guidsByKey = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -144,7 +144,7 @@ namespace Battery.Plugins
                         DeviceEntry value = item.Value;
                         // Notified for every known entry, even one whose device is missing this
                         // round.
-                        context.NotifyBatteryLevel(value.DeviceId, interval);
+                        context.NotifyBatteryLevel(value.DeviceId, batteryRound);
                         // A device that is absent now is skipped here and removed by
                         // RemoveStaleDevices below.
                         if (!candidates.TryGetValue(item.Key, out List<HidDevice>? devices))

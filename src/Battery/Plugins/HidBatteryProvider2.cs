@@ -46,11 +46,11 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
         await Task.Run(() => ScanDevices(context, guids, cancellationToken), cancellationToken);
     }
 
-    public async Task ReportValueAsync(IBatteryProviderContext context, int timeoutMs, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         _context = context;
         Dictionary<string, Guid> guids = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
-        await Task.Run(() => RefreshDevices(context, guids, timeoutMs, cancellationToken), cancellationToken);
+        await Task.Run(() => RefreshDevices(context, guids, batteryRound, cancellationToken), cancellationToken);
     }
 
     private void ScanDevices(
@@ -178,7 +178,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
     private void RefreshDevices(
         IBatteryProviderContext context,
         Dictionary<string, Guid> guids,
-        int timeoutMs,
+        int batteryRound,
         CancellationToken cancellationToken)
     {
         try
@@ -202,7 +202,7 @@ public sealed class HidBatteryProvider2 : IBatteryProvider
                 DeviceEntry entry = item.Value;
                 // Every stored entry is notified, including unverified ones and ones whose device
                 // is no longer present. Only verified entries that are still present get read.
-                context.NotifyBatteryLevel(entry.DeviceId, timeoutMs);
+                context.NotifyBatteryLevel(entry.DeviceId, batteryRound);
 
                 if (entry.IsVerified && devices.TryGetValue(entry.DeviceId, out HidDevice? device))
                 {

@@ -43,13 +43,13 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
         await RefreshAsync(context, null, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRefreshIntervalMs, CancellationToken cancellationToken)
+    public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         _context = context;
-        await RefreshAsync(context, (int?)batteryRefreshIntervalMs, cancellationToken).ConfigureAwait(false);
+        await RefreshAsync(context, (int?)batteryRound, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task RefreshAsync(IBatteryProviderContext context, int? batteryRefreshIntervalMs, CancellationToken cancellationToken)
+    private async Task RefreshAsync(IBatteryProviderContext context, int? batteryRound, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         PauseGate.ThrowIfDisallowed();
@@ -82,7 +82,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
                         .Where(x => DeviceLookup.IsKnownDevice(x.Device.VendorID, x.Device.ProductID))
                         .Select(x => CreateCandidate(x.Device, x.PhysicalKey, x.ProductName, cancellationToken)))
                     .ToArray();
-                _reader.SyncDevices(context, batteryRefreshIntervalMs, candidates, cancellationToken);
+                _reader.SyncDevices(context, batteryRound, candidates, cancellationToken);
 
                 foreach (var group in groupedDevices)
                 {
@@ -122,9 +122,9 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
 
                     // With a refresh interval, a device whose level the context can already update
                     // is not probed this round. This skips opening the HID stream.
-                    if (batteryRefreshIntervalMs.HasValue
+                    if (batteryRound.HasValue
                         && !string.IsNullOrWhiteSpace(record.DeviceId)
-                        && context.TryUpdateLevel(record.DeviceId, batteryRefreshIntervalMs.Value))
+                        && context.TryUpdateLevel(record.DeviceId, batteryRound.Value))
                     {
                         continue;
                     }
@@ -160,9 +160,9 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
 
                         // A failed read still notifies with the interval when the record is
                         // verified and has an id.
-                        if (batteryRefreshIntervalMs.HasValue && record.IsVerified && !string.IsNullOrWhiteSpace(record.DeviceId))
+                        if (batteryRound.HasValue && record.IsVerified && !string.IsNullOrWhiteSpace(record.DeviceId))
                         {
-                            context.NotifyBatteryLevel(record.DeviceId, batteryRefreshIntervalMs.Value);
+                            context.NotifyBatteryLevel(record.DeviceId, batteryRound.Value);
                         }
                     }
                     else
@@ -193,9 +193,9 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
                             record.IsCharging,
                             false,
                             null);
-                        if (batteryRefreshIntervalMs.HasValue)
+                        if (batteryRound.HasValue)
                         {
-                            context.NotifyBatteryLevel(record.DeviceId, batteryRefreshIntervalMs.Value);
+                            context.NotifyBatteryLevel(record.DeviceId, batteryRound.Value);
                         }
 
                         Logger.Info($"{StringTable.LevelReportedText()}{batteryPercentage}{StringTable.PhysicalKeyText()}{physicalKey}{StringTable.DeviceIdText()}{record.DeviceId}");
