@@ -113,12 +113,12 @@ namespace Battery.Plugins
             {
                 return;
             }
-            ushort num = (ushort)devices[0].ProductID;
-            device.LastSeenPid = num;
-            ushort num2 = GetCanonicalPid(num, device.CanonicalPid);
-            if (num2 != 0)
+            ushort productId = (ushort)devices[0].ProductID;
+            device.LastSeenPid = productId;
+            ushort canonicalPid = GetCanonicalPid(productId, device.CanonicalPid);
+            if (canonicalPid != 0)
             {
-                device.CanonicalPid = num2;
+                device.CanonicalPid = canonicalPid;
                 UpdateDeviceId(device);
             }
         }

@@ -70,79 +70,79 @@ namespace Battery.Plugins
         /// <summary>
         /// Preference score for the candidates of one physical device (higher wins).
         /// </summary>
-        private static int GetCandidateScore(HidDevice n)
+        private static int GetCandidateScore(HidDevice device)
         {
-            int num = 0;
-            int num2 = n.GetMaxFeatureReportLength();
-            string text = n.DevicePath ?? string.Empty;
-            string text2 = GetProductName(n);
-            ushort productID = (ushort)n.ProductID;
-            if (num2 == 64)
+            int score = 0;
+            int featureLength = device.GetMaxFeatureReportLength();
+            string devicePath = device.DevicePath ?? string.Empty;
+            string productName = GetProductName(device);
+            ushort productId = (ushort)device.ProductID;
+            if (featureLength == 64)
             {
-                num += 24;
+                score += 24;
             }
-            else if (num2 > 64)
+            else if (featureLength > 64)
             {
-                num += 16;
+                score += 16;
             }
-            if (n.GetMaxInputReportLength() > 0)
+            if (device.GetMaxInputReportLength() > 0)
             {
-                num += 4;
+                score += 4;
             }
-            if (n.GetMaxOutputReportLength() >= 64)
+            if (device.GetMaxOutputReportLength() >= 64)
             {
-                num += 2;
+                score += 2;
             }
-            if (KnownProductIds.ContainsKey(productID))
+            if (KnownProductIds.ContainsKey(productId))
             {
-                num += 8;
+                score += 8;
             }
-            if (!string.IsNullOrWhiteSpace(text2))
+            if (!string.IsNullOrWhiteSpace(productName))
             {
-                if (IsMouseProductName(text2))
+                if (IsMouseProductName(productName))
                 {
-                    num -= 8;
+                    score -= 8;
                 }
                 else
                 {
-                    num += 4;
+                    score += 4;
                 }
             }
-            if (IsMouseProductName(text))
+            if (IsMouseProductName(devicePath))
             {
-                num -= 8;
+                score -= 8;
             }
-            if (text.IndexOf("col", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (devicePath.IndexOf("col", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                num -= 4;
+                score -= 4;
             }
-            if (text.IndexOf("mi_00", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (devicePath.IndexOf("mi_00", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                num++;
+                score++;
             }
-            return num;
+            return score;
         }
 
-        private static int GetPreferredPathBonus(HidDevice n, string t)
+        private static int GetPreferredPathBonus(HidDevice device, string preferredPath)
         {
-            if (string.IsNullOrWhiteSpace(t) || !string.Equals(n.DevicePath, t, StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(preferredPath) || !string.Equals(device.DevicePath, preferredPath, StringComparison.OrdinalIgnoreCase))
             {
                 return 0;
             }
             return 8;
         }
 
-        private static ushort GetCanonicalPid(ushort n, ushort t)
+        private static ushort GetCanonicalPid(ushort productId, ushort previousPid)
         {
             // Either supported PID collapses to 8245; otherwise the previous canonical value is
             // kept, or 0 if there was none.
-            if (n == 8245 || n == 8219)
+            if (productId == 8245 || productId == 8219)
             {
                 return 8245;
             }
-            if (t != 0)
+            if (previousPid != 0)
             {
-                return t;
+                return previousPid;
             }
             return 0;
         }
@@ -162,11 +162,11 @@ namespace Battery.Plugins
             return productId == 8245 || productId == 8219;
         }
 
-        private static string GetProductName(HidDevice n)
+        private static string GetProductName(HidDevice device)
         {
             try
             {
-                string productName = ((Device)n).GetProductName();
+                string productName = ((Device)device).GetProductName();
                 // This particular product string is treated as absent, so it earns neither the
                 // bonus nor the penalty.
                 if (!string.IsNullOrWhiteSpace(productName) && !string.Equals(productName, "Glorious Model 1 Wireless Gaming Mouse", StringComparison.OrdinalIgnoreCase))
