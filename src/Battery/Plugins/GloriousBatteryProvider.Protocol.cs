@@ -166,7 +166,7 @@ namespace Battery.Plugins
         {
             try
             {
-                string productName = ((Device)device).GetProductName();
+                string productName = device.GetProductName();
                 // This particular product string is treated as absent, so it earns neither the
                 // bonus nor the penalty.
                 if (!string.IsNullOrWhiteSpace(productName) && !string.Equals(productName, "Glorious Model 1 Wireless Gaming Mouse", StringComparison.OrdinalIgnoreCase))
