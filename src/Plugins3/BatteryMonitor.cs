@@ -51,73 +51,73 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
                     .Where(DeviceScanner.IsUsbDevice)
                     .GroupBy(device => DeviceScanner.ResolveDeviceKey(device, deviceGuids), StringComparer.OrdinalIgnoreCase)
                     .ToList();
-                var hashSet = groups.Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var seenKeys = groups.Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-                foreach (var item in groups)
+                foreach (var deviceGroup in groups)
                 {
                     ProbeRunner.ThrowIfStopped(token);
-                    var list2 = item.ToList();
+                    var devices = deviceGroup.ToList();
                     // Tracker keys come from the grouping key, so several HID interfaces of one
                     // physical device share a single tracker and sampler.
-                    var orAdd = _trackers.GetOrAdd(item.Key, (string key) => new DeviceTracker(key));
+                    var tracker = _trackers.GetOrAdd(deviceGroup.Key, (string key) => new DeviceTracker(key));
                     // Dispose may run while the scan is in flight; a tracker just created by
                     // GetOrAdd would otherwise outlive the provider, so it is removed and disposed
                     // here.
                     if (Volatile.Read(ref _disposed) != 0)
                     {
-                        if (_trackers.TryRemove(item.Key, out var value))
+                        if (_trackers.TryRemove(deviceGroup.Key, out var removed))
                         {
-                            value.Dispose();
+                            removed.Dispose();
                         }
 
                         return;
                     }
 
-                    orAdd.Context = context;
-                    orAdd.BatteryRound = batteryRound;
-                    lock (orAdd.SyncRoot)
+                    tracker.Context = context;
+                    tracker.BatteryRound = batteryRound;
+                    lock (tracker.SyncRoot)
                     {
-                        orAdd.Sampler.ProductId = (ushort)list2[0].ProductID;
-                        orAdd.Sampler.RegisterDevice(context);
+                        tracker.Sampler.ProductId = (ushort)devices[0].ProductID;
+                        tracker.Sampler.RegisterDevice(context);
                     }
 
-                    var item2 = await HidDeviceProbe.ProbeHidDevices(orAdd.Session.Session, list2, item.Key, token).ConfigureAwait(false);
+                    var probeResult = await HidDeviceProbe.ProbeHidDevices(tracker.Session.Session, devices, deviceGroup.Key, token).ConfigureAwait(false);
                     // Any probe result other than B cancels reading; a additionally resets the
                     // sampler and the default value reports the device as asleep.
-                    if (item2 != DeviceProbing.B)
+                    if (probeResult != DeviceProbing.B)
                     {
-                        orAdd.Stop();
-                        if (item2 == DeviceProbing.a)
+                        tracker.Stop();
+                        if (probeResult == DeviceProbing.a)
                         {
-                            lock (orAdd.SyncRoot)
+                            lock (tracker.SyncRoot)
                             {
-                                orAdd.Sampler.Reset();
+                                tracker.Sampler.Reset();
                             }
                         }
 
-                        if (item2 == default)
+                        if (probeResult == default)
                         {
-                            lock (orAdd.SyncRoot)
+                            lock (tracker.SyncRoot)
                             {
-                                orAdd.Sampler.ReportSleep(context);
+                                tracker.Sampler.ReportSleep(context);
                             }
                         }
                     }
-                    else if (orAdd.TryAcquireSample(DateTimeOffset.UtcNow))
+                    else if (tracker.TryAcquireSample(DateTimeOffset.UtcNow))
                     {
-                        lock (orAdd.SyncRoot)
+                        lock (tracker.SyncRoot)
                         {
-                            orAdd.Sampler.ReportSleep(context);
-                            orAdd.Stop();
+                            tracker.Sampler.ReportSleep(context);
+                            tracker.Stop();
                         }
 
-                        orAdd.Session.Session.Invalidate();
+                        tracker.Session.Session.Invalidate();
                     }
                     else
                     {
                         // Starts a read loop only if none is running, so repeated scans keep the
                         // existing loop.
-                        orAdd.StartReading(list2, token);
+                        tracker.StartReading(devices, token);
                     }
                 }
 
@@ -126,14 +126,14 @@ public sealed class BatteryMonitor : IBatteryProvider, IDisposable
                 token.ThrowIfCancellationRequested();
                 // Trackers whose key was not seen in this scan are disposed and their device
                 // removed from the context.
-                foreach (var item3 in _trackers.Keys.Where((string k) => !hashSet.Contains(k)))
+                foreach (var staleKey in _trackers.Keys.Where((string k) => !seenKeys.Contains(k)))
                 {
-                    if (_trackers.TryRemove(item3, out var value2))
+                    if (_trackers.TryRemove(staleKey, out var staleTracker))
                     {
-                        value2.Dispose();
-                        lock (value2.SyncRoot)
+                        staleTracker.Dispose();
+                        lock (staleTracker.SyncRoot)
                         {
-                            context.RemoveDevice(value2.Sampler.Id);
+                            context.RemoveDevice(staleTracker.Sampler.Id);
                         }
                     }
                 }
