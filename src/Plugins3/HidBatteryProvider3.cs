@@ -136,62 +136,62 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
         {
             try
             {
-                Dictionary<string, List<HidDevice>> dictionary = GroupDevices(guidsByDeviceId);
-                global::EasyBluetooth.Services.Logger.Info($"{StringTable.CuW()}{13869.ToString(StringTable.hW())}{StringTable.GetCachedString12584()}{dictionary.Count}");
+                Dictionary<string, List<HidDevice>> groups = GroupDevices(guidsByDeviceId);
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.CuW()}{13869.ToString(StringTable.hW())}{StringTable.GetCachedString12584()}{groups.Count}");
                 // Snapshot of every key seen in this scan, taken before the loop. Groups that fail
                 // the query stay in the set and are therefore not removed.
-                HashSet<string> hashSet = new HashSet<string>(dictionary.Keys, StringComparer.OrdinalIgnoreCase);
-                foreach (KeyValuePair<string, List<HidDevice>> item in dictionary)
+                HashSet<string> seenKeys = new HashSet<string>(groups.Keys, StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, List<HidDevice>> entry in groups)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     PauseGate.ThrowIfDisallowed();
-                    string deviceId = item.Key;
-                    List<HidDevice> value = item.Value;
+                    string deviceId = entry.Key;
+                    List<HidDevice> groupDevices = entry.Value;
                     // A GroupBy group always has at least one member, so this is only a guard.
-                    if (value.Count == 0)
+                    if (groupDevices.Count == 0)
                     {
                         continue;
                     }
-                    DeviceState orAdd = devices.GetOrAdd(deviceId, (string _) => new DeviceState(deviceId));
-                    orAdd.DisplayName = GetDisplayName(value);
-                    foreach (HidDevice item2 in value)
+                    DeviceState state = devices.GetOrAdd(deviceId, (string _) => new DeviceState(deviceId));
+                    state.DisplayName = GetDisplayName(groupDevices);
+                    foreach (HidDevice device in groupDevices)
                     {
-                        global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cuw()}{orAdd.DisplayName}{StringTable.aWE()}{item2.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{item2.DevicePath}");
-                        global::EasyBluetooth.Services.Logger.Info($"[DeviceDetect] 报告长度: Input={item2.GetMaxInputReportLength()}, Output={item2.GetMaxOutputReportLength()}, Feature={item2.GetMaxFeatureReportLength()}");
+                        global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cuw()}{state.DisplayName}{StringTable.aWE()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{device.DevicePath}");
+                        global::EasyBluetooth.Services.Logger.Info($"[DeviceDetect] 报告长度: Input={device.GetMaxInputReportLength()}, Output={device.GetMaxOutputReportLength()}, Feature={device.GetMaxFeatureReportLength()}");
                     }
                     // Devices already verified are not queried again during discovery, because
                     // polling handles them. They are only given a UI row if they have never had
                     // one.
-                    if (orAdd.IsVerified)
+                    if (state.IsVerified)
                     {
-                        if (!orAdd.UiReported)
+                        if (!state.UiReported)
                         {
-                            context.UpsertDevice(orAdd.DisplayName, orAdd.DeviceId, -1, StringTable.Qz(), DeviceSource.JingZao, false, false, false, false, false, null);
-                            orAdd.UiReported = true;
+                            context.UpsertDevice(state.DisplayName, state.DeviceId, -1, StringTable.Qz(), DeviceSource.JingZao, false, false, false, false, false, null);
+                            state.UiReported = true;
                         }
                         continue;
                     }
                     // A device that does not answer still gets a placeholder row with percent -1.
                     // It stays unverified, so the next scan tries it again.
-                    if (!TryQueryGroup(value, orAdd, cancellationToken, out BatteryReading query))
+                    if (!TryQueryGroup(groupDevices, state, cancellationToken, out BatteryReading query))
                     {
-                        if (!orAdd.UiReported)
+                        if (!state.UiReported)
                         {
-                            context.UpsertDevice(orAdd.DisplayName, orAdd.DeviceId, -1, StringTable.Qz(), DeviceSource.JingZao, false, false, false, false, false, null);
-                            orAdd.UiReported = true;
+                            context.UpsertDevice(state.DisplayName, state.DeviceId, -1, StringTable.Qz(), DeviceSource.JingZao, false, false, false, false, false, null);
+                            state.UiReported = true;
                         }
                         continue;
                     }
                     // Only a successful parse marks the device verified, and only verified devices
                     // are polled in ReportValueAsync.
-                    orAdd.IsVerified = true;
-                    orAdd.UiReported = true;
-                    context.UpsertDevice(orAdd.DisplayName, orAdd.DeviceId, query.Percent, query.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.JingZao, false, false, false, query.IsCharging, false, null);
-                    global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider] 设备枚举通过校验, 已上报 UI: {orAdd.DisplayName}, Percent={query.Percent}, IsCharging={query.IsCharging}");
+                    state.IsVerified = true;
+                    state.UiReported = true;
+                    context.UpsertDevice(state.DisplayName, state.DeviceId, query.Percent, query.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.JingZao, false, false, false, query.IsCharging, false, null);
+                    global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider] 设备枚举通过校验, 已上报 UI: {state.DisplayName}, Percent={query.Percent}, IsCharging={query.IsCharging}");
                 }
                 // Runs after the loop. If cancellation or a pause exception leaves the loop early,
                 // no stale devices are removed on this pass.
-                RemoveStaleDevices(hashSet);
+                RemoveStaleDevices(seenKeys);
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
@@ -208,37 +208,37 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
         {
             try
             {
-                Dictionary<string, List<HidDevice>> dictionary = GroupDevices(guidsByDeviceId);
-                foreach (KeyValuePair<string, DeviceState> item in devices)
+                Dictionary<string, List<HidDevice>> groups = GroupDevices(guidsByDeviceId);
+                foreach (KeyValuePair<string, DeviceState> entry in devices)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     PauseGate.ThrowIfDisallowed();
-                    DeviceState value = item.Value;
+                    DeviceState state = entry.Value;
                     // The context is notified for every cached device, even unverified or missing
                     // ones, before the skip check.
-                    context.NotifyBatteryLevel(value.DeviceId, batteryRound);
+                    context.NotifyBatteryLevel(state.DeviceId, batteryRound);
                     // Unverified devices and devices absent from this enumeration are skipped
                     // here. Absent ones are then dropped by RemoveStaleDevices below.
-                    if (!value.IsVerified || !dictionary.TryGetValue(item.Key, out List<HidDevice>? value2))
+                    if (!state.IsVerified || !groups.TryGetValue(entry.Key, out List<HidDevice>? groupDevices))
                     {
                         continue;
                     }
-                    value.DisplayName = GetDisplayName(value2);
+                    state.DisplayName = GetDisplayName(groupDevices);
                     // A failed poll publishes a flagged update instead of a reading. It does not
                     // clear IsVerified, so the device is polled again next time.
-                    if (!TryQueryGroup(value2, value, cancellationToken, out BatteryReading query))
+                    if (!TryQueryGroup(groupDevices, state, cancellationToken, out BatteryReading query))
                     {
-                        global::EasyBluetooth.Services.Logger.Info(StringTable.Cuy() + value.DisplayName + StringTable.HK() + value.DeviceId);
-                        BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, value.DisplayName, value.DeviceId, DeviceSource.JingZao, StringTable.Qz());
+                        global::EasyBluetooth.Services.Logger.Info(StringTable.Cuy() + state.DisplayName + StringTable.HK() + state.DeviceId);
+                        BatteryStatusPublisher.PublishBatteryUpdateFlagged(context, state.DisplayName, state.DeviceId, DeviceSource.JingZao, StringTable.Qz());
                     }
                     else
                     {
-                        context.UpsertDevice(value.DisplayName, value.DeviceId, query.Percent, query.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.JingZao, false, false, false, query.IsCharging, false, null);
+                        context.UpsertDevice(state.DisplayName, state.DeviceId, query.Percent, query.IsCharging ? StringTable.qA() : StringTable.Qz(), DeviceSource.JingZao, false, false, false, query.IsCharging, false, null);
                     }
                 }
                 // ReportValueAsync passes the live key set. StartScanAsync passes a snapshot taken
                 // earlier. Both compare against the same case-insensitive keys.
-                RemoveStaleDevices(dictionary.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase));
+                RemoveStaleDevices(groups.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase));
             }
             catch (Exception ex) when (!(ex is PauseBlockedException))
             {
@@ -288,18 +288,18 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
         // The order is recomputed here rather than reusing the group's order, because the
         // preferred-path bonus of 1000 outweighs any base score. For example, a cached interface
         // scoring 250 sorts above an uncached one scoring 400.
-        IOrderedEnumerable<HidDevice> orderedEnumerable = groupDevices
+        IOrderedEnumerable<HidDevice> orderedDevices = groupDevices
             .OrderByDescending((HidDevice device) => ComputeDeviceScore(device) + GetPreferredPathBonus(device, preferredPath))
             .ThenBy((HidDevice device) => device.ProductID)
             .ThenBy((HidDevice device) => device.DevicePath, StringComparer.OrdinalIgnoreCase);
-        foreach (HidDevice item in orderedEnumerable)
+        foreach (HidDevice candidate in orderedDevices)
         {
             cancellationToken.ThrowIfCancellationRequested();
             PauseGate.ThrowIfDisallowed();
-            if (TryQueryDevice(item, cancellationToken, out query))
+            if (TryQueryDevice(candidate, cancellationToken, out query))
             {
-                cache.PreferredDevicePath = item.DevicePath ?? string.Empty;
-                cache.ProductId = (ushort)item.ProductID;
+                cache.PreferredDevicePath = candidate.DevicePath ?? string.Empty;
+                cache.ProductId = (ushort)candidate.ProductID;
                 return true;
             }
         }
@@ -310,71 +310,71 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
     {
         query = default(BatteryReading);
         // Short random tag used to correlate the log lines of one query attempt.
-        string text = Guid.NewGuid().ToString(StringTable.iD()).Substring(0, 8);
+        string probeId = Guid.NewGuid().ToString(StringTable.iD()).Substring(0, 8);
         int maxInputReportLength = device.GetMaxInputReportLength();
         int maxOutputReportLength = device.GetMaxOutputReportLength();
         int maxFeatureReportLength = device.GetMaxFeatureReportLength();
-        string text2 = device.DevicePath ?? string.Empty;
+        string devicePath = device.DevicePath ?? string.Empty;
         try
         {
             // A 64-byte output report is required before the device is opened. Interfaces that are
             // too small are rejected without any I/O.
             if (maxOutputReportLength < 64)
             {
-                global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{text2}");
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{probeId}{StringTable.bZN()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{devicePath}");
                 return false;
             }
             // Parsing needs at least offset 0 plus 21 bytes, because the status byte is at index
             // 20.
             if (maxInputReportLength < 21)
             {
-                global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{text2}");
+                global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{probeId}{StringTable.bZn()}{device.ProductID.ToString(StringTable.hW())}{StringTable.afx()}{maxOutputReportLength}{StringTable.afY()}{maxInputReportLength}{StringTable.afN()}{maxFeatureReportLength}{StringTable.Wt()}{devicePath}");
                 return false;
             }
             using HidStream hidStream = device.Open();
             // Each read blocks for at most 250 ms. The outer 3000 ms stopwatch bounds the whole
             // wait, so there are roughly a dozen read attempts with 50 ms sleeps between them.
             hidStream.ReadTimeout = 250;
-            byte[] val = ProtocolFrames.BuildQueryFrame(maxOutputReportLength);
-            global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 尝试写入 REQ_BATTERY (长度={val.Length}): {FormatHex(val)}");
-            hidStream.Write(val);
-            global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.Ccp()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{text2}");
+            byte[] request = ProtocolFrames.BuildQueryFrame(maxOutputReportLength);
+            global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{probeId} 尝试写入 REQ_BATTERY (长度={request.Length}): {FormatHex(request)}");
+            hidStream.Write(request);
+            global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{probeId}{StringTable.Ccp()}{device.ProductID.ToString(StringTable.hW())}{StringTable.Wt()}{devicePath}");
             // Buffer size is never below 21, which is the minimum length TryParseResponse accepts
             // at offset 0.
-            int num = Math.Max(maxInputReportLength, 21);
+            int bufferLength = Math.Max(maxInputReportLength, 21);
             Stopwatch stopwatch = Stopwatch.StartNew();
-            int num2 = 0;
+            int attempt = 0;
             // Responses to other requests may arrive first. Reading continues until a frame with
             // the response header parses or time runs out.
             while (stopwatch.ElapsedMilliseconds < 3000)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                num2++;
-                byte[] array = new byte[num];
+                attempt++;
+                byte[] buffer = new byte[bufferLength];
                 try
                 {
-                    int num3 = hidStream.Read(array, 0, array.Length);
-                    if (num3 <= 0)
+                    int read = hidStream.Read(buffer, 0, buffer.Length);
+                    if (read <= 0)
                     {
-                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 读取长度<=0 [路径: {text2}");
+                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{probeId} 轮询#{attempt}: 读取长度<=0 [路径: {devicePath}");
                     }
                     else
                     {
                         // Only the bytes actually read are parsed, so stale buffer contents cannot
                         // match the header.
-                        byte[] source = array.Take(num3).ToArray();
-                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 读取成功 Length={num3}, Raw={FormatHex(source)}");
+                        byte[] source = buffer.Take(read).ToArray();
+                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{probeId} 轮询#{attempt}: 读取成功 Length={read}, Raw={FormatHex(source)}");
                         if (TryParseResponse(source, out query, out var offset, out var error))
                         {
-                            global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{text}{StringTable.afQ()}{offset}{StringTable.afq()}{query.Percent}{StringTable.aGD()}{query.IsCharging}{StringTable.Wt()}{text2}");
+                            global::EasyBluetooth.Services.Logger.Info($"{StringTable.Cco()}{probeId}{StringTable.afQ()}{offset}{StringTable.afq()}{query.Percent}{StringTable.aGD()}{query.IsCharging}{StringTable.Wt()}{devicePath}");
                             return true;
                         }
-                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 解析失败: {error} [路径: {text2}");
+                        global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{probeId} 轮询#{attempt}: 解析失败: {error} [路径: {devicePath}");
                     }
                 }
                 catch (TimeoutException)
                 {
-                    global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{text} 轮询#{num2}: 读取超时 (ReadTimeout={hidStream.ReadTimeout}ms) [路径: {text2}");
+                    global::EasyBluetooth.Services.Logger.Info($"[JingZaoProvider]#{probeId} 轮询#{attempt}: 读取超时 (ReadTimeout={hidStream.ReadTimeout}ms) [路径: {devicePath}");
                 }
                 // Skips the sleep once the deadline has passed, so the loop exits without an extra
                 // 50 ms delay.
@@ -383,12 +383,12 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
                     Thread.Sleep(50);
                 }
             }
-            global::EasyBluetooth.Services.Logger.Warn($"[JingZaoProvider]#{text} 总耗时 {3000}ms 未读取到有效回复, 放弃候选 [路径: {text2}");
+            global::EasyBluetooth.Services.Logger.Warn($"[JingZaoProvider]#{probeId} 总耗时 {3000}ms 未读取到有效回复, 放弃候选 [路径: {devicePath}");
             return false;
         }
         catch (Exception ex) when (!(ex is PauseBlockedException))
         {
-            global::EasyBluetooth.Services.Logger.Warn($"[JingZaoProvider]#{text} 打开/通讯 异常: PID={device.ProductID:X4} OutLen={maxOutputReportLength} InLen={maxInputReportLength} FeatureLen={maxFeatureReportLength} Path={text2} {ex.Message}");
+            global::EasyBluetooth.Services.Logger.Warn($"[JingZaoProvider]#{probeId} 打开/通讯 异常: PID={device.ProductID:X4} OutLen={maxOutputReportLength} InLen={maxInputReportLength} FeatureLen={maxFeatureReportLength} Path={devicePath} {ex.Message}");
             return false;
         }
     }
@@ -400,43 +400,43 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
         error = string.Empty;
         // The header is searched at offsets 0 and 1. This allows for a leading report-ID byte that
         // may or may not be included in the read data.
-        int[] array = new int[2] { 0, 1 };
-        foreach (int num in array)
+        int[] headerOffsets = new int[2] { 0, 1 };
+        foreach (int headerOffset in headerOffsets)
         {
-            // Needs index num + 20 to exist. For example, at offset 1 the payload must be at least
+            // Needs index headerOffset + 20 to exist. For example, at offset 1 the payload must be at least
             // 22 bytes long.
-            if (payload.Length <= num + 20)
+            if (payload.Length <= headerOffset + 20)
             {
                 continue;
             }
-            bool flag = true;
+            bool headerMatches = true;
             for (int i = 0; i < ProtocolFrames.ResponseHeader.Length; i++)
             {
-                if (payload[num + i] != ProtocolFrames.ResponseHeader[i])
+                if (payload[headerOffset + i] != ProtocolFrames.ResponseHeader[i])
                 {
-                    flag = false;
+                    headerMatches = false;
                     break;
                 }
             }
-            if (flag)
+            if (headerMatches)
             {
-                byte b = payload[num + 20];
-                bool isCharging = (b & 0x80u) != 0;
+                byte statusByte = payload[headerOffset + 20];
+                bool isCharging = (statusByte & 0x80u) != 0;
                 // After masking, the value is 0..127, so only the upper bound can fail. For
                 // example, 0x85 gives 5% and charging, while 0x7F is rejected as 127.
-                int num2 = b & 0x7F;
-                if (num2 < 0 || num2 > 100)
+                int percent = statusByte & 0x7F;
+                if (percent < 0 || percent > 100)
                 {
-                    error = $"电量值越界 ({num2})，原始字节: 0x{b:X2}, 偏移={num}";
+                    error = $"电量值越界 ({percent})，原始字节: 0x{statusByte:X2}, 偏移={headerOffset}";
                     return false;
                 }
-                query = new BatteryReading(num2, isCharging);
-                offset = num;
+                query = new BatteryReading(percent, isCharging);
+                offset = headerOffset;
                 return true;
             }
         }
-        string text = FormatHex(payload.Take(Math.Min(payload.Length, 24)).ToArray());
-        error = "未找到响应头 AA 06 00 0A [实际: " + text;
+        string head = FormatHex(payload.Take(Math.Min(payload.Length, 24)).ToArray());
+        error = "未找到响应头 AA 06 00 0A [实际: " + head;
         return false;
     }
 
@@ -446,62 +446,62 @@ public sealed class HidBatteryProvider3 : IBatteryProvider
     /// </summary>
     private static int ComputeDeviceScore(HidDevice device)
     {
-        int num = 0;
+        int score = 0;
         int maxInputReportLength = device.GetMaxInputReportLength();
         int maxOutputReportLength = device.GetMaxOutputReportLength();
         int maxFeatureReportLength = device.GetMaxFeatureReportLength();
-        string text = device.DevicePath ?? string.Empty;
-        string text2 = GetProductNameSafe(device);
+        string devicePath = device.DevicePath ?? string.Empty;
+        string productName = GetProductNameSafe(device);
         if (maxOutputReportLength >= 64)
         {
-            num += 200;
+            score += 200;
         }
         else if (maxOutputReportLength > 0)
         {
-            num += 30;
+            score += 30;
         }
         if (maxInputReportLength >= 64)
         {
-            num += 180;
+            score += 180;
         }
         else if (maxInputReportLength > 20)
         {
-            num += 40;
+            score += 40;
         }
         if (maxFeatureReportLength > 0)
         {
             // The feature report contribution is capped at 32, so it cannot outweigh the output or
             // input report tiers.
-            num += Math.Min(maxFeatureReportLength, 32);
+            score += Math.Min(maxFeatureReportLength, 32);
         }
         if (device.ProductID == 53511)
         {
-            num += 30;
+            score += 30;
         }
-        if (!string.IsNullOrWhiteSpace(text2))
+        if (!string.IsNullOrWhiteSpace(productName))
         {
-            if (text2.IndexOf(StringTable.bmT(), StringComparison.OrdinalIgnoreCase) < 0 && text2.IndexOf(StringTable.bmt(), StringComparison.OrdinalIgnoreCase) < 0)
+            if (productName.IndexOf(StringTable.bmT(), StringComparison.OrdinalIgnoreCase) < 0 && productName.IndexOf(StringTable.bmt(), StringComparison.OrdinalIgnoreCase) < 0)
             {
-                num += 12;
+                score += 12;
             }
             else
             {
-                num -= 40;
+                score -= 40;
             }
         }
-        if (text.IndexOf(StringTable.bmT(), StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf(StringTable.bmt(), StringComparison.OrdinalIgnoreCase) >= 0)
+        if (devicePath.IndexOf(StringTable.bmT(), StringComparison.OrdinalIgnoreCase) >= 0 || devicePath.IndexOf(StringTable.bmt(), StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            num -= 30;
+            score -= 30;
         }
-        if (text.IndexOf(StringTable.bNv(), StringComparison.OrdinalIgnoreCase) >= 0)
+        if (devicePath.IndexOf(StringTable.bNv(), StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            num -= 30;
+            score -= 30;
         }
-        if (text.IndexOf(StringTable.aJf(), StringComparison.OrdinalIgnoreCase) >= 0)
+        if (devicePath.IndexOf(StringTable.aJf(), StringComparison.OrdinalIgnoreCase) >= 0)
         {
-            num += 8;
+            score += 8;
         }
-        return num;
+        return score;
     }
 
     /// <summary>
