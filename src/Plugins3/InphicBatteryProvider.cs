@@ -66,10 +66,10 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
     {
         // Slots whose device has gone are cancelled, and their monitor task ends through the
         // linked token.
-        string[] array = slots.Keys.Where(key => !groups.ContainsKey(key)).ToArray();
-        foreach (string key2 in array)
+        string[] staleKeys = slots.Keys.Where(key => !groups.ContainsKey(key)).ToArray();
+        foreach (string staleKey in staleKeys)
         {
-            if (slots.TryRemove(key2, out DeviceSlot? removed))
+            if (slots.TryRemove(staleKey, out DeviceSlot? removed))
             {
                 removed.cancelSource.Cancel();
             }
@@ -429,9 +429,9 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
             item.CancelVerification(false);
         }
         deviceStates.Clear();
-        foreach (DeviceSlot item2 in slots.Values)
+        foreach (DeviceSlot slot in slots.Values)
         {
-            item2.cancelSource.Cancel();
+            slot.cancelSource.Cancel();
         }
         slots.Clear();
     }
@@ -576,7 +576,7 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
                     // At least 5 bytes, enough for the parser's minimum input, even if the device
                     // reports a smaller length.
                     int inputLen = Math.Max(hidDevice.GetMaxInputReportLength(), MinInputReportLength);
-                    byte[] array = new byte[inputLen];
+                    byte[] buffer = new byte[inputLen];
                     while (!monitorToken.IsCancellationRequested)
                     {
                         if (state.HasLockedPath && !state.IsLockedTo(hidPath))
@@ -586,7 +586,7 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
                         int bytesRead;
                         try
                         {
-                            bytesRead = stream.Read(array, 0, array.Length);
+                            bytesRead = stream.Read(buffer, 0, buffer.Length);
                         }
                         catch (TimeoutException)
                         {
@@ -606,7 +606,7 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
                         {
                             continue;
                         }
-                        if (!BatteryReportParser.TryParseCore(array, bytesRead, hidDevice.ProductID, out BatteryReading reading, out int reportId, out string parseError))
+                        if (!BatteryReportParser.TryParseCore(buffer, bytesRead, hidDevice.ProductID, out BatteryReading reading, out int reportId, out string parseError))
                         {
                             if (!string.IsNullOrEmpty(parseError))
                             {
@@ -632,7 +632,7 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
                         }
                         // Checked again after locking, because the round may have been stopped
                         // meanwhile. A late reading then isn't published.
-                        if (monitorToken.IsCancellationRequested || !state.IsCurrentMonitorGeneration(monitorGeneration) || !deviceStates.TryGetValue(state.DeviceId, out DeviceState? value2) || !ReferenceEquals(value2, state))
+                        if (monitorToken.IsCancellationRequested || !state.IsCurrentMonitorGeneration(monitorGeneration) || !deviceStates.TryGetValue(state.DeviceId, out DeviceState? current) || !ReferenceEquals(current, state))
                         {
                             return;
                         }
@@ -715,35 +715,35 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
 
     private static int ScoreDevice(HidDevice device, string lockedPath)
     {
-        int num = 0;
-        string text = device.DevicePath ?? string.Empty;
-        string text2 = GetProductName(device);
+        int score = 0;
+        string devicePath = device.DevicePath ?? string.Empty;
+        string productName = GetProductName(device);
         // Scores, largest first: a locked path adds 10000, a specific product name 1000, a
         // generic-transport name −300, a specific path 200 and a generic path −100, plus the input
         // length capped at 512. For example, the locked path with a specific name and a 64-byte
         // input scores 10000 + 1000 + 200 + 64 = 11264.
-        if (!string.IsNullOrWhiteSpace(lockedPath) && string.Equals(text, lockedPath, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(lockedPath) && string.Equals(devicePath, lockedPath, StringComparison.OrdinalIgnoreCase))
         {
-            num += 10000;
+            score += 10000;
         }
-        if (!IsGenericHidTransportName(text2))
+        if (!IsGenericHidTransportName(productName))
         {
-            num += 1000;
+            score += 1000;
         }
-        else if (!string.IsNullOrWhiteSpace(text2))
+        else if (!string.IsNullOrWhiteSpace(productName))
         {
-            num -= 300;
+            score -= 300;
         }
-        if (!IsGenericHidTransportName(text))
+        if (!IsGenericHidTransportName(devicePath))
         {
-            num += 200;
+            score += 200;
         }
         else
         {
-            num -= 100;
+            score -= 100;
         }
-        num += Math.Min(device.GetMaxInputReportLength(), 512);
-        return num;
+        score += Math.Min(device.GetMaxInputReportLength(), 512);
+        return score;
     }
 
     private static string GetDisplayName(IEnumerable<HidDevice> candidates, DeviceState state)
@@ -893,24 +893,24 @@ public sealed class InphicBatteryProvider : IBatteryProvider, IDisposable
         {
             // HidSharp's read timeout must be positive, so at least 1 ms is used.
             stream.ReadTimeout = Math.Max(1, timeoutMilliseconds);
-            byte[] array = new byte[inputLength];
-            int num = stream.Read(array, 0, array.Length);
+            byte[] buffer = new byte[inputLength];
+            int read = stream.Read(buffer, 0, buffer.Length);
             // The buffer is trimmed to the bytes actually read, so callers see the real report
             // length.
-            Array.Resize(ref array, num);
+            Array.Resize(ref buffer, read);
             // Only report-ID-14 replies with the listed second bytes are logged in full. All
             // others are logged by length only.
-            if (num >= 2 && array[0] == 14)
+            if (read >= 2 && buffer[0] == 14)
             {
-                byte b = array[1];
+                byte b = buffer[1];
                 if (b == 32 || b == 33 || b == 45 || b == 97)
                 {
-                    Logger.LogDebug($"SoftPad RX，key={deviceKey}，path={path}，length={num}，bytes={Convert.ToHexString(array)}");
-                    return array;
+                    Logger.LogDebug($"SoftPad RX，key={deviceKey}，path={path}，length={read}，bytes={Convert.ToHexString(buffer)}");
+                    return buffer;
                 }
             }
-            Logger.LogDebug($"SoftPad RX，key={deviceKey}，path={path}，length={num}");
-            return array;
+            Logger.LogDebug($"SoftPad RX，key={deviceKey}，path={path}，length={read}");
+            return buffer;
         }
     }
 
