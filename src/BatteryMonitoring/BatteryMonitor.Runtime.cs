@@ -68,8 +68,6 @@ public sealed partial class BatteryMonitor
 
     public void EmitImmediate() => ApplyIdlePollingSettings();
 
-    public void E() => SignalAllLoops();
-
     /// <summary>
     /// A device's hardware changed (e.g. an audio endpoint of that VID/PID came or went): after
     /// ProbeDelay it is read again through the read queue; a newer change of the same VID/PID

@@ -118,7 +118,7 @@ internal static class SettingsBackup
             () => ApplyCoreSettings(snapshotBeforeCoreApply.Settings),
             ex => Logger.Info("Settings import failed: " + ex.Message, ex));
 
-        (EasyBluetooth.App.Current.Services.GetService(typeof(BatteryMonitor)) as BatteryMonitor)?.E();
+        (EasyBluetooth.App.Current.Services.GetService(typeof(BatteryMonitor)) as BatteryMonitor)?.SignalAllLoops();
     }
 
     /// <summary>
