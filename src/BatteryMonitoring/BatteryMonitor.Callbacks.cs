@@ -41,7 +41,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         public BatteryMonitor Owner = null!;
         public string ProviderId = null!;
         public long PauseVersionAtStart;
-        public string DeviceId4 = null!;
+        public string DeviceId = null!;
 
         /// <summary>
         /// Cancellation during the delay ends quietly; other failures are logged and swallowed so
@@ -70,7 +70,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 // read.
                 if (!Owner.idlePolicy.IsPaused && Owner.idlePolicy.PauseVersion == PauseVersionAtStart)
                 {
-                    Owner.QueueDeviceRead(DeviceId4, ProviderId);
+                    Owner.QueueDeviceRead(DeviceId, ProviderId);
                 }
             }
             catch (OperationCanceledException)
@@ -78,7 +78,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             }
             catch (Exception ex)
             {
-                Logger.Warn($"{StringTable.GetString13583()}{ProviderId}{StringTable.GetString8962()}{DeviceId4}{StringTable.GetString3313()}{ex.GetType().Name}{StringTable.GetString1611()}{ex.Message}");
+                Logger.Warn($"{StringTable.GetString13583()}{ProviderId}{StringTable.GetString8962()}{DeviceId}{StringTable.GetString3313()}{ex.GetType().Name}{StringTable.GetString1611()}{ex.Message}");
             }
             finally
             {
@@ -93,12 +93,12 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
     {
         public BatteryMonitor Owner = null!;
         public string ProviderId = null!;
-        public string DeviceId5 = null!;
+        public string DeviceId = null!;
         public long Generation;
 
         internal Task ReadAsync()
         {
-            return Owner.ReadBatteryAsync(ProviderId, DeviceId5, Generation);
+            return Owner.ReadBatteryAsync(ProviderId, DeviceId, Generation);
         }
     }
 
@@ -196,7 +196,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
 
     private sealed class SourcePresenceArgs
     {
-        public DeviceSource Source3;
+        public DeviceSource Source;
         public IReadOnlySet<string> Ids = null!;
         public MainWindowViewModel ViewModel = null!;
         public TaskCompletionSource<bool> Completion = null!;
@@ -205,7 +205,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         {
             try
             {
-                ViewModel.SyncSourcePresence(Source3, Ids);
+                ViewModel.SyncSourcePresence(Source, Ids);
             }
             finally
             {
@@ -216,14 +216,14 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
 
     private sealed class DeviceRemoval
     {
-        public string DeviceId6 = null!;
+        public string DeviceId = null!;
         public MainWindowViewModel ViewModel = null!;
 
         internal void Execute()
         {
             try
             {
-                ViewModel.RemoveDeviceById(DeviceId6);
+                ViewModel.RemoveDeviceById(DeviceId);
             }
             catch
             {
@@ -234,8 +234,8 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
     private sealed class DeviceIdentityMigration
     {
         public BatteryMonitor Owner = null!;
-        public string DeviceId7 = null!;
-        public DeviceSource Source4;
+        public string DeviceId = null!;
+        public DeviceSource Source;
         public long Version;
         public string OldId = null!;
         public string NewId = null!;
@@ -247,11 +247,11 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             {
                 // Checked again on the UI thread, since ownership or generation may have changed
                 // between enqueue and execution; a stale migration is dropped.
-                if (!Owner.IsOwnedBySource(DeviceId7, Source4) || Version != Owner.bluetoothOwnership.GetMaxRevision(DeviceId7))
+                if (!Owner.IsOwnedBySource(DeviceId, Source) || Version != Owner.bluetoothOwnership.GetMaxRevision(DeviceId))
                 {
                     return;
                 }
-                ViewModel.MigrateDeviceIdentity(OldId, DeviceId7, Source4, NewId);
+                ViewModel.MigrateDeviceIdentity(OldId, DeviceId, Source, NewId);
             }
             catch
             {
@@ -302,15 +302,15 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
     private sealed class BatteryUpdateContext
     {
         public BatteryMonitor Owner = null!;
-        public DeviceSource Source5;
+        public DeviceSource Source;
         public int Rssi;
         public bool IsCached;
         public string Address = null!;
-        public string DeviceId8 = null!;
+        public string DeviceId = null!;
         public bool IsSuppressed;
         public bool IsActive;
         public DateTimeOffset? Timestamp;
-        public bool IsCharging2;
+        public bool IsCharging;
         public string Name3 = null!;
         public long PauseVersion;
         public bool IsExplicit;
@@ -333,11 +333,11 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             }
             // A cached Classic or BLE result with negative RSSI and an unresolved address is
             // removed instead of shown.
-            if ((Source5 == DeviceSource.Classic || Source5 == DeviceSource.Ble) && Rssi < 0 && IsCached && IsUnresolvedAddress(Address))
+            if ((Source == DeviceSource.Classic || Source == DeviceSource.Ble) && Rssi < 0 && IsCached && IsUnresolvedAddress(Address))
             {
-                if (!string.IsNullOrEmpty(DeviceId8))
+                if (!string.IsNullOrEmpty(DeviceId))
                 {
-                    Owner.RemoveDevice(DeviceId8);
+                    Owner.RemoveDevice(DeviceId);
                 }
                 return;
             }
@@ -349,12 +349,12 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 ? (scanningPlaceholder ? StringTable.GetCachedString12350() : StringTable.GetCachedString12349())
                 : (!IsSuppressed && !IsCached && Rssi >= 0 ? StringTable.GetCachedString12348() : StringTable.GetCachedString12347());
             // Unknown identities are never upserted; Commit forgets them instead.
-            callback.IsUnknown = DeviceIdentity.IsUnknown(DeviceId8);
+            callback.IsUnknown = DeviceIdentity.IsUnknown(DeviceId);
             callback.IsPreferred = BatterySamplePolicy.IsRealSample(Rssi, IsCached, IsSuppressed, callback.IsRealSample, callback.IsUnknown);
             DateTimeOffset now = DateTimeOffset.UtcNow;
             // A reported timestamp is normalised to UTC; with none, the current time is used.
             callback.Timestamp = Timestamp?.ToUniversalTime() ?? now;
-            Owner.LogForSource(Source5, $"{StringTable.GetCachedString12351()}{Address}{StringTable.GetString1177()}{DeviceId8}{StringTable.GetString1178()}{Rssi}{StringTable.GetString8832()}{Source5}{StringTable.GetCachedString12352()}{IsSuppressed}{StringTable.GetCachedString12353()}{IsCharging2}{StringTable.GetCachedString12354()}{callback.IsRealSample}{StringTable.GetCachedString12355()}{reason}");
+            Owner.LogForSource(Source, $"{StringTable.GetCachedString12351()}{Address}{StringTable.GetString1177()}{DeviceId}{StringTable.GetString1178()}{Rssi}{StringTable.GetString8832()}{Source}{StringTable.GetCachedString12352()}{IsSuppressed}{StringTable.GetCachedString12353()}{IsCharging}{StringTable.GetCachedString12354()}{callback.IsRealSample}{StringTable.GetCachedString12355()}{reason}");
             // Without a report there is no identity revision to check, so the commit is
             // unconditional; with one, a stale revision drops the whole update including the UI
             // step.
@@ -362,7 +362,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             {
                 callback.Commit();
             }
-            else if (!Owner.deviceRegistry.RunIfCurrent(DeviceId8, callback.Report.IdentityRevision, callback.Commit))
+            else if (!Owner.deviceRegistry.RunIfCurrent(DeviceId, callback.Report.IdentityRevision, callback.Commit))
             {
                 return;
             }
@@ -388,7 +388,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                     }
                     else
                     {
-                        Owner.deviceRegistry.RunIfCurrent(DeviceId8, dispatch.Update.Report.IdentityRevision, dispatch.ApplyUpdateDeferred);
+                        Owner.deviceRegistry.RunIfCurrent(DeviceId, dispatch.Update.Report.IdentityRevision, dispatch.ApplyUpdateDeferred);
                     }
                 }
             }
@@ -416,14 +416,14 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         {
             if (IsUnknown)
             {
-                if (!string.IsNullOrWhiteSpace(Context.DeviceId8))
+                if (!string.IsNullOrWhiteSpace(Context.DeviceId))
                 {
-                    Context.Owner.ForgetDevice(Context.DeviceId8);
+                    Context.Owner.ForgetDevice(Context.DeviceId);
                 }
             }
             else
             {
-                Context.Owner.ApplyStickyUpdate(Context.Address, Context.DeviceId8, Context.Rssi, Context.Name3, Context.Source5, Context.IsCached, Context.IsCharging2, Context.IsSuppressed, !IsPreferred, IsPreferred, Timestamp);
+                Context.Owner.ApplyStickyUpdate(Context.Address, Context.DeviceId, Context.Rssi, Context.Name3, Context.Source, Context.IsCached, Context.IsCharging, Context.IsSuppressed, !IsPreferred, IsPreferred, Timestamp);
             }
         }
     }
@@ -440,7 +440,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 BatteryUpdateContext context = Update.Context;
                 // Drops the update if the device changed owner, or its ownership generation no
                 // longer equals the one captured when the update was built.
-                if (!context.Owner.IsOwnedBySource(context.DeviceId8, context.Source5) || context.PauseVersion != context.Owner.bluetoothOwnership.GetMaxRevision(context.DeviceId8))
+                if (!context.Owner.IsOwnedBySource(context.DeviceId, context.Source) || context.PauseVersion != context.Owner.bluetoothOwnership.GetMaxRevision(context.DeviceId))
                 {
                     return;
                 }
@@ -452,7 +452,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 {
                     // Revision is rechecked on the UI thread because the identity can migrate
                     // between the background commit and this dispatch.
-                    context.Owner.deviceRegistry.RunIfCurrent(context.DeviceId8, Update.Report.IdentityRevision, ApplyUpdate);
+                    context.Owner.deviceRegistry.RunIfCurrent(context.DeviceId, Update.Report.IdentityRevision, ApplyUpdate);
                 }
             }
             catch (Exception ex)
@@ -464,13 +464,13 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         internal void ApplyUpdate()
         {
             BatteryUpdateContext context = Update.Context;
-            ViewModel!.UpdateBattery(context.Address, context.DeviceId8, context.Rssi, context.Name3, context.IsCached, context.Source5, context.IsSuppressed, context.IsExplicit, context.IsCharging2, Update.IsRealSample, context.Timestamp);
+            ViewModel!.UpdateBattery(context.Address, context.DeviceId, context.Rssi, context.Name3, context.IsCached, context.Source, context.IsSuppressed, context.IsExplicit, context.IsCharging, Update.IsRealSample, context.Timestamp);
         }
 
         internal void ApplyUpdateDeferred()
         {
             BatteryUpdateContext context = Update.Context;
-            ViewModel!.UpdateBattery(context.Address, context.DeviceId8, context.Rssi, context.Name3, context.IsCached, context.Source5, context.IsSuppressed, context.IsExplicit, context.IsCharging2, Update.IsRealSample, context.Timestamp);
+            ViewModel!.UpdateBattery(context.Address, context.DeviceId, context.Rssi, context.Name3, context.IsCached, context.Source, context.IsSuppressed, context.IsExplicit, context.IsCharging, Update.IsRealSample, context.Timestamp);
         }
     }
 

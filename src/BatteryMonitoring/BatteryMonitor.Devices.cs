@@ -211,42 +211,42 @@ namespace BatteryMonitoring
         {
             var context = new BatteryUpdateContext();
             context.Owner = this;
-            context.Source5 = source;
+            context.Source = source;
             context.Rssi = battery;
             context.IsCached = isCached;
             context.Address = name;
-            context.DeviceId8 = deviceId;
+            context.DeviceId = deviceId;
             context.IsSuppressed = isSuppressed;
             context.IsActive = isActive;
             context.Timestamp = observedAt;
-            context.IsCharging2 = isCharging;
+            context.IsCharging = isCharging;
             context.Name3 = connectionStatus;
             context.IsExplicit = isExplicit;
-            if (!IsSnapshotMapCompatible(context.DeviceId8, context.Source5))
+            if (!IsSnapshotMapCompatible(context.DeviceId, context.Source))
             {
                 return;
             }
 
-            context.PauseVersion = bluetoothOwnership.GetMaxRevision(context.DeviceId8);
+            context.PauseVersion = bluetoothOwnership.GetMaxRevision(context.DeviceId);
             if (string.IsNullOrEmpty(context.Address))
             {
-                Logger.Warn($"{StringTable.bIV()}{context.DeviceId8}{StringTable.bIv()}{context.Source5}", StringTable.bIW(), StringTable.bIG(), 1676);
+                Logger.Warn($"{StringTable.bIV()}{context.DeviceId}{StringTable.bIv()}{context.Source}", StringTable.bIW(), StringTable.bIG(), 1676);
                 return;
             }
 
             // Ids are routed through the registry when a plugin owns the source; for BitDo, ids
             // that match a BitDo device name skip the registry and apply directly.
-            if (!string.IsNullOrWhiteSpace(context.DeviceId8)
-                && (context.Source5 != DeviceSource.BitDo || !BitDoBatteryProvider.MatchesDeviceName(context.DeviceId8))
-                && TryGetPluginIdForSource(context.Source5, out string pluginId))
+            if (!string.IsNullOrWhiteSpace(context.DeviceId)
+                && (context.Source != DeviceSource.BitDo || !BitDoBatteryProvider.MatchesDeviceName(context.DeviceId))
+                && TryGetPluginIdForSource(context.Source, out string pluginId))
             {
                 try
                 {
                     deviceRegistry.Register(
                         pluginId,
-                        context.Source5,
+                        context.Source,
                         context.Address,
-                        context.DeviceId8,
+                        context.DeviceId,
                         context.Rssi,
                         context.IsCached,
                         context.IsSuppressed,
@@ -257,7 +257,7 @@ namespace BatteryMonitoring
                 }
                 catch (Exception ex)
                 {
-                    Logger.Warn(StringTable.bIw() + context.DeviceId8 + StringTable.Pz() + ex.Message, StringTable.bIW(), StringTable.bIG(), 1692);
+                    Logger.Warn(StringTable.bIw() + context.DeviceId + StringTable.Pz() + ex.Message, StringTable.bIW(), StringTable.bIG(), 1692);
                 }
 
                 // Registry failures are logged but not applied directly, so a failed registration

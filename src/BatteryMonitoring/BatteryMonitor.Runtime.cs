@@ -333,7 +333,7 @@ public sealed partial class BatteryMonitor
             Owner = this,
             ProviderId = pluginId,
             PauseVersionAtStart = idlePolicy.PauseVersion,
-            DeviceId4 = deviceId
+            DeviceId = deviceId
         };
         cancelsByDevice[pluginId] = context.Cancellation;
         _ = Task.Run(context.RunAsync);
