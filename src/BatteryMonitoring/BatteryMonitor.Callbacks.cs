@@ -303,15 +303,15 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
     {
         public BatteryMonitor Owner = null!;
         public DeviceSource Source;
-        public int Rssi;
+        public int Battery;
         public bool IsCached;
-        public string Address = null!;
+        public string Name = null!;
         public string DeviceId = null!;
         public bool IsSuppressed;
         public bool IsActive;
         public DateTimeOffset? Timestamp;
         public bool IsCharging;
-        public string Name3 = null!;
+        public string ConnectionStatus = null!;
         public long PauseVersion;
         public bool IsExplicit;
 
@@ -331,9 +331,9 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                     Owner.ApplyPromotion(promotion);
                 }
             }
-            // A cached Classic or BLE result with negative RSSI and an unresolved address is
-            // removed instead of shown.
-            if ((Source == DeviceSource.Classic || Source == DeviceSource.Ble) && Rssi < 0 && IsCached && IsUnresolvedAddress(Address))
+            // A cached Classic or BLE result with negative battery and an unresolved address as
+            // its name is removed instead of shown.
+            if ((Source == DeviceSource.Classic || Source == DeviceSource.Ble) && Battery < 0 && IsCached && IsUnresolvedAddress(Name))
             {
                 if (!string.IsNullOrEmpty(DeviceId))
                 {
@@ -341,20 +341,20 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 }
                 return;
             }
-            // While scanning, a live (not cached or suppressed) reading with negative RSSI counts
+            // While scanning, a live (not cached or suppressed) reading with negative battery counts
             // as a real sample even if the device is not active.
-            bool scanningPlaceholder = Owner.connectionMode == ConnectionMode.Scanning && Rssi < 0 && !IsCached && !IsSuppressed && !IsActive;
+            bool scanningPlaceholder = Owner.connectionMode == ConnectionMode.Scanning && Battery < 0 && !IsCached && !IsSuppressed && !IsActive;
             callback.IsRealSample = IsActive | scanningPlaceholder;
             string reason = callback.IsRealSample
                 ? (scanningPlaceholder ? StringTable.GetCachedString12350() : StringTable.GetCachedString12349())
-                : (!IsSuppressed && !IsCached && Rssi >= 0 ? StringTable.GetCachedString12348() : StringTable.GetCachedString12347());
+                : (!IsSuppressed && !IsCached && Battery >= 0 ? StringTable.GetCachedString12348() : StringTable.GetCachedString12347());
             // Unknown identities are never upserted; Commit forgets them instead.
             callback.IsUnknown = DeviceIdentity.IsUnknown(DeviceId);
-            callback.IsPreferred = BatterySamplePolicy.IsRealSample(Rssi, IsCached, IsSuppressed, callback.IsRealSample, callback.IsUnknown);
+            callback.IsPreferred = BatterySamplePolicy.IsRealSample(Battery, IsCached, IsSuppressed, callback.IsRealSample, callback.IsUnknown);
             DateTimeOffset now = DateTimeOffset.UtcNow;
             // A reported timestamp is normalised to UTC; with none, the current time is used.
             callback.Timestamp = Timestamp?.ToUniversalTime() ?? now;
-            Owner.LogForSource(Source, $"{StringTable.GetCachedString12351()}{Address}{StringTable.GetString1177()}{DeviceId}{StringTable.GetString1178()}{Rssi}{StringTable.GetString8832()}{Source}{StringTable.GetCachedString12352()}{IsSuppressed}{StringTable.GetCachedString12353()}{IsCharging}{StringTable.GetCachedString12354()}{callback.IsRealSample}{StringTable.GetCachedString12355()}{reason}");
+            Owner.LogForSource(Source, $"{StringTable.GetCachedString12351()}{Name}{StringTable.GetString1177()}{DeviceId}{StringTable.GetString1178()}{Battery}{StringTable.GetString8832()}{Source}{StringTable.GetCachedString12352()}{IsSuppressed}{StringTable.GetCachedString12353()}{IsCharging}{StringTable.GetCachedString12354()}{callback.IsRealSample}{StringTable.GetCachedString12355()}{reason}");
             // Without a report there is no identity revision to check, so the commit is
             // unconditional; with one, a stale revision drops the whole update including the UI
             // step.
@@ -423,7 +423,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             }
             else
             {
-                Context.Owner.ApplyStickyUpdate(Context.Address, Context.DeviceId, Context.Rssi, Context.Name3, Context.Source, Context.IsCached, Context.IsCharging, Context.IsSuppressed, !IsPreferred, IsPreferred, Timestamp);
+                Context.Owner.ApplyStickyUpdate(Context.Name, Context.DeviceId, Context.Battery, Context.ConnectionStatus, Context.Source, Context.IsCached, Context.IsCharging, Context.IsSuppressed, !IsPreferred, IsPreferred, Timestamp);
             }
         }
     }
@@ -464,13 +464,13 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         internal void ApplyUpdate()
         {
             BatteryUpdateContext context = Update.Context;
-            ViewModel!.UpdateBattery(context.Address, context.DeviceId, context.Rssi, context.Name3, context.IsCached, context.Source, context.IsSuppressed, context.IsExplicit, context.IsCharging, Update.IsRealSample, context.Timestamp);
+            ViewModel!.UpdateBattery(context.Name, context.DeviceId, context.Battery, context.ConnectionStatus, context.IsCached, context.Source, context.IsSuppressed, context.IsExplicit, context.IsCharging, Update.IsRealSample, context.Timestamp);
         }
 
         internal void ApplyUpdateDeferred()
         {
             BatteryUpdateContext context = Update.Context;
-            ViewModel!.UpdateBattery(context.Address, context.DeviceId, context.Rssi, context.Name3, context.IsCached, context.Source, context.IsSuppressed, context.IsExplicit, context.IsCharging, Update.IsRealSample, context.Timestamp);
+            ViewModel!.UpdateBattery(context.Name, context.DeviceId, context.Battery, context.ConnectionStatus, context.IsCached, context.Source, context.IsSuppressed, context.IsExplicit, context.IsCharging, Update.IsRealSample, context.Timestamp);
         }
     }
 

@@ -212,15 +212,15 @@ namespace BatteryMonitoring
             var context = new BatteryUpdateContext();
             context.Owner = this;
             context.Source = source;
-            context.Rssi = battery;
+            context.Battery = battery;
             context.IsCached = isCached;
-            context.Address = name;
+            context.Name = name;
             context.DeviceId = deviceId;
             context.IsSuppressed = isSuppressed;
             context.IsActive = isActive;
             context.Timestamp = observedAt;
             context.IsCharging = isCharging;
-            context.Name3 = connectionStatus;
+            context.ConnectionStatus = connectionStatus;
             context.IsExplicit = isExplicit;
             if (!IsSnapshotMapCompatible(context.DeviceId, context.Source))
             {
@@ -228,7 +228,7 @@ namespace BatteryMonitoring
             }
 
             context.PauseVersion = bluetoothOwnership.GetMaxRevision(context.DeviceId);
-            if (string.IsNullOrEmpty(context.Address))
+            if (string.IsNullOrEmpty(context.Name))
             {
                 Logger.Warn($"{StringTable.bIV()}{context.DeviceId}{StringTable.bIv()}{context.Source}", StringTable.bIW(), StringTable.bIG(), 1676);
                 return;
@@ -245,9 +245,9 @@ namespace BatteryMonitoring
                     deviceRegistry.Register(
                         pluginId,
                         context.Source,
-                        context.Address,
+                        context.Name,
                         context.DeviceId,
-                        context.Rssi,
+                        context.Battery,
                         context.IsCached,
                         context.IsSuppressed,
                         context.IsActive,
