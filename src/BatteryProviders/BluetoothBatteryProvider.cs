@@ -511,12 +511,12 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
         List<DiscoveredDevice> devices = (from x in discoveredDevices.Values
             where now - x.LastSeenUtc <= staleAfter && x.Rssi >= threshold && x.IsSystemConnected
             orderby x.Rssi descending
-            select x).Take(3).ToList();
+            select x).Take(MaxSlots).ToList();
         if (devices.Count == 0)
         {
             // No devices clears all three slots, which empties the UI rather than leaving the last
             // readings shown.
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < MaxSlots; slot++)
             {
                 context.RemoveDevice(StringTable.bLv() + slot);
             }
@@ -529,7 +529,7 @@ public sealed class BluetoothBatteryProvider : IBatteryProvider, IDisposable
         HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Slots are positional: slot 0 is the strongest device. A device can move between slots
         // when signal ordering changes, and unused slots are removed.
-        for (int slot = 0; slot < 3; slot++)
+        for (int slot = 0; slot < MaxSlots; slot++)
         {
             string slotKey = StringTable.bLv() + slot;
             if (slot >= devices.Count)
