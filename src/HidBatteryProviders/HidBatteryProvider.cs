@@ -23,24 +23,24 @@ public sealed class HidBatteryProvider : IBatteryProvider
 
     public string Name => Strings.EasyBluetooth_HIDReportBatteryProvider_;
 
-    public Task StartScanAsync(IBatteryProviderContext input, CancellationToken input1)
-        => RefreshAsync(input, default(int?), input1);
+    public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)
+        => RefreshAsync(context, default(int?), cancellationToken);
 
-    public Task ReportValueAsync(IBatteryProviderContext input, int input1, CancellationToken input2)
-        => RefreshAsync(input, input1, input2);
+    public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
+        => RefreshAsync(context, batteryRound, cancellationToken);
 
-    private static void ThrowIfCancelled(CancellationToken input)
+    private static void ThrowIfCancelled(CancellationToken cancellationToken)
     {
-        input.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         // Besides the token, the scan also stops whenever PauseGate disallows work.
         PauseGate.ThrowIfDisallowed();
     }
 
-    private static bool MatchesProductName(HidDevice input)
+    private static bool MatchesProductName(HidDevice device)
     {
         try
         {
-            return WeikavProtocol.IsModelName(input.GetProductName());
+            return WeikavProtocol.IsModelName(device.GetProductName());
         }
         catch (Exception _Error) when (_Error is not OperationCanceledException)
         {
@@ -48,20 +48,20 @@ public sealed class HidBatteryProvider : IBatteryProvider
         }
     }
 
-    private async Task RefreshAsync(IBatteryProviderContext input, int? input1, CancellationToken input2)
+    private async Task RefreshAsync(IBatteryProviderContext context, int? batteryRound, CancellationToken cancellationToken)
     {
-        ThrowIfCancelled(input2);
+        ThrowIfCancelled(cancellationToken);
         // Refreshes are serialized because _States is a plain Dictionary that scans and reports
         // both change.
-        await _Slim.WaitAsync(input2).ConfigureAwait(false);
+        await _Slim.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             // Cancellation or a pause may have arrived while waiting for the semaphore, so it is
             // checked again.
-            ThrowIfCancelled(input2);
-            var _DeviceGuids = await DeviceScanner.ScanGuidsAsync(input2).ConfigureAwait(false);
+            ThrowIfCancelled(cancellationToken);
+            var _DeviceGuids = await DeviceScanner.ScanGuidsAsync(cancellationToken).ConfigureAwait(false);
             await Task.Run(() =>
             {
-                ThrowIfCancelled(input2);
+                ThrowIfCancelled(cancellationToken);
                 var _Devices = DeviceList.Local.GetHidDevices()
                     .Where(_Device => WeikavProtocol.IsSupportedDevice(_Device.VendorID, _Device.ProductID))
                     .Where(_Device => DeviceScanner.IsUsbDevice(_Device))
@@ -75,62 +75,62 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
                 foreach (var _DeviceGroup in _Devices)
                 {
-                    ThrowIfCancelled(input2);
+                    ThrowIfCancelled(cancellationToken);
                     if (!_States.TryGetValue(_DeviceGroup.Key, out var _State))
                         _States[_DeviceGroup.Key] = _State = new WeikavDevice(_DeviceGroup.Key, DeviceScanner.CombineKey(StringTable.tz(), _DeviceGroup.Key));
-                    _State.RegisterDevice(input);
+                    _State.RegisterDevice(context);
                     // Devices whose battery is already reported skip the HID round trip.
-                    if (!_State.IsBatteryUnreported(input, input1))
+                    if (!_State.IsBatteryUnreported(context, batteryRound))
                         continue;
                     // A group whose product name does not match is reset instead of probed, but
                     // any supplied value is still forwarded.
                     if (!_DeviceGroup.Any(MatchesProductName))
                     {
-                        _State.ResetDevice(input);
+                        _State.ResetDevice(context);
                         // The value from ReportValueAsync is forwarded on every path, whether or
                         // not a probe ran.
-                        if (input1.HasValue)
-                            input.NotifyBatteryLevel(_State.Id, input1.Value);
+                        if (batteryRound.HasValue)
+                            context.NotifyBatteryLevel(_State.Id, batteryRound.Value);
                         continue;
                     }
-                    ThrowIfCancelled(input2);
-                    if (TryReadBatteryReport(_DeviceGroup.ToList(), _State, input2, out var _Value))
-                        _State.MarkVerified(input, _Value & 0xFF, (_Value & 0x100) != 0);
+                    ThrowIfCancelled(cancellationToken);
+                    if (TryReadBatteryReport(_DeviceGroup.ToList(), _State, cancellationToken, out var _Value))
+                        _State.MarkVerified(context, _Value & 0xFF, (_Value & 0x100) != 0);
                     else
                     {
-                        ThrowIfCancelled(input2);
+                        ThrowIfCancelled(cancellationToken);
                         // A failed read clears the device state. Cancellation is checked first so
                         // a cancelled read does not reset it.
-                        _State.ResetDevice(input);
+                        _State.ResetDevice(context);
                     }
-                    if (input1.HasValue)
-                        input.NotifyBatteryLevel(_State.Id, input1.Value);
+                    if (batteryRound.HasValue)
+                        context.NotifyBatteryLevel(_State.Id, batteryRound.Value);
                 }
 
-                ThrowIfCancelled(input2);
-                WeikavDevice.RemoveStaleDevices(_States, _StaleDeviceIds, input);
-            }, input2).ConfigureAwait(false);
+                ThrowIfCancelled(cancellationToken);
+                WeikavDevice.RemoveStaleDevices(_States, _StaleDeviceIds, context);
+            }, cancellationToken).ConfigureAwait(false);
         } finally {
             _Slim.Release();
         }
     }
 
-    private static bool TryReadBatteryReport(List<HidDevice> input, WeikavDevice input1, CancellationToken input2, out int output)
+    private static bool TryReadBatteryReport(List<HidDevice> devices, WeikavDevice state, CancellationToken cancellationToken, out int reading)
     {
         List<(HidDevice Device, HidStream Stream, byte[] Buffer, bool UseID)> _InputStreams = [];
         // The value stays -1 unless DeviceReader reports a match.
-        output = -1;
+        reading = -1;
         var _Attempt = Guid.NewGuid().ToString("N").Substring(0, 8);
         try
         {
-            var _InputPath = input1.InputPath;
-            var _OutputPath = input1.OutputPath;
+            var _InputPath = state.InputPath;
+            var _OutputPath = state.OutputPath;
             List<(HidDevice Device, bool UseID)> _Outputs = [];
-            foreach (var _Device in input.Where(_Candidate => WeikavProtocol.MatchesDeviceName(_Candidate.DevicePath)))
+            foreach (var _Device in devices.Where(_Candidate => WeikavProtocol.MatchesDeviceName(_Candidate.DevicePath)))
             {
                 // Cancellation is checked per endpoint because opening and reading descriptors can
                 // block.
-                ThrowIfCancelled(input2);
+                ThrowIfCancelled(cancellationToken);
                 try
                 {
                     var _Tree = _Device.GetReportDescriptor();
@@ -142,14 +142,14 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     var _ReadLength = _Tree.ReportsUseID ? 64 : 65;
                     var _CanReadInput = _Tree.InputReports.Any(_Report => WeikavProtocol.IsExpectedReport(_Tree.ReportsUseID, _Report.ReportID, _Report.Length, true)) && _InputLength >= _ReadLength;
                     var _CanWriteOutput = _Tree.OutputReports.Any(_Report => WeikavProtocol.IsExpectedReport(_Tree.ReportsUseID, _Report.ReportID, _Report.Length, false)) && _OutputLength == _ReadLength;
-                    Logger.Write($"HID Report {_Attempt}: inspected {input1.Id}, device={_Device.DevicePath}, input={_InputLength}, output={_OutputLength}, feature={_Device.GetMaxFeatureReportLength()}, useID={_Tree.ReportsUseID}, readLength={_ReadLength}, read={_CanReadInput}, write={_CanWriteOutput}", nameof(Logger), nameof(Logger.Write), 51);
+                    Logger.Write($"HID Report {_Attempt}: inspected {state.Id}, device={_Device.DevicePath}, input={_InputLength}, output={_OutputLength}, feature={_Device.GetMaxFeatureReportLength()}, useID={_Tree.ReportsUseID}, readLength={_ReadLength}, read={_CanReadInput}, write={_CanWriteOutput}", nameof(Logger), nameof(Logger.Write), 51);
                     if (_CanWriteOutput)
                         _Outputs.Add((_Device, _Tree.ReportsUseID));
                     // Endpoints that can only be written are kept as outputs but get no open
                     // stream.
                     if (!_CanReadInput)
                         continue;
-                    ThrowIfCancelled(input2);
+                    ThrowIfCancelled(cancellationToken);
                     var _Stream = _Device.Open();
                     _InputStreams.Add((_Device, _Stream, new byte[_InputLength], _Tree.ReportsUseID));
                 }
@@ -162,7 +162,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
             // A missing endpoint kind is only logged. TryReadDevice still runs with whatever lists
             // are present.
             if (_InputStreams.Count is 0 || _Outputs.Count is 0)
-                Logger.Write($"HID Report {_Attempt}: missing vendor endpoints for {input1.Id}", nameof(Logger), nameof(Logger.Write), 62);
+                Logger.Write($"HID Report {_Attempt}: missing vendor endpoints for {state.Id}", nameof(Logger), nameof(Logger.Write), 62);
             // The stable sort moves the input path that answered last time to the front, so a
             // known endpoint is tried before the others.
             _InputStreams = _InputStreams
@@ -174,7 +174,7 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 .ToList();
             List<Action> _Probes = _Outputs.Select(_Output => (Action)(() =>
                 {
-                    ThrowIfCancelled(input2);
+                    ThrowIfCancelled(cancellationToken);
                     // If no input stream is open for this path, the default tuple's Stream is null
                     // and a handle is opened just for the write.
                     HidStream? _Stream = _InputStreams.FirstOrDefault(_Input => string.Equals(_Input.Device.DevicePath, _Output.Device.DevicePath, StringComparison.OrdinalIgnoreCase)).Stream;
@@ -185,15 +185,15 @@ public sealed class HidBatteryProvider : IBatteryProvider
                         // opening a second writable handle to the same HID collection.
                         if (_Stream is null)
                         {
-                            ThrowIfCancelled(input2);
+                            ThrowIfCancelled(cancellationToken);
                             _Stream = _OpenStream = _Output.Device.Open();
                         }
                         // The one-second write timeout stops a probe from blocking indefinitely on
                         // an unresponsive endpoint.
                         _Stream.WriteTimeout = 1000;
-                        ThrowIfCancelled(input2);
+                        ThrowIfCancelled(cancellationToken);
                         var _Payload = WeikavProtocol.BuildRequest(_Output.UseID);
-                        Logger.Write($"HID Report {_Attempt}: probing {input1.Id}, useID={_Output.UseID}, payload={_Payload.Length}, device={_Output.Device.DevicePath}, payloadHex={Convert.ToHexString(_Payload)}", nameof(Logger), nameof(Logger.Write), 78);
+                        Logger.Write($"HID Report {_Attempt}: probing {state.Id}, useID={_Output.UseID}, payload={_Payload.Length}, device={_Output.Device.DevicePath}, payloadHex={Convert.ToHexString(_Payload)}", nameof(Logger), nameof(Logger.Write), 78);
                         _Stream.Write(_Payload, 0, _Payload.Length);
                     }
                     finally
@@ -218,14 +218,14 @@ public sealed class HidBatteryProvider : IBatteryProvider
                 _Probes,
                 _Candidates,
                 () => _SearchStopwatch.ElapsedMilliseconds,
-                () => ThrowIfCancelled(input2),
-                input2,
+                () => ThrowIfCancelled(cancellationToken),
+                cancellationToken,
                 (_IsWrite, _Index, _Error) =>
                 {
                     // For native errors the Win32 code is logged, because it is more specific than
                     // the HResult.
                     var _Code = _Error is Win32Exception _Native ? _Native.NativeErrorCode : _Error.HResult;
-                    Logger.Warning($"HID Report {_Attempt}: {(_IsWrite ? "write" : "read")} failed for {input1.Id}, device={(_IsWrite ? _Outputs[_Index].Device.DevicePath : _InputStreams[_Index].Device.DevicePath)}, code={_Code}, message={_Error.Message}", nameof(Logger), nameof(Logger.Warning), 93);
+                    Logger.Warning($"HID Report {_Attempt}: {(_IsWrite ? "write" : "read")} failed for {state.Id}, device={(_IsWrite ? _Outputs[_Index].Device.DevicePath : _InputStreams[_Index].Device.DevicePath)}, code={_Code}, message={_Error.Message}", nameof(Logger), nameof(Logger.Warning), 93);
                 },
                 (_Index, _Buffer, _Reading, _Offset, _Source) =>
                 {
@@ -238,17 +238,17 @@ public sealed class HidBatteryProvider : IBatteryProvider
                     // buffer reaches that far.
                     var _Battery = _Value && _Buffer.Length > _Offset + 25 ? _Buffer[_Offset + 25].ToString("D2") : "n/a";
                     // A negative reading is logged as -1 with charging false.
-                    Logger.Write($"HID Report {_Attempt}: captured {input1.Id}, read={_ResponsesCaptured}, device={_InputStreams[_Index].Device.DevicePath}, payload={_Buffer.Length}, hex={_Hex}, offset={_Offset}, battery={_Battery}, value={(_Reading < 0 ? -1 : _Reading & 0xFF)}, charging={_Reading >= 0 && (_Reading & 0x100) != 0}, source={_Source}", nameof(Logger), nameof(Logger.Write), 100);
+                    Logger.Write($"HID Report {_Attempt}: captured {state.Id}, read={_ResponsesCaptured}, device={_InputStreams[_Index].Device.DevicePath}, payload={_Buffer.Length}, hex={_Hex}, offset={_Offset}, battery={_Battery}, value={(_Reading < 0 ? -1 : _Reading & 0xFF)}, charging={_Reading >= 0 && (_Reading & 0x100) != 0}, source={_Source}", nameof(Logger), nameof(Logger.Write), 100);
                 },
                 out var _MatchedProbe,
                 out var _MatchedResponse,
-                out output);
+                out reading);
             if (_Found)
             {
                 // The endpoint pair that answered is remembered so the next refresh tries it
                 // first.
-                input1.OutputPath = _Outputs[_MatchedProbe].Device.DevicePath;
-                input1.InputPath = _InputStreams[_MatchedResponse].Device.DevicePath;
+                state.OutputPath = _Outputs[_MatchedProbe].Device.DevicePath;
+                state.InputPath = _InputStreams[_MatchedResponse].Device.DevicePath;
             }
             else
                 Logger.Write($"HID Report {_Attempt}: no valid response, wrote={_MatchedProbe >= 0}, captured={_ResponsesCaptured}, time={_SearchStopwatch.ElapsedMilliseconds}", nameof(Logger), nameof(Logger.Write), 103);
