@@ -525,7 +525,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         }
         var context = new ClearEntriesContext();
         // Duplicates between the configured sources and the fixed three are not removed.
-        context.sources = ((IEnumerable<DeviceSource>)pluginPolicies.BluetoothSources)
+        context.sources = pluginPolicies.BluetoothSources
             .Concat(new[] { DeviceSource.Classic, DeviceSource.Ble, DeviceSource.AirPods })
             .ToArray();
         RemoveEntriesBySources(context.sources);

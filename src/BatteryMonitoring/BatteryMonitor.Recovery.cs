@@ -242,7 +242,7 @@ public sealed partial class BatteryMonitor
 
         Logger.Debug($"{StringTable.GetCachedString12401()}{providerId}{StringTable.GetString3906()}{enable}{StringTable.GetCachedString12402()}{addonEntitlement.IsPurchased}");
 
-        var plugin = ((IEnumerable<PluginBase>)plugins).FirstOrDefault(p => p.Metadata.Id == providerId);
+        var plugin = plugins.FirstOrDefault(p => p.Metadata.Id == providerId);
         if (plugin == null)
         {
             return (false, StringTable.GetCachedString12404());

@@ -54,7 +54,7 @@ namespace BatteryPlugins
         private readonly SemaphoreSlim _scanLock = new SemaphoreSlim(1,1);
         private readonly Dictionary<string, DeviceBinding> _deviceProfiles = new Dictionary<string, DeviceBinding>(StringComparer.OrdinalIgnoreCase);
         public Task StartScanAsync(IBatteryProviderContext context, CancellationToken cancellationToken)=>ScanAndFetchBatteryAsync(context, default, cancellationToken);
-        public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)=>ScanAndFetchBatteryAsync(context, new int?(batteryRound), cancellationToken);
+        public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)=>ScanAndFetchBatteryAsync(context, batteryRound, cancellationToken);
         /// <summary>
         /// A null batteryRound means a plain scan. A value means a report request, and that value is
         /// passed to the host after each device that gets refreshed.

@@ -52,7 +52,7 @@ internal sealed class BatteryProvider : IBatteryProvider
 
         await DiscoverAsync(
             context,
-            (int?)level,
+            level,
             cancellationToken)
             .ConfigureAwait(false);
     }

@@ -52,7 +52,7 @@ public sealed class KeychronBatteryProvider : IBatteryProvider
 
     public Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken ct)
     {
-        return PollAsync(context, (int?)batteryRound, ct);
+        return PollAsync(context, batteryRound, ct);
     }
 
     private async Task PollAsync(

@@ -61,7 +61,7 @@ public sealed class CachedBatteryProvider : EasyBluetooth.Services.Providers.IBa
     /// </summary>
     public Task ReportValueAsync(EasyBluetooth.Services.Providers.IBatteryProviderContext context, int level, CancellationToken cancellationToken)
     {
-        return RefreshAsync(context, new int?(level), cancellationToken);
+        return RefreshAsync(context, level, cancellationToken);
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ public sealed class HidBatteryProvider4 : IBatteryProvider
     public async Task ReportValueAsync(IBatteryProviderContext context, int batteryRound, CancellationToken cancellationToken)
     {
         _context = context;
-        await RefreshAsync(context, (int?)batteryRound, cancellationToken).ConfigureAwait(false);
+        await RefreshAsync(context, batteryRound, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task RefreshAsync(IBatteryProviderContext context, int? batteryRound, CancellationToken cancellationToken)
