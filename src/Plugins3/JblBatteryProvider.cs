@@ -267,8 +267,8 @@ public sealed class JblBatteryProvider : IBatteryProvider
     private static string RoleKey(DeviceDescriptor d, string role) =>
         d.Model.Is950 ? role : d.Model.ProductId.ToString(StringTable.ProductIdFormat()) + StringTable.PhysicalKeySeparator() + role;
 
-    private static string DeviceName(DeviceProfile2 m, string r) =>
-        m.Name + (r == StringTable.RoleLeft() ? StringTable.NameLeftSuffix() : r == StringTable.RoleRight() ? StringTable.NameRightSuffix() : StringTable.NoSuffix());
+    private static string DeviceName(DeviceProfile2 model, string role) =>
+        model.Name + (role == StringTable.RoleLeft() ? StringTable.NameLeftSuffix() : role == StringTable.RoleRight() ? StringTable.NameRightSuffix() : StringTable.NoSuffix());
 
     private sealed class DeviceEntry
     {
