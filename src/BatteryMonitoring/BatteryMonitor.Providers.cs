@@ -25,7 +25,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         {
             // Applies the "Second" predicate set, which differs from the one used in
             // GetProviderBluetoothFirst, so the middle group orders differently there.
-            foreach (var provider in PredicateSorter.ApplyFivePriorities(batteryProviders, DelegateCache.Instance.IsRFProviderSecond, DelegateCache.Instance.IsQProviderSecond, DelegateCache.Instance.IsFProviderSecond, DelegateCache.Instance.IsBProviderSecond).OrderBy(DelegateCache.Instance.OrderByQLinkSecond))
+            foreach (var provider in PredicateSorter.ApplyFivePriorities(batteryProviders, DelegateCache.Instance.IsXboxProviderSecond, DelegateCache.Instance.IsBleGattProviderSecond, DelegateCache.Instance.IsAirPodsProviderSecond, DelegateCache.Instance.IsContextualProviderSecond).OrderBy(DelegateCache.Instance.KeepGroupedOrderSecond))
             {
                 // Primary and Bluetooth providers are yielded by the outer loops, so they are
                 // skipped here to avoid yielding them twice.
@@ -51,7 +51,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
             if (provider is BatteryProvider) yield return provider;
         }
 
-        foreach (var provider in PredicateSorter.ApplyFivePriorities(batteryProviders, DelegateCache.Instance.IsRFProvider, DelegateCache.Instance.IsQProvider, DelegateCache.Instance.IsFProvider, DelegateCache.Instance.IsBProvider).OrderBy(DelegateCache.Instance.OrderByQLinkMember))
+        foreach (var provider in PredicateSorter.ApplyFivePriorities(batteryProviders, DelegateCache.Instance.IsXboxProvider, DelegateCache.Instance.IsBleGattProvider, DelegateCache.Instance.IsAirPodsProvider, DelegateCache.Instance.IsContextualProvider).OrderBy(DelegateCache.Instance.KeepGroupedOrder))
         {
             // Skips providers already yielded by the two loops above so each provider appears
             // once.

@@ -574,17 +574,17 @@ public sealed partial class BatteryMonitor
     {
         public static readonly DelegateCache Instance = new();
 
-        internal bool IsRFProvider(IBatteryProvider provider) => provider is XboxBatteryProvider;
-        internal bool IsQProvider(IBatteryProvider provider) => provider is BluetoothBatteryProvider2;
-        internal bool IsFProvider(IBatteryProvider provider) => provider is BluetoothBatteryProvider;
-        internal bool IsBProvider(IBatteryProvider provider) => provider is IContextualBatteryProvider;
-        internal int OrderByQLinkMember(IBatteryProvider provider) => 0;
+        internal bool IsXboxProvider(IBatteryProvider provider) => provider is XboxBatteryProvider;
+        internal bool IsBleGattProvider(IBatteryProvider provider) => provider is BluetoothBatteryProvider2;
+        internal bool IsAirPodsProvider(IBatteryProvider provider) => provider is BluetoothBatteryProvider;
+        internal bool IsContextualProvider(IBatteryProvider provider) => provider is IContextualBatteryProvider;
+        internal int KeepGroupedOrder(IBatteryProvider provider) => 0;
 
-        internal bool IsRFProviderSecond(IBatteryProvider provider) => IsRFProvider(provider);
-        internal bool IsQProviderSecond(IBatteryProvider provider) => IsQProvider(provider);
-        internal bool IsFProviderSecond(IBatteryProvider provider) => IsFProvider(provider);
-        internal bool IsBProviderSecond(IBatteryProvider provider) => IsBProvider(provider);
-        internal int OrderByQLinkSecond(IBatteryProvider provider) => 0;
+        internal bool IsXboxProviderSecond(IBatteryProvider provider) => IsXboxProvider(provider);
+        internal bool IsBleGattProviderSecond(IBatteryProvider provider) => IsBleGattProvider(provider);
+        internal bool IsAirPodsProviderSecond(IBatteryProvider provider) => IsAirPodsProvider(provider);
+        internal bool IsContextualProviderSecond(IBatteryProvider provider) => IsContextualProvider(provider);
+        internal int KeepGroupedOrderSecond(IBatteryProvider provider) => 0;
 
         internal bool IsRadioOn(Radio radio) => radio.State == RadioState.On;
     }
