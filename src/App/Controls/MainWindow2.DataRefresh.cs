@@ -8,7 +8,7 @@ using Localization2;
 
 namespace App.Controls;
 
-// The hand-written members, moved here from beside the XAML-compiler output in MainWindow.2.xaml.cs
+// The hand-written members, moved here from beside the XAML-compiler output in MainWindow2.XamlConnect.cs
 // (that file stays out of the build; the XAML is compiled instead).
 public sealed partial class MainWindow2
 {
