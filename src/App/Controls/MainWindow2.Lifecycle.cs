@@ -229,13 +229,13 @@ namespace App.Controls
         {
             try
             {
-                if (sender is DeviceCard dd && dd.Device != null)
+                if (sender is DeviceCard card && card.Device != null)
                 {
-                    selectedDevice = dd.Device;
+                    selectedDevice = card.Device;
                     // The index is taken now and compared in OnDrop. If the collection changes
                     // during the drag, the stored index may no longer point at this device.
-                    dragSourceIndex = ViewModel.Devices.IndexOf(dd.Device);
-                    e.Data.SetData(StringTable.mY(), dd.Device.DeviceId ?? dd.Device.Name ?? StringTable.hx());
+                    dragSourceIndex = ViewModel.Devices.IndexOf(card.Device);
+                    e.Data.SetData(StringTable.mY(), card.Device.DeviceId ?? card.Device.Name ?? StringTable.hx());
                     // Starts a timeout that clears the drag state if no drop ever arrives, for
                     // example when the drag is cancelled outside the window.
                     BeginDragIndicator();
@@ -332,9 +332,9 @@ namespace App.Controls
             {
                 UIElement child = dragDropPanel.Children[i];
                 DeviceCard? dashItem = null;
-                if (child is DeviceCard dd)
+                if (child is DeviceCard card)
                 {
-                    dashItem = dd;
+                    dashItem = card;
                 }
                 else if (child is Microsoft.UI.Xaml.Controls.ContentPresenter cp)
                 {

@@ -259,11 +259,11 @@ public sealed partial class MainWindow2 : Window, IDisposable
     this.DispatcherQueue.TryEnqueue(new DispatcherQueueHandler(this.ApplyResourceStyles));
   }
 
-  private System.Drawing.Icon CreateTrayIcon(int af)
+  private System.Drawing.Icon CreateTrayIcon(int level)
   {
     TrayIconModel activeConfig = TrayIconRenderer.ActiveConfig;
     int num = activeConfig?.UseCustomTrayIcon == true && activeConfig.Style != TrayIconStyle.Modern ? Math.Max(16, (int) Math.Round(16.0 * this.GetScaleFactor())) : 32;
-    return new TrayIconRenderer(activeConfig, this.UsesDarkTheme()).CreateIcon(af, num);
+    return new TrayIconRenderer(activeConfig, this.UsesDarkTheme()).CreateIcon(level, num);
   }
 
   public void RefreshBatteryStatus()
@@ -387,18 +387,18 @@ public sealed partial class MainWindow2 : Window, IDisposable
     WindowDetacher.Detach((Window) this);
   }
 
-  private void OpenAbout(AboutWindowSection af) => EasyBluetooth.App.Current.ShowAbout(af);
+  private void OpenAbout(AboutWindowSection section) => EasyBluetooth.App.Current.ShowAbout(section);
 
   private void ShowFeedback() => EasyBluetooth.App.Current.ShowFeedback();
 
-  private void MinimizeWindow(object af, RoutedEventArgs ag)
+  private void MinimizeWindow(object sender, RoutedEventArgs e)
   {
     if (!(this.appWindow.Presenter is OverlappedPresenter presenter))
       return;
     presenter.Minimize();
   }
 
-  private void ToggleMaximize(object af, RoutedEventArgs ag)
+  private void ToggleMaximize(object sender, RoutedEventArgs e)
   {
     if (!(this.appWindow.Presenter is OverlappedPresenter presenter))
       return;
@@ -408,29 +408,29 @@ public sealed partial class MainWindow2 : Window, IDisposable
       presenter.Maximize();
   }
 
-  private void ShowStatusNotice(object af, RoutedEventArgs ag) => this.HideWithReason(StringTable.OB());
+  private void ShowStatusNotice(object sender, RoutedEventArgs e) => this.HideWithReason(StringTable.OB());
 
-  private T FindNamedChild<T>(DependencyObject af, string ag) where T : FrameworkElement
+  private T FindNamedChild<T>(DependencyObject parent, string name) where T : FrameworkElement
   {
-    int childrenCount = VisualTreeHelper.GetChildrenCount(af);
+    int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
     for (int childIndex = 0; childIndex < childrenCount; ++childIndex)
     {
-      DependencyObject child = VisualTreeHelper.GetChild(af, childIndex);
-      if (child is T frameworkElement && frameworkElement.Name == ag)
+      DependencyObject child = VisualTreeHelper.GetChild(parent, childIndex);
+      if (child is T frameworkElement && frameworkElement.Name == name)
         return frameworkElement;
-      T obj = this.FindNamedChild<T>(child, ag);
+      T obj = this.FindNamedChild<T>(child, name);
       if ((FrameworkElement) obj != (FrameworkElement) null)
         return obj;
     }
     return default (T);
   }
 
-  private T FindFirstChild<T>(DependencyObject af) where T : DependencyObject
+  private T FindFirstChild<T>(DependencyObject parent) where T : DependencyObject
   {
-    int childrenCount = VisualTreeHelper.GetChildrenCount(af);
+    int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
     for (int childIndex = 0; childIndex < childrenCount; ++childIndex)
     {
-      DependencyObject child = VisualTreeHelper.GetChild(af, childIndex);
+      DependencyObject child = VisualTreeHelper.GetChild(parent, childIndex);
       if (child is T obj1)
         return obj1;
       T obj2 = this.FindFirstChild<T>(child);

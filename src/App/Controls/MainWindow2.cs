@@ -187,21 +187,21 @@ namespace App.Controls
             global::EasyBluetooth.App.Current.PluginGuide.AttachWindow(this);
         }
 
-        internal void SetGuideVisibility(bool af, bool ag)
+        internal void SetGuideVisibility(bool showGuideBorder, bool showDetailsBorder)
         {
-            pluginGuideBorder.Visibility = af ? Visibility.Visible : Visibility.Collapsed;
-            detailsBorder.Visibility = ag ? Visibility.Visible : Visibility.Collapsed;
+            pluginGuideBorder.Visibility = showGuideBorder ? Visibility.Visible : Visibility.Collapsed;
+            detailsBorder.Visibility = showDetailsBorder ? Visibility.Visible : Visibility.Collapsed;
             // The guide card moves to row 0 when the details border is shown, and to row 2
             // otherwise.
-            Grid.SetRow(pluginGuideCard, ag ? 0 : 2);
+            Grid.SetRow(pluginGuideCard, showDetailsBorder ? 0 : 2);
         }
 
-        private void OnGuideActionClick(object af, RoutedEventArgs ag)
+        private void OnGuideActionClick(object sender, RoutedEventArgs e)
         {
             // The invitation source depends on which button raised the click: the guide action
             // button or any other sender.
             global::EasyBluetooth.App.Current.PluginGuide.StartInvitation(
-                af == (object)guideActionButton
+                sender == (object)guideActionButton
                     ? StringTable.Mx()
                     : StringTable.MX());
         }
@@ -218,11 +218,11 @@ namespace App.Controls
         /// <summary>获取进程私有内存(MB) / Get process private memory (MB)</summary>
         private static long GetPrivateMemoryMb()
         {
-            using (System.Diagnostics.Process af = System.Diagnostics.Process.GetCurrentProcess())
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess())
             {
                 // The value is truncated to whole megabytes by integer division, so anything under
                 // 1 MB reports as 0.
-                return af.PrivateMemorySize64 / 1024L / 1024L;
+                return process.PrivateMemorySize64 / 1024L / 1024L;
             }
         }
 
@@ -235,9 +235,9 @@ namespace App.Controls
                 return 1.0;
             }
 
-            uint af = DpiHelper.GetDpiForWindow(windowHandle);
+            uint dpi = DpiHelper.GetDpiForWindow(windowHandle);
             // The scale is relative to 96 DPI. For example, 144 DPI gives 1.5.
-            return af / 96.0;
+            return dpi / 96.0;
         }
 
         private void AttachGuideSizeHandler()
@@ -253,7 +253,7 @@ namespace App.Controls
             this.ScheduleWindowResize(StringTable.MY());
         }
 
-        private void OnContentSizeChanged(object af, SizeChangedEventArgs ag)
+        private void OnContentSizeChanged(object sender, SizeChangedEventArgs e)
         {
             this.ScheduleWindowResize(StringTable.My());
         }
@@ -284,7 +284,7 @@ namespace App.Controls
             pollTimer.Start();
         }
 
-        private void OnResizeDebounceTick(object sender, object af)
+        private void OnResizeDebounceTick(object sender, object e)
         {
             // The timer is stopped before resizing so the work runs once per burst. The resize
             // itself may schedule the timer again through GetMinimumWindowSize.
@@ -292,35 +292,35 @@ namespace App.Controls
             this.ResizeWindowToContent(pendingStatusMessage);
         }
 
-        private void ResizeWindowToContent(string af)
+        private void ResizeWindowToContent(string stage)
         {
             try
             {
                 // 优先使用实测布局宽度，首次布局前回落到样式最小宽度 / Prefer measured width, fall back to style MinWidth before layout
-                double ag = GetElementWidth(headerPanel);
-                double ah = GetElementWidth(bodyPanel);
-                double ai = GetElementWidth(footerPanel);
-                double aj = GetTitleBarRightInset();
+                double headerWidth = GetElementWidth(headerPanel);
+                double bodyWidth = GetElementWidth(bodyPanel);
+                double footerWidth = GetElementWidth(footerPanel);
+                double titleBarInset = GetTitleBarRightInset();
                 // Total width is header + body + footer + 56 DIP of fixed padding + the title bar
                 // caption inset + 8, rounded up. Example: 120 + 200 + 100 + 56 + 138 + 8 = 622.
-                double ak = Math.Ceiling(ag + ah + ai + 56 + aj + 8);
+                double totalWidth = Math.Ceiling(headerWidth + bodyWidth + footerWidth + 56 + titleBarInset + 8);
                 // The result never drops below MinWindowWidth, which is 520 DIP. It stays in DIP
                 // until GetMinimumWindowSize scales it.
-                int al = (int)Math.Max(MinWindowWidth, ak);
+                int newWidth = (int)Math.Max(MinWindowWidth, totalWidth);
                 // If the width is unchanged, the method returns early, so the window is not
                 // touched and nothing is logged.
-                if (al == defaultWidth)
+                if (newWidth == defaultWidth)
                 {
                     return;
                 }
 
-                defaultWidth = al;
+                defaultWidth = newWidth;
                 global::EasyBluetooth.Services.Logger.Info(
-                    $"{StringTable.MZ()}{defaultWidth}{StringTable.Mz()}{ag.ToString(StringTable.mA())}{StringTable.ma()}{ah.ToString(StringTable.mA())}{StringTable.mB()}{ai.ToString(StringTable.mA())}{StringTable.mb()}{aj.ToString(StringTable.mA())}{StringTable.mC()}{af}",
+                    $"{StringTable.MZ()}{defaultWidth}{StringTable.Mz()}{headerWidth.ToString(StringTable.mA())}{StringTable.ma()}{bodyWidth.ToString(StringTable.mA())}{StringTable.mB()}{footerWidth.ToString(StringTable.mA())}{StringTable.mb()}{titleBarInset.ToString(StringTable.mA())}{StringTable.mC()}{stage}",
                     StringTable.mc(), StringTable.mD(), 238);
                 // 布局稳定 → 调整窗口尺寸
                 // Layout stable → adjust window size
-                this.EnsureWindowMinimumSize(af);
+                this.EnsureWindowMinimumSize(stage);
             }
             catch (Exception ex)
             {
@@ -328,7 +328,7 @@ namespace App.Controls
             }
         }
 
-        private void EnsureWindowMinimumSize(string af)
+        private void EnsureWindowMinimumSize(string stage)
         {
             if (appWindow == null)
             {
@@ -344,24 +344,24 @@ namespace App.Controls
                     return;
                 }
 
-                var (ah, ai) = GetMinimumWindowSize();
+                var (minWidth, minHeight) = GetMinimumWindowSize();
 
                 var size = appWindow.Size;
                 // The window only ever grows to reach the minimum. A window that is already larger
                 // keeps its size.
-                int ak = Math.Max(size.Width, ah);
-                int al = Math.Max(size.Height, ai);
+                int newWidth = Math.Max(size.Width, minWidth);
+                int newHeight = Math.Max(size.Height, minHeight);
 
                 // If the window already meets the minimum, it is not resized and no log entry is
                 // written.
-                if (ak == size.Width && al == size.Height)
+                if (newWidth == size.Width && newHeight == size.Height)
                 {
                     return;
                 }
 
-                appWindow.Resize(new SizeInt32(ak, al));
+                appWindow.Resize(new SizeInt32(newWidth, newHeight));
                 global::EasyBluetooth.Services.Logger.Info(
-                    $"{StringTable.mE()}{size.Width}{StringTable.StringAt609()}{size.Height}{StringTable.Kd()}{ak}{StringTable.StringAt609()}{al}{StringTable.mC()}{af}",
+                    $"{StringTable.mE()}{size.Width}{StringTable.StringAt609()}{size.Height}{StringTable.Kd()}{newWidth}{StringTable.StringAt609()}{newHeight}{StringTable.mC()}{stage}",
                     StringTable.me(), StringTable.mD(), 274);
             }
             catch (Exception ex)
@@ -373,33 +373,33 @@ namespace App.Controls
         /// <summary>
         /// 获取元素实际宽度(含外边距) / Get element's actual width (including margin)
         /// </summary>
-        /// <param name="af">待测量元素 / Element for width measurement</param>
+        /// <param name="element">待测量元素 / Element for width measurement</param>
         /// <returns>实际宽度(DIP) / Actual width (DIP)</returns>
-        private static double GetElementWidth(FrameworkElement af)
+        private static double GetElementWidth(FrameworkElement element)
         {
-            if (af == null)
+            if (element == null)
             {
                 return 0;
             }
 
             // A measured width includes the margins. The fallbacks below do not add the margins
             // again.
-            double ag = af.ActualWidth + af.Margin.Left + af.Margin.Right;
-            if (af.ActualWidth > 0)
+            double measuredWidth = element.ActualWidth + element.Margin.Left + element.Margin.Right;
+            if (element.ActualWidth > 0)
             {
-                return ag;
+                return measuredWidth;
             }
 
             // 首次布局 Actual==0 时回落到期望宽度或样式宽度 / Fall back to desired or style width when Actual==0 on first layout
-            af.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
-            if (af.DesiredSize.Width > 0)
+            element.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
+            if (element.DesiredSize.Width > 0)
             {
-                return af.DesiredSize.Width;
+                return element.DesiredSize.Width;
             }
 
             // If measuring also gives 0, MinWidth is used. By the usual XAML default, an unset
             // MinWidth is 0.
-            return af.MinWidth;
+            return element.MinWidth;
         }
 
         /// <summary>标题栏右侧保留宽度(DIP) / Title bar right inset (DIP)</summary>
@@ -412,17 +412,17 @@ namespace App.Controls
                     return 0;
                 }
 
-                double af = GetScaleFactor();
+                double scale = GetScaleFactor();
                 // A zero or negative scale would make the division fail or flip its sign, so 1 is
                 // used instead.
-                if (af <= 0)
+                if (scale <= 0)
                 {
-                    af = 1;
+                    scale = 1;
                 }
 
                 // RightInset is in physical pixels. Dividing by the scale turns it into DIP to
                 // match the panel widths, for example 207 px at 1.5 gives 138 DIP.
-                return appWindow.TitleBar.RightInset / af;
+                return appWindow.TitleBar.RightInset / scale;
             }
             catch
             {
@@ -433,62 +433,62 @@ namespace App.Controls
         /// <summary>当前 DPI 下的最小窗口尺寸(物理像素) / Minimum window size at current DPI (physical pixels)</summary>
         private (int, int) GetMinimumWindowSize()
         {
-            uint af = windowHandle == nint.Zero ? 96u : DpiHelper.GetDpiForWindow(windowHandle);
-            double ag = af / 96.0;
+            uint dpi = windowHandle == nint.Zero ? 96u : DpiHelper.GetDpiForWindow(windowHandle);
+            double scale = dpi / 96.0;
             // A DPI change since the last call requests a fresh width pass, because defaultWidth
             // is in DIP and the measured panel widths can change with scaling. The size returned
             // now still uses the old defaultWidth.
-            if (af != defaultDpi)
+            if (dpi != defaultDpi)
             {
-                defaultDpi = af;
+                defaultDpi = dpi;
                 this.ScheduleWindowResize(StringTable.mf());
             }
 
             // The width is the content-derived defaultWidth scaled by DPI, then raised to
             // MinWindowHeight; the height uses BaseInsetOffset, which is 0, so the minimum height
             // is always 0. Example: defaultWidth 600 at 144 DPI gives max(900, 700) = 900 by 0.
-            int ah = Math.Max((int)Math.Round(defaultWidth * ag), MinWindowHeight);
-            int ai = (int)Math.Round(BaseInsetOffset * ag);
+            int minWidth = Math.Max((int)Math.Round(defaultWidth * scale), MinWindowHeight);
+            int minHeight = (int)Math.Round(BaseInsetOffset * scale);
             global::EasyBluetooth.Services.Logger.Info(
-                $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{ag.ToString(StringTable.mH())}{StringTable.mh()}{ah}{StringTable.StringAt609()}{ai}",
+                $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{scale.ToString(StringTable.mH())}{StringTable.mh()}{minWidth}{StringTable.StringAt609()}{minHeight}",
                 StringTable.mI(), StringTable.mD(), 348);
-            return (ah, ai);
+            return (minWidth, minHeight);
         }
 
         private (int, int) GetGuideSize()
         {
-            double af = GetScaleFactor();
+            double scale = GetScaleFactor();
             // The guide size is a fixed 700×700 DIP converted to physical pixels. At 1.5 scale
             // this is 1050×1050.
-            int ag = (int)Math.Round(700 * af);
-            int ah = (int)Math.Round(700 * af);
+            int width = (int)Math.Round(700 * scale);
+            int height = (int)Math.Round(700 * scale);
             global::EasyBluetooth.Services.Logger.Info(
-                $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{af.ToString(StringTable.mH())}{StringTable.mi()}{ag}{StringTable.StringAt609()}{ah}",
+                $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{scale.ToString(StringTable.mH())}{StringTable.mi()}{width}{StringTable.StringAt609()}{height}",
                 StringTable.mJ(), StringTable.mD(), 367);
-            return (ag, ah);
+            return (width, height);
         }
 
-        private unsafe nint HandleWindowMessage(nint af, int ag, nint ah, nint ai, ref bool aj)
+        private unsafe nint HandleWindowMessage(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
         {
             // The backdrop controller sees every message first, including ones that are later
             // consumed as hotkeys.
-            backdropController?.HandleWindowMessage(ag, ah, ai);
+            backdropController?.HandleWindowMessage(msg, wParam, lParam);
             // A hotkey message is marked handled and answered with zero, so WM_GETMINMAXINFO
             // handling below never runs for it.
-            if (messageFilter?.HandleHotkeyMessage(ag, ah) ?? false)
+            if (messageFilter?.HandleHotkeyMessage(msg, wParam) ?? false)
             {
-                aj = true;
+                handled = true;
                 return IntPtr.Zero;
             }
 
             // WM_GETMINMAXINFO：写入最小跟踪尺寸 / Write minimum tracking size
-            if (ag == 36)
+            if (msg == 36)
             {
-                var (ak, al) = GetMinimumWindowSize();
-                DpiHelper.MinMaxInfo* am = (DpiHelper.MinMaxInfo*)ai;
-                am->ptMinTrackSize.X = ak;
-                am->ptMinTrackSize.Y = al;
-                aj = true;
+                var (minWidth, minHeight) = GetMinimumWindowSize();
+                DpiHelper.MinMaxInfo* minMaxInfo = (DpiHelper.MinMaxInfo*)lParam;
+                minMaxInfo->ptMinTrackSize.X = minWidth;
+                minMaxInfo->ptMinTrackSize.Y = minHeight;
+                handled = true;
             }
 
             return IntPtr.Zero;
@@ -511,9 +511,9 @@ namespace App.Controls
                 subclassProc = new SubclassNative.SubclassProc(this.WindowProc);
 
                 // 安装窗口子类过程 / Install window subclass procedure
-                nint af = SubclassNative.SetWindowSubclass(windowHandle, subclassProc, IntPtr.Zero, IntPtr.Zero);
+                nint installed = SubclassNative.SetWindowSubclass(windowHandle, subclassProc, IntPtr.Zero, IntPtr.Zero);
 
-                if (af != 0)
+                if (installed != 0)
                 {
                     global::EasyBluetooth.Services.Logger.Info(StringTable.mj(), StringTable.mK(), StringTable.mD(), 428);
                 }
@@ -532,7 +532,7 @@ namespace App.Controls
         /// 应用窗口尺寸 / Apply window size
         /// 不低于当前 DPI 下的最小尺寸 / Never below the minimum size at the current DPI
         /// </summary>
-        internal void ResizeWindow(int af, int ag, bool ah)
+        internal void ResizeWindow(int width, int height, bool usedSavedSize)
         {
             if (appWindow == null)
             {
@@ -547,24 +547,24 @@ namespace App.Controls
             {
                 // The content width is recalculated first so that the minimum below reflects the
                 // current panels, not a stale defaultWidth.
-                this.ResizeWindowToContent(ah ? StringTable.mM() : StringTable.ml());
+                this.ResizeWindowToContent(usedSavedSize ? StringTable.mM() : StringTable.ml());
 
-                var (ai, aj) = this.GetMinimumWindowSize();
+                var (minWidth, minHeight) = this.GetMinimumWindowSize();
                 // The requested size is raised to at least the DPI minimum. It is logged only when
                 // it was raised.
-                int ak = Math.Max(af, ai);
-                int al = Math.Max(ag, aj);
+                int newWidth = Math.Max(width, minWidth);
+                int newHeight = Math.Max(height, minHeight);
 
-                if (ak != af || al != ag)
+                if (newWidth != width || newHeight != height)
                 {
                     global::EasyBluetooth.Services.Logger.Info(
-                        $"{StringTable.mm()}{af}{StringTable.StringAt609()}{ag}{StringTable.mN()}{ai}{StringTable.StringAt609()}{aj}{StringTable.mn()}{ak}{StringTable.StringAt609()}{al}",
+                        $"{StringTable.mm()}{width}{StringTable.StringAt609()}{height}{StringTable.mN()}{minWidth}{StringTable.StringAt609()}{minHeight}{StringTable.mn()}{newWidth}{StringTable.StringAt609()}{newHeight}",
                         StringTable.mO(), StringTable.mD(), 459);
                 }
 
-                appWindow.Resize(new SizeInt32(ak, al));
+                appWindow.Resize(new SizeInt32(newWidth, newHeight));
                 global::EasyBluetooth.Services.Logger.Info(
-                    $"{StringTable.mo()}{ak}{StringTable.StringAt609()}{al}{StringTable.StringAt610()}{(ah ? StringTable.StringAt612() : StringTable.StringAt611())}",
+                    $"{StringTable.mo()}{newWidth}{StringTable.StringAt609()}{newHeight}{StringTable.StringAt610()}{(usedSavedSize ? StringTable.StringAt612() : StringTable.StringAt611())}",
                     StringTable.mO(), StringTable.mD(), 463);
             }
             catch (Exception ex)
