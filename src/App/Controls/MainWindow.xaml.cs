@@ -245,7 +245,7 @@ public sealed partial class MainWindow2 : Window
 
             // Every call made here is paired with the call in the finally block, so the pair stays
             // balanced even when resizing or moving throws.
-            overlayHost?.a();
+            windowStateManager?.a();
 
             try
             {
@@ -350,7 +350,7 @@ public sealed partial class MainWindow2 : Window
             }
             finally
             {
-                overlayHost?.B();
+                windowStateManager?.B();
                 Logger.Info(StringTable.NQ(), StringTable.NM(), StringTable.mD());
             }
 
@@ -449,7 +449,7 @@ public sealed partial class MainWindow2 : Window
 
     private bool TryApplyTheme()
     {
-        bool applied = BackdropHelper.TrySetAcrylicBackdrop(this, ThemeService.CurrentSkin, ref titleBarHelper, ref acrylicController, ref backdropConfiguration);
+        bool applied = BackdropHelper.TrySetAcrylicBackdrop(this, ThemeService.CurrentSkin, ref dispatcherInitializer, ref acrylicController, ref backdropConfiguration);
         if (!applied)
         {
             Logger.Warn(StringTable.Ns(), StringTable.NT(), StringTable.mD());
@@ -470,7 +470,7 @@ public sealed partial class MainWindow2 : Window
         global::EasyBluetooth.App.Current.PluginGuide.HideIfIdle();
         try
         {
-            overlayHost?.A(false);
+            windowStateManager?.A(false);
             appWindow?.Hide();
             // Set only after Hide succeeds, so the next placement call re-applies size and
             // position only for a real hide.

@@ -233,7 +233,7 @@ namespace App.Controls{
         private void UpdateTrayIcon(int level)
         {
             if (trayIcon == null) return;
-            bool showBattery = deviceStatusMonitor?.IsDisplayingBattery ?? false;
+            bool showBattery = trayController?.IsDisplayingBattery ?? false;
             if (showBattery && isBatteryIconShown) return;
 
             Icon newIcon = showBattery ? LoadEmbeddedIcon() : this.CreateTrayIcon(level);
@@ -279,11 +279,11 @@ namespace App.Controls{
                 // Handlers are attached only when the monitor is first resolved, so calling this
                 // again does not subscribe twice. The TaskbarIcon itself is still created anew on
                 // each call.
-                if (deviceStatusMonitor == null)
+                if (trayController == null)
                 {
-                    deviceStatusMonitor = global::EasyBluetooth.App.Current.Services.GetRequiredService<TrayController>();
-                    deviceStatusMonitor.ActivationChanged += OnActivationChanged;
-                    deviceStatusMonitor.BatteryDisplayChanged += OnBatteryDisplayChanged;
+                    trayController = global::EasyBluetooth.App.Current.Services.GetRequiredService<TrayController>();
+                    trayController.ActivationChanged += OnActivationChanged;
+                    trayController.BatteryDisplayChanged += OnBatteryDisplayChanged;
                 }
 
                 trayIcon = new TaskbarIcon
@@ -338,22 +338,22 @@ namespace App.Controls{
             Storyboard.SetTarget(collapseSpin, collapseRotate);
             Storyboard.SetTargetProperty(collapseSpin, Localization.StringTable.nM());
 
-            fadeStoryboard = new Storyboard();
-            fadeStoryboard.Children.Add(expandSpin);
-            fadeStoryboard.Children.Add(collapseSpin);
+            spinStoryboard = new Storyboard();
+            spinStoryboard.Children.Add(expandSpin);
+            spinStoryboard.Children.Add(collapseSpin);
         }
 
         private void SetSpinning(bool isSpinning)
         {
             if (isSpinning)
             {
-                fadeStoryboard?.Begin();
+                spinStoryboard?.Begin();
             }
             else
             {
                 // Stopping leaves the rotation where it was, so the angles are reset to 0 to keep
                 // the icons upright.
-                fadeStoryboard?.Stop();
+                spinStoryboard?.Stop();
                 if (expandRotate != null)
                 {
                     expandRotate.Angle = 0;
@@ -431,8 +431,8 @@ namespace App.Controls{
             }
 
             // The method does nothing until both the menu item and the monitor exist.
-            if (activationMenuItem == null || deviceStatusMonitor == null) return;
-            activationMenuItem.Text = Localization2.Localizer.Translate(deviceStatusMonitor.IsActive ? Localization.StringTable.nO() : Localization.StringTable.nn());
+            if (activationMenuItem == null || trayController == null) return;
+            activationMenuItem.Text = Localization2.Localizer.Translate(trayController.IsActive ? Localization.StringTable.nO() : Localization.StringTable.nn());
         }
 
         #endregion

@@ -98,7 +98,7 @@ public sealed partial class MainWindow2
     /// </summary>
     private void UpdateBatteryLevel()
     {
-        if (disposed || trayIcon is null || isBatteryIconShown == (deviceStatusMonitor?.IsDisplayingBattery ?? false))
+        if (disposed || trayIcon is null || isBatteryIconShown == (trayController?.IsDisplayingBattery ?? false))
         {
             return;
         }
@@ -138,7 +138,7 @@ public sealed partial class MainWindow2
         /// <summary>Switches the taskbar multi-device display; App keeps the membership/trial rule.</summary>
         public void ToggleWindowActivation()
         {
-            var monitor = Owner.deviceStatusMonitor;
+            var monitor = Owner.trayController;
             if (monitor == null) return;
             global::EasyBluetooth.App.Current.SetMultiDeviceEnabled(!monitor.IsActive, Owner.ViewModel);
         }
@@ -202,7 +202,7 @@ public sealed partial class MainWindow2
 
         public void HidePanel(object? sender, object e)
         {
-            if (Owner.isGuideVisible) return;
+            if (Owner.isAnnouncementsPanelVisible) return;
             Owner.bodyGrid.Visibility = Visibility.Collapsed;
             Owner.bodyGrid.IsHitTestVisible = false;
         }

@@ -33,7 +33,7 @@ namespace App.Controls
         /// 96 DPI is the Windows baseline for 100% scaling.
         /// </summary>
         private uint defaultDpi = 96u;
-        private string pendingStatusMessage = StringTable.mp();
+        private string pendingResizeStage = StringTable.mp();
         /// <summary>
         /// Registers with services, sizes the window and subscribes to view-model, theme and
         /// preview events, then leaves the window hidden so it starts in the tray.
@@ -53,12 +53,12 @@ namespace App.Controls
             // The native handle can only be read once the window object exists; the notifier,
             // hotkey manager and tracker below all depend on it.
             windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(this);
-            backdropController = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<DeviceNotifier>(EasyBluetooth.App.Current.Services);
-            backdropController?.Register(windowHandle);
-            windowEventSink = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HudPresenter>(EasyBluetooth.App.Current.Services);
-            windowEventSink.SetDispatcher(dispatcherQueue);
-            messageFilter = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HotkeyManager>(EasyBluetooth.App.Current.Services);
-            messageFilter.RegisterWindow(windowHandle);
+            deviceNotifier = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<DeviceNotifier>(EasyBluetooth.App.Current.Services);
+            deviceNotifier?.Register(windowHandle);
+            hudPresenter = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HudPresenter>(EasyBluetooth.App.Current.Services);
+            hudPresenter.SetDispatcher(dispatcherQueue);
+            hotkeyManager = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<HotkeyManager>(EasyBluetooth.App.Current.Services);
+            hotkeyManager.RegisterWindow(windowHandle);
             WindowTracker.TrackHandle(windowHandle, StringTable.mq());
             Microsoft.UI.WindowId windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(windowHandle);
             appWindow = Microsoft.UI.Windowing.AppWindow.GetFromWindowId(windowId);
@@ -75,8 +75,8 @@ namespace App.Controls
             {
             }
             ConfigureTitleBar();
-            overlayHost = WindowStateBinder.A(this, StringTable.mR(), WindowBoundsWriter.Instance.SetWidth, WindowBoundsWriter.Instance.SetHeight, WindowBoundsWriter.Instance.SetX, WindowBoundsWriter.Instance.SetY);
-            overlayHost.a();
+            windowStateManager = WindowStateBinder.A(this, StringTable.mR(), WindowBoundsWriter.Instance.SetWidth, WindowBoundsWriter.Instance.SetHeight, WindowBoundsWriter.Instance.SetX, WindowBoundsWriter.Instance.SetY);
+            windowStateManager.a();
             appWindow.Closing += OnWindowClosing;
             // The window starts hidden; it becomes visible only through ShowMainWindow2.
             appWindow.Hide();
@@ -118,7 +118,7 @@ namespace App.Controls
                 Logger.Info(StringTable.mS(), StringTable.ms(), StringTable.mD(), 601);
                 return;
             }
-            overlayHost?.A(false);
+            windowStateManager?.A(false);
             // Cancelling keeps the window and its state alive so it can be shown again from the
             // tray.
             args.Cancel = true;
@@ -157,13 +157,13 @@ namespace App.Controls
             Logger.Info(StringTable.mT(), StringTable.mt(), StringTable.mD(), 639);
             try
             {
-                if (overlayHost != null)
+                if (windowStateManager != null)
                 {
                     // The overlay host is handled differently depending on whether the window is
                     // hidden to the tray.
                     if (isHiddenToTray)
                     {
-                        var initialized = overlayHost.A();
+                        var initialized = windowStateManager.A();
                         if (initialized)
                         {
                             Logger.Info(StringTable.mU(), StringTable.mt(), StringTable.mD(), 649);
@@ -175,9 +175,9 @@ namespace App.Controls
                     }
                     else
                     {
-                        overlayHost.A(false);
+                        windowStateManager.A(false);
                     }
-                    overlayHost.b();
+                    windowStateManager.b();
                 }
             }
             catch (Exception plex)
@@ -231,7 +231,7 @@ namespace App.Controls
             {
                 if (sender is DeviceCard card && card.Device != null)
                 {
-                    selectedDevice = card.Device;
+                    draggedDevice = card.Device;
                     // The index is taken now and compared in OnDrop. If the collection changes
                     // during the drag, the stored index may no longer point at this device.
                     dragSourceIndex = ViewModel.Devices.IndexOf(card.Device);
@@ -268,9 +268,9 @@ namespace App.Controls
         private void OnDropTimerTick(object? sender, object e)
         {
             // Resets both drag fields together so OnDrop cannot act on half of a stale drag.
-            if (selectedDevice != null || dragSourceIndex >= 0)
+            if (draggedDevice != null || dragSourceIndex >= 0)
             {
-                selectedDevice = null;
+                draggedDevice = null;
                 dragSourceIndex = -1;
             }
             dragDropPanel?.HideDropIndicator();
@@ -286,7 +286,7 @@ namespace App.Controls
                     e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
                 }
                 EnsureDropPanel();
-                if (dragDropPanel == null || selectedDevice == null)
+                if (dragDropPanel == null || draggedDevice == null)
                 {
                     return;
                 }
@@ -376,7 +376,7 @@ namespace App.Controls
             try
             {
                 dragDropPanel?.HideDropIndicator();
-                if (selectedDevice == null || dragSourceIndex < 0)
+                if (draggedDevice == null || dragSourceIndex < 0)
                 {
                     return;
                 }
@@ -396,7 +396,7 @@ namespace App.Controls
                     return;
                 }
                 ObservableCollection<DeviceModel> collection = ViewModel.Devices;
-                DeviceModel draggedItem = selectedDevice;
+                DeviceModel draggedItem = draggedDevice;
                 // Moving down: removing first shifts the later items up by one, so inserting at
                 // targetIndex lands the item in the target slot. Example: [A,B,C,D], source 1,
                 // target 3: remove gives [A,C,D], insert gives [A,C,D,B].
@@ -424,7 +424,7 @@ namespace App.Controls
             }
             finally
             {
-                selectedDevice = null;
+                draggedDevice = null;
                 dragSourceIndex = -1;
             }
         }
@@ -579,14 +579,14 @@ namespace App.Controls
             // Screen cursor coordinates are used instead of the pointer's position relative to the
             // content, which would shift as the window moves under it.
             var cursorPos = GetCursorPosition();
-            savedPosition = new Windows.Foundation.Point(cursorPos.CursorX, cursorPos.CursorY);
-            lastWindowPosition = appWindow.Position;
-            isReady = true;
+            dragStartCursor = new Windows.Foundation.Point(cursorPos.CursorX, cursorPos.CursorY);
+            dragStartWindowPosition = appWindow.Position;
+            isDraggingWindow = true;
             contentHost.CapturePointer(e.Pointer);
         }
         private void OnPointerMoved(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
-            if (!isReady)
+            if (!isDraggingWindow)
             {
                 return;
             }
@@ -595,9 +595,9 @@ namespace App.Controls
             // is ended and the position saved here instead.
             if (!pointerPt.Properties.IsLeftButtonPressed)
             {
-                if (isReady)
+                if (isDraggingWindow)
                 {
-                    isReady = false;
+                    isDraggingWindow = false;
                     contentHost.ReleasePointerCaptures();
                     SaveWindowPosition();
                 }
@@ -607,18 +607,18 @@ namespace App.Controls
             // Window position = start position + cursor offset since the press. Example: press at
             // (100,200) with the window at (50,60); cursor now at (130,190) moves the window to
             // (80,50).
-            int deltaX = (int)(cursorPos.CursorX - savedPosition.X);
-            int deltaY = (int)(cursorPos.CursorY - savedPosition.Y);
-            var newPosition = new Windows.Graphics.PointInt32(lastWindowPosition.X + deltaX, lastWindowPosition.Y + deltaY);
+            int deltaX = (int)(cursorPos.CursorX - dragStartCursor.X);
+            int deltaY = (int)(cursorPos.CursorY - dragStartCursor.Y);
+            var newPosition = new Windows.Graphics.PointInt32(dragStartWindowPosition.X + deltaX, dragStartWindowPosition.Y + deltaY);
             appWindow.Move(newPosition);
         }
         private void OnPointerReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
-            if (!isReady)
+            if (!isDraggingWindow)
             {
                 return;
             }
-            isReady = false;
+            isDraggingWindow = false;
             contentHost.ReleasePointerCapture(e.Pointer);
             SaveWindowPosition();
         }
@@ -727,7 +727,7 @@ namespace App.Controls
             {
                 if (sender is DeviceCard dashItem)
                 {
-                    openDetailsCount++;
+                    loadedCardCount++;
                     // Removing before adding keeps each handler attached once, even when a card is
                     // loaded several times without an unload in between.
                     dashItem.RequestOpenHistory -= OnRequestOpenHistory;
@@ -749,7 +749,7 @@ namespace App.Controls
             {
                 if (sender is DeviceCard dashItem)
                 {
-                    openAnnouncementCount++;
+                    unloadedCardCount++;
                     dashItem.RequestOpenHistory -= OnRequestOpenHistory;
                     dashItem.RequestOpenControls -= OnRequestOpenControls;
                     dashItem.DragStartingImpl -= OnDragStarting;
@@ -787,7 +787,7 @@ namespace App.Controls
                 isFirstActivation = false;
                 // Ends the suspension the constructor began: from the first showing on, the user's
                 // size and position changes are saved.
-                overlayHost?.B();
+                windowStateManager?.B();
                 Localizer.LocalizeObject(this);
                 RefreshTheme();
                 // Data loading is queued rather than run inline so it starts after activation has
@@ -802,16 +802,16 @@ namespace App.Controls
             {
                 // A second timer is never created while one exists, and none is created after
                 // disposal.
-                if (disposed || hideTimer != null)
+                if (disposed || refreshTimer != null)
                 {
                     return;
                 }
-                hideTimer = new DispatcherTimer
+                refreshTimer = new DispatcherTimer
                 {
                     Interval = TimeSpan.FromMinutes(10)
                 };
-                hideTimer.Tick += OnRefreshTimerTick;
-                hideTimer.Start();
+                refreshTimer.Tick += OnRefreshTimerTick;
+                refreshTimer.Start();
             }
             catch
             {
@@ -819,9 +819,9 @@ namespace App.Controls
         }
         private void ToggleAnnouncementsPanel()
         {
-            // Toggles on isGuideVisible, which both show and hide keep in step with the panel's
+            // Toggles on isAnnouncementsPanelVisible, which both show and hide keep in step with the panel's
             // slide state.
-            if (isGuideVisible)
+            if (isAnnouncementsPanelVisible)
             {
                 HideAnnouncementsPanel();
                 return;
@@ -834,7 +834,7 @@ namespace App.Controls
             {
                 bodyGrid.Visibility = Visibility.Visible;
                 bodyGrid.IsHitTestVisible = true;
-                isGuideVisible = true;
+                isAnnouncementsPanelVisible = true;
                 SlidePanel(true);
             }
             catch
@@ -847,11 +847,11 @@ namespace App.Controls
             {
                 // Hiding an already hidden panel is a no-op, so no slide-out animation is
                 // replayed.
-                if (!isGuideVisible)
+                if (!isAnnouncementsPanelVisible)
                 {
                     return;
                 }
-                isGuideVisible = false;
+                isAnnouncementsPanelVisible = false;
                 SlidePanel(false);
             }
             catch

@@ -323,8 +323,8 @@ public sealed partial class MainWindow2 : Window, IDisposable
     ThemePreviewManager.CountdownTick -= new System.Action<int>(this.UpdateOverlayText);
     ThemePreviewManager.PreviewExpired -= new Func<ThemeService.ThemeSkin, Task>(this.OnPreviewExpiredAsync);
     ThemePreviewManager.PreviewCancelled -= new System.Action(this.HideOverlay);
-    this.overlayHost?.C();
-    this.overlayHost = (WindowStateManager) null;
+    this.windowStateManager?.C();
+    this.windowStateManager = (WindowStateManager) null;
     this.ClearThemeState();
     this.backdropConfiguration = (Microsoft.UI.Composition.SystemBackdrops.SystemBackdropConfiguration) null;
     this.StopDropTimer();
@@ -332,11 +332,11 @@ public sealed partial class MainWindow2 : Window, IDisposable
     {
       if (this.contentHost != (Grid) null)
         this.contentHost.SizeChanged -= new SizeChangedEventHandler(this.OnContentSizeChanged);
-      if (this.pollTimer != (DispatcherTimer) null)
+      if (this.resizeDebounceTimer != (DispatcherTimer) null)
       {
-        this.pollTimer.Stop();
-        this.pollTimer.Tick -= new EventHandler<object>(this.OnResizeDebounceTick);
-        this.pollTimer = (DispatcherTimer) null;
+        this.resizeDebounceTimer.Stop();
+        this.resizeDebounceTimer.Tick -= new EventHandler<object>(this.OnResizeDebounceTick);
+        this.resizeDebounceTimer = (DispatcherTimer) null;
       }
     }
     catch
@@ -344,8 +344,8 @@ public sealed partial class MainWindow2 : Window, IDisposable
     }
     try
     {
-      this.messageFilter?.RegisterWindow(IntPtr.Zero);
-      this.backdropController?.Unregister();
+      this.hotkeyManager?.RegisterWindow(IntPtr.Zero);
+      this.deviceNotifier?.Unregister();
     }
     catch
     {
@@ -355,11 +355,11 @@ public sealed partial class MainWindow2 : Window, IDisposable
       SubclassNative.RemoveWindowSubclass(this.windowHandle, this.subclassProc, IntPtr.Zero);
       this.subclassProc = null;
     }
-    if (this.deviceStatusMonitor != null)
+    if (this.trayController != null)
     {
-      this.deviceStatusMonitor.ActivationChanged -= new System.Action(this.OnActivationChanged);
-      this.deviceStatusMonitor.BatteryDisplayChanged -= new System.Action(this.OnBatteryDisplayChanged);
-      this.deviceStatusMonitor = (TrayController) null;
+      this.trayController.ActivationChanged -= new System.Action(this.OnActivationChanged);
+      this.trayController.BatteryDisplayChanged -= new System.Action(this.OnBatteryDisplayChanged);
+      this.trayController = (TrayController) null;
     }
     this.activationMenuItem = (MenuFlyoutItem) null;
     try
@@ -374,11 +374,11 @@ public sealed partial class MainWindow2 : Window, IDisposable
     }
     try
     {
-      if (this.hideTimer != (DispatcherTimer) null)
+      if (this.refreshTimer != (DispatcherTimer) null)
       {
-        this.hideTimer.Stop();
-        this.hideTimer.Tick -= new EventHandler<object>(this.OnRefreshTimerTick);
-        this.hideTimer = (DispatcherTimer) null;
+        this.refreshTimer.Stop();
+        this.refreshTimer.Tick -= new EventHandler<object>(this.OnRefreshTimerTick);
+        this.refreshTimer = (DispatcherTimer) null;
       }
     }
     catch

@@ -40,14 +40,14 @@ namespace App.Controls
         #endregion
 
         private readonly DispatcherQueue dispatcherQueue;  // UI 线程调度器 / UI thread dispatcher
-        private bool isReady = false;
-        private Windows.Foundation.Point savedPosition;
-        private PointInt32 lastWindowPosition;
+        private bool isDraggingWindow = false;
+        private Windows.Foundation.Point dragStartCursor;
+        private PointInt32 dragStartWindowPosition;
 
         #region 任务栏图标 / Taskbar Icon
         private TaskbarIcon trayIcon;
         private MenuFlyoutItem activationMenuItem;
-        private TrayController deviceStatusMonitor;
+        private TrayController trayController;
         private MenuFlyoutItem firstInfoItem;
         private MenuFlyoutItem secondInfoItem;
         private System.Drawing.Icon? currentIcon;  // 图标 / Icon
@@ -62,14 +62,14 @@ namespace App.Controls
         // Announcement details window
         private global::EasyBluetooth.Views.AnnouncementDetailsWindow? announcementDetailsWindow;
 
-        private Microsoft.UI.Xaml.DispatcherTimer? hideTimer;
+        private Microsoft.UI.Xaml.DispatcherTimer? refreshTimer;
 
-        private Microsoft.UI.Xaml.Media.Animation.Storyboard? fadeStoryboard;
+        private Microsoft.UI.Xaml.Media.Animation.Storyboard? spinStoryboard;
 
         private const string ClipboardOutlinePath = "M9 4V3C9 2.44772 9.44772 2 10 2H14C14.5523 2 15 2.44772 15 3V4H18C18.5523 4 19 4.44772 19 5V21C19 21.5523 18.5523 22 18 22H6C5.44772 22 5 21.5523 5 21V5C5 4.44772 5.44772 4 6 4H9Z";
         private const string ClipboardAlertPath = "M11 6H7V20H17V6H13V4H11V6ZM9 4V3C9 2.44772 9.44772 2 10 2H14C14.5523 2 15 2.44772 15 3V4H18C18.5523 4 19 4.44772 19 5V21C19 21.5523 18.5523 22 18 22H6C5.44772 22 5 21.5523 5 21V5C5 4.44772 5.44772 4 6 4H9Z";
 
-        private bool isGuideVisible = false;
+        private bool isAnnouncementsPanelVisible = false;
         #endregion
 
         #region 窗口动态尺寸计算 / Dynamic window size calculation
@@ -80,17 +80,17 @@ namespace App.Controls
 
         private const int ItemSpacing = 5;
 
-        private WindowStateManager overlayHost = null!;
+        private WindowStateManager windowStateManager = null!;
 
-        private global::EasyBluetooth.Models.DeviceModel? selectedDevice;
+        private global::EasyBluetooth.Models.DeviceModel? draggedDevice;
 
         private global::EasyBluetooth.Views.DragDropStackPanel? dragDropPanel;
 
         private Microsoft.UI.Xaml.DispatcherTimer? dragTimer;
 
-        private static int openDetailsCount = 0;
+        private static int loadedCardCount = 0;
 
-        private static int openAnnouncementCount = 0;
+        private static int unloadedCardCount = 0;
         #endregion
 
         private Windows.Foundation.TypedEventHandler<object, Microsoft.UI.Xaml.WindowActivatedEventArgs>? activatedHandler;
@@ -98,11 +98,11 @@ namespace App.Controls
         // WndProc 子类化回调引用(防止被 GC 回收) / WndProc subclass callback reference (prevents GC)
         private SubclassNative.SubclassProc subclassProc = null!;
 
-        private HotkeyManager messageFilter = null!;
+        private HotkeyManager hotkeyManager = null!;
 
-        private DeviceNotifier backdropController = null!;
+        private DeviceNotifier deviceNotifier = null!;
 
-        private HudPresenter windowEventSink = null!;
+        private HudPresenter hudPresenter = null!;
 
         // 动态窗口尺寸常量 / Dynamic window size constants
         private const int MinWindowWidth = 520;     // 最小布局宽度(96 DPI) / Min layout width (96 DPI)
@@ -110,8 +110,8 @@ namespace App.Controls
         private const int BaseInsetOffset = 0;
 
         // 尺寸重算防抖计时器 / Resize debounce timer
-        private DispatcherTimer? pollTimer;
-        private DispatcherQueueInitializer titleBarHelper = null!;
+        private DispatcherTimer? resizeDebounceTimer;
+        private DispatcherQueueInitializer dispatcherInitializer = null!;
         private DesktopAcrylicController? acrylicController;
         private SystemBackdropConfiguration? backdropConfiguration;
 
@@ -264,32 +264,32 @@ namespace App.Controls
         /// <param name="stage">日志标识 / Log stage</param>
         private void ScheduleWindowResize(string stage)
         {
-            if (pollTimer == null)
+            if (resizeDebounceTimer == null)
             {
                 // 创建新的计时器实例 / Create new timer instance
-                pollTimer = new DispatcherTimer
+                resizeDebounceTimer = new DispatcherTimer
                 {
                     Interval = TimeSpan.FromMilliseconds(120)
                 };
                 // 绑定Tick事件处理器 / Bind Tick event handler
-                pollTimer.Tick += OnResizeDebounceTick;
+                resizeDebounceTimer.Tick += OnResizeDebounceTick;
             }
 
             // Only the most recent stage survives the debounce. Earlier callers within the 120 ms
             // window lose their label in the log.
-            pendingStatusMessage = stage;
+            pendingResizeStage = stage;
             // Stop then Start restarts the 120 ms interval, so a burst of SizeChanged events leads
             // to one recalculation after the last one.
-            pollTimer.Stop();
-            pollTimer.Start();
+            resizeDebounceTimer.Stop();
+            resizeDebounceTimer.Start();
         }
 
         private void OnResizeDebounceTick(object sender, object e)
         {
             // The timer is stopped before resizing so the work runs once per burst. The resize
             // itself may schedule the timer again through GetMinimumWindowSize.
-            pollTimer?.Stop();
-            this.ResizeWindowToContent(pendingStatusMessage);
+            resizeDebounceTimer?.Stop();
+            this.ResizeWindowToContent(pendingResizeStage);
         }
 
         private void ResizeWindowToContent(string stage)
@@ -472,10 +472,10 @@ namespace App.Controls
         {
             // The backdrop controller sees every message first, including ones that are later
             // consumed as hotkeys.
-            backdropController?.HandleWindowMessage(msg, wParam, lParam);
+            deviceNotifier?.HandleWindowMessage(msg, wParam, lParam);
             // A hotkey message is marked handled and answered with zero, so WM_GETMINMAXINFO
             // handling below never runs for it.
-            if (messageFilter?.HandleHotkeyMessage(msg, wParam) ?? false)
+            if (hotkeyManager?.HandleHotkeyMessage(msg, wParam) ?? false)
             {
                 handled = true;
                 return IntPtr.Zero;
@@ -541,7 +541,7 @@ namespace App.Controls
 
             // The overlay host call before resizing pairs with the call in the finally block, so
             // the second one runs even if the resize throws.
-            overlayHost?.a();
+            windowStateManager?.a();
 
             try
             {
@@ -573,7 +573,7 @@ namespace App.Controls
             }
             finally
             {
-                overlayHost?.B();
+                windowStateManager?.B();
             }
         }
     }
