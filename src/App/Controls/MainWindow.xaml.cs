@@ -245,7 +245,7 @@ public sealed partial class MainWindow2 : Window
 
             // Every call made here is paired with the call in the finally block, so the pair stays
             // balanced even when resizing or moving throws.
-            windowStateManager?.a();
+            windowStateManager?.BeginInit();
 
             try
             {
@@ -350,7 +350,7 @@ public sealed partial class MainWindow2 : Window
             }
             finally
             {
-                windowStateManager?.B();
+                windowStateManager?.EndInit();
                 Logger.Info(StringTable.NQ(), StringTable.NM(), StringTable.mD());
             }
 
@@ -470,7 +470,7 @@ public sealed partial class MainWindow2 : Window
         global::EasyBluetooth.App.Current.PluginGuide.HideIfIdle();
         try
         {
-            windowStateManager?.A(false);
+            windowStateManager?.CaptureIfNeeded(false);
             appWindow?.Hide();
             // Set only after Hide succeeds, so the next placement call re-applies size and
             // position only for a real hide.

@@ -75,8 +75,8 @@ namespace App.Controls
             {
             }
             ConfigureTitleBar();
-            windowStateManager = WindowStateBinder.A(this, StringTable.mR(), WindowBoundsWriter.Instance.SetWidth, WindowBoundsWriter.Instance.SetHeight, WindowBoundsWriter.Instance.SetX, WindowBoundsWriter.Instance.SetY);
-            windowStateManager.a();
+            windowStateManager = WindowStateBinder.Attach(this, StringTable.mR(), WindowBoundsWriter.Instance.SetWidth, WindowBoundsWriter.Instance.SetHeight, WindowBoundsWriter.Instance.SetX, WindowBoundsWriter.Instance.SetY);
+            windowStateManager.BeginInit();
             appWindow.Closing += OnWindowClosing;
             // The window starts hidden; it becomes visible only through ShowMainWindow2.
             appWindow.Hide();
@@ -118,7 +118,7 @@ namespace App.Controls
                 Logger.Info(StringTable.mS(), StringTable.ms(), StringTable.mD(), 601);
                 return;
             }
-            windowStateManager?.A(false);
+            windowStateManager?.CaptureIfNeeded(false);
             // Cancelling keeps the window and its state alive so it can be shown again from the
             // tray.
             args.Cancel = true;
@@ -163,7 +163,7 @@ namespace App.Controls
                     // hidden to the tray.
                     if (isHiddenToTray)
                     {
-                        var initialized = windowStateManager.A();
+                        var initialized = windowStateManager.SaveLastCaptured();
                         if (initialized)
                         {
                             Logger.Info(StringTable.mU(), StringTable.mt(), StringTable.mD(), 649);
@@ -175,9 +175,9 @@ namespace App.Controls
                     }
                     else
                     {
-                        windowStateManager.A(false);
+                        windowStateManager.CaptureIfNeeded(false);
                     }
-                    windowStateManager.b();
+                    windowStateManager.Detach();
                 }
             }
             catch (Exception plex)
@@ -787,7 +787,7 @@ namespace App.Controls
                 isFirstActivation = false;
                 // Ends the suspension the constructor began: from the first showing on, the user's
                 // size and position changes are saved.
-                windowStateManager?.B();
+                windowStateManager?.EndInit();
                 Localizer.LocalizeObject(this);
                 RefreshTheme();
                 // Data loading is queued rather than run inline so it starts after activation has

@@ -323,7 +323,7 @@ public sealed partial class MainWindow2 : Window, IDisposable
     ThemePreviewManager.CountdownTick -= new System.Action<int>(this.UpdateOverlayText);
     ThemePreviewManager.PreviewExpired -= new Func<ThemeService.ThemeSkin, Task>(this.OnPreviewExpiredAsync);
     ThemePreviewManager.PreviewCancelled -= new System.Action(this.HideOverlay);
-    this.windowStateManager?.C();
+    this.windowStateManager?.Detach();
     this.windowStateManager = (WindowStateManager) null;
     this.ClearThemeState();
     this.backdropConfiguration = (Microsoft.UI.Composition.SystemBackdrops.SystemBackdropConfiguration) null;

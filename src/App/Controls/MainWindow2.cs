@@ -541,7 +541,7 @@ namespace App.Controls
 
             // The overlay host call before resizing pairs with the call in the finally block, so
             // the second one runs even if the resize throws.
-            windowStateManager?.a();
+            windowStateManager?.BeginInit();
 
             try
             {
@@ -573,7 +573,7 @@ namespace App.Controls
             }
             finally
             {
-                windowStateManager?.B();
+                windowStateManager?.EndInit();
             }
         }
     }

@@ -167,14 +167,6 @@ public sealed class WindowStateManager
     public void Dispose() => Detach();
     public void Release() => Detach();
     public void Stop() => Detach();
-
-    // Short names used by the main window.
-    public void a() => BeginInit();
-    public void B() => EndInit();
-    public void A(bool force) => CaptureIfNeeded(force);
-    public bool A() => SaveLastCaptured();
-    public void b() => Detach();
-    public void C() => Detach();
 }
 
 /// <summary>Creates the <see cref="WindowStateManager"/> of a window (one function, several names).</summary>
@@ -183,7 +175,6 @@ public static class WindowStateBinder
     public static WindowStateManager Attach(Window window, string key, Action<int> setWidth, Action<int> setHeight, Action<int> setX, Action<int> setY)
         => new(window, key, setWidth, setHeight, setX, setY);
 
-    public static WindowStateManager A(Window w, string key, Action<int> sw, Action<int> sh, Action<int> sx, Action<int> sy) => Attach(w, key, sw, sh, sx, sy);
     public static WindowStateManager Bind(Window w, string key, Action<int> sw, Action<int> sh, Action<int> sx, Action<int> sy) => Attach(w, key, sw, sh, sx, sy);
     public static WindowStateManager Subscribe(Window w, string key, Action<int> sw, Action<int> sh, Action<int> sx, Action<int> sy) => Attach(w, key, sw, sh, sx, sy);
     public static WindowStateManager Create(Window w, string key, Action<int> sw, Action<int> sh, Action<int> sx, Action<int> sy) => Attach(w, key, sw, sh, sx, sy);
