@@ -122,7 +122,7 @@ namespace EasyBluetooth
             Logger.Info($"BackgroundWindowsShow enter | show={show} fre={widgetWindow != null} windows={activeWidgets.Count}");
             try
             {
-                widgetWindow?.a(show);
+                widgetWindow?.SetMousePassthrough(show);
             }
             catch (Exception ex)
             {
@@ -135,7 +135,7 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    windows[i].Value.a(show);
+                    windows[i].Value.SetMousePassthrough(show);
                 }
                 catch (Exception ex2)
                 {
@@ -146,7 +146,7 @@ namespace EasyBluetooth
 
         /// <summary>
         /// Gathers every window from all four collections into a set, so a window held in more than
-        /// one collection is handled once. Each is then given the G call, and a failure on one does
+        /// one collection is handled once. Each is then given the ApplyAlwaysOnTop call, and a failure on one does
         /// not stop the others. The collections themselves are left unchanged.
         /// </summary>
         public void DisposeAllWidgets()
@@ -172,7 +172,7 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    w.G();
+                    w.ApplyAlwaysOnTop();
                 }
                 catch (Exception ex)
                 {
@@ -498,7 +498,7 @@ namespace EasyBluetooth
                 Logger.Info($"SplitWindowHide | source={source} deviceId={deviceId} markAutoHidden={markAutoHidden}");
                 if (!markAutoHidden)
                 {
-                    window.A("AutoSplit hide: " + source);
+                    window.HideWithReason("AutoSplit hide: " + source);
                 }
                 if (activeWidgets.TryGetValue(deviceId, out var active) && active == window)
                 {
@@ -574,7 +574,7 @@ namespace EasyBluetooth
             try
             {
                 Logger.Info($"SplitWindowClose | source={source} deviceId={deviceId}");
-                window.A(source);
+                window.HideWithReason(source);
                 activeWidgets.Remove(deviceId);
                 hiddenDeviceWindows[deviceId] = window;
             }
@@ -592,7 +592,7 @@ namespace EasyBluetooth
         {
             try
             {
-                widgetWindow?.B(backgroundDisabled);
+                widgetWindow?.SetBackgroundDisabled(backgroundDisabled);
             }
             catch (Exception ex)
             {
@@ -603,7 +603,7 @@ namespace EasyBluetooth
             {
                 try
                 {
-                    windows[i].Value.B(backgroundDisabled);
+                    windows[i].Value.SetBackgroundDisabled(backgroundDisabled);
                 }
                 catch (Exception ex2)
                 {

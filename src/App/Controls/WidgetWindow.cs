@@ -30,8 +30,8 @@ public sealed class WidgetWindow : Window
         _deviceId = deviceId;
         Title = deviceId == null ? "EasyBluetooth" : "EasyBluetooth " + deviceId;
         Content = new ScrollViewer { Content = _cards };
-        B(AppSettings.WidgetBackgroundDisabled);
-        if (AppSettings.WidgetMousePassthroughEnabled) a(true);
+        SetBackgroundDisabled(AppSettings.WidgetBackgroundDisabled);
+        if (AppSettings.WidgetMousePassthroughEnabled) SetMousePassthrough(true);
 
         if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
@@ -149,7 +149,7 @@ public sealed class WidgetWindow : Window
     }
 
     /// <summary>The widget background switch: true takes the background away.</summary>
-    public void B(bool backgroundDisabled)
+    public void SetBackgroundDisabled(bool backgroundDisabled)
     {
         if (Content is ScrollViewer viewer)
             viewer.Background = backgroundDisabled ? new SolidColorBrush(Microsoft.UI.Colors.Transparent) : null;
@@ -161,7 +161,7 @@ public sealed class WidgetWindow : Window
     private const int LwaAlpha = 0x2;
 
     /// <summary>Mouse pass-through: clicks go through the widget to the windows below (a transparent layered window).</summary>
-    public void a(bool passthrough)
+    public void SetMousePassthrough(bool passthrough)
     {
         var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
         int style = DpiHelper.GetWindowLong(hwnd, GwlExStyle);
@@ -179,17 +179,15 @@ public sealed class WidgetWindow : Window
         if (saveBounds) SaveBounds();
     }
 
-    public void A(bool saveBounds) => PrepareForClose(saveBounds);
-
     /// <summary>Hides a split-off widget that is paused (the reason goes to the log).</summary>
-    public void A(string reason)
+    public void HideWithReason(string reason)
     {
         EasyBluetooth.Services.Logger.Info("[Widget] hide: " + reason);
         AppWindow.Hide();
     }
 
     /// <summary>Applies the always-on-top setting again.</summary>
-    public void G()
+    public void ApplyAlwaysOnTop()
     {
         if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
