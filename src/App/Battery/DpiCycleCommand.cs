@@ -74,7 +74,7 @@ public sealed class DpiCycleCommand : HotkeyActionBase
             // The copy sent to the mouse is also the one saved, so the stored state matches what
             // the device was given.
             DpiConfig dpiConfig = profile.DpiConfig.Clone();
-            bool applied = await commands.a(async (mouse, token) => await mouse.SetCurrentStage(dpiConfig, nextStage, token), cancellationToken).ConfigureAwait(false);
+            bool applied = await commands.TryExecuteAsync(async (mouse, token) => await mouse.SetCurrentStage(dpiConfig, nextStage, token), cancellationToken).ConfigureAwait(false);
             // On a refused write the profile change stays in memory only; nothing is saved.
             if (!applied)
             {

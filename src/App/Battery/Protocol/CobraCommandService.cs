@@ -50,10 +50,6 @@ public sealed class CobraCommandService
         }
     }
 
-    /// <summary>The hotkey path's name for TryExecuteAsync.</summary>
-    public Task<bool> a(Func<CobraClient, CancellationToken, Task> operation, CancellationToken cancellationToken)
-        => TryExecuteAsync(operation, cancellationToken);
-
     private async Task<bool> RunAsync(Func<CobraClient, CancellationToken, Task> operation, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(operation);
