@@ -161,7 +161,7 @@ namespace App.Controls
                         if (isConnected)
                         {
                             // 先获取稳定 ID，失败时回退到 device.Id
-                            var stableId = DeviceIdentity.A(device) ?? device.Id;
+                            var stableId = DeviceIdentity.GetStableId(device) ?? device.Id;
 
                             var deviceModel = new DeviceModel
                             {
@@ -226,7 +226,7 @@ namespace App.Controls
                         // A device is skipped if the registry holds either its ID from
                         // DeviceIdentity.a or its enumeration ID. When the registry service is
                         // missing, nothing is skipped.
-                        if (store?.Contains(DeviceIdentity.a(device)) == true || store?.Contains(device.Id) == true)
+                        if (store?.Contains(DeviceIdentity.GetStableId(device)) == true || store?.Contains(device.Id) == true)
                             continue;
 
                         // 优先使用统一的 IsConnected 属性，回退到枚举检查
@@ -259,7 +259,7 @@ namespace App.Controls
                             // 保存 Name -> stableId 的映射，用于后续仅有 name 可用时还原可匹配的 DeviceId
                             if (!deviceIdToNameMap.ContainsKey(device.Name))
                             {
-                                var immediateStableId = DeviceIdentity.A(device) ?? device.Id;
+                                var immediateStableId = DeviceIdentity.GetStableId(device) ?? device.Id;
                                 deviceIdToNameMap[device.Name] = immediateStableId;
                             }
                         }
