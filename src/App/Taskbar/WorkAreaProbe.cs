@@ -87,7 +87,7 @@ internal static partial class WorkAreaProbe
         // The COM references are declared before the try so the finally block can release
         // whichever of them were actually obtained, in reverse order of acquisition.
         IElementArray? elements = null;
-        b? condition = null;
+        IUIAutomationCondition? condition = null;
         try
         {
             automation = (IWindowCollection)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(StringTable.Ze()))!)!;
@@ -323,14 +323,14 @@ internal static partial class WorkAreaProbe
 
         void Refresh();
 
-        void GetEnumerator(out b condition);
+        void GetEnumerator(out IUIAutomationCondition condition);
     }
 
     /// <summary>IUIAutomationCondition: only handed from one call to the next.</summary>
     [ComImport]
     [Guid("352ffba8-0973-437c-a61f-f64cafd81df9")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface b
+    private interface IUIAutomationCondition
     {
     }
 
@@ -355,7 +355,7 @@ internal static partial class WorkAreaProbe
 
         void Advance();
 
-        void GetRect(int scope, b condition, out IElementArray elements);
+        void GetRect(int scope, IUIAutomationCondition condition, out IElementArray elements);
 
         void Skip();
 
