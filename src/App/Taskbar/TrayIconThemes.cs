@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.ApplicationModel.Resources;
 using EasyBluetooth.Properties;
-using HInkColor = System.Drawing.Color;
+using System.Drawing;
 
 namespace App.Taskbar;
 
@@ -105,23 +105,23 @@ public static class TrayIconThemes
                colors[^1];
     }
 
-    public static HInkColor GetIconColor(TrayIconStyle style, int rssi, TrayIconModel? config, bool isLedOn = true)
+    public static Color GetIconColor(TrayIconStyle style, int rssi, TrayIconModel? config, bool isLedOn = true)
     {
         var color = GetIconOption(style, rssi, config, isLedOn);
         return TryGetSchemeColor(config, style, color.Id, out var resolved)
             ? resolved
-            : ParseHexOrDefault(color.DefaultHex, HInkColor.White);
+            : ParseHexOrDefault(color.DefaultHex, Color.White);
     }
 
-    public static bool TryGetIconColor(TrayIconModel? config, TrayIconStyle style, int rssi, out HInkColor color, bool isLedOn = true)
+    public static bool TryGetIconColor(TrayIconModel? config, TrayIconStyle style, int rssi, out Color color, bool isLedOn = true)
     {
         var resolvedColor = GetIconOption(style, rssi, config, isLedOn);
         return TryGetSchemeColor(config, style, resolvedColor.Id, out color);
     }
 
-    public static bool TryGetSchemeColor(TrayIconModel? config, TrayIconStyle style, string colorId, out HInkColor color)
+    public static bool TryGetSchemeColor(TrayIconModel? config, TrayIconStyle style, string colorId, out Color color)
     {
-        color = HInkColor.Empty;
+        color = Color.Empty;
         if (config?.CustomColorSchemes == null)
         {
             return false;
@@ -368,9 +368,9 @@ public static class TrayIconThemes
         return true;
     }
 
-    public static bool TryParseHexColor(string value, out HInkColor color)
+    public static bool TryParseHexColor(string value, out Color color)
     {
-        color = HInkColor.Empty;
+        color = Color.Empty;
         if (!TryNormalizeHex(value, out var normalized))
         {
             return false;
@@ -382,26 +382,26 @@ public static class TrayIconThemes
         var b = int.Parse(normalized.Substring(5, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
         // Alpha is always forced to 255, and the two FromWindowsColor and ToWindowsColor
         // conversions drop the source alpha too.
-        color = HInkColor.FromArgb(255, r, g, b);
+        color = Color.FromArgb(255, r, g, b);
         return true;
     }
 
-    public static string FromWindowsColor(HInkColor color)
+    public static string FromWindowsColor(Color color)
     {
         return $"#{color.R:X2}{color.G:X2}{color.B:X2}";
     }
 
-    public static Windows.UI.Color ToWindowsColor(HInkColor color)
+    public static Windows.UI.Color ToWindowsColor(Color color)
     {
         return Windows.UI.Color.FromArgb(255, color.R, color.G, color.B);
     }
 
-    public static HInkColor FromWindowsColor(Windows.UI.Color color)
+    public static Color FromWindowsColor(Windows.UI.Color color)
     {
-        return HInkColor.FromArgb(255, color.R, color.G, color.B);
+        return Color.FromArgb(255, color.R, color.G, color.B);
     }
 
-    private static HInkColor ParseHexOrDefault(string? value, HInkColor fallback)
+    private static Color ParseHexOrDefault(string? value, Color fallback)
     {
         return TryParseHexColor(value, out var parsed)
             ? parsed
