@@ -160,7 +160,7 @@ public static class TaskbarLayout
         return best;
     }
 
-    public static bool IsUnavailable(DeviceRecord device)
+    public static bool IsBatteryKnownOrRestricted(DeviceRecord device)
         => device.Restricted || !(device.Battery < 0);
 
     public static string FormatBatteryText(

@@ -811,7 +811,7 @@ public sealed class TrayController : IDisposable
         // Devices are looked up by their first entry per key, ignoring case; entries with blank
         // keys are never picked.
         return DeviceSettingsHelper.GetAvailableDevices(entries.Select(entry => entry.State), selection)
-            .Where(TaskbarLayout.IsUnavailable)
+            .Where(TaskbarLayout.IsBatteryKnownOrRestricted)
             .Select(record => entriesByKey[record.Key])
             .ToList();
     }
