@@ -634,21 +634,21 @@ internal static class DeviceProtocol4
         public bool HasBufferedData => _pending.Count > 0;
 
         /// <summary>
-        /// bytesRead is used as the offset where new data starts in buffer, not as a count. Bytes
+        /// offset is the index in buffer where new data starts. Bytes
         /// before it are ignored. With nothing pending, everything before the first '{' is
         /// discarded. Returns false only when the offset leaves no data. completedJson is null when
         /// no object is complete yet.
         /// </summary>
-        public bool TryAppend(byte[] buffer, int bytesRead, out string completedJson)
+        public bool TryAppend(byte[] buffer, int offset, out string completedJson)
         {
             completedJson = null!;
 
-            if (bytesRead >= buffer.Length)
+            if (offset >= buffer.Length)
             {
                 return false;
             }
 
-            var view = buffer.AsSpan(bytesRead);
+            var view = buffer.AsSpan(offset);
             if (_pending.Count == 0)
             {
                 var openBrace = view.IndexOf((byte)'{');
@@ -672,16 +672,16 @@ internal static class DeviceProtocol4
         /// <summary>
         /// Only extends an object already in progress; returns false when nothing is pending.
         /// </summary>
-        public bool TryContinue(byte[] buffer, int bytesRead, out string completedJson)
+        public bool TryContinue(byte[] buffer, int offset, out string completedJson)
         {
             completedJson = null!;
 
-            if (_pending.Count == 0 || bytesRead >= buffer.Length)
+            if (_pending.Count == 0 || offset >= buffer.Length)
             {
                 return false;
             }
 
-            var view = buffer.AsSpan(bytesRead);
+            var view = buffer.AsSpan(offset);
             AppendPending(view);
             PurgeBufferIfNeeded();
             completedJson = ExtractCompletedFrame();
