@@ -65,7 +65,7 @@ namespace App.Controls
             // A failed initial resize is ignored so that start-up continues with the default size.
             try
             {
-                if (appWindow != (Microsoft.UI.Windowing.AppWindow)null)
+                if (appWindow != null)
                 {
                     (int width, int height) = GetGuideSize();
                     appWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
@@ -561,7 +561,7 @@ namespace App.Controls
         }
         private void OnPointerPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
-            if (appWindow == (Microsoft.UI.Windowing.AppWindow)null)
+            if (appWindow == null)
             {
                 return;
             }

@@ -33,9 +33,9 @@ namespace App.Controls
                     this.appWindow.Show();
                     if (this.appWindow.Presenter is OverlappedPresenter presenter && presenter.State is OverlappedPresenterState.Minimized)
                         presenter.Restore();
-                    MainWindow2.SetForegroundWindow((nint)this.windowHandle);
+                    MainWindow2.SetForegroundWindow(this.windowHandle);
                     // 5 is passed as the show command after the foreground call.
-                    MainWindow2.ShowWindow((nint)this.windowHandle, 5);
+                    MainWindow2.ShowWindow(this.windowHandle, 5);
                 }
             }
             catch (Exception)

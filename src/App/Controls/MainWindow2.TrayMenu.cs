@@ -38,216 +38,216 @@ public sealed partial class MainWindow2 : Window, IDisposable
     MainWindow2.MenuCommandHandler handler = new MainWindow2.MenuCommandHandler();
     handler.Owner = this;
     MenuFlyout menuFlyout = new MenuFlyout();
-    handler.Item = (MenuFlyoutItem) null;
+    handler.Item = null;
     menuFlyout.Opening += new EventHandler<object>(handler.OnMenuItemClicked);
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.no()),
-      Command = (ICommand) this.ViewModel.ShowAppCommand
+      Command = this.ViewModel.ShowAppCommand
     });
     if (this.ViewModel.ReferralCenterVisibility == Visibility.Visible)
     {
-      menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+      menuFlyout.Items.Add(new MenuFlyoutItem()
       {
         Text = Localize(StringTable.nP()),
-        Command = (ICommand) this.ViewModel.OpenReferralCenterCommand
+        Command = this.ViewModel.OpenReferralCenterCommand
       });
-      menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutSeparator());
+      menuFlyout.Items.Add(new MenuFlyoutSeparator());
     }
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.np()),
-      Command = (ICommand) this.ViewModel.OpenPluginMarketplaceCommand
+      Command = this.ViewModel.OpenPluginMarketplaceCommand
     });
     MenuFlyoutSubItem menuFlyoutSubItem = new MenuFlyoutSubItem()
     {
       Text = Localize(StringTable.nQ())
     };
-    menuFlyoutSubItem.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyoutSubItem.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nq()),
-      Command = (ICommand) this.ViewModel.OpenUnifiedApiSettingsCommand
+      Command = this.ViewModel.OpenUnifiedApiSettingsCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutSubItem);
+    menuFlyout.Items.Add(menuFlyoutSubItem);
     MenuFlyoutSubItem menuFlyoutSubItem1 = new MenuFlyoutSubItem()
     {
       Text = Localize(StringTable.nR())
     };
     handler.Item = new MenuFlyoutItem()
     {
-      Command = (ICommand) this.ViewModel.ToggleWidgetCommand,
-      CommandParameter = (object) this.Content?.XamlRoot
+      Command = this.ViewModel.ToggleWidgetCommand,
+      CommandParameter = this.Content?.XamlRoot
     };
-    ((FrameworkElement) handler.Item).SetBinding(MenuFlyoutItem.TextProperty, (BindingBase) new Binding()
+    handler.Item.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.nr()),
       Mode = BindingMode.OneWay
     });
-    menuFlyoutSubItem1.Items.Add((MenuFlyoutItemBase) handler.Item);
+    menuFlyoutSubItem1.Items.Add(handler.Item);
     MenuFlyoutItem menuFlyoutItem1 = new MenuFlyoutItem()
     {
-      Command = (ICommand) this.ViewModel.ToggleWidgetMousePassthroughCommand
+      Command = this.ViewModel.ToggleWidgetMousePassthroughCommand
     };
-    ((FrameworkElement) menuFlyoutItem1).SetBinding(MenuFlyoutItem.TextProperty, (BindingBase) new Binding()
+    menuFlyoutItem1.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.nS()),
       Mode = BindingMode.OneWay
     });
-    menuFlyoutSubItem1.Items.Add((MenuFlyoutItemBase) menuFlyoutItem1);
+    menuFlyoutSubItem1.Items.Add(menuFlyoutItem1);
     MenuFlyoutItem menuFlyoutItem2 = new MenuFlyoutItem()
     {
-      Command = (ICommand) this.ViewModel.ToggleWidgetBackgroundCommand
+      Command = this.ViewModel.ToggleWidgetBackgroundCommand
     };
-    ((FrameworkElement) menuFlyoutItem2).SetBinding(MenuFlyoutItem.TextProperty, (BindingBase) new Binding()
+    menuFlyoutItem2.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.ns()),
       Mode = BindingMode.OneWay
     });
-    menuFlyoutSubItem1.Items.Add((MenuFlyoutItemBase) menuFlyoutItem2);
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutSubItem1);
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyoutSubItem1.Items.Add(menuFlyoutItem2);
+    menuFlyout.Items.Add(menuFlyoutSubItem1);
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nT()),
-      Command = (ICommand) this.ViewModel.OpenExternalDisplaySettingsCommand
+      Command = this.ViewModel.OpenExternalDisplaySettingsCommand
     });
     this.activationMenuItem = new MenuFlyoutItem();
     this.OnActivationChanged();
-    this.activationMenuItem.Command = (ICommand) new CommunityToolkit.Mvvm.Input.RelayCommand(new System.Action(handler.ToggleWindowActivation));
-    menuFlyout.Items.Add((MenuFlyoutItemBase) this.activationMenuItem);
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    this.activationMenuItem.Command = new CommunityToolkit.Mvvm.Input.RelayCommand(new System.Action(handler.ToggleWindowActivation));
+    menuFlyout.Items.Add(this.activationMenuItem);
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nt()),
-      Command = (ICommand) this.ViewModel.RefreshDevicesCommand
+      Command = this.ViewModel.RefreshDevicesCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutSeparator());
+    menuFlyout.Items.Add(new MenuFlyoutSeparator());
     MenuFlyoutItem menuFlyoutItem3 = new MenuFlyoutItem()
     {
       IsTabStop = false,
       IsHitTestVisible = false
     };
     this.firstInfoItem = menuFlyoutItem3;
-    ((FrameworkElement) menuFlyoutItem3).SetBinding(MenuFlyoutItem.TextProperty, (BindingBase) new Binding()
+    menuFlyoutItem3.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.GetString70()),
       Mode = BindingMode.OneWay
     });
-    ((FrameworkElement) menuFlyoutItem3).SetBinding(UIElement.VisibilityProperty, (BindingBase) new Binding()
+    menuFlyoutItem3.SetBinding(UIElement.VisibilityProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.GetString71()),
       Mode = BindingMode.OneWay
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutItem3);
+    menuFlyout.Items.Add(menuFlyoutItem3);
     MenuFlyoutItem menuFlyoutItem4 = new MenuFlyoutItem()
     {
       IsTabStop = false,
       IsHitTestVisible = false
     };
     this.secondInfoItem = menuFlyoutItem4;
-    ((FrameworkElement) menuFlyoutItem4).SetBinding(MenuFlyoutItem.TextProperty, (BindingBase) new Binding()
+    menuFlyoutItem4.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.GetString72()),
       Mode = BindingMode.OneWay
     });
-    ((FrameworkElement) menuFlyoutItem4).SetBinding(UIElement.VisibilityProperty, (BindingBase) new Binding()
+    menuFlyoutItem4.SetBinding(UIElement.VisibilityProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.GetString71()),
       Mode = BindingMode.OneWay
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutItem4);
+    menuFlyout.Items.Add(menuFlyoutItem4);
     MenuFlyoutItem menuFlyoutItem6 = new MenuFlyoutItem()
     {
       Text = PackageDetector.IsPackaged() ? Localize(StringTable.nu()) : Localize(StringTable.nU()),
-      Command = (ICommand) this.ViewModel.RefreshExpirationCommand
+      Command = this.ViewModel.RefreshExpirationCommand
     };
-    ((FrameworkElement) menuFlyoutItem6).SetBinding(UIElement.VisibilityProperty, (BindingBase) new Binding()
+    menuFlyoutItem6.SetBinding(UIElement.VisibilityProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.GetString71()),
       Mode = BindingMode.OneWay
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutItem6);
+    menuFlyout.Items.Add(menuFlyoutItem6);
     MenuFlyoutSeparator menuFlyoutSeparator1 = new MenuFlyoutSeparator();
-    ((FrameworkElement) menuFlyoutSeparator1).SetBinding(UIElement.VisibilityProperty, (BindingBase) new Binding()
+    menuFlyoutSeparator1.SetBinding(UIElement.VisibilityProperty, new Binding()
     {
-      Source = (object) this.ViewModel,
+      Source = this.ViewModel,
       Path = new PropertyPath(StringTable.GetString71()),
       Mode = BindingMode.OneWay
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutSeparator1);
+    menuFlyout.Items.Add(menuFlyoutSeparator1);
     if (!PackageDetector.IsPackaged())
     {
       MenuFlyoutItem menuFlyoutItem5 = new MenuFlyoutItem()
       {
-        Command = (ICommand) this.ViewModel.ToggleLoginCommand
+        Command = this.ViewModel.ToggleLoginCommand
       };
-      ((FrameworkElement) menuFlyoutItem5).SetBinding(MenuFlyoutItem.TextProperty, (BindingBase) new Binding()
+      menuFlyoutItem5.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
       {
-        Source = (object) this.ViewModel,
+        Source = this.ViewModel,
         Path = new PropertyPath(StringTable.GetString68()),
         Mode = BindingMode.OneWay
       });
-      menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutItem5);
+      menuFlyout.Items.Add(menuFlyoutItem5);
     }
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nV()),
-      Command = (ICommand) this.ViewModel.OpenPurchaseCommand
+      Command = this.ViewModel.OpenPurchaseCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutSeparator());
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(new MenuFlyoutSeparator());
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nv()),
-      Command = (ICommand) this.ViewModel.OpenSettingsFromTrayCommand
+      Command = this.ViewModel.OpenSettingsFromTrayCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nW()),
-      Command = (ICommand) this.ViewModel.CheckUpdatesCommand
+      Command = this.ViewModel.CheckUpdatesCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutSeparator());
+    menuFlyout.Items.Add(new MenuFlyoutSeparator());
     MenuFlyoutSubItem menuFlyoutSubItem2 = new MenuFlyoutSubItem()
     {
       Text = Localize(StringTable.nw())
     };
-    menuFlyoutSubItem2.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nX()),
-      Command = (ICommand) this.ViewModel.OpenTutorialCommand
+      Command = this.ViewModel.OpenTutorialCommand
     });
-    menuFlyoutSubItem2.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nx()),
-      Command = (ICommand) this.ViewModel.ShowUserNoticeWindowCommand
+      Command = this.ViewModel.ShowUserNoticeWindowCommand
     });
-    menuFlyoutSubItem2.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nY()),
-      Command = (ICommand) this.ViewModel.OpenSupportedDevicesCommand
+      Command = this.ViewModel.OpenSupportedDevicesCommand
     });
-    menuFlyoutSubItem2.Items.Add((MenuFlyoutItemBase) new MenuFlyoutSeparator());
-    menuFlyoutSubItem2.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyoutSubItem2.Items.Add(new MenuFlyoutSeparator());
+    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.ny()),
-      Command = (ICommand) this.ViewModel.OpenFeedbackCommand
+      Command = this.ViewModel.OpenFeedbackCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) menuFlyoutSubItem2);
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(menuFlyoutSubItem2);
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nZ()),
-      Command = (ICommand) this.ViewModel.OpenAboutCommand
+      Command = this.ViewModel.OpenAboutCommand
     });
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutSeparator());
-    menuFlyout.Items.Add((MenuFlyoutItemBase) new MenuFlyoutItem()
+    menuFlyout.Items.Add(new MenuFlyoutSeparator());
+    menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nz()),
-      Command = (ICommand) this.ViewModel.ExitAppCommand
+      Command = this.ViewModel.ExitAppCommand
     });
     return menuFlyout;
   }
@@ -278,7 +278,7 @@ public sealed partial class MainWindow2 : Window, IDisposable
     }
     catch (Exception ex)
     {
-      Logger.Info(StringTable.OA() + ex.Message, (Exception) null, StringTable.Oa(), StringTable.mD(), 3153);
+      Logger.Info(StringTable.OA() + ex.Message, null, StringTable.Oa(), StringTable.mD(), 3153);
     }
   }
 
@@ -295,16 +295,16 @@ public sealed partial class MainWindow2 : Window, IDisposable
     EasyBluetooth.App.Current.PluginGuide.Shutdown();
     this.pluginGuideCard.Detach();
     this.reusableDetailsWindow?.CloseForShutdown();
-    this.reusableDetailsWindow = (DeviceDetailsWindow) null;
+    this.reusableDetailsWindow = null;
     this.Closed -= new TypedEventHandler<object, WindowEventArgs>(this.OnWindowClosed);
     this.Activated -= new TypedEventHandler<object, WindowActivatedEventArgs>(this.OnFirstActivated);
     if (this.activatedHandler != null)
     {
       this.Activated -= this.activatedHandler;
-      this.activatedHandler = (TypedEventHandler<object, WindowActivatedEventArgs>) null;
+      this.activatedHandler = null;
     }
     this.appWindow.Closing -= new TypedEventHandler<AppWindow, AppWindowClosingEventArgs>(this.OnWindowClosing);
-    WindowDetacher.Detach((Window) this, (object) this.Bindings);
+    WindowDetacher.Detach(this, this.Bindings);
     this.Bindings?.StopTracking();
     this.ViewModel.RequestTrayIconUpdate -= new System.Action<int>(this.UpdateTrayIcon);
     this.ViewModel.RequestSettingsDialog -= new Func<Task>(this.OpenSettingsAsync);
@@ -324,19 +324,19 @@ public sealed partial class MainWindow2 : Window, IDisposable
     ThemePreviewManager.PreviewExpired -= new Func<ThemeService.ThemeSkin, Task>(this.OnPreviewExpiredAsync);
     ThemePreviewManager.PreviewCancelled -= new System.Action(this.HideOverlay);
     this.windowStateManager?.Detach();
-    this.windowStateManager = (WindowStateManager) null;
+    this.windowStateManager = null;
     this.ClearThemeState();
-    this.backdropConfiguration = (Microsoft.UI.Composition.SystemBackdrops.SystemBackdropConfiguration) null;
+    this.backdropConfiguration = null;
     this.StopDropTimer();
     try
     {
-      if (this.contentHost != (Grid) null)
+      if (this.contentHost != null)
         this.contentHost.SizeChanged -= new SizeChangedEventHandler(this.OnContentSizeChanged);
-      if (this.resizeDebounceTimer != (DispatcherTimer) null)
+      if (this.resizeDebounceTimer != null)
       {
         this.resizeDebounceTimer.Stop();
         this.resizeDebounceTimer.Tick -= new EventHandler<object>(this.OnResizeDebounceTick);
-        this.resizeDebounceTimer = (DispatcherTimer) null;
+        this.resizeDebounceTimer = null;
       }
     }
     catch
@@ -359,32 +359,32 @@ public sealed partial class MainWindow2 : Window, IDisposable
     {
       this.trayController.ActivationChanged -= new System.Action(this.OnActivationChanged);
       this.trayController.BatteryDisplayChanged -= new System.Action(this.OnBatteryDisplayChanged);
-      this.trayController = (TrayController) null;
+      this.trayController = null;
     }
-    this.activationMenuItem = (MenuFlyoutItem) null;
+    this.activationMenuItem = null;
     try
     {
       this.trayIcon?.Dispose();
       this.trayIcon = null;
       this.currentIcon?.Dispose();
-      this.currentIcon = (System.Drawing.Icon) null;
+      this.currentIcon = null;
     }
     catch
     {
     }
     try
     {
-      if (this.refreshTimer != (DispatcherTimer) null)
+      if (this.refreshTimer != null)
       {
         this.refreshTimer.Stop();
         this.refreshTimer.Tick -= new EventHandler<object>(this.OnRefreshTimerTick);
-        this.refreshTimer = (DispatcherTimer) null;
+        this.refreshTimer = null;
       }
     }
     catch
     {
     }
-    WindowDetacher.Detach((Window) this);
+    WindowDetacher.Detach(this);
   }
 
   private void OpenAbout(AboutWindowSection section) => EasyBluetooth.App.Current.ShowAbout(section);
