@@ -163,8 +163,7 @@ namespace App.Controls
                     // hidden to the tray.
                     if (isHiddenToTray)
                     {
-                        var initialized = windowStateManager.SaveLastCaptured();
-                        if (initialized)
+                        if (windowStateManager.SaveLastCaptured())
                         {
                             Logger.Info(StringTable.mU(), StringTable.mt(), StringTable.mD(), 649);
                         }
@@ -347,8 +346,7 @@ namespace App.Controls
                         double itemBottom = itemTop + cp.ActualSize.Y;
                         if (yPosition >= itemTop && yPosition < itemBottom)
                         {
-                            int idx = ViewModel.Devices.IndexOf(dm);
-                            return idx;
+                            return ViewModel.Devices.IndexOf(dm);
                         }
                         continue;
                     }
@@ -361,8 +359,7 @@ namespace App.Controls
                     double itemBottom = itemTop + dashItem.ActualSize.Y;
                     if (yPosition >= itemTop && yPosition < itemBottom)
                     {
-                        int idx = ViewModel.Devices.IndexOf(dashItem.Device);
-                        return idx;
+                        return ViewModel.Devices.IndexOf(dashItem.Device);
                     }
                 }
             }

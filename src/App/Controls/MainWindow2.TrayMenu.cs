@@ -270,11 +270,9 @@ public sealed partial class MainWindow2 : Window, IDisposable
   {
     try
     {
-      int level = this.ViewModel.GetPrimaryDeviceBatteryLevel();
-      this.UpdateTrayIcon(level);
+      this.UpdateTrayIcon(this.ViewModel.GetPrimaryDeviceBatteryLevel());
 
-      var mgr = EasyBluetooth.App.Current.Services.GetService<TrayController>();
-      mgr?.ScheduleRefresh();
+      EasyBluetooth.App.Current.Services.GetService<TrayController>()?.ScheduleRefresh();
     }
     catch (Exception ex)
     {

@@ -119,15 +119,13 @@ public static class StartupManager
             if (IsMsixPackage())
             {
                 var state = await GetStartupTaskStateAsync();
-                var result = IsActiveState(state);
-                return result;
+                return IsActiveState(state);
             }
 
             // 非 MSIX 应用：检查注册表
             using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: false);
             var value = key?.GetValue(RunValueName);
-            var found = value != null;
-            return found;
+            return value != null;
         }
         catch
         {

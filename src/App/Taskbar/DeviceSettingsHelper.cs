@@ -42,8 +42,7 @@ public static class DeviceSettingsHelper
         var lookup = available.ToDictionary(r => r.Key, StringComparer.OrdinalIgnoreCase);
         // Order follows the user list, not discovery order; saved devices not currently present
         // are left out.
-        var selected = CloneSettings(settings).CustomDevices?.Where(f => lookup.ContainsKey(f.DeviceKey)).Select(f => lookup[f.DeviceKey]).ToArray() ?? Array.Empty<DeviceRecord>();
-        return selected;
+        return CloneSettings(settings).CustomDevices?.Where(f => lookup.ContainsKey(f.DeviceKey)).Select(f => lookup[f.DeviceKey]).ToArray() ?? Array.Empty<DeviceRecord>();
     }
 
     public static DeviceSettings ApplyMode(DeviceSettings? settings, DeviceMode mode, IEnumerable<DeviceRecord> devices)
