@@ -85,7 +85,7 @@ public sealed class HidFeatureDevice : DeviceConnection, IAsyncDisposable
             .Enumerate(BarracudaConstants.VendorId)
             .Where(device => device.ProductId == 219)
             .Where(device => device.FeatureReportLength >= 90)
-            .OrderByDescending(device => device.FeatureReportLength >= 91)
+            .OrderByDescending(device => device.FeatureReportLength >= FeatureReportLength)
             .ThenByDescending(device => device.FeatureReportLength)
             .ThenBy(device => device.DevicePath, StringComparer.OrdinalIgnoreCase)
             .ToList();

@@ -13,9 +13,7 @@ namespace App.Devices {
 		private const int ProbeBudgetMs = 2800;
 
 		internal static DeviceState ProbeDevices(List<InterfaceInfo> interfaces, ushort pid, Func<long> clock, CancellationToken cancellationToken) {
-			// Uses the literal rather than ProbeBudgetMs, so changing the constant alone has no
-			// effect here.
-			long deadline = clock() + 2800L;
+			long deadline = clock() + ProbeBudgetMs;
 			DeviceState best = default;
 			// A pid that passes IsSpecialKeyPid is never treated as a known model, so every probe
 			// falls back to asking the device itself.

@@ -395,12 +395,12 @@ internal sealed partial class PairingTracker
         switch (pid)
         {
             default:
-                pids = ((pid != 241) ? global::System.Array.Empty<ushort>() : TypeCPids);
+                pids = ((pid != TypeCProductId) ? global::System.Array.Empty<ushort>() : TypeCPids);
                 break;
-            case 207:
+            case TypeBProductId:
                 pids = TypeBPids;
                 break;
-            case 179:
+            case TypeAProductId:
                 pids = TypeAPids;
                 break;
         }
@@ -411,9 +411,9 @@ internal sealed partial class PairingTracker
     {
         switch (pid)
         {
-            case 179:
-            case 207:
-            case 241:
+            case TypeAProductId:
+            case TypeBProductId:
+            case TypeCProductId:
                 return true;
         }
         return false;
@@ -452,7 +452,7 @@ internal sealed partial class PairingTracker
     {
         get
         {
-            if (productId != 241)
+            if (productId != TypeCProductId)
             {
                 return 0;
             }
@@ -637,7 +637,7 @@ internal sealed partial class PairingTracker
         Latest = this.ReadPairingList(PairingTracker.PairingMode.Standard, token);
         // Only the TypeA receiver (PID 179) falls back to the Extended and then Legacy formats.
         // Every other receiver ends with a null list when the Standard query fails.
-        if (Latest == null && productId == 179)
+        if (Latest == null && productId == TypeAProductId)
         {
             Latest = this.ReadPairingList(PairingTracker.PairingMode.Extended, token) ?? this.ReadPairingList(PairingTracker.PairingMode.Legacy, token);
         }
@@ -707,8 +707,8 @@ internal sealed partial class PairingTracker
         // Standard requests take a rolling sequence in the low bits under prefix 224, while
         // Extended and Legacy use the fixed header 31. Exchange only accepts a reply that echoes
         // this header, so the header also ties each reply to its own request.
-        byte command = ((mode == PairingTracker.PairingMode.Legacy) ? ((byte)197) : ((byte)191));
-        byte[] response = PairingTracker.Exchange(((mode == PairingTracker.PairingMode.Standard) ? this.NextSequence(224) : ((byte)31)), 0, command, (byte)((command != 191) ? 3 : 80), reportLength, write, read, token);
+        byte command = ((mode == PairingTracker.PairingMode.Legacy) ? LegacyListCommand : ListCommand);
+        byte[] response = PairingTracker.Exchange(((mode == PairingTracker.PairingMode.Standard) ? this.NextSequence(224) : ((byte)31)), 0, command, (byte)((command != ListCommand) ? 3 : 80), reportLength, write, read, token);
         if (response == null)
         {
             return null;
@@ -718,7 +718,7 @@ internal sealed partial class PairingTracker
         // A legacy reply describes a single paired device and not a slot table. It is accepted
         // only when byte 6 is 3, the PID is not the receiver's own, and the PID maps to a
         // standard-family profile. The PID is big-endian in bytes 10 and 11.
-        if (command == 197)
+        if (command == LegacyListCommand)
         {
             ushort pairedPid = (ushort)((response[10] << 8) | response[11]);
             if (response[6] != 3 || pairedPid == productId || PairingTracker.FindStandardProfile(pairedPid) == null)

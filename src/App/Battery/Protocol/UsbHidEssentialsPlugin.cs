@@ -90,11 +90,11 @@ internal static class DeviceProtocol4
     {
         return
         [
-            new ProtocolStep("Interrupt slot selector", BuildPairingFrame(didPropertyId), 20),
-            new ProtocolStep("Interrupt request", [.. InterruptSlotEsports], 1000),
-            new ProtocolStep("SYNC probe", [.. InterruptSlotModernMice], 20),
-            new ProtocolStep("Battery register", [.. InitSequenceC], 20),
-            new ProtocolStep("SID selector", BuildWakeFrame(sidPropertyId), 20)
+            new ProtocolStep("Interrupt slot selector", BuildPairingFrame(didPropertyId), ShortDelayMs),
+            new ProtocolStep("Interrupt request", [.. InterruptSlotEsports], LongDelayMs),
+            new ProtocolStep("SYNC probe", [.. InterruptSlotModernMice], ShortDelayMs),
+            new ProtocolStep("Battery register", [.. InitSequenceC], ShortDelayMs),
+            new ProtocolStep("SID selector", BuildWakeFrame(sidPropertyId), ShortDelayMs)
         ];
     }
 
@@ -626,7 +626,7 @@ internal static class DeviceProtocol4
         private readonly int _maxLength;
         private readonly List<byte> _pending = [];
 
-        public FrameAssembler(int maxLength = 4096)
+        public FrameAssembler(int maxLength = DefaultMaxLength)
         {
             _maxLength = maxLength;
         }
