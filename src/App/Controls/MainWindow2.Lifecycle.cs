@@ -28,11 +28,11 @@ namespace App.Controls
         /// "nothing to move".
         /// </summary>
         private int dragSourceIndex = -1;
-        private int defaultWidth = 520;
+        private int contentWidth = 520;
         /// <summary>
         /// 96 DPI is the Windows baseline for 100% scaling.
         /// </summary>
-        private uint defaultDpi = 96u;
+        private uint lastDpi = 96u;
         private string pendingResizeStage = StringTable.mp();
         /// <summary>
         /// Registers with services, sizes the window and subscribes to view-model, theme and

@@ -106,8 +106,8 @@ namespace App.Controls
 
         // 动态窗口尺寸常量 / Dynamic window size constants
         private const int MinWindowWidth = 520;     // 最小布局宽度(96 DPI) / Min layout width (96 DPI)
-        private const int MinWindowHeight = 700;
-        private const int BaseInsetOffset = 0;
+        private const int MinPhysicalWidth = 700;
+        private const int MinHeightDip = 0;
 
         // 尺寸重算防抖计时器 / Resize debounce timer
         private DispatcherTimer? resizeDebounceTimer;
@@ -309,14 +309,14 @@ namespace App.Controls
                 int newWidth = (int)Math.Max(MinWindowWidth, totalWidth);
                 // If the width is unchanged, the method returns early, so the window is not
                 // touched and nothing is logged.
-                if (newWidth == defaultWidth)
+                if (newWidth == contentWidth)
                 {
                     return;
                 }
 
-                defaultWidth = newWidth;
+                contentWidth = newWidth;
                 global::EasyBluetooth.Services.Logger.Info(
-                    $"{StringTable.MZ()}{defaultWidth}{StringTable.Mz()}{headerWidth.ToString(StringTable.mA())}{StringTable.ma()}{bodyWidth.ToString(StringTable.mA())}{StringTable.mB()}{footerWidth.ToString(StringTable.mA())}{StringTable.mb()}{titleBarInset.ToString(StringTable.mA())}{StringTable.mC()}{stage}",
+                    $"{StringTable.MZ()}{contentWidth}{StringTable.Mz()}{headerWidth.ToString(StringTable.mA())}{StringTable.ma()}{bodyWidth.ToString(StringTable.mA())}{StringTable.mB()}{footerWidth.ToString(StringTable.mA())}{StringTable.mb()}{titleBarInset.ToString(StringTable.mA())}{StringTable.mC()}{stage}",
                     StringTable.mc(), StringTable.mD(), 238);
                 // 布局稳定 → 调整窗口尺寸
                 // Layout stable → adjust window size
@@ -435,20 +435,20 @@ namespace App.Controls
         {
             uint dpi = windowHandle == nint.Zero ? 96u : DpiHelper.GetDpiForWindow(windowHandle);
             double scale = dpi / 96.0;
-            // A DPI change since the last call requests a fresh width pass, because defaultWidth
+            // A DPI change since the last call requests a fresh width pass, because contentWidth
             // is in DIP and the measured panel widths can change with scaling. The size returned
-            // now still uses the old defaultWidth.
-            if (dpi != defaultDpi)
+            // now still uses the old contentWidth.
+            if (dpi != lastDpi)
             {
-                defaultDpi = dpi;
+                lastDpi = dpi;
                 this.ScheduleWindowResize(StringTable.mf());
             }
 
-            // The width is the content-derived defaultWidth scaled by DPI, then raised to
-            // MinWindowHeight; the height uses BaseInsetOffset, which is 0, so the minimum height
-            // is always 0. Example: defaultWidth 600 at 144 DPI gives max(900, 700) = 900 by 0.
-            int minWidth = Math.Max((int)Math.Round(defaultWidth * scale), MinWindowHeight);
-            int minHeight = (int)Math.Round(BaseInsetOffset * scale);
+            // The width is contentWidth scaled by DPI, then raised to
+            // MinPhysicalWidth; the height uses MinHeightDip, which is 0, so the minimum height
+            // is always 0. Example: contentWidth 600 at 144 DPI gives max(900, 700) = 900 by 0.
+            int minWidth = Math.Max((int)Math.Round(contentWidth * scale), MinPhysicalWidth);
+            int minHeight = (int)Math.Round(MinHeightDip * scale);
             global::EasyBluetooth.Services.Logger.Info(
                 $"{StringTable.mG()}{DpiHelper.GetDpiForWindow(windowHandle)}{StringTable.mg()}{scale.ToString(StringTable.mH())}{StringTable.mh()}{minWidth}{StringTable.StringAt609()}{minHeight}",
                 StringTable.mI(), StringTable.mD(), 348);
@@ -546,7 +546,7 @@ namespace App.Controls
             try
             {
                 // The content width is recalculated first so that the minimum below reflects the
-                // current panels, not a stale defaultWidth.
+                // current panels, not a stale contentWidth.
                 this.ResizeWindowToContent(usedSavedSize ? StringTable.mM() : StringTable.ml());
 
                 var (minWidth, minHeight) = this.GetMinimumWindowSize();
