@@ -85,17 +85,17 @@ internal sealed class BatteryScanner {
 		ThrowIfCanceled(cancellationToken);
 		// Keys absent from this scan are removed from both the context and the cache; the list is
 		// materialized first because the dictionary is changed inside the loop.
-		foreach (string item2 in devices.Keys.Where(key => !activeKeys.Contains(key)).ToList()) {
-			context.RemoveDevice(devices[item2].Id);
-			devices.Remove(item2);
+		foreach (string staleKey in devices.Keys.Where(key => !activeKeys.Contains(key)).ToList()) {
+			context.RemoveDevice(devices[staleKey].Id);
+			devices.Remove(staleKey);
 		}
 	}
 
 	internal static bool TryProbeDevices(List<HidDevice> candidates, BarracudaDevice device, CancellationToken cancellationToken, out int percentage) {
 		// A short random tag ties together all log lines from one probe.
 		var tag = Guid.NewGuid().ToString(StringTable.iD()).Substring(0, 8);
-		var list = new List<(HidDevice Device, HidStream Stream, byte[] ReportBuffer, bool UseReportId)>();
-		var list2 = new List<(HidDevice Device, bool UseReportId)>();
+		var inputs = new List<(HidDevice Device, HidStream Stream, byte[] ReportBuffer, bool UseReportId)>();
+		var outputs = new List<(HidDevice Device, bool UseReportId)>();
 		percentage = -1;
 
 		void LogMessage(string message) {
@@ -114,9 +114,9 @@ internal sealed class BatteryScanner {
 					// uses IDs, 65 when it does not, so both branches match the same payload; an
 					// interface qualifies for writing only when its output length equals this
 					// exactly.
-					var num = useReportID ? 64 : 65;
-					var flag = maxInputReportLength >= num && reportDescriptor.InputReports.Any((HidSharp.Reports.Report r) => BarracudaConstants.MatchesReport(useReportID, r.ReportID, r.Length));
-					var flag2 = maxOutputReportLength == num && reportDescriptor.OutputReports.Any((HidSharp.Reports.Report reportInfo) => BarracudaConstants.MatchesReport(useReportID, reportInfo.ReportID, reportInfo.Length));
+					var reportLength = useReportID ? 64 : 65;
+					var canRead = maxInputReportLength >= reportLength && reportDescriptor.InputReports.Any((HidSharp.Reports.Report r) => BarracudaConstants.MatchesReport(useReportID, r.ReportID, r.Length));
+					var canWrite = maxOutputReportLength == reportLength && reportDescriptor.OutputReports.Any((HidSharp.Reports.Report reportInfo) => BarracudaConstants.MatchesReport(useReportID, reportInfo.ReportID, reportInfo.Length));
 					DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(103, 8);
 					defaultInterpolatedStringHandler.AppendLiteral(StringTable.arE());
 					defaultInterpolatedStringHandler.AppendFormatted(item.DevicePath);
@@ -129,22 +129,22 @@ internal sealed class BatteryScanner {
 					defaultInterpolatedStringHandler.AppendLiteral(StringTable.arf());
 					defaultInterpolatedStringHandler.AppendFormatted(useReportID);
 					defaultInterpolatedStringHandler.AppendLiteral(StringTable.arG());
-					defaultInterpolatedStringHandler.AppendFormatted(num);
+					defaultInterpolatedStringHandler.AppendFormatted(reportLength);
 					defaultInterpolatedStringHandler.AppendLiteral(StringTable.arg());
-					defaultInterpolatedStringHandler.AppendFormatted(flag);
+					defaultInterpolatedStringHandler.AppendFormatted(canRead);
 					defaultInterpolatedStringHandler.AppendLiteral(StringTable.arH());
-					defaultInterpolatedStringHandler.AppendFormatted(flag2);
+					defaultInterpolatedStringHandler.AppendFormatted(canWrite);
 					LogMessage(defaultInterpolatedStringHandler.ToStringAndClear());
-					if (flag2) {
-						list2.Add((item, useReportID));
+					if (canWrite) {
+						outputs.Add((item, useReportID));
 					}
 					// An interface that only accepts output is still kept as a writer, but no read
 					// stream is opened for it.
-					if (!flag) {
+					if (!canRead) {
 						continue;
 					}
 					ThrowIfCanceled(cancellationToken);
-					list.Add((item, item.Open(), new byte[maxInputReportLength], useReportID));
+					inputs.Add((item, item.Open(), new byte[maxInputReportLength], useReportID));
 				}
 				catch (Exception ex) when (!(ex is OperationCanceledException)) {
 					DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(56, 3);
@@ -159,16 +159,16 @@ internal sealed class BatteryScanner {
 			}
 			// Paths that answered in an earlier scan are sorted first, so a known good interface
 			// is tried before the rest; the sort is stable, so the remaining order is kept.
-			list = list.OrderByDescending(r => string.Equals(r.Device.DevicePath, device.InputPath, StringComparison.OrdinalIgnoreCase)).ToList();
-			list2 = list2.OrderByDescending(o => string.Equals(o.Device.DevicePath, device.OutputPath, StringComparison.OrdinalIgnoreCase)).ToList();
-			var writers = list2.Select(output => (Action)(() => {
+			inputs = inputs.OrderByDescending(r => string.Equals(r.Device.DevicePath, device.InputPath, StringComparison.OrdinalIgnoreCase)).ToList();
+			outputs = outputs.OrderByDescending(o => string.Equals(o.Device.DevicePath, device.OutputPath, StringComparison.OrdinalIgnoreCase)).ToList();
+			var writers = outputs.Select(output => (Action)(() => {
 				ThrowIfCanceled(cancellationToken);
 				HidStream? opened = null;
 				try {
 					// When the output interface is also a readable input, its open stream is
 					// reused instead of opening a second handle; only a stream opened here is
 					// disposed in the finally block below.
-					var stream = list.FirstOrDefault(i => string.Equals(i.Device.DevicePath, output.Device.DevicePath, StringComparison.OrdinalIgnoreCase)).Stream;
+					var stream = inputs.FirstOrDefault(i => string.Equals(i.Device.DevicePath, output.Device.DevicePath, StringComparison.OrdinalIgnoreCase)).Stream;
 					if (stream == null) {
 						ThrowIfCanceled(cancellationToken);
 						stream = opened = output.Device.Open();
@@ -197,32 +197,32 @@ internal sealed class BatteryScanner {
 			})).ToList();
 			// Every reader shares the buffer sized to its interface's maximum input length and
 			// returns a copy trimmed to the bytes actually read.
-			var readers = list.Select(reportInput => new SourceReader.ReadSource(reportInput.UseReportId, timeoutMilliseconds => {
+			var readers = inputs.Select(reportInput => new SourceReader.ReadSource(reportInput.UseReportId, timeoutMilliseconds => {
 				reportInput.Stream.ReadTimeout = timeoutMilliseconds;
-				var count2 = reportInput.Stream.Read(reportInput.ReportBuffer, 0, reportInput.ReportBuffer.Length);
-				return reportInput.ReportBuffer.AsSpan(0, count2).ToArray();
+				var bytesRead = reportInput.Stream.Read(reportInput.ReportBuffer, 0, reportInput.ReportBuffer.Length);
+				return reportInput.ReportBuffer.AsSpan(0, bytesRead).ToArray();
 			})).ToList();
 			var stopwatch = Stopwatch.StartNew();
 			var queryCount = 0;
-			var flag3 = SourceReader.TryReadFirst(writers, readers, () => stopwatch.ElapsedMilliseconds, () => ThrowIfCanceled(cancellationToken), cancellationToken, (useOutputController, index, ex) => {
-				var path = useOutputController ? list2[index].Device.DevicePath : list[index].Device.DevicePath;
+			var succeeded = SourceReader.TryReadFirst(writers, readers, () => stopwatch.ElapsedMilliseconds, () => ThrowIfCanceled(cancellationToken), cancellationToken, (useOutputController, index, ex) => {
+				var path = useOutputController ? outputs[index].Device.DevicePath : inputs[index].Device.DevicePath;
 				var win32Exception = ex as Win32Exception;
 				LogMessage((useOutputController ? StringTable.bVi() : StringTable.bfd()) + StringTable.BJK() + path + StringTable.aWG() + (win32Exception?.NativeErrorCode ?? ex.HResult) + StringTable.aFQ() + ex.Message);
 			}, (index, response, timeoutMilliseconds) => {
 				queryCount++;
-				var flag4 = BarracudaConstants.HasReportHeader(response, list[index].UseReportId);
+				var hasHeader = BarracudaConstants.HasReportHeader(response, inputs[index].UseReportId);
 				// Without report IDs the reply carries one leading byte, so the byte logged at
 				// offset 16 of the payload sits at index 17; with IDs it sits at index 16.
-				var num2 = (!list[index].UseReportId) ? 1 : 0;
-				var arg = flag4 ? Convert.ToHexString(response) : StringTable.bVJ();
+				var headerOffset = (!inputs[index].UseReportId) ? 1 : 0;
+				var responseHex = hasHeader ? Convert.ToHexString(response) : StringTable.bVJ();
 				// The length check keeps a short reply from throwing while it is only being
 				// logged.
-				var arg2 = (flag4 && response.Length > num2 + 16) ? response[num2 + 16].ToString(StringTable.aBN()) : StringTable.Pr();
-				LogMessage(StringTable.BHc() + list[index].Device.DevicePath + StringTable.alW() + queryCount + StringTable.afp() + response.Length + StringTable.aFA() + num2 + StringTable.BhK() + arg2 + StringTable.awe() + timeoutMilliseconds + StringTable.bVj() + arg);
+				var byte16Text = (hasHeader && response.Length > headerOffset + 16) ? response[headerOffset + 16].ToString(StringTable.aBN()) : StringTable.Pr();
+				LogMessage(StringTable.BHc() + inputs[index].Device.DevicePath + StringTable.alW() + queryCount + StringTable.afp() + response.Length + StringTable.aFA() + headerOffset + StringTable.BhK() + byte16Text + StringTable.awe() + timeoutMilliseconds + StringTable.bVj() + responseHex);
 			}, out var outputIndex, out var inputIndex, out percentage);
-			if (flag3) {
-				device.OutputPath = list2[outputIndex].Device.DevicePath;
-				device.InputPath = list[inputIndex].Device.DevicePath;
+			if (succeeded) {
+				device.OutputPath = outputs[outputIndex].Device.DevicePath;
+				device.InputPath = inputs[inputIndex].Device.DevicePath;
 				Logger.Log(StringTable.ari() + StringTable.aMA() + StringTable.HK() + device.Id + StringTable.afq() + percentage + StringTable.arJ(), StringTable.arj(), StringTable.arK(), 149);
 			}
 			else {
@@ -231,13 +231,13 @@ internal sealed class BatteryScanner {
 				LogMessage(StringTable.ark() + (outputIndex >= 0) + StringTable.arL() + queryCount + StringTable.arl() + stopwatch.ElapsedMilliseconds);
 				Logger.Log(StringTable.arM() + StringTable.aMA() + StringTable.HK() + device.Id + StringTable.arm() + (outputIndex >= 0), StringTable.arj(), StringTable.arK(), 154);
 			}
-			return flag3;
+			return succeeded;
 		}
 		finally {
 			// Every input stream opened during discovery is closed here, on success, failure or
 			// cancellation alike, because the streams live only for this single probe.
-			foreach (var item2 in list) {
-				item2.Stream.Dispose();
+			foreach (var input in inputs) {
+				input.Stream.Dispose();
 			}
 		}
 	}
