@@ -59,17 +59,17 @@ public sealed partial class MainWindow2 : Window, IDisposable
       Text = Localize(StringTable.np()),
       Command = this.ViewModel.OpenPluginMarketplaceCommand
     });
-    MenuFlyoutSubItem menuFlyoutSubItem = new MenuFlyoutSubItem()
+    MenuFlyoutSubItem unifiedApiSubItem = new MenuFlyoutSubItem()
     {
       Text = Localize(StringTable.nQ())
     };
-    menuFlyoutSubItem.Items.Add(new MenuFlyoutItem()
+    unifiedApiSubItem.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nq()),
       Command = this.ViewModel.OpenUnifiedApiSettingsCommand
     });
-    menuFlyout.Items.Add(menuFlyoutSubItem);
-    MenuFlyoutSubItem menuFlyoutSubItem1 = new MenuFlyoutSubItem()
+    menuFlyout.Items.Add(unifiedApiSubItem);
+    MenuFlyoutSubItem widgetSubItem = new MenuFlyoutSubItem()
     {
       Text = Localize(StringTable.nR())
     };
@@ -84,30 +84,30 @@ public sealed partial class MainWindow2 : Window, IDisposable
       Path = new PropertyPath(StringTable.nr()),
       Mode = BindingMode.OneWay
     });
-    menuFlyoutSubItem1.Items.Add(handler.Item);
-    MenuFlyoutItem menuFlyoutItem1 = new MenuFlyoutItem()
+    widgetSubItem.Items.Add(handler.Item);
+    MenuFlyoutItem passthroughItem = new MenuFlyoutItem()
     {
       Command = this.ViewModel.ToggleWidgetMousePassthroughCommand
     };
-    menuFlyoutItem1.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
+    passthroughItem.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
       Source = this.ViewModel,
       Path = new PropertyPath(StringTable.nS()),
       Mode = BindingMode.OneWay
     });
-    menuFlyoutSubItem1.Items.Add(menuFlyoutItem1);
-    MenuFlyoutItem menuFlyoutItem2 = new MenuFlyoutItem()
+    widgetSubItem.Items.Add(passthroughItem);
+    MenuFlyoutItem widgetBackgroundItem = new MenuFlyoutItem()
     {
       Command = this.ViewModel.ToggleWidgetBackgroundCommand
     };
-    menuFlyoutItem2.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
+    widgetBackgroundItem.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
     {
       Source = this.ViewModel,
       Path = new PropertyPath(StringTable.ns()),
       Mode = BindingMode.OneWay
     });
-    menuFlyoutSubItem1.Items.Add(menuFlyoutItem2);
-    menuFlyout.Items.Add(menuFlyoutSubItem1);
+    widgetSubItem.Items.Add(widgetBackgroundItem);
+    menuFlyout.Items.Add(widgetSubItem);
     menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nT()),
@@ -183,17 +183,17 @@ public sealed partial class MainWindow2 : Window, IDisposable
     menuFlyout.Items.Add(menuFlyoutSeparator1);
     if (!PackageDetector.IsPackaged())
     {
-      MenuFlyoutItem menuFlyoutItem5 = new MenuFlyoutItem()
+      MenuFlyoutItem loginItem = new MenuFlyoutItem()
       {
         Command = this.ViewModel.ToggleLoginCommand
       };
-      menuFlyoutItem5.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
+      loginItem.SetBinding(MenuFlyoutItem.TextProperty, new Binding()
       {
         Source = this.ViewModel,
         Path = new PropertyPath(StringTable.GetString68()),
         Mode = BindingMode.OneWay
       });
-      menuFlyout.Items.Add(menuFlyoutItem5);
+      menuFlyout.Items.Add(loginItem);
     }
     menuFlyout.Items.Add(new MenuFlyoutItem()
     {
@@ -212,32 +212,32 @@ public sealed partial class MainWindow2 : Window, IDisposable
       Command = this.ViewModel.CheckUpdatesCommand
     });
     menuFlyout.Items.Add(new MenuFlyoutSeparator());
-    MenuFlyoutSubItem menuFlyoutSubItem2 = new MenuFlyoutSubItem()
+    MenuFlyoutSubItem helpSubItem = new MenuFlyoutSubItem()
     {
       Text = Localize(StringTable.nw())
     };
-    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
+    helpSubItem.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nX()),
       Command = this.ViewModel.OpenTutorialCommand
     });
-    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
+    helpSubItem.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nx()),
       Command = this.ViewModel.ShowUserNoticeWindowCommand
     });
-    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
+    helpSubItem.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nY()),
       Command = this.ViewModel.OpenSupportedDevicesCommand
     });
-    menuFlyoutSubItem2.Items.Add(new MenuFlyoutSeparator());
-    menuFlyoutSubItem2.Items.Add(new MenuFlyoutItem()
+    helpSubItem.Items.Add(new MenuFlyoutSeparator());
+    helpSubItem.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.ny()),
       Command = this.ViewModel.OpenFeedbackCommand
     });
-    menuFlyout.Items.Add(menuFlyoutSubItem2);
+    menuFlyout.Items.Add(helpSubItem);
     menuFlyout.Items.Add(new MenuFlyoutItem()
     {
       Text = Localize(StringTable.nZ()),
@@ -262,8 +262,8 @@ public sealed partial class MainWindow2 : Window, IDisposable
   private System.Drawing.Icon CreateTrayIcon(int level)
   {
     TrayIconModel activeConfig = TrayIconRenderer.ActiveConfig;
-    int num = activeConfig?.UseCustomTrayIcon == true && activeConfig.Style != TrayIconStyle.Modern ? Math.Max(16, (int) Math.Round(16.0 * this.GetScaleFactor())) : 32;
-    return new TrayIconRenderer(activeConfig, this.UsesDarkTheme()).CreateIcon(level, num);
+    int iconSize = activeConfig?.UseCustomTrayIcon == true && activeConfig.Style != TrayIconStyle.Modern ? Math.Max(16, (int) Math.Round(16.0 * this.GetScaleFactor())) : 32;
+    return new TrayIconRenderer(activeConfig, this.UsesDarkTheme()).CreateIcon(level, iconSize);
   }
 
   public void RefreshBatteryStatus()
@@ -416,9 +416,9 @@ public sealed partial class MainWindow2 : Window, IDisposable
       DependencyObject child = VisualTreeHelper.GetChild(parent, childIndex);
       if (child is T frameworkElement && frameworkElement.Name == name)
         return frameworkElement;
-      T obj = this.FindNamedChild<T>(child, name);
-      if ((FrameworkElement) obj != (FrameworkElement) null)
-        return obj;
+      T found = this.FindNamedChild<T>(child, name);
+      if ((FrameworkElement) found != (FrameworkElement) null)
+        return found;
     }
     return default (T);
   }
@@ -429,11 +429,11 @@ public sealed partial class MainWindow2 : Window, IDisposable
     for (int childIndex = 0; childIndex < childrenCount; ++childIndex)
     {
       DependencyObject child = VisualTreeHelper.GetChild(parent, childIndex);
-      if (child is T obj1)
-        return obj1;
-      T obj2 = this.FindFirstChild<T>(child);
-      if ((DependencyObject) obj2 != (DependencyObject) null)
-        return obj2;
+      if (child is T match)
+        return match;
+      T found = this.FindFirstChild<T>(child);
+      if ((DependencyObject) found != (DependencyObject) null)
+        return found;
     }
     return default (T);
   }
