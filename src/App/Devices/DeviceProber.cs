@@ -36,7 +36,7 @@ namespace App.Devices
                 if (clock.Milliseconds >= deadline) break;
                 try
                 {
-                    if (!HasInputReport(device)) continue;
+                    if (!HasFeatureReport(device)) continue;
                     CheckCancellation(ct);
                     device.OpenStream();
                     // Each device gets an equal share of the time still left, at least 1 ms and
@@ -126,13 +126,13 @@ namespace App.Devices
                     // Known products are still tried when they lack the feature report, because
                     // they can fall through to the output-report path below.
                     bool knownProduct = device.VendorId == 14142 && DeviceProtocol5.IsKnownProductId(device.ProductId);
-                    if (!HasInputReport(device) && !knownProduct)
+                    if (!HasFeatureReport(device) && !knownProduct)
                         continue;
                     CheckCancellation(ct);
                     device.OpenStream();
                     byte[] query = DeviceProtocol5.BuildQueryReport(65);
 
-                    if (HasInputReport(device))
+                    if (HasFeatureReport(device))
                     {
                         // For known products, the feature exchange takes at most 1 s, which leaves
                         // the rest of the step for the other channels.
@@ -179,7 +179,7 @@ namespace App.Devices
         /// <summary>
         /// Matches a feature report with id 0 whose length is 64 or 65.
         /// </summary>
-        internal static bool HasInputReport(DeviceBase device) => device.Reports.Any(static x => x.Kind == ReportKind.Feature && x.Id == 0 && x.Length >= 64 && !(x.Length > 65));
+        internal static bool HasFeatureReport(DeviceBase device) => device.Reports.Any(static x => x.Kind == ReportKind.Feature && x.Id == 0 && x.Length >= 64 && !(x.Length > 65));
 
         private byte[] WriteAndRead(DeviceBase device, byte[] request, bool viaFeature, long deadline, CancellationToken ct)
         {
