@@ -96,7 +96,6 @@ public class CobraCommandTests
 
         var none = ServiceWith(null);
         Assert.False(await none.TryExecuteAsync(Operation, CancellationToken.None));
-        Assert.False(await none.a(Operation, CancellationToken.None));
         await Assert.ThrowsAsync<InvalidOperationException>(() => none.ExecuteAsync(Operation, CancellationToken.None));
         Assert.False(ran);
 
