@@ -66,8 +66,6 @@ namespace EasyBluetooth.Services
         public static string? GetStableDeviceId(DeviceInformation? device) => GetStableId(device);
         public static string? GetCanonicalId(DeviceInformation? device) => GetStableId(device);
         public static string? GetUniqueId(DeviceInformation? device) => GetStableId(device);
-        public static string? A(DeviceInformation? device) => GetStableId(device);
-        public static string? a(DeviceInformation? device) => GetStableId(device);
         public static string? From(DeviceInformation? device) => GetStableId(device);
     }
 }
