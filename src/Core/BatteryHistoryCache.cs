@@ -396,11 +396,12 @@ namespace Core
         }
 
         /// <summary>Computes the file name for a device key from the SHA-1 hex of the key.</summary>
-        private static string ComputeFileKey(string deviceId)
+        private static string ComputeFileKey(string deviceId, bool exactCasing = false)
         {
             using SHA1 sha1 = SHA1.Create();
-            // The hash uses the key's exact casing and UTF-8 bytes.
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(deviceId);
+            // The hash uses the key's UTF-8 bytes, upper-cased as the case-insensitive caches
+            // match it, so every casing of one id saves to the same file.
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(exactCasing ? deviceId : deviceId.ToUpperInvariant());
             byte[] hash = sha1.ComputeHash(bytes);
             var sb = new System.Text.StringBuilder(hash.Length * 2);
             foreach (byte b in hash)
@@ -507,6 +508,11 @@ namespace Core
             {
                 string fileName = ComputeFileKey(deviceId);
                 string filePath = ResolveFilePath(fileName);
+                if (!File.Exists(filePath))
+                {
+                    // Files saved before the key was upper-cased are named from the id's own casing.
+                    filePath = ResolveFilePath(ComputeFileKey(deviceId, exactCasing: true));
+                }
                 if (!File.Exists(filePath))
                 {
                     // A missing file gives an empty history in memory only. Nothing is written

@@ -18,6 +18,8 @@ public class HistoryTests
         var samples = await cache.GetHistoryAsync(null, device, DateTimeOffset.Now.AddHours(-1));
         Assert.Equal(80, Assert.Single(samples).BatteryLevel);
         Assert.Empty(await cache.GetHistoryAsync(null, device, DateTimeOffset.Now.AddHours(1)));
+        // After a restart the same id in other letter casing reads the same saved history.
+        Assert.Single(await new BatteryHistoryCache().GetHistoryAsync(null, device.ToUpperInvariant(), DateTimeOffset.Now.AddHours(-1)));
 
         BatteryEstimate estimate = await new BatteryEstimator(cache).EstimateAsync(null!, device, TimeSpan.Zero);
         Assert.False(estimate.IsAvailable);
