@@ -323,10 +323,11 @@ public sealed class UnifiedApiServer : IDisposable
 
         var isLoopbackBind = string.Equals(
             AppSettings.UnifiedApiBindMode,
-            "loopback",
+            "localhost",
             StringComparison.OrdinalIgnoreCase);
-        // The check is skipped when RemoteEndPoint or its address is null.
-        if (!isLoopbackBind && request.RemoteEndPoint?.Address is { } clientIp &&
+        // Only the loopback bind refuses other machines; the LAN bind serves them. The check is
+        // skipped when RemoteEndPoint or its address is null.
+        if (isLoopbackBind && request.RemoteEndPoint?.Address is { } clientIp &&
             !IPAddress.IsLoopback(clientIp))
         {
             await WriteAsync(response, HttpStatusCode.Forbidden,
@@ -409,7 +410,7 @@ public sealed class UnifiedApiServer : IDisposable
 
     private string[] BuildPrefixes(int port)
     {
-        var isLoopbackMode = string.Equals(AppSettings.UnifiedApiBindMode, "loopback", StringComparison.OrdinalIgnoreCase);
+        var isLoopbackMode = string.Equals(AppSettings.UnifiedApiBindMode, "localhost", StringComparison.OrdinalIgnoreCase);
         if (isLoopbackMode)
         {
             return new[] { $"http://127.0.0.1:{port}/" };

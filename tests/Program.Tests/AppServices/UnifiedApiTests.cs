@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.IO.Pipes;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -28,6 +29,7 @@ public class UnifiedApiTests : IDisposable
     private readonly int _port = AppSettings.UnifiedApiPort;
     private readonly bool _authEnabled = AppSettings.UnifiedApiAuthEnabled;
     private readonly string _token = AppSettings.UnifiedApiToken;
+    private readonly string _bindMode = AppSettings.UnifiedApiBindMode;
     private readonly AddonEntitlementService _addon =
         (AddonEntitlementService)RuntimeHelpers.GetUninitializedObject(typeof(AddonEntitlementService));
 
@@ -46,6 +48,7 @@ public class UnifiedApiTests : IDisposable
         AppSettings.UnifiedApiPort = _port;
         AppSettings.UnifiedApiAuthEnabled = _authEnabled;
         AppSettings.UnifiedApiToken = _token;
+        AppSettings.UnifiedApiBindMode = _bindMode;
         AuthService.SetVipStatus(false, null);
     }
 
@@ -141,6 +144,26 @@ public class UnifiedApiTests : IDisposable
         AppSettings.UnifiedApiEnabled = false;
         server.ApplyConfiguration();
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("/api/v1"));
+    }
+
+    [Fact]
+    public async Task LanBindServesAClientOnAnotherAddressOfThisMachine()
+    {
+        IPAddress lanAddress = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        int port = FreePort();
+        AppSettings.UnifiedApiPort = port;
+        AppSettings.UnifiedApiAuthEnabled = false;
+        AppSettings.UnifiedApiEnabled = true;
+        // The LAN mode is the one value the setting keeps besides its localhost default.
+        AppSettings.UnifiedApiBindMode = StringTable.Im();
+        using var server = new UnifiedApiServer(Builder(new DeviceModel { Name = "Mouse", DeviceId = "BT-1", Source = DeviceSource.Ble, BatteryLevel = 80 }));
+        server.ApplyConfiguration();
+        using var http = new HttpClient { BaseAddress = new Uri($"http://{lanAddress}:{port}") };
+
+        Assert.Equal(HttpStatusCode.OK, await GetStatusAsync(http, "/api/v1"));
     }
 
     [Fact]
