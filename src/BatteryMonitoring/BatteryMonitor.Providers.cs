@@ -22,6 +22,7 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
         // 这本质上是为了让 系统电池 -> 蓝牙电池 的顺序更正确。
         // 不然使用 UI 界面看着难受，明明是蓝牙服务获取的权限，却没有蓝牙电池展示
         foreach (var provider in batteryProviders.OfType<PrimaryBatteryProvider>()) yield return provider;
+        foreach (var provider in batteryProviders.OfType<BatteryProvider>()) yield return provider;
         {
             // Applies the "Second" predicate set, which differs from the one used in
             // GetProviderBluetoothFirst, so the middle group orders differently there.
@@ -33,9 +34,6 @@ public sealed partial class BatteryMonitor : IBatteryProviderContext, IDisposabl
                 yield return provider;
             }
         }
-
-        // Bluetooth providers come last in this order.
-        foreach (var provider in batteryProviders.OfType<BatteryProvider>()) yield return provider;
     }
 
     /// <summary>
